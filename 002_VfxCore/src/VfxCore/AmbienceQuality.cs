@@ -1,0 +1,7 @@
+namespace VfxCore
+{
+    /// <summary>
+    /// Full is value zero, so a field left at its default reads as Full.
+    /// </summary>
+    public enum AmbienceQuality : byte { Full, Low, Off }
+}
