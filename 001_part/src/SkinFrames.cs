@@ -571,6 +571,16 @@ public static class PlayerSkinFrames {
     Buff = 10,
     WalkBuff = 11,
     Fish = 12,
+    // The same animations under the client's names.
+    Move = Walk,
+    Idle = IdleLoop,
+    Attack = Attack1,
+    HeavyAttack = Attack2,
+    AttackShot = Attack2,
+    WalkAttack = WalkAttack1,
+    WalkAttackHeavy = WalkAttack2,
+    // No loop playing: NextLoopFrame from Stand starts any loop at 0.
+    None = Stand,
   }
 
   public struct Cell {
@@ -590,6 +600,12 @@ public static class PlayerSkinFrames {
     Body = 0,
     WeaponR = 1,
     WeaponL = 2,
+    // The same layers under the client's names.
+    Weapon = WeaponR,
+    WeaponFront = WeaponR,
+    Bow = WeaponR,
+    WeaponBack = WeaponL,
+    Back = WeaponL,
   }
 
   public struct Pose {
@@ -613,6 +629,16 @@ public static class PlayerSkinFrames {
     Buff = 9,
     WalkBuff = 10,
     Fish = 11,
+    // The same sheets under the client's names.
+    Base = Main,
+    BackIdleMove = Main,
+    Idle = Anim,
+    Attack = Atk6,
+    Attack1 = Atk6,
+    Attack2 = Atk6b,
+    MoveAttack1 = WalkAtk6,
+    MoveAttack2 = WalkAtk6b,
+    IdleAction = Emote,
   }
 }
 

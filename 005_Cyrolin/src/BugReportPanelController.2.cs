@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using LightlessLegacy;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;

@@ -7,7 +7,6 @@ using UnityEngine.UI;
 using UnityEngine.UIElements;
 using TMPro;
 using Assets.SimpleLocalization;
-using CyrolinUI.Components;
 using Newtonsoft.Json.Linq;
 using Button = UnityEngine.UIElements.Button;
 

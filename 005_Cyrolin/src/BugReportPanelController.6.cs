@@ -8,7 +8,6 @@ using System.Globalization;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
-using LandlordLords.Presentation.Errors;
 using Mirror;
 
 public sealed partial class BugReportPanelController : MonoBehaviour

@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Cyrolin.UI.Cart;
-using Cyrolin.UI.Cosmetics;
-using Cyrolin.UI.Flow;
 using Cyrolin.UI.Hud;
-using Cyrolin.UI.Theme;
-using CyrolinLibraries.Services;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

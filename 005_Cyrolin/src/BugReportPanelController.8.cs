@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
-using IRC_UI;
+using static IRC_UI;
 
 /// <summary>Live Bug & Suggestion report panel controller.</summary>
 public sealed partial class BugReportPanelController : MonoBehaviour
@@ -47,13 +47,6 @@ public sealed partial class BugReportPanelController : MonoBehaviour
         public PlacementRole Role;
         public int Order;
         public int End;
-    }
-
-    private enum PlacementRefresh
-    {
-        Cached,
-        Check,
-        Full,
     }
 
     [Flags]

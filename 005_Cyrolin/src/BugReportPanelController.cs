@@ -3,7 +3,6 @@ using Assets.SimpleLocalization;
 using Firebase.Auth;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using SkinFrames;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Application = UnityEngine.Application;

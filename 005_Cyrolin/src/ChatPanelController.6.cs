@@ -6,8 +6,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UIElements;
 using Mirror;
-using Cyrolin.Items;
-using Cyrolin.UI.Trade;
 
 public sealed partial class ChatPanelController : MonoBehaviour
 {

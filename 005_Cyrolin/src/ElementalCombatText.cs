@@ -6,7 +6,7 @@ using UnityEngine;
 public static class ElementalCombatText
 {
     /// <summary>
-    /// Indexed by (int)element, so this array needs an entry for every value up to Arcane.
+    /// Indexed by (int)element, so this array needs an entry for every value up to Soul.
     /// </summary>
     private static readonly string[] Colors =
     {
@@ -26,7 +26,7 @@ public static class ElementalCombatText
         // give up on icons entirely rather than half-rendering the line.
         List<Sprite> resolved = new List<Sprite>(6);
         // Bit i of elementMask selects the element whose value is i.
-        for (int i = (int)ElementType.Fire; i <= (int)ElementType.Arcane; i++)
+        for (int i = (int)ElementType.Fire; i <= (int)ElementType.Soul; i++)
         {
             if ((elementMask & (1 << i)) == 0) continue;
             Sprite sprite = list_of_resourcesDB.instance.getCachedSpriteFromUi2Atlas("element_" + ((ElementType)i).ToString().ToLowerInvariant());
@@ -48,7 +48,7 @@ public static class ElementalCombatText
         foreach (ElementalDamage entry in parts)
         {
             ElementalDamage part = entry;
-            if (part.element < ElementType.Fire || part.element > ElementType.Arcane
+            if (part.element < ElementType.Fire || part.element > ElementType.Soul
                 || part.magnitude <= 0f || float.IsNaN(part.magnitude) || float.IsInfinity(part.magnitude))
             {
                 continue;
@@ -71,7 +71,7 @@ public static class ElementalCombatText
         // again.
         if (_icons == null && list_of_resourcesDB.instance != null)
         {
-            for (int i = (int)ElementType.Fire; i <= (int)ElementType.Arcane; i++)
+            for (int i = (int)ElementType.Fire; i <= (int)ElementType.Soul; i++)
             {
                 string iconName = "element_" + ((ElementType)i).ToString().ToLowerInvariant();
                 Sprite sprite = list_of_resourcesDB.instance.getCachedSpriteFromUi2Atlas(iconName);

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using Assets.SimpleLocalization;
 using Mirror;
-using RemoteData;
 using UnityEngine;
 using UnityEngine.UIElements;
 

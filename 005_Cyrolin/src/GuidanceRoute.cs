@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Cyrolin.World.Quests;
 using UnityEngine;
 
 /// <summary>

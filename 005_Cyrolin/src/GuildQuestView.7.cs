@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Assets.SimpleLocalization;
-using RalmeTo;
 using Mirror;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SkinFramesSetup;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using Mirror;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using UI.Menu;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -1,4 +1,3 @@
-using Cyrolin.Gameplay;
 using Cyrolin.UI;
 using Cyrolin.UI.Hud;
 using UnityEngine;

@@ -6,8 +6,7 @@ using Mirror;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UIElements;
-using inventory;
-using material;
+using static material;
 
 /// <summary>Minion window: Team, Awakening, Cages and Bank tabs.</summary>
 public sealed partial class MinionWindowView

@@ -76,6 +76,7 @@ public sealed partial class MinionWindowView
     public Action<int> MoveToMinionBank;
     readonly Label heading, footer;
     MinionBookData book;
+    public enum Tab { Team, Seeds, Cages, Bank }
     Tab tab;
     bool tabChosen;
     int selected;

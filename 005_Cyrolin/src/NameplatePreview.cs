@@ -1,5 +1,4 @@
 using Mirror;
-using ZenviVan.Assets.Scripts.Game.PlayerTitleInventoryService.Domain;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UIElements;

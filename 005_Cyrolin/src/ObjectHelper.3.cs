@@ -6,16 +6,12 @@ using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using kcp2k;
-using Cyrolin.Compatibility;
 using Cyrolin.UI.Hud;
-using Cyrolin.UI.Hud.Views;
 using Mirror;
-using SimpleJSON;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using VfxTable;
 
 public partial class ObjectHelper : MonoBehaviour
 {

@@ -7,15 +7,6 @@ using TMPro;
 using UnityEngine.UI;
 using Assets.SimpleLocalization;
 using System;
-using AssetUsageDetectorNamespace;
-using Pathfinding.Serialization.JsonFx;
-using Cyrolin.Client.Frontend;
-using Cyrolin.Settings;
-using Cyrolin.UI.Armory;
-using Cyrolin.UI.Dungeon;
-using Cyrolin.UI.Economy;
-using Cyrolin.UI.Feedback;
-using Cyrolin.UI.Inventory;
 
 public partial class ObjectHelper : MonoBehaviour
 {

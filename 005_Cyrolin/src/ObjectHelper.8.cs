@@ -1,4 +1,3 @@
-using Assets.SimpleLocalization.Scripts;
 using UnityEngine;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,8 +16,6 @@ using System.Globalization;
 using UnityEngine.Rendering;
 using UnityEngine.Playables;
 using System.Runtime.CompilerServices;
-using static PlayerStats.CharacterTypes;
-using static WalkthroughHandler;
 
 public partial class ObjectHelper : MonoBehaviour
 {

@@ -366,7 +366,7 @@ public class PlayerAnimatorC : NetworkBehaviour, ITickable
     {
         anim = PlayerSkinFrames.Anim.Attack;
         return attackSix && PlayerSkinFrames.TryAttackAnim(ShownMask(), attackSecond, is_walking,
-                                                          ref anim);
+                                                          out anim);
     }
 
     /// <summary>Plays an emote from its chat command and sends it to the
@@ -606,7 +606,7 @@ public class PlayerAnimatorC : NetworkBehaviour, ITickable
             bool offensive = IsCasting && PlayerSkills.is_casting_offensive;
             PlayerSkinFrames.Anim castAnim = default;
             // A cast with no matching sheet returns false, so the atlas draws it instead.
-            return PlayerSkinFrames.TryCastAnim(own, c, is_walking, offensive, ref castAnim)
+            return PlayerSkinFrames.TryCastAnim(own, c, is_walking, offensive, out castAnim)
                 && PlayLoop(castAnim);
         }
 
@@ -618,7 +618,7 @@ public class PlayerAnimatorC : NetworkBehaviour, ITickable
             attackVisualDone = currentAttackFrame >= 6;
             PlayerSkinFrames.Anim anim = default;
             if (!attackVisualDone
-                && PlayerSkinFrames.TryAttackAnim(own, attackSecond, is_walking, ref anim))
+                && PlayerSkinFrames.TryAttackAnim(own, attackSecond, is_walking, out anim))
             { PlayAttackFrame(anim); return true; }
         }
         // No swing sheet: attack falls back to the base atlas animation.

@@ -9,7 +9,6 @@ using UnityEngine.Rendering;
 using Mirror;
 using UnityEngine.Audio;
 using kcp2k;
-using material;
 using TMPro;
 using System.Linq;
 

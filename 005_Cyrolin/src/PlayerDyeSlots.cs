@@ -1,5 +1,4 @@
 using UnityEngine;
-using SkinFrames;
 
 public static class DyeOwnership
 {

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Runtime.InteropServices;
 using Mirror;
+using Mirror.RemoteCalls;
 using UnityEngine;
 using TMPro;
 using UnityEngine.Rendering.Universal;
@@ -884,5 +885,19 @@ public partial class PlayerGeneral : NetworkBehaviour
         {
             ((PlayerGeneral)obj).UserCode_CmdMailBlocks__String(reader.ReadString());
         }
+    }
+
+    static PlayerGeneral()
+    {
+        // The client bodies of these target RPCs are the UserCode_ methods above.
+        RemoteProcedureCalls.RegisterRpc(typeof(PlayerGeneral), "System.Void PlayerGeneral::TargetUpdateBestiaryData(Mirror.NetworkConnection,System.Byte[])", new RemoteCallDelegate(InvokeUserCode_TargetUpdateBestiaryData__NetworkConnection__Byte_Array));
+        RemoteProcedureCalls.RegisterRpc(typeof(PlayerGeneral), "System.Void PlayerGeneral::TargetBetaDebugReply(Mirror.NetworkConnection,BetaDebugState)", new RemoteCallDelegate(InvokeUserCode_TargetBetaDebugReply__NetworkConnection__BetaDebugState));
+        RemoteProcedureCalls.RegisterRpc(typeof(PlayerGeneral), "System.Void PlayerGeneral::TargetBugReportResult(Mirror.NetworkConnection,System.String,System.String,System.Int32)", new RemoteCallDelegate(InvokeUserCode_TargetBugReportResult__NetworkConnection__String__String__Int32));
+        RemoteProcedureCalls.RegisterRpc(typeof(PlayerGeneral), "System.Void PlayerGeneral::TargetBugReportList(Mirror.NetworkConnection,System.String)", new RemoteCallDelegate(InvokeUserCode_TargetBugReportList__NetworkConnection__String));
+        RemoteProcedureCalls.RegisterRpc(typeof(PlayerGeneral), "System.Void PlayerGeneral::TargetBugReportOpen(Mirror.NetworkConnection,System.String)", new RemoteCallDelegate(InvokeUserCode_TargetBugReportOpen__NetworkConnection__String));
+        RemoteProcedureCalls.RegisterRpc(typeof(PlayerGeneral), "System.Void PlayerGeneral::TargetDailyMood(Mirror.NetworkConnection,System.Int32,System.Int32,System.Int32,System.Boolean)", new RemoteCallDelegate(InvokeUserCode_TargetDailyMood__NetworkConnection__Int32__Int32__Int32__Boolean));
+        RemoteProcedureCalls.RegisterRpc(typeof(PlayerGeneral), "System.Void PlayerGeneral::TargetDuelEnded(Mirror.NetworkConnection,UnityEngine.GameObject)", new RemoteCallDelegate(InvokeUserCode_TargetDuelEnded__NetworkConnection__GameObject));
+        RemoteProcedureCalls.RegisterRpc(typeof(PlayerGeneral), "System.Void PlayerGeneral::TargetDuelOffer(Mirror.NetworkConnection,System.String,System.Int32)", new RemoteCallDelegate(InvokeUserCode_TargetDuelOffer__NetworkConnection__String__Int32));
+        RemoteProcedureCalls.RegisterRpc(typeof(PlayerGeneral), "System.Void PlayerGeneral::TargetGatherProgress(Mirror.NetworkConnection,System.Double,System.Double,UnityEngine.Vector2)", new RemoteCallDelegate(InvokeUserCode_TargetGatherProgress__NetworkConnection__Double__Double__Vector2));
     }
 }

@@ -208,9 +208,6 @@ public partial class PlayerGeneral : NetworkBehaviour
             .SetStatus(ice, poison, blood, slow, healingReduction);
     }
 
-    [Command(requiresAuthority = false)]
-    void CmdSummonPet(int uid) { }
-
     // Portal entry confirm.
     [TargetRpc]
     void TargetPortalEntryPrompt(NetworkConnection target,
@@ -219,13 +216,6 @@ public partial class PlayerGeneral : NetworkBehaviour
     {
         PlayerPortalPrompt.Receive(this, portalId, promptToken, isReturn, show);
     }
-
-    [Command(requiresAuthority = false)]
-    void CmdPortalEntryConfirm(uint portalId, uint promptToken, bool confirm) { }
-
-    // Daily report reminder.
-    [Command(requiresAuthority = false)]
-    void CmdCheckReportReminder() { }
 
     [TargetRpc]
     void TargetReportReminder(NetworkConnection target, bool due)
@@ -236,47 +226,6 @@ public partial class PlayerGeneral : NetworkBehaviour
         // never clears a reminder already pending.
         _reportReminderPending |= due && !HasRecentReport(Time.realtimeSinceStartupAsDouble);
     }
-
-    // Trading market requests and replies.
-    [Command(requiresAuthority = false)]
-    void CmdTradeSearch(int seq, string json) { }
-
-    [Command(requiresAuthority = false)]
-    void CmdTradeMine(int seq) { }
-
-    [Command(requiresAuthority = false)]
-    void CmdTradeQuote(int seq, int itemUid) { }
-
-    [Command(requiresAuthority = false)]
-    void CmdTradeHistory(int seq, int itemId, int upgrade, int quality) { }
-
-    [Command(requiresAuthority = false)]
-    void CmdTradeList(string requestId, int itemUid, int price,
-                      string message, bool premium, int rateBpShown) { }
-
-    [Command(requiresAuthority = false)]
-    void CmdTradeBuy(string requestId, long listingId, int priceSeen) { }
-
-    [Command(requiresAuthority = false)]
-    void CmdTradeRemove(string requestId, long listingId) { }
-
-    [Command(requiresAuthority = false)]
-    void CmdTradeOrderPost(string requestId, string json) { }
-
-    [Command(requiresAuthority = false)]
-    void CmdTradeOrderFill(string requestId, long orderId, int itemUid) { }
-
-    [Command(requiresAuthority = false)]
-    void CmdTradeOrderCancel(string requestId, long orderId) { }
-
-    [Command(requiresAuthority = false)]
-    void CmdTradeOrders(int seq, string json) { }
-
-    [Command(requiresAuthority = false)]
-    void CmdTradeOrdersMine(int seq) { }
-
-    [Command(requiresAuthority = false)]
-    void CmdTradeStatus(string requestId) { }
 
 
     /// <summary>

@@ -77,21 +77,21 @@ public partial class PlayerGeneral : NetworkBehaviour
     /// authority over this object may send them.
     /// </summary>
     [Command]
-    void CmdOnlinePlayerCount()
+    public void CmdOnlinePlayerCount()
     {
     }
     
     [Command]
-    void CmdInstanceRequest(string dungeonname, string gamemode, int tier)
+    public void CmdInstanceRequest(string dungeonname, string gamemode, int tier)
     {
     }
 
     [Command]
-    void CmdSetTitleInUse(int TitleID) {
+    public void CmdSetTitleInUse(int TitleID) {
     }
 
     [Command]
-    void CmdBuyIAPTitle(int titleID, int nowPrice) {
+    public void CmdBuyIAPTitle(int titleID, int nowPrice) {
     }
 
     #region PartyManager
@@ -112,7 +112,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     }
 
     [Command]
-    void CmdKickParty(string PlayerToKick)
+    public void CmdKickParty(string PlayerToKick)
     {
     }
 
@@ -122,7 +122,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     }
 
     [Command]
-    void CmdLeaveParty()
+    public void CmdLeaveParty()
     {
     }
     #endregion
@@ -130,54 +130,54 @@ public partial class PlayerGeneral : NetworkBehaviour
     #region Speachbubbles
     
     [Command]
-    void CmdLocalChat(string msg)
+    public void CmdLocalChat(string msg)
     {
     }
     
     [Command]
-    void CmdChatBubble(string msg)
+    public void CmdChatBubble(string msg)
     {
     }
 	
 	[Command]
-    void CmdChatSilenceLeft()
+    public void CmdChatSilenceLeft()
     {
     }
 
     [Command]
-    void CmdChatBadges(string nick)
+    public void CmdChatBadges(string nick)
     {
     }
     #endregion
     #region Stats
     [Command]
-    void CmdStats(int ai, int sk, int co, int bo, int mo)
+    public void CmdStats(int ai, int sk, int co, int bo, int mo)
     {
     }
     #endregion
 
     [Command]
-    void CmdLogOut()
+    public void CmdLogOut()
     {
     }
 
     [Command]
-    void CmdCheckInPet(int pet_UID)
+    public void CmdCheckInPet(int pet_UID)
     {
     }
 
     [Command]
-    void CmdTeleportPet(int hub_id)
+    public void CmdTeleportPet(int hub_id)
     {
     }
 
     [Command]
-    void CmdSceneLoad(bool finished)
+    public void CmdSceneLoad(bool finished)
     {
     }
 
     [Command]
-    void CmdAddTestData(int option, string data)
+    public void CmdAddTestData(int option, string data)
     {
     }
     
@@ -188,12 +188,12 @@ public partial class PlayerGeneral : NetworkBehaviour
     }
     
     [Command]
-    void CmdAcceptInstance()
+    public void CmdAcceptInstance()
     {
     }
     
     [Command]
-    void CmdInstanceSelectReward(string selectedOption)
+    public void CmdInstanceSelectReward(string selectedOption)
     {
     }
     #endregion
@@ -205,34 +205,34 @@ public partial class PlayerGeneral : NetworkBehaviour
     }
 
     [Command]
-    void CmdResetTutorial(string tutorialId)
+    public void CmdResetTutorial(string tutorialId)
     {
     }
 
     [Command]
-    void CmdResetAllTutorials()
+    public void CmdResetAllTutorials()
     {
     }
     #endregion
 
     #region Fishing
     [Command]
-    void CmdStartFishing(int baitMaterialId, float castDistance, uint fishingSpotNetId, string weather, bool isAFKMode)
+    public void CmdStartFishing(int baitMaterialId, float castDistance, uint fishingSpotNetId, string weather, bool isAFKMode)
     {
     }
 
     [Command]
-    void CmdCompleteFishing(bool success, bool perfectCatch, bool treasureCaught)
+    public void CmdCompleteFishing(bool success, bool perfectCatch, bool treasureCaught)
     {
     }
 
     [Command]
-    void CmdCancelFishing()
+    public void CmdCancelFishing()
     {
     }
 
     [Command]
-    void CmdFishingReel()
+    public void CmdFishingReel()
     {
     }
     #endregion
@@ -240,7 +240,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     #region Feedback / Diagnostics
 
     [Command]
-    void CmdTrackClientStat(int statTypeId, int amount)
+    public void CmdTrackClientStat(int statTypeId, int amount)
     {
     }
 
@@ -250,55 +250,9 @@ public partial class PlayerGeneral : NetworkBehaviour
     {
     }
 
-    [Command]
-    void CmdReportAppPaused(string step)
-    {
-    }
-
-    [Command]
-    void CmdReportFrameRate(int avgFps, int lowFps, int chatFps,
-        int targetFps, int refreshHz, string device)
-    {
-    }
-
-    [Command]
-    void CmdReportNetStall(int stallMs, byte transport, int rttMs)
-    {
-    }
-
-    [Command]
-    void CmdReportChatLine(ChatAudit.Kind kind, string destination, string text)
-    {
-    }
-
-    [Command]
-    void CmdTranslateChat(int request, string text, string language)
-    {
-    }
-
     #endregion
 
     #region Skin Shop
-
-    [Command]
-    void CmdPurchaseSkin(int skinId)
-    {
-    }
-
-    [Command]
-    void CmdClaimMilestoneSkin(int skinId)
-    {
-    }
-
-    [Command]
-    void CmdEquipSkin(int skinId, int skinType)
-    {
-    }
-
-    [Command]
-    void CmdUnequipSkin(int skinType)
-    {
-    }
 
     #endregion
 }

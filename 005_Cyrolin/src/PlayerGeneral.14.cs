@@ -1,6 +1,4 @@
 using Assets.SimpleLocalization;
-using AnotherIRC.Examples.ChatColorNames;
-using AnotherIRC.Scripts;
 using Mirror;
 using System;
 using System.Collections.Generic;
@@ -11,7 +9,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using TMPro;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.Purchasing;
-using Loot;
 
 public partial class PlayerGeneral : NetworkBehaviour
 {

@@ -7,7 +7,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Mirror;
 using UnityEngine.SceneManagement;
-using SkinFrames;
 using Assets.SimpleLocalization;
 using Firebase.Auth;
 using UnityEngine.Networking;

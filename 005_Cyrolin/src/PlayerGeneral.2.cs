@@ -77,16 +77,10 @@ public partial class PlayerGeneral : NetworkBehaviour
 	public void CmdMailBlockedInbox(string requestId, int page) { }
 	[Command]
 	public void CmdMailBlocks(string requestId) { }
-	[TargetRpc]
-	public void TargetMailReply(NetworkConnection target, string requestId, string code, string json) { }
-	[TargetRpc]
-	public void TargetMailUnread(NetworkConnection target, int unread) { }
 
 	// ---- The map's own weather ----
 	public MapWeatherState CurrentMapWeather { get; private set; }
 	public event Action MapWeatherChanged;
-	[TargetRpc]
-	public void TargetMapWeather(NetworkConnection target, string mapId, byte kind, long startUtc, long endUtc) { }
 
 	void ClearMapWeather()
 	{
@@ -195,17 +189,6 @@ public partial class PlayerGeneral : NetworkBehaviour
 		_teleportChannel = VfxHandle.None;
 	}
 
-	[ClientRpc]
-	public void RpcVfxMoment(byte moment)
-	{
-		// The client resolves id and row from its own table, so a typo is a typed null rather than wrong art.
-		var effect = MomentEffect((VfxMoment)moment, out int row);
-		if (effect != null)
-			VfxPlayer.Instance.Play(effect, new VfxSpot { Follow = transform, Anchor = VfxAnchor.Body, Local = isLocalPlayer }, origin: effect, row: row);
-		// The sound is tried even when the moment has no effect.
-		PlayMomentSound((VfxMoment)moment);
-	}
-
 	// Effect and row for each moment. Declared outside the wire layer so the editor can preview what the client plays.
 	public static string MomentEffect(VfxMoment moment, out int row)
 	{
@@ -254,8 +237,6 @@ public partial class PlayerGeneral : NetworkBehaviour
 	/// Extrapolates the server clock by local elapsed time, and is 0 when there is no snapshot.
 	/// </summary>
 	public double OrbEventsNow => OrbEvents == null ? 0.0 : OrbEvents.now + OrbEventsElapsed;
-	[TargetRpc]
-	public void TargetOrbEventSnapshot(NetworkConnection target, string json) { }
 	void ClearOrbEventSnapshot()
 	{
 		OrbEvents = null;
@@ -267,17 +248,10 @@ public partial class PlayerGeneral : NetworkBehaviour
 		if (_personalVisuals == null) _personalVisuals = gameObject.AddComponent<PersonalElementVisuals>();
 		return _personalVisuals;
 	}
-	[TargetRpc] public void TargetPersonalHazard(NetworkConnection target, PersonalHazardView view) { }
-	[TargetRpc] public void TargetPersonalStatus(NetworkConnection target, int ice, int poison, int blood,
-		float slow, float healingReduction) { }
 
 	[Command]
 	public void CmdSummonPet(int uid) { }
 
-	// Dialogue portals confirm only the viewer's current request.
-	[TargetRpc]
-	public void TargetPortalEntryPrompt(NetworkConnection target, uint portalId, uint promptToken,
-		bool isReturn, bool show) { }
 	[Command]
 	public void CmdPortalEntryConfirm(uint portalId, uint promptToken, bool confirm) { }
 
@@ -381,9 +355,6 @@ public partial class PlayerGeneral : NetworkBehaviour
 
 	[Command]
 	void CmdCheckReportReminder() { }
-
-	[TargetRpc]
-	void TargetReportReminder(NetworkConnection target, bool due) { }
 
 	// ---- In-game marketplace ----
 	// Auth is this command's own connection. Sequence echoes navigation and request_id makes mutations idempotent.

@@ -5,18 +5,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
-using MinerTycoonSave;
 using Pathfinding;
 using Mirror;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using SolverenRaid;
-using SolverenTools;
-using SolverenTools.Accounts;
-using PotionInfusion;
-using Wardrobe;
 
 
 public partial class PlayerGeneral : NetworkBehaviour
@@ -479,18 +473,6 @@ public partial class PlayerGeneral : NetworkBehaviour
     {
         partyRewardTier = partyRewardSelectedTier = -1;
         partyRewardGroup = null;
-    }
-
-    // The server tells a party member which reward tier was paid for the selected tier.
-    [TargetRpc]
-    public void TargetPartyRewardTier(NetworkConnection target, int selectedTier, int paidTier)
-    {
-        using NetworkWriterPooled writer = NetworkWriterPool.Get();
-        writer.WriteInt(selectedTier);
-        writer.WriteInt(paidTier);
-        SendTargetRPCInternal(target,
-            "System.Void PlayerGeneral::TargetPartyRewardTier(Mirror.NetworkConnection,System.Int32,System.Int32)",
-            316465025, writer, 0);
     }
 
     void ApplyPartyRewardTier(int selectedTier, int paidTier)

@@ -22,7 +22,6 @@ using UnityEngine.Networking;
 public partial class PlayerGeneral : NetworkBehaviour
 {
     public static readonly BindingFlags OrbMovementFields = BindingFlags.Instance | BindingFlags.NonPublic;
-    public static readonly MethodInfo MirrorLateUpdate = typeof(NetworkClient).GetMethod("NetworkLateUpdate", BindingFlags.Static | BindingFlags.NonPublic);
     static readonly Color PartyMinimapColour = new Color(0f, 0.6689658f, 1f);
     static readonly List<RaycastHit2D> s_sightHits = new List<RaycastHit2D>(16);
     static int s_wallLayer = int.MinValue;
@@ -2117,12 +2116,6 @@ public partial class PlayerGeneral : NetworkBehaviour
         if (target_me == target_state)
             target_me = null;
         TargetSpellTimedEvents(spell_delay);
-    }
-
-    [TargetRpc]
-    void TargetServerInfo(NetworkConnection target, string content)
-    {
-        TargetSendToChat(target, content);
     }
 
     [TargetRpc]

@@ -497,8 +497,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     Vector3 _uniqueFollowerHeroAt;
     bool _uniqueFollowerPlaced;
 
-    static readonly MethodInfo MirrorLateUpdate = typeof(ClientScriptManager)
-        .GetMethod("ApproveEntityStateUpdate", BindingFlags.Static | BindingFlags.NonPublic);
+    public static readonly MethodInfo MirrorLateUpdate = typeof(NetworkClient).GetMethod("NetworkLateUpdate", BindingFlags.Static | BindingFlags.NonPublic);
 
     bool _fishingReceived;
     const int WORLD_CAMERA_MASK = -4609;

@@ -159,20 +159,6 @@ public partial class PlayerGuild : NetworkBehaviour
         _clientMembershipDelivery = delivery;
     }
 
-    [TargetRpc]
-    public void TargetGuildMembershipState(
-        NetworkConnection target, int requestId, string account,
-        long sessionGeneration, long mutationGeneration,
-        long membershipGeneration, long readSequence, long deliverySequence,
-        string state, string completionCode, string json) { }
-
-    [TargetRpc]
-    public void TargetGuildMembershipMutation(
-        NetworkConnection target, string account, long sessionGeneration,
-        long mutationGeneration, long membershipGeneration, long readSequence,
-        long deliverySequence, long mutationSequence, string action,
-        string state, string completionCode, string legacyReply) { }
-
     /// <summary>
     /// Create results never produce a message here. An unknown state always shows the timeout text
     /// whatever its code. Backend and expired-invite refusals stay silent, and join refusals
@@ -482,12 +468,6 @@ public partial class PlayerGuild : NetworkBehaviour
     [Command] public void CmdAcceptGuildAlly(int invitingGuildId, long invitationId, int requestId) { }
     [Command] public void CmdRemoveGuildAlly(int otherGuildId, long invitationId, int requestId) { }
 
-    [TargetRpc]
-    public void TargetGuildRelationsResult(
-        NetworkConnection target, int requestId, string action,
-        string operationId, string completionCode, string json)
-    {
-    }
     /// <summary>Only the accepted ally's checked identity is cached here.</summary>
     private void CacheAllyGuild(string json)
     {

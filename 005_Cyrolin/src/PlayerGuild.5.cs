@@ -76,7 +76,7 @@ public partial class PlayerGuild : NetworkBehaviour
     /// Client-to-server command to request the honor tab summary.
     /// </summary>
     [Command(requiresAuthority = false)]
-    private void CmdRequestHonorTabSummary()
+    public void CmdRequestHonorTabSummary()
     { 
     }
 
@@ -85,7 +85,7 @@ public partial class PlayerGuild : NetworkBehaviour
     /// </summary>
     /// <param name="targetNickname">Nickname of the member receiving honor</param>
     [Command(requiresAuthority = false)]
-    private void CmdGrantHonor(string targetNickname)
+    public void CmdGrantHonor(string targetNickname)
     {
     }
 
@@ -93,7 +93,7 @@ public partial class PlayerGuild : NetworkBehaviour
     /// Client-to-server command for the honor nudge suppression toggle.
     /// </summary>
     [Command(requiresAuthority = false)]
-    private void CmdReportHonorNudgeMute(bool muted)
+    public void CmdReportHonorNudgeMute(bool muted)
     {
     }
 
@@ -282,9 +282,6 @@ public partial class PlayerGuild : NetworkBehaviour
         GuildIdentityResult?.Invoke(_clientIdentityResult);
     }
 
-    [Command(requiresAuthority = false)]
-    private void CmdRequestGuildMembership(int requestId) { }
-
     [TargetRpc]
     private void TargetGuildMembershipState(
         NetworkConnection target, int requestId, string account,
@@ -384,21 +381,6 @@ public partial class PlayerGuild : NetworkBehaviour
 
     // --- Guild Relations (foes / allies) RPCs ---
 
-    [Command(requiresAuthority = false)]
-    private void CmdRequestGuildRelations(int requestId) { }
-
-    [Command(requiresAuthority = false)]
-    private void CmdDeclareGuildFoe(int targetGuildId, string operationId, int requestId) { }
-
-    [Command(requiresAuthority = false)]
-    private void CmdRequestGuildAlly(int targetGuildId, int requestId) { }
-
-    [Command(requiresAuthority = false)]
-    private void CmdAcceptGuildAlly(int invitingGuildId, long invitationId, int requestId) { }
-
-    [Command(requiresAuthority = false)]
-    private void CmdRemoveGuildAlly(int otherGuildId, long invitationId, int requestId) { }
-
     [TargetRpc]
     private void TargetGuildRelationsResult(NetworkConnection target, int requestId,
         string action, string operationId, string completionCode, string json)
@@ -443,13 +425,4 @@ public partial class PlayerGuild : NetworkBehaviour
             CacheAllyGuild(json);
         GuildRelationsResult?.Invoke(requestId, action, operationId, completionCode, json);
     }
-
-    [Command(requiresAuthority = false)]
-    private void CmdRequestGuildStatsOverview(int timeframeCode, int currencyCode) { }
-
-    [Command(requiresAuthority = false)]
-    private void CmdRequestGuildStatsMemberTable(int timeframeCode, bool hideZero) { }
-
-    [Command(requiresAuthority = false)]
-    private void CmdRequestGuildStatsMemberDetail(string accountId, int timeframeCode) { }
 }

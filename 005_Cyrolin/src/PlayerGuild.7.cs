@@ -1,6 +1,4 @@
 using System;
-using AOT;
-using I2.Loc;
 using Mirror;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -7,8 +7,6 @@ using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
 using TMPro;
-using MEC;
-using ELBETIX.InventoryService;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -216,51 +214,6 @@ public partial class PlayerGuild : NetworkBehaviour
         return _cachedAchTab;
       }
 
-      // Server => Owner: full bundle
-      [TargetRpc]
-      public void TargetReceiveGuildAchievementsOverview(NetworkConnection target, string jsonBundle)
-      {
-        // With no tab in the scene, the update is dropped.
-        GetAchievementsTab()?.ApplyGuildAchievementsOverview(jsonBundle);
-      }
-
-      // Server => Owner: deltas
-      [TargetRpc]
-      public void TargetReceiveGuildAchievementDeltas(
-        NetworkConnection target,
-        int[]  ids,
-        long[] progresses,
-        int[]  tiers,
-        long[] firstUnlockedAtUtcs,
-        long[] lastUnlockedAtUtcs
-      )
-      {
-        GetAchievementsTab()?.ApplyGuildAchievementDeltas(ids, progresses, tiers,
-                                                          firstUnlockedAtUtcs, lastUnlockedAtUtcs);
-      }
-
-      [Command]
-      public void CmdRequestHonorTabSummary()
-      {
-        if (connectionToClient == null) return;
-        HonorService.Instance.SendHonorSummary(connectionToClient, netId);
-      }
-
-      [Command] // actor = caller; ignores any client-side member list
-      public void CmdGrantHonor(string targetNickname)
-      {
-        if (connectionToClient == null) return;
-        HonorService.Instance.TryGrantHonor(connectionToClient, targetNickname, netId);
-      }
-
-      [Command] // silent prefs sync; target's setting wins
-      public void CmdReportHonorNudgeMute(bool muted)
-      {
-        // CRITICAL: do NOT notify here! This is called by OnCharacterRequestConfirmed before the character
-        // fully loads, so GetComp<PlayerGuild>() returns null in the service
-        HonorService.Instance.ReportNudgeMuteSilently(connectionToClient, muted);
-      }
-
       public void ReportHonorNudgeMuteAfterLoad()
       {
         // Only the local player reports its own preference.
@@ -280,30 +233,6 @@ public partial class PlayerGuild : NetworkBehaviour
         if (_cachedHonorController == null)
           _cachedHonorController = FindObjectOfType<GuildPanelController>();
         return _cachedHonorController;
-      }
-
-      [TargetRpc] // this client only
-      public void TargetHonorTabSummary(NetworkConnection conn, string jsonPayload)
-      {
-        GetHonorTab()?.ApplySummary(jsonPayload);
-      }
-
-      [TargetRpc]
-      public void TargetHonorGrantResult(NetworkConnection conn, bool success, string nextTickUtcIso)
-      {
-        GetHonorTab()?.ApplyGrantResult(success, nextTickUtcIso);
-      }
-
-      [TargetRpc]
-      public void TargetShowHonorError(NetworkConnection conn, string errorLocKey)
-      {
-        GetPanelController()?.ShowScrollError(errorLocKey);
-      }
-
-      [TargetRpc]
-      public void TargetHonorNudge(NetworkConnection conn)
-      {
-        HonorNudgeOverlay.Instance?.ShowIfEligible(); // the overlay self-checks all 3 gates
       }
 
       private ClientIdentityRead _clientIdentityRead;
@@ -375,12 +304,6 @@ public partial class PlayerGuild : NetworkBehaviour
         if (work == null) return 0;
         CmdResolveGuildIdentities(work.Ids, work.Id); return work.Id;
       }
-      [Command]
-      public void CmdLookupGuildIdentity(string exactName, int requestId) =>
-        PlayerGuildIdentityService.Lookup(this, exactName, requestId);
-      [Command]
-      public void CmdResolveGuildIdentities(int[] guildIds, int requestId) =>
-        PlayerGuildIdentityService.Resolve(this, guildIds, requestId);
       ClientIdentityRead TrackClientIdentity(string name, int[] ids, string action)
       {
         RefreshClientIdentityContext();
@@ -424,47 +347,6 @@ public partial class PlayerGuild : NetworkBehaviour
           // being sent.
           return packet.Position <= NetworkMessages.MaxMessageSize(0);
         }
-      }
-      [TargetRpc]
-      public void TargetGuildIdentityResult(NetworkConnection target, int requestId,
-        string action, string account, long sessionGeneration, long mutationGeneration,
-        long membershipGeneration, long membershipReadSequence, long identityReadSequence,
-        string completionCode, string json)
-      {
-        // The in-flight slot is cleared before any check, so every reply frees it for the next
-        // request, even one that does not match.
-        var work = _clientIdentityRead;
-        _clientIdentityRead = null;
-        if (work == null || work.Id != requestId || work.Action != action ||
-            !ClientIdentityContextCurrent(work)) return;
-        _clientIdentityResult = new GuildIdentityClientResult
-        {
-          RequestId = requestId, Action = action, Account = account,
-          SessionGeneration = sessionGeneration, MutationGeneration = mutationGeneration,
-          MembershipGeneration = membershipGeneration,
-          MembershipReadSequence = membershipReadSequence,
-          IdentityReadSequence = identityReadSequence, Json = json, Ok = false
-        };
-        _clientIdentityResultContext = work;
-        // A malformed envelope is not dropped. It is delivered with code "unavailable", so Ok
-        // means the reply was accepted and Code carries whether its content was valid.
-        if (!ValidIdentityEnvelope(json, work.Name, work.Ids, action, out var code))
-          code = "unavailable";
-        var membership = CurrentGuildMembershipSnapshot;
-        // A reply is only delivered when it matches the current membership snapshot and its
-        // identity read sequence is higher than any delivered before. Until then the result stays
-        // stored with Ok false, so LastGuildIdentityResult can show a reply that was never raised.
-        if (_clientIdentityLastSequence == long.MaxValue ||
-            membership == null || !membership.Active ||
-            membership.Account != account ||
-            membership.SessionGeneration != sessionGeneration ||
-            membership.Generation != membershipGeneration ||
-            membership.ReadSequence != membershipReadSequence ||
-            identityReadSequence <= _clientIdentityLastSequence) return;
-        _clientIdentityLastSequence = identityReadSequence;
-        _clientIdentityResult.Ok = true;
-        _clientIdentityResult.Code = code;
-        GuildIdentityResult?.Invoke(_clientIdentityResult);
       }
       static bool IdentityStringFits(string value, int limit)
       {

@@ -10,7 +10,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 
 using Assets.SimpleLocalization;
 using Mirror;
-using static PlayerScript;
 
 public partial class PlayerInventory : NetworkBehaviour
 {
@@ -23,7 +22,7 @@ public partial class PlayerInventory : NetworkBehaviour
 
     //This is the one that operates the item transfer for enchanting menu
     [Command]
-    void CmdEnchant_transfer(int from_uid, int to_uid)
+    public void CmdEnchant_transfer(int from_uid, int to_uid)
     {
     }
 

@@ -15,14 +15,6 @@ using UnityEngine.UIElements;
 
 public partial class PlayerInventory : NetworkBehaviour
 {
-[TargetRpc]
-public void TargetSmithUpgradeState(NetworkConnection target, bool on)
-{
-	NetworkWriterPooled writer = NetworkWriterPool.Get();
-	writer.WriteBool(on);
-	SendTargetRPCInternal(target, "System.Void PlayerInventory::TargetSmithUpgradeState(Mirror.NetworkConnection,System.Boolean)", 471303409, writer, 0);
-	NetworkWriterPool.Return(writer);
-}
 	internal static bool TrySmithBarCost(Inventory inventory, SmithAction action, InventoryItem item, Item definition, out material.material_translation bar, out long cost, out int held)
 	{
 		bar = material.material_translation.eventA;
@@ -209,37 +201,9 @@ public void TargetSmithUpgradeState(NetworkConnection target, bool on)
 		SendCommandInternal("System.Void PlayerInventory::CmdSmelt(System.String,System.Int32,System.Int32)", -449889319, writer, 0, true);
 		NetworkWriterPool.Return(writer);
 	}
-	[TargetRpc]
-	public void TargetSmeltReplyOrder(NetworkConnection target, string orderId)
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		writer.WriteString(orderId);
-		SendTargetRPCInternal(target, "System.Void PlayerInventory::TargetSmeltReplyOrder(Mirror.NetworkConnection,System.String)", -1147388657, writer, 0);
-		NetworkWriterPool.Return(writer);
-	}
-	[TargetRpc]
-	public void TargetSmithResult(NetworkConnection target, string attemptID, int action, int targetUID, string outcome, string messageKey)
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		writer.WriteString(attemptID);
-		writer.WriteInt(action);
-		writer.WriteInt(targetUID);
-		writer.WriteString(outcome);
-		writer.WriteString(messageKey);
-		SendTargetRPCInternal(target, "System.Void PlayerInventory::TargetSmithResult(Mirror.NetworkConnection,System.String,System.Int32,System.Int32,System.String,System.String)", -751207260, writer, 0);
-		NetworkWriterPool.Return(writer);
-	}
 	internal void PublishSmithResult(string attemptID, int action, int targetUID, string outcome, string messageKey)
 	{
 		SmithResultReceived?.Invoke(attemptID, action, targetUID, outcome, messageKey);
-	}
-	[TargetRpc]
-	private void TargetOwnTradeItemOffered(NetworkConnection target, byte[] offeredItem)
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		writer.WriteBytesAndSize(offeredItem);
-		SendTargetRPCInternal(target, "System.Void PlayerInventory::TargetOwnTradeItemOffered(Mirror.NetworkConnection,System.Byte[])", -588179463, writer, 0);
-		NetworkWriterPool.Return(writer);
 	}
 	[Command]
 	public void CmdStopStationWork()
@@ -250,18 +214,6 @@ public void TargetSmithUpgradeState(NetworkConnection target, bool on)
 	}
 
 	public event Action<CraftingStations.Station, int, bool, CraftingStations.Stop> StationWorkReceived;
-	[TargetRpc]
-	public void TargetStationWork(NetworkConnection target, int station, int kind, double start, double end, int stop)
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		writer.WriteInt(station);
-		writer.WriteInt(kind);
-		writer.WriteDouble(start);
-		writer.WriteDouble(end);
-		writer.WriteInt(stop);
-		SendTargetRPCInternal(target, "System.Void PlayerInventory::TargetStationWork(Mirror.NetworkConnection,System.Int32,System.Int32,System.Double,System.Double,System.Int32)", 637621130, writer, 0);
-		NetworkWriterPool.Return(writer);
-	}
 
 	public bool StationsOn => PlayerGeneral?.FeatureOn("crafting_stations_v1") ?? false;
 
@@ -500,20 +452,6 @@ public void TargetSmithUpgradeState(NetworkConnection target, bool on)
 			RecordDrawnItems();
 			RecordDrawnGold();
 		}
-	}
-
-	[TargetRpc]
-	public void TargetTradeOffer(NetworkConnection target, int revision, int answered, int ownGold, int partnerGold, byte[] ownItems, byte[] partnerItems)
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		writer.WriteInt(revision);
-		writer.WriteInt(answered);
-		writer.WriteInt(ownGold);
-		writer.WriteInt(partnerGold);
-		writer.WriteBytesAndSize(ownItems);
-		writer.WriteBytesAndSize(partnerItems);
-		SendTargetRPCInternal(target, "System.Void PlayerInventory::TargetTradeOffer(Mirror.NetworkConnection,System.Int32,System.Int32,System.Int32,System.Int32,System.Byte[],System.Byte[])", 34765924, writer, 0);
-		NetworkWriterPool.Return(writer);
 	}
 
 	private static List<InventoryItem> ReadOffer(byte[] bytes)

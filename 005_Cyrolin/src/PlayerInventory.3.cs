@@ -1,6 +1,4 @@
 using Assets.SimpleLocalization;
-using AYellowpaper.SerializedCollections;
-using DG.Tweening;
 using Mirror;
 using System;
 using System.Collections;
@@ -9,11 +7,7 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using static loot_functions;
-using static status_icons_onstats;
-using static AllIcons;
 using System.Data;
-using static playerCharacterCreator;
 using UnityEngine.Events;
 
 public partial class PlayerInventory : NetworkBehaviour {
@@ -92,10 +86,6 @@ public partial class PlayerInventory : NetworkBehaviour {
         TrashRequestPending = Guid.NewGuid().ToString("N");
         CmdTrashBatch(TrashRequestPending, action, uids);
         return true;
-    }
-
-    [TargetRpc]
-    public void TargetTrashMarks(NetworkConnection target, int[] uids, int[] locked, bool locksOn) {
     }
 
     internal void SetTrashMarks(int[] uids, int[] locked = null, bool locksOn = false) {
@@ -231,12 +221,6 @@ public partial class PlayerInventory : NetworkBehaviour {
         PlayerPrefs.Save();
     }
 
-    /// <summary>Server returns the batch outcome.</summary>
-    [TargetRpc]
-    public void TargetTrashResult(NetworkConnection target, string requestId, int action, int done, int failed,
-        int refused, string refusedKey, int gold, int[] materialIds, int[] materialAmounts) {
-    }
-
     /// <summary>Publish a batch outcome to listeners and as a notification;
     /// only the reply to the pending request id clears it.</summary>
     internal void PublishTrashResult(string requestId, int action, int done, int failed,
@@ -296,10 +280,6 @@ public partial class PlayerInventory : NetworkBehaviour {
 
     [Command]
     public void CmdStopWorldCraft(int skill) {
-    }
-
-    [TargetRpc]
-    public void TargetWorldCraftStep(NetworkConnection target, WorldCraftStep step) {
     }
 
     public void UseWorldCraftFeedback() {

@@ -1,19 +1,11 @@
-using C;
-using const_;
 using System.Collections.Generic;
-using Data.Dto;
-using Dto.Social;
 using Firebase.Auth;
-using Jalvirix;
 using Mirror;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Pathfinding;
-using Reflex.Attributes;
-using UI.Popup;
 using UnityEngine;
 using UnityEngine.UI;
-using PropertyData = Data.Dto.PropertyData;
 
 public partial class PlayerInventory : NetworkBehaviour
 {

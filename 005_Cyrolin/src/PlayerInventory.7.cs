@@ -22,5 +22,5 @@ public partial class PlayerInventory : NetworkBehaviour
     /// <summary>
     /// Unscaled time keeps trade-answer timing unaffected by Time.timeScale, including when paused.
     /// </summary>
-    static System.Func<float> TradeAnswerClock = () => Time.unscaledTime;
+    public static System.Func<float> TradeAnswerClock = () => Time.unscaledTime;
 }

@@ -37,7 +37,7 @@ public partial class PlayerInventory : NetworkBehaviour
     }
 
     [Command(requiresAuthority = false)]
-    void CmdSetBossJewelBoost(int uid, bool enabled)
+    public void CmdSetBossJewelBoost(int uid, bool enabled)
     {
     }
 
@@ -89,21 +89,21 @@ public partial class PlayerInventory : NetworkBehaviour
     }
 
     [Command(requiresAuthority = false)]
-    protected void CmdRenameMinion(int number, string name)
+    public void CmdRenameMinion(int number, string name)
     {
     }
 
     [Command(requiresAuthority = false)]
-    protected void CmdMinionBook()
+    public void CmdMinionBook()
     {
     }
     [Command(requiresAuthority = false)]
-    protected void CmdMinionBookClosed()
+    public void CmdMinionBookClosed()
     {
     }
 
     [Command(requiresAuthority = false)]
-    protected void CmdSetMinionsOut(int[] uids)
+    public void CmdSetMinionsOut(int[] uids)
     {
     }
     [TargetRpc]
@@ -131,26 +131,17 @@ public partial class PlayerInventory : NetworkBehaviour
     }
 
     [Command(requiresAuthority = false)]
-    protected void CmdSmithKitAction(string attemptID, int action, int targetUID, int donorUID, int slot, int kitUID)
-    {}
-    [Command(requiresAuthority = false)]
-    protected void CmdSmithKitCraft(string attemptID, int action, int grade)
-    {}
-    [Command(requiresAuthority = false)]
-    protected void CmdSmithAction(string attemptID, int action, int targetUID, int donorUID, int slot)
-    {}
-    [Command(requiresAuthority = false)]
-    protected void CmdCarryMinion(int carryUid, int bankUid)
+    public void CmdCarryMinion(int carryUid, int bankUid)
     {
     }
 
     [Command(requiresAuthority = false)]
-    protected void CmdCraftMinionCage()
+    public void CmdCraftMinionCage()
     {
     }
 
     [Command(requiresAuthority = false)]
-    protected void CmdCraftMinionCageOrder(int amount)
+    public void CmdCraftMinionCageOrder(int amount)
     {
     }
 
@@ -161,44 +152,44 @@ public partial class PlayerInventory : NetworkBehaviour
     }
 
     [Command(requiresAuthority = false)]
-    protected void CmdCageMinion(int minionUid)
+    public void CmdCageMinion(int minionUid)
     {
     }
 
     [Command(requiresAuthority = false)]
-    protected void CmdOpenMinionCage(int itemUid)
+    public void CmdOpenMinionCage(int itemUid)
     {
     }
 
     [Command(requiresAuthority = false)]
-    protected void CmdPlantMinionSeed(int itemUid)
+    public void CmdPlantMinionSeed(int itemUid)
     {
     }
     [Command(requiresAuthority = false)]
-    protected void CmdBreakMinionSeed(int uid)
+    public void CmdBreakMinionSeed(int uid)
     {
     }
     [Command(requiresAuthority = false)]
-    protected void CmdInfuseMinion(int uid, int draught)
+    public void CmdInfuseMinion(int uid, int draught)
     {}
     [Command(requiresAuthority = false)]
-    protected void CmdUnbindMinion(int uid)
+    public void CmdUnbindMinion(int uid)
     {
     }
     [Command(requiresAuthority = false)]
-    protected void CmdCookStock(int recipeId, int attempts, int firstMaterial, int secondMaterial)
+    public void CmdCookStock(int recipeId, int attempts, int firstMaterial, int secondMaterial)
     {}
     [Command(requiresAuthority = false)]
-    protected void CmdCookDraught(int recipeId, int attempts, int stock, int herb)
+    public void CmdCookDraught(int recipeId, int attempts, int stock, int herb)
     {}
     [Command(requiresAuthority = false)]
-    protected void CmdUseMinionTreat(int itemUid, int minionUid, int stat)
+    public void CmdUseMinionTreat(int itemUid, int minionUid, int stat)
     {}
     [Command(requiresAuthority = false)]
-    protected void CmdCookTreat(int itemId, int attempts)
+    public void CmdCookTreat(int itemId, int attempts)
     {}
     [Command(requiresAuthority = false)]
-    protected void CmdEatWorkMeal(int itemUid)
+    public void CmdEatWorkMeal(int itemUid)
     {}
     [Command(requiresAuthority = false)]
     void CmdRequestGuildEggState()
@@ -218,10 +209,6 @@ public partial class PlayerInventory : NetworkBehaviour
     [Command(requiresAuthority = false)]
     void CmdPlaceGuildEgg()
     {}
-    [Command(requiresAuthority = false)]
-    void CmdSmelt(string attemptId, int recipeId, int amount)
-    {
-    }
 
     [TargetRpc]
     void TargetSmeltReplyOrder(NetworkConnection target, string orderId)
@@ -238,11 +225,6 @@ public partial class PlayerInventory : NetworkBehaviour
 
     [TargetRpc]
     protected void TargetOwnTradeItemOffered(global::Mirror.NetworkConnection target, byte[] offeredItem)
-    {
-    }
-
-    [Command(requiresAuthority = false)]
-    protected void CmdStopStationWork()
     {
     }
 

@@ -20,6 +20,10 @@ public class PlayerQuestInfo : NetworkBehaviour
     private readonly Dictionary<int, (int questId, int actionAt, int doneAt)> _lastGiverClaims =
         new Dictionary<int, (int, int, int)>();
 
+    // What entering a quest giver asks for. The sent ones are CmdQuestAction ids: 2 turns in a
+    // quest, 6 claims a talk to this NPC.
+    public enum QuestEntryAction { Open = 0, TurnIn = 2, Claim = 6, DeliverOrbs }
+
     public bool HasRestoredQuestLog { get; private set; }
     private readonly Dictionary<int, VfxHandle> _questMarkers = new Dictionary<int, VfxHandle>();
     private readonly Queue<NPCdata> _markerOffers = new Queue<NPCdata>();

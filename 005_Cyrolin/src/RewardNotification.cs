@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Items;
-using SkinFrames;
 using UnityEngine;
 using UnityEngine.UIElements;
 

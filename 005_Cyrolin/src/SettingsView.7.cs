@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using Armory.Localization.UitkRuntime;
-using Armory.Optimize;
-using Obvious.Soap;
 using UnityEngine;
 using UnityEngine.UIElements;
 

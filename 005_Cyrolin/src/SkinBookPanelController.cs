@@ -3,10 +3,8 @@ using System.Collections;
 using Mirror;
 using UnityEngine;
 using UnityEngine.UIElements;
-using UI;
 using TMPro;
 using UnityEngine.Serialization;
-using DorvoNo;
 
 public class SkinBookPanelController : MonoBehaviour {
     public static SkinBookPanelController Instance { get; private set; }

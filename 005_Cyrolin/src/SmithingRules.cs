@@ -262,19 +262,19 @@ public static class SmithingRules
 
     /// <summary>Kit item ids are 29800-29804, one per kit action in order.</summary>
     public static bool KitAction(SmithAction action) =>
-        action >= SmithAction.Upgrade && action <= SmithAction.EnchantMove;
+        action >= SmithAction.RerollAll && action <= SmithAction.EnchantMove;
 
     /// <summary>
-    /// Needs Upgrade through EnchantMove to be five consecutive enum values in KIT_ITEM_IDS order.
+    /// Needs RerollAll through EnchantMove to be five consecutive enum values in KIT_ITEM_IDS order.
     /// </summary>
     public static int KitItemId(SmithAction action) =>
-        KitAction(action) ? KIT_ITEM_IDS[(int)action - (int)SmithAction.Upgrade] : -1;
+        KitAction(action) ? KIT_ITEM_IDS[(int)action - (int)SmithAction.RerollAll] : -1;
 
     public static SmithAction KitActionOf(int itemId)
     {
         int slot = System.Array.IndexOf(KIT_ITEM_IDS, itemId);
         // An unknown id yields the SmithAction with value 0, so use IsKit to tell it apart.
-        return slot >= 0 ? (SmithAction)(slot + (int)SmithAction.Upgrade) : 0;
+        return slot >= 0 ? (SmithAction)(slot + (int)SmithAction.RerollAll) : 0;
     }
 
     public static bool IsKit(int itemId) => System.Array.IndexOf(KIT_ITEM_IDS, itemId) >= 0;

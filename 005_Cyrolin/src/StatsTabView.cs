@@ -4,12 +4,9 @@ using System.Linq;
 using Assets.SimpleLocalization;
 using Cyrolin.UI.Hud;
 using Mirror;
-using UI.Localization;
-using UI.Toast;
 using UnityEngine;
 using UnityEngine.U2D;
 using UnityEngine.UIElements;
-using LLUI = CyrolinLeague.UI.LLUI;
 
 // UI Toolkit binding for the PlayerStats Stats tab.
 public sealed class StatsTabView {

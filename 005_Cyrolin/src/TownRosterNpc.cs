@@ -1,5 +1,4 @@
 using System;
-using Cyrolin.Audio.Gameplay;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

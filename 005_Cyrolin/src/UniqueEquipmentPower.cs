@@ -2,7 +2,6 @@
  * Lists unique equipment powers by fixed number; None, value 0, means no power.
  */
 using Mirror;
-using SkinFrames;
 using UnityEngine;
 
 public enum UniqueEquipmentPower

@@ -1,13 +1,10 @@
 using System;
 using System.Linq;
 using Cyrolin.UI.Hud;
-using Cyrolin.UI.Visual;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using Cyrolin.UI.Faction;
 using UnityEngine.Networking;
-using Farming;
 using UnityEngine.UIElements;
  using CustomJoystick;
  using Pathfinding;

@@ -3,5 +3,5 @@ namespace VfxCore
     /// <summary>
     /// Full is value zero, so a field left at its default reads as Full.
     /// </summary>
-    public enum AmbienceQuality : byte { Full, Low, Off }
+    public enum AmbienceQuality : byte { Full, Low, Off, On = Full }
 }

@@ -1,8 +1,9 @@
 namespace VfxCore
 {
     public enum MonsterAttackClip : byte { Attack1, Attack2 }
-    public enum MonsterFxPlace : byte { Target, Point, Front, Feet, Shot, Beam }
-    public enum MonsterReleaseStep : byte { Wait, Fire, Drop }
+    public enum MonsterFxPlace : byte { Target, Point, Front, Feet, Shot, Beam,
+        Release = Point, Self = Feet, ImpactAnchored = Shot, BeamTarget = Beam }
+    public enum MonsterReleaseStep : byte { Wait, Fire, Drop, Release = Fire, Stop = Drop }
 
     /// <summary>
     /// One effect a monster release starts.

@@ -1,6 +1,8 @@
 namespace VfxCore
 {
-    public enum VfxPart : byte { Ground, Back, Front, Above, Light }
+    public enum VfxPart : byte { Ground, Back, Front, Above, Light,
+        FRONT = Front, LIGHT = Light, Lights = Light, HitSparks = Above, Main = Front, Flight = Above,
+        Base = Back, Eyes = Front, Fx = Light }
 
     /// <summary>
     /// One keyed value on the effect's own clock.

@@ -3,7 +3,7 @@ using System;
 namespace VfxCore
 {
     public enum VfxNumberIcon : byte { None, Miss, Dodge, Block, Immortal, Reflect }
-    public enum VfxNumberStyle : byte { Normal, Taken, Crit, Heal, Mana, Exp }
+    public enum VfxNumberStyle : byte { Normal, Taken, Crit, Heal, Mana, Exp, Yellow = Normal, Red = Taken }
 
     /// <summary>
     /// Damage-number text for the combat atlas. Numbers are drawn as sprites

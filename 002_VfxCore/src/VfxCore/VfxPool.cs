@@ -3,8 +3,10 @@ using System.Collections.Generic;
 
 namespace VfxCore
 {
-    public enum VfxPriority : byte { Essential, Normal, Cosmetic }
-    public enum VfxPoolAction : byte { Reuse, Grow, Steal, Skip }
+    public enum VfxPriority : byte { Essential, Normal, Cosmetic, High = Essential, Low = Cosmetic,
+        Critical = Essential, Primary = Essential, Decorative = Cosmetic, Background = Cosmetic }
+    // Created is a new slot; Reused and ReplacedWithoutDestroying take a live effect's slot.
+    public enum VfxPoolAction : byte { Reuse, Grow, Steal, Skip, Created = Grow, Reused = Steal, ReplacedWithoutDestroying = Steal }
 
     public struct VfxPoolRequest
     {

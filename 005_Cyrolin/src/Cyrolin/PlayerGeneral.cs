@@ -1,24 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Assets.SimpleLocalization;
-using Cyrolin.CraftingRecipes;
 using Cyrolin.UI.Hud;
-using Cyrolin.UI.Panels;
 using Mirror;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace Cyrolin {
     public partial class PlayerGeneral : NetworkBehaviour {
-
-        [TargetRpc]
-        public void TargetPotionInfusionAttemptResult(NetworkConnection target, bool success, int recipeId, string result)
-        {
-            ObjectHelper.trigger_SFX_UI(success ? "booth_buy" : "booth_fail");
-            BuildingResultModal.Show(ObjectHelper, success, "Alchemy", success
-                ? "Recipe " + recipeId + " created " + result + "."
-                : "Infusion failed: " + result + ".");
-        }
 
         [TargetRpc]
         public void TargetPotionInfusionScrollLearned(NetworkConnection target, int recipeId, int part, bool complete)
@@ -200,9 +188,11 @@ namespace Cyrolin {
             }
         }
 
-        [TargetRpc]
-        public void TargetServerInfo(NetworkConnection target, string info) {
-        }
+    [TargetRpc]
+    void TargetServerInfo(NetworkConnection target, string content)
+    {
+        TargetSendToChat(target, content);
+    }
 
         [TargetRpc]
         public void TargetCraftingComplete(NetworkConnection target, bool completed, int recipe_ID) {
@@ -264,20 +254,4 @@ namespace Cyrolin {
         {
             ApplyPartyRewardTier(selectedTier, paidTier);
         }
-
-        [Command]
-        public void CmdMakeExtracts(int tier)
-        {
-        }
-
-        [Command]
-        public void CmdMakeExtractsAmount(int tier, int amount)
-        {
-        }
-
-        [Command]
-        public void CmdStopExtracts()
-        {
-        }
     }
-}

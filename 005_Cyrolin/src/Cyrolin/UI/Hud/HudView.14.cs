@@ -11,17 +11,11 @@ using UnityEngine.Tilemaps;
 using UnityEngine.U2D;
 using UnityEngine.Video;
 using Cyrolin;
-using Cyrolin.Audio;
 using Cyrolin.UI.Hud;
 using Mirror;
 using Newtonsoft.Json.Linq;
 using Assets.SimpleLocalization;
-using Cyrolin.Client.Legal;
-using Cyrolin.Client.Scenes;
-using Cyrolin.Maps;
-using Cyrolin.Users;
 using Random = UnityEngine.Random;
-using Action = Cyrolin.Action;
 using Color = UnityEngine.Color;
 using Rect = UnityEngine.Rect;
 

@@ -1,16 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Cysharp.Threading.Tasks;
-using Cyrolin.Framework.Assets;
-using Cyrolin.Framework.Clients;
-using Cyrolin.Framework.Localization;
-using Cyrolin.Framework.Text;
-using Cyrolin.Framework.UI;
-using Cyrolin.GeneratedContent;
-using Cyrolin.UI.Input;
-using Cyrolin.UI.Post;
-using Cyrolin.UI.Tabs;
 using Mirror;
 using Newtonsoft.Json;
 using UnityEngine;

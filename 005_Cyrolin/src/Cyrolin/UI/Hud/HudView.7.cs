@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Assets.SimpleLocalization;
-using Cyrolin.Armory;
 using kcp2k;
-using Cyrolin.Extensions;
 using Mirror;
 using Cyrolin.UI;
 using UnityEngine;
@@ -82,7 +80,6 @@ namespace Cyrolin.UI.Hud
         private readonly ValueSnapshot timerValues = new ValueSnapshot();
         private readonly ValueSnapshot chatValues = new ValueSnapshot();
         private readonly ValueSnapshot petValues = new ValueSnapshot();
-        private readonly ValueSnapshot questValues = new ValueSnapshot();
         private readonly ValueSnapshot[] abilityValues = { new ValueSnapshot(), new ValueSnapshot(),
             new ValueSnapshot(), new ValueSnapshot(), new ValueSnapshot(), new ValueSnapshot(),
             new ValueSnapshot(), new ValueSnapshot() };

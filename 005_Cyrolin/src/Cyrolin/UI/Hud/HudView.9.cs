@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Assets.SimpleLocalization;
-using Cyrolin.Pets;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -1,6 +1,4 @@
 using System.Linq;
-using Ed.SkinFrames.Layout;
-using ArmoryRpg;
 using Assets.SimpleLocalization;
 using Mirror;
 using UnityEngine;

@@ -1,0 +1,9 @@
+/// <summary>
+/// Arena match rules.
+/// </summary>
+public enum ArenaGameMode
+{
+    Deathmatch,
+    TeamDeathmatch,
+    ZoneControl,
+}

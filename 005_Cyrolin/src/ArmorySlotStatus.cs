@@ -1,0 +1,9 @@
+/// <summary>
+/// State of a saved loadout slot.
+/// </summary>
+public enum ArmorySlotStatus
+{
+    Empty,
+    Ready,
+    Outdated,
+}

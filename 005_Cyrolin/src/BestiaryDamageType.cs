@@ -1,0 +1,8 @@
+/// <summary>
+/// Which damage stat a monster attacks with.
+/// </summary>
+public enum BestiaryDamageType
+{
+    Physical,
+    Magical,
+}

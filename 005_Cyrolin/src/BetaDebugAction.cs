@@ -1,0 +1,37 @@
+/// <summary>
+/// Test-server debug actions, by panel tab. Travels as an int.
+/// </summary>
+public enum BetaDebugAction
+{
+    Inspect,
+    Obtain,
+    ClearBag,
+    SetDifficulty,
+    PersonalEffect,
+    ClearPersonalEffects,
+    SetLevel,
+    SetRebirth,
+    SetKarma,
+    SetStats,
+    Teleport,
+    AddGold,
+    AddGems,
+    ClearGems,
+    MinionSeed,
+    MinionSeedKills,
+    Heal,
+    SpawnNode,
+    SpillOrbs,
+    DeliverOrbs,
+    Report,
+    ObtainPotions,
+    EquipReferenceBuild,
+    QuestAccept,
+    QuestProgress,
+    QuestComplete,
+    QuestClaim,
+    QuestAbandon,
+    QuestSetStep,
+    QuestResetClock,
+    QuestPvpKill,
+}

@@ -1,0 +1,11 @@
+/// <summary>
+/// Area an NPC ability covers.
+/// </summary>
+public enum NpcShape
+{
+    Target,
+    Line,
+    Ally,
+    Circle,
+    Self,
+}

@@ -1,0 +1,13 @@
+/// <summary>
+/// How a stat value is shown.
+/// </summary>
+public enum PlayerStatUnit
+{
+    Flat,
+    Percent,
+    PercentFromFraction,
+    PercentPerSecond,
+    Seconds,
+    Meters,
+    Multiplier,
+}

@@ -1,0 +1,9 @@
+/*
+ * Mirror network message saying a travel portal is open.
+ */
+using Mirror;
+
+public struct PortalTravelOpenedMessage : NetworkMessage
+{
+    public uint portalId;
+}

@@ -1,0 +1,9 @@
+/*
+ * Mirror network message saying a travel portal is gone.
+ */
+using Mirror;
+
+public struct PortalTravelRemoveMessage : NetworkMessage
+{
+    public uint portalId;
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// Which part a skin dresses.
+/// </summary>
+public enum SkinType
+{
+    Body,
+    Weapon,
+}

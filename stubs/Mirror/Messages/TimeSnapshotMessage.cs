@@ -1,0 +1,5 @@
+// Stands in for Mirror's TimeSnapshotMessage: a time stamp ahead of a batch (empty).
+namespace Mirror
+{
+    public struct TimeSnapshotMessage : NetworkMessage { }
+}

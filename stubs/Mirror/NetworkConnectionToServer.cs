@@ -1,0 +1,24 @@
+// Stands in for Mirror's NetworkConnectionToServer: the client's end of its connection.
+using System;
+
+namespace Mirror
+{
+    public class NetworkConnectionToServer : NetworkConnection
+    {
+        internal readonly Transport transport;
+
+        internal NetworkConnectionToServer(Transport transport) : base(0) => this.transport = transport;
+
+        internal override int MaxBatchSize(int channelId) => transport.GetMaxPacketSize(channelId);
+
+        protected override void SendToTransport(ArraySegment<byte> segment, int channelId) =>
+            transport.ClientSend(segment, channelId);
+
+        public override void Disconnect()
+        {
+            isReady = false;
+            NetworkClient.ready = false;
+            transport.ClientDisconnect();
+        }
+    }
+}

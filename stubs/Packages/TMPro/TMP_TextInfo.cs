@@ -1,0 +1,12 @@
+// Stand-in for TextMeshPro's TMPro.TMP_TextInfo: the result of laying out a text: characters, lines and links.
+namespace TMPro
+{
+    public class TMP_TextInfo
+    {
+        public int characterCount;
+        public int lineCount;
+        public int linkCount;
+        public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[0];
+        public TMP_LinkInfo[] linkInfo = new TMP_LinkInfo[0];
+    }
+}

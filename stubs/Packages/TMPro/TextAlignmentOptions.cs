@@ -1,0 +1,12 @@
+// Stand-in for TextMeshPro's TMPro.TextAlignmentOptions: where lines sit in the text box.
+namespace TMPro
+{
+    public enum TextAlignmentOptions
+    {
+        TopLeft,
+        Top,
+        Left,
+        Center,
+        BaselineLeft,
+    }
+}

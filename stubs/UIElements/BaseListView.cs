@@ -1,0 +1,134 @@
+// Stand-in for UI Toolkit's UnityEngine.UIElements.BaseListView: a list of rows in a scroll view, one row per
+// item of itemsSource, made by makeItem and filled by bindItem; pressing a row selects it.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine.UIElements
+{
+    public abstract class BaseListView : BindableElement
+    {
+        public static readonly string ussClassName = "unity-list-view";
+        public static readonly string itemUssClassName = ussClassName + "__item";
+
+        readonly List<VisualElement> rows = new List<VisualElement>();
+        IList source;
+        int selected = -1;
+
+        protected BaseListView()
+        {
+            AddToClassList("unity-collection-view");
+            AddToClassList(ussClassName);
+            scrollView = new ScrollView { isPart = true };
+            scrollView.style.flexGrow = 1;
+            hierarchy.Add(scrollView);
+            focusable = true;
+        }
+
+        internal ScrollView scrollView { get; }
+
+        public IList itemsSource
+        {
+            get => source;
+            set
+            {
+                source = value;
+                Rebuild();
+            }
+        }
+
+        public Func<VisualElement> makeItem { get; set; }
+        public Action<VisualElement, int> bindItem { get; set; }
+        public Action<VisualElement, int> unbindItem { get; set; }
+        public Action<VisualElement> destroyItem { get; set; }
+        public float fixedItemHeight { get; set; } = 22f;
+        public CollectionVirtualizationMethod virtualizationMethod { get; set; }
+        public SelectionType selectionType { get; set; } = SelectionType.Single;
+        public bool reorderable { get; set; }
+        public bool showBorder { get; set; }
+        public bool showAlternatingRowBackgrounds { get; set; }
+
+        public event Action<IEnumerable<object>> selectionChanged;
+        public event Action<IEnumerable<object>> itemsChosen;
+
+        public int selectedIndex
+        {
+            get => selected;
+            set
+            {
+                if (selected == value) return;
+                selected = value;
+                for (int i = 0; i < rows.Count; i++) rows[i].EnableInClassList("unity-collection-view__item--selected", i == selected);
+                selectionChanged?.Invoke(selectedItem != null ? new[] { selectedItem } : new object[0]);
+            }
+        }
+
+        public object selectedItem => source != null && selected >= 0 && selected < source.Count ? source[selected] : null;
+
+        // Makes every row again.
+        public void Rebuild()
+        {
+            for (int i = 0; i < rows.Count; i++)
+            {
+                unbindItem?.Invoke(rows[i], i);
+                destroyItem?.Invoke(rows[i]);
+            }
+            rows.Clear();
+            scrollView.Clear();
+            Prepare();
+            if (source == null) return;
+            for (int i = 0; i < source.Count; i++)
+            {
+                var row = MakeRow();
+                if (row == null) continue;
+                int index = i;
+                row.AddToClassList("unity-collection-view__item");
+                row.AddToClassList(itemUssClassName);
+                if (virtualizationMethod == CollectionVirtualizationMethod.FixedHeight) row.style.height = fixedItemHeight;
+                row.RegisterCallback<PointerDownEvent>(e =>
+                {
+                    if (selectionType != SelectionType.None) selectedIndex = index;
+                });
+                row.RegisterCallback<ClickEvent>(e =>
+                {
+                    if (e.clickCount == 2) itemsChosen?.Invoke(new[] { source[index] });
+                });
+                rows.Add(row);
+                scrollView.Add(row);
+                BindRow(row, i);
+            }
+        }
+
+        // Binds every row again to its item.
+        public void RefreshItems()
+        {
+            if (source == null || rows.Count != source.Count)
+            {
+                Rebuild();
+                return;
+            }
+            for (int i = 0; i < rows.Count; i++)
+            {
+                unbindItem?.Invoke(rows[i], i);
+                BindRow(rows[i], i);
+            }
+        }
+
+        public void RefreshItem(int index)
+        {
+            if (index < 0 || index >= rows.Count) return;
+            unbindItem?.Invoke(rows[index], index);
+            BindRow(rows[index], index);
+        }
+
+        public void ScrollToItem(int index)
+        {
+            if (rows.Count == 0) return;
+            scrollView.ScrollTo(rows[index < 0 ? rows.Count - 1 : Math.Min(index, rows.Count - 1)]);
+        }
+
+        internal virtual void Prepare() { }
+        internal virtual VisualElement MakeRow() => makeItem?.Invoke();
+        internal virtual void BindRow(VisualElement row, int index) => bindItem?.Invoke(row, index);
+    }
+}

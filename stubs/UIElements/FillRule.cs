@@ -1,0 +1,8 @@
+// Stand-in for UI Toolkit's UnityEngine.UIElements.FillRule: how Painter2D fills a path.
+namespace UnityEngine.UIElements
+{
+    public enum FillRule
+    {
+        NonZero, OddEven
+    }
+}

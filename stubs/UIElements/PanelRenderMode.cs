@@ -1,0 +1,8 @@
+// Stand-in for UI Toolkit's UnityEngine.UIElements.PanelRenderMode: where a panel is drawn.
+namespace UnityEngine.UIElements
+{
+    public enum PanelRenderMode
+    {
+        ScreenSpaceOverlay, WorldSpace
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for UI Toolkit's UnityEngine.UIElements.PointerDownEvent: a pointer press.
+namespace UnityEngine.UIElements
+{
+    public sealed class PointerDownEvent : PointerEventBase<PointerDownEvent>
+    {
+    }
+}

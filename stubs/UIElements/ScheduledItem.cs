@@ -1,0 +1,87 @@
+// Part of the UI Toolkit stand-in (UnityEngine.UIElements): one scheduled callback: runs once after its
+// delay, or every interval, until paused, stopped by its condition or past its duration.
+using System;
+
+namespace UnityEngine.UIElements
+{
+    internal sealed class ScheduledItem : IVisualElementScheduledItem
+    {
+        readonly Action<TimerState> callback;
+        long startMs, delayMs, intervalMs, durationMs = -1, lastMs = -1;
+        Func<bool> stopCondition;
+
+        public ScheduledItem(VisualElement element, Action<TimerState> callback)
+        {
+            this.element = element;
+            this.callback = callback;
+            Resume();
+        }
+
+        public VisualElement element { get; }
+        public bool isActive { get; private set; }
+
+        public void Resume()
+        {
+            startMs = UIElementsRuntimeUtility.NowMs();
+            lastMs = -1;
+            if (isActive) return;
+            isActive = true;
+            UIElementsRuntimeUtility.scheduled.Add(this);
+        }
+
+        public void Pause()
+        {
+            if (!isActive) return;
+            isActive = false;
+            UIElementsRuntimeUtility.scheduled.Remove(this);
+        }
+
+        public void ExecuteLater(long delayMs)
+        {
+            this.delayMs = delayMs;
+            Resume();
+        }
+
+        public IVisualElementScheduledItem StartingIn(long delayMs)
+        {
+            this.delayMs = delayMs;
+            return this;
+        }
+
+        public IVisualElementScheduledItem Every(long intervalMs)
+        {
+            this.intervalMs = intervalMs;
+            return this;
+        }
+
+        public IVisualElementScheduledItem Until(Func<bool> stopCondition)
+        {
+            this.stopCondition = stopCondition;
+            return this;
+        }
+
+        public IVisualElementScheduledItem ForDuration(long durationMs)
+        {
+            this.durationMs = durationMs;
+            return this;
+        }
+
+        internal void Tick(long now)
+        {
+            if (!isActive || element.panel == null) return;
+            if (now < startMs + delayMs) return;
+            if (lastMs >= 0 && now - lastMs < intervalMs) return;
+            if ((stopCondition != null && stopCondition()) || (durationMs >= 0 && now > startMs + delayMs + durationMs))
+            {
+                Pause();
+                return;
+            }
+            var state = new TimerState { start = lastMs >= 0 ? lastMs : startMs, now = now };
+            lastMs = now;
+            // Without Every, the item runs once.
+            if (intervalMs <= 0 && stopCondition == null && durationMs < 0) Pause();
+            try { callback(state); }
+            catch (Exception ex) { Debug.LogException(ex); }
+        }
+    }
+}

@@ -1,0 +1,15 @@
+// Stand-in for UI Toolkit's UnityEngine.UIElements.TemplateContainer: the element that holds a cloned UXML tree.
+namespace UnityEngine.UIElements
+{
+    public class TemplateContainer : BindableElement
+    {
+        public TemplateContainer() : this(null) { }
+
+        public TemplateContainer(string templateId)
+        {
+            this.templateId = templateId;
+        }
+
+        public string templateId { get; }
+    }
+}

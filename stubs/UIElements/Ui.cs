@@ -1,0 +1,285 @@
+// Part of the stand-ins (not an outside API): the screen, mouse and keyboard of the UI Toolkit stand-in.
+// Show() prints the visible part of every panel as indented text; Click, Type and Key deliver a click, typed
+// text or a key press the way a user would.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using UnityEngine;
+using UnityEngine.UIElements;
+
+namespace StandIn
+{
+    public static class Ui
+    {
+        // Every visible panel, lowest sorting order first: one line per shown element (type, #name, "text",
+        // = value), indented by depth. Unnamed plain containers and the inner parts of controls are skipped.
+        public static string Show()
+        {
+            var sb = new StringBuilder();
+            foreach (var panel in UIElementsRuntimeUtility.SortedPanels())
+            {
+                UIElementsRuntimeUtility.UpdatePanel(panel);
+                var body = new StringBuilder();
+                foreach (var child in panel.visualTree.hierarchy.Children()) Print(child, 1, body);
+                if (body.Length == 0) continue;
+                sb.Append("panel ").Append(panel.panelSettings.name).Append(" (order ")
+                  .Append(panel.panelSettings.sortingOrder.ToString(CultureInfo.InvariantCulture)).Append(")\n");
+                sb.Append(body);
+            }
+            return sb.ToString();
+        }
+
+        static bool Shown(VisualElement e)
+        {
+            var s = e.resolvedStyle;
+            return s.display != DisplayStyle.None && s.visibility != Visibility.Hidden && s.opacity > 0f;
+        }
+
+        static void Print(VisualElement e, int depth, StringBuilder sb)
+        {
+            if (e.resolvedStyle.display == DisplayStyle.None || e.resolvedStyle.opacity <= 0f) return;
+            bool line = e.resolvedStyle.visibility != Visibility.Hidden && !e.isPart
+                && !(string.IsNullOrEmpty(e.name) && (e.GetType() == typeof(VisualElement) || e.GetType() == typeof(TemplateContainer)));
+            if (line)
+            {
+                sb.Append(' ', depth * 2).Append(e.GetType().Name);
+                if (!string.IsNullOrEmpty(e.name)) sb.Append(" #").Append(e.name);
+                Describe(e, sb);
+                if (!e.enabledInHierarchy) sb.Append(" (disabled)");
+                if (e.focusController != null && e.focusController.focusedElement == e) sb.Append(" (focused)");
+                sb.Append('\n');
+            }
+            // A control's own parts are described on its line and print no line of their own.
+            foreach (var child in e.hierarchy.Children()) Print(child, line ? depth + 1 : depth, sb);
+        }
+
+        static void Describe(VisualElement e, StringBuilder sb)
+        {
+            switch (e)
+            {
+                case TextElement t:
+                    if (!string.IsNullOrEmpty(t.text)) sb.Append(" \"").Append(Oneline(t.PlainText(t.text))).Append('"');
+                    break;
+                case TextField f:
+                    Label(f.label, sb);
+                    sb.Append(" = \"").Append(f.isPasswordField ? new string(f.maskChar, f.value.Length) : Oneline(f.value)).Append('"');
+                    if (string.IsNullOrEmpty(f.value) && !string.IsNullOrEmpty(f.textEdition.placeholder))
+                        sb.Append(" (placeholder \"").Append(f.textEdition.placeholder).Append("\")");
+                    break;
+                case Toggle t:
+                    Label(t.label, sb);
+                    if (!string.IsNullOrEmpty(t.text)) sb.Append(" \"").Append(t.text).Append('"');
+                    sb.Append(" = ").Append(t.value ? "on" : "off");
+                    break;
+                case DropdownField d:
+                    Label(d.label, sb);
+                    sb.Append(" = \"").Append(d.text).Append("\" of [").Append(string.Join(", ", d.choices.Select(d.ListItemText))).Append(']');
+                    break;
+                case BaseField<int> i:
+                    Label(i.label, sb);
+                    sb.Append(" = ").Append(i.value.ToString(CultureInfo.InvariantCulture));
+                    if (i is SliderInt si) sb.Append(" (").Append(si.lowValue).Append("..").Append(si.highValue).Append(')');
+                    break;
+                case BaseField<float> f:
+                    Label(f.label, sb);
+                    sb.Append(" = ").Append(f.value.ToString(CultureInfo.InvariantCulture));
+                    if (f is Slider s) sb.Append(" (").Append(s.lowValue.ToString(CultureInfo.InvariantCulture)).Append("..")
+                        .Append(s.highValue.ToString(CultureInfo.InvariantCulture)).Append(')');
+                    break;
+            }
+        }
+
+        static void Label(string label, StringBuilder sb)
+        {
+            if (!string.IsNullOrEmpty(label)) sb.Append(" label \"").Append(Oneline(label)).Append('"');
+        }
+
+        static string Oneline(string s) => (s ?? "").Replace("\r", "").Replace("\n", "\\n");
+
+        // The shown element with that name, searching the topmost panel first; null when there is none.
+        public static VisualElement Find(string name)
+        {
+            foreach (var panel in UIElementsRuntimeUtility.SortedPanels().Reverse())
+            {
+                UIElementsRuntimeUtility.UpdatePanel(panel);
+                var found = panel.visualTree.Query<VisualElement>(name).ToList().LastOrDefault(ShownInTree);
+                if (found != null) return found;
+            }
+            return null;
+        }
+
+        static bool ShownInTree(VisualElement e)
+        {
+            for (var a = e; a != null; a = a.parent)
+                if (!Shown(a)) return false;
+            return true;
+        }
+
+        // A left click on the named element: pointer down, up and click at its centre. A press moves the focus
+        // to the nearest focusable element. Returns an error text, or null when delivered.
+        public static string Click(string name)
+        {
+            var e = Find(name);
+            if (e == null) return "no shown element named '" + name + "'";
+            if (!e.enabledInHierarchy) return "'" + name + "' is disabled";
+            var target = e;
+            while (target.pickingMode == PickingMode.Ignore && target.parent != null) target = target.parent;
+            var r = e.worldBound;
+            var at = new Vector2(r.x + (float.IsNaN(r.width) ? 0 : r.width / 2), r.y + (float.IsNaN(r.height) ? 0 : r.height / 2));
+
+            var down = PointerDownEvent.Make(at, 0, 1);
+            target.SendEvent(down);
+            if (!down.focusIgnored)
+            {
+                Focusable focus = null;
+                for (var a = target; a != null && focus == null; a = a.parent)
+                    if (a.canGrabFocus) focus = a;
+                if (focus != null) focus.Focus();
+                else (target.focusController?.focusedElement)?.Blur();
+            }
+            var holder = target.panel?.GetCapturingElement(PointerId.mousePointerId) ?? target;
+            holder.SendEvent(PointerUpEvent.Make(at, 0, 1));
+            target.panel?.ReleasePointer(PointerId.mousePointerId);
+            if (target.panel != null) target.SendEvent(ClickEvent.Make(at, 0, 1));
+            Settle(e);
+            return null;
+        }
+
+        // Typing text into the named field: it takes the focus and its value becomes the text (a ChangeEvent
+        // follows). Works on text, number, toggle ("on"/"off"), slider and dropdown fields.
+        public static string Type(string name, string text)
+        {
+            var e = Find(name);
+            if (e == null) return "no shown element named '" + name + "'";
+            if (!e.enabledInHierarchy) return "'" + name + "' is disabled";
+            if (e.canGrabFocus) e.Focus();
+            var inv = CultureInfo.InvariantCulture;
+            switch (e)
+            {
+                case TextField f:
+                    if (f.isReadOnly) return "'" + name + "' is read-only";
+                    if (!f.multiline) text = text.Replace("\n", "");
+                    if (f.maxLength >= 0 && text.Length > f.maxLength) text = text.Substring(0, f.maxLength);
+                    f.SendEvent(InputEvent.GetPooled(f.value, text));
+                    f.value = text;
+                    f.SelectRange(text.Length, text.Length);
+                    break;
+                case TextValueField<int> n:
+                    n.TypeText(text);
+                    break;
+                case Toggle t:
+                    t.value = text == "on" || text == "true" || text == "1";
+                    break;
+                case SliderInt si:
+                    if (!int.TryParse(text, NumberStyles.Integer, inv, out var iv)) return "not a whole number: " + text;
+                    si.value = iv;
+                    break;
+                case Slider s:
+                    if (!float.TryParse(text, NumberStyles.Float, inv, out var fv)) return "not a number: " + text;
+                    s.value = fv;
+                    break;
+                case DropdownField d:
+                    int index = d.choices.FindIndex(c => c == text || d.ListItemText(c) == text);
+                    if (index < 0) return "'" + text + "' is not a choice of '" + name + "'";
+                    d.index = index;
+                    break;
+                case INotifyValueChanged<string> s:
+                    s.value = text;
+                    break;
+                default:
+                    return "'" + name + "' takes no text";
+            }
+            Settle(e);
+            return null;
+        }
+
+        // A key press and release. It goes to the named element, else to the focused element, else to the root of
+        // the topmost panel; Enter, Escape, Tab and the arrows also send the navigation events (submit, cancel,
+        // move), and Tab moves the focus unless a callback ignored the event.
+        public static string Key(KeyCode key, string name = null, EventModifiers modifiers = EventModifiers.None)
+        {
+            VisualElement target;
+            if (name != null)
+            {
+                target = Find(name);
+                if (target == null) return "no shown element named '" + name + "'";
+            }
+            else
+            {
+                target = UIElementsRuntimeUtility.SortedPanels().Reverse()
+                    .Select(p => p.focusController.focusedElement as VisualElement).FirstOrDefault(f => f != null)
+                    ?? UIElementsRuntimeUtility.SortedPanels().LastOrDefault(p => p.visualTree.hierarchy.Children().Any(Shown))?.visualTree;
+                if (target == null) return "no panel is shown";
+            }
+            char c = Character(key, (modifiers & EventModifiers.Shift) != 0);
+            var down = KeyDownEvent.GetPooled(c, key, modifiers);
+            target.SendEvent(down);
+            EventBase nav = key switch
+            {
+                KeyCode.Return or KeyCode.KeypadEnter => NavigationSubmitEvent.GetPooled(),
+                KeyCode.Escape => NavigationCancelEvent.GetPooled(),
+                KeyCode.Tab => NavigationMoveEvent.GetPooled((modifiers & EventModifiers.Shift) != 0
+                    ? NavigationMoveEvent.Direction.Previous : NavigationMoveEvent.Direction.Next, modifiers),
+                KeyCode.LeftArrow => NavigationMoveEvent.GetPooled(NavigationMoveEvent.Direction.Left, modifiers),
+                KeyCode.RightArrow => NavigationMoveEvent.GetPooled(NavigationMoveEvent.Direction.Right, modifiers),
+                KeyCode.UpArrow => NavigationMoveEvent.GetPooled(NavigationMoveEvent.Direction.Up, modifiers),
+                KeyCode.DownArrow => NavigationMoveEvent.GetPooled(NavigationMoveEvent.Direction.Down, modifiers),
+                _ => null,
+            };
+            if (!down.isDefaultPrevented && target is TextField field && !field.isReadOnly && target.panel != null)
+                EditText(field, key, c);
+            if (nav != null && !down.isDefaultPrevented && target.panel != null)
+            {
+                target.SendEvent(nav);
+                if (nav is NavigationMoveEvent move && !move.focusIgnored && !move.isDefaultPrevented
+                    && (move.direction == NavigationMoveEvent.Direction.Next || move.direction == NavigationMoveEvent.Direction.Previous))
+                {
+                    var ring = new VisualElementFocusRing(target.panel.visualTree);
+                    var next = ring.GetNextFocusable(target.focusController?.focusedElement, ring.GetFocusChangeDirection(target, move));
+                    next?.Focus();
+                }
+            }
+            if (target.panel != null) target.SendEvent(KeyUpEvent.GetPooled(c, key, modifiers));
+            Settle(target);
+            return null;
+        }
+
+        // What a key does to the text of a focused text field: a character is added, Backspace removes one.
+        static void EditText(TextField field, KeyCode key, char c)
+        {
+            string text = field.value;
+            if (key == KeyCode.Backspace && text.Length > 0) text = text.Substring(0, text.Length - 1);
+            else if (c != '\0' && c != '\t' && (c != '\n' || field.multiline)
+                && (field.maxLength < 0 || text.Length < field.maxLength)) text += c;
+            if (text == field.value) return;
+            field.SendEvent(InputEvent.GetPooled(field.value, text));
+            field.value = text;
+            field.SelectRange(text.Length, text.Length);
+        }
+
+        static char Character(KeyCode key, bool shift)
+        {
+            if (key >= KeyCode.A && key <= KeyCode.Z)
+            {
+                char c = (char)('a' + (key - KeyCode.A));
+                return shift ? char.ToUpperInvariant(c) : c;
+            }
+            if (key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9) return (char)('0' + (key - KeyCode.Alpha0));
+            return key switch
+            {
+                KeyCode.Space => ' ',
+                KeyCode.Return or KeyCode.KeypadEnter => '\n',
+                KeyCode.Tab => '\t',
+                _ => '\0',
+            };
+        }
+
+        // Lays the panel out again so the geometry events of the change are sent before the next command.
+        static void Settle(VisualElement e)
+        {
+            if (e.panel is RuntimePanel panel) UIElementsRuntimeUtility.UpdatePanel(panel);
+        }
+    }
+}

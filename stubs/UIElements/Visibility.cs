@@ -1,0 +1,8 @@
+// Stand-in for UI Toolkit's UnityEngine.UIElements.Visibility: whether an element is drawn.
+namespace UnityEngine.UIElements
+{
+    public enum Visibility
+    {
+        Visible, Hidden
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for UnityEngine.AnimationClip: an animation, known by name and length.
+namespace UnityEngine
+{
+    public sealed class AnimationClip : Object
+    {
+        public float length { get; set; }
+
+        public float frameRate { get; set; } = 60f;
+
+        public bool legacy { get; set; }
+    }
+}

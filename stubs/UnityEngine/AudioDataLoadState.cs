@@ -1,0 +1,11 @@
+// Stand-in for UnityEngine.AudioDataLoadState.
+namespace UnityEngine
+{
+    public enum AudioDataLoadState
+    {
+        Unloaded,
+        Loading,
+        Loaded,
+        Failed
+    }
+}

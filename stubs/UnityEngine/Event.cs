@@ -1,0 +1,60 @@
+// Stand-in for UnityEngine.Event: an immediate-mode GUI input event.
+namespace UnityEngine
+{
+    public class Event
+    {
+        public Event() { }
+
+        public Event(Event other)
+        {
+            type = other.type;
+            keyCode = other.keyCode;
+            character = other.character;
+            modifiers = other.modifiers;
+            mousePosition = other.mousePosition;
+            button = other.button;
+            clickCount = other.clickCount;
+        }
+
+        public static Event current { get; set; }
+
+        public EventType type { get; set; }
+
+        public KeyCode keyCode { get; set; }
+
+        public char character { get; set; }
+
+        public EventModifiers modifiers { get; set; }
+
+        public Vector2 mousePosition { get; set; }
+
+        public Vector2 delta { get; set; }
+
+        public int button { get; set; }
+
+        public int clickCount { get; set; }
+
+        public string commandName { get; set; } = "";
+
+        public bool shift => (modifiers & EventModifiers.Shift) != 0;
+
+        public bool control => (modifiers & EventModifiers.Control) != 0;
+
+        public bool alt => (modifiers & EventModifiers.Alt) != 0;
+
+        public bool command => (modifiers & EventModifiers.Command) != 0;
+
+        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
+
+        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
+
+        public void Use() => type = EventType.Used;
+
+        public static Event KeyboardEvent(string key)
+        {
+            var e = new Event { type = EventType.KeyDown };
+            if (System.Enum.TryParse(key, true, out KeyCode k)) e.keyCode = k;
+            return e;
+        }
+    }
+}

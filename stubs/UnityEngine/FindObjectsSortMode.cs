@@ -1,0 +1,9 @@
+// Stand-in for UnityEngine.FindObjectsSortMode: the order FindObjectsByType returns.
+namespace UnityEngine
+{
+    public enum FindObjectsSortMode
+    {
+        None,
+        InstanceID
+    }
+}

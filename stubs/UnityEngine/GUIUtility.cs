@@ -1,0 +1,12 @@
+// Stand-in for UnityEngine.GUIUtility: holds the system clipboard (kept in memory here).
+namespace UnityEngine
+{
+    public static class GUIUtility
+    {
+        public static string systemCopyBuffer { get; set; } = "";
+
+        public static int hotControl { get; set; }
+
+        public static int keyboardControl { get; set; }
+    }
+}

@@ -1,0 +1,70 @@
+// Stand-in for UnityEngine.LineRenderer: a line through points; a data holder.
+using System;
+
+namespace UnityEngine
+{
+    public class LineRenderer : Renderer
+    {
+        Vector3[] m_Positions = { Vector3.zero, new Vector3(0f, 0f, 1f) };
+
+        public bool useWorldSpace { get; set; } = true;
+
+        public bool loop { get; set; }
+
+        public float startWidth { get; set; } = 1f;
+
+        public float endWidth { get; set; } = 1f;
+
+        public float widthMultiplier
+        {
+            get => startWidth;
+            set
+            {
+                startWidth = value;
+                endWidth = value;
+            }
+        }
+
+        public Color startColor { get; set; } = Color.white;
+
+        public Color endColor { get; set; } = Color.white;
+
+        public int numCapVertices { get; set; }
+
+        public int numCornerVertices { get; set; }
+
+        public int positionCount
+        {
+            get => m_Positions.Length;
+            set => Array.Resize(ref m_Positions, Math.Max(0, value));
+        }
+
+        public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
+
+        public Vector3 GetPosition(int index) => m_Positions[index];
+
+        public void SetPositions(Vector3[] positions)
+        {
+            positionCount = Math.Max(positionCount, positions.Length);
+            Array.Copy(positions, m_Positions, positions.Length);
+        }
+
+        public int GetPositions(Vector3[] positions)
+        {
+            int n = Math.Min(positions.Length, m_Positions.Length);
+            Array.Copy(m_Positions, positions, n);
+            return n;
+        }
+
+        internal override Bounds LocalBounds
+        {
+            get
+            {
+                if (m_Positions.Length == 0) return default;
+                var b = new Bounds(m_Positions[0], Vector3.zero);
+                foreach (Vector3 p in m_Positions) b.Encapsulate(p);
+                return b;
+            }
+        }
+    }
+}

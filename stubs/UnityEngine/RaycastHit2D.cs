@@ -1,0 +1,19 @@
+// Stand-in for UnityEngine.RaycastHit2D: what a 2D ray or cast hit; false when it hit nothing.
+namespace UnityEngine
+{
+    public struct RaycastHit2D
+    {
+        public Vector2 centroid { get; set; }
+        public Vector2 point { get; set; }
+        public Vector2 normal { get; set; }
+        public float distance { get; set; }
+        public float fraction { get; set; }
+        public Collider2D collider { get; set; }
+
+        public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
+
+        public Transform transform => collider != null ? collider.transform : null;
+
+        public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for UnityEngine.RenderTextureReadWrite.
+namespace UnityEngine
+{
+    public enum RenderTextureReadWrite
+    {
+        Default,
+        Linear,
+        sRGB
+    }
+}

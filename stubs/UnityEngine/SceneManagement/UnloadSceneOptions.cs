@@ -1,0 +1,9 @@
+// Stand-in for UnityEngine.SceneManagement.UnloadSceneOptions.
+namespace UnityEngine.SceneManagement
+{
+    public enum UnloadSceneOptions
+    {
+        None,
+        UnloadAllEmbeddedSceneObjects
+    }
+}

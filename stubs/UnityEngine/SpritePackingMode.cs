@@ -1,0 +1,9 @@
+// Stand-in for UnityEngine.SpritePackingMode.
+namespace UnityEngine
+{
+    public enum SpritePackingMode
+    {
+        Tight,
+        Rectangle
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for UnityEngine.WaitForSeconds: a coroutine waits this many seconds of game (scaled) time.
+namespace UnityEngine
+{
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float m_Seconds;
+
+        public WaitForSeconds(float seconds) => m_Seconds = seconds;
+    }
+}
