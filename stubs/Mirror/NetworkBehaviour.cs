@@ -27,9 +27,7 @@ namespace Mirror
         public bool isLocalPlayer => netIdentity != null && netIdentity.isLocalPlayer;
         public bool isOwned => netIdentity != null && netIdentity.isOwned;
         public bool isServerOnly => isServer && !isClient;
-        public bool isClientOnly => isClient && !isServer;
         public NetworkConnectionToClient connectionToClient => netIdentity != null ? netIdentity.connectionToClient : null;
-        public NetworkConnection connectionToServer => netIdentity != null ? netIdentity.connectionToServer : null;
 
         /// <summary>This component's place among the object's network components.</summary>
         public byte ComponentIndex => (byte)Array.IndexOf(netIdentity.NetworkBehaviours, this);

@@ -28,7 +28,6 @@ namespace Mirror
         public static bool ready { get; internal set; }
 
         public static bool active => connectState == ConnectState.Connecting || connectState == ConnectState.Connected;
-        public static bool isConnecting => connectState == ConnectState.Connecting;
         public static bool isConnected => connectState == ConnectState.Connected;
 
         public static event Action OnConnectedEvent;
@@ -136,8 +135,6 @@ namespace Mirror
 
         public static void ReplaceHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage =>
             handlers[NetworkMessages.GetId<T>()] = reader => handler(reader.Read<T>());
-
-        public static bool UnregisterHandler<T>() where T : struct, NetworkMessage => handlers.Remove(NetworkMessages.GetId<T>());
 
         static void RegisterSystemHandlers()
         {

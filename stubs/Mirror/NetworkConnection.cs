@@ -11,7 +11,6 @@ namespace Mirror
     {
         public readonly int connectionId;
         public bool isAuthenticated;
-        public object authenticationData;
 
         /// <summary>Whether the client receives object spawns and updates.</summary>
         public bool isReady;

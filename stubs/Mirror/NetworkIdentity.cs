@@ -22,13 +22,9 @@ namespace Mirror
         public bool isClient { get => _isClient; internal set => _isClient = value; }
         public bool isLocalPlayer { get => _isLocalPlayer; internal set => _isLocalPlayer = value; }
         public bool isOwned { get => _isOwned; internal set => _isOwned = value; }
-        public bool isServerOnly => isServer && !isClient;
-        public bool isClientOnly => isClient && !isServer;
 
         /// <summary>On the server: the connection of the client that owns this object.</summary>
         public NetworkConnectionToClient connectionToClient { get => _connectionToClient; internal set => _connectionToClient = value; }
-
-        public NetworkConnection connectionToServer => isClient ? NetworkClient.connection : null;
 
         /// <summary>The object's network components (its own and its children's), in a fixed order that both sides share.</summary>
         public NetworkBehaviour[] NetworkBehaviours => _behaviours ??= GetComponentsInChildren<NetworkBehaviour>(true);

@@ -29,8 +29,6 @@ namespace Mirror
 
         public NetworkManagerMode mode { get; private set; }
 
-        public bool isNetworkActive => NetworkServer.active || NetworkClient.active;
-
         public virtual void Awake()
         {
             managers.Add(this);

@@ -28,8 +28,6 @@ namespace Mirror
             onServer = false;
         }
 
-        public void SetBuffer(byte[] bytes) => SetBuffer(new ArraySegment<byte>(bytes));
-
         internal ReadOnlySpan<byte> Take(int count)
         {
             if (count < 0 || count > Remaining)

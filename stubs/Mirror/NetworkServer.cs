@@ -99,9 +99,6 @@ namespace Mirror
                 if (!sendToReadyOnly || conn.isReady) conn.Send(message, channelId);
         }
 
-        public static void SendToReady<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage =>
-            SendToAll(message, channelId, true);
-
         /// <summary>The client is ready: it gets every spawned object.</summary>
         public static void SetClientReady(NetworkConnectionToClient conn)
         {

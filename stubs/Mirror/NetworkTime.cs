@@ -6,7 +6,7 @@ namespace Mirror
 {
     public static class NetworkTime
     {
-        public static float PingInterval = 2f;
+        const double PingInterval = 2;
 
         static readonly Stopwatch clock = Stopwatch.StartNew();
         static double offset, lastPingTime;

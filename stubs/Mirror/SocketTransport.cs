@@ -3,7 +3,6 @@
 // main thread at EarlyUpdate.
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Threading;
 
 namespace Mirror

@@ -79,6 +79,7 @@ namespace StandIn
             Time.s_Time += delta;
             Time.s_DeltaTime = delta;
 
+            Input.BeginFrame();
             Scheduler.RunPolls();
             Loop.RaiseEarlyUpdate();
             SceneManager.ProcessPending();
@@ -106,7 +107,6 @@ namespace StandIn
             Loop.RaisePostLateUpdate();
             Scheduler.RunCoroutines(true);
             Scheduler.RunDestroys();
-            Input.EndFrame();
         }
 
         // Stepped time plus the real time spent in the current frame; never goes back.

@@ -12,7 +12,6 @@ namespace UnityEngine.UIElements
         public Angle(float value, AngleUnit unit) { this.value = value; this.unit = unit; }
 
         public static Angle Degrees(float value) => new Angle(value, AngleUnit.Degree);
-        public static Angle Radians(float value) => new Angle(value, AngleUnit.Radian);
         public static Angle None() => new Angle(0f);
 
         public float ToDegrees() => unit switch
@@ -22,7 +21,6 @@ namespace UnityEngine.UIElements
             AngleUnit.Turn => value * 360f,
             _ => value,
         };
-        public float ToRadians() => ToDegrees() * MathF.PI / 180f;
 
         public static implicit operator Angle(float value) => new Angle(value);
         public static bool operator ==(Angle a, Angle b) => a.Equals(b);

@@ -13,7 +13,6 @@ namespace UnityEngine.UIElements
         public static Background FromTexture2D(Texture2D t) => new Background { texture = t };
         public static Background FromSprite(Sprite s) => new Background { sprite = s };
         public static Background FromRenderTexture(RenderTexture rt) => new Background { renderTexture = rt };
-        public static Background FromVectorImage(VectorImage vi) => new Background { vectorImage = vi };
 
         public static bool operator ==(Background a, Background b) => a.Equals(b);
         public static bool operator !=(Background a, Background b) => !a.Equals(b);

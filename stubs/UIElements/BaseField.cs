@@ -47,8 +47,6 @@ namespace UnityEngine.UIElements
             set => valueStore = value;
         }
 
-        public bool showMixedValue { get; set; }
-
         public virtual TValueType value
         {
             get => valueStore;

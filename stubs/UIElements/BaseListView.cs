@@ -9,7 +9,6 @@ namespace UnityEngine.UIElements
     public abstract class BaseListView : BindableElement
     {
         public static readonly string ussClassName = "unity-list-view";
-        public static readonly string itemUssClassName = ussClassName + "__item";
 
         readonly List<VisualElement> rows = new List<VisualElement>();
         IList source;
@@ -40,16 +39,12 @@ namespace UnityEngine.UIElements
         public Func<VisualElement> makeItem { get; set; }
         public Action<VisualElement, int> bindItem { get; set; }
         public Action<VisualElement, int> unbindItem { get; set; }
-        public Action<VisualElement> destroyItem { get; set; }
         public float fixedItemHeight { get; set; } = 22f;
         public CollectionVirtualizationMethod virtualizationMethod { get; set; }
         public SelectionType selectionType { get; set; } = SelectionType.Single;
         public bool reorderable { get; set; }
-        public bool showBorder { get; set; }
-        public bool showAlternatingRowBackgrounds { get; set; }
 
         public event Action<IEnumerable<object>> selectionChanged;
-        public event Action<IEnumerable<object>> itemsChosen;
 
         public int selectedIndex
         {
@@ -71,7 +66,6 @@ namespace UnityEngine.UIElements
             for (int i = 0; i < rows.Count; i++)
             {
                 unbindItem?.Invoke(rows[i], i);
-                destroyItem?.Invoke(rows[i]);
             }
             rows.Clear();
             scrollView.Clear();
@@ -83,15 +77,11 @@ namespace UnityEngine.UIElements
                 if (row == null) continue;
                 int index = i;
                 row.AddToClassList("unity-collection-view__item");
-                row.AddToClassList(itemUssClassName);
+                row.AddToClassList(ussClassName + "__item");
                 if (virtualizationMethod == CollectionVirtualizationMethod.FixedHeight) row.style.height = fixedItemHeight;
                 row.RegisterCallback<PointerDownEvent>(e =>
                 {
                     if (selectionType != SelectionType.None) selectedIndex = index;
-                });
-                row.RegisterCallback<ClickEvent>(e =>
-                {
-                    if (e.clickCount == 2) itemsChosen?.Invoke(new[] { source[index] });
                 });
                 rows.Add(row);
                 scrollView.Add(row);
@@ -112,13 +102,6 @@ namespace UnityEngine.UIElements
                 unbindItem?.Invoke(rows[i], i);
                 BindRow(rows[i], i);
             }
-        }
-
-        public void RefreshItem(int index)
-        {
-            if (index < 0 || index >= rows.Count) return;
-            unbindItem?.Invoke(rows[index], index);
-            BindRow(rows[index], index);
         }
 
         public void ScrollToItem(int index)

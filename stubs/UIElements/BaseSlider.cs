@@ -8,8 +8,6 @@ namespace UnityEngine.UIElements
         public static readonly new string ussClassName = "unity-base-slider";
         public static readonly new string inputUssClassName = ussClassName + "__input";
         public static readonly string dragContainerUssClassName = ussClassName + "__drag-container";
-        public static readonly string trackerUssClassName = ussClassName + "__tracker";
-        public static readonly string draggerUssClassName = ussClassName + "__dragger";
 
         TValueType low, high;
 
@@ -21,9 +19,9 @@ namespace UnityEngine.UIElements
             var drag = new VisualElement { isPart = true };
             drag.AddToClassList(dragContainerUssClassName);
             var tracker = new VisualElement { isPart = true, pickingMode = PickingMode.Ignore };
-            tracker.AddToClassList(trackerUssClassName);
+            tracker.AddToClassList(ussClassName + "__tracker");
             var dragger = new VisualElement { isPart = true, pickingMode = PickingMode.Ignore };
-            dragger.AddToClassList(draggerUssClassName);
+            dragger.AddToClassList(ussClassName + "__dragger");
             drag.hierarchy.Add(tracker);
             drag.hierarchy.Add(dragger);
             visualInput.hierarchy.Add(drag);
@@ -47,7 +45,6 @@ namespace UnityEngine.UIElements
 
         public SliderDirection direction { get; set; }
         public virtual float pageSize { get; set; }
-        public bool showInputField { get; set; }
         public bool inverted { get; set; }
 
         TValueType Clamp(TValueType v)

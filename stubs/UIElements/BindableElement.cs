@@ -1,8 +1,7 @@
-// Stand-in for UI Toolkit's UnityEngine.UIElements.BindableElement: an element that can name a bound property.
+// Stand-in for UI Toolkit's UnityEngine.UIElements.BindableElement: the base of the elements that can be bound to data.
 namespace UnityEngine.UIElements
 {
     public class BindableElement : VisualElement
     {
-        public string bindingPath { get; set; }
     }
 }

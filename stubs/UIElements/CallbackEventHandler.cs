@@ -49,8 +49,6 @@ namespace UnityEngine.UIElements
             registrations.Add(new Registration { type = type, callback = callback, phase = phase, invoke = invoke });
         }
 
-        internal bool HasCallbacks(Type type) => registrations != null && registrations.Exists(r => r.type == type);
-
         // Runs the callbacks of one phase for this handler.
         internal void Invoke(EventBase evt, PropagationPhase phase)
         {
@@ -69,15 +67,6 @@ namespace UnityEngine.UIElements
         }
 
         public virtual void SendEvent(EventBase e) => EventDispatch.Send(e, this);
-
-        public virtual void HandleEvent(EventBase evt)
-        {
-            if (evt == null) return;
-            Invoke(evt, evt.propagationPhase);
-        }
-
-        public bool HasTrickleDownHandlers() => registrations != null && registrations.Exists(r => r.phase == TrickleDown.TrickleDown);
-        public bool HasBubbleUpHandlers() => registrations != null && registrations.Exists(r => r.phase == TrickleDown.NoTrickleDown);
 
         protected virtual void ExecuteDefaultActionAtTarget(EventBase evt) { }
         protected virtual void ExecuteDefaultAction(EventBase evt) { }

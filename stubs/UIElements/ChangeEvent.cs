@@ -3,13 +3,11 @@ namespace UnityEngine.UIElements
 {
     public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; private set; }
         public T newValue { get; private set; }
 
         public static ChangeEvent<T> GetPooled(T previousValue, T newValue)
         {
             var e = GetPooled();
-            e.previousValue = previousValue;
             e.newValue = newValue;
             return e;
         }

@@ -75,6 +75,6 @@ namespace UnityEngine.UIElements
             clickedWithEventInfo?.Invoke(evt);
         }
 
-        public void SimulateSingleClick(EventBase evt, int delayMs = 100) => Invoke(evt);
+        internal void SimulateSingleClick(EventBase evt) => Invoke(evt);
     }
 }

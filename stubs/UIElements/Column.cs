@@ -13,11 +13,8 @@ namespace UnityEngine.UIElements
         public Length maxWidth { get; set; }
         public bool sortable { get; set; } = true;
         public bool stretchable { get; set; }
-        public bool resizable { get; set; } = true;
         public bool visible { get; set; } = true;
         public Func<VisualElement> makeCell { get; set; }
         public Action<VisualElement, int> bindCell { get; set; }
-        public Action<VisualElement, int> unbindCell { get; set; }
-        public Action<VisualElement> destroyCell { get; set; }
     }
 }

@@ -6,8 +6,6 @@ namespace UnityEngine.UIElements
 {
     public abstract class EventBase : IDisposable
     {
-        static long nextId;
-
         protected EventBase()
         {
             timestamp = (long)(Time.realtimeSinceStartupAsDouble * 1000.0);
@@ -16,7 +14,6 @@ namespace UnityEngine.UIElements
         }
 
         public long timestamp { get; protected set; }
-        public virtual long eventTypeId => -1;
         public bool bubbles { get; protected set; }
         public bool tricklesDown { get; protected set; }
         public IEventHandler target { get; set; }
@@ -26,7 +23,6 @@ namespace UnityEngine.UIElements
         public bool isImmediatePropagationStopped { get; private set; }
         public bool isDefaultPrevented { get; private set; }
         public Event imguiEvent { get; protected set; }
-        public Vector2 originalMousePosition { get; protected set; }
         public bool dispatch => propagationPhase != PropagationPhase.None;
 
         // Set by FocusController.IgnoreEvent: the focus controller's own handling skips this event.
@@ -43,7 +39,5 @@ namespace UnityEngine.UIElements
         public void PreventDefault() => isDefaultPrevented = true;
 
         public virtual void Dispose() { }
-
-        internal static long NewTypeId() => ++nextId;
     }
 }

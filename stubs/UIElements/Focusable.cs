@@ -6,7 +6,6 @@ namespace UnityEngine.UIElements
         public abstract FocusController focusController { get; }
         public virtual bool focusable { get; set; }
         public int tabIndex { get; set; }
-        public bool delegatesFocus { get; set; }
         public virtual bool canGrabFocus => focusable;
 
         public virtual void Focus()

@@ -9,9 +9,6 @@ namespace UnityEngine.UIElements
         public Font font { get; set; }
         public FontAsset fontAsset { get; set; }
 
-        public static FontDefinition FromFont(Font f) => new FontDefinition { font = f };
-        public static FontDefinition FromSDFFont(FontAsset f) => new FontDefinition { fontAsset = f };
-
         public static bool operator ==(FontDefinition a, FontDefinition b) => a.Equals(b);
         public static bool operator !=(FontDefinition a, FontDefinition b) => !a.Equals(b);
         public bool Equals(FontDefinition other) => font == other.font && fontAsset == other.fontAsset;

@@ -5,10 +5,6 @@ namespace UnityEngine.UIElements
     {
         EventModifiers modifiers { get; }
         Vector2 mousePosition { get; }
-        Vector2 localMousePosition { get; }
-        Vector2 mouseDelta { get; }
-        int clickCount { get; }
         int button { get; }
-        int pressedButtons { get; }
     }
 }

@@ -7,12 +7,9 @@ namespace UnityEngine.UIElements
         string pointerType { get; }
         bool isPrimary { get; }
         int button { get; }
-        int pressedButtons { get; }
         Vector3 position { get; }
         Vector3 localPosition { get; }
-        Vector3 deltaPosition { get; }
         float deltaTime { get; }
-        int clickCount { get; }
         EventModifiers modifiers { get; }
     }
 }

@@ -11,7 +11,5 @@ namespace UnityEngine.UIElements
         TouchScreenKeyboardType keyboardType { get; set; }
         bool hideMobileInput { get; set; }
         bool isDelayed { get; set; }
-        char maskChar { get; set; }
-        bool isPassword { get; set; }
     }
 }

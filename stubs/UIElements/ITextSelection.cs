@@ -6,7 +6,6 @@ namespace UnityEngine.UIElements
         int cursorIndex { get; set; }
         int selectIndex { get; set; }
         void SelectAll();
-        void SelectNone();
         void SelectRange(int cursorIndex, int selectionIndex);
 
         internal float cursorWidth { get; set; }

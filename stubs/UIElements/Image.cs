@@ -14,8 +14,6 @@ namespace UnityEngine.UIElements
         public Sprite sprite { get; set; }
         public VectorImage vectorImage { get; set; }
         public Rect sourceRect { get; set; }
-        public Rect uv { get; set; } = new Rect(0, 0, 1, 1);
         public ScaleMode scaleMode { get; set; } = ScaleMode.ScaleToFit;
-        public Color tintColor { get; set; } = Color.white;
     }
 }

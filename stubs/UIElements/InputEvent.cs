@@ -3,13 +3,11 @@ namespace UnityEngine.UIElements
 {
     public sealed class InputEvent : EventBase<InputEvent>
     {
-        public string previousData { get; private set; }
         public string newData { get; private set; }
 
         public static InputEvent GetPooled(string previousData, string newData)
         {
             var e = GetPooled();
-            e.previousData = previousData;
             e.newData = newData;
             return e;
         }

@@ -16,7 +16,7 @@ namespace UnityEngine.UIElements
             text = "0";
         }
 
-        protected override string ValueToString(int v) => v.ToString(formatString, CultureInfo.InvariantCulture);
+        protected override string ValueToString(int v) => v.ToString(CultureInfo.InvariantCulture);
 
         protected override int StringToValue(string str) =>
             int.TryParse(str, NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : rawValue;

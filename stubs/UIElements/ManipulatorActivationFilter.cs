@@ -5,11 +5,10 @@ namespace UnityEngine.UIElements
     {
         public MouseButton button { get; set; }
         public EventModifiers modifiers { get; set; }
-        public int clickCount { get; set; }
 
-        public bool Matches(IMouseEvent e) => e != null && Matches(e.button, e.modifiers, e.clickCount);
+        public bool Matches(IMouseEvent e) => e != null && Matches(e.button, e.modifiers);
 
-        internal bool Matches(int eventButton, EventModifiers eventModifiers, int eventClickCount) =>
-            (int)button == eventButton && (eventModifiers & modifiers) == modifiers && (clickCount == 0 || eventClickCount >= clickCount);
+        internal bool Matches(int eventButton, EventModifiers eventModifiers) =>
+            (int)button == eventButton && (eventModifiers & modifiers) == modifiers;
     }
 }

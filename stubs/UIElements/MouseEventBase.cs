@@ -5,11 +5,7 @@ namespace UnityEngine.UIElements
     {
         public EventModifiers modifiers { get; protected set; }
         public Vector2 mousePosition { get; protected set; }
-        public Vector2 localMousePosition => currentTarget is VisualElement ve ? ve.WorldToLocal(mousePosition) : mousePosition;
-        public Vector2 mouseDelta { get; protected set; }
-        public int clickCount { get; protected set; }
         public int button { get; protected set; }
-        public int pressedButtons { get; protected set; }
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
         public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
         public bool commandKey => (modifiers & EventModifiers.Command) != 0;

@@ -7,7 +7,6 @@ namespace UnityEngine.UIElements
         public float lineWidth { get; set; } = 1f;
         public Color strokeColor { get; set; } = Color.black;
         public Color fillColor { get; set; } = Color.white;
-        public LineJoin lineJoin { get; set; }
         public LineCap lineCap { get; set; }
 
         public void BeginPath() { }
@@ -15,9 +14,7 @@ namespace UnityEngine.UIElements
         public void MoveTo(Vector2 pos) { }
         public void LineTo(Vector2 pos) { }
         public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle, ArcDirection direction = ArcDirection.Clockwise) { }
-        public void ArcTo(Vector2 p1, Vector2 p2, float radius) { }
         public void BezierCurveTo(Vector2 p1, Vector2 p2, Vector2 p3) { }
-        public void QuadraticCurveTo(Vector2 p1, Vector2 p2) { }
         public void Fill(FillRule fillRule = FillRule.NonZero) { }
         public void Stroke() { }
     }

@@ -8,17 +8,12 @@ namespace UnityEngine.UIElements
     {
         Func<Vector2, Vector2> screenToPanel;
 
-        public ThemeStyleSheet themeStyleSheet { get; set; }
         public PanelTextSettings textSettings { get; set; }
         public RenderTexture targetTexture { get; set; }
         public PanelRenderMode renderMode { get; set; }
         public PanelScaleMode scaleMode { get; set; }
         public float scale { get; set; } = 1f;
-        public float referenceDpi { get; set; } = 96f;
-        public float fallbackDpi { get; set; } = 96f;
         public Vector2Int referenceResolution { get; set; } = new Vector2Int(1200, 800);
-        public PanelScreenMatchMode screenMatchMode { get; set; }
-        public float match { get; set; }
         public float sortingOrder { get; set; }
         public int targetDisplay { get; set; }
         public bool clearDepthStencil { get; set; } = true;
@@ -39,16 +34,11 @@ namespace UnityEngine.UIElements
         internal float ScaleFactor()
         {
             float factor = 1f;
-            if (scaleMode == PanelScaleMode.ScaleWithScreenSize && referenceResolution.x > 0 && referenceResolution.y > 0)
+            if (scaleMode == PanelScaleMode.ScaleWithScreenSize && referenceResolution.x > 0)
             {
-                float w = Screen.width > 0 ? Screen.width : 1920, h = Screen.height > 0 ? Screen.height : 1080;
-                float fw = w / referenceResolution.x, fh = h / referenceResolution.y;
-                factor = screenMatchMode switch
-                {
-                    PanelScreenMatchMode.Shrink => Math.Min(fw, fh),
-                    PanelScreenMatchMode.Expand => Math.Max(fw, fh),
-                    _ => (float)Math.Pow(2, Math.Log(fw, 2) * (1 - match) + Math.Log(fh, 2) * match),
-                };
+                float w = Screen.width > 0 ? Screen.width : 1920;
+                // The width is matched.
+                factor = w / referenceResolution.x;
             }
             factor *= scale;
             return factor > 0 ? factor : 1f;

@@ -7,13 +7,9 @@ namespace UnityEngine.UIElements
         public string pointerType { get; protected set; } = PointerType.mouse;
         public bool isPrimary { get; protected set; } = true;
         public int button { get; protected set; }
-        public int pressedButtons { get; protected set; }
         public Vector3 position { get; protected set; }
         public Vector3 localPosition => currentTarget is VisualElement ve ? (Vector3)ve.WorldToLocal(position) : position;
-        public Vector3 deltaPosition { get; protected set; }
         public float deltaTime { get; protected set; }
-        public int clickCount { get; protected set; }
-        public float pressure { get; protected set; }
         public EventModifiers modifiers { get; protected set; }
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
         public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
@@ -28,25 +24,19 @@ namespace UnityEngine.UIElements
             e.pointerType = pointerEvent.pointerType;
             e.isPrimary = pointerEvent.isPrimary;
             e.button = pointerEvent.button;
-            e.pressedButtons = pointerEvent.pressedButtons;
             e.position = pointerEvent.position;
-            e.deltaPosition = pointerEvent.deltaPosition;
             e.deltaTime = pointerEvent.deltaTime;
-            e.clickCount = pointerEvent.clickCount;
             e.modifiers = pointerEvent.modifiers;
             return e;
         }
 
         // A mouse event with the given button at a panel position (used by the stand-in's mouse).
-        internal static T Make(Vector2 panelPosition, int button, int clickCount)
+        internal static T Make(Vector2 panelPosition, int button)
         {
             var e = GetPooled();
             e.pointerId = PointerId.mousePointerId;
             e.position = panelPosition;
             e.button = button;
-            e.pressedButtons = 1 << button;
-            e.clickCount = clickCount;
-            e.pressure = 0.5f;
             return e;
         }
     }

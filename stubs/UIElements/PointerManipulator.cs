@@ -7,7 +7,7 @@ namespace UnityEngine.UIElements
         {
             if (e == null) return false;
             foreach (var activator in activators)
-                if (activator.Matches(e.button, e.modifiers, e.clickCount))
+                if (activator.Matches(e.button, e.modifiers))
                 {
                     currentActivator = activator;
                     return true;

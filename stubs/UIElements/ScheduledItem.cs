@@ -1,5 +1,5 @@
 // Part of the UI Toolkit stand-in (UnityEngine.UIElements): one scheduled callback: runs once after its
-// delay, or every interval, until paused, stopped by its condition or past its duration.
+// delay, or every interval, until paused or stopped by its condition.
 using System;
 
 namespace UnityEngine.UIElements
@@ -7,7 +7,7 @@ namespace UnityEngine.UIElements
     internal sealed class ScheduledItem : IVisualElementScheduledItem
     {
         readonly Action<TimerState> callback;
-        long startMs, delayMs, intervalMs, durationMs = -1, lastMs = -1;
+        long startMs, delayMs, intervalMs, lastMs = -1;
         Func<bool> stopCondition;
 
         public ScheduledItem(VisualElement element, Action<TimerState> callback)
@@ -60,18 +60,12 @@ namespace UnityEngine.UIElements
             return this;
         }
 
-        public IVisualElementScheduledItem ForDuration(long durationMs)
-        {
-            this.durationMs = durationMs;
-            return this;
-        }
-
         internal void Tick(long now)
         {
             if (!isActive || element.panel == null) return;
             if (now < startMs + delayMs) return;
             if (lastMs >= 0 && now - lastMs < intervalMs) return;
-            if ((stopCondition != null && stopCondition()) || (durationMs >= 0 && now > startMs + delayMs + durationMs))
+            if (stopCondition != null && stopCondition())
             {
                 Pause();
                 return;
@@ -79,7 +73,7 @@ namespace UnityEngine.UIElements
             var state = new TimerState { start = lastMs >= 0 ? lastMs : startMs, now = now };
             lastMs = now;
             // Without Every, the item runs once.
-            if (intervalMs <= 0 && stopCondition == null && durationMs < 0) Pause();
+            if (intervalMs <= 0 && stopCondition == null) Pause();
             try { callback(state); }
             catch (Exception ex) { Debug.LogException(ex); }
         }

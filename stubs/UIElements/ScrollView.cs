@@ -7,8 +7,6 @@ namespace UnityEngine.UIElements
     public class ScrollView : VisualElement
     {
         public static readonly string ussClassName = "unity-scroll-view";
-        public static readonly string viewportUssClassName = ussClassName + "__content-viewport";
-        public static readonly string contentUssClassName = ussClassName + "__content-container";
 
         readonly VisualElement content;
         ScrollViewMode viewMode;
@@ -19,11 +17,11 @@ namespace UnityEngine.UIElements
         {
             AddToClassList(ussClassName);
             contentViewport = new VisualElement { name = "unity-content-viewport", isPart = true };
-            contentViewport.AddToClassList(viewportUssClassName);
+            contentViewport.AddToClassList(ussClassName + "__content-viewport");
             contentViewport.style.flexGrow = 1;
             contentViewport.style.overflow = Overflow.Hidden;
             content = new VisualElement { name = "unity-content-container", isPart = true };
-            content.AddToClassList(contentUssClassName);
+            content.AddToClassList(ussClassName + "__content-container");
             contentViewport.hierarchy.Add(content);
             hierarchy.Add(contentViewport);
             horizontalScroller = new Scroller(0, 0, _ => UpdateContent(), SliderDirection.Horizontal) { name = "unity-horizontal-scroller", isPart = true };
@@ -44,10 +42,6 @@ namespace UnityEngine.UIElements
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
         public ScrollerVisibility verticalScrollerVisibility { get; set; }
         public float mouseWheelScrollSize { get; set; } = 18f;
-        public float horizontalPageSize { get; set; } = -1f;
-        public float verticalPageSize { get; set; } = -1f;
-        public float scrollDecelerationRate { get; set; } = 0.135f;
-        public float elasticity { get; set; } = 0.1f;
 
         public ScrollViewMode mode
         {

@@ -17,8 +17,8 @@ namespace UnityEngine.UIElements
             AddToClassList(ussClassName);
             slider = new Slider(lowValue, highValue, direction) { isPart = true };
             slider.RegisterCallback<ChangeEvent<float>>(e => value = e.newValue);
-            lowButton = new RepeatButton(ScrollPageUp, 250, 30) { isPart = true };
-            highButton = new RepeatButton(ScrollPageDown, 250, 30) { isPart = true };
+            lowButton = new RepeatButton(() => value -= Math.Max(1f, slider.pageSize), 250, 30) { isPart = true };
+            highButton = new RepeatButton(() => value += Math.Max(1f, slider.pageSize), 250, 30) { isPart = true };
             hierarchy.Add(lowButton);
             hierarchy.Add(slider);
             hierarchy.Add(highButton);
@@ -58,11 +58,5 @@ namespace UnityEngine.UIElements
                 valueChanged?.Invoke(v);
             }
         }
-
-        public void Adjust(float factor) { }
-        public void ScrollPageUp() => ScrollPageUp(1f);
-        public void ScrollPageDown() => ScrollPageDown(1f);
-        public void ScrollPageUp(float factor) => value -= factor * Math.Max(1f, slider.pageSize);
-        public void ScrollPageDown(float factor) => value += factor * Math.Max(1f, slider.pageSize);
     }
 }

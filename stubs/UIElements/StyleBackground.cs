@@ -11,7 +11,6 @@ namespace UnityEngine.UIElements
         public StyleBackground(Background v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleBackground(Texture2D v) : this(Background.FromTexture2D(v)) { }
         public StyleBackground(Sprite v) : this(Background.FromSprite(v)) { }
-        public StyleBackground(VectorImage v) : this(Background.FromVectorImage(v)) { }
         public StyleBackground(StyleKeyword keyword) { value = default; this.keyword = keyword; }
 
         public static implicit operator StyleBackground(Background v) => new StyleBackground(v);

@@ -26,8 +26,7 @@ namespace UnityEngine.UIElements
             return sheet;
         }
 
-        // Stand-in helper: a style sheet read from USS text.
-        public static StyleSheet FromText(string uss)
+        internal static StyleSheet FromText(string uss)
         {
             var sheet = CreateInstance<StyleSheet>();
             sheet.Read(uss);

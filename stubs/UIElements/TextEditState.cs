@@ -29,8 +29,6 @@ namespace UnityEngine.UIElements
             cursorIndex = textLength();
         }
 
-        public void SelectNone() => selectIndex = cursorIndex;
-
         public void SelectRange(int cursorIndex, int selectionIndex)
         {
             this.cursorIndex = System.Math.Clamp(cursorIndex, 0, textLength());

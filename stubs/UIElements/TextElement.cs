@@ -31,8 +31,6 @@ namespace UnityEngine.UIElements
 
         public bool enableRichText { get; set; } = true;
         public bool emojiFallbackSupport { get; set; } = true;
-        public bool parseEscapeSequences { get; set; }
-        public bool displayTooltipWhenElided { get; set; } = true;
 
         string INotifyValueChanged<string>.value
         {
@@ -65,13 +63,10 @@ namespace UnityEngine.UIElements
         TouchScreenKeyboardType ITextEdition.keyboardType { get => editState.keyboardType; set => editState.keyboardType = value; }
         bool ITextEdition.hideMobileInput { get => editState.hideMobileInput; set => editState.hideMobileInput = value; }
         bool ITextEdition.isDelayed { get => editState.isDelayed; set => editState.isDelayed = value; }
-        char ITextEdition.maskChar { get => editState.maskChar; set => editState.maskChar = value; }
-        bool ITextEdition.isPassword { get => editState.isPassword; set => editState.isPassword = value; }
         int ITextSelection.cursorIndex { get => editState.cursorIndex; set => editState.cursorIndex = value; }
         int ITextSelection.selectIndex { get => editState.selectIndex; set => editState.selectIndex = value; }
         float ITextSelection.cursorWidth { get => ((ITextSelection)editState).cursorWidth; set => ((ITextSelection)editState).cursorWidth = value; }
         void ITextSelection.SelectAll() => editState.SelectAll();
-        void ITextSelection.SelectNone() => editState.SelectNone();
         void ITextSelection.SelectRange(int cursorIndex, int selectionIndex) => editState.SelectRange(cursorIndex, selectionIndex);
 
         // The text without rich-text tags when they are on.

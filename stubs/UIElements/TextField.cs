@@ -4,7 +4,6 @@ namespace UnityEngine.UIElements
     public class TextField : TextInputBaseField<string>
     {
         public static readonly new string ussClassName = "unity-text-field";
-        public static readonly new string labelUssClassName = ussClassName + "__label";
         public static readonly new string inputUssClassName = ussClassName + "__input";
 
         public TextField() : this(null) { }
@@ -14,7 +13,6 @@ namespace UnityEngine.UIElements
         public TextField(string label, int maxLength, bool multiline, bool isPasswordField, char maskChar) : base(label, maxLength, maskChar)
         {
             AddToClassList(ussClassName);
-            labelElement.AddToClassList(labelUssClassName);
             visualInput.AddToClassList(inputUssClassName);
             this.multiline = multiline;
             this.isPasswordField = isPasswordField;

@@ -5,13 +5,11 @@ namespace UnityEngine.UIElements
     public abstract class TextInputBaseField<TValueType> : BaseField<TValueType>
     {
         public static readonly new string ussClassName = "unity-base-text-field";
-        public static readonly new string labelUssClassName = ussClassName + "__label";
         public static readonly new string inputUssClassName = ussClassName + "__input";
 
         protected TextInputBaseField(string label, int maxLength, char maskChar) : base(label, new TextElement())
         {
             AddToClassList(ussClassName);
-            labelElement.AddToClassList(labelUssClassName);
             visualInput.AddToClassList(inputUssClassName);
             textInput.AddToClassList("unity-text-element--inner-input-field-component");
             edit.maxLength = maxLength;
@@ -32,7 +30,7 @@ namespace UnityEngine.UIElements
 
         public bool isReadOnly { get => edit.isReadOnly; set => edit.isReadOnly = value; }
         public bool isPasswordField { get => edit.isPassword; set => edit.isPassword = value; }
-        public char maskChar { get => edit.maskChar; set => edit.maskChar = value; }
+        internal char maskChar => edit.maskChar;
         public int maxLength { get => edit.maxLength; set => edit.maxLength = value; }
         public bool isDelayed { get => edit.isDelayed; set => edit.isDelayed = value; }
         public bool hideMobileInput { get => edit.hideMobileInput; set => edit.hideMobileInput = value; }
@@ -43,7 +41,6 @@ namespace UnityEngine.UIElements
         public int selectIndex => edit.selectIndex;
 
         public void SelectAll() => edit.SelectAll();
-        public void SelectNone() => edit.SelectNone();
         public void SelectRange(int cursorIndex, int selectionIndex) => edit.SelectRange(cursorIndex, selectionIndex);
     }
 }

@@ -6,8 +6,6 @@ namespace UnityEngine.UIElements
     {
         protected TextValueField(string label, int maxLength) : base(label, maxLength, '*') { }
 
-        public string formatString { get; set; }
-
         protected abstract string ValueToString(TValueType value);
         protected abstract TValueType StringToValue(string str);
 

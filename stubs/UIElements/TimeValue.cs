@@ -6,16 +6,14 @@ namespace UnityEngine.UIElements
     public struct TimeValue : IEquatable<TimeValue>
     {
         public float value { get; set; }
-        public TimeUnit unit { get; set; }
 
-        public TimeValue(float value) : this(value, TimeUnit.Second) { }
-        public TimeValue(float value, TimeUnit unit) { this.value = value; this.unit = unit; }
+        public TimeValue(float value) { this.value = value; }
 
         public static implicit operator TimeValue(float value) => new TimeValue(value);
         public static bool operator ==(TimeValue a, TimeValue b) => a.Equals(b);
         public static bool operator !=(TimeValue a, TimeValue b) => !a.Equals(b);
-        public bool Equals(TimeValue other) => value == other.value && unit == other.unit;
+        public bool Equals(TimeValue other) => value == other.value;
         public override bool Equals(object obj) => obj is TimeValue other && Equals(other);
-        public override int GetHashCode() => HashCode.Combine(value, unit);
+        public override int GetHashCode() => value.GetHashCode();
     }
 }

@@ -4,7 +4,6 @@ namespace UnityEngine.UIElements
     public class Toggle : BaseField<bool>
     {
         public static readonly new string ussClassName = "unity-toggle";
-        public static readonly new string labelUssClassName = ussClassName + "__label";
         public static readonly new string inputUssClassName = ussClassName + "__input";
         public static readonly string checkmarkUssClassName = ussClassName + "__checkmark";
         public static readonly string textUssClassName = ussClassName + "__text";
@@ -16,7 +15,6 @@ namespace UnityEngine.UIElements
         public Toggle(string label) : base(label, new VisualElement())
         {
             AddToClassList(ussClassName);
-            labelElement.AddToClassList(labelUssClassName);
             visualInput.AddToClassList(inputUssClassName);
             var checkmark = new VisualElement { isPart = true, pickingMode = PickingMode.Ignore };
             checkmark.AddToClassList(checkmarkUssClassName);

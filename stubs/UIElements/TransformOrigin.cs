@@ -12,8 +12,6 @@ namespace UnityEngine.UIElements
         public TransformOrigin(Length x, Length y) : this(x, y, 0f) { }
         public TransformOrigin(Length x, Length y, float z) { this.x = x; this.y = y; this.z = z; }
 
-        public static TransformOrigin Initial() => new TransformOrigin(Length.Percent(50), Length.Percent(50));
-
         public static bool operator ==(TransformOrigin a, TransformOrigin b) => a.Equals(b);
         public static bool operator !=(TransformOrigin a, TransformOrigin b) => !a.Equals(b);
         public bool Equals(TransformOrigin other) => x == other.x && y == other.y && z == other.z;

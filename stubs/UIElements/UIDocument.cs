@@ -46,7 +46,6 @@ namespace UnityEngine.UIElements
 
         public VisualElement rootVisualElement => root;
         internal VisualElement rootElementIfAny => root;
-        public IRuntimePanel runtimePanel => attachedPanel;
 
         void OnEnable()
         {

@@ -54,12 +54,6 @@ namespace UnityEngine.UIElements
             return all.Count > 0 ? all[all.Count - 1] : null;
         }
 
-        public T AtIndex(int index)
-        {
-            var all = Run();
-            return index >= 0 && index < all.Count ? all[index] : null;
-        }
-
         public List<T> ToList() => Run();
 
         public void ToList(List<T> results) => results.AddRange(Run());

@@ -129,7 +129,7 @@ namespace StandIn
             var r = e.worldBound;
             var at = new Vector2(r.x + (float.IsNaN(r.width) ? 0 : r.width / 2), r.y + (float.IsNaN(r.height) ? 0 : r.height / 2));
 
-            var down = PointerDownEvent.Make(at, 0, 1);
+            var down = PointerDownEvent.Make(at, 0);
             target.SendEvent(down);
             if (!down.focusIgnored)
             {
@@ -140,9 +140,9 @@ namespace StandIn
                 else (target.focusController?.focusedElement)?.Blur();
             }
             var holder = target.panel?.GetCapturingElement(PointerId.mousePointerId) ?? target;
-            holder.SendEvent(PointerUpEvent.Make(at, 0, 1));
+            holder.SendEvent(PointerUpEvent.Make(at, 0));
             target.panel?.ReleasePointer(PointerId.mousePointerId);
-            if (target.panel != null) target.SendEvent(ClickEvent.Make(at, 0, 1));
+            if (target.panel != null) target.SendEvent(ClickEvent.Make(at, 0));
             Settle(e);
             return null;
         }

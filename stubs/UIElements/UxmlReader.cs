@@ -31,6 +31,11 @@ namespace UnityEngine.UIElements
         {
             var doc = XDocument.Parse(asset.uxml ?? "<UXML/>");
             var templates = new Dictionary<string, VisualTreeAsset>();
+            foreach (var x in doc.Root.Elements().Where(x => x.Name.LocalName == "Template"))
+            {
+                var template = VisualTreeAsset.FromFile(Resolve(asset, (string)x.Attribute("src") ?? (string)x.Attribute("path")));
+                if (template != null) templates[(string)x.Attribute("name") ?? template.name] = template;
+            }
             foreach (var x in doc.Root.Elements())
             {
                 var kind = x.Name.LocalName;
@@ -39,12 +44,7 @@ namespace UnityEngine.UIElements
                     var sheet = LoadSheet(asset, x);
                     if (sheet != null) target.styleSheets.Add(sheet);
                 }
-                else if (kind == "Template")
-                {
-                    var template = VisualTreeAsset.FromFile(Resolve(asset, (string)x.Attribute("src") ?? (string)x.Attribute("path")));
-                    if (template != null) templates[(string)x.Attribute("name") ?? template.name] = template;
-                }
-                else
+                else if (kind != "Template")
                 {
                     var e = Create(asset, x, templates);
                     if (e != null) target.Add(e);

@@ -7,6 +7,5 @@ namespace UnityEngine.UIElements
 
         public Vector3 position;
         public Color32 tint;
-        public Vector2 uv;
     }
 }

@@ -181,10 +181,10 @@ namespace UnityEngine.UIElements
         {
             var old = elementPanel;
             if (old == newPanel) return;
-            if (old != null) SendToSubtree(this, e => e.SendEvent(DetachFromPanelEvent.GetPooled(old, newPanel)));
+            if (old != null) SendToSubtree(this, e => e.SendEvent(DetachFromPanelEvent.GetPooled()));
             if (old != null && newPanel == null) (old.focusController?.focusedElement as VisualElement)?.BlurIfUnder(this);
             SetPanelQuietly(this, newPanel);
-            if (newPanel != null) SendToSubtree(this, e => e.SendEvent(AttachToPanelEvent.GetPooled(old, newPanel)));
+            if (newPanel != null) SendToSubtree(this, e => e.SendEvent(AttachToPanelEvent.GetPooled()));
         }
 
         void BlurIfUnder(VisualElement root)
@@ -229,11 +229,6 @@ namespace UnityEngine.UIElements
 
         public bool ClassListContains(string cls) => classes.Contains(cls);
         public IEnumerable<string> GetClasses() => classes.ToArray();
-        public void ClearClassList()
-        {
-            classes.Clear();
-            StyleSheetRules.version++;
-        }
 
         // ---- enabled, visible, focus ----
 
@@ -278,19 +273,7 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public Rect paddingRect
-        {
-            get
-            {
-                var s = resolvedStyle;
-                return new Rect(s.borderLeftWidth, s.borderTopWidth, layout.width - s.borderLeftWidth - s.borderRightWidth,
-                    layout.height - s.borderTopWidth - s.borderBottomWidth);
-            }
-        }
-
-        public Rect localBound => layout;
-
-        public virtual bool ContainsPoint(Vector2 localPoint) =>
+        internal bool ContainsPoint(Vector2 localPoint) =>
             localPoint.x >= 0 && localPoint.y >= 0 && localPoint.x <= layout.width && localPoint.y <= layout.height;
 
         // The element's top-left corner in panel coordinates (layout offsets and translations).

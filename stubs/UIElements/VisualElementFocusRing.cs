@@ -7,21 +7,12 @@ namespace UnityEngine.UIElements
 {
     public class VisualElementFocusRing
     {
-        public enum DefaultFocusOrder
-        {
-            ChildOrder,
-            PositionXY,
-            PositionYX
-        }
-
         readonly VisualElement root;
 
-        public VisualElementFocusRing(VisualElement root, DefaultFocusOrder defaultFocusOrder = DefaultFocusOrder.ChildOrder)
+        public VisualElementFocusRing(VisualElement root)
         {
             this.root = root;
         }
-
-        public DefaultFocusOrder defaultFocusOrder { get; set; }
 
         public FocusChangeDirection GetFocusChangeDirection(Focusable currentFocusable, EventBase e)
         {

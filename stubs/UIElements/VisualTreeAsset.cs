@@ -34,16 +34,9 @@ namespace UnityEngine.UIElements
 
         public TemplateContainer Instantiate() => CloneTree();
 
-        public TemplateContainer Instantiate(string bindingPath)
-        {
-            var container = CloneTree();
-            container.bindingPath = bindingPath;
-            return container;
-        }
-
         public TemplateContainer CloneTree()
         {
-            var container = new TemplateContainer(name);
+            var container = new TemplateContainer();
             CloneTree(container);
             return container;
         }

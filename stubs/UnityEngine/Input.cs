@@ -10,7 +10,6 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> s_Up = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> s_NextDown = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> s_NextUp = new HashSet<KeyCode>();
-        static bool s_Started;
 
         public static Vector3 mousePosition { get; internal set; }
 
@@ -40,8 +39,8 @@ namespace UnityEngine
             else if (s_Held.Remove(key)) s_NextUp.Add(key);
         }
 
-        // Called at the end of each frame by the frame loop.
-        internal static void EndFrame()
+        // Called at the start of each frame by the frame loop.
+        internal static void BeginFrame()
         {
             s_Down.Clear();
             s_Up.Clear();
@@ -49,18 +48,13 @@ namespace UnityEngine
             s_Up.UnionWith(s_NextUp);
             s_NextDown.Clear();
             s_NextUp.Clear();
-            s_Started = true;
         }
-
-        static HashSet<KeyCode> Down => s_Started ? s_Down : s_NextDown;
-
-        static HashSet<KeyCode> Up => s_Started ? s_Up : s_NextUp;
 
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
 
-        public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
 
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
 
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
 
@@ -70,7 +64,7 @@ namespace UnityEngine
 
         public static bool anyKey => s_Held.Count > 0;
 
-        public static bool anyKeyDown => Down.Count > 0;
+        public static bool anyKeyDown => s_Down.Count > 0;
 
         // The default buttons of the input settings.
         static KeyCode[] ButtonKeys(string buttonName) => buttonName switch

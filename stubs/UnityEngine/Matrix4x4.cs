@@ -179,6 +179,11 @@ namespace UnityEngine
 
         public bool isIdentity => this == identity;
 
+        // Scale of each axis: the lengths of the first three columns.
+        public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
+
+        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
+
         public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs) => lhs.Equals(rhs);
 
         public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !lhs.Equals(rhs);

@@ -12,6 +12,14 @@ namespace UnityEngine
             msaaSamples = 1;
         }
 
+        public RenderTextureDescriptor(int width, int height, Experimental.Rendering.GraphicsFormat colorFormat, int depthBufferBits)
+            : this(width, height, RenderTextureFormat.ARGB32, depthBufferBits)
+        {
+            graphicsFormat = colorFormat;
+        }
+
+        public Experimental.Rendering.GraphicsFormat graphicsFormat { get; set; }
+
         public int width { get; set; }
         public int height { get; set; }
         public RenderTextureFormat colorFormat { get; set; }

@@ -7,6 +7,11 @@ namespace UnityEngine
         public int height { get; set; }
         public int refreshRate { get; set; }
 
+        public RefreshRate refreshRateRatio => new RefreshRate { numerator = (uint)refreshRate, denominator = 1 };
+
+        // The display it belongs to; there is one.
+        public int displayIndex => 0;
+
         public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
     }
 }

@@ -3,13 +3,8 @@ namespace Firebase.Auth
 {
     public class Credential
     {
-        internal Credential(string provider, string idToken)
-        {
-            Provider = provider;
-            IdToken = idToken;
-        }
+        internal Credential(string idToken) => IdToken = idToken;
 
-        public string Provider { get; }
         internal string IdToken { get; }
     }
 }

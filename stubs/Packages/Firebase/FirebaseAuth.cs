@@ -1,6 +1,6 @@
-// Stand-in for Firebase Auth's Firebase.Auth.FirebaseAuth: signs in with email and password, anonymously (guests) or
-// with a Google id token, against the local accounts file; the session is kept there for the next run. Calls end at
-// once; a refused call fails with a FirebaseException whose ErrorCode is the AuthError.
+// Stand-in for Firebase Auth's Firebase.Auth.FirebaseAuth: signs in with email and password, anonymously (guests)
+// or with a Google id token, against the local accounts file, which keeps the signed-in account for the next run.
+// Calls end at once; a refused call fails with a FirebaseException whose ErrorCode is the AuthError.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -19,7 +19,7 @@ namespace Firebase.Auth
         }
 
         internal LocalAccount Account { get; }
-        // The provider this session signed in with, as its id tokens name it.
+        // The provider this sign-in used, as its id tokens name it.
         internal string SignInProvider { get; set; }
 
         public string UserId => Account.Uid;

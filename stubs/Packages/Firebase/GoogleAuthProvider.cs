@@ -3,6 +3,6 @@ namespace Firebase.Auth
 {
     public static class GoogleAuthProvider
     {
-        public static Credential GetCredential(string idToken, string accessToken) => new Credential("google.com", idToken);
+        public static Credential GetCredential(string idToken, string accessToken) => new Credential(idToken);
     }
 }

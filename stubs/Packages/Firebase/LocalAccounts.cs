@@ -1,5 +1,5 @@
 // Part of the Firebase stand-in (not an outside API): the accounts file (accounts.json in LocalSignIn.Folder), which
-// holds the accounts and the signed-in uid, so a session lasts from one run to the next.
+// holds the accounts and the signed-in uid, so a sign-in lasts from one run to the next.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -55,7 +55,7 @@ namespace Firebase.Auth
             return LocalSignIn.Encode(payload);
         }
 
-        // The provider a restored session is taken to have signed in with.
+        // The provider a restored sign-in is taken to have used.
         internal static string Provider(LocalAccount account) =>
             account.Anonymous ? "anonymous" : account.PasswordHash != null ? "password" : "google.com";
     }
