@@ -10,6 +10,8 @@ using UnityEngine.UIElements;
 using UnityEngine.UI;
 using Assets.SimpleLocalization;
 using Object = UnityEngine.Object;
+using Button = UnityEngine.UIElements.Button;
+using Toggle = UnityEngine.UIElements.Toggle;
 
 public sealed partial class BugReportPanelController : MonoBehaviour
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Assets.SimpleLocalization;
-using Unity.Collections;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -166,7 +166,7 @@ public static class InspectionSnapshotAdapter
             SkillModifierBinding binding = modifierBinding;
             switch (binding.ModifierId)
             {
-                case SkillModifier.None: break;
+                case SkillModifierId.None: break;
                 default:
                     if (binding.SkillId <= 0) break;
                     int index = Array.IndexOf(build.SkillIds, binding.SkillId);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UIElements;
+using Image = UnityEngine.UI.Image;
 
 /// <summary>One skin layer, captured the same way a live image supplies it.</summary>
 public readonly struct SkinLayer

@@ -14,7 +14,6 @@ using YamlDotNet.Core.Events;
 using Assets.SimpleLocalization;
 using System.Globalization;
 using UnityEngine.Rendering;
-using UnityEngine.Playables;
 using System.Runtime.CompilerServices;
 
 public partial class ObjectHelper : MonoBehaviour

@@ -1,11 +1,9 @@
 using System.Collections;
 using UnityEngine;
-using UnityEngine.Rendering.Universal;
 using UnityEngine.SceneManagement;
 using Mirror;
 using TMPro;
 using System;
-using UnityEngine.Playables;
 using UnityEngine.UIElements;
 /// <summary>
 /// Local-player death flow: effects, the death panel, respawn and spectate buttons, and revival

@@ -4,7 +4,6 @@ using Mirror;
 using Mirror.RemoteCalls;
 using UnityEngine;
 using TMPro;
-using UnityEngine.Rendering.Universal;
 using UnityEngine.SceneManagement;
 using Newtonsoft.Json;
 using UnityEngine.UI;

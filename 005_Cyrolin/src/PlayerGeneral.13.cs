@@ -6,7 +6,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using Mirror;
 using Newtonsoft.Json;
 using TMPro;
-using Unity.Mathematics;
 using Unity.Services.Core;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -7,7 +7,6 @@ using UnityEngine;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using TMPro;
-using UnityEngine.Rendering.Universal;
 using UnityEngine.Purchasing;
 
 public partial class PlayerGeneral : NetworkBehaviour

@@ -5,7 +5,6 @@ using System.Reflection;
 
 //Contains things to do with the player that need to be synched over the network in some way.
 
-using UnityEngine.Assertions;
 using UnityEngine.Networking;
 using TMPro;
 using UnityEngine.UI;
@@ -13,8 +12,6 @@ using UnityEngine.SceneManagement;
 using Mirror;
 using UnityEngine;
 using Newtonsoft.Json;
-using Unity.Collections;
-using Unity.Mathematics;
 using Debug = UnityEngine.Debug;
 
 public partial class PlayerGeneral : NetworkBehaviour

@@ -3,15 +3,12 @@ using Mirror;
 using UnityEngine;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
-using UnityEngine.Rendering.Universal;
 using UnityEngine.SceneManagement;
 using System.Runtime.CompilerServices;
 #if UNITY_EDITOR
 using UnityEditor;
 #endif
 using UnityEngine.Events;
-using UnityEngine.Localization;
-using UnityEngine.Localization.Settings;
 using Firebase.Auth;
 using System.Linq;
 using UnityEngine.UI;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
 using UnityEngine.Rendering;
-using UnityEngine.Rendering.Universal;
 using UnityEngine.UIElements;
 using Cyrolin.UI.Hud;
 public sealed class TradePanelController : MonoBehaviour

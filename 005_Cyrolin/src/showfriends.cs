@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using UnityEngine.UI;
-using UnityEngine.Playables;
 using UnityEngine.Networking;
 using Debug = UnityEngine.Debug;
 using Object = System.Object;

@@ -14,7 +14,7 @@ namespace UnityEngine.UIElements
         public static Angle Degrees(float value) => new Angle(value, AngleUnit.Degree);
         public static Angle None() => new Angle(0f);
 
-        public float ToDegrees() => unit switch
+        internal float ToDegrees() => unit switch
         {
             AngleUnit.Gradian => value * 360f / 400f,
             AngleUnit.Radian => value * 180f / MathF.PI,

@@ -7,7 +7,7 @@ namespace UnityEngine.UIElements
     public abstract class BaseField<TValueType> : BindableElement, INotifyValueChanged<TValueType>
     {
         public static readonly string ussClassName = "unity-base-field";
-        public static readonly string labelUssClassName = ussClassName + "__label";
+        internal static readonly string labelUssClassName = ussClassName + "__label";
         public static readonly string inputUssClassName = ussClassName + "__input";
 
         TValueType valueStore;

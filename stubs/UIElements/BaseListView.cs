@@ -1,5 +1,5 @@
 // Stand-in for UI Toolkit's UnityEngine.UIElements.BaseListView: a list of rows in a scroll view, one row per
-// item of itemsSource, made by makeItem and filled by bindItem; pressing a row selects it.
+// item of itemsSource, made by makeItem and filled by bindItem.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,7 +12,6 @@ namespace UnityEngine.UIElements
 
         readonly List<VisualElement> rows = new List<VisualElement>();
         IList source;
-        int selected = -1;
 
         protected BaseListView()
         {
@@ -44,22 +43,6 @@ namespace UnityEngine.UIElements
         public SelectionType selectionType { get; set; } = SelectionType.Single;
         public bool reorderable { get; set; }
 
-        public event Action<IEnumerable<object>> selectionChanged;
-
-        public int selectedIndex
-        {
-            get => selected;
-            set
-            {
-                if (selected == value) return;
-                selected = value;
-                for (int i = 0; i < rows.Count; i++) rows[i].EnableInClassList("unity-collection-view__item--selected", i == selected);
-                selectionChanged?.Invoke(selectedItem != null ? new[] { selectedItem } : new object[0]);
-            }
-        }
-
-        public object selectedItem => source != null && selected >= 0 && selected < source.Count ? source[selected] : null;
-
         // Makes every row again.
         public void Rebuild()
         {
@@ -75,14 +58,9 @@ namespace UnityEngine.UIElements
             {
                 var row = MakeRow();
                 if (row == null) continue;
-                int index = i;
                 row.AddToClassList("unity-collection-view__item");
                 row.AddToClassList(ussClassName + "__item");
                 if (virtualizationMethod == CollectionVirtualizationMethod.FixedHeight) row.style.height = fixedItemHeight;
-                row.RegisterCallback<PointerDownEvent>(e =>
-                {
-                    if (selectionType != SelectionType.None) selectedIndex = index;
-                });
                 rows.Add(row);
                 scrollView.Add(row);
                 BindRow(row, i);

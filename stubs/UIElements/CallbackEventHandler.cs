@@ -61,7 +61,8 @@ namespace UnityEngine.UIElements
                 if (phase == PropagationPhase.TrickleDown && r.phase != TrickleDown.TrickleDown) continue;
                 if (phase == PropagationPhase.BubbleUp && r.phase != TrickleDown.NoTrickleDown) continue;
                 if (!registrations.Contains(r)) continue;
-                r.invoke(evt);
+                try { r.invoke(evt); }
+                catch (Exception ex) { Debug.LogException(ex); }
                 if (evt.isImmediatePropagationStopped) return;
             }
         }

@@ -14,14 +14,14 @@ namespace UnityEngine.UIElements
         }
 
         public long timestamp { get; protected set; }
-        public bool bubbles { get; protected set; }
-        public bool tricklesDown { get; protected set; }
+        internal bool bubbles { get; set; }
+        internal bool tricklesDown { get; set; }
         public IEventHandler target { get; set; }
         public IEventHandler currentTarget { get; internal set; }
         public PropagationPhase propagationPhase { get; internal set; }
-        public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
+        internal bool isPropagationStopped { get; private set; }
+        internal bool isImmediatePropagationStopped { get; private set; }
+        internal bool isDefaultPrevented { get; private set; }
         public Event imguiEvent { get; protected set; }
         public bool dispatch => propagationPhase != PropagationPhase.None;
 

@@ -18,8 +18,8 @@ namespace UnityEngine.UIElements
         public static Length Pixels(float value) => new Length(value, LengthUnit.Pixel);
         public static Length Auto() => new Length { mode = 1 };
         public static Length None() => new Length { mode = 2 };
-        public bool IsAuto() => mode == 1;
-        public bool IsNone() => mode == 2;
+        internal bool IsAuto() => mode == 1;
+        internal bool IsNone() => mode == 2;
 
         public static implicit operator Length(float value) => new Length(value);
         public static bool operator ==(Length a, Length b) => a.Equals(b);

@@ -1,8 +1,8 @@
 // Stand-in for UI Toolkit's UnityEngine.UIElements.PointerId: the pointer ids.
 namespace UnityEngine.UIElements
 {
-    public static class PointerId
+    internal static class PointerId
     {
-        public static readonly int mousePointerId = 0;
+        internal static readonly int mousePointerId = 0;
     }
 }

@@ -15,7 +15,7 @@ namespace UnityEngine.UIElements
             AtMost
         }
 
-        public static readonly string disabledUssClassName = "unity-disabled";
+        internal static readonly string disabledUssClassName = "unity-disabled";
 
         readonly List<VisualElement> children = new List<VisualElement>();
         readonly List<string> classes = new List<string>();

@@ -20,15 +20,16 @@ namespace UnityEngine
 
         internal static void AddLoader(string extension, Type type, Func<string, Object> load) => s_Loaders.Add((extension, type, load));
 
-        // 005_Cyrolin's Resources folder, found from the running program's folder upwards, or a
-        // Resources folder beside the program.
+        // 005_Cyrolin's Resources folder (or a Resources folder), looked for from the program's folder
+        // and the working folder upwards.
         static string Root
         {
             get
             {
                 if (Engine.ResourcesFolder != null) return Engine.ResourcesFolder;
                 if (s_DefaultRoot != null) return s_DefaultRoot;
-                for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+                foreach (string start in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
+                for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
                 {
                     foreach (string candidate in new[] { Path.Combine(dir.FullName, "005_Cyrolin", "Resources"), Path.Combine(dir.FullName, "Resources") })
                         if (Directory.Exists(candidate)) return s_DefaultRoot = candidate;
