@@ -36,6 +36,7 @@ namespace StandIn.Servers
             }
             var host = new HttpHost(port, handle);
             host.m_Listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            host.m_Listener.Prefixes.Add("http://localhost:" + port + "/");
             host.m_Listener.Start();
             new Thread(host.Serve) { IsBackground = true, Name = name }.Start();
             return host;

@@ -37,7 +37,8 @@ namespace StandIn
         /// <summary>Set once the application has quit (Application.Quit or Engine.Quit).</summary>
         public static bool QuitRequested { get; private set; }
 
-        /// <summary>Registers the builder that creates a scene's objects; registration order is the build index.</summary>
+        /// <summary>Puts a scene in the build (registration order is the build index) with the builder that
+        /// creates its objects; a null builder: the scene loads empty.</summary>
         public static void RegisterScene(string name, Action build)
         {
             if (!SceneNames.Contains(name)) SceneNames.Add(name);
@@ -51,6 +52,7 @@ namespace StandIn
         {
             if (s_Initialized) return;
             s_Initialized = true;
+            MainThread.Enter();
             RunInit(RuntimeInitializeLoadType.SubsystemRegistration);
             RunInit(RuntimeInitializeLoadType.AfterAssembliesLoaded);
             RunInit(RuntimeInitializeLoadType.BeforeSplashScreen);
@@ -70,6 +72,7 @@ namespace StandIn
         {
             if (!s_Initialized) Start(null);
             if (QuitRequested) return;
+            MainThread.Enter();
             Time.frameCount++;
             s_StepClock += seconds;
             s_ClockAtStep = s_Clock.Elapsed.TotalSeconds;
@@ -101,6 +104,7 @@ namespace StandIn
             }
             if (fixedSteps > 50) Time.s_FixedTime = Time.s_Time;
             Scripts.Run("Update");
+            MainThread.Context.Run();
             Scheduler.RunInvokes();
             Scheduler.RunCoroutines(false);
             Scripts.Run("LateUpdate");

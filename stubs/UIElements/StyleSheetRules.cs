@@ -10,30 +10,21 @@ namespace UnityEngine.UIElements
         // Bumped by every change that can change a computed style (classes, names, tree, sheets, inline values).
         internal static int version;
 
-        sealed class Cache
-        {
-            public int version = -1;
-            public IStyle style;
-        }
-
-        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<VisualElement, Cache> caches =
-            new System.Runtime.CompilerServices.ConditionalWeakTable<VisualElement, Cache>();
-
         static readonly System.Reflection.PropertyInfo[] keywords =
             StyleText.properties.Select(p => p.PropertyType.GetProperty("keyword")).ToArray();
 
         public static IStyle Compute(VisualElement e, InlineStyle inline)
         {
+            if (e.styleVersion == version) return e.styleCache;
+            e.styleVersion = version;
             bool anySheet = false;
             for (var a = e; a != null && !anySheet; a = a.parent)
                 anySheet = a.sheetList != null && a.sheetList.Count > 0;
             if (!anySheet)
             {
                 e.customProperties = null;
-                return inline;
+                return e.styleCache = inline;
             }
-            var cache = caches.GetOrCreateValue(e);
-            if (cache.version == version) return cache.style;
 
             // Sheets nearer the element win over those of its ancestors at equal specificity.
             var matched = new List<(int specificity, int depth, int order, StyleSheet.Rule rule)>();
@@ -64,9 +55,7 @@ namespace UnityEngine.UIElements
                 if ((StyleKeyword)keywords[i].GetValue(v) != StyleKeyword.Null) StyleText.properties[i].SetValue(merged, v);
             }
             e.customProperties = custom;
-            cache.version = version;
-            cache.style = merged;
-            return merged;
+            return e.styleCache = merged;
         }
     }
 }

@@ -110,10 +110,12 @@ namespace StandIn
             return null;
         }
 
+        // Visibility is inherited (a child may show itself again); display and opacity hide everything below.
         static bool ShownInTree(VisualElement e)
         {
+            if (e.resolvedStyle.visibility != Visibility.Visible) return false;
             for (var a = e; a != null; a = a.parent)
-                if (!Shown(a)) return false;
+                if (a.resolvedStyle.display == DisplayStyle.None || a.resolvedStyle.opacity <= 0f) return false;
             return true;
         }
 

@@ -31,6 +31,8 @@ namespace UnityEngine.UIElements
         // Set on the parts a control makes for itself (a field's input, a scroll view's viewport...).
         internal bool isPart;
         internal Dictionary<string, string> customProperties;
+        internal int styleVersion = -1;
+        internal IStyle styleCache;
         internal bool repaintPending;
 
         public VisualElement()

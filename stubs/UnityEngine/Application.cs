@@ -16,6 +16,8 @@ namespace UnityEngine
         static readonly StackTraceLogType[] s_StackTraceTypes = { StackTraceLogType.ScriptOnly, StackTraceLogType.ScriptOnly,
             StackTraceLogType.ScriptOnly, StackTraceLogType.ScriptOnly, StackTraceLogType.ScriptOnly };
 
+        static string s_MadeDataFolder;
+
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
         public static event LowMemoryCallback lowMemory;
@@ -65,7 +67,11 @@ namespace UnityEngine
             {
                 string dir = Engine.DataFolder ?? Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), companyName, productName);
-                Directory.CreateDirectory(dir);
+                if (dir != s_MadeDataFolder)
+                {
+                    Directory.CreateDirectory(dir);
+                    s_MadeDataFolder = dir;
+                }
                 return dir;
             }
         }
@@ -99,10 +105,12 @@ namespace UnityEngine
 
         public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) => s_StackTraceTypes[(int)logType] = stackTraceType;
 
+        // logMessageReceived is raised on the main thread (later, for messages from other threads).
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
-            logMessageReceived?.Invoke(condition, stackTrace, type);
+            if (MainThread.IsCurrent) logMessageReceived?.Invoke(condition, stackTrace, type);
+            else MainThread.Context.Post(_ => logMessageReceived?.Invoke(condition, stackTrace, type), null);
         }
 
         internal static bool AskWantsToQuit()

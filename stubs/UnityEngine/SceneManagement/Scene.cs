@@ -16,13 +16,9 @@ namespace UnityEngine.SceneManagement
 
         public string name => Record?.name;
 
-        public string path => Record == null ? "" : Record.buildIndex >= 0 ? "Assets/Scenes/" + Record.name + ".unity" : "";
-
         public int buildIndex => Record?.buildIndex ?? -1;
 
         public bool isLoaded => Record != null && Record.isLoaded;
-
-        public bool isDirty => false;
 
         public int rootCount => GetRootGameObjects().Length;
 

@@ -144,6 +144,11 @@ namespace UnityEngine.SceneManagement
         {
             SceneRecord rec = Record(scene.handle);
             if (rec == null || !s_Loaded.Contains(rec)) return null;
+            if (s_Loaded.Count <= 1)
+            {
+                Debug.LogWarning("Unloading the last loaded scene " + rec.name + " is not supported.");
+                return null;
+            }
             var op = new AsyncOperation();
             Scheduler.AddPoll(() =>
             {
@@ -194,7 +199,7 @@ namespace UnityEngine.SceneManagement
             s_Building = rec;
             try
             {
-                if (Engine.TryGetBuilder(name, out Action build)) build();
+                if (Engine.TryGetBuilder(name, out Action build)) build?.Invoke();
                 beforeWake?.Invoke();
             }
             catch (Exception e)
