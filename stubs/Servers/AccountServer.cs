@@ -297,7 +297,7 @@ namespace StandIn.Servers
                 return (400, "#Error#google_token");
             if (googleEmail != null && string.Equals(email, googleEmail, StringComparison.OrdinalIgnoreCase))
                 return (200, "guest-link-done");
-            bool taken = m_Accounts.Exists(a => a.Uid != uid && string.Equals(a.Email, googleEmail, StringComparison.OrdinalIgnoreCase));
+            bool taken = googleEmail != null && m_Accounts.Exists(a => a.Uid != uid && string.Equals(a.Email, googleEmail, StringComparison.OrdinalIgnoreCase));
             return (200, taken ? "guest-link-taken" : "guest-link-free");
         }
 
