@@ -68,6 +68,8 @@ namespace UnityEngine
 
         public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
 
+        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInParent(includeInactive, results);
+
         public void SendMessage(string methodName) => m_GameObject.SendMessage(methodName);
 
         public void SendMessage(string methodName, object value) => m_GameObject.SendMessage(methodName, value);

@@ -21,6 +21,10 @@ namespace UnityEngine
         {
         }
 
+        public static void LoadPixelMatrix(float left, float right, float bottom, float top)
+        {
+        }
+
         public static void LoadOrtho()
         {
         }

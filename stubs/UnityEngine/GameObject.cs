@@ -218,14 +218,20 @@ namespace UnityEngine
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             var list = new List<T>();
+            GetComponentsInParent(includeInactive, list);
+            return list.ToArray();
+        }
+
+        public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
+        {
+            results.Clear();
             for (Transform t = m_Transform; t != null; t = t.m_Parent)
             {
                 GameObject go = t.m_GameObject;
                 if (!includeInactive && !go.activeInHierarchy) continue;
                 foreach (Component c in go.m_Components)
-                    if (c is T x && !c.m_Destroyed) list.Add(x);
+                    if (c is T x && !c.m_Destroyed) results.Add(x);
             }
-            return list.ToArray();
         }
 
         public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
