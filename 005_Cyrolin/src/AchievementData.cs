@@ -35,9 +35,9 @@ public class AchievementData
 	}
 
 	public AchievementData(int id, string name, string description, 
-		AchievementCategory category, AchievementRarity rarity, long[] progressMilestones, StatType trackedStat,
-		AchievementSecretLevel secretLevel = AchievementSecretLevel.None, string hintText = "",
-		int rewardTitleID = -1, string iconName = "achievement_default")
+		AchievementCategory category, AchievementRarity rarity, long[] goals, StatType trackedStat = StatType.None,
+		AchievementSecretLevel secretLevel = AchievementSecretLevel.None, string secretHint = "",
+		int rewardTitleID = -1, string iconId = "achievement_default", int soundId = 0)
 	{
 		this.id = id;
 		this.name = name;
@@ -46,12 +46,12 @@ public class AchievementData
 		this.rarity = rarity;
 		// The array is stored by reference; changes made to it after construction show through
 		// here.
-		this.progressMilestones = progressMilestones;
+		this.progressMilestones = goals;
 		this.trackedStat = trackedStat;
 		this.secretLevel = secretLevel;
-		this.hintText = hintText;
+		this.hintText = secretHint;
 		this.rewardTitleID = rewardTitleID;
-		this.iconName = iconName;
+		this.iconName = iconId;
 	}
 
 	// Tiered achievements: progressMilestones.Length IS the tier count.

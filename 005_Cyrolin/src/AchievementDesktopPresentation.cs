@@ -122,7 +122,7 @@ internal sealed class AchievementDesktopPresentation : IDisposable
         VisualElement iconElement = new VisualElement { pickingMode = PickingMode.Ignore };
         iconElement.AddToClassList(css);
         // Locked secret achievements show a lock instead of their real icon.
-        if (data.IsUnlocked || data.secretLevel == SecretAchievementLevel.None) AtlasIcon.Set(iconElement, icon(data.iconName), true);
+        if (data.IsUnlocked || data.secretLevel == AchievementSecretLevel.None) AtlasIcon.Set(iconElement, icon(data.iconName), true);
         else AtlasIcon.SetUi2(iconElement, "inventory_pilot_lock");
         return iconElement;
     }

@@ -104,7 +104,7 @@ public sealed class ActiveEventsController : IDisposable
         Receive();
         // The tick drives countdowns, viewport tracking and expiry-driven re-renders.
         _tick=_root.schedule.Execute(Tick).Every(250L);
-        if(EventSystemManager.Instance!=null){EventSystemManager.Instance.RegisterUIWindow(persistentMovement:false);_registered=true;}
+        if(EventSystemManager.Instance!=null){EventSystemManager.Instance.RegisterUIWindow();_registered=true;}
         Button("Close").Focus();
     }
 
@@ -124,7 +124,7 @@ public sealed class ActiveEventsController : IDisposable
         if(_player!=null)_player.ActiveEventsStateChanged+=Receive;
         Receive();
         _tick?.Resume();
-        if(EventSystemManager.Instance!=null){EventSystemManager.Instance.RegisterUIWindow(persistentMovement:false);_registered=true;}
+        if(EventSystemManager.Instance!=null){EventSystemManager.Instance.RegisterUIWindow();_registered=true;}
         Button("Close").Focus();
     }
 
@@ -605,7 +605,7 @@ public sealed class ActiveEventsController : IDisposable
 
     void AddGemOffer(int i, GemShopSnapshot store)
     {
-        var bm = At(_snapshot.gemBaseMin, i), bM = At(_snapshot.gemBaseMax, i),
+        int bm = At(_snapshot.gemBaseMin, i), bM = At(_snapshot.gemBaseMax, i),
             cm = At(_snapshot.gemCurrentMin, i), cM = At(_snapshot.gemCurrentMax, i);
         // Offers with inconsistent ranges are skipped. The current minimum must exceed the base
         // minimum. For example, base 100–120 with current 150–180 shows "Total 150–180" and "Base

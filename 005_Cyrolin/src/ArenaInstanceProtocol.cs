@@ -343,7 +343,7 @@ public class ArenaInstanceProtocol : NetworkBehaviour
     {
         if (_playerMPSync != null)
         {
-            _playerMPSync.NetworkPlayerCanMove = false;
+            _playerMPSync.PlayerCanMove = false;
         }
 
         if (_aiPath != null)
@@ -353,7 +353,7 @@ public class ArenaInstanceProtocol : NetworkBehaviour
 
         if (_playerPVPDamage != null)
         {
-            _playerPVPDamage.NetworkisPVPenabled = false;
+            _playerPVPDamage.isPVPenabled = false;
         }
 
         if (_playerTargetController != null)

@@ -54,7 +54,7 @@ public static class ArmoryIconHelper
         VisualElement foreground = new VisualElement ();
         foreground.AddToClassList(ICON_FOREGROUND_CLASS);
         // The foreground starts with no icon. Callers set one later through GetItemIconForeground.
-        AtlasIcon.Set(foreground, null, hideWhenEmpty: true);
+        AtlasIcon.Set(foreground, null, fallback: true);
         iconContainer.Add(foreground);
     }
 

@@ -9,7 +9,7 @@ using UnityEngine;
 /// </summary>
 public static class ArmoryLocalizationHelper
 {
-    public static string LocalizeWithFallback(string key, string fallback)
+    public static string LocalizeWithFallback(this string key, string fallback)
     {
         // Any exception from the lookup also yields the fallback, so callers never need to guard
         // it.

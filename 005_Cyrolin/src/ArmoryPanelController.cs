@@ -536,7 +536,7 @@ public class ArmoryPanelController : MonoBehaviour
         {
             PlayerGeneral p = ArmoryIconHelper.FindLocalPlayer(_objectHelper);
             if (p != null) { p.CmdPurchaseSlot(index); Feedback("purchasing", "Purchasing..."); }
-        }, () => string.Format(L("ui.armory.buy", "Buy {0}"), 565), spend: true);
+        }, () => string.Format(L("ui.armory.buy", "Buy {0}"), 565), purchase: true);
     }
 
     private void OnShareClicked()

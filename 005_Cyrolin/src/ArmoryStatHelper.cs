@@ -245,12 +245,12 @@ public static class ArmoryStatHelper
                         Item.UseAs.Chest or
                         Item.UseAs.Shoulders or
                         Item.UseAs.Bracers or
-                        Item.UseAs.Necklace or
+                        Item.UseAs.Neck or
                         Item.UseAs.Ring or
                         Item.UseAs.Gloves or
-                        Item.UseAs.Weapon or
-                        Item.UseAs.Legs or
-                        Item.UseAs.Feet or
+                        Item.UseAs.RightHand or
+                        Item.UseAs.Pants or
+                        Item.UseAs.Boots or
                         Item.UseAs.Belt or
                         Item.UseAs.PowerStone;
     }

@@ -90,7 +90,7 @@ public static class BetaDebugRules
     {
         // This is a range test over the enum's declared order: every UseAs from Head through
         // HPPotion qualifies. Reordering Item.UseAs changes the result.
-        return item != null && item.useAs >= Item.UseAs.Head && item.useAs <= Item.UseAs.HPPotion;
+        return item != null && item.useAs >= Item.UseAs.RightHand && item.useAs <= Item.UseAs.HPPotion;
     }
 
     public static bool ValidEnchant(int enchantId, Item item, enchantsDB database)

@@ -53,7 +53,7 @@ public sealed class BetaDebugPanel : MonoBehaviour
     public static void Open()
     {
         var owner = ObjectHelper.Current;
-        if (owner == null || owner.ConnectTo == ConnectTo.None)
+        if (owner == null || owner.ConnectTo == default)
             return;
         if (instance == null)
             instance = new GameObject("BetaDebugMenu").AddComponent<BetaDebugPanel>();

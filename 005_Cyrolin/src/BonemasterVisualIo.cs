@@ -314,7 +314,7 @@ public static partial class BonemasterVisual
     static void BlessBlock(uint player)
     {
         var held = blessings.Find(x => x.Player == player);
-        var block = Art(FX_BLESSED, "block"), idle = Art(FX_BLESSED, "idle");
+        Sprite[] block = Art(FX_BLESSED, "block"), idle = Art(FX_BLESSED, "idle");
         if (held == null || block == null) return;
         // Block plays once, then returns to idle; with no idle art it holds its last frame.
         held.A.Frames = block; held.A.Loop = false; held.A.Start = Now; held.A.Then = idle;

@@ -119,7 +119,7 @@ public sealed partial class BugReportPanelController : MonoBehaviour
                 Uri.EscapeDataString(language));
             return;
         }
-        SupportContact.StartSupportFlow(ObjectHelper.Current, "report_help", "");
+        SupportContact.StartSupportFlow(ObjectHelper.Current, "report_help", "", "");
     }
 
     private void FinishSent()

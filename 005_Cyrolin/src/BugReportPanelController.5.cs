@@ -311,7 +311,7 @@ public sealed partial class BugReportPanelController : MonoBehaviour
 	}
 	public void RequestOpen(string action) { RequestOpenFor(action, null); }
 	public void RequestOpenFeedback(){RequestOpenFor("Daily vote / not happy",null,true);}
-	public void OpenFeedback(PlayerGeneral player,BugReportScreenshot screenshot){if(_target!=null||!Feedback)SwitchDraft(null,true);_feedbackWanted=true;Open(player,Snapshot(player,screenshot));}
+	public void OpenFeedback(PlayerGeneral player,BugReportScreenshot screenshot){if(_target!=null||!Feedback)SwitchDraft(null,true);_feedbackWanted=true;Open(player,Snapshot(player,screenshot),null);}
 	private void RequestOpenFor(string action, string target, bool feedback=false)
 	{
 		// Ignored while opening or shown, or when there is no current player.

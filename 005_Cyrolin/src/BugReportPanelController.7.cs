@@ -109,7 +109,7 @@ public sealed partial class BugReportPanelController : MonoBehaviour
     /// Only "created" with a positive issue number counts as delivered. A null or unknown code, or
     /// "created" with issue 0, falls to the timeout text, so the deadline path can pass null here.
     /// </summary>
-    static (string key, string fallback, object[] args) DeliveryStatus(string code, int issue)
+    static (string Key, string Text, object[] Args) DeliveryStatus(string code, int issue)
     {
         switch (code)
         {
@@ -165,7 +165,7 @@ public sealed partial class BugReportPanelController : MonoBehaviour
             return;
         var status = DeliveryStatus(null, 0);
         ResolveParked(draft, status);
-        Notify(status.key, status.fallback, status.args);
+        Notify(status.Key, status.Text, status.Args);
     }
 
     void DisposeParkedDrafts()
@@ -195,7 +195,7 @@ public sealed partial class BugReportPanelController : MonoBehaviour
     /// <summary>
     /// Args fill the localized format, e.g. "Report #{0} sent." with 42 gives "Report #42 sent.".
     /// </summary>
-    static void Notify(string key, string fallback, object[] args)
+    static void Notify(string key, string fallback, params object[] args)
     {
         (key, fallback) = ClosedNotice(key, fallback);
         ObjectHelper.Current?.NotificationHandler?.UpdateLocalizedInfoTimed(
@@ -213,7 +213,7 @@ public sealed partial class BugReportPanelController : MonoBehaviour
         _createdIssue = 0;
         _deadline = Time.realtimeSinceStartupAsDouble + RetryWaitSeconds;
         var status = DeliveryStatus(null, 0);
-        Status(status.key, status.fallback, status.args);
+        Status(status.Key, status.Text, status.Args);
     }
 
     /// <summary>

@@ -240,7 +240,7 @@ public static class BugReportStatusRules
     /// <summary>
     /// Unknown statuses fall back to "Sent". The "fixed" text has a {0} slot the caller must fill.
     /// </summary>
-    public static (string Key, string Text, string Tone) Chip(string status)
+    public static (string Key, string Fallback, string Kind) Chip(string status)
     {
         switch (status)
         {
@@ -274,7 +274,7 @@ public static class BugReportStatusRules
             default: return (new[] { "sent", "seen", accepted, "fixed" }, 0, false);
         }
     }
-    public static readonly (int Need, int Min, bool Idea, string Name)[] Ladder =
+    public static readonly (int Id, int Min, bool Idea, string Name)[] Ladder =
     {
         (170, 1, false, "Bug Spotter"), (171, 5, false, "Bug Hunter"), (172, 15, false, "Bug Slayer"),
         (173, 40, false, "Bug Legend"), (174, 3, true, "Idea Smith"),

@@ -353,7 +353,7 @@ public sealed partial class ChatPanelController : MonoBehaviour
         for(int index=start-1;index<end;index++)
         {
             IRC_UI.ChatChannels channel=index<start?null:availableTabs[index].channel;
-            string id=index<start?"all":availableTabs[index].id;
+            string id=index<start?"all":availableTabs[index].identity;
             string safeName=channel==null?"all":channel.irc_chan;
             var slot=new VisualElement();slot.AddToClassList("chat-tab-slot");
             var pick=new Button(()=>

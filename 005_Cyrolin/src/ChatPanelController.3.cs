@@ -445,4 +445,257 @@ public sealed partial class ChatPanelController : MonoBehaviour {
         }
         return false;
     }
+
+    // Opens the chat for the player. A trade-docked chat opens only while the trade shows it.
+    private void Open()
+    {
+        if (root == null || tradeHosted && !tradeVisible) return;
+        OpenCore();
+    }
+
+    // Shows the panel and marks the owner's chat open, so LateUpdate keeps it shown.
+    private void OpenCore()
+    {
+        if (root == null) return;
+        source.is_chat_open = true;
+        if (shown) return;
+        shown = true;
+        window.style.display = DisplayStyle.Flex;
+        document.panelSettings.sortingOrder = OpenSortingOrder;
+        // NaN makes the next hidden Refresh write the front sorting order again.
+        shownFrontSortingOrder = float.NaN;
+        historyRefreshPending = true;
+        followBottomAfterResize = true;
+        tabsDirty = true;
+        SyncInputRegistration();
+        if (windowsChat && !tradeHosted) LayoutChatWindow(CurrentCanvas());
+        LayoutClose(true);
+        Refresh();
+    }
+
+    // Hides the panel and every layer on it, and marks the owner's chat closed.
+    private void Hide()
+    {
+        if (root == null) return;
+        if (source != null) source.is_chat_open = false;
+        if (!shown) return;
+        shown = false;
+        CloseLinkedItem();
+        HidePlayer();
+        HideTooltip();
+        ShowPicker("");
+        ShowCatalog(false);
+        SetDanger(false);
+        input.Blur();
+        window.style.display = DisplayStyle.None;
+        SyncInputRegistration();
+        Refresh();
+    }
+
+    // The close controls: the chat closes as if the player toggled it off.
+    private void Close()
+    {
+        CloseLinkedItem();
+        Hide();
+    }
+
+    static void Decorate(Button button)
+    {
+        button.AddToClassList("ll-btn");
+        button.AddToClassList("ll-v3-button");
+    }
+
+    // Theme colours arrive per token; one scheduled refresh repaints the rows for all of them.
+    private void OnPaletteColor(int index, Color color)
+    {
+        if (colorValues[index] == color) return;
+        colorValues[index] = color;
+        composePresentationValid = false;
+        historyRefreshPending = true;
+        if (paletteRefreshPending) return;
+        paletteRefreshPending = true;
+        root.schedule.Execute(() => { paletteRefreshPending = false; Refresh(); });
+    }
+
+    // A blank draft never waits for a destination.
+    private void OnComposeChanged(ChangeEvent<string> evt)
+    {
+        if (string.IsNullOrWhiteSpace(evt.newValue)) draftNeedsDestination = false;
+    }
+
+    // Remembers the caret, so an emoji goes where the player was typing.
+    private void OnInputValueChanged(ChangeEvent<string> evt)
+    {
+        emojiCursor = input.textSelection.cursorIndex;
+        emojiSelection = input.textSelection.selectIndex;
+    }
+
+    // Losing focus ends the submit-focus frame; the typed text stays in the field.
+    private void OnInputFocusOut(FocusOutEvent evt)
+    {
+        submitFocusFrame = -1;
+    }
+
+    private void OnHistoryGeometryChanged(GeometryChangedEvent evt)
+    {
+        if (!followBottomAfterResize) return;
+        history.scrollOffset = new Vector2(0f, Mathf.Max(0f, history.verticalScroller.highValue));
+    }
+
+    // A press or wheel on the history means the player reads back, so the bottom is not held.
+    private void OnHistoryPointerDown(PointerDownEvent evt) => followBottomAfterResize = false;
+
+    private void OnHistoryWheel(WheelEvent evt) => followBottomAfterResize = false;
+
+    // Home, End and the page keys scroll the history by one view height.
+    private void OnHistoryKeyDown(KeyDownEvent evt)
+    {
+        float page = history.contentViewport.layout.height;
+        if (float.IsNaN(page) || page <= 0f) page = 0f;
+        float y = history.scrollOffset.y;
+        switch (evt.keyCode)
+        {
+            case KeyCode.Home: y = 0f; break;
+            case KeyCode.End: y = history.verticalScroller.highValue; break;
+            case KeyCode.PageUp: y -= page; break;
+            case KeyCode.PageDown: y += page; break;
+            default: return;
+        }
+        followBottomAfterResize = false;
+        history.scrollOffset = new Vector2(0f, Mathf.Clamp(y, 0f, Mathf.Max(0f, history.verticalScroller.highValue)));
+        evt.StopPropagation();
+    }
+
+    private void OnAddChannelClicked() => ShowPicker("channels");
+
+    private void OnPickerPreviousClicked()
+    {
+        channelPickerPage--;
+        ShowPicker(pickerMode);
+    }
+
+    private void OnPickerNextClicked()
+    {
+        channelPickerPage++;
+        ShowPicker(pickerMode);
+    }
+
+    // The rows that fit the picker follow its height; a changed count refills the open picker.
+    private void OnChannelRowsGeometryChanged(GeometryChangedEvent evt)
+    {
+        float height = evt.newRect.height;
+        if (float.IsNaN(height) || height <= 0f) return;
+        int capacity = Mathf.Max(1, Mathf.FloorToInt(height / Mathf.Max(touchUnits, TabRemoveButton)));
+        if (capacity == channelPickerCapacity) return;
+        channelPickerCapacity = capacity;
+        if (pickerMode.Length > 0 && pickerMode != "react" && pickerMode != "emoji") ShowPicker(pickerMode);
+    }
+
+    private void OnViewClicked() => ShowPicker("channels");
+
+    private void OnColorsClicked() => ShowPicker("colors");
+
+    private void OnMutedClicked() => ShowPicker("muted");
+
+    // The search filters the rows of the open picker.
+    private void OnSearchChanged(ChangeEvent<string> evt)
+    {
+        channelPickerPage = 0;
+        searchRefresh = true;
+        if (pickerMode.Length > 0) ShowPicker(pickerMode);
+        searchRefresh = false;
+    }
+
+    // A click on the dimmed backdrop, not on the card, closes the player card.
+    private void OnPlayerOverlayClicked(VisualElement overlay, ClickEvent evt)
+    {
+        if (evt.target == overlay) HidePlayer();
+    }
+
+    private void OnPlayerAction(string action) => PlayerAction(action);
+
+    // A press anywhere outside the tooltip hides it.
+    private void OnRootPointerDown(PointerDownEvent evt)
+    {
+        if (!tooltipShown) return;
+        VisualElement tooltip = root.Q(className: "chat-tooltip");
+        if (tooltip == null || !(evt.target is VisualElement target) || !tooltip.Contains(target)) HideTooltip();
+    }
+
+    // The caret is read before the button takes focus from the field.
+    private void OnEmojiPointerDown(PointerDownEvent evt)
+    {
+        emojiCursor = input.textSelection.cursorIndex;
+        emojiSelection = input.textSelection.selectIndex;
+    }
+
+    private void OnEmojiClicked() => ShowPicker(pickerMode == "emoji" ? "" : "emoji");
+
+    private void OnGuestLockClicked() => GuestAccount.ExplainLock(helper, GuestAccount.ChatLockReason);
+
+    private void OnDestinationClicked() => ShowPicker("destination");
+
+    private void OnPickerCloseClicked() => ShowPicker("");
+
+    private void OnOrderClicked() => ShowPicker("order");
+
+    private void OnEarlierClicked() => MoveOrderChannel(-1);
+
+    private void OnLaterClicked() => MoveOrderChannel(1);
+
+    private void OnChannelsClicked() => ShowCatalog(!catalogShown);
+
+    private void OnCatalogCloseClicked() => ShowCatalog(false);
+
+    private void OnCatalogPreviousClicked()
+    {
+        catalogPage--;
+        RefreshCatalog(true);
+    }
+
+    private void OnCatalogNextClicked()
+    {
+        catalogPage++;
+        RefreshCatalog(true);
+    }
+
+    private void OnFrontClicked() => Open();
+
+    // Enter sends the draft. On an empty draft the desktop field lets the keyboard go back to the
+    // game; the Enter that focused the field does neither.
+    private void OnInputKeyDown(KeyDownEvent evt)
+    {
+        if (evt.keyCode != KeyCode.Return && evt.keyCode != KeyCode.KeypadEnter || evt.shiftKey) return;
+        evt.StopImmediatePropagation();
+        if (submitFocusFrame == Time.frameCount) return;
+        if (string.IsNullOrWhiteSpace(input.value))
+        {
+            if (windowsChat)
+            {
+                submitBlurFrame = Time.frameCount;
+                input.Blur();
+            }
+            return;
+        }
+        Send();
+    }
+
+    // Escape on the phone and maximised layouts; the compact window handles it in BindWindowsChat.
+    private void OnRootKeyDown(KeyDownEvent evt)
+    {
+        if (evt.keyCode != KeyCode.Escape || !shown || UsesCompactWindow) return;
+        HandleEscape(evt);
+    }
+
+    // A press outside the compact window hands the keyboard back to the game.
+    private void OnRootPointerDownOutside(PointerDownEvent evt)
+    {
+        if (!shown || !UsesCompactWindow) return;
+        if (evt.target is VisualElement target && window.Contains(target)) return;
+        (root.focusController?.focusedElement as VisualElement)?.Blur();
+    }
+
+    private void OnCatalogListGeometryChanged(GeometryChangedEvent evt) => RefreshCatalog(false);
+
+    private void OnTooltipGeometryChanged(GeometryChangedEvent evt) => PositionTooltip();
 }

@@ -1,5 +1,6 @@
 using Mirror;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -236,6 +237,208 @@ public sealed partial class ChatPanelController : MonoBehaviour
         localization.Bind(root.Q<Button>("chat-player-block"), () => BlockLabel(playerTarget));
         localization.Bind(root.Q<Label>("chat-picker-title"), () => PickerTitle());
         RefreshChatText();
+    }
+
+    /// <summary>
+    /// Shows the picker in a mode, or hides it for "". List modes page their rows by the picker's
+    /// capacity and follow the channel search.
+    /// </summary>
+    void ShowPicker(string mode)
+    {
+        mode = mode ?? "";
+        if (mode != pickerMode) channelPickerPage = 0;
+        pickerMode = mode;
+        VisualElement picker = root.Q("chat-picker");
+        VisualElement grid = root.Q("chat-picker-grid");
+        localization?.Unbind(grid);
+        grid.Clear();
+        picker.style.display = mode.Length > 0 ? DisplayStyle.Flex : DisplayStyle.None;
+        root.Q<Label>("chat-picker-title").text = PickerTitle();
+        root.Q<Button>("chat-earlier")?.SetEnabled(false);
+        root.Q<Button>("chat-later")?.SetEnabled(false);
+        if (mode.Length == 0) return;
+        if (mode == "react") { FillReactionPicker(); return; }
+        if (mode == "emoji")
+        {
+            for (int i = 0; i < EmojiChoices.Length; i++)
+            {
+                string emoji = EmojiChoices[i];
+                Button choice = ReactionButton(emoji, () => InsertEmoji(emoji), false);
+                choice.name = "chat-emoji-" + i;
+                choice.AddToClassList("chat-reaction-choice");
+                grid.Add(choice);
+            }
+            return;
+        }
+        var rows = PickerRows(mode);
+        string search = root.Q<TextField>("chat-search")?.value ?? "";
+        if (search.Length > 0) rows = rows.Where(row => row.text.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+        int capacity = Mathf.Max(1, channelPickerCapacity);
+        int pages = Mathf.Max(1, Mathf.CeilToInt(rows.Count / (float)capacity));
+        channelPickerPage = Mathf.Clamp(channelPickerPage, 0, pages - 1);
+        foreach (var row in rows.Skip(channelPickerPage * capacity).Take(capacity))
+        {
+            var slot = new VisualElement();
+            slot.AddToClassList("chat-choice-row");
+            row.build(slot);
+            grid.Add(slot);
+        }
+        if (rows.Count == 0 && mode == "muted")
+            grid.Add(new Label(L("ui.chat.muted.none", "No muted players.")));
+        Button previous = root.Q<Button>("chat-picker-prev"), next = root.Q<Button>("chat-picker-next");
+        previous.style.display = next.style.display = pages > 1 ? DisplayStyle.Flex : DisplayStyle.None;
+        previous.SetEnabled(channelPickerPage > 0);
+        next.SetEnabled(channelPickerPage + 1 < pages);
+        if (mode == "order")
+        {
+            int index = channelOrder.IndexOf(orderChannel);
+            root.Q<Button>("chat-earlier")?.SetEnabled(index > 0);
+            root.Q<Button>("chat-later")?.SetEnabled(index >= 0 && index + 1 < channelOrder.Count);
+        }
+        if (mode == "muted") SizeMuteTargets();
+    }
+
+    // The rows of a list mode: the text the search matches and how the row is built.
+    List<(string text, Action<VisualElement> build)> PickerRows(string mode)
+    {
+        var rows = new List<(string, Action<VisualElement>)>();
+        Button Choice(VisualElement slot, string name, string text, Action choose, bool selected, Color? dot)
+        {
+            var choice = new Button(choose) { name = name, text = text };
+            choice.AddToClassList("chat-choice");
+            choice.EnableInClassList("selected", selected);
+            Decorate(choice);
+            if (dot.HasValue) AddColorDot(choice, dot.Value);
+            slot.Add(choice);
+            return choice;
+        }
+        IRC_UI.ChatChannels active = source.FetchActiveChannel();
+        switch (mode)
+        {
+            case "channels":
+                rows.Add((AllTabText(), slot => { Choice(slot, "chat-choice-all", AllTabText(), SelectAll, allChannels, null); AddPinControl(slot, "all", "all"); }));
+                foreach (IRC_UI.ChatChannels channel in OrderedChannels())
+                {
+                    IRC_UI.ChatChannels c = channel;
+                    string text = c.user_chan + (Unread(c) > 0 ? " (" + Unread(c) + ")" : "");
+                    rows.Add((c.user_chan, slot =>
+                    {
+                        Choice(slot, "chat-choice-" + c.irc_chan, text, () => SelectChannel(c), !allChannels && ReferenceEquals(c, active), ChannelColor(c));
+                        AddPinControl(slot, TabIdentity(c), c.irc_chan);
+                    }));
+                }
+                break;
+            case "destination":
+                if (reconnectWhisper != null)
+                {
+                    string partner = reconnectWhisper;
+                    rows.Add((partner, slot => Choice(slot, "chat-choice-whisper", partner, () =>
+                    {
+                        // The draft keeps going to the whisper partner through the presence check.
+                        draftNeedsDestination = false;
+                        ShowPicker("");
+                        Refresh();
+                    }, false, null)));
+                }
+                foreach (IRC_UI.ChatChannels channel in OrderedChannels().Where(c => source.AllowedToTalk(c.irc_chan)))
+                {
+                    IRC_UI.ChatChannels c = channel;
+                    rows.Add((c.user_chan, slot => Choice(slot, "chat-choice-" + c.irc_chan, c.user_chan, () =>
+                    {
+                        ShowPicker("");
+                        ChooseDestination(c);
+                        Refresh();
+                    }, !draftNeedsDestination && ReferenceEquals(c, active), ChannelColor(c))));
+                }
+                break;
+            case "colors":
+                foreach (IRC_UI.ChatChannels channel in OrderedChannels())
+                {
+                    IRC_UI.ChatChannels c = channel;
+                    rows.Add((c.user_chan, slot => Choice(slot, "chat-choice-" + c.irc_chan, c.user_chan, () =>
+                    {
+                        colorChannel = c.irc_chan;
+                        ShowPicker("color");
+                    }, false, ChannelColor(c))));
+                }
+                break;
+            case "color":
+                IRC_UI.ChatChannels colored = source.ChatDataList.FirstOrDefault(c => c.irc_chan == colorChannel);
+                if (colored == null) break;
+                Color current = ChannelColor(colored);
+                for (int i = 0; i < ColorNames.Length && i < colorValues.Length; i++)
+                {
+                    int index = i;
+                    string name = L("ui.chat.color." + ColorNames[i].ToLowerInvariant(), ColorNames[i]);
+                    rows.Add((name, slot => Choice(slot, "chat-color-" + index, name,
+                        () => SetChannelColor(colored, ColorValue(index)), current == colorValues[index], colorValues[index])));
+                }
+                string reset = L("ui.chat.color.default", "Default");
+                rows.Add((reset, slot => Choice(slot, "chat-color-default", reset, () => SetChannelColor(colored, null), false, null)));
+                break;
+            case "order":
+                foreach (IRC_UI.ChatChannels channel in OrderedChannels())
+                {
+                    IRC_UI.ChatChannels c = channel;
+                    rows.Add((c.user_chan, slot => Choice(slot, "chat-choice-" + c.irc_chan, c.user_chan, () =>
+                    {
+                        orderChannel = c.irc_chan;
+                        ShowPicker("order");
+                    }, orderChannel == c.irc_chan, ChannelColor(c))));
+                }
+                break;
+            case "muted":
+                foreach (string nickname in source.muted_players.ToList())
+                {
+                    string muted = nickname;
+                    rows.Add((muted, slot =>
+                    {
+                        slot.Add(new Label(muted) { enableRichText = false });
+                        Choice(slot, "chat-unmute-" + muted, L("ui.chat.unmute", "Unmute"), () => SetMuted(muted, false), false, null);
+                    }));
+                }
+                break;
+        }
+        return rows;
+    }
+
+    // The picked channel becomes the one the draft goes to.
+    void ChooseDestination(IRC_UI.ChatChannels channel)
+    {
+        if (channel == null) return;
+        draftNeedsDestination = false;
+        // A channel picked by hand replaces the whisper partner kept from before a reconnect.
+        reconnectWhisper = null;
+        source.SelectChannel(channel);
+    }
+
+    // Moves the channel picked in the order list one place earlier or later and saves the order.
+    void MoveOrderChannel(int step)
+    {
+        OrderedChannels();
+        int index = channelOrder.IndexOf(orderChannel);
+        int target = index + step;
+        if (index < 0 || target < 0 || target >= channelOrder.Count) return;
+        channelOrder.RemoveAt(index);
+        channelOrder.Insert(target, orderChannel);
+        PlayerPrefs.SetString(OrderPreference, string.Join("|", channelOrder));
+        PlayerPrefs.Save();
+        tabsDirty = true;
+        ShowPicker("order");
+        Refresh();
+    }
+
+    // Puts the emoji over the selection the field had when the emoji button was pressed.
+    void InsertEmoji(string emoji)
+    {
+        string value = input.value ?? "";
+        int first = Mathf.Clamp(emojiCursor, 0, value.Length), second = Mathf.Clamp(emojiSelection, 0, value.Length);
+        int start = Mathf.Min(first, second), end = Mathf.Max(first, second);
+        input.value = value.Substring(0, start) + emoji + value.Substring(end);
+        emojiCursor = emojiSelection = start + emoji.Length;
+        ShowPicker("");
+        FocusInput();
+        input.SelectRange(emojiCursor, emojiCursor);
     }
 
     string PickerTitle()

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
 using Assets.SimpleLocalization;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -25,6 +26,105 @@ public sealed partial class ChatPanelController : MonoBehaviour
         // path again.
         reconnectWhisper = recipient;
         PickWhisperDraftDestination();
+    }
+
+    // The text in the field, as it would be sent.
+    private string Draft => input?.value ?? "";
+
+    public void FocusInput()
+    {
+        if (input == null || !shown) return;
+        input.Focus();
+    }
+
+    // Focus taken by the Enter key; that same Enter must not also send or release the field.
+    internal void FocusInputFromSubmit()
+    {
+        submitFocusFrame = Time.frameCount;
+        FocusInput();
+    }
+
+    // The reconnect target may take the draft when the draft names nobody else and no whisper with
+    // another player is open.
+    private bool CanSendReconnectDraft(IRC_UI.ChatChannels active, string explicitRecipient)
+    {
+        if (explicitRecipient != null) return true;
+        return active == null || active.chan_type != IRC_UI.channel_type.whisp
+            || string.Equals(active.user_chan, reconnectWhisper, StringComparison.OrdinalIgnoreCase);
+    }
+
+    // The sent text leaves the field, unless the player already typed over it.
+    private void ClearSentDraft(string draft)
+    {
+        sentText = draft;
+        if (input.value == draft) input.value = "";
+        draftNeedsDestination = false;
+    }
+
+    // The phone keyboard's last text goes into the field, except the text just sent.
+    private void TakeFinalKeyboardText(string text)
+    {
+        if (text == null || text == sentText) return;
+        if (input.value != text) input.value = text;
+    }
+
+    private void KeepKeyboardText()
+    {
+        TouchScreenKeyboard keyboard = input.textEdition.touchScreenKeyboard ?? observedKeyboard;
+        if (keyboard != null) TakeFinalKeyboardText(keyboard.text);
+    }
+
+    // Channels are about to be cleared for a new link: an open whisper is kept as the draft's
+    // partner, and a presence check still waiting is dropped.
+    internal void BeforeChatChannelsReset(IRC_UI.ChatChannels active)
+    {
+        if (active != null && active.chan_type == IRC_UI.channel_type.whisp)
+            reconnectWhisper = active.user_chan;
+        pendingWhisperDraft = default;
+        awaitingWhisperCheckReply = false;
+        historyRefreshPending = true;
+        tabsDirty = true;
+    }
+
+    // After the standard channels are back, a draft for the lost whisper asks where it goes.
+    internal void RestoreWhisperDraftChannel()
+    {
+        if (reconnectWhisper == null) return;
+        if (string.IsNullOrWhiteSpace(input?.value))
+        {
+            reconnectWhisper = null;
+            return;
+        }
+        PickWhisperDraftDestination();
+    }
+
+    // The ISON answer: when the partner is online the whisper comes back and the held draft goes
+    // out; otherwise the draft stays in the field.
+    internal void ReceiveWhisperPresence(string onlineNick)
+    {
+        (string draft, _, string recipient) = pendingWhisperDraft;
+        if (recipient == null) return;
+        pendingWhisperDraft = default;
+        bool online = (onlineNick ?? "").TrimStart(':').Split(' ')
+            .Any(nick => string.Equals(nick, recipient, StringComparison.OrdinalIgnoreCase));
+        if (!online)
+        {
+            source.inject_error(string.Format(L("ui.chat.whisper.offline", "No player named {0} is online."), recipient));
+            Refresh();
+            return;
+        }
+        IRC_UI.ChatChannels channel = source.FetchChannelByPMuser(recipient);
+        if (channel == null)
+        {
+            source.PrepareNewchannel_UI(recipient, IRC_UI.channel_type.whisp, false);
+            channel = source.FetchChannelByPMuser(recipient);
+        }
+        if (channel != null) source.SelectChannel(channel);
+        reconnectWhisper = null;
+        // A later refusal from the server puts this text back in the field.
+        whisperRetry = (recipient, draft);
+        if (source.SubmitMessage(draft)) ClearSentDraft(draft);
+        Refresh();
     }
 
     private void PickWhisperDraftDestination()
@@ -534,7 +634,7 @@ public sealed partial class ChatPanelController : MonoBehaviour
                 && history.verticalScroller.highValue - history.verticalScroller.value
                     < 4f)
                 source.MarkChatRead(allChannels ? null : current);
-            RefreshTabs();
+            RefreshPinnedTabs();
             RefreshCompose(current, language);
             PruneMixedChat();
             // Stale keys are gathered first and removed afterwards, because UnreadChat cannot be

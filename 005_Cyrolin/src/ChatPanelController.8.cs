@@ -141,7 +141,7 @@ public sealed partial class ChatPanelController : MonoBehaviour
         else keyboardAreaZeroSince = -1f;
         if (tradeHosted) UpdateHostedViewport(keyboardCover);
         else SetViewport(new Vector2(Screen.width, Screen.height), WithKeyboardCover(Screen.safeArea, keyboardCover));
-        PlayerCam.HeroLiftPixels = SeeThrough ? KeyboardHeroLiftPixels(viewportInputs.safe.yMin) : 0f;
+        PlayerCam.HeroLiftPixels = SeeThrough ? KeyboardHeroLiftPixels(viewportInputs.Safe.yMin) : 0f;
         UpdateDanger(Time.unscaledTime);
         Refresh();
         ApplyTradeHost();

@@ -18,6 +18,46 @@ public sealed partial class ChatPanelController : MonoBehaviour
 
     private sealed partial class StableTextField
     {
+        // Gives focus back to a field that loses it while the player is typing in it.
+        readonly TextField field;
+        readonly EventCallback<FocusInEvent> focus;
+        readonly EventCallback<FocusOutEvent> blur;
+        readonly EventCallback<KeyDownEvent> key;
+        readonly EventCallback<PointerDownEvent> pointer;
+        readonly EventCallback<InputEvent> edit;
+        readonly EventCallback<DetachFromPanelEvent> detach;
+        IVisualElementScheduledItem recovery;
+        bool focused;
+
+        internal StableTextField(TextField field)
+        {
+            this.field = field;
+            focus = _ => focused = true;
+            blur = e => { focused = false; OnBlur(e); };
+            key = OnKey; pointer = OnPointer; edit = OnEdit; detach = OnDetach;
+            field.RegisterCallback(focus); field.RegisterCallback(blur);
+            field.RegisterCallback(key, TrickleDown.TrickleDown);
+            field.RegisterCallback(pointer, TrickleDown.TrickleDown);
+            field.RegisterCallback(edit); field.RegisterCallback(detach);
+        }
+
+        // On the next tick, a field still on its panel but without focus takes it back.
+        void RecoverFocus()
+        {
+            CancelRecovery();
+            recovery = field.schedule.Execute(() =>
+            {
+                recovery = null;
+                if (!focused && field.panel != null) field.Focus();
+            });
+        }
+
+        void CancelRecovery()
+        {
+            recovery?.Pause();
+            recovery = null;
+        }
+
         internal void OnBlur(FocusOutEvent _) => CancelRecovery();
         internal void OnKey(KeyDownEvent _) => RecoverFocus();
         internal void OnPointer(PointerDownEvent _) => RecoverFocus();

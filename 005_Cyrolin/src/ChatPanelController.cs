@@ -178,9 +178,9 @@ public sealed partial class ChatPanelController : MonoBehaviour
     private Rect tooltipAnchor;
     private string reconnectWhisper;
     private (string, string, string) pendingWhisperDraft;
-    private (string, string) whisperRetry;
+    private (string recipient, string text) whisperRetry;
     private bool awaitingWhisperCheckReply;
-    private (Vector2, Rect, float, bool, bool) viewportInputs;
+    private (Vector2 Viewport, Rect Safe, float, bool, bool) viewportInputs;
     public const float KeyboardChatWidthShare = 0.4f;
     public const float DangerSeconds = 5f;
     public const string CloseOnHitKey = "chat.keyboard.closeOnHit";

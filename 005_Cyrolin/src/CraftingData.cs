@@ -278,6 +278,8 @@ public sealed partial class CraftingData
         return mask;
     }
     public static bool IsWeave(craftingRecipe recipe) => recipe != null && craftingRecipesDatabase.WeaveGrade(recipe.ID) >= 0;
+    // A weave row shows while its fibre is held.
+    public bool ShowsWeave(craftingRecipe r) => Held(craftingRecipesDatabase.TailoringGrades[craftingRecipesDatabase.WeaveGrade(r.ID)].Fibre) > 0;
     /// <summary>
     /// CappedXp yields the new total, so the difference is the XP actually gained. The flag is set
     /// when a positive gain is cut to nothing. Without a current value, the raw gain is shown.
@@ -308,6 +310,8 @@ public sealed partial class CraftingData
         + " · " + string.Format(Text("success", "{0}% success"), available && heroLevel >= neededLevel ? GuaranteedSuccessPercent : 0)
         + " · " + CurrentProfessionXp + " XP";
     public static bool IsSmelt(craftingRecipe r) => r != null && craftingRecipesDatabase.SmeltGrade(r.ID) >= 0;
+    // A smelting row shows while its ore is held.
+    public bool ShowsSmelt(craftingRecipe r) => Held(craftingRecipesDatabase.MiningGrades[craftingRecipesDatabase.SmeltGrade(r.ID)].Ore) > 0;
     public int SmeltRows()
     {
         var mask = 0;

@@ -23,7 +23,7 @@ public static class CraftingStations
 
     public enum Station : int
     {
-        None = 0, Forge, AlchemyTable, Loom, CookingFire
+        None = 0, Menu = None, Forge, AlchemyTable, Loom, CookingFire
     }
 
     private static readonly string[] NPC_TYPES =

@@ -2551,7 +2551,7 @@ public sealed class CraftingView : IDisposable
                 new List<int>(), 0, 0, 0, 0, 0, "");
             Dismiss();
             itemPopup = itemPopup ?? new ItemPopupHost(Root);
-            itemPopup.Show(ItemQuickData.Build(item, crafted),
+            itemPopup.Show(ItemQuickData.Build(item, crafted, ObjectHelper.Current.Inventory),
                 (VisualElement)Root.Q("result") ?? Root, Root);
             return;
         }

@@ -43,8 +43,8 @@ public sealed partial class EnchantUpgradePanelController : MonoBehaviour
         RefreshKitCosts(hasBar, held);
         // Writing without notify keeps the change callback from running SetKitQuantity again.
         kitQuantityField.SetValueWithoutNotify(kitQuantity);
-        PanelWindowSizing.CraftLock(kitLess, locked, dim: false);
-        PanelWindowSizing.CraftLock(kitMore, locked, dim: false);
+        PanelWindowSizing.CraftLock(kitLess, locked, top: false);
+        PanelWindowSizing.CraftLock(kitMore, locked, top: false);
         kitLess.EnableInClassList("st-dim", !locked && kitQuantity <= 1);
         kitMore.EnableInClassList("st-dim", !locked && kitQuantity >= KitPickerLimit);
 
@@ -68,7 +68,7 @@ public sealed partial class EnchantUpgradePanelController : MonoBehaviour
         RefreshSmithNotice(atForge && !locked && !bars ? gate : null);
         smithMakeButton.EnableInClassList("ll-btn-main", !dim);
         smithMakeButton.EnableInClassList("ll-btn-locked", dim);
-        PanelWindowSizing.CraftLock(smithMakeButton, dim, dim: false);
+        PanelWindowSizing.CraftLock(smithMakeButton, dim, top: false);
     }
 
     /// <summary>
@@ -284,7 +284,7 @@ public sealed partial class EnchantUpgradePanelController : MonoBehaviour
         // confirming alone.
         if (smithMaking && smithPending != null)
             ArmoryLocalizationHelper.ShowWarning(helper,
-                T("ui.smith.kit.making", "Making…"), playSound: false);
+                T("ui.smith.kit.making", "Making…"), isError: false);
         return AnyBusy || confirming;
     }
 
@@ -346,7 +346,7 @@ public sealed partial class EnchantUpgradePanelController : MonoBehaviour
             string bound = next < 1
                 ? string.Format(ProfessionsView.T("craft.minimum", "Minimum quantity: {0}"), 1)
                 : string.Format(ProfessionsView.T("craft.max", "Maximum quantity: {0}"), limit);
-            ArmoryLocalizationHelper.ShowWarning(helper, bound, playSound: false);
+            ArmoryLocalizationHelper.ShowWarning(helper, bound, isError: false);
             return;
         }
 
@@ -402,7 +402,7 @@ public sealed partial class EnchantUpgradePanelController : MonoBehaviour
             {
                 string result = KitResultLine();
                 Close();
-                ArmoryLocalizationHelper.ShowWarning(helper, result, playSound: false);
+                ArmoryLocalizationHelper.ShowWarning(helper, result, isError: false);
                 return;
             }
         }
@@ -475,7 +475,7 @@ public sealed partial class EnchantUpgradePanelController : MonoBehaviour
         string gate = KitCraftProblem(smithMakeAction, hudNotice: true);
         if (gate != null)
         {
-            ArmoryLocalizationHelper.ShowWarning(helper, gate, playSound: false);
+            ArmoryLocalizationHelper.ShowWarning(helper, gate, isError: false);
             return;
         }
         // The limit may have dropped since the quantity was set, as bars or bag room change, so it
@@ -580,7 +580,7 @@ public sealed partial class EnchantUpgradePanelController : MonoBehaviour
         card.EnableInClassList("eu-smith-locked", cost != null);
         card.EnableInClassList("ll-btn-locked", cost != null);
         card.EnableInClassList("ll-tab-selected", action == smithChosen);
-        PanelWindowSizing.CraftLock(card, cost != null, dim: true);
+        PanelWindowSizing.CraftLock(card, cost != null, top: true);
         // The whole card is disabled while a request is pending or a confirmation is open,
         // whatever the cost.
         card.SetEnabled(smithPending == null && !confirming);

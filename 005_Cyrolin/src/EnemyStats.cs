@@ -394,13 +394,13 @@ public class EnemyStats : NetworkBehaviour
 
     void CombatOwnerChanged(string previous, string current)
     {
-        NetworkCombatOwner = current;
+        CombatOwner = current;
         ApplyClaimLook();
     }
 
     void CombatPartyChanged(bool previous, bool current)
     {
-        NetworkCombatOwnerIsParty = current;
+        CombatOwnerIsParty = current;
         ApplyClaimLook();
     }
 
@@ -501,14 +501,14 @@ public class EnemyStats : NetworkBehaviour
 
     void BannerChanged(bool oldValue, bool newValue)
     {
-        NetworkIsTownBanner = newValue;
+        IsTownBanner = newValue;
         ApplyBannerPresentation();
         RefreshNameplate();
     }
 
     void TownHostChanged(string oldValue, string newValue)
     {
-        NetworkTownHostServer = newValue;
+        TownHostServer = newValue;
         RefreshNameplate();
     }
 
@@ -586,13 +586,13 @@ public class EnemyStats : NetworkBehaviour
     int _hurtHitIndex;
     void NameChange(string oldname, string name)
     {
-        NetworkMobName = name;
+        MobName = name;
         RefreshNameplate();
     }
 
     void UpdateCurrentHP(float oldhp, float hp)
     {
-        NetworkCurrentHP = hp;
+        CurrentHP = hp;
         HpSound(oldhp, hp);
         if (hp <= 0f) StopRareMark();
         hpchange();

@@ -169,7 +169,7 @@ public sealed class FirstSetupWindowController : MonoBehaviour
 
         MenuEscape.Register(controller, EscapeLayer.Popup,
             () => IsOpen,
-            sortOrder: () => controller.settings != null ? controller.settings.sortingOrder : 0f);
+            getSortingOrder: () => controller.settings != null ? controller.settings.sortingOrder : 0f);
         controller.Show();
         return true;
     }

@@ -221,7 +221,7 @@ public sealed class FrontDoorForms
         support.AddToClassList("entry-button"); Quiet(support);
         DiscordLinkButton.Decorate(support, list_of_resourcesDB.instance ?? source.Owner.list_of_resourcesDB);
         links.Add(support);
-        Label caption = DiscordLinkButton.Caption(support);
+        Label caption = DiscordLinkButton.Caption(support, "");
         localization.Bind(caption, () => support.tooltip = FrontDoorCopy.Text("Discord support"));
         refresh.Add(() => support.SetEnabled(source.Form.CanAct(source.Owner)));
         return support;

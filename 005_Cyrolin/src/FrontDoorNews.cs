@@ -143,6 +143,31 @@ public static partial class FrontDoorNews
     private static readonly Regex NewsError = new Regex(@"^(?:[45]\d\d\s*[-:]?\s*)?(?:service unavailable|temporarily unavailable|internal server error|bad gateway|gateway timeout|database error|access denied|forbidden|not found|please try again)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     private static bool IsFeedTitle(string line) { return Array.IndexOf(FrontDoor.NewsParser.Titles, line) >= 0; }
     /// <summary>
+    /// Readable text uses only known rich-text tags, does not open with a server error and has a
+    /// line besides the feed titles. A lone '&lt;' counts as plain text.
+    /// </summary>
+    private static bool IsReadableSanitizedNews(string text)
+    {
+        bool foreign = false;
+        string plain = NewsTag.Replace(text, tag =>
+        {
+            if (!tag.Groups[1].Success) return tag.Value;
+            if (!NewsTags.Contains(tag.Groups[1].Value)) foreign = true;
+            return string.Empty;
+        });
+        if (foreign) return false;
+        bool first = true;
+        foreach (string raw in NormalizeLines(plain).Split('\n'))
+        {
+            string line = raw.Trim();
+            if (line.Length == 0) continue;
+            if (first && NewsError.IsMatch(line)) return false;
+            first = false;
+            if (!IsFeedTitle(line)) return true;
+        }
+        return false;
+    }
+    /// <summary>
     /// Sanitises first, so the check sees the same text that Accept would store. Null counts as
     /// empty.
     /// </summary>

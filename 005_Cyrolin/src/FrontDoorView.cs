@@ -6,6 +6,7 @@ using Assets.SimpleLocalization;
 using Mirror;
 using UnityEngine;
 using UnityEngine.UIElements;
+using UnityEngine.UIElements.Experimental;
 
 /// <summary>
 /// UI Toolkit presentation for the front door. FrontDoorSource holds the

@@ -69,6 +69,8 @@ public sealed partial class GameGuideView : IDisposable
     /// counted.
     /// </summary>
     int VisibleStepCount => SkipWardenStep ? RECAP_STEP - 1 : RECAP_STEP;
+    // Every shown lesson has reached its recap.
+    bool AllComplete => topics.All(completed.Contains);
     public static string[] TopicsFor(bool minionsOn) =>
         minionsOn ? Topics : Topics.Where(id => id != "minions").ToArray();
 

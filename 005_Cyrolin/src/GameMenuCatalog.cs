@@ -217,7 +217,7 @@ public static class GameMenuCatalog
 
     // Window headers keyed by element name, each with the menu entry or panel id
     // whose icon it shows and an optional header style.
-    public static readonly (string panelId, string icon, string bgButton, bool description)[] PanelHeaders =
+    public static readonly (string selector, string menuId, string scope, bool descendant)[] PanelHeaders =
     {
         ("difficulty-title", "Difficulty", "", false),
         ("locale-achievements-0", "Achivements", "", false),

@@ -508,7 +508,7 @@ public sealed class GameMenuController : MonoBehaviour
     {
         // First throws if the id is not in the catalog. The dictionary Adds below throw on a
         // duplicate id, so catalog ids must be unique.
-        var e = GameMenuCatalog.Entries.First(item => item.Id == name);
+        var e = GameMenuCatalog.Entries.First(item => item.id == name);
         Button row = new Button(() => Invoke(name)) { name = "menu-" + name };
         row.AddToClassList("game-menu-row"); row.style.display = DisplayStyle.None;
         VisualElement socket = new VisualElement { pickingMode = PickingMode.Ignore }; socket.AddToClassList("ll-icon-socket"); socket.AddToClassList("game-menu-socket");
@@ -519,7 +519,7 @@ public sealed class GameMenuController : MonoBehaviour
         row.Add(socket);
         Label label = new Label { name = "name", pickingMode = PickingMode.Ignore }; label.AddToClassList("ll-body-copy"); label.AddToClassList("game-menu-label");
         row.Add(label);
-        var destination = new Destination { Id = name, Category = e.Category, Button = row, Label = label };
+        var destination = new Destination { Id = name, Category = e.category, Button = row, Label = label };
         // A label that resizes while the menu is shown is measured again and the current category
         // is relaid.
         label.RegisterCallback<GeometryChangedEvent>(_ => {
@@ -595,7 +595,7 @@ public sealed class GameMenuController : MonoBehaviour
         // Remembers the HUD canvas's sorting so SetHudBehindMenu can restore it.
         if (_hudCanvas != null) { _hudOrder = _hudCanvas.sortingOrder; _hudOverride = _hudCanvas.overrideSorting; }
         // Throws if asked for an id that is not a catalog entry.
-        _openDestination = id => GameMenuCatalog.Entries.First(e => e.Id == id).Open(this);
+        _openDestination = id => GameMenuCatalog.Entries.First(e => e.id == id).open(this);
         _tabs = _root.Q("game-menu-tabs");
         _body = _root.Q("game-menu-body");
         BindSystemControls();
@@ -619,7 +619,7 @@ public sealed class GameMenuController : MonoBehaviour
         _menuSheet.RegisterCallback<GeometryChangedEvent>(_ => { _layoutDirty = true; Select(_category); });
         _root.RegisterCallback<GeometryChangedEvent>(_ => { if (_shown) PlaceMenu(); });
         _tabs.RegisterCallback<GeometryChangedEvent>(_ => { if (_shown) LayoutCategories(); });
-        foreach (var e in GameMenuCatalog.Entries) AddRow(e.Id);
+        foreach (var e in GameMenuCatalog.Entries) AddRow(e.id);
         _exitOptions.BringToFront(); MenuTextStyles.Attach(_root); (_closeButton = _root.Q<Button>("game-menu-close")).clicked += () => { CloseExitDialog(false); CloseMenu(); Refresh(); };
         _languageButton = _root.Q<Button>("menu-language");
         _menuLocalization?.Dispose();
@@ -689,10 +689,10 @@ public sealed class GameMenuController : MonoBehaviour
         for (int i = 0; i < CATEGORIES.Length; i++) _categoryLabels[i].text = Localize(CATEGORIES[i], char.ToUpperInvariant(CATEGORIES[i][0]) + CATEGORIES[i].Substring(1));
         foreach (var e in GameMenuCatalog.Entries)
         {
-            string name = GameMenuCatalog.DestinationName(e.Id, e.Caption);
-            SetCaption(_destinationById[e.Id], name);
-            _rows[e.Id].Q("icon").style.backgroundImage = Art(GameMenuCatalog.DestinationIcon(e.Id, e.Icon));
-            _rows[e.Id].tooltip = GameMenuCatalog.IsMinionDestination(e.Id) ? name : Localize(e.Id + ".detail", e.Detail);
+            string name = GameMenuCatalog.DestinationName(e.id, e.fallback);
+            SetCaption(_destinationById[e.id], name);
+            _rows[e.id].Q("icon").style.backgroundImage = Art(GameMenuCatalog.DestinationIcon(e.id, e.icon));
+            _rows[e.id].tooltip = GameMenuCatalog.IsMinionDestination(e.id) ? name : Localize(e.id + ".detail", e.description);
         }
         _systemDirty = true;
         // Forces LayoutCategories to measure the new captions even if the tab width is unchanged.
@@ -890,7 +890,7 @@ public sealed class GameMenuController : MonoBehaviour
         if (id == "Bestiary") { RefreshLocalPlayer(); return BestiaryEntryPoints.Available(_localGeneral); }
         if (id == "Music") return MusicPlayerWindowController.CanOpen;
         // Any other id is available if it is in the catalog.
-        return GameMenuCatalog.Entries.Any(item => item.Id == id);
+        return GameMenuCatalog.Entries.Any(item => item.id == id);
     }
 
     bool CanUse(string id, bool? available = null)

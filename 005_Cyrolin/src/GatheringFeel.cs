@@ -743,6 +743,23 @@ public sealed class GatheringFeel : MonoBehaviour
         return smithHammer = frames;
     }
 
+    // Gathering atlas: pickaxe_0..23 for mining, sickle_0..23 for herbs; only a full set is kept.
+    private Sprite[] ToolFrames(bool herb)
+    {
+        Sprite[] cached = herb ? sickleFrames : pickaxeFrames;
+        if (cached != null) return cached;
+        SpriteAtlas atlas = visual != null ? visual.Atlas : null;
+        if (atlas == null) return null;
+        Sprite[] frames = new Sprite[TOOL_STEPS];
+        for (int i = 0; i < TOOL_STEPS; i++)
+        {
+            if ((frames[i] = atlas.GetSprite((herb ? "sickle_" : "pickaxe_") + i.ToString())) == null) return null;
+        }
+        if (herb) sickleFrames = frames;
+        else pickaxeFrames = frames;
+        return frames;
+    }
+
     private void RestCraftTool()
     {
         if (craftCaster != null) craftCaster.CraftCast = false;

@@ -45,7 +45,7 @@ public sealed class GemShopView : System.IDisposable
         Frame(root.Q("balanceFrame"), "button");
         Sprite gem = list_of_resourcesDB.instance?.getItemIcon(7701);
         root.Q("shopEmblem").RemoveFromHierarchy();
-        Cyrolin.UI.Hud.PanelWindowSizing.HeaderIdentity(root.Q<Label>(null, "gem-shop-title"), "GemStore");
+        PanelWindowSizing.HeaderIdentity(root.Q<Label>(null, "gem-shop-title"), "GemStore");
         foreach (string id in new[] { "balanceIcon", "sectionGem", "subtitleGem", "statusGem" })
         {
             AtlasIcon.Set(root.Q(id), gem);
@@ -182,7 +182,7 @@ public sealed class GemShopView : System.IDisposable
         {
             CollectionText.Set(prices[i], () => snapshot.ResolvePrices[i]?.Invoke() ?? snapshot.Prices[i]);
             buy[i].EnableInClassList("ll-btn-locked", snapshot.GuestLocked);
-            Cyrolin.UI.Hud.PanelWindowSizing.CraftLock(buy[i], snapshot.GuestLocked);
+            PanelWindowSizing.CraftLock(buy[i], snapshot.GuestLocked);
             CollectionText.Set(buy[i], () => snapshot.Pending ? GemShopSnapshot.Text("wait", "Please wait") : snapshot.Available[i] ? (snapshot.Web ? GemShopSnapshot.Text("openshop", "Open shop") : ArmoryLocalizationHelper.LocalizeWithFallback("ui.buy", "Buy")) : GemShopSnapshot.Text("unavailable", "Unavailable"));
         }
         RefreshControls();
@@ -237,8 +237,8 @@ public sealed class GemShopView : System.IDisposable
 
     public void SetSafeArea(Rect safe, Vector2 viewport)
     {
-        Cyrolin.UI.Hud.PanelWindowSizing.ApplyBounds(root, safe, viewport);
-        float p = Cyrolin.UI.Hud.PanelPadding.Get(root);
+        PanelWindowSizing.ApplyBounds(root, safe, viewport);
+        float p = PanelPadding.Get(root);
         root.style.paddingTop = root.style.paddingBottom = root.style.paddingLeft = root.style.paddingRight = p;
     }
 
@@ -251,7 +251,7 @@ public sealed class GemShopView : System.IDisposable
         }
     }
 
-    public void Dispose() { animation?.Pause(); CollectionText.Dispose(root); Cyrolin.UI.Hud.PanelWindowSizing.ClearBounds(root); }
+    public void Dispose() { animation?.Pause(); CollectionText.Dispose(root); PanelWindowSizing.ClearBounds(root); }
 
     static VisualElement Element(string name, string style) { VisualElement e = new VisualElement { name = name }; e.AddToClassList(style); return e; }
     static Label Text(System.Func<string> value, string style) { Label l = new Label(value()) { pickingMode = PickingMode.Ignore }; CollectionText.Set(l, value); l.AddToClassList(style); return l; }

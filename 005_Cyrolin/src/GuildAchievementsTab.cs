@@ -376,7 +376,7 @@ public class GuildAchievementsTab : MonoBehaviour
         }
         list_of_resourcesDB db = list_of_resourcesDB.instance;
         if (db == null) {
-            AtlasIcon.Set(_achIcon[id], null, hideWhenEmpty: true);
+            AtlasIcon.Set(_achIcon[id], null, fallback: true);
             // This flag is static and shared with BindSummaryIcon, so only the first missing icon
             // in the process is logged. Later misses from any card or instance stay silent.
             if (!_achIconMissingLogged) {
@@ -388,14 +388,14 @@ public class GuildAchievementsTab : MonoBehaviour
         string iconName = IconNames[id];
         Sprite sprite = db.getSpriteFromAllAtlas(iconName);
         if (sprite == null) {
-            AtlasIcon.Set(_achIcon[id], null, hideWhenEmpty: true);
+            AtlasIcon.Set(_achIcon[id], null, fallback: true);
             if (!_achIconMissingLogged) {
                 _achIconMissingLogged = true;
                 LogWarning("BindAchievementIcon", $"ach_icon_missing id={id} name={iconName}");
             }
             return;
         }
-        AtlasIcon.Set(_achIcon[id], sprite, hideWhenEmpty: true);
+        AtlasIcon.Set(_achIcon[id], sprite, fallback: true);
     }
 
     private void BindSummaryIcon(int id)
@@ -406,7 +406,7 @@ public class GuildAchievementsTab : MonoBehaviour
         }
         list_of_resourcesDB db = list_of_resourcesDB.instance;
         if (db == null) {
-            AtlasIcon.Set(_recentIcon, null, hideWhenEmpty: true);
+            AtlasIcon.Set(_recentIcon, null, fallback: true);
             if (!_achIconMissingLogged) {
                 _achIconMissingLogged = true;
                 LogWarning("BindSummaryIcon", $"ach_icon_missing id={id} name={IconNames[id]} (db null)");
@@ -416,14 +416,14 @@ public class GuildAchievementsTab : MonoBehaviour
         string iconName = IconNames[id];
         Sprite sprite = db.getSpriteFromAllAtlas(iconName);
         if (sprite == null) {
-            AtlasIcon.Set(_recentIcon, null, hideWhenEmpty: true);
+            AtlasIcon.Set(_recentIcon, null, fallback: true);
             if (!_achIconMissingLogged) {
                 _achIconMissingLogged = true;
                 LogWarning("BindSummaryIcon", $"ach_icon_missing id={id} name={iconName}");
             }
             return;
         }
-        AtlasIcon.Set(_recentIcon, sprite, hideWhenEmpty: true);
+        AtlasIcon.Set(_recentIcon, sprite, fallback: true);
     }
 
     /// <summary>

@@ -206,12 +206,12 @@ public class GuildActionsTab : MonoBehaviour
         if (currency == Guild.bonus_currency.gold)
         {
             CurrencyButtonHelper.SetButtonGoldPrice(btn, prefix, cost, suffix);
-            GuildCurrencyIconHelper.ApplyButtonCurrency(btn, Obj.PlayerCurrency.Gold);
+            GuildCurrencyIconHelper.ApplyButtonCurrency(btn, 7700);
         }
         else
         {
             CurrencyButtonHelper.SetButtonIapPrice(btn, prefix, cost, suffix);
-            GuildCurrencyIconHelper.ApplyButtonCurrency(btn, Obj.PlayerCurrency.Iap);
+            GuildCurrencyIconHelper.ApplyButtonCurrency(btn, 7701);
         }
     }
 
@@ -348,7 +348,7 @@ public class GuildActionsTab : MonoBehaviour
         list_of_resourcesDB db = list_of_resourcesDB.instance;
         if (db == null)
         {
-            AtlasIcon.Set(slot, null, warnOnMissing: true);
+            AtlasIcon.Set(slot, null, fallback: true);
             // The flag is static, so one warning covers every icon and every instance until the
             // domain reloads.
             if (!_actionIconMissingLogged)
@@ -361,7 +361,7 @@ public class GuildActionsTab : MonoBehaviour
         Sprite sprite = db.getSpriteFromAllAtlas(spriteName);
         if (sprite == null)
         {
-            AtlasIcon.Set(slot, null, warnOnMissing: true);
+            AtlasIcon.Set(slot, null, fallback: true);
             if (!_actionIconMissingLogged)
             {
                 _actionIconMissingLogged = true;
@@ -369,7 +369,7 @@ public class GuildActionsTab : MonoBehaviour
             }
             return;
         }
-        AtlasIcon.Set(slot, sprite, warnOnMissing: true);
+        AtlasIcon.Set(slot, sprite, fallback: true);
     }
 
     T QSafe<T>(string name) where T : VisualElement

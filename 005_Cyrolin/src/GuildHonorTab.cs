@@ -751,7 +751,7 @@ public class GuildHonorTab : MonoBehaviour
         list_of_resourcesDB db = list_of_resourcesDB.instance;
         if (db == null)
         {
-            AtlasIcon.Set(slot, null, disableTint: true);
+            AtlasIcon.Set(slot, null, fallback: true);
             // The set is static, so each missing name warns once per process across all tab
             // instances.
             if (_warnedHonorIcons.Add(spriteName))
@@ -766,13 +766,13 @@ public class GuildHonorTab : MonoBehaviour
         Sprite sprite = db.getSpriteFromAllAtlas(atlasSpriteName);
         if (sprite == null)
         {
-            AtlasIcon.Set(slot, null, disableTint: true);
+            AtlasIcon.Set(slot, null, fallback: true);
             if (_warnedHonorIcons.Add(spriteName))
                 LogWarning("AssignHonorIcon", "honor_icon_missing name=" + atlasSpriteName);
             return;
         }
 
-        AtlasIcon.Set(slot, sprite, disableTint: true);
+        AtlasIcon.Set(slot, sprite, fallback: true);
         // The tint is set only after a sprite is found. Gold and every non-rank icon get white;
         // silver and bronze get fixed tints.
         slot.style.unityBackgroundImageTintColor = spriteName.Contains("silver") ? new Color(0.75f, 0.82f, 0.90f, 1f) :

@@ -275,14 +275,14 @@ public class GuildMemberListTab : MonoBehaviour {
     _currentSort = Enum.IsDefined(typeof(GuildMemberSortHelper.MembersSortMode), sort)
       ? (GuildMemberSortHelper.MembersSortMode)sort
       : GuildMemberSortHelper.MembersSortMode.OnlineDesc;
-    if (_currentSort == GuildMemberSortHelper.MembersSortMode.Unknown)
+    if (_currentSort == GuildMemberSortHelper.MembersSortMode.None)
       _currentSort = GuildMemberSortHelper.MembersSortMode.OnlineDesc;
 
     int filter = PlayerPrefs.GetInt(PrefFilterKey, (int)GuildMemberSortHelper.MembersOnlineFilter.All);
     _currentFilter = Enum.IsDefined(typeof(GuildMemberSortHelper.MembersOnlineFilter), filter)
       ? (GuildMemberSortHelper.MembersOnlineFilter)filter
       : GuildMemberSortHelper.MembersOnlineFilter.All;
-    if (_currentFilter == GuildMemberSortHelper.MembersOnlineFilter.Unknown)
+    if (_currentFilter == GuildMemberSortHelper.MembersOnlineFilter.None)
       _currentFilter = GuildMemberSortHelper.MembersOnlineFilter.All;
   }
 

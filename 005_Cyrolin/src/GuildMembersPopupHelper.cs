@@ -198,7 +198,7 @@ public class GuildMembersPopupHelper
             // Class (not pseudo-class) so the locked visual is independent
             // of the button's enabled state.
             _trade.EnableInClassList("ll-btn-locked", tradeLocked);
-            PanelWindowSizing.CraftLock(_trade, tradeLocked, immediate: false);
+            PanelWindowSizing.CraftLock(_trade, tradeLocked, top: false);
         }
         Wire(_inspect, () =>
         {

@@ -508,7 +508,7 @@ public partial class GuildQuestView
         // This toggles between online-only and members-only. From "All" it goes to online-only.
         Bind("MemberOnline", () => SetMemberPresence(
             MemberController?.QuestFilter == GuildMemberSortHelper.MembersOnlineFilter.OnlineOnly
-                ? GuildMemberSortHelper.MembersOnlineFilter.MembersOnly : GuildMemberSortHelper.MembersOnlineFilter.OnlineOnly));
+                ? GuildMemberSortHelper.MembersOnlineFilter.All : GuildMemberSortHelper.MembersOnlineFilter.OnlineOnly));
         foreach (var rank in MemberRanks)
         {
             var captured = rank;

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using UnityEngine.UIElements;
 
 public partial class GuildQuestView
 {

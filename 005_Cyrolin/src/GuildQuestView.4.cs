@@ -380,7 +380,7 @@ public partial class GuildQuestView {
             main.Add(Text(L("ui.guild.tab.members", "Members") + " " +
                 guild.PlayerGuildMembers + " / " + guild.PlayerGuildSize_v2, "gq-help"));
         // The same upgrade value feeds both the gold and the premium cost lookups.
-        var upgrade = capacity ? Guild.upgrades.member_capacity : Guild.upgrades.efficiency;
+        var upgrade = capacity ? Guild.upgrades.member : Guild.upgrades.boost_exp;
         Section(bank, L("ui.guild.quest.bank", "Guild bank"));
         var gold = Text(guild.Guild_bank_gold.ToString("#,##0"), "gq-value");
         gold.name = "Guild/BankGold";

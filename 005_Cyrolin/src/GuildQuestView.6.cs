@@ -12,9 +12,9 @@ public partial class GuildQuestView {
   string _warInputName = "";
   string _warLookupStatus = "choose_target";
   string _warLookupText = "";
-  readonly List<(int Match, string Name, string Guild)> _warMatches = new();
+  readonly List<(int Guild, string Acr, string Name)> _warMatches = new();
   string _warStatus = "waiting";
-  readonly List<(VisualElement Layout, VisualElement Body, int Columns)> movedActions = new();
+  readonly List<(VisualElement Row, VisualElement Parent, int Index)> movedActions = new();
   string section = "home";
   int selectedBuff = 1;
   float touchUnits = 52f;

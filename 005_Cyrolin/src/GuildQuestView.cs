@@ -107,7 +107,7 @@ public partial class GuildQuestView
       row.AddToClassList("gq-row");
       row.EnableInClassList("gq-selected", type == selectedBuff);
       row.style.marginBottom = 0;
-      SizeRow(row, BuffTypes.Length);
+      SizeRow(row, BuffTypes.Length, 0f, 0f);
       row.Add(SpriteIcon(GuildBuffsTab.GetGuildBuffSprite(bonus), "Guild/BuffIcon/" + type));
       Label percent = Text(GuildBuffPercentageCalculator.FormatBonusPct(bonus, level, size), "gq-row-title");
       percent.AddToClassList("gq-grow");
@@ -567,7 +567,7 @@ public partial class GuildQuestView
     // 7700 uses a named atlas sprite instead of an item icon. With no resource DB, the icon gets a
     // null sprite.
     VisualElement icon = SpriteIcon(db == null ? null :
-      itemId == 7700 ? db.getSpriteFromAllAtlas("quest_gold_reward_icon") : db.getItemIcon(itemId));
+      itemId == 7700 ? db.getSpriteFromAllAtlas("quest_gold_reward_icon") : db.getItemIcon(itemId), null);
     icon.AddToClassList("gq-egg-currency");
     row.Add(icon);
   }

@@ -687,7 +687,7 @@ public class GuildRecentDeathsTab : MonoBehaviour
             // tab instance.
             if (_warnedTagGlyphs.Add(spriteName))
                 LogWarning(nameof(BindTagsForRow), $"tag_glyph_missing name={spriteName} reason=db_null");
-            AtlasIcon.Set(glyph, null, hideOnNull: true);
+            AtlasIcon.Set(glyph, null, fallback: true);
             return;
         }
         Sprite sprite = list_of_resourcesDB.instance.getCachedSpriteFromUi2Atlas(spriteName);
@@ -695,10 +695,10 @@ public class GuildRecentDeathsTab : MonoBehaviour
         {
             if (_warnedTagGlyphs.Add(spriteName))
                 LogWarning(nameof(BindTagsForRow), $"tag_glyph_missing name={spriteName}");
-            AtlasIcon.Set(glyph, null, hideOnNull: true);
+            AtlasIcon.Set(glyph, null, fallback: true);
             return;
         }
-        AtlasIcon.Set(glyph, sprite, hideOnNull: true);
+        AtlasIcon.Set(glyph, sprite, fallback: true);
     }
 
     private void AssignRankMedallion(VisualElement slot, string spriteName)
@@ -709,7 +709,7 @@ public class GuildRecentDeathsTab : MonoBehaviour
         {
             if (_warnedRankMedallions.Add(spriteName))
                 LogWarning(nameof(BindLeaderboardRow), $"rank_medallion_missing name={spriteName} reason=db_null");
-            AtlasIcon.Set(slot, null, hideOnNull: true);
+            AtlasIcon.Set(slot, null, fallback: true);
             return;
         }
         Sprite sprite = list_of_resourcesDB.instance.getCachedSpriteFromUi2Atlas(spriteName);
@@ -717,10 +717,10 @@ public class GuildRecentDeathsTab : MonoBehaviour
         {
             if (_warnedRankMedallions.Add(spriteName))
                 LogWarning(nameof(BindLeaderboardRow), $"rank_medallion_missing name={spriteName}");
-            AtlasIcon.Set(slot, null, hideOnNull: true);
+            AtlasIcon.Set(slot, null, fallback: true);
             return;
         }
-        AtlasIcon.Set(slot, sprite, hideOnNull: true);
+        AtlasIcon.Set(slot, sprite, fallback: true);
     }
 
     // When guildId == ownGuildId, the acro chip flips to the "us" modifier, so a single

@@ -887,7 +887,7 @@ public class IRC_UI : MonoBehaviour
     private readonly List<string> front_chat_messages = new List<string>();
 
     /// <summary>One channel line: the view logs what it shows here instead of building TMP from text.</summary>
-    public ChatEntry AddMsgToChatText(string msg, string channel, ChatChannels existingChannel)
+    public ChatEntry AddMsgToChatText(string msg, string channel, ChatChannels existingChannel = null)
     {
         // Lines for the watchdog room are dropped.
         if (channel == IRC_engine.watchdog_chan)

@@ -230,7 +230,7 @@ public class IRC_poller : MonoBehaviour, ITickable
                         // localized line.
                         AddChannelText(senderStr + ": " + localized, channel, sender, str, channel_target);
                         if (channel_target != null || channel == "system")
-                            IRC_UI.send_to_frontChat(localized, senderStr, channel_target, sender: null);
+                            IRC_UI.send_to_frontChat(localized, senderStr, channel_target, senderNick: null);
                         break;
                     case IRC_MessageType.IRC_echoMessage:
                         // LastTags holds the tags of the line parsed most recently, so the msgid

@@ -96,7 +96,7 @@ public sealed class InspectionPilotView : IDisposable
         {
             Panel = true
         };
-        details = new ItemDetailsPanel(Root, overlay: true);
+        details = new ItemDetailsPanel(Root, inspectingOtherPlayer: true);
         // Trickle-down lets any press outside the item panel close it before the pressed element
         // handles the event. Presses inside the panel leave it open.
         Root.RegisterCallback<PointerDownEvent>(evt =>

@@ -134,10 +134,10 @@ internal static class InventoryBackpackGridLayout
         well.RegisterCallback<GeometryChangedEvent>(evt =>
         {
             if (evt.oldRect.size != evt.newRect.size)
-                InventoryTilePresentation.ApplyFlow(well, false, cap: true);
+                InventoryTilePresentation.ApplyFlow(well, false, reserveMetadataSpace: true);
         });
         // Applied once here, because the callback above runs only when the size changes.
-        InventoryTilePresentation.ApplyFlow(well, false, cap: true);
+        InventoryTilePresentation.ApplyFlow(well, false, reserveMetadataSpace: true);
         return well;
     }
 }

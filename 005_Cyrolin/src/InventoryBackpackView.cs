@@ -280,7 +280,7 @@ public sealed class InventoryBackpackView
         // sort.
         if (category == "Best for me") return LevelAllows(item) && IsUpgrade(instance, item);
         // LeftHand items are split by IsShield between Weapons and Armour, never both.
-        if (category == "Weapons") return item != null && (item.useAs == Item.UseAs.BasicShot || (item.useAs == Item.UseAs.LeftHand && !IsShield(item)));
+        if (category == "Weapons") return item != null && (item.useAs == Item.UseAs.RightHand || (item.useAs == Item.UseAs.LeftHand && !IsShield(item)));
         if (category == "Armour") return item != null && (IsShield(item) || item.useAs == Item.UseAs.Helmet || item.useAs == Item.UseAs.Belt || item.useAs == Item.UseAs.Chest || item.useAs == Item.UseAs.Gloves || item.useAs == Item.UseAs.Pants || item.useAs == Item.UseAs.Boots || item.useAs == Item.UseAs.Neck || item.useAs == Item.UseAs.Ring);
         if (category == "Potions") return IsPotion(item);
         if (category == "Premium") return IsPremiumItem(item);
@@ -1197,12 +1197,12 @@ public sealed class InventoryBackpackView
     {
         // Reuse an attached or detached tile for the same instance; only new instances build one.
         if (tiles.TryGetValue(instance.itemUniqueID, out var tile))
-            InventoryGridView.UpdateTile(tile, instance, fetchItem, isLocked, output: null);
+            InventoryGridView.UpdateTile(tile, instance, fetchItem, isLocked, isEquipped: null);
         else if (spareTiles.TryGetValue(instance.itemUniqueID, out tile))
         {
             spareTiles.Remove(instance.itemUniqueID);
             tiles[instance.itemUniqueID] = tile;
-            InventoryGridView.UpdateTile(tile, instance, fetchItem, isLocked, output: null);
+            InventoryGridView.UpdateTile(tile, instance, fetchItem, isLocked, isEquipped: null);
         }
         else
         {

@@ -548,7 +548,7 @@ public static class InventoryPresentation
 		e.style.borderTopColor = e.style.borderBottomColor = e.style.borderLeftColor = e.style.borderRightColor = color;
 		e.style.borderTopLeftRadius = e.style.borderTopRightRadius = e.style.borderBottomLeftRadius = e.style.borderBottomRightRadius = 0;
 	}
-	internal static void SlimScroll(ScrollView scroll, float unit)
+	internal static void SlimScroll(ScrollView scroll, float unit = 1f)
 	{
 		if (scroll == null) return;
 		DesktopScrollWheel.Apply(scroll);

@@ -254,7 +254,7 @@ public static class InventoryTilePresentation
         // Placed behind the frame so the quality border draws over the seam.
         seam.PlaceBehind(frame);
         if (QualityVariables.GetQualityLevel(quality)
-            == QualityVariables.QualityLevel.Base)
+            == QualityVariables.QualityLevel.Poor)
         {
             InventoryPresentation.Palette(frame, "border", "--ui-border-strong");
         }

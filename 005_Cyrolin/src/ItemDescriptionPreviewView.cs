@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UIElements;
 using Image = UnityEngine.UI.Image;
+using Button = UnityEngine.UIElements.Button;
 
 /// <summary>One skin layer, captured the same way a live image supplies it.</summary>
 public readonly struct SkinLayer

@@ -272,7 +272,7 @@ public sealed class ItemDescriptionView : System.IDisposable
                 "ui.trade.goldtotrade", "Gold to trade"), () => true, () => ShowGoldTrading(parent)) {
                 ResolveLabel = () => inventory.LocalizeInventoryText("ui.trade.goldtotrade", "Gold to trade") });
         }
-        if (location == Inventory.itemLocation.equipped && BossJewelry.Power(instance) != BossJewelry.Powers.None)
+        if (location == Inventory.itemLocation.equipped && BossJewelry.Power(instance) != BossJewelPower.None)
         {
             // Boss-boost is offered only for equipped boss jewellery, and only while the feature
             // is not hidden.

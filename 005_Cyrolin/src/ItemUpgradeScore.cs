@@ -153,7 +153,7 @@ public static class ItemUpgradeScore
         if (requiredClass == null || requiredClass.Length == 0)
             return true;
         for (var i = 0; i < requiredClass.Length; ++i)
-            if (requiredClass[i] == PlayerStats.PlayerClass.NoClass || requiredClass[i] == stats.PlayerSelectedClass_now)
+            if (requiredClass[i] == PlayerStats.PlayerClass.Any || requiredClass[i] == stats.PlayerSelectedClass_now)
                 return true;
         return false;
     }

@@ -1472,7 +1472,7 @@ public sealed class ItemsWindowController
     /// </summary>
     private void OpenPlayerStats()
     {
-        PlayerStatsPanelController.OpenCharacterPage();
+        PlayerStatsPanelController.OpenCharacterPage(0);
         if (!PlayerStatsPanelController.IsOpen || statsSettings != null) return;
         var items = ItemsUiHost.FindDocument(window);
         statsDocument = PlayerStatsPanelController.Instance.GetComponent<UIDocument>();
@@ -2139,7 +2139,7 @@ public sealed class ItemsWindowController
             var definition = FetchItem(instance.itemID);
             if (definition == null) continue;
             var lockAction = Helper.Inventory.ReadItemActions(Inventory.itemLocation.inventory,
-                instance, definition).Find(candidate => candidate.Id == "lock");
+                instance, definition, null).Find(candidate => candidate.Id == "lock");
             // An action with no IsEnabled check counts as enabled.
             if (lockAction == null || lockAction.IsEnabled == null || lockAction.IsEnabled()) lockAction?.Invoke?.Invoke();
         }

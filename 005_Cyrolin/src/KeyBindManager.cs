@@ -133,7 +133,7 @@ public class KeyBindManager : MonoBehaviour
     };
 
     // UI display info for each action: (Display Name, Category)
-    public static readonly Dictionary<string, (string displayName, string category)> ActionDisplayInfo = new Dictionary<string, (string, string)>
+    public static readonly Dictionary<string, (string Display, string Category)> ActionDisplayInfo = new Dictionary<string, (string, string)>
     {
         { "move_up", ("Move Up", "Movement") },
         { "move_down", ("Move Down", "Movement") },

@@ -308,8 +308,8 @@ public class KeybindSettingsController : MonoBehaviour
         {
             // An action whose group is not one of these five keys gets no row and no entry in
             // _keybindButtons.
-            if (KeyBindManager.ActionDisplayInfo.TryGetValue(action, out var info) && groups.ContainsKey(info.Group))
-                groups[info.Group].Add(action);
+            if (KeyBindManager.ActionDisplayInfo.TryGetValue(action, out var info) && groups.ContainsKey(info.Category))
+                groups[info.Category].Add(action);
         }
 
         foreach (var kvp in groups)

@@ -73,8 +73,8 @@ public static class MaterialBoxes {
         // group. Grade counts of 5 and 3 give 3.
         int pack = int.MaxValue;
         foreach (var grade in craftingRecipesDatabase.TailoringGrades)
-            if (MaterialCaps.Group(grade.Con) == group)
-                pack = Math.Min(pack, grade.Count);
+            if (MaterialCaps.Group(grade.Cloth) == group)
+                pack = Math.Min(pack, grade.Level);
         return pack;
     }
 
@@ -85,7 +85,7 @@ public static class MaterialBoxes {
         if (group < 0 || MaterialCaps.Group(cloth) != group)
             return false;
         foreach (var grade in craftingRecipesDatabase.TailoringGrades)
-            if (grade.Con == cloth)
+            if (grade.Cloth == cloth)
                 return true;
         return false;
     }

@@ -85,6 +85,8 @@ public static class MinionRules
     public enum Family { Egg, Bone, Ember }
     public enum Role { Fighter, Guardian, Trickster, Mender }
     public enum StatKind { Health, Attack, Defence, Speed }
+    // Position of a clip in a pet's clip list (PixelPetCatalog).
+    public enum Clip { Summon = 11 }
 
     public static readonly Body[] BODIES = {
         new Body(500, Family.Bone, Role.Trickster, Role.Mender, "green", "ash", true),

@@ -368,7 +368,7 @@ public sealed partial class MinionWindowView
         }
 
         // While a job runs the button stops it; otherwise a lock and its tooltip name why it cannot start.
-        var make = Touch(new Button(() => CageCraft(amount?.value ?? 1))
+        var make = Touch(new Button(() => MakeCage?.Invoke(amount?.value ?? 1))
         {
             name = "minions-cage-make",
         });

@@ -81,7 +81,7 @@ public sealed partial class MinionWindowView
         {
             window.Add(Header(minion, body));
             var grid = MinionKit.Box("mk-grid minions-grid");
-            grid.Add(StageColumn(minion));
+            grid.Add(StageColumn(minion, null));
             grid.Add(StatsColumn(minion, body));
             grid.Add(AbilityColumn(minion));
             window.Add(grid);

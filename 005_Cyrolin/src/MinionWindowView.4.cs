@@ -307,7 +307,7 @@ public sealed partial class MinionWindowView
         revealSeed = Box("minions-reveal-seed minions-abs mk-icon");
         revealSeed.name = "minions-reveal-seed";
         revealSeed.pickingMode = PickingMode.Ignore;
-        AtlasIcon.Set(revealSeed, resources?.getItemIcon(FamilyMaterial(body != null ? body.Family : MinionRules.Family.Snake)));
+        AtlasIcon.Set(revealSeed, resources?.getItemIcon(FamilyMaterial(body != null ? body.Family : MinionRules.Family.Egg)));
         revealBurst = Box("minions-reveal-burst minions-abs");
         revealBurst.pickingMode = PickingMode.Ignore;
         // Drawn before the seed so the brighter plate flashes behind it.
@@ -357,7 +357,7 @@ public sealed partial class MinionWindowView
         info.Add(row);
         VisualElement skills = MinionKit.Box("minions-reveal-skills", "minions-reveal-abilities");
         int[] due = minion.abilities ?? Array.Empty<int>();
-        int attributeLevel = MinionRules.DisplayStat(minion, (int)MinionRules.Attribute.Level, SpecialStatsOn);
+        int attributeLevel = MinionRules.DisplayStat(minion, (int)MinionRules.StatKind.Attack, SpecialStatsOn);
         for (int sourceIndex = 0; sourceIndex < due.Length; sourceIndex++)
         {
             // Ability ids below 1 or past the ability table are skipped. sourceIndex stays the

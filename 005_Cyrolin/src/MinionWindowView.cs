@@ -112,6 +112,11 @@ public sealed partial class MinionWindowView
     const int FRAME_W = 60;
     const int FRAME_H = 64;
     const float NARROW_UNITS = 1900f;
+    // The card header's role row narrows below this width while narrowTween is positive; nothing
+    // sets narrowTween yet, so the row keeps its wide layout.
+    const float RoleBreakWidth = 640f;
+    const string narrowRole = "minions-role-narrow";
+    float narrowTween;
     const int IDLE_DOWN_CLIP = 4;
     const int FRAME_MS = 125;
     public bool TreatsOn;

@@ -74,7 +74,7 @@ public static class NpcSellPrice
             && NewPriceKind(item);
     }
 
-    public static int Price(Item item, InventoryItem instance)
+    public static int Price(Item item, InventoryItem instance = null)
     {
         return Pay(item, IsNewGear(item, instance));
     }

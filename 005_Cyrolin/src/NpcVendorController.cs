@@ -529,7 +529,7 @@ public sealed class NpcVendorController : MonoBehaviour
         // Read before the call so its value can be compared with the one after the purchase.
         bool coolingDown = purchaseOwner.BuyCD;
         purchaseOwner.checkFundsAndBuy(selected.Instance, view.Price(selected, view.IsBuyback),
-            view.IsBuyback);
+            view.IsBuyback, null);
         // A bought-back item leaves the local list once the cooldown has
         // cleared after the purchase.
         if (view.IsBuyback && coolingDown && !purchaseOwner.BuyCD)

@@ -671,7 +671,7 @@ public partial class ObjectHelper : MonoBehaviour
         load.Write(() => FrontDoorSource.L(
             "ui.frontdoor.map.failed",
             "Could not load the map."),
-            detail: true);
+            error: true);
         load.BarVisible = false;
         SetLoadingBlockActive(true);
         ServerNetworkManager.CloseGameConnection();

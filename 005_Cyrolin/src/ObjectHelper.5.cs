@@ -498,7 +498,7 @@ public partial class ObjectHelper : MonoBehaviour
                         PlayerGeneral.CmdAcceptInstance();
                     }
                 },
-                contentKey: "ui.popup.dungeon.body"))
+                null, detailKey: "ui.popup.dungeon.body"))
         {
             NotificationHandler?.UpdateInfo(
                 ArmoryLocalizationHelper.LocalizeWithFallback(

@@ -254,7 +254,7 @@ public partial class ObjectHelper : MonoBehaviour
 
     private void SetLoginControls(bool enabled) { LoginForm.Enabled = enabled; }
 
-    public IEnumerator connect_to_server(bool connect_to_instance)
+    public IEnumerator connect_to_server(bool connect_to_instance = false)
     {
         return ConnectToServerRoutine(connect_to_instance, null);
     }
@@ -354,10 +354,10 @@ public partial class ObjectHelper : MonoBehaviour
             return;
         }
         var resolvedPreference = preference ?? ClientPreferences.ConnectionPreference;
-        var connection = ConnectionChoice.Resolve(_lastOpenWorldServer, resolvedPreference, true);
+        var connection = ConnectionChoice.Resolve(_lastOpenWorldServer, resolvedPreference, true, null);
         // Under Auto with a fallback, a remembered UDP type makes the resolution run again with
         // TCP passed in.
-        if (resolvedPreference == ConnectionChoice.Preference.Auto && connection.Fallback.HasValue)
+        if (resolvedPreference == ConnectionChoice.Preference.Automatic && connection.Fallback.HasValue)
         {
             var remembered = ClientPreferences.RememberedConnectionType();
             if (remembered == ConnectionChoice.Type.UDP)
@@ -539,7 +539,7 @@ public partial class ObjectHelper : MonoBehaviour
             UnityWebRequest uwr = null;
             if (login_method_used == login_type.firebase)
             {
-                var idToken = FirebaseAuthService.GetIdTokenAsync();
+                var idToken = FirebaseAuthService.GetIdTokenAsync(false);
                 FirebaseAuthService.Observe(idToken);
                 var tokenDeadline = Time.realtimeSinceStartupAsDouble + AUTHENTICATION_TIMEOUT_SECONDS;
                 while (OwnsAuthentication(attempt) && !idToken.IsCompleted

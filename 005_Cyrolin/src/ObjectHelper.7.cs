@@ -304,6 +304,43 @@ public partial class ObjectHelper : MonoBehaviour {
 
     private static double NewsClock() => Time.realtimeSinceStartupAsDouble;
 
+    // One download at a time. The English feed comes first, then the translation it may be
+    // picked over. A failure is recorded; only a looping download waits and tries again, and a
+    // requested retry cuts the wait short.
+    private IEnumerator DownloadNewsLoop(int failures, bool keepTrying) {
+        if (!FrontDoorNews.BeginDownload(this)) {
+            yield break;
+        }
+        try {
+            while (true) {
+                FrontDoorNews.ConsumeRetry(this);
+                FrontDoorNews.BeginRequest(this);
+                string[] paths = FrontDoorNews.FeedPaths(LocalizationManager.Language);
+                string english = null, translation = null;
+                yield return DownloadNewsFeed(paths[0], text => english = text);
+                if (english != null && paths.Length > 1) {
+                    yield return DownloadNewsFeed(paths[1], text => translation = text);
+                }
+                FrontDoorNews.EndRequest(this);
+                bool accepted = english != null && FrontDoorNews.Accept(this, FrontDoorNews.Pick(english, translation));
+                if (!accepted) {
+                    SetNewsDownloadError();
+                }
+                FrontDoorNews.CompleteDownload(this);
+                if (accepted || !keepTrying) {
+                    yield break;
+                }
+                double retryAt = NewsClock() + NewsRetryDelay(failures++);
+                while (NewsClock() < retryAt && !FrontDoorNews.RetryRequested(this)) {
+                    yield return null;
+                }
+            }
+        } finally {
+            FrontDoorNews.EndRequest(this);
+            FrontDoorNews.EndDownload(this);
+        }
+    }
+
     private IEnumerator DownloadNewsFeed(string path, System.Action<string> receive) {
         using (UnityWebRequest request = UnityWebRequest.Get(_endpoint_base + path)) {
             request.timeout = MAX_UPGRADE;

@@ -253,7 +253,7 @@ public partial class ObjectHelper : MonoBehaviour
 
     void localization_awake_checks()
     {
-        LocalizationManager.Read();
+        LocalizationManager.Read(true);
         // The invariant culture makes "1.5" parse on any device locale. If parsing fails, the
         // in-use version is set to 0.
         float.TryParse(LocalizationManager.Localize("generic.localization.version"), NumberStyles.Any, CultureInfo.InvariantCulture, out ServerManager.localization_version_in_use);

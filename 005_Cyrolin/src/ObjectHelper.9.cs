@@ -189,7 +189,7 @@ public partial class ObjectHelper : MonoBehaviour
         else
             FrontDoorLoad.Get(this).Write(
                 () => message() + " " + LocalizationManager.Localize("error.disconnected"),
-                durable: next_action == "reload");
+                error: next_action == "reload");
 
         // Only a non-empty explanation is retained through the reload. Ban refusal codes are also
         // noted for support.
@@ -277,7 +277,7 @@ public partial class ObjectHelper : MonoBehaviour
     private void reset_instance_ui_elements()
     {
         ForceHideDeathUiOnNextLocalPlayer = true;
-        updateInstanceStatistics("hide");
+        updateInstanceStatistics("hide", null, null);
         InstanceLeaveAvailable = false;
         ResetArenaReconnectUi();
 
@@ -379,7 +379,7 @@ public partial class ObjectHelper : MonoBehaviour
         {29050, 10000000 },{ 29051, 10000000 },
     };
 
-    internal static string SigningInText()
+    internal static string LoggingInWarningText()
     {
         return "ui.frontdoor.signing.in".LocalizeWithFallback("Signing in...");
     }

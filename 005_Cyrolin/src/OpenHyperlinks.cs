@@ -325,7 +325,7 @@ public static class HyperlinkDispatch
                         item,
                         0,
                         Inventory.itemLocation.itemLinking,
-                        new InventoryItem(item_id, 0, mods, upgrade, 100, glimmer_count, quality, 0)
+                        new InventoryItem(item_id, 0, mods, upgrade, 100, glimmer_count, quality, 0, string.Empty)
                         {
                             unknownSellPrice = true
                         }

@@ -1489,6 +1489,20 @@ public static class PanelWindowSizing
     }
 
     /// <summary>
+    /// The first layout of a locked button, taken while it carries ll-fit-probe, is the width its
+    /// label and lock glyph need; a later, narrower layout gets that width back as its minimum.
+    /// </summary>
+    public static void RescueClippedLockedContent(Button button, ref GeometryChangedEvent first, GeometryChangedEvent evt)
+    {
+        if (first == null)
+        {
+            if (button.ClassListContains("ll-fit-probe")) first = evt;
+            return;
+        }
+        if (evt.newRect.width < first.newRect.width) button.style.minWidth = first.newRect.width;
+    }
+
+    /// <summary>
     /// Not retained-window geometry: a direct old-UITK modal or bounded
     /// document sampled after one frame of controller ownership.
     /// </summary>

@@ -54,7 +54,7 @@ public sealed class PixelPetDeparture : MonoBehaviour
 
     void Update()
     {
-        animationPlayer.Advance(Time.deltaTime, false);
+        animationPlayer.Advance(Time.deltaTime, false, 0);
         // Checked before assigning, so a finished player's frame is never read.
         if (animationPlayer.Finished)
         {

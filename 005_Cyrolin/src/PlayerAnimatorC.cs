@@ -1190,7 +1190,7 @@ public class PlayerAnimatorC : NetworkBehaviour, ITickable
             // The shared impactFrameReached flag keeps OnAttackImpactFrame to one call per swing.
             bool finished = PlayerSkinFrames.AdvanceAttack(
                 ref attackTimer, ref impactFrameReached, deltaTime,
-                AttackImpactSeconds, AttackDuration, ref impactReached);
+                AttackImpactSeconds, AttackDuration, out impactReached);
             if (impactReached) OnAttackImpactFrame?.Invoke();
             if (finished)
             {

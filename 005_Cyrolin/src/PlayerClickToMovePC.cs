@@ -997,7 +997,7 @@ public class PlayerClickToMovePC : MonoBehaviour, ITickable
 public void OpenEnchantUpgradeNpc(bool itemUpgrade)
 {
 	Inventory inv = this.PlayerGeneral.ObjectHelper.Inventory;
-	inv.populateEnchantTransferBag(inv.InventoryList, itemUpgrade ? Inventory.itemLocation.ITEM_UPGRADE : Inventory.itemLocation.ENCHANT_TRANSFER, inv.InventoryList.Count);
+	inv.populateEnchantTransferBag(inv.InventoryList, itemUpgrade ? Inventory.itemLocation.item_upgrade : Inventory.itemLocation.enchant_transfer, inv.InventoryList.Count);
 }
 
 

@@ -208,7 +208,7 @@ public partial class PlayerConditions : NetworkBehaviour, ITickable
     /// Created on first use; ClearStatusVisuals uses the field so it never creates a view only to
     /// clear it.
     /// </summary>
-    VfxStatusView Status => _status ?? (_status = new VfxStatusView(transform, fromLeft: false));
+    VfxStatusView Status => _status ?? (_status = new VfxStatusView(transform, isMonster: false));
 
     PlayerTargetController PlayerTargetController;
     PlayerMPSync PlayerMPSync;
@@ -358,6 +358,14 @@ public partial class PlayerConditions : NetworkBehaviour, ITickable
     {
         shouldDrawBuffs = true;
         buffDrawTimer = 0f;
+        Status.Refresh(buffs, de_buffs);
+    }
+
+    void de_buffChange(SyncList<int>.Operation op, int itemIndex, int oldBuff, int newBuff)
+    {
+        // A debuff that arrives is applied at once; removal comes through RpccleanDeBuffs.
+        if (op == SyncList<int>.Operation.OP_ADD || op == SyncList<int>.Operation.OP_INSERT || op == SyncList<int>.Operation.OP_SET)
+            applyDebuffEffects(newBuff);
         Status.Refresh(buffs, de_buffs);
     }
 

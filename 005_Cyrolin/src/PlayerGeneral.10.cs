@@ -35,6 +35,9 @@ public partial class PlayerGeneral : NetworkBehaviour
                     "ui.bestiary.notice.newdrop", "Bestiary: new drop found"), 3f);
         }
     }
+    public System.Action<int, int> _Mirror_SyncVarHookDelegate_PlayerTitleInUse, _Mirror_SyncVarHookDelegate_MilestoneIconIndex, _Mirror_SyncVarHookDelegate_seasonalCurrentSeason;
+    public System.Action<string, string> _Mirror_SyncVarHookDelegate__partyID, _Mirror_SyncVarHookDelegate_serverDifficulty, _Mirror_SyncVarHookDelegate_enabledFeatures;
+    public System.Action<bool, bool> _Mirror_SyncVarHookDelegate_isPartyLeader;
     /// <summary>
     /// Each synced property below owns a distinct power-of-two dirty bit: 1, 2, 4 … up to 65536 (1
     /// &lt;&lt; 16) for NetworkenabledFeatures. A new synced field needs the next unused bit,

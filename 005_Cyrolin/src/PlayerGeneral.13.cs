@@ -22,7 +22,7 @@ public partial class PlayerGeneral : NetworkBehaviour
         partyRosterNotices.RoomChanged();
         if (!isLocalPlayer || ObjectHelper == null || ObjectHelper.IRC_UI == null) return;
 
-        ObjectHelper.IRC_UI.SetPartyChannel(previous, PartyChatRoom, connectMissingAutoChannel: true);
+        ObjectHelper.IRC_UI.SetPartyChannel(previous, PartyChatRoom, notify: true);
         FlushPartyRaidChatNotice();
     }
 

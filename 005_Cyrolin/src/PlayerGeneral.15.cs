@@ -341,7 +341,7 @@ public void TargetItemLinkPartyAnnounceResult(NetworkConnection target, int item
     }
 
     _pendingPartyAnnounceItems.Remove(itemUniqueID);
-    InventoryItem item = pending.item;
+    InventoryItem item = pending.Item1;
 
     // Party may have been disbanded while the mint was in flight - bail cleanly.
     if (_partyID == string.Empty)
@@ -369,7 +369,7 @@ public void TargetItemLinkPartyAnnounceResult(NetworkConnection target, int item
     }
 
     string partyMsg = "$$ui.loot.party.picked.up" + "|" + suffix;
-    ObjectHelper.IRC_UI.Send_to_chat(partyMsg, isAuto: true, tosend: false, chatChannel: PartyChatChannel, preserveOverrideChannel: true);
+    ObjectHelper.IRC_UI.Send_to_chat(partyMsg, filter: false, overrideAllowToTalk: false, ircchannel: PartyChatChannel, freesend: true);
 }
 
 // Injects a party pickup line into the party chat with the picker as sender.

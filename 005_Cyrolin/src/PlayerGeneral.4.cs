@@ -104,7 +104,7 @@ public partial class PlayerGeneral : NetworkBehaviour {
 		ObjectHelper.PlayerStats = PlayerStats;
 		FrontDoorLoad.Get(ObjectHelper).Progress = 0f;
 		
-		ObjectHelper.update_pet_list(1, 0, 0, 0); // force pet list display when opening the UI for the first time after scene load
+		ObjectHelper.update_pet_list((SyncList<int>.Operation)1, 0, 0, 0); // force pet list display when opening the UI for the first time after scene load
 
 		
 		

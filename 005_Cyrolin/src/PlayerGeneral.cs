@@ -99,6 +99,37 @@ public partial class PlayerGeneral : NetworkBehaviour
         }
     }
 
+    // Copies the current send state of the owner's transform into the snapshot.
+    void CaptureOrbMovementSendState()
+    {
+        NetworkTransformReliable transform = _orbMovementTransform;
+        NetworkConnection connection = NetworkClient.connection;
+        _orbMovementSend.sampleTime = NetworkTime.localTime;
+        _orbMovementSend.sampleFrame = Time.frameCount;
+        _orbMovementSend.playerPosition = gameObject.transform.position;
+        _orbMovementSend.client = isClient;
+        _orbMovementSend.server = isServer;
+        _orbMovementSend.ready = NetworkClient.ready;
+        _orbMovementSend.connectionReady = connection != null && connection.isReady;
+        _orbMovementSend.inOwnedSet = connection != null && connection.owned.Contains(netIdentity);
+        _orbMovementSend.present = transform != null;
+        if (transform == null)
+        {
+            return;
+        }
+        _orbMovementSend.enabled = transform.isActiveAndEnabled;
+        _orbMovementSend.authority = transform.authority;
+        _orbMovementSend.owned = transform.isOwned;
+        _orbMovementSend.dirty = transform.IsDirty();
+        _orbMovementSend.targetsPlayer = transform.target == gameObject.transform;
+        _orbMovementSend.targetPosition = transform.target != null ? transform.target.position : Vector3.zero;
+        _orbMovementSend.componentIndex = transform.ComponentIndex;
+        _orbMovementSend.behaviourCount = netIdentity.NetworkBehaviours.Length;
+        _orbMovementSend.intervalMultiplier = transform.sendIntervalMultiplier;
+        _orbMovementSend.intervalCounter = (uint)typeof(NetworkTransformReliable)
+            .GetField("sendIntervalCounter", OrbMovementFields).GetValue(transform);
+    }
+
     void ObserveOrbMovementSendFrame()
     {
         // `this == null` is Unity's check for a destroyed component. The handlers hang off static

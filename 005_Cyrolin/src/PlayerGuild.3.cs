@@ -37,31 +37,7 @@ public partial class PlayerGuild : NetworkBehaviour
 
     public event Action TownsOverviewChanged;
 
-    [Command]
-    public void CmdRequestTownsOverview()
-    {
-        if (base.connectionToClient == null)
-        {
-            return;
-        }
-
-        TypedMessage m = new()
-        {
-            code = Keys.K_TOWNS_INFO,
-            account = PlayerAccountInfo.AccountId,
-            playerData = CryptoController.Encrypt("")
-        };
-
-        string json = JsonConvert.SerializeObject(m, Formatting.Indented);
-        StartCoroutine(postExtension.Post(Links.PlayerServerAPI, json, delegate(string success)
-        {
-            string trimmed = success != null ? success.Trim() : "";
-            if (trimmed.StartsWith("{") && trimmed.Contains("\"rows\""))
-            {
-                TargetReceiveTownsOverview(base.connectionToClient, trimmed);
-            }
-        }, delegate { }));
-    }
+    [Command] public void CmdRequestTownsOverview() { }
 
     [TargetRpc]
     public void TargetReceiveTownsOverview(NetworkConnection target, string jsonBundle)
@@ -295,6 +271,14 @@ public partial class PlayerGuild : NetworkBehaviour
         return Mathf.RoundToInt(values[2]);
     }
 
+    // The raw list mirrors the synced logs; the localized one has the "$$" keys resolved.
+    private void OnGuildLogsUpdated(SyncList<Guild.logs>.Operation op, int index, Guild.logs oldLog, Guild.logs newLog)
+    {
+        Raw_guild_logs = guildLogs.ToList();
+        Localized_guild_logs = Raw_guild_logs.Select(log => new Guild.logs(log.ID, log.date,
+            log.log_text != null && log.log_text.Contains("$$") ? LocalizationManager.Localize_auto(log.log_text).TrimEnd() : log.log_text)).ToList();
+    }
+
     private void OnGuildBonusUpdated(SyncList<Guild.bonuses>.Operation op, int index, Guild.bonuses oldlog,
         Guild.bonuses newLog)
     {
@@ -339,73 +323,19 @@ public partial class PlayerGuild : NetworkBehaviour
 
     #region Commands
 
-    [Command]
-    public void CmdDeclineGuildInvitation(string hashInvite, string playerInviting)
-    {
-        string response;
-        response = "<color=red>ui.guild.decline.declined</color>";
-        TargetGuildInviteConfirmResult(connectionToClient, false, response, 0);
-    }
+    [Command] public void CmdDeclineGuildInvitation(string hashInvite, string playerInviting) { }
 
-    [Command]
-    public void CmdJoinGuild(string hashInvite, string PlayerInviting)
-    {
-        string response;
-        response =
-            "<color=red>ui.guild.invite.error.unconfirmed</color>";
-        TargetGuildInviteConfirmResult(connectionToClient, false, response, 0);
-    }
+    [Command] public void CmdJoinGuild(string hashInvite, string PlayerInviting) { }
 
-    [Command]
-    public void CmdLeaveGuild()
-    {
-        string response;
-        response = "<color=red>ui.guild.leave.error.flagged-guildmaster-hint</color>";
-        TargetLeaveGuildResultForClient(response, false);
-    }
+    [Command] public void CmdLeaveGuild() { }
 
-    [Command]
-    public void CmdLeaderLeaveGuild(string newOwner)
-    {
-        string response;
-        response = "<color=red>ui.guild.leave.error.flagged-guildmaster-hint</color>";
-        TargetLeaveGuildResultForClient(response, false);
-    }
+    [Command] public void CmdLeaderLeaveGuild(string newOwner) { }
 
-    [Command]
-    public void CmdPlantTownTotem()
-    {
-        TypedMessage guildRequest = new()
-        {
-            code = Keys.K_TOWNS_PLANT,
-            account = PlayerAccountInfo.AccountId,
-            playerData = CryptoController.Encrypt("")
-        };
-        StartCoroutine(postExtension.Post(
-            Links.PlayerServerAPI,
-            JsonConvert.SerializeObject(guildRequest, Formatting.Indented),
-            null,
-            delegate(string reply)
-            {
-                bool ok = !string.IsNullOrEmpty(reply) &&
-                          !reply.Contains("ack", StringComparison.OrdinalIgnoreCase);
-                TargetGuildPlantResultForClient(reply, ok);
-            }));
-    }
+    [Command] public void CmdPlantTownTotem() { }
 
-    [Command]
-    public void CmdInteractTownTotem(uint totemNetId)
-    {
-        GameObject.FindWithTag("Chat").GetComponent<iChat>()
-            .sendChatMessage("ui.guild.towns.info.disabled", "TOWNS");
-    }
+    [Command] public void CmdInteractTownTotem(uint totemNetId) { }
 
-    [Command]
-    public void CmdTownsInfo()
-    {
-        GameObject.FindWithTag("Chat").GetComponent<iChat>()
-            .sendChatMessage("ui.guild.towns.info.disabled", "TOWNS");
-    }
+    [Command] public void CmdTownsInfo() { }
 
     [Command]
     public void CmdPromotePlayerGuild(string player)
@@ -478,39 +408,9 @@ public partial class PlayerGuild : NetworkBehaviour
     }
 
     [TargetRpc]
-    private void TargetRxGuildResponse(NetworkConnection target, string reply)
-    {
-        string text = LocalizeGuildResponse(reply ?? string.Empty);
-        string toast = GuildRefusalToast(text);
-        if (!string.IsNullOrEmpty(toast))
-        {
-            UnifiedNoticeHost.ShowToast(toast);
-        }
-
-        ChatPanelController.TryOpen(PlayerGeneral.ObjectHelper.IRC_UI);
-    }
-
-    [TargetRpc]
     private void TargetShowGuildInvite(NetworkConnection target, string guildInvite, string guild, string guildAcro,
         int guildMem, string hashInvite)
     {
-    }
-
-    [TargetRpc]
-    public void TargetNewGuildServerReply(NetworkConnection target, string reply)
-    {
-        string displayText = LocalizeGuildResponse(reply ?? string.Empty);
-        ChatPanelController.TryOpen(PlayerGeneral.ObjectHelper.IRC_UI);
-        if (string.IsNullOrEmpty(displayText) || !displayText.Contains("<color=red>", StringComparison.Ordinal))
-        {
-            return;
-        }
-
-        var message = Regex.Replace(displayText, "<[^>]+>", "").Trim();
-        if (!string.IsNullOrEmpty(message))
-        {
-            UnifiedNoticeHost.ShowToast(message);
-        }
     }
 
     /// <summary>
@@ -542,53 +442,6 @@ public partial class PlayerGuild : NetworkBehaviour
         }
 
         return reply;
-    }
-
-    [TargetRpc]
-    public void TargetGuildInfoList(NetworkConnection target, byte[] guildinfo)
-    {
-        string displayText = LocalizeGuildResponse(
-            System.Text.Encoding.UTF8.GetString(guildinfo));
-        string trimmedReply = displayText.Trim();
-        if (trimmedReply.StartsWith("{", StringComparison.OrdinalIgnoreCase))
-        {
-            var dto = TryParseGuildResponseFromReply(trimmedReply);
-            if (dto is { isGuildMember: true })
-            {
-                ApplyGuildMembershipFromPayload(trimmedReply);
-                return;
-            }
-
-            var toast = GuildRefusalToast(displayText);
-            if (!string.IsNullOrEmpty(toast))
-            {
-                UnifiedNoticeHost.ShowToast(toast);
-            }
-
-            ChatPanelController.TryOpen(PlayerGeneral.ObjectHelper.IRC_UI);
-            return;
-        }
-
-        var legacyToast = GuildRefusalToast(displayText);
-        if (!string.IsNullOrEmpty(legacyToast))
-        {
-            UnifiedNoticeHost.ShowToast(legacyToast);
-        }
-
-        ChatPanelController.TryOpen(PlayerGeneral.ObjectHelper.IRC_UI);
-    }
-
-    [TargetRpc]
-    public void TargetShowPlantConfirm(NetworkConnection target, string townDisplayName)
-    {
-        GuildUpdatePanelControl instance = GuildUpdatePanelControl.Instance;
-        if (instance == null)
-        {
-            ChatPanelController.TryOpen(PlayerGeneral.ObjectHelper.IRC_UI);
-            return;
-        }
-
-        instance.ShowTotemPlantRiskPanel(townDisplayName);
     }
 
     /// <summary>

@@ -49,6 +49,10 @@ public partial class PlayerGuild : NetworkBehaviour
     public List<Guild.logs> Raw_guild_logs = new List<Guild.logs>();
     public string GuildChatRoom { get; private set; } = string.Empty;
 
+    public Action<int, int> _Mirror_SyncVarHookDelegate_PlayerGuildID, _Mirror_SyncVarHookDelegate_PlayerGuildRole, _Mirror_SyncVarHookDelegate_PlayerGuildMembers, _Mirror_SyncVarHookDelegate_PlayerGuildSize_v2, _Mirror_SyncVarHookDelegate_Guild_bank_IAP_gems, _Mirror_SyncVarHookDelegate_Guild_members_onserver;
+    public Action<string, string> _Mirror_SyncVarHookDelegate_PlayerGuildName, _Mirror_SyncVarHookDelegate_Guild_motd, _Mirror_SyncVarHookDelegate_Guild_discord_invite_link, _Mirror_SyncVarHookDelegate_player_location_scene_name;
+    public Action<long, long> _Mirror_SyncVarHookDelegate_Guild_bank_gold;
+    public Action<float, float> _Mirror_SyncVarHookDelegate_Guild_level;
     public PlayerGuild() {
         // Mirror matches sync collections by the order in which they are registered. Server and
         // client must register them in the same order, or each side will apply changes to the

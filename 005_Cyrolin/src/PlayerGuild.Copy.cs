@@ -100,4 +100,81 @@ public partial class PlayerGuild : NetworkBehaviour
         _clientIdentityResult.Code = code;
         GuildIdentityResult?.Invoke(_clientIdentityResult);
       }
+
+    [TargetRpc]
+    private void TargetRxGuildResponse(NetworkConnection target, string reply)
+    {
+        string text = LocalizeGuildResponse(reply ?? string.Empty);
+        string toast = GuildRefusalToast(text);
+        if (!string.IsNullOrEmpty(toast))
+        {
+            UnifiedNoticeHost.ShowToast(toast);
+        }
+
+        ChatPanelController.TryOpen(PlayerGeneral.ObjectHelper.IRC_UI);
+    }
+
+    [TargetRpc]
+    public void TargetNewGuildServerReply(NetworkConnection target, string reply)
+    {
+        string displayText = LocalizeGuildResponse(reply ?? string.Empty);
+        ChatPanelController.TryOpen(PlayerGeneral.ObjectHelper.IRC_UI);
+        if (string.IsNullOrEmpty(displayText) || !displayText.Contains("<color=red>", StringComparison.Ordinal))
+        {
+            return;
+        }
+
+        var message = Regex.Replace(displayText, "<[^>]+>", "").Trim();
+        if (!string.IsNullOrEmpty(message))
+        {
+            UnifiedNoticeHost.ShowToast(message);
+        }
+    }
+
+    [TargetRpc]
+    public void TargetGuildInfoList(NetworkConnection target, byte[] guildinfo)
+    {
+        string displayText = LocalizeGuildResponse(
+            System.Text.Encoding.UTF8.GetString(guildinfo));
+        string trimmedReply = displayText.Trim();
+        if (trimmedReply.StartsWith("{", StringComparison.OrdinalIgnoreCase))
+        {
+            var dto = TryParseGuildResponseFromReply(trimmedReply);
+            if (dto is { isGuildMember: true })
+            {
+                ApplyGuildMembershipFromPayload(trimmedReply);
+                return;
+            }
+
+            var toast = GuildRefusalToast(displayText);
+            if (!string.IsNullOrEmpty(toast))
+            {
+                UnifiedNoticeHost.ShowToast(toast);
+            }
+
+            ChatPanelController.TryOpen(PlayerGeneral.ObjectHelper.IRC_UI);
+            return;
+        }
+
+        var legacyToast = GuildRefusalToast(displayText);
+        if (!string.IsNullOrEmpty(legacyToast))
+        {
+            UnifiedNoticeHost.ShowToast(legacyToast);
+        }
+
+        ChatPanelController.TryOpen(PlayerGeneral.ObjectHelper.IRC_UI);
+    }
+
+    [TargetRpc]
+    public void TargetShowPlantConfirm(NetworkConnection target, string townDisplayName)
+    {
+        GuildUpdatePanelControl instance = GuildUpdatePanelControl.Instance;
+        if (instance == null)
+        {
+            ChatPanelController.TryOpen(PlayerGeneral.ObjectHelper.IRC_UI);
+            return;
+        }
+
+        instance.ShowTotemPlantRiskPanel(townDisplayName);
+    }
 }

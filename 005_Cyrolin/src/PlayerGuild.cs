@@ -176,27 +176,7 @@ public partial class PlayerGuild : NetworkBehaviour
       // =========================
       //  Guild Achievements: CMD
       // =========================
-      [Command]
-      public void CmdRequestGuildAchievementsOverview()
-      {
-        // Local player only; server computes from persisted data.
-        // Send bundled achievement+perk JSON to this connection
-        if (connectionToClient == null) return;
-
-        // A failure while logging is swallowed, so the overview is still sent.
-        try
-        {
-          Debug.Log("--------------");
-          Debug.Log("connectionToClient.connectionId: " +  connectionToClient.connectionId);
-          Debug.Log("netId: " +  netId);
-          Debug.Log("-");
-          Debug.Log("connectionToClient.isAuthenticated" +  connectionToClient.isAuthenticated);
-          Debug.Log("--------------");
-        }
-        catch{}
-
-        AchievementService.Instance.SendGuildAchievementsOverview(connectionToClient, netId);
-      }
+      [Command] public void CmdRequestGuildAchievementsOverview() { }
 
       // ---------------------------
       //  Guild Achievements RPCs

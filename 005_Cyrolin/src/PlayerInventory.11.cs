@@ -181,7 +181,7 @@ public partial class PlayerInventory : NetworkBehaviour
         if (m != null && warnings != null)
         {
             int cap = MaterialCaps.Limit(
-                (material_List)m.Material_name,
+                m.Material_name,
                 PlayerGeneral.FeatureOn("material_limit_v1"),
                 PlayerGeneral.Professions?.SatchelSteps);
 
@@ -196,7 +196,7 @@ public partial class PlayerInventory : NetworkBehaviour
             }
             else if (capped)
             {
-                warnings.UpdateLocalizedWarningOnce($"material.full.{materialID}", () => LocalizeWithFallback("server.material.cap.full", "This material is full. Use some first."), 3f, 600f);
+                warnings.UpdateLocalizedWarningOnce($"material.full.{materialID}", () => ArmoryLocalizationHelper.LocalizeWithFallback("server.material.cap.full", "This material is full. Use some first."), 3f, 600f);
             }
         }
 
@@ -229,7 +229,7 @@ public partial class PlayerInventory : NetworkBehaviour
         }
 
         rewards.AddRange(RewardNotification.MaterialEntries(mat_ID, mat_amounts, resources));
-        string addedFormat = LocalizeWithFallback("ui.rewards.added.inventory", "{0} {1} added to your inventory");
+        string addedFormat = ArmoryLocalizationHelper.LocalizeWithFallback("ui.rewards.added.inventory", "{0} {1} added to your inventory");
         // Chat lines are sent before the IAP entry is appended, so that entry gets only its own
         // message below.
         foreach (RewardNotificationEntry reward in rewards)
@@ -241,7 +241,7 @@ public partial class PlayerInventory : NetworkBehaviour
                 () => LocalizationManager.Localize("item.name.7701"),
                 IAP_amount,
                 resources.getItemIcon(7701)));
-            objectHelper.IRC_engine.injectChat_text(string.Format(LocalizeWithFallback("ui.rewards.added.gems", "{0} gems added to your account"), IAP_amount), "Inventory", "system");
+            objectHelper.IRC_engine.injectChat_text(string.Format(ArmoryLocalizationHelper.LocalizeWithFallback("ui.rewards.added.gems", "{0} gems added to your account"), IAP_amount), "Inventory", "system");
         }
 
         RewardNotification.ShowLocalized(() => LocalizationManager.Localize(title), rewards);

@@ -71,7 +71,7 @@ public partial class PlayerInventory : NetworkBehaviour
 		int top = SmithingRules.KitTopTier(action, kit);
 		if (top < 0) return 0;
 		int needed = SmithingRules.NeededLevel(action, top);
-		return SmithingRules.SuccessChance(action, kit.lv, needed, first: true)
+		return SmithingRules.SuccessChance(action, kit.lv, needed, sameSlot: true)
 			* SmithingRules.LockChance(action, kit.lv, needed, 0);
 	}
 

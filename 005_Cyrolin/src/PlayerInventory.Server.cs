@@ -479,4 +479,10 @@ public partial class PlayerInventory : NetworkBehaviour
         if (MinionSystem.MoveBagToBank(store, st, carryUid, bankUid))
         { TargetSoftSave(); TargetInventoryUpdate(); }
     }
+
+    private static InventoryItem FindInventoryItem(PlayerStats stats, int uid)
+    {
+        if (stats?.Inventory?.InventoryItems == null) return null;
+        return stats.Inventory.InventoryItems.Find(member => member != null && member.uniqueID == uid);
+    }
 }

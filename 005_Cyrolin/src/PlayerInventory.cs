@@ -183,12 +183,6 @@ public partial class PlayerInventory : NetworkBehaviour
 
     public bool SmithUpgradeServerOn { get; private set; }
 
-    private static InventoryItem FindInventoryItem(PlayerStats stats, int uid)
-    {
-        if (stats?.Inventory?.InventoryItems == null) return null;
-        return stats.Inventory.InventoryItems.Find(member => member != null && member.uniqueID == uid);
-    }
-
 #region Death protection storage
     public const int ENCHANT_NOTHING_HAPPENED= -1;
 

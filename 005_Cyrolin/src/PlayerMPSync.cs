@@ -3,6 +3,7 @@ using System.Collections;
 using Assets.SimpleLocalization;
 using CustomJoystick;
 using Mirror;
+using Pathfinding;
 using UnityEngine;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;

@@ -689,9 +689,9 @@ public sealed class PlayerStatsPanelController : MonoBehaviour
         if (previous.Item1 == current.Item1 && previous.Item2 == current.Item2
             && previous.Item3 == current.Item3 && previous.Item4 == current.Item4
             && previous.Item5 == current.Item5 && previous.Item6 == current.Item6
-            && previous.Item7 == current.Item7 && previous.Rest.Item1 == current.Rest.Item1
-            && previous.Rest.Item2 == current.Rest.Item2 && previous.Rest.Item3 == current.Rest.Item3
-            && previous.Rest.Item4 == current.Rest.Item4 && previous.Rest.Item5 == current.Rest.Item5)
+            && previous.Item7 == current.Item7 && previous.Item8.Item1 == current.Item8.Item1
+            && previous.Item8.Item2 == current.Item8.Item2 && previous.Item8.Item3 == current.Item8.Item3
+            && previous.Item8.Item4 == current.Item8.Item4 && previous.Item8.Item5 == current.Item8.Item5)
         {
             return;
         }

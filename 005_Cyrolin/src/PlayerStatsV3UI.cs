@@ -12,7 +12,7 @@ public static class PlayerStatsV3UI
         return ArmoryLocalizationHelper.LocalizeWithFallback(key, fallback);
     }
 
-    public static Vector2 Measure(TextElement element, string text, float width, VisualElement.MeasureMode mode)
+    public static Vector2 Measure(TextElement element, string text, float width = 0f, VisualElement.MeasureMode mode = VisualElement.MeasureMode.Undefined)
     {
         var key = new MeasureKey(element, text, width, mode);
         Vector2 measured;

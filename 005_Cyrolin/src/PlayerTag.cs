@@ -541,7 +541,7 @@ public partial class PlayerTag : MonoBehaviour
         // Distance is only checked when the preference is on, for a non-local tag with a local
         // player; the previous dim state goes in for hysteresis.
         bool far = NameplatePrefs.LighterFarPanels
-            && next.PrefRelation != NameplatePrefs.Relation.Local
+            && next.PrefRelation != NameplatePrefs.Relation.Self
             && _local != null
             && IsFarForPanels((_account.transform.position - _local.transform.position).sqrMagnitude, _dimPanel);
         bool changed = far != _dimPanel;
@@ -632,7 +632,7 @@ public partial class PlayerTag : MonoBehaviour
             Hostile = hostile,
             KarmaName = KarmaNameColour(karma, _account.PlayerNickColor),
             Relation = hostile ? Hostile : (party ? Party : (own_guild ? OwnGuild : NoRelation)),
-            PrefRelation = local_player ? NameplatePrefs.Relation.Local : (party ? NameplatePrefs.Relation.Party : NameplatePrefs.Relation.Global),
+            PrefRelation = local_player ? NameplatePrefs.Relation.Self : (party ? NameplatePrefs.Relation.Party : NameplatePrefs.Relation.Other),
             Targeted = Targeting(local_player, targeting == null ? null : targeting.GetCurrentTarget(), targeting != null && targeting.IsTappedTarget, _account.gameObject, out tapped),
             Tapped = tapped,
             Hurt = _stats != null && _stats.CurrentHP < _stats.MaxHealth,
@@ -670,7 +670,7 @@ public partial class PlayerTag : MonoBehaviour
     {
         // Rank 0 for the local tag, 1 for party or own guild, 2 for everyone else; lower ranks
         // sort first in the crowd.
-        if (state.PrefRelation == NameplatePrefs.Relation.Local)
+        if (state.PrefRelation == NameplatePrefs.Relation.Self)
             return 0;
         return state.PrefRelation == NameplatePrefs.Relation.Party || state.Relation == OwnGuild ? 1 : 2;
     }
@@ -692,7 +692,7 @@ public partial class PlayerTag : MonoBehaviour
 
         // TitleId 0 means no title.
         TitleData title = s.TitleId == 0 ? null : TitleDefinitions.GetTitle(s.TitleId);
-        (int arrows, bool up) = s.PrefRelation == NameplatePrefs.Relation.Local
+        (int arrows, bool up) = s.PrefRelation == NameplatePrefs.Relation.Self
             ? (0, false)
             : PowerArrows.For(s.Rebirths, s.Level, s.MyRebirths, s.MyLevel);
         // The name is the badge text put before the nickname; a missing title becomes an empty
@@ -962,6 +962,26 @@ public partial class PlayerTag : MonoBehaviour
                 node.SetActive(false);
         }
         _drawRoot = group.Root;
+    }
+
+    /// <summary>Root of the current half's name band, or its paid band, made once under the half root.</summary>
+    private Transform UsePartSorting(bool paid)
+    {
+        ref Half group = ref _halves[_drawHalf];
+        SortingGroup line = paid ? group.PaidLine : group.NameLine;
+        if (line == null)
+        {
+            GameObject node = new GameObject(paid ? "tag-paid" : "tag-name") { layer = gameObject.layer };
+            node.transform.SetParent(group.Root, false);
+            line = node.AddComponent<SortingGroup>();
+            // Each band sorts at root on the nameplate layer; ApplyDrawOrder then sets its order.
+            line.sortAtRoot = true;
+            line.sortingLayerID = _layer;
+            line.sortingOrder = paid ? MaxOrder : PaidOrderBase - 1;
+            if (paid) group.PaidLine = line; else group.NameLine = line;
+            _drawOrderDirty = true;
+        }
+        return line.transform;
     }
 
     /// <summary>Move a pooled renderer under the half being drawn.</summary>

@@ -109,7 +109,7 @@ public class PlayerTitleData
         // and the total grows over time.
         var allCollectibleTitles = TitleDefinitions.All.Values
             .Where(t => t.IsCollectible())
-            .Where(t => t.visibility == TitleVisibility.Visible || 
+            .Where(t => t.visibility == TitleVisibility.AlwaysVisible || 
                        t.visibility == TitleVisibility.HintVisible || 
                        ownedTitleIds.Contains(t.id)) // others only once unlocked
             .ToList();

@@ -38,6 +38,9 @@ public static class PopupBackdropSkin
     private static bool sheetMissing;
 
     public static int LastStep => Percentages.Length - 1;
+    // The lowest and highest opacity a step can give.
+    public static int MinPercent => Percentages[0];
+    public static int MaxPercent => Percentages[LastStep];
     /// <summary>
     /// Step must be 0 to LastStep; any other value throws.
     /// </summary>

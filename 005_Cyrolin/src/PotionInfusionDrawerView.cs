@@ -340,7 +340,7 @@ public sealed class PotionInfusionDrawerView
             "infusion-action-lock", "infusion-action-lock");
         lockMarker.pickingMode = PickingMode.Ignore;
         AtlasIcon.Set(lockMarker,
-            list_of_resourcesDB.instance?.getCachedSpriteFromUi2Atlas("inventory_pilot_lock"), suppress: true);
+            list_of_resourcesDB.instance?.getCachedSpriteFromUi2Atlas("inventory_pilot_lock"), fallback: true);
         Label lockedLabel = PotionInfusionPresentation.Label(lockedInfuse, infusionButtonLabel);
         lockedLabel.pickingMode = PickingMode.Ignore;
 

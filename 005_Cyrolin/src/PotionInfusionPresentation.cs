@@ -112,7 +112,7 @@ public static class PotionInfusionPresentation
     }
 
     public static Button Control(VisualElement parent, string text, string name,
-        System.Action click, string classes)
+        System.Action click, string classes = "")
     {
         var button = Button(parent, text, name, click);
         button.AddToClassList("infusion-control");

@@ -97,7 +97,7 @@ public static class ProfessionsModel
         }
     }
 
-    public static Row SkillRow(string id, ProfessionData data, int highestTier)
+    public static Row SkillRow(string id, ProfessionData data, int highestTier = 0)
     {
         // .Value throws for fishing or an unknown id, so fishing has to go through RowFor or
         // FishingRow.

@@ -91,7 +91,7 @@ public sealed class ProfessionsView
     /// </summary>
     public static string T(string key, string fallback)
     {
-        return LocalizeWithFallback("ui.prof." + key, fallback);
+        return ArmoryLocalizationHelper.LocalizeWithFallback("ui.prof." + key, fallback);
     }
 
     /// <summary>
@@ -429,7 +429,7 @@ public sealed class ProfessionsView
                 RefreshDetail(true);
             }) { name = "prof-unlocks-page" };
             page.text = $"{unlockPage + 1} / {pages}  ›";
-            page.tooltip = LocalizeWithFallback("ui.collections.next.page", "Next page");
+            page.tooltip = ArmoryLocalizationHelper.LocalizeWithFallback("ui.collections.next.page", "Next page");
             page.style.minHeight = page.style.minWidth = unlockTouch;
             page.AddToClassList("prof-unlock-tab");
             page.AddToClassList("prof-unlock-page");
@@ -604,7 +604,7 @@ public sealed class ProfessionsView
     {
         var res = list_of_resourcesDB.instance;
         if (unlock.ItemId > 0 && ObjectHelper.Current != null && ObjectHelper.Current.ItemDatabase != null)
-            return InventoryGridView.BuildTile(new InventoryItem(unlock.ItemId), "prof-tile-item",
+            return InventoryGridView.BuildTile(new InventoryItem(unlock.ItemId, 0, new List<int>(), 0, 0, 0, 0, 0, ""), "prof-tile-item",
                 ObjectHelper.Current.ItemDatabase.FetchItemByID);
         Sprite sprite = unlock.Material >= 0 && res != null
             ? res.getItemIcon((material.material_translation)unlock.Material)

@@ -63,6 +63,9 @@ public class Quest
         public bool any_condition_used;
         /// <summary>Time limit from acceptance; negative means none.</summary>
         public int Finish_before_in_minutes = -1;
+        public bool Fail_on_death;
+        public bool Ds_dont_fail_any_ds_wave;
+        public bool Ds_dont_contact_poison;
     }
 
     /// <summary>Quest EXP at a step, scaled for rebirths.</summary>

@@ -1269,7 +1269,7 @@ public sealed class QuestsPanelView : IDisposable
         if (q._quest_ID == GEAR_UP_QUEST_ID && playerClass.HasValue)
         {
             var first = helper.ItemDatabase?.FetchItemBy_class_part_level(playerClass.Value, 1)
-                .Find(item => item.useAs == Item.item_useAs.equippable && Array.IndexOf(item.requiredClass, playerClass.Value) >= 0);
+                .Find(item => item.useAs == Item.UseAs.RightHand && Array.IndexOf(item.requiredClass, playerClass.Value) >= 0);
             if (first != null) ItemReward(values, first.ItemID);
         }
         // A rewardID from 2000 to 2999 is looked up as a reward chest.
@@ -1282,7 +1282,7 @@ public sealed class QuestsPanelView : IDisposable
                 else foreach (var group in chest.items_inside.GroupBy(id => id)) ItemReward(values, group.Key, group.Count());
             }
             // Crate and mixed chests also list their material ranges.
-            if (chest != null) { if (chest.rewards_type == global::rewards.reward_type.crate || chest.rewards_type == global::rewards.reward_type.mixed) foreach (var mat in chest.mat_Amounts) MaterialReward(values, mat.materials_inside, mat.min, mat.max); }
+            if (chest != null) { if (chest.rewards_type == global::rewards.reward_type.mats_only || chest.rewards_type == global::rewards.reward_type.mixed) foreach (var mat in chest.mat_Amounts) MaterialReward(values, mat.materials_inside, mat.min, mat.max); }
         }
         if (q.title_awarded > 0)
         {

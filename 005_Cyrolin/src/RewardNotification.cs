@@ -83,7 +83,7 @@ public sealed class RewardNotification : MonoBehaviour
         // First level-1 weapon for the class that also lists the class as required; null when none
         // matches.
         return itemDatabase.FetchItemBy_class_part_level(playerClass.Value, 1).Find(item =>
-            item.useAs == Item.UseAs.Weapon &&
+            item.useAs == Item.UseAs.RightHand &&
             System.Array.IndexOf(item.requiredClass, playerClass.Value) >= 0);
     }
 

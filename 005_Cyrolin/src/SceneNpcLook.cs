@@ -11,7 +11,7 @@ public sealed class SceneNpcLook : MonoBehaviour
     /// </summary>
     void Awake()
     {
-        if (look == null || firstFrame == null) return;
+        if (this.look == null || firstFrame == null) return;
         var flat = GetComponent<SpriteRenderer>();
         if (flat == null)
         {

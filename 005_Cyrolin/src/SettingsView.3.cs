@@ -231,7 +231,7 @@ public sealed partial class SettingsView : IDisposable
                     Toggle(right, "hide", "Hide when released");
                     Toggle(right, "base", "Move base");
                     Toggle(right, "snap", "Snap to finger");
-                    Range(right, "travel", "Movement range");
+                    Range(right, "travel", "Movement range", false);
                 }
                 else Note(right, "Select Joystick to change its controls.");
             }
@@ -310,25 +310,20 @@ public sealed partial class SettingsView : IDisposable
         // Records the window and display state this page was built for.
         shownWindow = (Screen.width, Screen.height, Screen.fullScreenMode, resolution.width, resolution.height);
         var sizes = WindowResolution.Choices(resolution.width, resolution.height)
-            .Where(width => width >= 1024).ToArray();
+            .Where(IsNotFullscreen).ToArray();
         hasWindowedChoice = sizes.Length > 0;
+        var choices = new ResolutionChoices { owner = this, sizes = sizes };
         var modeLabels = hasWindowedChoice
-            ? new Func<string>[] { () => SettingsCopy.Text("Windowed"), () => SettingsCopy.Text("Fullscreen") }
-            : new Func<string>[] { () => SettingsCopy.Text("Fullscreen") };
+            ? new Func<string>[] { BorderlessLabel, WindowedLabel }
+            : new Func<string>[] { BorderlessLabel };
         Selector(column, "window-mode", "Window mode", modeLabels,
-            () => Screen.fullScreenMode == FullScreenMode.Windowed ? 0 : 1, WindowResolution.SetMode,
+            choices.ModeIndex, SelectWindowMode,
             () => SettingsCopy.Text(Screen.fullScreenMode == FullScreenMode.Windowed ? "Windowed" : "Fullscreen"));
         StyleDesktopSelector(column.Q<Button>("window-mode"));
         Selector(column, "window-size", "Window size",
-            sizes.Select<int, Func<string>>(width => () => WindowResolution.SizeLabel(width, resolution.width, resolution.height)).ToArray(),
-            () => Array.IndexOf(sizes, Mathf.Min(Screen.width, (int)(Screen.height * (16f / 9f)) + 1)), index =>
-            {
-                // Guard against a zero height; the aspect ratio falls back to 1.
-                float aspectRatio = resolution.height <= 0 ? 1f : (float)resolution.width / resolution.height;
-                WindowResolution.ResizeWindow(sizes[index], aspectRatio, Screen.fullScreen,
-                    Screen.currentResolution.displayIndex);
-            },
-            () => WindowResolution.SizeLabel(Screen.width, resolution.width, resolution.height));
+            sizes.Select(ResolutionLabel).ToArray(),
+            choices.SizeIndex, choices.SelectSize,
+            choices.Caption);
         windowSizeControl = column.Q<Button>("window-size");
         StyleDesktopSelector(windowSizeControl);
         windowSizeControl.parent.Add(windowSizeControl.Q(null, "settings-select-arrow"));

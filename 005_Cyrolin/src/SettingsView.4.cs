@@ -162,7 +162,7 @@ public sealed partial class SettingsView : IDisposable
     }
 
     private void Switch(VisualElement parent, string id, string text,
-        Func<bool> read, Action<bool> write, bool enabled, string lockKey = null)
+        Func<bool> read, Action<bool> write, bool enabled = true, string lockKey = null)
     {
         Switch(parent, id, () => SettingsCopy.Text(text), read, write, enabled, lockKey);
     }

@@ -321,21 +321,13 @@ public sealed partial class SettingsView : IDisposable
         VisualElement row = Row(parent, text);
         VisualElement controls = Element("settings-scale-controls", row);
         Button minus = null, plus = null; var value = new Label { name = id + "-value" }; value.AddToClassList("settings-scale-value");
+        // The row's limits and its 0.05 step live in Stepper.
+        var stepper = new Stepper { owner = this, id = id, read = read, value = value, write = step => { write(step); RefreshAfterWrite(); } };
         void Step(float direction)
         {
-            // Each press moves the scale by one, clamped to UiScale.Minimum..Maximum. The change
-            // is applied only if RequestChange calls back.
-            float proposed = Mathf.Clamp(read() + direction, UiScale.Minimum, UiScale.Maximum);
-            SettingsView view = this;
-            ScaleBreakpointConfirmation.RequestChange(source.Owner, proposed, view.owner?.Backdrops, step =>
-            {
-                write(step);
-                view.StatusText(SettingsCopy.Text("Saved"));
-                // Clears the UI selection after a scale change is confirmed.
-                if (view.owner?.EventSystem) view.owner.EventSystem.SetSelectedGameObject(null);
-                view.RefreshAfterWrite();
-            }, null, scaled => view.PreviewScale(scaled), view.Theme);
+            if (direction < 0) stepper.Decrease(); else stepper.Increase();
         }
+        void RefreshScaleStep() { stepper.minus = minus; stepper.plus = plus; stepper.Refresh(); }
         float button = ScaleControlSize;
         minus = MakeButton("−", id + "-minus", () => Step(-1), button);
         plus = MakeButton("+", id + "-plus", () => Step(1), button);

@@ -61,7 +61,7 @@ public sealed partial class SettingsView : IDisposable
         foreach (var element in Root.Query<VisualElement>().ToList())
         {
             // The close and dismiss buttons are sized only by LayoutCloses.
-            if (element is not (Button or Toggle) || element.name == "settings-close" || element.name == "settings-dismiss")
+            if (element is not (Button or UnityEngine.UIElements.Toggle) || element.name == "settings-close" || element.name == "settings-dismiss")
                 continue;
             if (element.parent.ClassListContains("settings-scale-controls"))
             {

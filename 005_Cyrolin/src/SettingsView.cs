@@ -350,11 +350,11 @@ public sealed partial class SettingsView : IDisposable
     {
         // Key events are caught on the way down, before the focused control handles them.
         // Navigation events are handled as they bubble up.
-        Root.RegisterCallback<KeyDownEvent>(OnKeyDown, TrickleDown.TrickleDown);
-        Root.RegisterCallback<KeyUpEvent>(OnKeyUp, TrickleDown.TrickleDown);
-        Root.RegisterCallback<NavigationCancelEvent>(OnNavigationCancel, TrickleDown.NoTrickleDown);
-        Root.RegisterCallback<NavigationSubmitEvent>(OnNavigationSubmit, TrickleDown.NoTrickleDown);
-        Root.RegisterCallback<NavigationMoveEvent>(OnNavigationMove, TrickleDown.NoTrickleDown);
+        Root.RegisterCallback<KeyDownEvent>(OnCaptureKeyDown, TrickleDown.TrickleDown);
+        Root.RegisterCallback<KeyUpEvent>(OnCaptureKeyUp, TrickleDown.TrickleDown);
+        Root.RegisterCallback<NavigationCancelEvent>(OnCaptureCancel, TrickleDown.NoTrickleDown);
+        Root.RegisterCallback<NavigationSubmitEvent>(OnCaptureSubmit, TrickleDown.NoTrickleDown);
+        Root.RegisterCallback<NavigationMoveEvent>(OnCaptureMove, TrickleDown.NoTrickleDown);
     }
 
     void HoldInput()
@@ -476,7 +476,7 @@ public sealed partial class SettingsView : IDisposable
         // Typing in the dialog must not trigger game key bindings.
         HoldInput();
         field.Focus();
-        dialogActions.Add(MakeButton("Cancel", "key-dialog-cancel", Dismiss));
+        dialogActions.Add(MakeButton("Cancel", "key-dialog-cancel", () => Dismiss()));
         dialogActions.Add(MakeButton(export ? "Copy to clipboard" : "Import", "key-dialog-confirm", () =>
         {
             if (export)
@@ -491,7 +491,7 @@ public sealed partial class SettingsView : IDisposable
                 Dismiss();
                 // Refresh runs after Dismiss so the key buttons show the imported bindings.
                 Refresh();
-                Toast(() => result.success ? string.Format(SettingsCopy.Text("Imported {0} keybindings ({1} skipped)"), result.imported, result.skipped) : string.Format(SettingsCopy.Text("Import failed: {0}"), SettingsCopy.Error(result.error)));
+                Toast(() => result.success ? string.Format(SettingsCopy.Text("Imported {0} keybindings ({1} skipped)"), result.importedCount, result.errorCount) : string.Format(SettingsCopy.Text("Import failed: {0}"), SettingsCopy.Error(result.errorMessage)));
             }
         }));
     }

@@ -142,7 +142,7 @@ public sealed class SharedPopupController : MonoBehaviour
             root.Q<Label>(name).style.fontSize = StyleKeyword.Null;
     }
 
-    public static bool Show(ObjectHelper helper, Func<Content> resolve, Action accept, Action cancel = null) =>
+    public static bool Show(ObjectHelper helper, Func<Content> resolve, Action accept = null, Action cancel = null) =>
         ShowWithSecondary(helper, resolve, accept, null, cancel);
 
     /// <summary>Shows a three-action surface: accept, neutral secondary, then cancel.</summary>
@@ -644,7 +644,7 @@ public sealed class SharedPopupController : MonoBehaviour
         {
             // Gems use the item icon; other prices use the gold sprite.
             if (content.Currency == "gem")
-                AtlasIcon.Set(root.Q("popup-currency"), owner.list_of_resourcesDB?.getItemIcon(7701), preserveTintedGlyph: true);
+                AtlasIcon.Set(root.Q("popup-currency"), owner.list_of_resourcesDB?.getItemIcon(7701), true);
             else SetSprite(root.Q("popup-currency"), "items_icon_gold");
         }
         var contentRoot = root.Q("popup-content");
@@ -689,7 +689,7 @@ public sealed class SharedPopupController : MonoBehaviour
             else
             {
                 confirmText.SendToBack();
-                AtlasIcon.Set(confirmGem, owner.list_of_resourcesDB?.getItemIcon(7701), preserveTintedGlyph: true);
+                AtlasIcon.Set(confirmGem, owner.list_of_resourcesDB?.getItemIcon(7701), true);
             }
         }
         else if (confirmText.parent != null)
@@ -931,7 +931,7 @@ public sealed class SharedPopupController : MonoBehaviour
         closeLayoutValid = true;
         closeLayoutInputs = inputs;
         close.parent.style.minHeight = InventoryPresentation.LayoutCloseInPanel(
-            close, pageDpi, MinActionScreenPixels, block: true);
+            close, pageDpi, MinActionScreenPixels, reservePixels: true);
         close.style.marginLeft = StyleKeyword.Null;
     }
 

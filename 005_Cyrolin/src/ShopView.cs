@@ -236,9 +236,9 @@ public sealed class ShopView : IDisposable
 		}
 		// Runs every 50 ms (20 times a second). It skips work while paused, hidden or under either
 		// reduced-motion setting, and the lights then keep their last time.
-		animation = Root.schedule.Execute(delegate
+		animation = Root.schedule.Execute(delegate()
 		{
-			if (!Paused && !(Root.resolvedStyle.display == DisplayStyle.None) && !HudRuntimeController.ReducedMotion && PrefsCache.GetInt("ui.gemShop.reduceMotion") == 0)
+			if (!Paused && !(Root.resolvedStyle.display == DisplayStyle.None) && !HudRuntimeController.ReducedMotion && PrefsCache.GetInt("ui.gemShop.reduceMotion", 0) == 0)
 			{
 				SetAnimationTime(Time.unscaledTime);
 			}
@@ -535,7 +535,7 @@ public sealed class ShopView : IDisposable
 			}
 			// A time of 0 freezes the lights under reduced motion instead of leaving them at
 			// whatever time they last had.
-			SetAnimationTime((!HudRuntimeController.ReducedMotion && PrefsCache.GetInt("ui.gemShop.reduceMotion") == 0) ? Time.unscaledTime : 0f);
+			SetAnimationTime((!HudRuntimeController.ReducedMotion && PrefsCache.GetInt("ui.gemShop.reduceMotion", 0) == 0) ? Time.unscaledTime : 0f);
 			// Refresh applies enabled state and button text to the new purchase buttons, and the
 			// touch floor must follow because it sizes buttons that did not exist before.
 			if (current != null)

@@ -44,7 +44,7 @@ public static class SkillSlotHintText
     {
         // Slots 0-2 are attack; every other slot number, including any past 5, counts as support.
         bool attack = slot < 3;
-        SkillBarCategory category = attack ? SkillBarCategory.Attack : SkillBarCategory.Support;
+        SkillBarCategory category = attack ? SkillBarCategory.Main : SkillBarCategory.Secondary;
 
         // Level is raised to at least 1 and rebirth to at least 0 before unlock checks.
         SkillUnlockContext context = new SkillUnlockContext(playerClass, level < 1 ? 1 : level,

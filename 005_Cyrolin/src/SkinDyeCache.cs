@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 /// <summary>
 /// Holds dyed copies of skin sprites for one dye set. Copies are made per source texture and freed

@@ -281,7 +281,7 @@ public sealed class SkinShopStage : VisualElement
     {
         // With no dye, Dye stays null on every layer and Render draws the undyed sprites.
         if (dye.IsNone) return;
-        Sprite[] Prepare(SkinDyeCache cache, Sprite[] sheet, string paletteKey)
+        void Prepare(SkinDyeCache cache, Sprite[] sheet, string paletteKey)
             => cache.Prepare(sheet, paletteKey, dyeSources);
 
         foreach (var l in layers)

@@ -322,7 +322,7 @@ public sealed class SkinShopView
         foreach (string clip in mainStage.Clips.Distinct())
         {
             string captured = clip;
-            Button chip = MakeButton(clip, () => mainStage.Jump(captured), "skinshop-clip");
+            Button chip = MakeButton(clip, () => mainStage.Jump(captured, 0), "skinshop-clip");
             chip.name = "skinshop-clip-" + clip.ToLowerInvariant().Replace(' ', '-');
             clipRow.Add(chip);
         }
@@ -440,7 +440,7 @@ public sealed class SkinShopView
         // Needs both a ready sale clock and a matching class. A class mismatch also gets the lock
         // treatment.
         button.SetEnabled(SkinSaleClock.Ready && ableClass);
-        if (!ableClass) PanelWindowSizing.CraftLock(button);
+        if (!ableClass) PanelWindowSizing.CraftLock(button, true);
         return button;
     }
 

@@ -99,7 +99,7 @@ public static class TierRewardRules
     /// <summary>
     /// Needs weapon through ring2 to be contiguous in Item.UseAs.
     /// </summary>
-    public static bool IsEquipment(Item.UseAs slot) => slot >= Item.UseAs.weapon && slot <= Item.UseAs.ring2;
+    public static bool IsEquipment(Item.UseAs slot) => slot >= Item.UseAs.RightHand && slot <= Item.UseAs.Ring;
 
     /// <summary>Minimum rebirths to equip an item of the given quality.</summary>
     public static int RebirthRequiredToEquip(Item item, int quality)

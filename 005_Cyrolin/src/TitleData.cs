@@ -48,7 +48,7 @@ public class TitleData
     public bool IsCollectible()
     {
         // A category not listed here is never collectible.
-        return category == TitleCategory.Standard ||
+        return category == TitleCategory.Combat ||
                category == TitleCategory.Economy ||
                category == TitleCategory.Progression ||
                category == TitleCategory.Exploration ||

@@ -597,7 +597,7 @@ public class TitlesPanelController : MonoBehaviour
         if (progressLabelUnlockable != null && progressBarFillUnlockable != null)
         {
             var unlockableProgress = playerTitleData.GetCollectibleProgress();
-            int ownedUnlockable = unlockableProgress.owned;
+            int ownedUnlockable = unlockableProgress.unlocked;
             int totalUnlockable = unlockableProgress.total;
             // Example: 3 of 8 owned gives 37.5, shown as "3/8 (37.5%)". With no titles at all the
             // bar stays at 0 instead of dividing by zero.
@@ -617,7 +617,7 @@ public class TitlesPanelController : MonoBehaviour
         if (progressLabelPremium != null && progressBarFillPremium != null)
         {
             var premiumProgress = playerTitleData.GetAllCategoryProgress(TitleCategory.Premium);
-            int ownedPremium = premiumProgress.owned;
+            int ownedPremium = premiumProgress.unlocked;
             int totalPremium = premiumProgress.total;
             float percentagePremium = totalPremium > 0 ? (float)ownedPremium / totalPremium * 100f : 0f;
             CollectionText.Set(

@@ -488,7 +488,7 @@ public sealed class TradePanelView : IDisposable
                 var value = MaterialLimitNotice.For(helper, data, MaterialBoxes.SizeOf(item.itemID));
                 badge.style.display = value == null ? DisplayStyle.None : DisplayStyle.Flex;
                 badge.text = value == null ? "" : L("ui.trade.bundle.limit", "Limit");
-                tile.Ask<VisualElement>(true).tooltip = value;
+                tile.tooltip = value;
                 // The side note shows the selected bundle's limit if it has one, otherwise the
                 // first limited bundle. It is hidden when no bundle reports a limit.
                 grid ??= value;

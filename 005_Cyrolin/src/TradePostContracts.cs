@@ -236,6 +236,11 @@ public static class TradePostRules
     /// </summary>
     public static int[] ShownOptions(Filter def) =>
         Enumerable.Range(0, def.Options.Length).Where(i => !HiddenOptions.Contains(def.Options[i])).ToArray();
+    /// <summary>
+    /// The tab a filter shows under. With a premium item chosen, only Market filters still apply,
+    /// so the premium picker joins them there.
+    /// </summary>
+    public static string GroupFor(Filter f, bool premium) => premium && f.Key == "Premium item" ? "Market" : f.Group;
     public static int[] DefaultFilters() => Filters.Select(f => f.Default).ToArray();
     /// <summary>
     /// Only values that differ from the default are listed; numeric filters show the number itself.
@@ -286,6 +291,16 @@ public static class TradePostRules
     public static int Tax(int gross, Tier tier) => PctOf(gross, tier.Tax);
     public static int OrderFee(long reserved) => TradeRules.OrderFee(reserved);
 
+    /// <summary>
+    /// Rounds to the given number of significant digits, half away from zero: 45 678 with 3 gives
+    /// 45 700.
+    /// </summary>
+    public static long RoundSig(long value, int digits)
+    {
+        long scale = 1;
+        while (Math.Abs(value) / scale >= (long)Math.Pow(10, digits)) scale *= 10;
+        return (long)Math.Round((double)value / scale, MidpointRounding.AwayFromZero) * scale;
+    }
     /// <summary>
     /// Even counts average the two middle sales and round a .5 result to the even neighbour, e.g.
     /// {5,6} sums to 11, 5 is odd, so 6; {3,6} sums to 9 and stays 4. The sum is taken as long so

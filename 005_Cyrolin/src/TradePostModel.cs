@@ -953,6 +953,14 @@ public sealed class TradePostModel
         Raise();
     }
 
+    // The augment-type pick shows the chosen types, or the "Any type" option while none is chosen.
+    public string OrderAugmentLabel()
+    {
+        int[] types = OrderForm.RequiredAugTypes;
+        return types.Length == 0 ? TradePostText.Vocabulary(TradePostRules.AugTypeOptions[0])
+            : string.Join(", ", types.Select(t => TradePostText.Vocabulary(TradePostRules.AugTypeOptions[t])));
+    }
+
     public void SetOrderNote(string text)
     {
         if (OrderFrozen) return;

@@ -87,7 +87,7 @@ public sealed partial class TradePostView
         // The block reason is not computed while a request is pending. The post button is then
         // held off by Busy alone.
         string block = pend ? null : model.OrderBlock();
-        int reserved = model.OrderReserved, fee = TradePostRules.OrderFee(reserved), open = model.OpenOrders;
+        int reserved = (int)model.OrderReserved, fee = TradePostRules.OrderFee(reserved), open = model.OpenOrders;
         Dialog(() => TradePostText.Get("ui.tradepost.text.post.a.buy.order", "Post a buy order"), "tp-dialog-wide tp-dialog-order", out var body, out var foot);
         var two = El(body, "tp-two");
         var left = El(two, "tp-two-left");
@@ -106,13 +106,13 @@ public sealed partial class TradePostView
                 var pick = id;
                 // Picking a row updates the form and redraws the rows so the highlight follows the
                 // choice.
-                var row = Row(scroll, "tp-def-" + id, () => { model.PickDef(pick); ReRow(); }, id == f.ItemId, null);
+                var row = Row(scroll, "tp-def-" + id, () => { model.SetOrderItem(pick); Render(); }, id == f.ItemId, null);
                 row.AddToClassList("tp-picker-row");
                 row.SetEnabled(!frozen);
                 row.Add(Tile(PreviewItem(id), Token("--tp-picker-tile-n", 44f)));
                 // An id with no definition still gets a row, named by its number, with an empty
                 // detail line.
-                row.Add(NameCell(() => d?.itemName ?? ("#" + id), () => d == null ? "" : TradePostRules.SlotLabel(d.slotType) + " · " + Rarity.RomanJoin(d.rarity), false));
+                row.Add(NameCell(() => d?.itemName ?? ("#" + id), () => d == null ? "" : TradePostRules.PartLabel(TradePostRules.Parts[TradePostRules.PartOf(d)]) + " · " + TradePostText.Vocabulary(TradePostRules.Rarity[d.rarity]), false));
             }
         }
         // The wanted specimen: the item a match must be, shown only while a known item is chosen.
@@ -126,6 +126,16 @@ public sealed partial class TradePostView
             specHost.Add(spec);
         }
         var grid = El(whole, "tp-filter-grid tp-three");
+        // One labelled pick per order field; an option chosen from its menu sets that field.
+        void Select(string key, Func<string> label, string[] options, int value)
+        {
+            var cell = El(grid, "tp-filter-cell");
+            cell.Add(T(label, "tp-muted"));
+            Button pick = null;
+            pick = Named(Pick(() => TradePostText.Vocabulary(options[value]), () => Menu(pick, label, () => options, value, n => model.SetOrderField(key, n))), "tp-opick-" + key);
+            pick.SetEnabled(!frozen);
+            cell.Add(pick);
+        }
         // Parameter controls are the conditions a matching item must meet.
         Select("minUpgrade", () => TradePostText.Get("ui.tradepost.text.minimum.upgrade", "Minimum upgrade"), TradePostRules.MinUpgradeOptions, f.MinUpgrade);
         Select("minQuality", () => TradePostText.Get("ui.tradepost.text.minimum.quality", "Minimum quality"), TradePostRules.MinQualityOptions, f.MinQuality);
@@ -138,12 +148,12 @@ public sealed partial class TradePostView
         augCell.Add(augPick);
         var qtyCell = El(grid, "tp-filter-cell");
         qtyCell.Add(T(() => TradePostText.Get("ui.tradepost.text.quantity", "Items wanted"), "tp-muted"));
-        var qty = Field("oqty", f.Qty > 0 ? f.Qty.ToString() : "", 3, model.SetOrderQty, () => "", true);
+        var qty = Field("oqty", f.Qty > 0 ? f.Qty.ToString() : "", 3, s => model.SetOrderField("qty", Digits(s)), () => "", true);
         qty.SetEnabled(!frozen);
         qtyCell.Add(qty.parent);
         var priceCell = El(grid, "tp-filter-cell");
         priceCell.Add(T(() => TradePostText.Get("ui.tradepost.text.pays.each", "Pays each"), "tp-muted"));
-        var price = Field("oprice", f.Price > 0 ? f.Price.ToString() : "", 9, model.SetOrderPrice, () => "", true);
+        var price = Field("oprice", f.Price > 0 ? f.Price.ToString() : "", 9, s => model.SetOrderField("price", Digits(s)), () => "", true);
         price.SetEnabled(!frozen);
         priceCell.Add(price.parent);
         if (TradePostModel.HasConditions(model.OrderForm)) (PhoneFloor ? left : whole).Add(Named(T(() => TradePostText.Get("ui.tradepost.text.augment.limit.note", "An item has at most 3 augments. Pick up to 3 types; the item must have all of them and at least the minimum count you set."), "tp-note tp-wrap"), "tp-aug-limit-note"));
@@ -168,7 +178,7 @@ public sealed partial class TradePostView
         note.parent.Add(T(() => TradePostText.Format("ui.tradepost.field.characters", "{0}/40", (order.Note ?? "").Length), "tp-count"));
         whole.Add(T(() => TradePostText.Get("ui.tradepost.text.the.gold.is.reserved.now.the.fee.is.charged.once.the.order.publishes.refunds.return.by.mail.and.every.later.bought.item.arrives.by.mail.too", "Gold is reserved to cover the order. The fee is charged when the order publishes; refunds return by mail; every later bought item arrives by mail too."), "tp-note tp-wrap"));
         // A rejected post takes the banner slot ahead of any block reason.
-        if (op != null && op.State == TradeOpState.Rejected) whole.Add(T(() => TradePostText.Format("ui.tradepost.posting.not_published", "Not published · {0}", op.Error ?? TradePostText.Get("ui.tradepost.posting.rejected", "rejected")), "tp-banner"));
+        if (op != null && op.State == TradeOpState.Rejected) whole.Add(T(() => TradePostText.Format("ui.tradepost.posting.not_published", "Not published · {0}", op.CurrentMessage ?? TradePostText.Get("ui.tradepost.posting.rejected", "rejected")), "tp-banner"));
         else if (block != null) whole.Add(T(() => block, "tp-warn tp-wrap"));
         if (pend) whole.Add(T(() => TradePostText.Format("ui.tradepost.request.pending", "Request {0} · waiting for the server before this opens", op.Id), "tp-note"));
         foot.Add(Named(Btn(() => TradePostText.Get("ui.tradepost.text.cancel", "Cancel"), model.Dismiss), "tp-dialog-cancel"));
@@ -295,5 +305,5 @@ public sealed partial class TradePostView
     }
 
     void Menu(VisualElement anchor, Func<string> title, Func<string[]> options, int current, Action<int> pick, Func<int, bool> selected = null)
-        => MenuPages(anchor, title, options, current, pick, selected, null);
+        => MenuPages(anchor, title, options, current, pick, selected ?? (n => n == current), n => true);
 }

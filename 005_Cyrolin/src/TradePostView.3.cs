@@ -63,7 +63,7 @@ public sealed partial class TradePostView {
                 for (int i = page * pageSize; i < Mathf.Min(count, (page + 1) * pageSize); i++)
                 {
                     int captured = i;
-                    Button option = TextButton(() => options()[captured], () => { pick(captured); CloseMenu(); }, "tp-option");
+                    Button option = Btn(() => options()[captured], () => { pick(captured); CloseMenu(); }, "tp-option");
                     Named(option, "tp-menu-option-" + captured);
                     option.EnableInClassList("is-selected", selected(captured));
                     option.SetEnabled(enabled(captured));

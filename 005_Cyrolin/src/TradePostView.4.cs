@@ -173,14 +173,14 @@ public sealed partial class TradePostView {
             foreach (var l in model.MyListings) {
                 // Selection uses reference equality, which holds because sel is taken from the
                 // same MyListings list.
-                var b = Row(rows, "tp-own-" + l.Id, () => model.SelectOwnListing(l.Id), l == sel);
+                var b = Row(rows, "tp-own-" + l.Id, () => model.SelectOwn(l.Id), l == sel);
                 b.AddToClassList("tp-cols-own");
-                Lock(b, OwnBusy(l));
+                Lock(b, model.Locked(TradeOpKind.Remove) && model.Op.ListingId == l.Id);
                 b.Add(Tile(l.Item, Token("--tp-tile-n", 64f)));
                 b.Add(NameCell(() => TradePostRules.ItemName(l.Item), () => Meta(l.Item, l.Part, l.Level, l.Class), l.Premium));
                 El(b, "tp-col-time").Add(TimeLabel(l.Hours));
                 El(b, "tp-col-price").Add(Money(l.Price));
-                var action = Named(Btn(() => TradePostText.Get("ui.tradepost.text.remove", "Remove"), () => model.Cancel(l), "tp-row-action"), "tp-remove-" + l.Id);
+                var action = Named(Btn(() => TradePostText.Get("ui.tradepost.text.remove", "Remove"), () => model.ShowRemove(l.Id), "tp-row-action"), "tp-remove-" + l.Id);
                 // Every remove button is disabled while any operation is busy.
                 action.SetEnabled(!model.Busy);
                 El(b, "tp-col-act").Add(action);
@@ -194,11 +194,11 @@ public sealed partial class TradePostView {
         if (sel == null) { body.Add(Details(null, () => TradePostText.Get("ui.tradepost.text.item.details", "Item details"), null, null, () => TradePostText.Get("ui.tradepost.text.no.listing", "No listing."))); return; }
 
         var footer = new VisualElement();
-        footer.Add(Kv(() => TradePostText.Get("ui.tradepost.text.listing", "Listing"), T(() => TradePostText.HoursLeft(sel.Hours), "tp-value")));
+        footer.Add(Kv(() => TradePostText.Get("ui.tradepost.text.listing", "Listing"), T(() => TradePostRules.TimeLeft(sel.Hours), "tp-value")));
         footer.Add(Kv(() => TradePostText.Get("ui.tradepost.text.fee.paid.not.refunded", "Fee paid, not refunded"), Money(sel.FeePaid)));
         footer.Add(Kv(() => TradePostText.Get("ui.tradepost.text.price", "Price"), Money(sel.Price)));
         var actions = El(footer, "tp-actions");
-        var remove = Named(Grow(Btn(() => TradePostText.Get("ui.tradepost.text.remove", "Remove"), () => model.Cancel(sel))), "tp-remove-listing");
+        var remove = Named(Grow(Btn(() => TradePostText.Get("ui.tradepost.text.remove", "Remove"), () => model.ShowRemove(sel.Id))), "tp-remove-listing");
         remove.SetEnabled(!model.Busy);
         actions.Add(remove);
 
@@ -249,7 +249,7 @@ public sealed partial class TradePostView {
         var f1 = El(form, "tp-field");
         f1.Add(T(() => TradePostText.Get("ui.tradepost.text.price", "Price"), "tp-field-label"));
         // A price of zero or less shows an empty field. Input is capped at 9 characters.
-        var price = Field("price", model.Price > 0 ? model.Price.ToString() : "", 9, model.SetPrice, () => "", true);
+        var price = Field("price", model.Price > 0 ? model.Price.ToString() : "", 9, s => model.SetPrice(Digits(s)), () => "", true);
         price.SetEnabled(!noListing);
         f1.Add(price.parent);
         price.style.minHeight = UiScale.TouchFloor(panelScale);

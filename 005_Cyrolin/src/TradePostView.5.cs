@@ -319,6 +319,8 @@ public sealed partial class TradePostView
         row.SetEnabled(false);
         row.AddToClassList("tp-row-locked");
     }
+    // A pager arrow with no page beyond it takes the shared locked look.
+    private static void CloseEdge(Button button, bool closed) => button.EnableInClassList("ll-btn-locked", closed);
     // ────────────────────────────────────────────────────────────────
     //  Widgets.
     // ────────────────────────────────────────────────────────────────
@@ -360,7 +362,7 @@ public sealed partial class TradePostView
                 button.RegisterCallback<AttachToPanelEvent>(_ => button.AddToClassList("ll-fit-probe"));
                 button.RegisterCallback<GeometryChangedEvent>(rg =>
                     PanelWindowSizing.RescueClippedLockedContent(button, ref first, rg));
-                button.schedule.Execute(() => { button.RemoveFromClassList("ll-fit-probe"); RebuildUI(); });
+                button.schedule.Execute(() => { button.RemoveFromClassList("ll-fit-probe"); window.MarkDirtyRepaint(); });
             }
         }
         return button;

@@ -160,7 +160,7 @@ public sealed partial class TradePostView
         return box;
     }
 
-    void Foot(VisualElement list, Func<string> left, Func<string> right)
+    void Foot(VisualElement list, Func<string> left, Func<string> right = null)
     {
         // Footers are built only when pc is set.
         if (!pc) return;
@@ -232,7 +232,7 @@ public sealed partial class TradePostView
             // it. It only submits for an editable, enabled field with a submit action registered.
             f.RegisterCallback<KeyDownEvent>(evt =>
             {
-                if (f.isReadOnly || !f.enabledInHierarchy || !GuildEnterKey.Handle(evt)) return;
+                if (f.isReadOnly || !f.enabledInHierarchy || !GuildEnterKey.Handle(evt, false)) return;
                 if (!fieldSubmits.TryGetValue(key, out Action submit) || submit == null) return;
                 evt.StopImmediatePropagation();
                 submit();

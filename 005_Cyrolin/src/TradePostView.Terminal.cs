@@ -114,7 +114,7 @@ public sealed partial class TradePostView
         VisualElement requirement = Kv(() => TradePostText.Get("ui.tradepost.text.wants", "Wants"), T(() => model.ReqLine(sel), "tp-value")); requirement.AddToClassList("tp-order-requirement"); properties.Add(requirement);
         if (!sel.PremiumItem) properties.Add(T(() => TradePostText.Get("ui.tradepost.text.anything.that.meets.these.minimums.you.choose.which.item.to.sell", "Anything that meets these minimums. You choose which item to sell."), "tp-note tp-wrap"));
         if (sel.Note.Length > 0) properties.Add(Kv(() => TradePostText.Get("ui.tradepost.text.buyer.note", "Buyer note"), T(() => "“" + sel.Note + "”", "tp-value")));
-        properties.Add(Kv(() => TradePostText.Get("ui.tradepost.text.buyer", "Buyer"), Who(sel.Buyer, sel.Online, sel.Hours)));
+        properties.Add(Kv(() => TradePostText.Get("ui.tradepost.text.buyer", "Buyer"), Who(sel.Buyer, sel.Online, sel.Hours, null)));
         properties.Add(Kv(() => TradePostText.Get("ui.tradepost.text.still.wanted", "Still wanted"), T(() => TradePostText.Format("ui.tradepost.count.of", "{0} of {1}", sel.Qty - sel.Filled, sel.Qty), "tp-value")));
         properties.Add(Kv(() => TradePostText.Get("ui.tradepost.text.pays.each", "Pays each"), Money(sel.Price)));
         // The tax is passed negated so it shows as a deduction from the price.

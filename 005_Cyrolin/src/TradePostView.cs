@@ -278,7 +278,7 @@ public sealed partial class TradePostView {
             .Select(d => d.Key)).Count;
         string tab = t;
         tabs.Add(Named(Btn(() => n == 0 ? tab : tab + " (" + n + ")",
-          () => model.PickFilterTab(tab),
+          () => model.SetFilterTab(tab),
           model.FilterTab == tab ? "tp-selected" : "tp-quiet"), "tp-ftab-" + tab));
       }
     }
@@ -293,19 +293,18 @@ public sealed partial class TradePostView {
       int v = draft[TradePostRules.FilterIndex(k)];
       var cell = El(grid, "tp-filter-cell");
       var label = El(cell, "tp-filter-label");
-      label.Add(T(() => TradePostRules.DisplayFilter(k), "tp-muted"));
+      label.Add(T(() => TradePostText.Vocabulary(k), "tp-muted"));
       if (def.New) label.Add(T(() => TradePostText.Get("ui.tradepost.text.new", " · new"), "tp-new"));
       if (def.Options != null) {
         var shown = TradePostRules.ShownOptions(def);
         Button pick = null;
         // Specific augment values are 1-based into Bonuses, and 0 means Any. A value of 3 shows
         // Bonuses[2].Label.
-        pick = Named(Pick(() => k == "Specific augment" && v > 0
-            ? TradePostRules.Bonuses[v - 1].Label : TradePostRules.OptionName(k, v),
-          () => OpenMenu(pick, TradePostText.Get("ui.tradepost.text.select.filter", "Select {0}"), k, shown.Length,
-            i => v == 0 ? (i == 0 ? TradePostText.Get("ui.tradepost.text.any", "Any") : PickCell(k, listed: shown[i - 1] - 1, m: false))
-              : PickCell(k, listed: shown[i] - 1, m: i > 0 && shown[i] == v),
-            i => model.SetDraft(k, i == 0 ? 0 : shown[i - 1]), selected: v == 0 ? 0 : 1 + shown.IndexOf(v), multi: TradePostRules.Multi.Contains(k))), "tp-pick-" + Slug(k));
+        pick = Named(Pick(() => TradePostText.Vocabulary(def.Options[v]),
+          () => Menu(pick, () => TradePostText.Format("ui.tradepost.text.select.filter", "Select {0}", TradePostText.Vocabulary(k)),
+            () => shown.Select(o => TradePostText.Vocabulary(def.Options[o])).ToArray(),
+            Array.IndexOf(shown, v),
+            i => model.SetDraft(k, shown[i]))), "tp-pick-" + Slug(k));
         pick.SetEnabled(!disabled); cell.Add(pick);
         if (k == "Specific augment")
           cell.Add(Named(T(() => TradePostText.Get("ui.tradepost.text.specific.augment.one.type", "One type per search; pair it with Augments: at least N."), "tp-note tp-wrap"), "tp-aug-single-note"));

@@ -211,7 +211,7 @@ public sealed class TrainingSubView
         }
         _breakdown.Show(
             L("ui.playerstats.training.explain.title", "{0} training", name),
-            string.Empty, rows);
+            string.Empty, rows, null);
     }
 
     /// <summary>Personal training level cap for one stat under client rules.</summary>

@@ -2931,7 +2931,7 @@ public class TutorialPopupController : MonoBehaviour
             {
                 continue;
             }
-            Item.UseAs potion = index == 0 ? Item.UseAs.HPPotion : Item.UseAs.SPPotion;
+            Item.UseAs potion = index == 0 ? Item.UseAs.HPPotion : Item.UseAs.MPPotion;
             ObjectHelper helper = guidancePlayer.ObjectHelper;
             bool equipped = HasPotion(helper, potion, helper?.Inventory?.EquippedList);
             bool in_bag = HasPotion(helper, potion, helper?.Inventory?.InventoryList);

@@ -119,7 +119,7 @@ public sealed class VfxPlayer : ILateTickable
 
     public void KeepBodyAlpha(VfxHandle handle) => InstanceOf(handle)?.KeepBodyAlpha();
 
-    public VfxHandle Fly(string id, VfxFlight flight)
+    public VfxHandle Fly(string id, in VfxFlight flight)
     {
         _defs.TryGetValue(id ?? string.Empty, out VfxDef d);
         return Projectiles.Launch(d, in flight);

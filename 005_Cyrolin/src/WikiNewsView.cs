@@ -195,7 +195,7 @@ public sealed class WikiNewsView : IDisposable
         restoreFocus?.Pause();
         // Focus is retried every millisecond, because the read button may not be visible yet on
         // the first attempt.
-        restoreFocus = read.schedule.Execute(delegate
+        restoreFocus = read.schedule.Execute(delegate ()
         {
             if (read.resolvedStyle.visibility == Visibility.Visible) read.Focus();
         }).Every(1L).Until(delegate

@@ -14,6 +14,7 @@ namespace UnityEngine.UIElements
         public static Background FromSprite(Sprite s) => new Background { sprite = s };
         public static Background FromRenderTexture(RenderTexture rt) => new Background { renderTexture = rt };
 
+        public static implicit operator Background(Texture2D t) => FromTexture2D(t);
         public static bool operator ==(Background a, Background b) => a.Equals(b);
         public static bool operator !=(Background a, Background b) => !a.Equals(b);
         public bool Equals(Background other) => texture == other.texture && sprite == other.sprite

@@ -9,6 +9,7 @@ namespace UnityEngine.UIElements
         readonly List<Column> list = new List<Column>();
 
         public Column this[int index] => list[index];
+        public Column this[string name] => list.Find(c => c.name == name);
         public int Count => list.Count;
 
         public void Add(Column item) => list.Add(item);

@@ -39,7 +39,7 @@ namespace WorldStreaming
 		}
 
 		/// <summary>Inclusive chunk range the rect touches; the max edges are exclusive.</summary>
-		public ValueTuple<int, int, int, int> ChunkRange(int chunkTiles)
+		public (int minX, int minY, int maxX, int maxY) ChunkRange(int chunkTiles)
 		{
 			// With 20-tile chunks, XMin 0 and XMax 20 give chunks 0..0. XMax 20.5 gives 0..1, and
 			// XMin -0.5 starts at chunk -1.

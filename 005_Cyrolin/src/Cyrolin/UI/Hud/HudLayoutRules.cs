@@ -434,7 +434,7 @@ namespace Cyrolin.UI.Hud
 
         // Places the status, target and quest displays first, then the rest by size, each
         // near its home; then repeats moves that bring a control closer to home.
-        static void SeparateEach(Dictionary<string, Rect> rects, float width, float height, SideRule sides)
+        internal static void SeparateControls(Dictionary<string, Rect> rects, float width, float height, SideRule sides)
         {
             string[] names = rects.Keys.ToArray();
             var index = new Dictionary<string, int>();
@@ -1013,6 +1013,41 @@ namespace Cyrolin.UI.Hud
                 }
                 // The finger-size floor wins over both the fit and the caps.
                 cell = Mathf.Max(minCell, cell);
+            }
+
+            // Window buttons (chat, quests, pets, minions, shortcuts) grow to at least the touch
+            // size. For the keyboard preset they then line up right to left in the desktop order
+            // on the row of the highest of them, below keepClear when the row would meet it.
+            public void Navigation(bool keyboard, float touchPixels, bool pcTouch, Rect keepClear)
+            {
+                var trial = new Dictionary<string, Vector3>(entries);
+                float minimum = touchPixels / Mathf.Max(0.1f, ppp);
+                foreach (string id in defaults.Keys.Where(Valid).Where(IsWindowButton).ToArray())
+                {
+                    var entry = Current(id);
+                    // For example, a 44-unit button at ppp 1 grows to 48 / 44, about 1.09.
+                    float side = Mathf.Min(defaults[id].width, defaults[id].height);
+                    Put(id, new Vector2(entry.x, entry.y), Mathf.Max(entry.z, minimum / side), trial);
+                }
+                var row = PcWindowOrder.Where(id => Valid(id) && trial.ContainsKey(id)).ToArray();
+                if (keyboard && row.Length > 0)
+                {
+                    float gap = pcTouch ? 8f : 6f;
+                    float right = row.Max(id => trial[id].x + defaults[id].width * trial[id].z);
+                    float y = row.Min(id => trial[id].y);
+                    float tallest = row.Max(id => defaults[id].height * trial[id].z);
+                    float span = row.Sum(id => defaults[id].width * trial[id].z + gap) - gap;
+                    if (keepClear.width > 0 && new Rect(right - span, y, span, tallest).Overlaps(keepClear))
+                        y = keepClear.yMax + gap;
+                    foreach (string id in row)
+                    {
+                        float scale = trial[id].z;
+                        right -= defaults[id].width * scale;
+                        Put(id, new Vector2(right, y), scale, trial);
+                        right -= gap;
+                    }
+                }
+                Commit(trial);
             }
 
             // Report and mode right-aligned at the report's (or mode's) default row, sized for a

@@ -75,6 +75,9 @@ namespace Cyrolin.UI.Hud
         public bool reducedMotion;
         public bool warningOff;
         public string movement = "joystick";
+        // The stick's direction bits (1, 2, 4, 8) and whether a finger holds the pad.
+        public int movingdir;
+        public bool sendstop;
         public int unlockedTier = 10;
         public int partyPaidTier = -1;
         public bool canTransferLeadership;

@@ -1501,7 +1501,7 @@ public sealed class HudRuntimeController : MonoBehaviour {
         // Index 0 of the tab icon names is not a service, hence the +1. Teleport and Oracle use
         // the name directly; other services get the "item:" prefix.
         string name = PetsShopView.TabIconNames[(int)service + 1];
-        return service == MinionRules.Service.Teleport || service == MinionRules.Service.Oracle
+        return service == MinionRules.Service.Sell || service == MinionRules.Service.Quest
             ? name : "item:" + name;
     }
 

@@ -273,6 +273,7 @@ public sealed partial class HudView : IDisposable
 		private static string QuestDetailVector(Vector2 v) => "(" + QuestDetailFloat(v.x) + "," + QuestDetailFloat(v.y) + ")";
 		private static string QuestDetailVector(Vector3 v) => "(" + QuestDetailFloat(v.x) + "," + QuestDetailFloat(v.y) + "," + QuestDetailFloat(v.z) + ")";
 		private static string QuestDetailLength(StyleLength v) { return v.keyword + ":" + v.value.unit + ":" + QuestDetailFloat(v.value.value); }
+		private static bool QuestDetailExactPixel(StyleLength v, float value) => v.value.unit == LengthUnit.Pixel && v.value.value.Equals(value);
 		private static string QuestDetailProtected(QuestDetailInputs input) => string.Join(";", input.names.Select((name, i) => name + "=" + QuestDetailRect(input.bounds[i])));
 		/// <summary>
 		/// Calls to these Conditional methods, and the evaluation of their arguments, are left out

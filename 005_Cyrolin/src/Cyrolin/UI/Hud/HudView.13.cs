@@ -23,7 +23,7 @@ namespace Cyrolin.UI.Hud
             // Only a filled potion slot backed by an inventory item shows the item tile; skills
             // always use plain art.
             bool swap = !empty && !round && ability.item != null;
-            if (!empty && !ability.locked && !string.IsNullOrEmpty(ability.name)) button.Ask(true).tooltip = ability.name;
+            if (!empty && !ability.locked && !string.IsNullOrEmpty(ability.name)) MenuTooltipHost.Ask(button, true).tooltip = ability.name;
             Label count = null;
             if (swap)
             {
@@ -188,8 +188,8 @@ namespace Cyrolin.UI.Hud
             if (host.panel != null) UserConfigs.HideJoystickChanged += Apply;
             host.RegisterCallback<AttachToPanelEvent>(_ =>
             {
-                ring.style.backgroundImage = new StyleBackground(Manager.Art("hud_v3_ring").Load());
-                knob.style.backgroundImage = new StyleBackground(Manager.Art("hud_v3_knob").Load());
+                ring.style.backgroundImage = new StyleBackground(Art("hud_v3_ring"));
+                knob.style.backgroundImage = new StyleBackground(Art("hud_v3_knob"));
             });
             host.RegisterCallback<DetachFromPanelEvent>(_ =>
             {

@@ -121,7 +121,7 @@ public sealed partial class HudView : IDisposable {
             if (drawing.Feedback == healthFeedback) drawing.RefreshProtections(Data.effects);
         }
         if (fire != null && Data.ShowPvpMode && fire.Clock != clock) { fire.Clock = clock; fire.MarkDirtyRepaint(); }
-        foreach (var e in inviteTimers) e.hudFill.style.width = e.hudWidth * Ratio(e.hudInvite.remaining - (now - boundAt), e.hudInvite.duration);
+        foreach (var e in inviteTimers) e.Row.style.width = e.Scale * Ratio(e.Invite.remaining - (now - boundAt), e.Invite.duration);
         TickCooldowns(now);
         float hpFraction = Ratio(Data.hp, Data.maxHp);
         bool warn = Data.alive && Data.maxHp > 0 && Data.hp > 0 && !float.IsNaN(hpFraction);

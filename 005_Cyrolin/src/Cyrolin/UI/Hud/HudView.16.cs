@@ -10,6 +10,10 @@ namespace Cyrolin.UI.Hud
     {
         private sealed partial class cgr
         {
+            public DropdownField field;
+
+            public HudView ruf;
+
             /// <summary>
             /// Styles the open dropdown popup found anywhere in the panel's visual tree, not under
             /// the field itself. Safe to run repeatedly: the class add and the sheet copy below do

@@ -85,6 +85,9 @@ namespace Cyrolin.UI.Hud
             });
         }
 
+        // A rect that is laid out: finite position and a positive size.
+        static bool UsableRect(Rect rect) => float.IsFinite(rect.x) && float.IsFinite(rect.y) && rect.width > 0 && rect.height > 0;
+
         void PositionEditorChips()
         {
             if (!Editing || disposed || buildingWidgets || overlays.panel == null) return;
@@ -140,8 +143,8 @@ namespace Cyrolin.UI.Hud
             // y.
             var xs = new[] { Mathf.Clamp(item.xMin, 0, maxX), Mathf.Clamp(item.xMax - size.x, 0, maxX) };
             bool Blocked(Rect rect, bool ignoreSoft) => ignoreSoft
-                ? hard.Any(o => HudLayoutRules.Overlaps(rect, o))
-                : hard.Concat(soft).Any(o => HudLayoutRules.Overlaps(rect, o));
+                ? hard.Any(o => rect.Overlaps(o))
+                : hard.Concat(soft).Any(o => rect.Overlaps(o));
             var candidates = rows.SelectMany(y => xs.Select(x => new Rect(x, y, size.x, size.y)))
                 .Concat(new[]
                 {

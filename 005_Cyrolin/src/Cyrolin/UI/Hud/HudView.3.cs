@@ -49,6 +49,41 @@ namespace Cyrolin.UI.Hud
             return entry;
         }
 
+        // Editable ids in the order the element list shows them.
+        private IEnumerable<string> LayoutOrder => elements.Keys.OrderBy(id => id, StringComparer.Ordinal);
+
+        // The selected item's size as the editor shows it, e.g. "110%".
+        private string CurrentAppearance() => Mathf.RoundToInt(SelectedEntry().scale * HudLayoutRules.EditorPercentageFactor(editSelection, geometry[editSelection]) * 100) + "%";
+
+        // Grows or shrinks the selected item by step (0.1 is a tenth of its size).
+        private void Resize(float step)
+        {
+            if (!Editing || discardPrompt || !geometry.ContainsKey(editSelection)) return;
+            undo.Push(ExportLayout());
+            HudLayoutEntry entry = EditEntry(editSelection);
+            entry.scale = HudLayoutRules.ClampElementScale(editSelection, entry.scale + step);
+            ClampLayout(entry);
+            Render();
+        }
+
+        // Puts the selected item back at its default place and size.
+        private void ResetSelected()
+        {
+            if (!Editing || discardPrompt || !custom.ContainsKey(editSelection)) return;
+            undo.Push(ExportLayout());
+            BeginCustomLayout();
+            custom.Remove(editSelection);
+            Render();
+        }
+
+        // Leaves the editor keeping the layout as it stands.
+        private void Exit()
+        {
+            Editing = false;
+            discardPrompt = false;
+            Render();
+        }
+
         private HudLayoutEntry ShownEntry(string id)
         {
             Rect rect = geometry[id];
@@ -383,7 +418,7 @@ namespace Cyrolin.UI.Hud
             VisualElement bar = Node(overlays, "hud-edit-bar", "hud-edit-bar");
             bar.pickingMode = PickingMode.Position;
             bar.RegisterCallback<GeometryChangedEvent>(_ => NoticePlacementChanged?.Invoke(), TrickleDown.NoTrickleDown);
-            Vector2 halfViewport = new Vector2(width, height) * editorChromePixels;
+            Vector2 halfViewport = new Vector2(this.width, height) * editorChromePixels;
             float viewportScale = Mathf.Max(1, UiScale.ScaleForViewport(halfViewport, new Rect(Vector2.zero, halfViewport))) * scale;
             // The width is divided by the bar's scale, so the scaled bar stays within the 12-unit
             // margins.
@@ -408,8 +443,9 @@ namespace Cyrolin.UI.Hud
                 // A snapshot taken at another viewport size or LED inset is refused and left on
                 // the stack. Undo stays blocked until those values match again, because its
                 // positions were fitted to different bounds.
-                if (!Editing || discardPrompt || undo.Count == 0 || undo.Peek().layoutWidth != this.width || undo.Peek().layoutHeight != height || undo.Peek().displayLedInset != DisplayLedInset) return;
-                custom = undo.Pop();
+                var snapshot = undo.Count == 0 ? null : JsonUtility.FromJson<HudLayoutData>(undo.Peek());
+                if (!Editing || discardPrompt || undo.Count == 0 || snapshot.width != this.width || snapshot.height != height) return;
+                ApplyImportedLayout(undo.Pop());
                 ApplyResolvedLayout();
                 // If the restored layout lacks the selected item, the first ordered id that has an
                 // entry is chosen, otherwise "menu-status".
@@ -420,17 +456,17 @@ namespace Cyrolin.UI.Hud
             if ((EditPrototype & 1) != 0) EditorButton(bar, "hud-edit-list", "Elements", () => { selectionVisible = true; Render(); }, 16f);
             // Two rows is only offered with six skills. Index -1 starts with no item chosen.
             var layoutDropdown = new DropdownField(new[] { "Default" }.Concat(HudLayoutRules.PresetNames).Concat(Data.sixSkills ? new[] { "Two rows" } : new string[0]).ToList(), -1) { name = "hud-edit-layouts" };
-            layoutDropdown.formatListItemCallback = HudCopy.Text; layoutDropdown.formatSelectedValueCallback = layout => LocalizationStore.FirstWord(HudCopy.Text(layout)); layoutDropdown.SetValueWithoutNotify(editLayoutChoice ?? "");
+            layoutDropdown.formatListItemCallback = HudCopy.Text; layoutDropdown.formatSelectedValueCallback = HudCopy.Text; layoutDropdown.SetValueWithoutNotify(editLayoutChoice ?? "");
             bar.Add(layoutDropdown);
             StyleEditorDropdown(layoutDropdown);
-            localization.Bind(layoutDropdown.Q<TextElement>(null, "unity-base-popup-field__text"), LocalizationStore.SharedText);
+            localization.Bind(layoutDropdown.Q<TextElement>(null, "unity-base-popup-field__text"), () => HudCopy.Text(layoutDropdown.value));
             layoutDropdown.RegisterValueChangedCallback(change =>
             {
                 // Reselecting the current layout does nothing, so it adds no extra undo entry.
                 if (EditPrototype >= 2 && !disposed && Editing && change.target == layoutDropdown && overlays.Contains(layoutDropdown) && layoutDropdown.value.Length > 0 && editLayoutChoice != layoutDropdown.value) ApplyPreset(layoutDropdown.value);
             });
             // Saving runs before leaving the editor.
-            Button save = EditorButton(bar, "hud-edit-save", "Save", () => { Save(); Exit(); }, 20f); save.AddToClassList("hud-edit-done");
+            Button save = EditorButton(bar, "hud-edit-save", "Save", () => { SaveSettingsLayout(); Exit(); }, 20f); save.AddToClassList("hud-edit-done");
             if (EditPrototype >= 2) RenderEditGroups(bar);
             RenderEditorStrip();
             if (editDrawer) RenderEditDrawer(viewportScale);
@@ -443,7 +479,7 @@ namespace Cyrolin.UI.Hud
             VisualElement prompt = Node(discardScrim, "hud-edit-discard", "hud-edit-pill"); prompt.pickingMode = PickingMode.Position; Place(prompt, (this.width - 360 * scale) / 2, (height - MapHeight * scale) / 2, 360, MapHeight);
             OwnedText(prompt, "Discard layout changes?", QuestLineRoom, 8, 336, 48, 16);
             // Keep editing clears every part of the departure state before re-rendering.
-            Place(EditorButton(prompt, "hud-edit-continue", "Keep editing", () => { discardPrompt = false; discardIntent = DepartureIntent.Stay; nordicSettings = false; Render(); }, 16f), QuestLineRoom, 68, 164, 48);
+            Place(EditorButton(prompt, "hud-edit-continue", "Keep editing", () => { discardPrompt = false; Render(); }, 16f), QuestLineRoom, 68, 164, 48);
             Place(EditorButton(prompt, "hud-edit-discard-confirm", "Discard", CancelEdit, 16f), InviteNarrow, 68, 164, 48);
         }
         /// <summary>

@@ -406,14 +406,14 @@ namespace Cyrolin.UI.Hud {
         void RefreshTimers(bool counts) {
             for (int i = 0; i < cooldowns.Count; i++) {
                 var item = cooldowns[i];
-                var list = item.Button.name.StartsWith("hud-potion-", StringComparison.Ordinal)
+                var list = item.el.name.StartsWith("hud-potion-", StringComparison.Ordinal)
                     ? Data.potions : Data.skills;
                 // A slot without an entry in the current list is disabled.
-                if (item.Index >= list.Length) { item.Button.SetEnabled(false); continue; }
+                if (item.Index >= list.Length) { item.el.SetEnabled(false); continue; }
                 var entry = list[item.Index];
                 // The entry is replaced with the current data so the overlay reads fresh values.
                 // Counts are rewritten only when requested.
-                cooldowns[i] = (entry, item.Button, item.Overlay, item.Remaining, item.Index, item.Count);
+                cooldowns[i] = (entry, item.el, item.ring, item.text, item.Index, item.Count);
                 if (counts && item.Count != null)
                     item.Count.text = IntText(entry.count);
             }
@@ -516,7 +516,7 @@ namespace Cyrolin.UI.Hud {
                     // the index just checked. It drops cooldown entries for buttons inside the
                     // slot that is about to be cleared.
                     for (int i = cooldowns.Count - 1; i >= 0; i--)
-                        if (old.Contains(cooldowns[i].Button)) cooldowns.RemoveAt(i);
+                        if (old.Contains(cooldowns[i].el)) cooldowns.RemoveAt(i);
                     localization.Unbind(old); old.Clear();
                     var list = potion ? Data.potions : Data.skills;
                     Ability(old, potion ? "hud-potion-" + (slot - 3) : "hud-skill-" + skill,

@@ -168,7 +168,7 @@ namespace Cyrolin.UI.Hud
             Place(control, 0f, 0f, 54f, 54f);
             Icon(control, "hud_v3_menu", 12f, 0f, 21f, 23f).name = "hud-party-grip";
             var hold = new HudPressManipulator(() => !Editing && OpenPanel == "",
-                OpenPartyControls, OpenPartyControls);
+                OpenPartyControls, OpenPartyControls, 0.35f);
             control.AddManipulator(hold); presses.Add(hold); partyHold = hold;
         }
 
@@ -362,7 +362,7 @@ namespace Cyrolin.UI.Hud
             var total = visible.Length + (PcMinionButton ? 1 : 0);
             if (PcMinionButton)
             {
-                var slot = HudLayoutRules.ShortcutSlot(total - 1, total, width);
+                var slot = HudLayoutRules.ShortcutSlot(total - 1, total, width, ShortcutCell);
                 var button = Control(Widget("minion", slot.x, slot.y, 52f, 52f), "hud-minions-team", null,
                     () => Request("minions-team"));
                 MenuTooltipHost.Ask(button, true);
@@ -383,7 +383,7 @@ namespace Cyrolin.UI.Hud
                 var services = pet && Data.pets.Length > 0 && Data.pets[0].service;
                 var entry = ShortcutEntry(destination);
                 var element = ShortcutElement(destination);
-                var slot = HudLayoutRules.ShortcutSlot(index, total, width);
+                var slot = HudLayoutRules.ShortcutSlot(index, total, width, ShortcutCell);
                 var widget = Widget(element, slot.x, slot.y, 52f, 52f);
                 var button = Control(widget, "hud-" + element, "", () =>
                 {

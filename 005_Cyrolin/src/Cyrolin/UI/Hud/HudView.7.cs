@@ -108,7 +108,7 @@ namespace Cyrolin.UI.Hud
         private readonly Dictionary<string, VisualElement> elements = new Dictionary<string, VisualElement>();
         private readonly Dictionary<string, Sprite> sprites = new Dictionary<string, Sprite>();
         private readonly List<HudPressManipulator> presses = new List<HudPressManipulator>();
-        private readonly List<(HudAbility, Button, HudDrawing, Label, int, Label)> cooldowns = new List<(HudAbility, Button, HudDrawing, Label, int, Label)>();
+        private readonly List<(HudAbility ability, Button el, HudDrawing ring, Label text, int Index, Label Count)> cooldowns = new List<(HudAbility, Button, HudDrawing, Label, int, Label)>();
         private readonly ConditionalWeakTable<Label, CooldownText> cooldownTexts =
             new ConditionalWeakTable<Label, CooldownText>();
         private readonly List<HudDrawing> drawings = new List<HudDrawing>();
@@ -120,7 +120,7 @@ namespace Cyrolin.UI.Hud
         private long expTextIn = -1L;
         private long expTextFor = -1L;
         private float noticeHeight = 48f;
-        private readonly List<(HudInvite, VisualElement, float)> inviteTimers = new List<(HudInvite, VisualElement, float)>();
+        private readonly List<(HudInvite Invite, VisualElement Row, float Scale)> inviteTimers = new List<(HudInvite, VisualElement, float)>();
         private float noticeTop = 72f;
 
         public HudView(VisualElement root)

@@ -31,7 +31,7 @@ namespace Cyrolin.UI.Hud
             Label player = Caption(header, "status-name", Data.playerName, 16);
             player.AddToClassList("hud-ellipsis");
             player.style.flexGrow = 0; player.style.flexShrink = 1; player.style.marginRight = 4f;
-            Button vip = new Button(ToggleVipDetail) { name = "status-vip", focusable = false };
+            Button vip = new Button(() => ToggleVipDetail(status)) { name = "status-vip", focusable = false };
             vip.AddToClassList("hud-transparent"); vip.AddToClassList("hud-row");
             header.Add(vip);
             HudIcon(vip, "hud_v3_vip", 14f);
@@ -124,7 +124,7 @@ namespace Cyrolin.UI.Hud
                 MenuTextStyles.SetFontSize(numbers, 16, 16);
                 numbers.style.height = 20;
                 numbers.style.unityTextAlign = TextAnchor.MiddleCenter;
-                numbers.RegisterCallback<GeometryChangedEvent>(_ => UpdateExpNumbers(status));
+                numbers.RegisterCallback<GeometryChangedEvent>(_ => FitExpNumbersText((Label)numbers));
             }
             else if (ownBar)
             {
@@ -132,7 +132,7 @@ namespace Cyrolin.UI.Hud
                 ExperienceRow(status, fillLeft, 22 + block / 2);
             }
             MenuButton(status, barBlock);
-            Button expTap = new Button(() => UpdateExpNumbers(status)) { name = "status-exp-tap", focusable = false };
+            Button expTap = new Button(() => ShowExpDetail(status, true)) { name = "status-exp-tap", focusable = false };
             expTap.AddToClassList("hud-transparent"); status.Add(expTap);
             // The tap area is at least 52 high and starts at 53.5, just right of the 52-wide menu
             // button.
@@ -142,8 +142,8 @@ namespace Cyrolin.UI.Hud
             // the membership, outlaw and menu buttons from being covered by the transparent tap
             // area.
             header.BringToFront(); status.Q("hud-open-menu").BringToFront();
-            expTap.RegisterCallback<PointerEnterEvent>(_ => ShowExpNumbers(true));
-            expTap.RegisterCallback<PointerLeaveEvent>(_ => ShowExpNumbers(false));
+            expTap.RegisterCallback<PointerEnterEvent>(e => { if (e.pointerType == PointerType.mouse) ShowExpDetail(status, false); });
+            expTap.RegisterCallback<PointerLeaveEvent>(e => { if (e.pointerType == PointerType.mouse) HideExpDetail(status); });
             VisualElement wallet = Node(status, "status-wallet", "hud-row");
             Place(wallet, 8f, statusGoldTop + 1, 0f, 16f); ToRightMargin(wallet, 8f);
             HudIcon(wallet, "hud_v3_gold", 13);
@@ -157,7 +157,7 @@ namespace Cyrolin.UI.Hud
             combat.name = "status-combat";
             localization.Bind(combat, () => ArmoryLocalizationHelper.LocalizeWithFallback("ui.playerstats.account.group.combat", "Combat"));
             combat.style.display = Data.inCombat ? DisplayStyle.Flex : DisplayStyle.None; header.BringToFront();
-            VisualElement overlay = Text(status, "", 0f, MapPlaceLine, width: StatusWidth, height: block + 2 + 4, 14);
+            VisualElement overlay = Text(status, "", 0f, MapPlaceLine, w: StatusWidth, h: block + 2 + 4, 14);
             overlay.name = "status-vip-detail";
             ApplyBackgroundToken(overlay, "--ui-hud-plate-raised"); overlay.style.whiteSpace = WhiteSpace.Normal;
             overlay.style.paddingLeft = 8f; overlay.style.paddingRight = 8f; overlay.style.display = DisplayStyle.None;
@@ -167,12 +167,18 @@ namespace Cyrolin.UI.Hud
             // Runs every 60000 ms, one minute. Being scheduled on the panel, it runs only while
             // the panel is attached.
             status.schedule.Execute(() => RefreshVip(status)).Every(60000);
-            Label expOverlay = Text(overlays, "", 0f, 0f, width: 0f, height: 0f, 16); expOverlay.name = "status-exp-detail"; MenuTextStyles.SetFontSize(expOverlay, 16, 16);
+            Label expOverlay = Text(overlays, "", 0f, 0f, w: 0f, h: 0f, 16); expOverlay.name = "status-exp-detail"; MenuTextStyles.SetFontSize(expOverlay, 16, 16);
             expOverlay.AddToClassList("hud-popup"); expOverlay.AddToClassList("hud-status-exp-detail");
             expOverlay.style.width = StyleKeyword.Auto; expOverlay.style.minWidth = StatusWidth; expOverlay.style.minHeight = StyleKeyword.Auto;
             expOverlay.style.display = DisplayStyle.None; expHide = null;
             RefreshExpNumbers(status, true);
             AddMinionProgress(status);
+
+            void HudIcon(VisualElement row, string art, float size) => new StatusPanelState { view = this }.AddIcon(row, art, size);
+            void ToggleKarmaDetail() => Request("karma-info");
+            void ApplyVipOverlayStyle() { FloorTapHeight(vip); FloorTapWidth(vip, player); }
+            void ApplyKarmaOverlayStyle() { FloorTapHeight(outlaw); FloorTapWidth(outlaw, null); }
+            void ApplyRebirthOverlayStyle() => new StatusPanelState { rebirth = rebirth, header = header, nameStrip = nameStrip }.OnHeaderGeometryChanged(null);
         }
         void AddMinionProgress(VisualElement status)
         {
@@ -318,7 +324,7 @@ namespace Cyrolin.UI.Hud
         {
             VisualElement strip = Node(status, name, "hud-status-strip");
             Place(strip, 0, y, 0, height); ToRightMargin(strip, 0);
-            VisualElement art = Node(strip);
+            VisualElement art = Node(strip, null);
             // The 76-high status art is shifted up by sourceY, so each strip shows its own slice
             // of the same image, such as from 58.33 for gold.
             Place(art, 0, -sourceY, 0, 76); ToRightMargin(art, 0);

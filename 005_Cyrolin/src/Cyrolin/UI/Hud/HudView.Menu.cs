@@ -133,7 +133,7 @@ namespace Cyrolin.UI.Hud
                 var scale = Mathf.Min(1, needed > 1 + 1e-4f ? 1 / needed : 1);
                 // With needed exactly 1, this gives ceil(0.9999) + 1 = 2.
                 var lines = Mathf.CeilToInt(needed - 1e-4f) + 1;
-                label.style.fontSize = MenuTextStyles.BaseFontSize * scale;
+                label.style.fontSize = MenuTextStyles.Body * scale;
                 label.style.height = new StyleLength(width * lines);
             });
         }
@@ -451,6 +451,8 @@ namespace Cyrolin.UI.Hud
 
         void PartyActions(VisualElement panel, HudPartyMember member, int index)
         {
+            void Action(string id, string label, float offset, float width) =>
+                new PartyActionState { view = this, panel = panel, index = index, member = member }.AddAction(id, label, offset, width);
             // Your own row only offers Leave. Non-leaders get no actions on other members.
             if (member.self) { Action("leave", "Leave", 0, 110); return; }
             if (!Data.leader) return;

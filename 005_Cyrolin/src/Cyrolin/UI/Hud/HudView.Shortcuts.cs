@@ -401,6 +401,19 @@ namespace Cyrolin.UI.Hud
 
         public void SaveLayout() => SaveSettingsLayout();
 
+        // False when the text is not a valid layout; nothing changes then.
+        public bool TryImportLayout(string json)
+        {
+            try { ImportLayout(json); return true; }
+            catch (ArgumentException) { return false; }
+        }
+
+        public void SaveAndRefresh()
+        {
+            SaveSettingsLayout();
+            Render();
+        }
+
         void RefreshShortcutAvailability()
         {
             // While editing every shortcut stays usable; otherwise disabled menu entries are greyed out.

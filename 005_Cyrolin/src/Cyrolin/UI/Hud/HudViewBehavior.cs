@@ -52,7 +52,7 @@ public sealed partial class HudView : IDisposable {
     /// If the same named preset is kept, only the shortcut list counts as a change. Otherwise the
     /// width and height are ignored, so a different screen size alone never prompts.
     /// </summary>
-    bool HasLayoutChanges() { var before=JsonUtility.FromJson<HudLayoutData>(entryLayout),after=JsonUtility.FromJson<HudLayoutData>(ExportLayout());
+    bool HasLayoutChanges() { HudLayoutData before=JsonUtility.FromJson<HudLayoutData>(entryLayout),after=JsonUtility.FromJson<HudLayoutData>(ExportLayout());
         if (!string.IsNullOrEmpty(before.preset)&&before.preset==after.preset) return !before.shortcuts.SequenceEqual(after.shortcuts);
         after.width=before.width; after.height=before.height; return JsonUtility.ToJson(after)!=JsonUtility.ToJson(before); }
     public void RequestEditDeparture() { if (!Editing||discardPrompt) return; if (!HasLayoutChanges()) { CancelEdit(); return; } discardPrompt=true; Render(); }
@@ -219,6 +219,36 @@ public sealed partial class HudView : IDisposable {
         if (fallback.HasValue&&geometry.ContainsKey("hud-invite-0")) plain["hud-invite-0"]=fallback.Value;
         return plain;
     }
+    /// <summary>
+    /// The homes shrunk by factor into the band below top. Each rect keeps its offset from the
+    /// nearest corner, scaled, and its size stays within the control's scale range and, for touch
+    /// controls, at finger size (53 px for a desktop touch preset, else 48). Reserved rects come
+    /// along unchanged as obstacles, in band coordinates.
+    /// </summary>
+    Dictionary<string,Rect> FitLayout(float factor,Dictionary<string,Rect> displayed,Dictionary<string,Rect> homes,Cyrolin.UI.Hud.HudLayoutRules.SideRule sides,float top,float scale,bool pcTouch) {
+        var fitted=new Dictionary<string,Rect>(); float ppp=Mathf.Max(.01f,Root.scaledPixelsPerPoint);
+        foreach (var pair in homes) { var home=pair.Value; var built=displayed.TryGetValue(pair.Key,out var rect)?rect:home;
+            Cyrolin.UI.Hud.HudLayoutRules.ScaleRange(pair.Key,built,ppp,width,height,out var low,out var high,Data.movement);
+            float touch=Cyrolin.UI.Hud.HudLayoutRules.TouchSize(pair.Key,built,Data.movement);
+            if (touch>0) low=Mathf.Max(low,(pcTouch?Cyrolin.UI.Hud.HudLayoutRules.PcTouchPixels:Cyrolin.UI.Hud.HudLayoutRules.TouchPixels)/(touch*ppp));
+            float was=built.height>0?home.height/built.height:1, now=Mathf.Clamp(was*factor,low,Mathf.Max(low,high));
+            // For example, a control 100 units from the bottom-right corner at factor 0.8 keeps 80
+            // units from the band's bottom-right corner.
+            var corner=new Vector2(home.center.x<width/2?0:width,home.center.y<height/2?0:height);
+            var at=new Vector2(corner.x,corner.y*scale)+(home.position-corner)*(was>0?now/was:1);
+            fitted[pair.Key]=new Rect(at,built.size*now); }
+        foreach (var pair in displayed) if (Cyrolin.UI.Hud.HudLayoutRules.IsReserved(pair.Key)) { var rect=pair.Value; rect.y-=top; fitted[pair.Key]=rect; }
+        return fitted; }
+    /// <summary>
+    /// Steps each control that lies under a reserved rect down below it, one rung per reserved
+    /// rect, when the spot it lands on is free. True when no control overlaps another afterwards.
+    /// </summary>
+    bool Ladder(Dictionary<string,Rect> rects,KeyValuePair<string,Rect>[] reserved) {
+        foreach (var id in rects.Keys.Where(id=>!Cyrolin.UI.Hud.HudLayoutRules.IsReserved(id)).OrderBy(id=>id,StringComparer.Ordinal).ToArray()) {
+            var rect=rects[id]; bool moved=false;
+            foreach (var pair in reserved) if (rects.TryGetValue(pair.Key,out var obstacle)&&rect.Overlaps(obstacle)) { rect.y=obstacle.yMax+1; moved=true; }
+            if (moved&&rect.yMax<=height&&!rects.Any(p=>p.Key!=id&&p.Value.Overlaps(rect))) rects[id]=rect; }
+        return !HasControlOverlap(rects); }
     void ApplyResolvedLayout() {
         lookups.Clear();
         var resolved=ResolvedLayout();

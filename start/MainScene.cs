@@ -1,0 +1,133 @@
+// 0_mainScene: the builder the engine calls to load it. It creates the scene's GameObjects with the game's own
+// components and sets the fields the scene would hold; the endpoints point at the stand-in servers. The maps are
+// in the build too, with no builder: they load empty.
+using System.Reflection;
+using Assets.SimpleLocalization;
+using Cyrolin.UI.Hud;
+using kcp2k;
+using Mirror;
+using Pathfinding;
+using StandIn;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.U2D;
+using UnityEngine.UIElements;
+
+static class MainScene
+{
+    public const string Name = "0_mainScene";
+
+    public sealed class Endpoints
+    {
+        public string Content, Account;
+        public int ChatPort;
+    }
+
+    public static void Register(Endpoints endpoints, GameObject playerPrefab)
+    {
+        Engine.RegisterScene(Name, () => Build(endpoints, playerPrefab));
+        foreach (ZoneBox zone in ZoneExits.Zones) Engine.RegisterScene(zone.Scene, null);
+    }
+
+    // A view of Resources/Views, as a serialized VisualTreeAsset field holds it.
+    public static VisualTreeAsset View(string name) => Resources.Load<VisualTreeAsset>("Views/" + name);
+
+    static void Build(Endpoints endpoints, GameObject playerPrefab)
+    {
+        PanelSettings panelSettings = ScriptableObject.CreateInstance<PanelSettings>();
+        panelSettings.name = "Panel settings";
+
+        var offlineCamera = new GameObject("OfflineCamera");
+        offlineCamera.AddComponent<Camera>().orthographic = true;
+        offlineCamera.AddComponent<AudioListener>();
+
+        var eventSystem = new GameObject("EventSystem");
+        eventSystem.AddComponent<EventSystem>();
+        eventSystem.AddComponent<StandaloneInputModule>();
+        eventSystem.AddComponent<EventSystemManager>();
+
+        var lootManager = new GameObject("LootManager");
+        var items = lootManager.AddComponent<ItemDatabase>();
+
+        var astar = new GameObject("A*");
+        astar.AddComponent<AstarPath>();
+        var gridMover = astar.AddComponent<ProceduralGridMover>();
+
+        var go = new GameObject("ObjectHelper") { tag = "clientconfig" };
+        var helper = go.AddComponent<ObjectHelper>();
+        helper.ConnectTo = ObjectHelper.connection_type.localhost;
+        helper._endpoint_base = endpoints.Content;
+        helper._endpoint_LoginServer = endpoints.Account;
+        helper._endpoint_LocalsURL = endpoints.Content + "/dl/locals/live.csv";
+        helper._endpoint_ClientSettings = endpoints.Content + "/dl/client_settings/live.yaml";
+        helper._endpoint_IAPshop = endpoints.Content + "/shop";
+        Set(helper, "menuPanelTemplate", panelSettings);
+        helper.Camera_mainScreen = offlineCamera;
+        helper.ItemDatabase = items;
+        helper.Astar_object = astar;
+        helper.ProceduralGridMover = gridMover;
+        helper.CraftingLayout = View("CraftingLayout");
+        helper.GameReferences = ScriptableObject.CreateInstance<GameReferences>();
+        Engine.AddResource("GameReferences", helper.GameReferences);
+        go.AddComponent<HudRuntimeController>().documentAsset = View("HudDocument");
+        var popups = go.AddComponent<SharedPopupController>();
+        popups.Layout = View("SharedPopupLayout");
+        popups.SharedSettings = panelSettings;
+        helper.ServerManager = go.AddComponent<ServerManager>();
+        helper.LocalizationSync = go.AddComponent<LocalizationSync>();
+        helper.Translations = go.AddComponent<Translations>();
+        helper.LoginCenterGoogle = go.AddComponent<LoginCenterGoogle>();
+        helper.LoginCenterGoogle.ObjectHelper = helper;
+        helper.Inventory = go.AddComponent<Inventory>();
+        helper.Inventory.ObjectHelper = helper;
+        helper.NotificationHandler = go.AddComponent<UIWarningsHandlers>();
+        helper.NotificationHandler.ObjectHelper = helper;
+        helper.list_of_resourcesDB = go.AddComponent<list_of_resourcesDB>();
+        // The atlases hold no art here: every sprite lookup finds none.
+        foreach (FieldInfo field in typeof(list_of_resourcesDB).GetFields())
+            if (field.FieldType == typeof(SpriteAtlas)) field.SetValue(helper.list_of_resourcesDB, new SpriteAtlas());
+        helper.SpriteManager = go.AddComponent<SpriteManager>();
+        helper.UserConfigs = go.AddComponent<UserConfigs>();
+        helper.UserConfigs.ObjectHelper = helper;
+        helper.UserConfigs.SettingsLayout = View("SettingsLayout");
+        helper.variables_puller = go.AddComponent<variables_puller>();
+        helper.variables_puller.ObjectHelper = helper;
+        helper.enchantsDB = go.AddComponent<enchantsDB>();
+        helper.skillDB = go.AddComponent<skillDB>();
+        helper.rewardDatabase = go.AddComponent<rewardDatabase>();
+        helper.QuestsCenter = go.AddComponent<QuestsCenter>();
+        helper.craftingRecipesDatabase = go.AddComponent<craftingRecipesDatabase>();
+
+        var chat = new GameObject("Chat");
+        chat.transform.SetParent(go.transform, false);
+        helper.IRC_engine = chat.AddComponent<IRC_engine>();
+        helper.IRC_engine.ObjectHelper = helper;
+        helper.IRC_engine.ircURL = "127.0.0.1";
+        helper.IRC_engine.serverPort = endpoints.ChatPort;
+        helper.IRC_poller = chat.AddComponent<IRC_poller>();
+        helper.IRC_UI = chat.AddComponent<IRC_UI>();
+        helper.IRC_UI.ChatLayout = View("ChatLayout");
+        helper.IRC_commands = chat.AddComponent<IRC_commands>();
+        helper.IRC_commands.IRC_engine = helper.IRC_engine;
+        helper.IRC_commands.IRC_UI = helper.IRC_UI;
+        helper.IRC_commands.IRC_poller = helper.IRC_poller;
+
+        var network = new GameObject("NetworkManager");
+        network.AddComponent<TelepathyTransport>();
+        network.AddComponent<KcpTransport>();
+        var manager = network.AddComponent<ServerNetworkManager>();
+        manager.ObjectHelper = helper;
+        manager.playerPrefab = playerPrefab;
+
+        var frontDoor = new GameObject("FrontDoor").AddComponent<FrontDoorController>();
+        frontDoor.Owner = helper;
+        frontDoor.Layout = View("FrontDoorLayout");
+        frontDoor.SharedSettings = panelSettings;
+
+        new GameObject("Keybinds").AddComponent<KeybindSystemSetup>();
+    }
+
+    // A private serialized field.
+    static void Set(object target, string field, object value) =>
+        target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
+}

@@ -1,0 +1,75 @@
+// The player prefab, the asset that both the client and the game server spawn: the hero's network components
+// (the same list, in the same order, on both sides) and the parts its scripts are wired to.
+using FOW;
+using Mirror;
+using Pathfinding;
+using UnityEngine;
+
+static class PlayerPrefab
+{
+    public static GameObject Build()
+    {
+        var player = new GameObject("Player");
+        // A prefab is an asset: inactive, its scripts wake only in its copies; it outlives scene loads.
+        player.SetActive(false);
+        Object.DontDestroyOnLoad(player);
+        player.tag = "Player";
+        player.AddComponent<NetworkIdentity>();
+        player.AddComponent<NetworkTransformReliable>();
+        player.AddComponent<Rigidbody2D>();
+        player.AddComponent<Animator>();
+        player.AddComponent<AIPath>();
+        player.AddComponent<FogOfWarRevealer2D>();
+        player.AddComponent<CustomJoystick.PlayerManualMov>();
+        player.AddComponent<PlayerClickToMovePC>();
+        player.AddComponent<PlayerTargetController>();
+
+        var general = player.AddComponent<PlayerGeneral>();
+        var inventory = player.AddComponent<PlayerInventory>();
+        player.AddComponent<PlayerStats>();
+        var account = player.AddComponent<PlayerAccountInfo>();
+        player.AddComponent<PlayerGuild>();
+        var skills = player.AddComponent<PlayerSkills>();
+        player.AddComponent<PlayerQuestInfo>();
+        var animator = player.AddComponent<PlayerAnimatorC>();
+        player.AddComponent<PlayerStatistics>();
+        player.AddComponent<PlayerMPSync>();
+        var conditions = player.AddComponent<PlayerConditions>();
+        var death = player.AddComponent<PlayerDeath>();
+        player.AddComponent<PlayerAutoAtack>();
+        player.AddComponent<PlayerPVPDamage>();
+        player.AddComponent<PlayerBuyingFromNPC>();
+        inventory.PlayerFriendsController = player.AddComponent<PlayerFriendsController>();
+        player.AddComponent<PlayerRechargeConsumibles>();
+        player.AddComponent<PlayerOrbCarry>();
+        player.AddComponent<ArenaQueueProtocol>();
+        player.AddComponent<ArenaInstanceProtocol>();
+
+        // The hero's own camera, kept only on the local player.
+        GameObject camera = Child(player, "Player camera");
+        camera.AddComponent<Camera>().orthographic = true;
+        camera.AddComponent<AudioListener>().enabled = false;
+        camera.AddComponent<PlayerCam>();
+        general.local_player_objects_only = new[] { camera };
+
+        animator.body_renderer = Child(player, "body").AddComponent<SpriteRenderer>();
+        animator.armar_renderer = Child(player, "weapon right").AddComponent<SpriteRenderer>();
+        animator.armal_renderer = Child(player, "weapon left").AddComponent<SpriteRenderer>();
+        general.MinimapIndicator = Child(player, "minimap indicator").AddComponent<SpriteRenderer>();
+        general.PartyIndicator = Child(player, "party indicator");
+        general.chat_bubble = Child(player, "chat bubble");
+        account.NamePlate = Child(player, "nameplate");
+        skills.CastingBar = Child(player, "casting bar");
+        conditions.buffParent = Child(player, "buffs");
+        conditions.de_buffParent = Child(player, "debuffs");
+        death.DeathLayout = MainScene.View("DeathLayout");
+        return player;
+    }
+
+    static GameObject Child(GameObject parent, string name)
+    {
+        var child = new GameObject(name);
+        child.transform.SetParent(parent.transform, false);
+        return child;
+    }
+}
