@@ -13,7 +13,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.U2D;
 using UnityEngine.UIElements;
 
-static class MainScene
+public static class MainScene
 {
     public const string Name = "0_mainScene";
 
@@ -73,6 +73,8 @@ static class MainScene
         var popups = go.AddComponent<SharedPopupController>();
         popups.Layout = View("SharedPopupLayout");
         popups.SharedSettings = panelSettings;
+        go.AddComponent<RegisterAccount>().ObjectHelper = helper;
+        go.AddComponent<ServerLogin>().ObjectHelper = helper;
         helper.ServerManager = go.AddComponent<ServerManager>();
         helper.LocalizationSync = go.AddComponent<LocalizationSync>();
         helper.Translations = go.AddComponent<Translations>();
@@ -124,7 +126,9 @@ static class MainScene
         frontDoor.Layout = View("FrontDoorLayout");
         frontDoor.SharedSettings = panelSettings;
 
-        new GameObject("Keybinds").AddComponent<KeybindSystemSetup>();
+        var keybinds = new GameObject("Keybinds").AddComponent<KeybindSystemSetup>();
+        keybinds.GetComponent<UIDocument>().panelSettings = panelSettings;
+        Set(keybinds, "keybindSettingsAsset", View("KeybindSettings"));
     }
 
     // A private serialized field.

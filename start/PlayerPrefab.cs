@@ -3,9 +3,11 @@
 using FOW;
 using Mirror;
 using Pathfinding;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
-static class PlayerPrefab
+public static class PlayerPrefab
 {
     public static GameObject Build()
     {
@@ -21,8 +23,8 @@ static class PlayerPrefab
         player.AddComponent<AIPath>();
         player.AddComponent<FogOfWarRevealer2D>();
         player.AddComponent<CustomJoystick.PlayerManualMov>();
-        player.AddComponent<PlayerClickToMovePC>();
-        player.AddComponent<PlayerTargetController>();
+        player.AddComponent<PlayerClickToMovePC>().Click_Target = Child(player, "click target");
+        player.AddComponent<PlayerTargetController>().attackArea = Child(player, "attack area");
 
         var general = player.AddComponent<PlayerGeneral>();
         var inventory = player.AddComponent<PlayerInventory>();
@@ -57,8 +59,11 @@ static class PlayerPrefab
         animator.armal_renderer = Child(player, "weapon left").AddComponent<SpriteRenderer>();
         general.MinimapIndicator = Child(player, "minimap indicator").AddComponent<SpriteRenderer>();
         general.PartyIndicator = Child(player, "party indicator");
+        general.PartyLeaderCrown = Child(general.PartyIndicator, "leader crown").AddComponent<Image>();
+        general.TitleSection = Child(player, "title").AddComponent<TextMeshPro>();
         general.chat_bubble = Child(player, "chat bubble");
         account.NamePlate = Child(player, "nameplate");
+        account.NamePlate.AddComponent<TextMeshPro>();
         skills.CastingBar = Child(player, "casting bar");
         conditions.buffParent = Child(player, "buffs");
         conditions.de_buffParent = Child(player, "debuffs");

@@ -17,9 +17,18 @@ using StandIn;
 using StandIn.Servers;
 using UnityEngine;
 
-static class Program
+public static class Program
 {
     const double FrameSeconds = 1.0 / 60;
+
+    // The stand-in servers the start runs.
+    public sealed class Servers
+    {
+        public ContentServer Content;
+        public AccountServer Accounts;
+        public ChatRelay Chat;
+        public GameServer Game;
+    }
 
     static int Main(string[] args)
     {
@@ -27,32 +36,39 @@ static class Program
         for (int i = 0; i + 1 < args.Length; i += 2) options[args[i].TrimStart('-')] = args[i + 1];
         string data = options.TryGetValue("data", out string folder) ? Path.GetFullPath(folder)
             : Directory.CreateTempSubdirectory("cyrolin-").FullName;
+        Servers servers = Boot(data, Port(options, "chat-port", 0), Port(options, "account-port", 0),
+            Port(options, "content-port", 0), Port(options, "game-port", FreeTcpPort(7777)));
+        Run(ReadLines());
+        servers.Content.Stop();
+        servers.Accounts.Stop();
+        servers.Chat.Stop();
+        return 0;
+    }
+
+    // Starts the stand-in servers on 127.0.0.1 (port 0: a free one), makes the player prefab, puts the scenes in
+    // the build and loads 0_mainScene; the data folder holds PlayerPrefs, the sign-in accounts and the accounts.
+    public static Servers Boot(string data, int chatPort, int accountPort, int contentPort, int gamePort)
+    {
         Engine.DataFolder = data;
         Console.WriteLine("[start] data folder " + data);
-
+        var servers = new Servers();
         // The chat relay first: it sets up the trust of its certificate before any TLS use.
-        ChatRelay chat = ChatRelay.Start(Port(options, "chat-port", 0));
-        AccountServer accounts = AccountServer.Start(Port(options, "account-port", 0), data);
-        int gamePort = Port(options, "game-port", FreeTcpPort(7777));
-        ContentServer content = ContentServer.Start(Port(options, "content-port", 0),
-            new WorldServer("1", "Cyrolin 1", "127.0.0.1", gamePort));
-        Console.WriteLine("[start] content " + content.Url + ", accounts " + accounts.Url + ", chat 127.0.0.1:" + chat.Port);
+        servers.Chat = ChatRelay.Start(chatPort);
+        servers.Accounts = AccountServer.Start(accountPort, data);
+        servers.Content = ContentServer.Start(contentPort, new WorldServer("1", "Cyrolin 1", "127.0.0.1", gamePort));
+        Console.WriteLine("[start] content " + servers.Content.Url + ", accounts " + servers.Accounts.Url
+            + ", chat 127.0.0.1:" + servers.Chat.Port);
 
         GameObject playerPrefab = PlayerPrefab.Build();
-        GameServer.Start(gamePort, playerPrefab, accounts, "Cyrolin 1");
+        servers.Game = GameServer.Start(gamePort, playerPrefab, servers.Accounts, "Cyrolin 1");
         MainScene.Register(new MainScene.Endpoints
         {
-            Content = content.Url,
-            Account = accounts.Url,
-            ChatPort = chat.Port,
+            Content = servers.Content.Url,
+            Account = servers.Accounts.Url,
+            ChatPort = servers.Chat.Port,
         }, playerPrefab);
         Engine.Start(MainScene.Name);
-
-        Run(ReadLines());
-        content.Stop();
-        accounts.Stop();
-        chat.Stop();
-        return 0;
+        return servers;
     }
 
     // Steps frames about 60 times a second; takes the next input line when no wait is running.
@@ -131,7 +147,7 @@ static class Program
         options.TryGetValue(name, out string value) ? int.Parse(value, CultureInfo.InvariantCulture) : fallback;
 
     // The first free TCP port from this one on; the client joins ports below 31470 over TCP.
-    static int FreeTcpPort(int from)
+    public static int FreeTcpPort(int from)
     {
         for (int port = from; ; port++)
         {

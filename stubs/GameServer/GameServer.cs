@@ -64,7 +64,7 @@ namespace StandIn.Servers
 
         public override void OnServerDisconnect(NetworkConnectionToClient conn)
         {
-            Console.WriteLine("[game server] client " + conn.connectionId + " left");
+            if (conn.identity != null) Console.WriteLine("[game server] client " + conn.connectionId + " left");
             base.OnServerDisconnect(conn);
         }
 
