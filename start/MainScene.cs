@@ -1,6 +1,8 @@
 // 0_mainScene: the builder the engine calls to load it. It creates the scene's GameObjects with the game's own
 // components and sets the fields the scene would hold; the endpoints point at the stand-in servers. The maps are
 // in the build too, with no builder: they load empty.
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Assets.SimpleLocalization;
 using Cyrolin.UI.Hud;
@@ -85,9 +87,13 @@ public static class MainScene
         helper.NotificationHandler = go.AddComponent<UIWarningsHandlers>();
         helper.NotificationHandler.ObjectHelper = helper;
         helper.list_of_resourcesDB = go.AddComponent<list_of_resourcesDB>();
-        // The atlases hold no art here: every sprite lookup finds none.
+        // The atlases hold no art here, only blank sprites under the names the HUD draws by (it stops without
+        // them); every other sprite lookup finds none.
         foreach (FieldInfo field in typeof(list_of_resourcesDB).GetFields())
             if (field.FieldType == typeof(SpriteAtlas)) field.SetValue(helper.list_of_resourcesDB, new SpriteAtlas());
+        helper.list_of_resourcesDB.ui2_atlas = Blank(HudArt.Concat(GameMenuCatalog.CategoryIcons)
+            .Concat(GameMenuCatalog.Entries.Select(entry => entry.icon)));
+        helper.list_of_resourcesDB.all_atlas = Blank(HudItemArt);
         helper.SpriteManager = go.AddComponent<SpriteManager>();
         helper.UserConfigs = go.AddComponent<UserConfigs>();
         helper.UserConfigs.ObjectHelper = helper;
@@ -130,6 +136,25 @@ public static class MainScene
         keybinds.GetComponent<UIDocument>().panelSettings = panelSettings;
         Set(keybinds, "keybindSettingsAsset", View("KeybindSettings"));
     }
+
+    // The HUD's art: the UI atlas names, and the item atlas names its "item:" keys read.
+    static readonly string[] HudArt =
+    {
+        "hud_v3_status", "hud_v3_vip", "hud_v3_gold", "hud_v3_frame", "hud_v3_ring", "hud_v3_knob", "hud_v3_panel",
+        "hud_v3_menu", "hud_v3_crown", "hud_v3_swap", "hud_v3_target", "hud_v3_loot", "hud_v3_skull_hunt",
+        "hud_v3_skull_passive", "hud_v3_skull_pk", "stat_player_level", "stat_rebirth_count", "bug_report_v3",
+        "inventory_pilot_lock", "emote_v3_wave", "emote_v3_cheer", "emote_v3_sit", "emote_v3_coward",
+        "emote_v3_fakedeath", "emote_v3_comeatme", "emote_v3_teabag",
+    };
+    static readonly string[] HudItemArt = { "2701", "2801", "7701", "aurora_orb" };
+
+    // An atlas of blank sprites under the given names.
+    static SpriteAtlas Blank(IEnumerable<string> names) => new SpriteAtlas(names.Distinct().Select(name =>
+    {
+        Sprite sprite = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
+        sprite.name = name;
+        return sprite;
+    }));
 
     // A private serialized field.
     static void Set(object target, string field, object value) =>

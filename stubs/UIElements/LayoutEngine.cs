@@ -48,11 +48,12 @@ namespace UnityEngine.UIElements
 
         static float Zero(float v) => float.IsNaN(v) ? 0 : v;
 
+        // A negative bound counts as unset, as in UI Toolkit.
         static float Clamp(float v, StyleLength min, StyleLength max, float percentOf)
         {
             float hi = Len(max, percentOf), lo = Len(min, percentOf);
-            if (!float.IsNaN(hi)) v = Math.Min(v, hi);
-            if (!float.IsNaN(lo)) v = Math.Max(v, lo);
+            if (hi >= 0) v = Math.Min(v, hi);
+            if (lo >= 0) v = Math.Max(v, lo);
             return Math.Max(0, v);
         }
 
@@ -77,7 +78,7 @@ namespace UnityEngine.UIElements
                 float mt = Zero(Len(cs.marginTop, cw)), mb = Zero(Len(cs.marginBottom, cw));
                 if (E(cs.position, Position.Relative) == Position.Absolute)
                 {
-                    PlaceAbsolute(c, cs, r.width, r.height, bl, bt, changed);
+                    PlaceAbsolute(c, cs, r, new Rect(pl, pt, cw, ch), bl, br, bt, bb, row, E(s.justifyContent, Justify.FlexStart), align, changed);
                     continue;
                 }
                 float w = Len(cs.width, cw), h = Len(cs.height, ch);
@@ -133,18 +134,29 @@ namespace UnityEngine.UIElements
             }
         }
 
-        static void PlaceAbsolute(VisualElement c, IStyle cs, float pw, float ph, float bl, float bt, List<(VisualElement, Rect)> changed)
+        // An absolute element: its offsets count from the parent's border edges, left and right (top and bottom)
+        // together give its width (height) when it has none, else it takes its content's size. An axis without
+        // offsets places it in the parent's content box by the parent's justification (main axis) or alignment.
+        static void PlaceAbsolute(VisualElement c, IStyle cs, Rect r, Rect box, float bl, float br, float bt, float bb,
+            bool row, Justify justify, Align align, List<(VisualElement, Rect)> changed)
         {
+            float pw = r.width, ph = r.height;
             float left = Len(cs.left, pw), right = Len(cs.right, pw), top = Len(cs.top, ph), bottom = Len(cs.bottom, ph);
             float ml = Zero(Len(cs.marginLeft, pw)), mr = Zero(Len(cs.marginRight, pw));
             float mt = Zero(Len(cs.marginTop, pw)), mb = Zero(Len(cs.marginBottom, pw));
             float w = Len(cs.width, pw), h = Len(cs.height, ph);
-            if (float.IsNaN(w)) w = !float.IsNaN(left) && !float.IsNaN(right) ? pw - left - right - ml - mr : Measure(c, true, pw);
+            if (float.IsNaN(w)) w = !float.IsNaN(left) && !float.IsNaN(right) ? pw - bl - br - left - right - ml - mr : Measure(c, true, pw);
             w = Clamp(w, cs.minWidth, cs.maxWidth, pw);
-            if (float.IsNaN(h)) h = !float.IsNaN(top) && !float.IsNaN(bottom) ? ph - top - bottom - mt - mb : Measure(c, false, w);
+            if (float.IsNaN(h)) h = !float.IsNaN(top) && !float.IsNaN(bottom) ? ph - bt - bb - top - bottom - mt - mb : Measure(c, false, w);
             h = Clamp(h, cs.minHeight, cs.maxHeight, ph);
-            float x = !float.IsNaN(left) ? left + ml : !float.IsNaN(right) ? pw - right - mr - w : bl + ml;
-            float y = !float.IsNaN(top) ? top + mt : !float.IsNaN(bottom) ? ph - bottom - mb - h : bt + mt;
+            var self = E(cs.alignSelf, Align.Auto);
+            var a = self == Align.Auto ? align : self;
+            float End(bool main) => main ? (justify == Justify.Center ? .5f : justify == Justify.FlexEnd ? 1 : 0)
+                : a == Align.Center ? .5f : a == Align.FlexEnd ? 1 : 0;
+            float x = !float.IsNaN(left) ? bl + left + ml : !float.IsNaN(right) ? pw - br - right - mr - w
+                : box.x + ml + (box.width - w - ml - mr) * End(row);
+            float y = !float.IsNaN(top) ? bt + top + mt : !float.IsNaN(bottom) ? ph - bb - bottom - mb - h
+                : box.y + mt + (box.height - h - mt - mb) * End(!row);
             Place(c, new Rect(x, y, w, h), changed);
         }
 
