@@ -75,6 +75,9 @@ public static class MainScene
         var popups = go.AddComponent<SharedPopupController>();
         popups.Layout = View("SharedPopupLayout");
         popups.SharedSettings = panelSettings;
+        var links = go.AddComponent<AOOlinksOfIntereset>();
+        links.LeaderboardLayout = View("LeaderboardLayout");
+        links.GameGuideLayout = View("GameGuideLayout");
         go.AddComponent<RegisterAccount>().ObjectHelper = helper;
         go.AddComponent<ServerLogin>().ObjectHelper = helper;
         helper.ServerManager = go.AddComponent<ServerManager>();
@@ -92,8 +95,10 @@ public static class MainScene
         foreach (FieldInfo field in typeof(list_of_resourcesDB).GetFields())
             if (field.FieldType == typeof(SpriteAtlas)) field.SetValue(helper.list_of_resourcesDB, new SpriteAtlas());
         helper.list_of_resourcesDB.ui2_atlas = Blank(HudArt.Concat(GameMenuCatalog.CategoryIcons)
-            .Concat(GameMenuCatalog.Entries.Select(entry => entry.icon)));
+            .Concat(GameMenuCatalog.Entries.Select(entry => entry.icon)).Concat(InspectionArt));
         helper.list_of_resourcesDB.all_atlas = Blank(HudItemArt);
+        // The pet shop and pet book stop without their first tab's pet thumbnail, the HUD menu without the minions one.
+        helper.list_of_resourcesDB.pet_thumbnails_atlas = Blank(new[] { "516_0", "505_0" });
         helper.SpriteManager = go.AddComponent<SpriteManager>();
         helper.UserConfigs = go.AddComponent<UserConfigs>();
         helper.UserConfigs.ObjectHelper = helper;
@@ -104,6 +109,10 @@ public static class MainScene
         helper.skillDB = go.AddComponent<skillDB>();
         helper.rewardDatabase = go.AddComponent<rewardDatabase>();
         helper.QuestsCenter = go.AddComponent<QuestsCenter>();
+        helper.IAPmanager = go.AddComponent<IAPmanager>();
+        helper.IAPmanager.ObjectHelper = helper;
+        helper.IAPmanager.ShopLayout = View("ShopLayout");
+        helper.IAPmanager.GemShopLayout = View("GemShopLayout");
         helper.craftingRecipesDatabase = go.AddComponent<craftingRecipesDatabase>();
 
         var chat = new GameObject("Chat");
@@ -132,9 +141,85 @@ public static class MainScene
         frontDoor.Layout = View("FrontDoorLayout");
         frontDoor.SharedSettings = panelSettings;
 
+        var friends = go.AddComponent<showfriends>();
+        friends.FriendsLayout = View("FriendsLayout");
+        friends.ObjectHelper = helper;
+
+        // The guild panel's art atlas (Addressables "guild-panel-art") holds no art here.
+        Engine.AddResource("guild-panel-art", new SpriteAtlas());
+        var guildPanel = new GameObject("GuildPanel");
+        var guildDocument = guildPanel.AddComponent<UIDocument>();
+        guildDocument.panelSettings = panelSettings;
+        guildDocument.visualTreeAsset = View("GuildPanel");
+        // The panel's tabs are components beside it.
+        guildPanel.AddComponent<GuildDashboardTab>();
+        guildPanel.AddComponent<GuildMemberListTab>();
+        guildPanel.AddComponent<GuildBuffsTab>();
+        guildPanel.AddComponent<GuildDonationsTab>();
+        guildPanel.AddComponent<GuildStatisticsTab>();
+        guildPanel.AddComponent<GuildAchievementsTab>();
+        guildPanel.AddComponent<GuildActionsTab>();
+        guildPanel.AddComponent<GuildHonorTab>();
+        guildPanel.AddComponent<GuildModPanelTab>();
+        guildPanel.AddComponent<GuildLogsTab>();
+        guildPanel.AddComponent<GuildRecentDeathsTab>();
+        helper.GuildPanelController = guildPanel.AddComponent<GuildPanelController>();
+
         var keybinds = new GameObject("Keybinds").AddComponent<KeybindSystemSetup>();
         keybinds.GetComponent<UIDocument>().panelSettings = panelSettings;
         Set(keybinds, "keybindSettingsAsset", View("KeybindSettings"));
+
+        Window<ArenaPanelController>("Arena panel", panelSettings, "_panelAsset", "ArenaPanel").gameObject.AddComponent<ArenaClientProtocol>();
+        Window<ArenaMatchFoundOverlay>("Arena match found", panelSettings, "_overlayAsset", "ArenaMatchFound");
+        Window<ArenaReadyOverlay>("Arena ready", panelSettings, "_overlayAsset", "ArenaReady");
+        Window<ArenaHUDController>("Arena HUD", panelSettings, "_hudAsset", "ArenaHud");
+
+        // The hero's own windows. Achievements and their notices share one document; titles, the title shop
+        // and the skin book wait inactive until opened.
+        UIDocument achievements = Document("Achievements", panelSettings, null, true);
+        helper.AchievementPanelController = achievements.gameObject.AddComponent<AchievementPanelController>();
+        Set(helper.AchievementPanelController, "uiDocument", achievements);
+        Set(helper.AchievementPanelController, "achievementPanelAsset", View("AchievementPanel"));
+        helper.AchievementNotificationController = achievements.gameObject.AddComponent<AchievementNotificationController>();
+        Set(helper.AchievementNotificationController, "uiDocument", achievements);
+        helper.DailyLoginUI = Document("Daily login", panelSettings, null, true).gameObject.AddComponent<DailyLoginUIController>();
+        helper.DailyLoginUI.dailyLoginAsset = View("DailyLoginLayout");
+        helper.tutorialPopup = Document("Tutorial", panelSettings, null, true).gameObject.AddComponent<TutorialPopupController>();
+        helper.tutorialPopup.tutorialPopupAsset = View("TutorialPopup");
+        UIDocument titles = Document("Titles", panelSettings, View("TitlesPanel"), false);
+        helper.TitlesPanelController = titles.gameObject.AddComponent<TitlesPanelController>();
+        helper.TitlesPanelController.uiDocument = titles;
+        helper.TitlesPanelController.ObjectHelper = helper;
+        UIDocument titleShop = Document("Title shop", panelSettings, View("TitleShop"), false);
+        helper.TitleShopController = titleShop.gameObject.AddComponent<TitleShopController>();
+        helper.TitleShopController.uiDocument = titleShop;
+        UIDocument skinBook = Document("Skin book", panelSettings, View("SkinBookPanel"), false);
+        var skins = skinBook.gameObject.AddComponent<SkinBookPanelController>();
+        Set(skins, "_uiDocument", skinBook);
+        Set(skins, "_objectHelper", helper);
+        Document("Build viewer", panelSettings, View("BuildViewer"), true).gameObject.AddComponent<BuildViewerController>();
+        UIDocument armory = Document("Armory", panelSettings, View("ArmoryPanel"), false);
+        var armoryPanel = armory.gameObject.AddComponent<ArmoryPanelController>();
+        Set(armoryPanel, "_uiDocument", armory);
+        Set(armoryPanel, "_objectHelper", helper);
+
+        // Crafting side windows: the pet shop and pet book source, potion infusion, the fish book and the fishing
+        // game (those two take their view before they wake).
+        helper.IAP_store_class = go.AddComponent<IAP_store>();
+        helper.IAP_store_class.PetsShopLayout = View("PetsShopLayout");
+        Set(helper.IAP_store_class, "ObjectHelper", helper);
+        helper.PotionInfusionPanelController = Document("Potion infusion", panelSettings, View("PotionInfusionPanel"), true)
+            .gameObject.AddComponent<PotionInfusionPanelController>();
+        UIDocument fishBook = Document("Fish book", panelSettings, null, false);
+        helper.FishBookUIController = fishBook.gameObject.AddComponent<FishBookUIController>();
+        Set(helper.FishBookUIController, "fishBookAsset", View("FishBook"));
+        fishBook.gameObject.SetActive(true);
+        UIDocument fishing = Document("Fishing", panelSettings, null, false);
+        helper.FishingMinigameController = fishing.gameObject.AddComponent<FishingMinigameController>();
+        Set(helper.FishingMinigameController, "fishingAsset", View("FishingMinigame"));
+        fishing.gameObject.SetActive(true);
+        // The tempering window waits hidden on its own document; the tempering NPC opens it.
+        Document("Tempering", panelSettings, View("TemperingPanel"), true).gameObject.AddComponent<TemperingPanelController>();
     }
 
     // The HUD's art: the UI atlas names, and the item atlas names its "item:" keys read.
@@ -146,6 +231,11 @@ public static class MainScene
         "inventory_pilot_lock", "emote_v3_wave", "emote_v3_cheer", "emote_v3_sit", "emote_v3_coward",
         "emote_v3_fakedeath", "emote_v3_comeatme", "emote_v3_teabag",
     };
+    // The inspection window stops without its frame art, its action icons and the stat icons of its rows.
+    static IEnumerable<string> InspectionArt =>
+        new[] { "panel", "corner", "mannequin", "whisper", "friend", "party", "trade", "guild" }
+            .Select(name => "inspection_pilot_" + name)
+            .Concat(System.Enum.GetValues<PlayerStatKey>().Select(StatIconCatalog.Player).Where(icon => icon != null));
     static readonly string[] HudItemArt = { "2701", "2801", "7701", "aurora_orb" };
 
     // An atlas of blank sprites under the given names.
@@ -155,6 +245,29 @@ public static class MainScene
         sprite.name = name;
         return sprite;
     }));
+
+    // A window on its own document: the controller's _uiDocument and the view it clones into it.
+    static T Window<T>(string name, PanelSettings settings, string viewField, string view) where T : MonoBehaviour
+    {
+        var document = new GameObject(name).AddComponent<UIDocument>();
+        document.panelSettings = settings;
+        var window = document.gameObject.AddComponent<T>();
+        Set(window, "_uiDocument", document);
+        Set(window, viewField, View(view));
+        return window;
+    }
+
+    // A scene object with a document on the shared panel settings, showing that view (none: the controller
+    // clones its own).
+    static UIDocument Document(string name, PanelSettings settings, VisualTreeAsset view, bool active)
+    {
+        var go = new GameObject(name);
+        go.SetActive(active);
+        var document = go.AddComponent<UIDocument>();
+        document.panelSettings = settings;
+        document.visualTreeAsset = view;
+        return document;
+    }
 
     // A private serialized field.
     static void Set(object target, string field, object value) =>

@@ -16,15 +16,19 @@ public static class PlayerPrefab
         player.SetActive(false);
         Object.DontDestroyOnLoad(player);
         player.tag = "Player";
+        // Other heroes find it on the Player layer by its box, which death turns off and respawn on again.
+        player.layer = LayerMask.NameToLayer("Player");
+        player.AddComponent<BoxCollider2D>();
         player.AddComponent<NetworkIdentity>();
         player.AddComponent<NetworkTransformReliable>();
-        player.AddComponent<Rigidbody2D>();
+        // Seen from above: the body does not fall.
+        player.AddComponent<Rigidbody2D>().gravityScale = 0f;
         player.AddComponent<Animator>();
         player.AddComponent<AIPath>();
         player.AddComponent<FogOfWarRevealer2D>();
         player.AddComponent<CustomJoystick.PlayerManualMov>();
         player.AddComponent<PlayerClickToMovePC>().Click_Target = Child(player, "click target");
-        player.AddComponent<PlayerTargetController>().attackArea = Child(player, "attack area");
+        player.AddComponent<PlayerTargetController>().attackArea = Child(player, "AttackArea");
 
         var general = player.AddComponent<PlayerGeneral>();
         var inventory = player.AddComponent<PlayerInventory>();
@@ -62,9 +66,13 @@ public static class PlayerPrefab
         general.PartyLeaderCrown = Child(general.PartyIndicator, "leader crown").AddComponent<Image>();
         general.TitleSection = Child(player, "title").AddComponent<TextMeshPro>();
         general.chat_bubble = Child(player, "chat bubble");
+        general.chat_bubble.AddComponent<SpriteRenderer>();
+        Child(general.chat_bubble, "chat bubble text").AddComponent<TextMeshPro>();
+        general.chat_bubble.SetActive(false);
         account.NamePlate = Child(player, "nameplate");
         account.NamePlate.AddComponent<TextMeshPro>();
         skills.CastingBar = Child(player, "casting bar");
+        skills.CastingBar.AddComponent<Image>();
         conditions.buffParent = Child(player, "buffs");
         conditions.de_buffParent = Child(player, "debuffs");
         death.DeathLayout = MainScene.View("DeathLayout");

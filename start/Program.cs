@@ -3,7 +3,8 @@
 // 0_mainScene and runs the frame loop, taking one input line a frame from standard input:
 //   click NAME | type NAME TEXT | key KEY | show | wait SECONDS | quit      (end of input quits too)
 // Arguments, each optional: --data FOLDER (default: a new folder), --game-port N (default 7777 or the next free
-// one), --content-port N, --account-port N, --chat-port N (default: free ports).
+// one), --content-port N, --account-port N, --chat-port N (default: free ports), --version N (the build's version),
+// --client-min N (the lowest build the content server lets play), --login-closed MESSAGE (login is closed).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -36,8 +37,15 @@ public static class Program
         for (int i = 0; i + 1 < args.Length; i += 2) options[args[i].TrimStart('-')] = args[i + 1];
         string data = options.TryGetValue("data", out string folder) ? Path.GetFullPath(folder)
             : Directory.CreateTempSubdirectory("cyrolin-").FullName;
+        if (options.TryGetValue("version", out string version)) Engine.Version = version;
         Servers servers = Boot(data, Port(options, "chat-port", 0), Port(options, "account-port", 0),
             Port(options, "content-port", 0), Port(options, "game-port", FreeTcpPort(7777)));
+        if (options.TryGetValue("client-min", out string clientMin)) servers.Content.ClientMin = clientMin;
+        if (options.TryGetValue("login-closed", out string message))
+        {
+            servers.Content.LoginAllowed = false;
+            servers.Content.LoginMessage = message;
+        }
         Run(ReadLines());
         servers.Content.Stop();
         servers.Accounts.Stop();

@@ -209,7 +209,7 @@ public sealed partial class ChatPanelController : MonoBehaviour
         IVisualElementScheduledItem blink = null;
         blink = field.schedule.Execute(() =>
         {
-            field.EnableInClassList(CARET_HIDDEN_CLASS, !field.focusController.focusedElement.Equals(field));
+            field.EnableInClassList(CARET_HIDDEN_CLASS, field.focusController.focusedElement != field);
         }).Every(CARET_BLINK_MILLISECONDS);
         field.EnableInClassList(CARET_HIDDEN_CLASS, false);
 

@@ -114,7 +114,7 @@ public static class GameMenuCatalog
             c => ObjectHelper.Current._s_chat(true)),
         ("Leaderboards", 2, "menu_v3_leaderboards", "Leaderboards", "See the top players",
             c => c.FindDestination<AOOlinksOfIntereset>()
-                ?.openURL("https://games.example/actions.php?action=leaderboards&by=Richest")),
+                ?.openURL("https://game.example/actions.php?action=leaderboards&by=Richest")),
         ("PvPInstance", 2, "menu_v3_pvpinstance", "Arena", "Open competitive battles",
             c => ObjectHelper.Current.IRC_commands.IRCCommand("/arena")),
         ("OpenCosmetics", 3, "menu_v3_opencosmetics", "Pet shop", "Open the pet shop",

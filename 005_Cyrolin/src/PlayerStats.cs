@@ -127,12 +127,21 @@ public class PlayerStats : NetworkBehaviour
 		cache.SetPlayerClass(PlayerSelectedClass);
 		cache.SetTotalRebirths(Total_rebirths);
 		cache.SetVitals(CurrentHP, MaxHealth, CurrentMP, MaxMana);
+		GetComponent<PlayerStatistics>().Changed += OnStatisticsChanged;
 	}
 
 	public override void OnStopLocalPlayer()
 	{
 		PlayerStatsCache.Instance.SubscribeRequested -= CmdSubscribeStatsPanel;
 		PlayerStatsCache.Instance.UnsubscribeRequested -= CmdUnsubscribeStatsPanel;
+		GetComponent<PlayerStatistics>().Changed -= OnStatisticsChanged;
+	}
+
+	// The account statistics the server keeps reach the panel's Account section.
+	void OnStatisticsChanged()
+	{
+		PlayerStatistics statistics = GetComponent<PlayerStatistics>();
+		PlayerStatsCache.Instance.NotifyAccountStats(statistics.Data, statistics.LastUpdatedUtc);
 	}
 
 	void Update()

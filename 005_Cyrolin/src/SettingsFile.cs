@@ -149,6 +149,7 @@ public static class SettingsFile
         }
         PlayerPrefs.Save();
         PrefsCache.Clear();
+        PlayerAnimatorC.ReloadSitWhenIdle();
         if (owner != null) owner.ReloadSaved();
     }
 

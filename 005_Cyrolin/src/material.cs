@@ -37,8 +37,8 @@ public class material
         shard_jw_a = 71, shard_jw_b, shard_jw_c, shard_jw_d,
         shard_cjw_a, shard_cjw_b, shard_cjw_c, shard_cjw_d,
 
-        // Tempering and events.
-        temper_essence, temper_residue, temper_catalyst, eventA, eventB, soul_ash, orb_charge,
+        // Tempering and events; the tempering window, crafting and professions name the essence by its id.
+        temper_essence = 193, temper_residue, temper_catalyst, eventA, eventB, soul_ash, orb_charge,
 
         // Emblems; t_emblem to s_emblem is read as a range.
         t_emblem, s_emblem,

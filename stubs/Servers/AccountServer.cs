@@ -105,7 +105,7 @@ namespace StandIn.Servers
                     case "/auth/guest_link_check.php":
                         return GuestLinkCheck(HttpHost.Json(body));
                     case "/client/step.php":
-                        return (200, m_Sessions.ContainsKey(Field(HttpHost.Form(body), "token") ?? "") ? "ok" : "#Error#token");
+                        return (200, Step(HttpHost.Form(body)));
                     default:
                         return (404, "Not found");
                 }
@@ -240,6 +240,14 @@ namespace StandIn.Servers
             return "ok," + payer.Gems + "," + account.Slots;
         }
 
+        // {token, step, version, n, reason}: one funnel step of a signed-in client.
+        string Step(Dictionary<string, string> form)
+        {
+            if (!m_Sessions.ContainsKey(Field(form, "token") ?? "")) return "#Error#token";
+            Console.WriteLine("[account server] step " + string.Join(" ", new[] { Field(form, "step"), Field(form, "n"), Field(form, "reason") }.Where(f => f != null)));
+            return "ok";
+        }
+
         // {id_token, action}: "request" sets the deletion 30 days out, "cancel" clears it.
         string Deletion(JsonObject body)
         {
@@ -257,6 +265,8 @@ namespace StandIn.Servers
                     return "#Error#action";
             }
             Save();
+            Console.WriteLine("[account server] " + (account.Email ?? "guest " + account.Uid)
+                + (account.DeletionDate == null ? ": deletion cancelled" : ": deletion set for " + account.DeletionDate));
             return "deletion," + account.DeletionDate;
         }
 

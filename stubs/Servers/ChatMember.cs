@@ -22,6 +22,7 @@ namespace StandIn.Servers
         public string Nick;
         public bool User;
         public bool Registered;
+        public bool Tags;
         public readonly HashSet<string> Channels = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public string Prefix => ":" + Nick + "!" + Nick + "@localhost";

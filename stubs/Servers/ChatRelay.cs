@@ -1,6 +1,7 @@
 // Stand-in for the game's IRC chat server, on 127.0.0.1 over TLS (see RelayCertificate): registration (CAP, PASS,
 // NICK, USER), JOIN, PART, NAMES, PRIVMSG/NOTICE to a channel's other members or to a nick, ISON, PING and QUIT,
-// in the line forms the client parses. It prints each chat line it relays.
+// in the line forms the client parses. A member that takes the message-tags capability gets a msgid tag on channel
+// messages and the client tags (+...) of other members' TAGMSGs (reactions). It prints each chat line it relays.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,6 +25,7 @@ namespace StandIn.Servers
         readonly object m_Lock = new object();
         readonly List<ChatMember> m_Members = new List<ChatMember>();
         readonly Dictionary<string, List<ChatMember>> m_Channels = new Dictionary<string, List<ChatMember>>(StringComparer.OrdinalIgnoreCase);
+        long m_MessageId;
 
         ChatRelay(TcpListener listener)
         {
@@ -104,8 +106,13 @@ namespace StandIn.Servers
         // One line from a member; false ends its connection.
         bool Handle(ChatMember member, string line, ref string quitReason)
         {
-            // Tags and a source prefix are not used.
-            if (line.StartsWith("@")) line = line.Substring(Math.Max(0, line.IndexOf(' ') + 1));
+            // Of the tags only the client ones (+...) are relayed; a source prefix is not used.
+            string tags = null;
+            if (line.StartsWith("@"))
+            {
+                tags = string.Join(";", line.Substring(1, Math.Max(0, line.IndexOf(' ') - 1)).Split(';').Where(tag => tag.StartsWith("+")));
+                line = line.Substring(Math.Max(0, line.IndexOf(' ') + 1));
+            }
             if (line.StartsWith(":")) line = line.Substring(Math.Max(0, line.IndexOf(' ') + 1));
             string trailing = null;
             int colon = line.IndexOf(" :", StringComparison.Ordinal);
@@ -123,9 +130,13 @@ namespace StandIn.Servers
             switch (command)
             {
                 case "CAP":
-                    // No capabilities are offered, so none can be taken.
-                    if (string.Equals(first, "LS", StringComparison.OrdinalIgnoreCase)) member.Send(":" + Name + " CAP " + me + " LS :");
-                    else if (string.Equals(first, "REQ", StringComparison.OrdinalIgnoreCase)) member.Send(":" + Name + " CAP " + me + " NAK :" + trailing);
+                    // message-tags is the one capability offered.
+                    if (string.Equals(first, "LS", StringComparison.OrdinalIgnoreCase)) member.Send(":" + Name + " CAP " + me + " LS :message-tags");
+                    else if (string.Equals(first, "REQ", StringComparison.OrdinalIgnoreCase))
+                    {
+                        member.Tags = trailing == "message-tags";
+                        member.Send(":" + Name + " CAP " + me + (member.Tags ? " ACK :" : " NAK :") + trailing);
+                    }
                     return true;
                 case "PASS":
                 case "PONG":
@@ -163,6 +174,11 @@ namespace StandIn.Servers
                 case "PRIVMSG":
                 case "NOTICE":
                     if (first != null && trailing != null) Relay(member, command, first, trailing);
+                    break;
+                case "TAGMSG":
+                    if (first != null && !string.IsNullOrEmpty(tags) && m_Channels.TryGetValue(first, out List<ChatMember> room))
+                        foreach (ChatMember other in room)
+                            if (other != member && other.Tags) other.Send("@" + tags + " " + member.Prefix + " TAGMSG " + first);
                     break;
                 case "ISON":
                     IEnumerable<string> asked = words.Skip(1).Concat((trailing ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries));
@@ -235,9 +251,10 @@ namespace StandIn.Servers
                 // The client's watchdog room carries a keep-alive, not chat.
                 if (!target.StartsWith("#watch_", StringComparison.OrdinalIgnoreCase))
                     Console.WriteLine("[chat relay] " + target + " <" + member.Nick + "> " + text);
+                string tagged = "@msgid=" + ++m_MessageId + " " + line;
                 if (m_Channels.TryGetValue(target, out List<ChatMember> members))
                     foreach (ChatMember other in members)
-                        if (other != member) other.Send(line);
+                        if (other != member) other.Send(other.Tags && command == "PRIVMSG" ? tagged : line);
                 return;
             }
             ChatMember receiver = Find(target);

@@ -34,6 +34,9 @@ namespace StandIn
             set => Application.version = value;
         }
 
+        // True while a frame runs; input given between frames belongs to the next frame.
+        internal static bool InFrame { get; private set; }
+
         /// <summary>Set once the application has quit (Application.Quit or Engine.Quit).</summary>
         public static bool QuitRequested { get; private set; }
 
@@ -73,6 +76,7 @@ namespace StandIn
             if (!s_Initialized) Start(null);
             if (QuitRequested) return;
             MainThread.Enter();
+            InFrame = true;
             Time.frameCount++;
             s_StepClock += seconds;
             s_ClockAtStep = s_Clock.Elapsed.TotalSeconds;
@@ -111,6 +115,7 @@ namespace StandIn
             Loop.RaisePostLateUpdate();
             Scheduler.RunCoroutines(true);
             Scheduler.RunDestroys();
+            InFrame = false;
         }
 
         // Stepped time plus the real time spent in the current frame; never goes back.

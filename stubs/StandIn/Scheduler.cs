@@ -32,10 +32,11 @@ namespace StandIn
             return co;
         }
 
-        // Runs the coroutine up to its next yield and records what it waits for.
+        // Runs the coroutine up to its next yield and records what it waits for. One started between frames (by
+        // input) belongs to the next frame, so a yielded null waits for the frame after it.
         static void Step(Coroutine co)
         {
-            co.m_Frame = Time.frameCount;
+            co.m_Frame = Engine.InFrame ? Time.frameCount : Time.frameCount + 1;
             co.m_Wait = Coroutine.Wait.NextFrame;
             co.m_WaitObject = null;
             while (!co.m_Done)

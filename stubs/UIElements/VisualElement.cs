@@ -26,7 +26,7 @@ namespace UnityEngine.UIElements
         CustomStyle custom;
         ElementScheduler scheduler;
         bool enabledSelfValue = true;
-        string elementName;
+        string elementName = "";
 
         // Set on the parts a control makes for itself (a field's input, a scroll view's viewport...).
         internal bool isPart;
