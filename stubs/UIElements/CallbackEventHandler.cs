@@ -32,19 +32,24 @@ namespace UnityEngine.UIElements
         public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
             where TEventType : EventBase<TEventType>, new()
         {
-            registrations?.RemoveAll(r => r.type == typeof(TEventType) && Equals(r.callback, callback) && r.phase == useTrickleDown);
+            Unregister(typeof(TEventType), callback, useTrickleDown);
         }
 
         public void UnregisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback,
             TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
         {
-            registrations?.RemoveAll(r => r.type == typeof(TEventType) && Equals(r.callback, callback) && r.phase == useTrickleDown);
+            Unregister(typeof(TEventType), callback, useTrickleDown);
         }
+
+        static bool Same(Registration r, Type type, Delegate callback, TrickleDown phase) =>
+            r.type == type && Equals(r.callback, callback) && r.phase == phase;
+
+        void Unregister(Type type, Delegate callback, TrickleDown phase) => registrations?.RemoveAll(r => Same(r, type, callback, phase));
 
         void Add(Type type, Delegate callback, TrickleDown phase, Action<EventBase> invoke)
         {
             registrations ??= new List<Registration>();
-            if (registrations.Exists(r => r.type == type && Equals(r.callback, callback) && r.phase == phase))
+            if (registrations.Exists(r => Same(r, type, callback, phase)))
                 return;
             registrations.Add(new Registration { type = type, callback = callback, phase = phase, invoke = invoke });
         }

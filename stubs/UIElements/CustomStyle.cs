@@ -21,7 +21,7 @@ namespace UnityEngine.UIElements
         public bool TryGetValue(CustomStyleProperty<float> property, out float value)
         {
             value = 0;
-            return Raw(property.name, out var t) && float.TryParse(t.Replace("px", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+            return Raw(property.name, out var t) && StyleText.TryNumber(t, out value);
         }
 
         public bool TryGetValue(CustomStyleProperty<int> property, out int value)

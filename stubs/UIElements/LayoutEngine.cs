@@ -61,28 +61,29 @@ namespace UnityEngine.UIElements
         {
             Set(e, r, changed);
             var s = e.computedStyle;
-            float bl = Zero(Fl(s.borderLeftWidth)), br = Zero(Fl(s.borderRightWidth)), bt = Zero(Fl(s.borderTopWidth)), bb = Zero(Fl(s.borderBottomWidth));
+            var rs = e.resolvedStyle;
+            float bl = Zero(rs.borderLeftWidth), br = Zero(rs.borderRightWidth), bt = Zero(rs.borderTopWidth), bb = Zero(rs.borderBottomWidth);
             float pl = Zero(Len(s.paddingLeft, r.width)) + bl, pr = Zero(Len(s.paddingRight, r.width)) + br;
             float pt = Zero(Len(s.paddingTop, r.width)) + bt, pb = Zero(Len(s.paddingBottom, r.width)) + bb;
             float cw = Math.Max(0, r.width - pl - pr), ch = Math.Max(0, r.height - pt - pb);
-            var dir = E(s.flexDirection, FlexDirection.Column);
+            var dir = rs.flexDirection;
             bool row = dir == FlexDirection.Row || dir == FlexDirection.RowReverse;
-            var align = E(s.alignItems, Align.Stretch);
+            var align = rs.alignItems;
 
             var flow = new List<(VisualElement c, float w, float h, float ml, float mr, float mt, float mb)>();
             foreach (var c in e.hierarchy.Children())
             {
                 var cs = c.computedStyle;
-                if (E(cs.display, DisplayStyle.Flex) == DisplayStyle.None) { Hide(c, changed); continue; }
+                if (c.resolvedStyle.display == DisplayStyle.None) { Hide(c, changed); continue; }
                 float ml = Zero(Len(cs.marginLeft, cw)), mr = Zero(Len(cs.marginRight, cw));
                 float mt = Zero(Len(cs.marginTop, cw)), mb = Zero(Len(cs.marginBottom, cw));
-                if (E(cs.position, Position.Relative) == Position.Absolute)
+                if (c.resolvedStyle.position == Position.Absolute)
                 {
-                    PlaceAbsolute(c, cs, r, new Rect(pl, pt, cw, ch), bl, br, bt, bb, row, E(s.justifyContent, Justify.FlexStart), align, changed);
+                    PlaceAbsolute(c, cs, r, new Rect(pl, pt, cw, ch), bl, br, bt, bb, row, rs.justifyContent, align, changed);
                     continue;
                 }
                 float w = Len(cs.width, cw), h = Len(cs.height, ch);
-                var self = E(cs.alignSelf, Align.Auto);
+                var self = c.resolvedStyle.alignSelf;
                 bool stretch = (self == Align.Auto ? align : self) == Align.Stretch;
                 if (float.IsNaN(w)) w = !row && stretch ? cw - ml - mr : Measure(c, true, cw - ml - mr);
                 if (float.IsNaN(h)) h = row && stretch ? ch - mt - mb : Measure(c, false, row ? ch : w);
@@ -94,26 +95,26 @@ namespace UnityEngine.UIElements
             // Free space on the main axis goes to the growing children, then to the justification.
             float used = flow.Sum(f => row ? f.w + f.ml + f.mr : f.h + f.mt + f.mb);
             float free = (row ? cw : ch) - used;
-            float grow = flow.Sum(f => Math.Max(0, Zero(Fl(f.c.computedStyle.flexGrow))));
+            float grow = flow.Sum(f => Math.Max(0, Zero(f.c.resolvedStyle.flexGrow)));
             if (free > 0 && grow > 0)
             {
                 for (int i = 0; i < flow.Count; i++)
                 {
                     var f = flow[i];
-                    float add = free * Math.Max(0, Zero(Fl(f.c.computedStyle.flexGrow))) / grow;
+                    float add = free * Math.Max(0, Zero(f.c.resolvedStyle.flexGrow)) / grow;
                     if (row) f.w += add; else f.h += add;
                     flow[i] = f;
                 }
                 free = 0;
             }
-            var justify = E(s.justifyContent, Justify.FlexStart);
+            var justify = rs.justifyContent;
             float pos = justify == Justify.Center ? free / 2 : justify == Justify.FlexEnd ? free : 0;
             float gap = justify == Justify.SpaceBetween && flow.Count > 1 ? Math.Max(0, free) / (flow.Count - 1) : 0;
             if (dir == FlexDirection.RowReverse || dir == FlexDirection.ColumnReverse) flow.Reverse();
 
             foreach (var f in flow)
             {
-                var self = E(f.c.computedStyle.alignSelf, Align.Auto);
+                var self = f.c.resolvedStyle.alignSelf;
                 var a = self == Align.Auto ? align : self;
                 float x, y;
                 if (row)
@@ -149,7 +150,7 @@ namespace UnityEngine.UIElements
             w = Clamp(w, cs.minWidth, cs.maxWidth, pw);
             if (float.IsNaN(h)) h = !float.IsNaN(top) && !float.IsNaN(bottom) ? ph - bt - bb - top - bottom - mt - mb : Measure(c, false, w);
             h = Clamp(h, cs.minHeight, cs.maxHeight, ph);
-            var self = E(cs.alignSelf, Align.Auto);
+            var self = c.resolvedStyle.alignSelf;
             var a = self == Align.Auto ? align : self;
             float End(bool main) => main ? (justify == Justify.Center ? .5f : justify == Justify.FlexEnd ? 1 : 0)
                 : a == Align.Center ? .5f : a == Align.FlexEnd ? 1 : 0;
@@ -165,11 +166,12 @@ namespace UnityEngine.UIElements
         internal static float Measure(VisualElement e, bool width, float available)
         {
             var s = e.computedStyle;
+            var rs = e.resolvedStyle;
             float own = width ? Len(s.width, available) : Len(s.height, available);
             if (!float.IsNaN(own)) return own;
             float pad = width
-                ? Zero(Len(s.paddingLeft, available)) + Zero(Len(s.paddingRight, available)) + Zero(Fl(s.borderLeftWidth)) + Zero(Fl(s.borderRightWidth))
-                : Zero(Len(s.paddingTop, available)) + Zero(Len(s.paddingBottom, available)) + Zero(Fl(s.borderTopWidth)) + Zero(Fl(s.borderBottomWidth));
+                ? Zero(Len(s.paddingLeft, available)) + Zero(Len(s.paddingRight, available)) + Zero(rs.borderLeftWidth) + Zero(rs.borderRightWidth)
+                : Zero(Len(s.paddingTop, available)) + Zero(Len(s.paddingBottom, available)) + Zero(rs.borderTopWidth) + Zero(rs.borderBottomWidth);
             float content = 0;
             if (e is TextElement t && !string.IsNullOrEmpty(t.text))
             {
@@ -177,13 +179,13 @@ namespace UnityEngine.UIElements
                     0, VisualElement.MeasureMode.Undefined);
                 content = width ? size.x : size.y;
             }
-            var dir = E(s.flexDirection, FlexDirection.Column);
+            var dir = rs.flexDirection;
             bool row = dir == FlexDirection.Row || dir == FlexDirection.RowReverse;
             float sum = 0, max = 0;
             foreach (var c in e.hierarchy.Children())
             {
                 var cs = c.computedStyle;
-                if (E(cs.display, DisplayStyle.Flex) == DisplayStyle.None || E(cs.position, Position.Relative) == Position.Absolute) continue;
+                if (c.resolvedStyle.display == DisplayStyle.None || c.resolvedStyle.position == Position.Absolute) continue;
                 float m = width
                     ? Zero(Len(cs.marginLeft, available)) + Zero(Len(cs.marginRight, available))
                     : Zero(Len(cs.marginTop, available)) + Zero(Len(cs.marginBottom, available));
@@ -194,10 +196,5 @@ namespace UnityEngine.UIElements
             content = Math.Max(content, row == width ? sum : max);
             return content + pad;
         }
-
-        static float Fl(StyleFloat v) => v.keyword == StyleKeyword.Undefined ? v.value : float.NaN;
-
-        static T E<T>(StyleEnum<T> v, T fallback) where T : struct, IConvertible =>
-            v.keyword == StyleKeyword.Undefined ? v.value : fallback;
     }
 }

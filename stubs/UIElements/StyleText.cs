@@ -67,13 +67,16 @@ namespace UnityEngine.UIElements
         }
 
         // "-unity-text-align" -> "unityTextAlign", "flex-direction" -> "flexDirection".
-        static string Camel(string kebab)
+        internal static string Camel(string kebab)
         {
             var parts = kebab.Trim('-').Split('-');
             return parts[0] + string.Concat(parts.Skip(1).Select(Title));
         }
 
         static string Title(string s) => s.Length == 0 ? s : char.ToUpperInvariant(s[0]) + s.Substring(1);
+
+        // "flex-start" -> "FlexStart": an enum value's name.
+        internal static string Pascal(string kebab) => string.Concat(kebab.Split('-').Select(Title));
 
         static object Parse(Type t, string text)
         {
@@ -109,13 +112,12 @@ namespace UnityEngine.UIElements
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(StyleEnum<>))
             {
                 var enumType = t.GetGenericArguments()[0];
-                var name = string.Concat(text.Split('-').Select(Title));
-                return Enum.TryParse(enumType, name, true, out var e) ? Activator.CreateInstance(t, e) : null;
+                return Enum.TryParse(enumType, Pascal(text), true, out var e) ? Activator.CreateInstance(t, e) : null;
             }
             return null;
         }
 
-        static bool TryNumber(string text, out float value) =>
+        internal static bool TryNumber(string text, out float value) =>
             float.TryParse(text.Replace("px", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
 
         static bool TryLength(string text, out Length length)

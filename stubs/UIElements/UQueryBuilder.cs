@@ -44,8 +44,9 @@ namespace UnityEngine.UIElements
 
         public T First()
         {
-            var all = Run();
-            return all.Count > 0 ? all[0] : null;
+            var found = new List<T>(1);
+            if (root != null) Collect(root, found, true);
+            return found.Count > 0 ? found[0] : null;
         }
 
         public T Last()
@@ -71,14 +72,21 @@ namespace UnityEngine.UIElements
         List<T> Run()
         {
             var found = new List<T>();
-            if (root != null) Collect(root, found);
+            if (root != null) Collect(root, found, false);
             return found;
         }
 
-        void Collect(VisualElement e, List<T> found)
+        // Pre-order; with firstOnly, stops at the first match (true once found).
+        bool Collect(VisualElement e, List<T> found, bool firstOnly)
         {
-            if (e is T t && Matches(t)) found.Add(t);
-            foreach (var child in e.hierarchy.Children()) Collect(child, found);
+            if (e is T t && Matches(t))
+            {
+                found.Add(t);
+                if (firstOnly) return true;
+            }
+            foreach (var child in e.hierarchy.Children())
+                if (Collect(child, found, firstOnly)) return true;
+            return false;
         }
 
         bool Matches(T e)

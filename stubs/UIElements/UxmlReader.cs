@@ -147,11 +147,7 @@ namespace UnityEngine.UIElements
                     if (e is DropdownField dropdown) dropdown.choices = text.Split(',').Select(s => s.Trim()).ToList();
                     return;
             }
-            if (!renamed.TryGetValue(attribute, out var name))
-            {
-                var parts = attribute.Split('-');
-                name = parts[0] + string.Concat(parts.Skip(1).Select(p => p.Length == 0 ? p : char.ToUpperInvariant(p[0]) + p.Substring(1)));
-            }
+            if (!renamed.TryGetValue(attribute, out var name)) name = StyleText.Camel(attribute);
             var property = e.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .FirstOrDefault(p => p.Name == name && p.CanWrite && p.SetMethod.IsPublic && p.GetIndexParameters().Length == 0);
             if (property == null) return;
@@ -169,12 +165,8 @@ namespace UnityEngine.UIElements
             if (t == typeof(float)) return float.TryParse(text, NumberStyles.Float, inv, out var f) ? f : null;
             if (t == typeof(double)) return double.TryParse(text, NumberStyles.Float, inv, out var d) ? d : null;
             if (t == typeof(char)) return text.Length > 0 ? text[0] : null;
-            if (t.IsEnum)
-            {
-                var name = string.Concat(text.Split('-').Select(p => p.Length == 0 ? p : char.ToUpperInvariant(p[0]) + p.Substring(1)));
-                return Enum.TryParse(t, name, true, out var v) ? v : null;
-            }
-            if (t == typeof(Length)) return float.TryParse(text.Replace("px", ""), NumberStyles.Float, inv, out var px) ? new Length(px) : null;
+            if (t.IsEnum) return Enum.TryParse(t, StyleText.Pascal(text), true, out var v) ? v : null;
+            if (t == typeof(Length)) return StyleText.TryNumber(text, out var px) ? new Length(px) : null;
             if (typeof(IList).IsAssignableFrom(t) && t.IsGenericType && t.GetGenericArguments()[0] == typeof(string))
                 return text.Split(',').Select(s => s.Trim()).ToList();
             return null;

@@ -138,8 +138,7 @@ namespace UnityEngine.UIElements
         {
             if (sibling == null || sibling.hierarchyParent == null) return;
             var list = sibling.hierarchyParent.children;
-            if (hierarchyParent == sibling.hierarchyParent) list.Remove(this);
-            else sibling.hierarchyParent.HierarchyInsert(0, this);
+            if (hierarchyParent != sibling.hierarchyParent) sibling.hierarchyParent.HierarchyInsert(0, this);
             list.Remove(this);
             list.Insert(list.IndexOf(sibling) + offset, this);
         }
