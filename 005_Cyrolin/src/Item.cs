@@ -117,7 +117,6 @@ public class Item
     }
 
     public string itemName => name;
-    public UseAs slotType => useAs;
 
     /// <summary>
     /// True for a craftable material box while box sales are refused.

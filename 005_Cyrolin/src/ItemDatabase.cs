@@ -35,10 +35,13 @@ public class ItemDatabase : MonoBehaviour
     public const int KARMA_RESET_POTION = 7705;
     public const int KARMA_RESET_POTION_LEGACY_LEVEL = 10;
 
-    private void Awake()
+    private void Awake() => LoadData("items", items);
+
+    /// <summary>Adds the list shipped in Resources/Data/name, when there is one, after what the list holds.</summary>
+    internal static void LoadData<T>(string name, List<T> list)
     {
-        TextAsset data = Resources.Load<TextAsset>("Data/items");
-        if (data != null) items.AddRange(JsonConvert.DeserializeObject<List<Item>>(data.text));
+        TextAsset data = Resources.Load<TextAsset>("Data/" + name);
+        if (data != null) list.AddRange(JsonConvert.DeserializeObject<List<T>>(data.text));
     }
 
     /// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Newtonsoft.Json;
 using UnityEngine;
 
 /// <summary>
@@ -12,16 +11,11 @@ public class QuestsCenter : MonoBehaviour
 
     /// <summary>The welcome ends at this level even without its last quest.</summary>
     public const int WELCOME_LEVEL = 10;
-    public const int LAST_WELCOME_QUEST = 1012;
 
     /// <summary>World hunts past step 50 come with the same switch as the late tiers.</summary>
     public static bool LateHuntsOn => DifficultyTable.LateTiersOn;
 
-    private void Awake()
-    {
-        TextAsset data = Resources.Load<TextAsset>("Data/quests");
-        if (data != null) QuestDatabase.AddRange(JsonConvert.DeserializeObject<List<Quest>>(data.text));
-    }
+    private void Awake() => ItemDatabase.LoadData("quests", QuestDatabase);
 
     /// <summary>
     /// A linear scan returning the first quest with the id, or null when none has it.

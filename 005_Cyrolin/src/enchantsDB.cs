@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Newtonsoft.Json;
 using UnityEngine;
 
 /// <summary>
@@ -10,11 +9,7 @@ public class enchantsDB : MonoBehaviour
 {
     public List<enchant> enchant_db = new List<enchant>();
 
-    private void Awake()
-    {
-        TextAsset data = Resources.Load<TextAsset>("Data/enchants");
-        if (data != null) enchant_db.AddRange(JsonConvert.DeserializeObject<List<enchant>>(data.text));
-    }
+    private void Awake() => ItemDatabase.LoadData("enchants", enchant_db);
 
     /// <summary>
     /// The group that holds the enchant id, or null when none does.

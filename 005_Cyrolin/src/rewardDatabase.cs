@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Newtonsoft.Json;
 using UnityEngine;
 
 /// <summary>
@@ -10,11 +9,7 @@ public class rewardDatabase : MonoBehaviour
 {
     public List<rewards> rewards_list = new List<rewards>();
 
-    private void Awake()
-    {
-        TextAsset data = Resources.Load<TextAsset>("Data/rewards");
-        if (data != null) rewards_list.AddRange(JsonConvert.DeserializeObject<List<rewards>>(data.text));
-    }
+    private void Awake() => ItemDatabase.LoadData("rewards", rewards_list);
 
     /// <summary>
     /// A linear scan returning the first chest with the id, or null when none has it.

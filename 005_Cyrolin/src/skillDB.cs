@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Newtonsoft.Json;
 using UnityEngine;
 
 /// <summary>
@@ -10,11 +9,7 @@ public class skillDB : MonoBehaviour
 {
     public List<skill> Skills = new List<skill>();
 
-    private void Awake()
-    {
-        TextAsset data = Resources.Load<TextAsset>("Data/skills");
-        if (data != null) Skills.AddRange(JsonConvert.DeserializeObject<List<skill>>(data.text));
-    }
+    private void Awake() => ItemDatabase.LoadData("skills", Skills);
 
     /// <summary>
     /// A linear scan returning the first skill with the id, or null when none has it.
