@@ -1,5 +1,5 @@
+using System;
 using System.Collections.Generic;
-using System.Linq;
 using StandIn;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -23,9 +23,7 @@ public class ArmoryTemperingJobTests
     void OpenArmory(ArmoryPlayerData sets)
     {
         ArmoryPlayerData shown = world.Client<PlayerGeneral>().armoryData;
-        world.Click("hud-open-menu");
-        world.Click("hud-menu-category-1");
-        world.Click("hud-destination-Armory");
+        world.Menu(1, "Armory");
         world.TargetRpc<PlayerInventory>("TargetBankList", Bytes(new List<InventoryItem>()), false);
         world.TargetRpc<PlayerGeneral>("TargetSyncLoadouts", Bytes(sets));
         Assert.True(world.Until(() => world.Client<PlayerGeneral>().armoryData != shown));
@@ -43,12 +41,6 @@ public class ArmoryTemperingJobTests
         };
     }
 
-    void Shows(string name, string part) =>
-        Assert.True(world.Until(() => Text(name)?.Contains(part) == true), name + " shows '" + Text(name) + "', not '" + part + "'");
-
-    static string Text(string name) =>
-        Ui.Find(name) is VisualElement e ? string.Join(" ", e.Query<TextElement>().ToList().Select(t => t.text)) : null;
-
     static string L(string key, string fallback) => ArmoryLocalizationHelper.LocalizeWithFallback(key, fallback);
 
     // 41
@@ -63,7 +55,7 @@ public class ArmoryTemperingJobTests
         world.Click("btn-equip");
         Assert.Equal(0, world.LastCommand("CmdEquipLoadout").Args[0]);
         world.TargetRpc<PlayerGeneral>("TargetEquipLoadoutResult", (int)ArmoryEquipResult.Success, "");
-        Shows("confirm-message", L("ui.armory.equip.success", "Loadout equipped successfully."));
+        world.Shows("confirm-message", L("ui.armory.equip.success", "Loadout equipped successfully."));
         world.Click("message-close");
         world.Click("btn-close");
     }
@@ -78,12 +70,12 @@ public class ArmoryTemperingJobTests
         Assert.Null(Ui.Key(KeyCode.Return, "loadout-name-field"));
         Assert.Equal(new object[] { 0, "Tank_2" }, world.LastCommand("CmdRenameLoadout").Args);
         world.TargetRpc<PlayerGeneral>("TargetSyncLoadouts", Bytes(Sets(saved: 4242, name: "Tank_2")));
-        Shows("armory-set-0", "Tank_2");
+        world.Shows("armory-set-0", "Tank_2");
         world.Click("btn-clear");
         world.Click("confirm-yes");
         Assert.Equal(0, world.LastCommand("CmdClearLoadout").Args[0]);
         world.TargetRpc<PlayerGeneral>("TargetSyncLoadouts", Bytes(Sets()));
-        Shows("armory-set-0", L("ui.armory.empty.hint", "Empty · Save worn equipment here"));
+        world.Shows("armory-set-0", L("ui.armory.empty.hint", "Empty · Save worn equipment here"));
         world.Click("btn-close");
     }
 
@@ -93,7 +85,7 @@ public class ArmoryTemperingJobTests
     {
         OpenArmory(Sets());
         world.Click("armory-set-1");
-        Shows("confirm-message", L("ui.items.expand.no_gems", "Not enough gems"));
+        world.Shows("confirm-message", L("ui.items.expand.no_gems", "Not enough gems"));
         world.Click("message-close");
         world.TargetRpc<PlayerAccountInfo>("TargetPlayerIAPcurrency", 600);
         Assert.True(world.Until(() => world.Client<PlayerAccountInfo>().PlayerIAPcurrency == 600));
@@ -101,7 +93,7 @@ public class ArmoryTemperingJobTests
         world.Click("confirm-yes");
         Assert.Equal(1, world.LastCommand("CmdPurchaseSlot").Args[0]);
         world.TargetRpc<PlayerGeneral>("TargetSyncLoadouts", Bytes(Sets(secondUnlocked: true)));
-        Shows("armory-set-1", L("ui.armory.empty.hint", "Empty · Save worn equipment here"));
+        world.Shows("armory-set-1", L("ui.armory.empty.hint", "Empty · Save worn equipment here"));
         world.TargetRpc<PlayerAccountInfo>("TargetPlayerIAPcurrency", 0);
         world.Click("btn-close");
     }
@@ -126,14 +118,14 @@ public class ArmoryTemperingJobTests
     public void An_item_is_tempered_at_the_npc_and_the_new_tier_shows()
     {
         PlayerGeneral server = world.Server<PlayerGeneral>();
-        (string features, int season, bool track) = (server.enabledFeatures, server.seasonalCurrentSeason, server.seasonalItemTrackActive);
-        server.enabledFeatures = "tempering_v1";
+        (int season, bool track) = (server.seasonalCurrentSeason, server.seasonalItemTrackActive);
         server.seasonalCurrentSeason = 1;
         server.seasonalItemTrackActive = true;
         Inventory inventory = ObjectHelper.Current.Inventory;
         (List<InventoryItem> bag, List<material> materials) = (inventory.InventoryList, inventory.MaterialsList);
         try
         {
+            using IDisposable tempering = world.Features("tempering_v1");
             Assert.True(world.Until(() => world.Client<PlayerGeneral>().seasonalItemTrackActive && world.Client<PlayerGeneral>().enabledFeatures == server.enabledFeatures));
             world.TargetRpc<PlayerInventory>("TargetGetMaterials", Bytes(new List<material> { new material(material.material_translation.temper_essence, 2) }));
             var blade = new InventoryItem(30000, 7001, new List<int> { 1 }, 0, 100, 0, 0, 0, "");
@@ -141,17 +133,17 @@ public class ArmoryTemperingJobTests
             Assert.True(world.Until(() => inventory.InventoryList.Exists(item => item.itemUniqueID == 7001)));
             // The game's answer to a click on the tempering NPC next to the hero.
             TemperingPanelController.TryOpenFromTemperingNpc();
-            if (world.Until(() => Ui.Find("temper-consent-ok") is { enabledInHierarchy: true }, 1)) world.Click("temper-consent-ok");
+            if (world.Until(() => Can("temper-consent-ok"), 1)) world.Click("temper-consent-ok");
             world.Click("temper-cta");
             Assert.Equal(7001, world.LastCommand("CmdTemperItem").Args[0]);
             world.TargetRpc<PlayerGeneral>("TargetTemperAttemptResult", true, 0, 1, false, "", 7001, 1);
-            Shows("temper-mod-0-tier-count", "1");
-            Shows("temper-header-essence-qty", "1");
+            world.Shows("temper-mod-0-tier-count", "1");
+            world.Shows("temper-header-essence-qty", "1");
             world.Click("temper-close-btn");
         }
         finally
         {
-            (server.enabledFeatures, server.seasonalCurrentSeason, server.seasonalItemTrackActive) = (features, season, track);
+            (server.seasonalCurrentSeason, server.seasonalItemTrackActive) = (season, track);
             world.TargetRpc<PlayerInventory>("TargetSendWholeInventory", Bytes(bag));
             world.TargetRpc<PlayerInventory>("TargetGetMaterials", Bytes(materials));
         }

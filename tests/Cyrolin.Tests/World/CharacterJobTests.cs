@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Assets.SimpleLocalization;
 using StandIn;
 using UnityEngine;
@@ -22,31 +21,6 @@ public class CharacterJobTests
         this.world = world;
         world.ClearCommands();
     }
-
-    // The HUD menu, one of its category tabs (0 activities, 1 character, 3 customization, 4 system), an entry.
-    void Open(int category, string entry)
-    {
-        world.Click("hud-open-menu");
-        world.Click("hud-menu-category-" + category);
-        world.Click("hud-destination-" + entry);
-        world.Frames(0.5);
-    }
-
-    // A chat command as the player sends it from the chat window, which is closed again.
-    void Chat(string line)
-    {
-        world.Click("hud-open-chat");
-        world.Type("chat-message", line);
-        world.Click("chat-send");
-        world.Click("chat-close");
-    }
-
-    // Waits until the named element shows text holding that part (its own text and the texts inside it).
-    void Shows(string name, string part) =>
-        Assert.True(world.Until(() => Text(name)?.Contains(part) == true), name + " shows '" + Text(name) + "', not '" + part + "'");
-
-    static string Text(string name) =>
-        Ui.Find(name) is VisualElement e ? string.Join(" ", e.Query<TextElement>().ToList().Select(t => t.text)) : null;
 
     // A button the window builds without a name, found under the named element by its class and caption.
     void Press(string under, string className, string caption = null)
@@ -70,36 +44,19 @@ public class CharacterJobTests
         }
     }
 
-    // Runs the job with one of the server's live switches on; they travel in the hero's enabled features.
-    void WithSwitch(string key, Action job)
-    {
-        PlayerGeneral server = world.Server<PlayerGeneral>();
-        string features = server.enabledFeatures;
-        server.enabledFeatures = "@states:" + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"switches\":{\"" + key + "\":true}}"));
-        try
-        {
-            Assert.True(world.Until(() => world.Client<PlayerGeneral>().enabledFeatures == server.enabledFeatures));
-            job();
-        }
-        finally
-        {
-            server.enabledFeatures = features;
-        }
-    }
-
     [Fact]
     public void A_new_nickname_is_asked_for_after_confirming_and_a_taken_name_is_reported()
     {
-        Open(4, "AccountNickname");
+        world.Menu(4, "AccountNickname");
         world.TargetRpc<PlayerAccountInfo>("TargetNickChangesAvail", 1);
-        Shows("nickname-credits", "1");
+        world.Shows("nickname-credits", "1");
         world.Click("nickname-agree");
         world.Type("nickname-input", "Rowan");
         world.Click("nickname-save");
         world.Click("popup-confirm");
         Assert.Equal("Rowan", world.LastCommand("CmdSetNewNick").Args[0]);
         world.TargetRpc<PlayerAccountInfo>("TargetNewNickError", "Nick already exists");
-        Shows("nickname-status", Localized("ui.nickname.rejected"));
+        world.Shows("nickname-status", Localized("ui.nickname.rejected"));
         world.TargetRpc<PlayerAccountInfo>("TargetNickChangesAvail", 0);
         world.Click("nickname-close");
         world.Click("hud-menu-close");
@@ -108,22 +65,22 @@ public class CharacterJobTests
     [Fact]
     public void A_class_change_paid_with_gold_asks_the_server_and_the_new_class_shows()
     {
-        Open(1, "ClassChange");
+        world.Menu(1, "ClassChange");
         world.Click("classes-select-1");
         world.Click("classes-review");
         world.Click("classes-pay-gold");
         Assert.Equal("Mage", world.LastCommand("CmdPlayerCurrentSelectedClass").Args[0]);
         world.Server<PlayerStats>().PlayerSelectedClass = "Wizard";
-        Shows("classes-current", "Wizard");
+        world.Shows("classes-current", "Wizard");
         world.Server<PlayerStats>().PlayerSelectedClass = "Warrior";
-        Shows("classes-current", "Warrior");
+        world.Shows("classes-current", "Warrior");
         world.Click("classes-close");
     }
 
     [Fact]
     public void Spent_points_are_saved_together_and_the_sheet_the_server_sends_back_shows_them()
     {
-        Open(1, "MyStats");
+        world.Menu(1, "MyStats");
         world.TargetRpc<PlayerStats>("TargetStatPoints", new int[8], 5, new int[8], 0);
         world.Click("ps-tab-points");
         world.Click("ps-point-card-dex-name");
@@ -135,8 +92,8 @@ public class CharacterJobTests
         Assert.Equal(new int[9], save.Args[1]);
         world.TargetRpc<PlayerStats>("TargetStatSpendResult", new StatSpendResultDto { protocol = 1, accepted = true, freeLevelPoints = 3 });
         world.TargetRpc<PlayerStats>("TargetStatPoints", new[] { 0, 2, 0, 0, 0, 0, 0, 0 }, 3, new int[8], 0);
-        Shows("ps-point-card-dex-caption", "2");
-        Shows("ps-points-budget", "3");
+        world.Shows("ps-point-card-dex-caption", "2");
+        world.Shows("ps-points-budget", "3");
         world.Click("ps-close-btn");
     }
 
@@ -147,13 +104,13 @@ public class CharacterJobTests
         world.TargetRpc<PlayerInventory>("TargetSetGoldInPlayer", 250000L, false);
         try
         {
-            Open(1, "MyStats");
+            world.Menu(1, "MyStats");
             world.Click("character-tab-rebirth");
             world.Click("ps-rebirth-action");
             world.Click("ps-rebirth-submit");
             Assert.Equal(0, world.LastCommand("CmdRebirthNow").Args[0]);
             world.Server<PlayerStats>().Total_rebirths = 1;
-            Shows("ps-header-rebirth-value", "R 1");
+            world.Shows("ps-header-rebirth-value", "R 1");
             world.Click("ps-close-btn");
         }
         finally
@@ -171,12 +128,12 @@ public class CharacterJobTests
         try
         {
             world.TargetRpc<PlayerStats>("TargetDifficultyState", 0, 3, 0, 0, 7);
-            Chat("/difficulty");
+            world.Chat("/difficulty");
             world.Click("difficulty-next-button");
             world.Click("difficulty-confirm-button");
             Assert.Equal(new object[] { 1, 7 }, world.LastCommand("CmdSetDifficulty").Args);
             world.TargetRpc<PlayerStats>("TargetDifficultyState", 1, 3, 0, 0, 7);
-            Shows("difficulty-accepted-step", "1");
+            world.Shows("difficulty-accepted-step", "1");
             world.Click("ps-close-btn");
         }
         finally
@@ -189,14 +146,14 @@ public class CharacterJobTests
     [Fact]
     public void A_skill_is_equipped_in_a_slot_of_the_build_the_server_sent()
     {
-        Open(1, "Skills");
+        world.Menu(1, "Skills");
         world.LastCommand("CmdRequestSkillBuild");
         world.TargetRpc<PlayerSkills>("TargetSkillBuildState", SkillBuild(1, 0));
         world.Click("skills-unlock-skill-61001");
         world.Click("skills-equip-slot-0");
         Assert.Equal(new object[] { 0, 61001, 1 }, world.LastCommand("CmdChangeSkill").Args);
         world.TargetRpc<PlayerSkills>("TargetSkillBuildState", SkillBuild(2, 61001));
-        Shows("skills-summary", "Skills 1/6");
+        world.Shows("skills-summary", "Skills 1/6");
         world.TargetRpc<PlayerSkills>("TargetSkillBuildState", SkillBuild(3, 0));
         world.Click("skills-close");
     }
@@ -210,11 +167,11 @@ public class CharacterJobTests
     [Fact]
     public void Inspecting_a_player_from_chat_asks_the_server_and_shows_the_snapshot_it_sends()
     {
-        Chat("/inspect Rowan");
+        world.Chat("/inspect Rowan");
         Assert.Equal("Rowan", world.LastCommand("CmdInspectPlayer").Args[0]);
         var snapshot = new ArmorySnapshotData { header = new ArmorySnapshotHeader { playerName = "Rowan", playerClass = 2, playerLevel = 12 } };
         world.TargetRpc<PlayerGeneral>("TargetSnapshotData", Bytes(snapshot));
-        Shows("playerName", "Rowan");
+        world.Shows("playerName", "Rowan");
         world.Click("close");
     }
 
@@ -222,12 +179,12 @@ public class CharacterJobTests
     public void An_owned_title_is_put_on_and_the_equipped_title_shows()
     {
         world.TargetRpc<PlayerGeneral>("TargetSyncTitles", Bytes(new PlayerTitleData { ownedTitleIds = { 2 } }));
-        Open(3, "Titles");
+        world.Menu(3, "Titles");
         Press("titles-collection-root", "title-equip-button", "Equip");
         Assert.Equal(2, world.LastCommand("CmdSetTitleInUse").Args[0]);
         world.Server<PlayerGeneral>().PlayerTitleInUse = 2;
         world.TargetRpc<PlayerGeneral>("TargetSyncTitles", Bytes(new PlayerTitleData { ownedTitleIds = { 2 }, equippedTitleId = 2 }));
-        Shows("equipped-title-name", "Friendly");
+        world.Shows("equipped-title-name", "Friendly");
         world.Server<PlayerGeneral>().PlayerTitleInUse = 0;
         world.TargetRpc<PlayerGeneral>("TargetSyncTitles", Bytes(new PlayerTitleData()));
         world.Click("close-button");
@@ -237,16 +194,16 @@ public class CharacterJobTests
     public void A_premium_title_is_bought_with_gems_and_the_new_balance_shows()
     {
         world.TargetRpc<PlayerAccountInfo>("TargetPlayerIAPcurrency", 5000);
-        Open(3, "Titles");
+        world.Menu(3, "Titles");
         world.Click("open-shop-button");
-        Shows("gem-amount-label", "5");
+        world.Shows("gem-amount-label", "5");
         Press("title-shop-root", "title-buy-button");
         world.Click("confirm-purchase-button");
         WorldFixture.Command buy = world.LastCommand("CmdBuyIAPTitle");
         TitleData title = TitleDefinitions.GetTitle((int)buy.Args[0]);
         Assert.Equal(title.gemPrice, buy.Args[1]);
         world.TargetRpc<PlayerAccountInfo>("TargetPlayerIAPcurrency", 5000 - title.gemPrice.Value);
-        Shows("gem-amount-label", (5000 - title.gemPrice.Value).ToString());
+        world.Shows("gem-amount-label", (5000 - title.gemPrice.Value).ToString());
         world.TargetRpc<PlayerAccountInfo>("TargetPlayerIAPcurrency", 0);
         world.Click("close-button");
         world.Click("close-button");
@@ -256,11 +213,11 @@ public class CharacterJobTests
     public void The_professions_window_asks_for_fresh_levels_and_shows_the_reply()
     {
         world.TargetRpc<PlayerGeneral>("TargetUpdateProfessions", "{\"Skills\":[{\"Skill\":1,\"Level\":1,\"Xp\":30}]}", 1, true);
-        Open(1, "Professions");
+        world.Menu(1, "Professions");
         world.LastCommand("CmdRequestProfessions");
-        Shows("prof-xp-mining", "30 /");
+        world.Shows("prof-xp-mining", "30 /");
         world.TargetRpc<PlayerGeneral>("TargetUpdateProfessions", "{\"Skills\":[{\"Skill\":1,\"Level\":1,\"Xp\":60}]}", 1, true);
-        Shows("prof-xp-mining", "60 /");
+        world.Shows("prof-xp-mining", "60 /");
         world.Click("prof-close");
     }
 
@@ -268,10 +225,10 @@ public class CharacterJobTests
     public void Achievement_progress_from_the_server_shows_in_the_achievements_window()
     {
         world.TargetRpc<PlayerGeneral>("TargetSendAchievements", "", "[1;40;0]");
-        Open(0, "Achivements");
-        Shows("achievement-1", "40 / 100");
+        world.Menu(0, "Achivements");
+        world.Shows("achievement-1", "40 / 100");
         world.TargetRpc<PlayerGeneral>("TargetAchievementProgress", 1, 60L, 0);
-        Shows("achievement-1", "60 / 100");
+        world.Shows("achievement-1", "60 / 100");
         world.Click("close-button");
     }
 
@@ -279,17 +236,18 @@ public class CharacterJobTests
     public void The_daily_rewards_calendar_shows_the_day_and_streak_the_server_keeps()
     {
         world.TargetRpc<PlayerGeneral>("TargetUpdateDailyLoginData", Bytes(new DailyLoginData { currentWeekDay = 3, consecutiveStreak = 4, totalStreakDays = 4 }));
-        Open(0, "DailyRewards");
-        Shows("weekday-value", "Day 3/7");
-        Shows("streak-value", "4 Day Streak");
+        world.Menu(0, "DailyRewards");
+        world.Shows("weekday-value", "Day 3/7");
+        world.Shows("streak-value", "4 Day Streak");
         world.TargetRpc<PlayerGeneral>("TargetUpdateDailyLoginData", Bytes(new DailyLoginData()));
         world.Click("close-button");
     }
 
     [Fact]
-    public void The_daily_mood_is_asked_when_the_calendar_opens_and_a_vote_is_sent() => WithSwitch("daily_mood_vote", () =>
+    public void The_daily_mood_is_asked_when_the_calendar_opens_and_a_vote_is_sent()
     {
-        Open(0, "DailyRewards");
+        using IDisposable mood = world.Features(Switch("daily_mood_vote"));
+        world.Menu(0, "DailyRewards");
         world.LastCommand("CmdDailyMoodStatus");
         world.TargetRpc<PlayerGeneral>("TargetDailyMood", 0, 3, 0, false);
         world.Click("daily-mood-up");
@@ -297,18 +255,18 @@ public class CharacterJobTests
         world.TargetRpc<PlayerGeneral>("TargetDailyMood", 1, 4, 0, true);
         Assert.True(world.Until(() => Ui.Find("daily-mood-down") == null));
         world.Click("close-button");
-    });
+    }
 
     [Fact]
     public void Statistics_the_server_sets_and_counts_up_show_in_the_statistics_tab()
     {
         world.TargetRpc<PlayerStatistics>("TargetUpdateStatisticsData", Bytes(PlayerStatisticsData.CreateDefault()));
         world.TargetRpc<PlayerStatistics>("TargetStatSet", (int)StatType.MobsKilled, 42L);
-        Open(1, "MyStats");
+        world.Menu(1, "MyStats");
         world.Click("ps-tab-account");
-        Shows("ps-kpi-monsters-value", "42");
+        world.Shows("ps-kpi-monsters-value", "42");
         world.TargetRpc<PlayerStatistics>("TargetStatDelta", (int)StatType.MobsKilled, 8L);
-        Shows("ps-kpi-monsters-value", "50");
+        world.Shows("ps-kpi-monsters-value", "50");
         world.Click("ps-close-btn");
     }
 
@@ -316,7 +274,7 @@ public class CharacterJobTests
     public void A_size_picked_in_the_first_setup_window_applies_at_once_and_keep_puts_it_back()
     {
         float before = PlayerPrefs.GetFloat(UiScale.PrefKey, UiScale.Factor);
-        Open(4, "Configurations");
+        world.Menu(4, "Configurations");
         world.Click("tab-display");
         world.Click("first-setup-open");
         world.Click("FirstSetup/Size0");
@@ -330,23 +288,24 @@ public class CharacterJobTests
     public void An_owned_skin_is_worn_from_the_wardrobe()
     {
         world.TargetRpc<PlayerGeneral>("TargetSyncSkins", Bytes(new PlayerSkinBookData { ownedSkinIds = { 27101 }, skinsLoaded = true }));
-        Open(3, "SkinBook");
+        world.Menu(3, "SkinBook");
         world.Click("tab-wardrobe");
         world.Click("skinwardrobe-piece-27101");
         world.Click("skinwardrobe-equip");
         Assert.Equal(new object[] { 27101, (int)SkinType.Body }, world.LastCommand("CmdEquipSkin").Args);
         world.TargetRpc<PlayerGeneral>("TargetSyncSkins", Bytes(new PlayerSkinBookData { ownedSkinIds = { 27101 }, equippedBodySkinId = 27101, skinsLoaded = true }));
-        Shows("skinwardrobe-piece-27101", "Equipped");
+        world.Shows("skinwardrobe-piece-27101", "Equipped");
         world.TargetRpc<PlayerGeneral>("TargetSyncSkins", Bytes(new PlayerSkinBookData { skinsLoaded = true }));
         world.Click("close-button");
     }
 
     [Fact]
-    public void A_new_hero_is_marked_once_the_quest_log_and_lessons_arrive() => WithSwitch("new_hero_marker", () =>
+    public void A_new_hero_is_marked_once_the_quest_log_and_lessons_arrive()
     {
+        using IDisposable marker = world.Features(Switch("new_hero_marker"));
         world.TargetRpc<PlayerQuestInfo>("TargetUpdateLog", Bytes(new List<QuestLogs>()));
         world.TargetRpc<PlayerGeneral>("TargetUpdateTutorialProgress", Bytes(new TutorialProgress()));
         Assert.Equal("tutorial_new_hero", world.LastCommand("CmdCompleteTutorial").Args[0]);
         Assert.True(world.Client<PlayerGeneral>().HasCompletedTutorial("tutorial_new_hero"));
-    });
+    }
 }

@@ -24,8 +24,7 @@ public class CombatItemJobTests : IDisposable
     // The windows a test opened are closed after it, passed or not, and what it had the server spawn is gone.
     public void Dispose()
     {
-        foreach (string close in new[] { "ActiveEvents/Close", "hud-menu-close", "Rewards/Close", "Items/Info/Close", "Items/Close", "vendor-close" })
-            if (Ui.Find(close) is { enabledInHierarchy: true }) world.Click(close);
+        world.CloseShown("ActiveEvents/Close", "hud-menu-close", "Rewards/Close", "Items/Info/Close", "Items/Close", "vendor-close");
         foreach (uint id in spawned)
             if (NetworkServer.spawned.TryGetValue(id, out NetworkIdentity left)) NetworkServer.Destroy(left.gameObject);
     }
@@ -141,13 +140,12 @@ public class CombatItemJobTests : IDisposable
     [Fact]
     public void A_duel_is_asked_for_in_chat_and_an_offered_one_is_accepted_on_the_hud()
     {
-        Features("duel_v1");
-        Chat("/duel Carl");
+        using IDisposable duel = world.Features("duel_v1");
+        world.Chat("/duel Carl");
         Assert.Equal("Carl", world.LastCommand("CmdDuelRequest").Args[0]);
         world.TargetRpc<PlayerGeneral>("TargetDuelOffer", "Dana", 0);
         AcceptInvite("Dana");
         Assert.Equal(new object[] { "Dana", true }, world.LastCommand("CmdDuelAnswer").Args);
-        Features("");
     }
 
     // 63 (the revival offer; nothing in the code makes the hero die, see the report)
@@ -180,7 +178,7 @@ public class CombatItemJobTests : IDisposable
         world.Click("btn-match-accept");
         world.LastCommand("CmdArenaAcceptMatch");
         world.TargetRpc<ArenaInstanceProtocol>("TargetArenaShowReadyCheck", 20f);
-        Assert.True(world.Until(() => Ui.Find("btn-ready") is { enabledInHierarchy: true }));
+        Assert.True(world.Until(() => Can("btn-ready")));
         world.Click("btn-ready");
         world.LastCommand("CmdArenaReady");
         world.TargetRpc<ArenaInstanceProtocol>("TargetArenaReadyCancelled", "opponent left");
@@ -196,7 +194,7 @@ public class CombatItemJobTests : IDisposable
     [Fact]
     public void A_party_invite_goes_out_from_chat_and_a_received_one_is_joined()
     {
-        Chat("/invite Bob");
+        world.Chat("/invite Bob");
         Assert.Equal("Bob", world.LastCommand("CmdInviteParty").Args[0]);
         world.TargetRpc<PlayerGeneral>("TargetBouncePartyInvite", "Cara", 0);
         AcceptInvite("Cara");
@@ -217,9 +215,7 @@ public class CombatItemJobTests : IDisposable
         world.TargetRpc<PlayerGeneral>("TargetLiveEvents", new[] { 2f }, new[] { true }, true, world.Servers.Game.ServerName,
             DateTimeOffset.UtcNow.ToUnixTimeSeconds(), new[] { "grind_exp" }, new[] { "e1" }, new[] { "harvest" },
             new[] { "Double experience" }, new[] { 0L }, new string[0], new int[0], new int[0], new int[0], new int[0]);
-        world.Click("hud-open-menu");
-        world.Click("hud-menu-category-0");
-        world.Click("hud-destination-ActiveEvents");
+        world.Menu(0, "ActiveEvents");
         Assert.True(world.Until(() => Ui.Find("ActiveEvents/Effect/0") != null), world.Shown());
         Assert.Contains("Applies to enemy kills on this server.", world.Shown());
     }
@@ -286,7 +282,7 @@ public class CombatItemJobTests : IDisposable
         Act("Items/Inventory/Tile/5001", "Items/Detail/Review/Lock");
         Assert.Equal(new object[] { new int[0], new int[0], new[] { 5001 }, new int[0] }, world.LastCommand("CmdTrashMarks").Args);
         world.ClearCommands();
-        Act("Items/Detail/Review/Trash");
+        world.Click("Items/Detail/Review/Trash");
         Assert.Equal(new object[] { new[] { 5004 }, new int[0], new int[0], new int[0] }, world.LastCommand("CmdTrashMarks").Args);
         world.TargetRpc<PlayerInventory>("TargetTrashMarks", new[] { 5004 }, new[] { 5001 }, true);
         Assert.True(world.Until(() => Text("Items/Bag/Trash") == "Trash: 1 ▾"));
@@ -314,14 +310,13 @@ public class CombatItemJobTests : IDisposable
     [InlineData(117, 57, "orb_loop_v1", "Items/Quick/Action/boss-boost", "CmdSetBossJewelBoost")]
     public void Satchels_meals_and_boss_jewel_boosts_reach_the_server(int id, int bossMod, string features, string action, string command)
     {
-        Features(features);
+        using IDisposable flags = world.Features(features);
         bool worn = bossMod != 0;
         InventoryItem item = Item(id, 5010, worn ? new[] { bossMod } : null);
         if (worn) OpenBag(new InventoryItem[0], item);
         else OpenBag(new[] { item });
         Act(worn ? new[] { "Items/Equipment/Tile/5010", "Items/Quick/More", action } : new[] { "Items/Inventory/Tile/5010", action });
         Assert.Equal(5010, world.LastCommand(command).Args[0]);
-        Features("");
     }
 
     // 76
@@ -329,10 +324,10 @@ public class CombatItemJobTests : IDisposable
     public void An_items_card_and_full_description_show_its_stats_and_value()
     {
         OpenBag(new[] { Item(101, 5001) });
-        Act("Items/Inventory/Tile/5001");
+        world.Click("Items/Inventory/Tile/5001");
         Assert.Equal("Training Sword", Text("Items/Detail/Name"));
         Assert.Contains("Label \"Physical damage\"", world.Shown());
-        Act("Items/Quick/Info");
+        world.Click("Items/Quick/Info");
         Assert.Equal("Lv. 1 · Warrior · 4", Text("Items/Description/Section/Requirements/Summary"));
     }
 
@@ -358,7 +353,7 @@ public class CombatItemJobTests : IDisposable
         world.Click("vendor-menu-buy");
         world.LastCommand("CmdOpenBank");
         world.TargetRpc<PlayerInventory>("TargetBankList", Bytes(new List<InventoryItem> { Item(113, 5200) }), true);
-        Act("bank-item-5200");
+        world.Click("bank-item-5200");
         Assert.Equal(new object[] { 2, 5200 }, world.LastCommand("CmdOperBank").Args);
     }
 
@@ -418,14 +413,10 @@ public class CombatItemJobTests : IDisposable
         if (Ui.Find("Items/Bag/Filter/All") != null) world.Click("Items/Bag/Filter/All");
     }
 
-    // Clicks each element in turn, waiting for it to show.
+    // Clicks each element in turn.
     void Act(params string[] names)
     {
-        foreach (string name in names)
-        {
-            Assert.True(world.Until(() => Ui.Find(name) is { enabledInHierarchy: true }, 5), "no " + name + ":\n" + world.Shown());
-            world.Click(name);
-        }
+        foreach (string name in names) world.Click(name);
     }
 
     void Hold(KeyCode key)
@@ -436,26 +427,10 @@ public class CombatItemJobTests : IDisposable
         world.Frames(0.2);
     }
 
-    void Chat(string line)
-    {
-        bool open = Ui.Find("chat-message") != null;
-        if (!open) world.Click("hud-open-chat");
-        world.Type("chat-message", line);
-        world.Click("chat-send");
-        if (!open) world.Click("chat-close");
-    }
-
     void AcceptInvite(string from)
     {
         Assert.True(world.Until(() => Text("hud-invite-from") == from), world.Shown());
         world.Click("hud-invite-accept-0");
-    }
-
-    // The server's switches for this hero.
-    void Features(string flags)
-    {
-        world.Server<PlayerGeneral>().enabledFeatures = flags;
-        Assert.True(world.Until(() => world.Client<PlayerGeneral>().enabledFeatures == flags));
     }
 
     // An NPC of that kind stands next to the hero, who talks to it (the game's reply to a click on it).

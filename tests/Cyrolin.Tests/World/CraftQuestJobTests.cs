@@ -1,8 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using StandIn;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -28,7 +26,7 @@ public class CraftQuestJobTests
     public void Craft_all_sends_rounds_while_the_materials_last()
     {
         Materials((Kind.temper_residue, 110));
-        Menu(0, "Crafting");
+        world.Menu(0, "Crafting");
         world.Click("recipe-2210");
         world.Click("craft-max");
         world.Click("craft-submit");
@@ -51,7 +49,7 @@ public class CraftQuestJobTests
     [Fact]
     public void Smelting_at_the_forge_sends_an_order_and_shows_its_result()
     {
-        using var smelting = Features("smelt_v1");
+        using var smelting = world.Features("smelt_v1");
         Materials((Kind.t_ore, 20));
         CraftingController.OpenStation(ObjectHelper.Current, CraftingStations.Station.Forge);
         world.Click("recipe-9100");
@@ -71,7 +69,7 @@ public class CraftQuestJobTests
     [Fact]
     public void Cooking_broth_at_the_fire_sends_the_ingredients_seen()
     {
-        using (Features("cooking_v1"))
+        using (world.Features("cooking_v1"))
         {
             world.TargetRpc<PlayerGeneral>("TargetUpdateProfessions", "{\"Skills\":[{\"Skill\":6,\"Level\":1}]}", 0, true);
             Materials((Kind.stock_harbour_fields, 1), (Kind.slime_core, 10), (Kind.worm, 4));
@@ -123,7 +121,7 @@ public class CraftQuestJobTests
     [Fact]
     public void Fish_book_counts_the_catches_the_server_sends()
     {
-        Menu(0, "fish");
+        world.Menu(0, "fish");
         Shows("progress-label", "0 / 20 caught");
         var data = new FishingData();
         data.FishCaughtList.Add(new IntIntPair(1, 3));
@@ -205,13 +203,13 @@ public class CraftQuestJobTests
     [Fact]
     public void Potion_infusion_sends_the_potion_and_the_recipe_materials()
     {
-        using (Features("potion_infusion_v1"))
+        using (world.Features("potion_infusion_v1"))
         {
             world.TargetRpc<PlayerInventory>("TargetSetGoldInPlayer", 20000L, false);
             Bag(Item(2701, 700));
             Materials((Kind.slime_core, 40), (Kind.honey, 25), (Kind.blue_spore, 25));
             world.TargetRpc<PlayerGeneral>("TargetSyncPotionInfusionDiscoveries", new[] { 1 }, new int[0]);
-            Menu(0, "PotionInfusion");
+            world.Menu(0, "PotionInfusion");
             world.Click("recipe-1");
             // The first potion is picked by itself only the first time the panel looks for one.
             if (Text("slot-card-potion-name") != "Health Potion")
@@ -235,9 +233,9 @@ public class CraftQuestJobTests
     [Fact]
     public void Making_extracts_asks_for_the_recipe_tier_and_shows_why_none_came()
     {
-        using (Features("potion_infusion_v1,alchemy_v1"))
+        using (world.Features("potion_infusion_v1,alchemy_v1"))
         {
-            Menu(0, "PotionInfusion");
+            world.Menu(0, "PotionInfusion");
             world.Click("btn-extract");
             Assert.Equal(new object[] { 1 }, world.LastCommand("CmdMakeExtracts").Args);
             Shows("btn-extract", "Stop");
@@ -256,7 +254,7 @@ public class CraftQuestJobTests
         var pet = Item(27101, 500);
         pet.meta_data = "pet[Brenna]Foxy[1]50[50]1-1-1[0]0[0]";
         world.TargetRpc<PlayerInventory>("TargetPetBook", Bytes(new List<InventoryItem> { pet }));
-        Menu(3, "PetBook");
+        world.Menu(3, "PetBook");
         Shows("pets-buy-label", "Summon");
         world.Click("pets-buy");
         Assert.Equal(new object[] { 500 }, world.LastCommand("CmdSummonPet").Args);
@@ -274,7 +272,7 @@ public class CraftQuestJobTests
     public void Pet_shop_buys_a_pet_with_gems_after_the_confirmation()
     {
         world.TargetRpc<PlayerAccountInfo>("TargetPlayerIAPcurrency", 5000);
-        Menu(3, "OpenCosmetics");
+        world.Menu(3, "OpenCosmetics");
         world.Click("pet-27101");
         world.Click("pets-buy");
         world.Click("popup-confirm");
@@ -289,9 +287,9 @@ public class CraftQuestJobTests
     [Fact]
     public void Minion_window_asks_for_the_book_and_sends_a_minion_out()
     {
-        using (Features("minions_v1,minions_window"))
+        using (world.Features("minions_v1,minions_window"))
         {
-            Menu(3, "PetBook");
+            world.Menu(3, "PetBook");
             Assert.Empty(world.LastCommand("CmdMinionBook").Args);
             world.TargetRpc<PlayerInventory>("TargetMinionBook",
                 "{\"slots\":3,\"bank\":10,\"minions\":[{\"uid\":900,\"body\":1,\"name\":\"Grub\",\"born\":[1,1,1,1],\"stats\":[1,1,1,1],\"level\":2}]}");
@@ -339,7 +337,7 @@ public class CraftQuestJobTests
     [Fact]
     public void Bestiary_opens_from_the_menu_asks_for_the_data_and_shows_the_record()
     {
-        using (Features("@states:" + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"switches\":{\"bestiary_v1\":true}}"))))
+        using (world.Features(Switch("bestiary_v1")))
         {
             var message = new BestiaryMessage();
             message.Catalogue.Add(new BestiaryCatalogueEntry
@@ -349,7 +347,7 @@ public class CraftQuestJobTests
             });
             world.TargetRpc<PlayerGeneral>("TargetUpdateBestiaryData", BestiaryMessage.Serialize(message));
             Assert.True(world.Until(() => world.Client<PlayerGeneral>().Bestiary.CanOpenWindow));
-            Menu(0, "Bestiary");
+            world.Menu(0, "Bestiary");
             Assert.Empty(world.LastCommand("CmdRequestBestiaryData").Args);
             Shows("Bestiary/Total", "0 drops found · 0 of 0 monsters complete");
 
@@ -363,7 +361,7 @@ public class CraftQuestJobTests
     [Fact]
     public void A_stat_pinned_with_its_star_is_kept_in_the_players_preferences()
     {
-        Menu(1, "MyStats");
+        world.Menu(1, "MyStats");
         world.TargetRpc<PlayerStats>("TargetStatPoints", new int[8], 0, new int[8], 0);
         world.Click("ps-stats-edit");
         Shows("ps-stat-star-MagicalDamage", "☆");
@@ -391,34 +389,6 @@ public class CraftQuestJobTests
 
     static InventoryItem Item(int id, int uid, int enchants = 0, params int[] mods) =>
         new InventoryItem(id, uid, mods.ToList(), 0, 0, enchants, 0, 0, "");
-
-    // The server's feature flags for the hero until disposed; then the flags it had.
-    IDisposable Features(string flags)
-    {
-        string was = world.Server<PlayerGeneral>().NetworkenabledFeatures;
-        Set(flags);
-        return new Restore(() => Set(was));
-
-        void Set(string value)
-        {
-            world.Server<PlayerGeneral>().NetworkenabledFeatures = value;
-            Assert.True(world.Until(() => world.Client<PlayerGeneral>().enabledFeatures == value));
-        }
-    }
-
-    sealed class Restore : IDisposable
-    {
-        readonly Action undo;
-        public Restore(Action undo) => this.undo = undo;
-        public void Dispose() => undo();
-    }
-
-    void Menu(int category, string destination)
-    {
-        world.Click("hud-open-menu");
-        world.Click("hud-menu-category-" + category);
-        world.Click("hud-destination-" + destination);
-    }
 
     void Shows(string name, string text) =>
         Assert.True(world.Until(() => Text(name) == text), name + " shows \"" + Text(name) + "\"\n" + world.Shown());

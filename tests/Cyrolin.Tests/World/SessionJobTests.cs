@@ -145,9 +145,8 @@ public class SessionJobTests
         world.Servers.Content.Servers.Add(other);
         try
         {
-            OpenSystemMenu();
-            world.Click("hud-destination-AccountServer");
-            Assert.True(world.Until(() => Ui.Find("server-switch-select-1") is { enabledInHierarchy: true }));
+            world.Menu(4, "AccountServer");
+            Assert.True(world.Until(() => WorldFixture.Can("server-switch-select-1")));
             world.Click("server-switch-select-1");
             Assert.Equal(true, world.LastCommand("CmdSceneLoad", 30).Args[0]);
             Assert.Equal("localhost", Helper.last_open_world_server_ip);
@@ -163,8 +162,7 @@ public class SessionJobTests
     {
         try
         {
-            OpenSystemMenu();
-            world.Click("hud-destination-AccountSwitchHero");
+            world.Menu(4, "AccountSwitchHero");
             world.Click("popup-confirm");
             Assert.Equal(nameof(PlayerGeneral), world.LastCommand("CmdLogOut").Component.Name);
             // The lobby signs the account in again and, past the restored account, opens the hero list.
@@ -183,7 +181,7 @@ public class SessionJobTests
     {
         try
         {
-            OpenSystemMenu();
+            world.Menu(4);
             world.Click("hud-exit-options");
             world.Click("hud-AccountLogout");
             Assert.Equal(nameof(PlayerGeneral), world.LastCommand("CmdLogOut").Component.Name);
@@ -204,7 +202,7 @@ public class SessionJobTests
         Application.wantsToQuit += hold;
         try
         {
-            OpenSystemMenu();
+            world.Menu(4);
             world.Click("hud-exit-options");
             world.Click("hud-AccountQuit");
             world.LastCommand("CmdLogOut");
@@ -223,8 +221,7 @@ public class SessionJobTests
     [Fact]
     public void Unstuck_from_the_menu_asks_the_server_to_move_the_hero()
     {
-        OpenSystemMenu();
-        world.Click("hud-destination-Unstuck");
+        world.Menu(4, "Unstuck");
         world.Click("popup-confirm");
         Assert.Equal(nameof(PlayerMPSync), world.LastCommand("CmdUnstuck").Component.Name);
     }
@@ -253,12 +250,6 @@ public class SessionJobTests
         world.TargetRpc<PlayerMPSync>("TargetLogStatus", "ui.playerstats.loading", 0.25f);
         Assert.True(world.Until(() => load.Text == "Loading your stats..."));
         Assert.Equal(before + 0.5f, load.Progress, 3);
-    }
-
-    void OpenSystemMenu()
-    {
-        world.Click("hud-open-menu");
-        world.Click("hud-menu-category-4");
     }
 
     // The server sends the instance's address and key; the client joins it (the same stand-in server here).

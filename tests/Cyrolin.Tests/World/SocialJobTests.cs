@@ -24,15 +24,13 @@ public class SocialJobTests : IDisposable
     // Closes what a test opened and puts back what it changed on the server's copy of the hero.
     public void Dispose()
     {
-        foreach (string close in new[] { "popup-cancel", "guild-create-close", "guild-close-btn", "friends-close", "mail-close", "tp-close", "trade-close", "chat-close", "hud-menu-close" })
-            if (Ui.Find(close) is { enabledInHierarchy: true }) world.Click(close);
+        world.CloseShown("popup-cancel", "guild-create-close", "guild-close-btn", "friends-close", "mail-close", "tp-close", "trade-close", "chat-close", "hud-menu-close");
         var guild = world.Server<PlayerGuild>();
         guild.PlayerGuildID = guild.PlayerGuildRole = guild.PlayerGuildMembers = 0;
         guild.PlayerGuildName = guild.Guild_motd = "";
-        world.Server<PlayerGeneral>().enabledFeatures = "";
         world.Server<PlayerStats>().PlayerLevel = 1;
         world.TargetRpc<PlayerInventory>("TargetSetGoldInPlayer", 0L, false);
-        world.Until(() => world.Client<PlayerGuild>().PlayerGuildID == 0 && world.Client<PlayerGeneral>().enabledFeatures == "");
+        world.Until(() => world.Client<PlayerGuild>().PlayerGuildID == 0);
     }
 
     // Chat: the HUD's chat button, then the destination picked in "Send to" (the picker shows a page at a time).
@@ -44,39 +42,9 @@ public class SocialJobTests : IDisposable
         world.Click("chat-choice-" + destination);
     }
 
-    void Say(string text)
-    {
-        world.Type("chat-message", text);
-        world.Click("chat-send");
-    }
-
     bool Shows(string text) => world.Until(() => world.Shown().Contains(text), 5);
 
-    void Features(string features)
-    {
-        world.Server<PlayerGeneral>().enabledFeatures = features;
-        Assert.True(world.Until(() => world.Client<PlayerGeneral>().enabledFeatures == features));
-    }
-
     object[] Args(string command) => world.LastCommand(command).Args;
-
-    // What the chat relay prints while the action runs.
-    string Relayed(Action action, string expected)
-    {
-        TextWriter console = Console.Out;
-        var relay = new StringWriter();
-        Console.SetOut(TextWriter.Synchronized(relay));
-        try
-        {
-            action();
-            world.Until(() => relay.ToString().Contains(expected), 5);
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        return relay.ToString();
-    }
 
     // Another player on the chat relay, in #global.
     sealed class Chatter : IDisposable
@@ -110,9 +78,7 @@ public class SocialJobTests : IDisposable
         guild.PlayerGuildMembers = 2;
         guild.PlayerGuildID = 7;
         Assert.True(world.Until(() => world.Client<PlayerGuild>().PlayerGuildID == 7));
-        world.Click("hud-open-menu");
-        world.Click("hud-menu-category-2");
-        world.Click("hud-destination-MyGuild");
+        world.Menu(2, "MyGuild");
         Assert.True(Shows("Guild/Workspace"), world.Shown());
         world.Click("Guild/Home");
     }
@@ -121,7 +87,7 @@ public class SocialJobTests : IDisposable
     void Manage(string entry)
     {
         world.Click("Guild/Management");
-        while (Ui.Find("Guild/Previous") is { enabledInHierarchy: true }) world.Click("Guild/Previous");
+        while (WorldFixture.Can("Guild/Previous")) world.Click("Guild/Previous");
         for (int page = 0; page < 12 && Ui.Find("Guild/Row/" + entry) == null; page++) world.Click("Guild/Next");
         world.Click("Guild/Row/" + entry);
     }
@@ -142,7 +108,7 @@ public class SocialJobTests : IDisposable
     {
         using var aldo = new Chatter(world.Servers.Chat.Port, "Aldo");
         OpenChat("global");
-        string relayed = Relayed(() => Say("hello all"), "hello all");
+        string relayed = world.Printed(() => world.Chat("hello all"), "hello all");
         Assert.Contains("#global <Brenna> hello all", relayed);
         Assert.Equal("hello all", Args("CmdChatBubble")[0]);
 
@@ -154,7 +120,7 @@ public class SocialJobTests : IDisposable
     public void Local_chat_is_a_command_and_comes_back_in_the_local_tab_and_the_bubble()
     {
         OpenChat("local");
-        Say("anyone near");
+        world.Chat("anyone near");
         Assert.Equal("anyone near", Args("CmdLocalChat")[0]);
 
         world.TargetRpc<PlayerGeneral>("TargetLocalChat", "over here", "Aldo");
@@ -174,7 +140,7 @@ public class SocialJobTests : IDisposable
     public void A_slash_command_typed_in_chat_sends_its_command(string line, string command, string argument)
     {
         OpenChat("local");
-        Say(line);
+        world.Chat(line);
         object[] args = Args(command);
         if (argument != null) Assert.Equal(argument, args[0]);
     }
@@ -191,7 +157,7 @@ public class SocialJobTests : IDisposable
     [Fact]
     public void A_chat_line_is_translated_by_the_server()
     {
-        Features("chat_translate_v1");
+        using IDisposable features = world.Features("chat_translate_v1");
         using var aldo = new Chatter(world.Servers.Chat.Port, "Aldo");
         OpenChat("global");
         IRC_UI.ChatEntry line = LineFrom(aldo, "hola amigo");
@@ -222,14 +188,14 @@ public class SocialJobTests : IDisposable
     public void A_muted_player_is_kept_and_hidden_until_unmuted()
     {
         OpenChat("local");
-        Say("/mute Aldo");
+        world.Chat("/mute Aldo");
         Assert.True(Shows("Aldo is muted."));
         Assert.Contains("aldo", ObjectHelper.Current.IRC_UI.muted_players);
         world.TargetRpc<PlayerGeneral>("TargetLocalChat", "buy gold now", "Aldo");
         Assert.True(Shows("Message hidden (muted player)"));
         Assert.DoesNotContain("buy gold now", world.Shown());
 
-        Say("/unmute Aldo");
+        world.Chat("/unmute Aldo");
         Assert.True(Shows("aldo is unmuted."));
         Assert.DoesNotContain("aldo", ObjectHelper.Current.IRC_UI.muted_players);
     }
@@ -237,10 +203,10 @@ public class SocialJobTests : IDisposable
     [Fact]
     public void Own_lines_are_reported_for_audit_and_other_players_badges_are_asked_for()
     {
-        Features("chat_audit_v1");
+        using IDisposable features = world.Features("chat_audit_v1");
         using var aldo = new Chatter(world.Servers.Chat.Port, "Aldo");
         OpenChat("global");
-        Say("anyone trading");
+        world.Chat("anyone trading");
         object[] report = Args("CmdReportChatLine");
         Assert.Equal(new object[] { ChatAudit.Kind.Public, "global", "anyone trading" }, report);
 
@@ -258,9 +224,7 @@ public class SocialJobTests : IDisposable
     [Fact]
     public void The_friends_window_lists_friends_and_answers_a_request()
     {
-        world.Click("hud-open-menu");
-        world.Click("hud-menu-category-2");
-        world.Click("hud-destination-FriendsSection");
+        world.Menu(2, "FriendsSection");
         world.LastCommand("CmdGetFriends");
 
         world.TargetRpc<PlayerFriendsController>("TargetRxFriendList", "Aldo+Mira");
@@ -280,10 +244,8 @@ public class SocialJobTests : IDisposable
     [Fact]
     public void The_mailbox_lists_the_inbox_and_opens_a_mail()
     {
-        Features("mail_v1");
-        world.Click("hud-open-menu");
-        world.Click("hud-menu-category-2");
-        world.Click("hud-destination-Mailbox");
+        using IDisposable features = world.Features("mail_v1");
+        world.Menu(2, "Mailbox");
         object[] inbox = Args("CmdMailInbox");
         Assert.Equal(0, inbox[1]);
 
@@ -317,7 +279,7 @@ public class SocialJobTests : IDisposable
     [Fact]
     public void The_trade_post_finds_a_listing_and_buys_it()
     {
-        Features("tradepost_v1");
+        using IDisposable features = world.Features("tradepost_v1");
         world.TargetRpc<PlayerInventory>("TargetSetGoldInPlayer", 5000L, false);
         // The Trade Post NPC's click.
         ObjectHelper.Current.Inventory._trigger_update_boards(true);
@@ -437,7 +399,7 @@ public class SocialJobTests : IDisposable
     [Fact]
     public void An_alliance_invitation_from_another_guild_is_accepted()
     {
-        Features("guild_war_v1");
+        using IDisposable features = world.Features("guild_war_v1");
         OpenGuild();
         world.ClearCommands();
         Manage("war");

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.Json.Nodes;
 using StandIn;
 using UnityEngine;
@@ -28,23 +27,12 @@ public class StoreSettingsJobTests : IDisposable
 
     public void Dispose()
     {
-        foreach (string closer in Closers)
-            if (Ui.Find(closer) is { enabledInHierarchy: true }) world.Click(closer);
-    }
-
-    // A destination of the HUD menu: its category tab, then its row.
-    void Menu(int category, string destination)
-    {
-        world.Click("hud-open-menu");
-        world.Frames(0.3);
-        world.Click("hud-menu-category-" + category);
-        world.Click("hud-destination-" + destination);
-        world.Frames(0.5);
+        world.CloseShown(Closers);
     }
 
     void Settings(string tab = "gameplay")
     {
-        Menu(4, "Configurations");
+        world.Menu(4, "Configurations");
         world.Click("tab-" + tab);
     }
 
@@ -59,23 +47,6 @@ public class StoreSettingsJobTests : IDisposable
         world.Type("chat-message", line);
         world.Click("chat-send");
         world.Frames(0.3);
-    }
-
-    // What the client prints while the action runs (the stand-in browser prints each URL it opens).
-    static string Printed(Action action)
-    {
-        TextWriter output = Console.Out;
-        var printed = new StringWriter();
-        Console.SetOut(printed);
-        try
-        {
-            action();
-        }
-        finally
-        {
-            Console.SetOut(output);
-        }
-        return printed.ToString();
     }
 
     // The settings the account server keeps for the signed-in account ("" while its file is being written).
@@ -101,8 +72,8 @@ public class StoreSettingsJobTests : IDisposable
     [Fact]
     public void Buying_gems_on_a_computer_opens_the_web_shop_and_grants_nothing()
     {
-        Menu(3, "GemStore");
-        string printed = Printed(() => world.Click("buy-gems-1"));
+        world.Menu(3, "GemStore");
+        string printed = world.Printed(() => world.Click("buy-gems-1"));
         Assert.Contains("OpenURL: " + ObjectHelper.Current._endpoint_IAPshop, printed);
         Assert.True(world.Until(() => world.Shown().Contains("Web shop opened")), world.Shown());
         Assert.Equal(0, world.Client<PlayerAccountInfo>().PlayerIAPcurrency);
@@ -114,7 +85,7 @@ public class StoreSettingsJobTests : IDisposable
     {
         var account = world.Client<PlayerAccountInfo>();
         world.TargetRpc<PlayerAccountInfo>("TargetPlayerIAPcurrency", 1000);
-        Menu(3, "OpenPremiumShop");
+        world.Menu(3, "OpenPremiumShop");
         world.Click("buy-services-1");
         world.Click("popup-confirm");
         Assert.Equal("lpreset", world.LastCommand("CmdIAPbuyWithGems").Args[0]);
@@ -209,16 +180,16 @@ public class StoreSettingsJobTests : IDisposable
     [Fact]
     public void The_game_guide_links_open_in_the_browser()
     {
-        Menu(4, "InfoBtn");
+        world.Menu(4, "InfoBtn");
         world.Click("guide-links-tab");
-        string printed = Printed(() => world.Click("guide-link-discord"));
+        string printed = world.Printed(() => world.Click("guide-link-discord"));
         Assert.Contains("OpenURL: https://cyrolin.example/links/?target=discord", printed);
     }
 
     [Fact]
     public void The_leaderboards_open_in_the_game()
     {
-        string printed = Printed(() => Menu(2, "Leaderboards"));
+        string printed = world.Printed(() => world.Menu(2, "Leaderboards"));
         Assert.DoesNotContain("OpenURL", printed);
         Assert.True(Ui.Find("lb-title") is UnityEngine.UIElements.Label { text: "Leaderboards" }, world.Shown());
     }
@@ -263,13 +234,12 @@ public class StoreSettingsJobTests : IDisposable
     [Fact]
     public void Going_to_the_background_is_reported_when_the_server_asks_for_it()
     {
-        var general = world.Server<PlayerGeneral>();
-        string features = general.NetworkenabledFeatures;
-        general.NetworkenabledFeatures = "@states:" + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"switches\":{\"app_paused_report\":true}}"));
-        Assert.True(world.Until(() => CodeSwitches.AppPausedReportOn));
-        Background();
-        Assert.Equal("", world.LastCommand("CmdReportAppPaused").Args[0]);
-        general.NetworkenabledFeatures = features;
+        using (world.Features(WorldFixture.Switch("app_paused_report")))
+        {
+            Assert.True(world.Until(() => CodeSwitches.AppPausedReportOn));
+            Background();
+            Assert.Equal("", world.LastCommand("CmdReportAppPaused").Args[0]);
+        }
         Assert.True(world.Until(() => !CodeSwitches.AppPausedReportOn));
     }
 

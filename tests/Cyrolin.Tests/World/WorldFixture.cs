@@ -4,10 +4,12 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using Mirror;
 using StandIn;
 using UnityEngine;
+using UnityEngine.UIElements;
 
 // The world tests share one client, booted in this process and played through the front door into the world
 // (an email account, so chat works; a new hero; the first world and server). They run one at a time.
@@ -97,7 +99,7 @@ public sealed class WorldFixture : IDisposable
         if (played) Assert.True(Until(() => CommandsNamed("CmdSceneLoad").Count > loads, 30), "the map did not load");
     }
 
-    static bool Can(string name) => Ui.Find(name) is { enabledInHierarchy: true };
+    public static bool Can(string name) => Ui.Find(name) is { enabledInHierarchy: true };
 
     // The HUD is up and the server has finished loading the local player.
     public bool InWorld => Ui.Find("hud-root") != null && NetworkClient.localPlayer != null
@@ -149,6 +151,24 @@ public sealed class WorldFixture : IDisposable
 
     void Delivered(string error) => Assert.True(error == null, error + "\n" + Shown());
 
+    // Clicks each of the named elements that is shown and enabled, in turn (what a test may have left open).
+    public void CloseShown(params string[] names)
+    {
+        foreach (string name in names)
+            if (Can(name)) Click(name);
+    }
+
+    // The HUD menu, one of its category tabs (0 activities, 1 character, 2 social, 3 customization, 4 system) and, when
+    // given, a destination in it, which is given half a second to open.
+    public void Menu(int category, string destination = null)
+    {
+        Click("hud-open-menu");
+        Click("hud-menu-category-" + category);
+        if (destination == null) return;
+        Click("hud-destination-" + destination);
+        Frames(0.5);
+    }
+
     // A chat line as the player sends it: Return opens the chat, the line is typed, Return sends it.
     public void Say(string line)
     {
@@ -158,7 +178,68 @@ public sealed class WorldFixture : IDisposable
         Key(KeyCode.Return);
     }
 
+    // A chat line sent from the chat window: the HUD's chat button opens it when it is closed, and it is closed
+    // again after only if it was opened here.
+    public void Chat(string line)
+    {
+        bool open = Ui.Find("chat-message") != null;
+        if (!open) Click("hud-open-chat");
+        Type("chat-message", line);
+        Click("chat-send");
+        if (!open) Click("chat-close");
+    }
+
+    // What the client and its servers print while the action runs, waiting up to 5 seconds for the given text if any.
+    public string Printed(Action action, string waitFor = null)
+    {
+        TextWriter output = Console.Out;
+        var printed = new StringWriter();
+        Console.SetOut(TextWriter.Synchronized(printed));
+        try
+        {
+            action();
+            if (waitFor != null) Until(() => printed.ToString().Contains(waitFor), 5);
+        }
+        finally
+        {
+            Console.SetOut(output);
+        }
+        return printed.ToString();
+    }
+
     public string Shown() => Ui.Show();
+
+    // Waits until the named element shows text holding that part (its own text and the texts inside it).
+    public void Shows(string name, string part) =>
+        Assert.True(Until(() => Texts(name)?.Contains(part) == true), name + " shows '" + Texts(name) + "', not '" + part + "'");
+
+    static string Texts(string name) =>
+        Ui.Find(name) is VisualElement e ? string.Join(" ", e.Query<TextElement>().ToList().Select(t => t.text)) : null;
+
+    // The server's feature flags for the hero, once the client has them; disposing puts back the flags it had.
+    public IDisposable Features(string flags)
+    {
+        string was = Server<PlayerGeneral>().NetworkenabledFeatures;
+        SetFeatures(flags);
+        return new Undo(() => SetFeatures(was));
+    }
+
+    void SetFeatures(string flags)
+    {
+        Server<PlayerGeneral>().NetworkenabledFeatures = flags;
+        Assert.True(Until(() => Client<PlayerGeneral>().enabledFeatures == flags));
+    }
+
+    sealed class Undo : IDisposable
+    {
+        readonly Action undo;
+        public Undo(Action undo) => this.undo = undo;
+        public void Dispose() => undo();
+    }
+
+    // Feature flags with one of the server's live switches on, as they travel in the hero's enabled features.
+    public static string Switch(string key) =>
+        "@states:" + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"switches\":{\"" + key + "\":true}}"));
 
     // The last Command of that name the server received, waiting up to the timeout for one to come.
     public Command LastCommand(string name, double timeout = 5)
