@@ -147,10 +147,7 @@ public static class MainScene
 
         // The guild panel's art atlas (Addressables "guild-panel-art") holds no art here.
         Engine.AddResource("guild-panel-art", new SpriteAtlas());
-        var guildPanel = new GameObject("GuildPanel");
-        var guildDocument = guildPanel.AddComponent<UIDocument>();
-        guildDocument.panelSettings = panelSettings;
-        guildDocument.visualTreeAsset = View("GuildPanel");
+        GameObject guildPanel = Document("GuildPanel", panelSettings, View("GuildPanel"), true).gameObject;
         // The panel's tabs are components beside it.
         guildPanel.AddComponent<GuildDashboardTab>();
         guildPanel.AddComponent<GuildMemberListTab>();
@@ -249,8 +246,7 @@ public static class MainScene
     // A window on its own document: the controller's _uiDocument and the view it clones into it.
     static T Window<T>(string name, PanelSettings settings, string viewField, string view) where T : MonoBehaviour
     {
-        var document = new GameObject(name).AddComponent<UIDocument>();
-        document.panelSettings = settings;
+        UIDocument document = Document(name, settings, null, true);
         var window = document.gameObject.AddComponent<T>();
         Set(window, "_uiDocument", document);
         Set(window, viewField, View(view));

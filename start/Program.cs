@@ -63,12 +63,13 @@ public static class Program
         // The chat relay first: it sets up the trust of its certificate before any TLS use.
         servers.Chat = ChatRelay.Start(chatPort);
         servers.Accounts = AccountServer.Start(accountPort, data);
-        servers.Content = ContentServer.Start(contentPort, new WorldServer("1", "Cyrolin 1", "127.0.0.1", gamePort));
+        var world = new WorldServer("1", "Cyrolin 1", "127.0.0.1", gamePort);
+        servers.Content = ContentServer.Start(contentPort, world);
         Console.WriteLine("[start] content " + servers.Content.Url + ", accounts " + servers.Accounts.Url
             + ", chat 127.0.0.1:" + servers.Chat.Port);
 
         GameObject playerPrefab = PlayerPrefab.Build();
-        servers.Game = GameServer.Start(gamePort, playerPrefab, servers.Accounts, "Cyrolin 1");
+        servers.Game = GameServer.Start(gamePort, playerPrefab, servers.Accounts, world.Name);
         MainScene.Register(new MainScene.Endpoints
         {
             Content = servers.Content.Url,

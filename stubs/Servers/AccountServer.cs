@@ -1,6 +1,6 @@
 // Stand-in for the game's account web server (the client's _endpoint_LoginServer), on 127.0.0.1. It takes the id
-// tokens of the sign-in stand-in (LocalSignIn), keeps accounts and heroes in memory (and, given a folder, in
-// account-server.json there), grants one login token an account, bound to the device it was granted to, and
+// tokens of the sign-in stand-in (LocalSignIn), keeps accounts and heroes in memory and in account-server.json in
+// its folder, grants one login token an account, bound to the device it was granted to, and
 // answers as the client reads: a CSV line, a refusal starting with #Error#, JSON for the settings.
 using System;
 using System.Collections.Generic;
@@ -22,6 +22,14 @@ namespace StandIn.Servers
         static readonly string[] Classes = { "Warrior", "Mage", "Archer", "Support" };
         static readonly Regex HeroName = new Regex("^[A-Za-z][A-Za-z0-9]{2,11}$");
         const int MaxSlots = 4;
+        // Gems a hero pays to unlock one more hero slot.
+        const int SlotPrice = 456;
+        // One comma-free field: the feature states envelope, turning on the feature flags the login reply sends.
+        static readonly string FeatureMessage = "@states:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(new JsonObject
+        {
+            ["features"] = new JsonArray(new[] { "hero_slots_v1", "leagues_v1" }
+                .Select(key => (JsonNode)new JsonObject { ["key"] = key, ["state"] = "on" }).ToArray()),
+        }.ToJsonString()));
 
         readonly object m_Lock = new object();
         readonly string m_File;
@@ -32,8 +40,8 @@ namespace StandIn.Servers
 
         AccountServer(string folder)
         {
-            m_File = folder == null ? null : Path.Combine(folder, "account-server.json");
-            m_Accounts = m_File != null && File.Exists(m_File)
+            m_File = Path.Combine(folder, "account-server.json");
+            m_Accounts = File.Exists(m_File)
                 ? JsonSerializer.Deserialize<List<Account>>(File.ReadAllText(m_File))
                 : new List<Account>();
         }
@@ -41,14 +49,8 @@ namespace StandIn.Servers
         public int Port => m_Host.Port;
         public string Url => "http://127.0.0.1:" + Port;
 
-        // Gems a hero pays to unlock one more hero slot.
-        public int SlotPrice { get; set; } = 456;
-
-        // Feature flags the login reply turns on.
-        public List<string> Features { get; } = new List<string> { "hero_slots_v1", "leagues_v1" };
-
-        // Port 0 takes a free port; without a folder nothing is written.
-        public static AccountServer Start(int port, string folder = null)
+        // Port 0 takes a free port.
+        public static AccountServer Start(int port, string folder)
         {
             var server = new AccountServer(folder);
             server.m_Host = HttpHost.Start(port, "account server", server.Handle);
@@ -67,12 +69,11 @@ namespace StandIn.Servers
             }
         }
 
-        // Writes the accounts file, when there is a folder; the game server may call it after changing a hero.
+        // Writes the accounts file; the game server may call it after changing a hero.
         public void Save()
         {
             lock (m_Lock)
             {
-                if (m_File == null) return;
                 Directory.CreateDirectory(Path.GetDirectoryName(m_File));
                 File.WriteAllText(m_File, JsonSerializer.Serialize(m_Accounts, new JsonSerializerOptions { WriteIndented = true }));
             }
@@ -128,8 +129,7 @@ namespace StandIn.Servers
             LocalAccount found;
             if (googleToken != null)
             {
-                string googleId = GoogleAccount(googleToken, out _);
-                found = googleId == null ? null : users.Find(a => a.GoogleId == googleId);
+                found = LocalSignIn.TryReadGoogleToken(googleToken, out string googleId, out _) ? users.Find(a => a.GoogleId == googleId) : null;
             }
             else if (string.IsNullOrEmpty(user) || string.IsNullOrEmpty(password))
                 return "#Error#Please fill username and password";
@@ -168,15 +168,7 @@ namespace StandIn.Servers
                 string.Join(":", h.Id, h.Name, h.Class, h.Level, h.Body, h.Weapon, h.Gems, h.League, h.Dead ? 1 : 0)));
             return string.Join(",", "welcome-access-granted", token, chosen?.Rebirths ?? 0,
                 account.Heroes.Count, 0, chosen?.Class, chosen?.Name, chosen?.Level ?? 0,
-                account.Slots, SlotPrice, chosen?.Id ?? 0, heroes, FeatureMessage(), account.DeletionDate);
-        }
-
-        // One comma-free field: the feature states envelope.
-        string FeatureMessage()
-        {
-            if (Features.Count == 0) return "";
-            var states = new JsonArray(Features.Select(key => (JsonNode)new JsonObject { ["key"] = key, ["state"] = "on" }).ToArray());
-            return "@states:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(new JsonObject { ["features"] = states }.ToJsonString()));
+                account.Slots, SlotPrice, chosen?.Id ?? 0, heroes, FeatureMessage, account.DeletionDate);
         }
 
         // {character_id, token, hwid}
@@ -303,7 +295,7 @@ namespace StandIn.Servers
         {
             if (!LocalSignIn.TryReadIdToken(HttpHost.Text(body, "id_token"), out string uid, out string email, out _))
                 return (401, "#Error#token");
-            if (GoogleAccount(HttpHost.Text(body, "google_id_token"), out string googleEmail) == null)
+            if (!LocalSignIn.TryReadGoogleToken(HttpHost.Text(body, "google_id_token"), out _, out string googleEmail))
                 return (400, "#Error#google_token");
             if (googleEmail != null && string.Equals(email, googleEmail, StringComparison.OrdinalIgnoreCase))
                 return (200, "guest-link-done");
@@ -327,14 +319,6 @@ namespace StandIn.Servers
 
         bool NameTaken(string name) =>
             m_Accounts.Exists(a => a.Heroes.Exists(h => string.Equals(h.Name, name, StringComparison.OrdinalIgnoreCase)));
-
-        // The Google account id (and email) of an unexpired token of the Google sign-in stand-in, or null.
-        static string GoogleAccount(string token, out string email)
-        {
-            JsonObject payload = LocalSignIn.Decode(token);
-            email = (string)payload?["email"];
-            return payload != null && (string)payload["iss"] == "local-google" && !LocalSignIn.Expired(payload) ? (string)payload["sub"] : null;
-        }
 
         static string Field(Dictionary<string, string> form, string name) => form.TryGetValue(name, out string value) ? value : null;
     }

@@ -230,8 +230,14 @@ namespace StandIn.Servers
         void Part(ChatMember member, string channel)
         {
             if (!member.Channels.Remove(channel)) return;
+            foreach (ChatMember other in m_Channels[channel]) other.Send(member.Prefix + " PART " + channel);
+            RemoveFrom(channel, member);
+        }
+
+        // Takes the member off the channel's list; a channel left empty goes.
+        void RemoveFrom(string channel, ChatMember member)
+        {
             List<ChatMember> members = m_Channels[channel];
-            foreach (ChatMember other in members) other.Send(member.Prefix + " PART " + channel);
             members.Remove(member);
             if (members.Count == 0) m_Channels.Remove(channel);
         }
@@ -272,12 +278,7 @@ namespace StandIn.Servers
             if (!m_Members.Remove(member)) return;
             if (member.Registered)
                 foreach (ChatMember peer in Peers(member)) peer.Send(member.Prefix + " QUIT :" + reason);
-            foreach (string channel in member.Channels)
-            {
-                List<ChatMember> members = m_Channels[channel];
-                members.Remove(member);
-                if (members.Count == 0) m_Channels.Remove(channel);
-            }
+            foreach (string channel in member.Channels) RemoveFrom(channel, member);
             member.Channels.Clear();
         }
 

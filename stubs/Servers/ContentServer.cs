@@ -12,6 +12,16 @@ namespace StandIn.Servers
 {
     public sealed class ContentServer
     {
+        // Chat rooms a player may join: IRC channel (without '#') and the name shown.
+        static readonly Dictionary<string, string> ChatRooms = new Dictionary<string, string>
+        {
+            ["portuguese"] = "Português",
+            ["castellano"] = "Castellano",
+        };
+
+        // The news feed, dated the day the server starts.
+        readonly string m_News = "Cyrolin Online News\n" + DateTime.UtcNow.ToString("yyyy-M-d") +
+            "\nWelcome to Cyrolin Online. Choose a hero, pick a server and play.\n";
         HttpHost m_Host;
 
         ContentServer(IEnumerable<WorldServer> servers)
@@ -22,28 +32,14 @@ namespace StandIn.Servers
         public int Port => m_Host.Port;
         public string Url => "http://127.0.0.1:" + Port;
 
-        // The one world of the list and its game servers.
-        public string WorldTitle { get; set; } = "Cyrolin";
+        // The game servers of the list's one world.
         public List<WorldServer> Servers { get; }
 
         public bool LoginAllowed { get; set; } = true;
         // Shown while login is closed.
         public string LoginMessage { get; set; }
-        public bool GuestPlayAllowed { get; set; } = true;
-        // Whether the player may choose TCP or UDP (servers with a UDP port).
-        public bool ConnectionChoiceAllowed { get; set; }
         // The lowest client build allowed to play; null sends none.
         public string ClientMin { get; set; }
-
-        public string News { get; set; } = "Cyrolin Online News\n" + DateTime.UtcNow.ToString("yyyy-M-d") +
-            "\nWelcome to Cyrolin Online. Choose a hero, pick a server and play.\n";
-
-        // Chat rooms a player may join: IRC channel (without '#') and the name shown.
-        public Dictionary<string, string> ChatRooms { get; } = new Dictionary<string, string>
-        {
-            ["portuguese"] = "Português",
-            ["castellano"] = "Castellano",
-        };
 
         // Port 0 takes a free port.
         public static ContentServer Start(int port, params WorldServer[] servers)
@@ -62,7 +58,7 @@ namespace StandIn.Servers
                 case "/download.php":
                     return (200, Xml(new XElement("ArrayOfRemoteData", RemoteData())));
                 case "/news.php":
-                    return (200, News);
+                    return (200, m_News);
                 case "/download_chatChannels.xml":
                     return (200, Xml(new XElement("ArrayOfLoadChannels", ChatRooms.Select(room =>
                         new XElement("loadChannels", new XElement("channel", room.Key), new XElement("channelName", room.Value))))));
@@ -78,18 +74,19 @@ namespace StandIn.Servers
             new XElement("global_login_allowed", LoginAllowed),
             LoginMessage == null ? null : new XElement("global_login_message", LoginMessage),
             new XElement("all_worlds", new XElement("Worlds",
-                new XElement("title", WorldTitle),
+                new XElement("title", "Cyrolin"),
                 new XElement("servers", Servers.Select(s => new XElement("Servers",
                     new XElement("serverID", s.Id),
                     new XElement("name", s.Name),
-                    new XElement("population", s.Population),
+                    // The tier word the client reads, optionally with a percentage: "Full (100%)" marks a full server.
+                    new XElement("population", "Ideal (0%)"),
                     new XElement("IP", s.Ip),
                     new XElement("port", s.Port),
-                    s.UdpPort == 0 ? null : new XElement("udp_port", s.UdpPort),
-                    new XElement("req_rebirth", s.RequiredRebirths)))))),
+                    new XElement("req_rebirth", 0)))))),
             ClientMin == null ? null : new XElement("client_min", ClientMin),
-            new XElement("guest_play_allowed", GuestPlayAllowed),
-            new XElement("connection_choice_allowed", ConnectionChoiceAllowed));
+            new XElement("guest_play_allowed", true),
+            // No server has a UDP port, so the player has no choice of TCP or UDP.
+            new XElement("connection_choice_allowed", false));
 
         static string Xml(XElement root) => "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" + root;
     }

@@ -3,13 +3,12 @@ namespace StandIn.Servers
 {
     public sealed class WorldServer
     {
-        public WorldServer(string id, string name, string ip, int port, int udpPort = 0)
+        public WorldServer(string id, string name, string ip, int port)
         {
             Id = id;
             Name = name;
             Ip = ip;
             Port = port;
-            UdpPort = udpPort;
         }
 
         public string Id { get; set; }
@@ -17,10 +16,5 @@ namespace StandIn.Servers
         public string Ip { get; set; }
         // TCP port; below 31470 the client joins with Telepathy, from it on with KCP.
         public int Port { get; set; }
-        // 0 when the server has no UDP port.
-        public int UdpPort { get; set; }
-        // The tier word the client reads, optionally with a percentage: "Full (100%)" marks a full server.
-        public string Population { get; set; } = "Ideal (0%)";
-        public int RequiredRebirths { get; set; }
     }
 }

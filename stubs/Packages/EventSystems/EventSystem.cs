@@ -12,15 +12,10 @@ namespace UnityEngine.EventSystems
 
         public GameObject currentSelectedGameObject { get; private set; }
 
-        public bool alreadySelecting { get; private set; }
+        // Selecting sends no callbacks here, so no selection is ever under way.
+        public bool alreadySelecting => false;
 
-        public void SetSelectedGameObject(GameObject selected)
-        {
-            if (alreadySelecting) return;
-            alreadySelecting = true;
-            currentSelectedGameObject = selected;
-            alreadySelecting = false;
-        }
+        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
 
         // UGUI graphics are never drawn here, so a pointer ray hits none of them.
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)

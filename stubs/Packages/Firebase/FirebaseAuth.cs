@@ -62,7 +62,7 @@ namespace Firebase.Auth
         // or a new one is made.
         public Task<FirebaseUser> SignInWithCredentialAsync(Credential credential)
         {
-            if (!ReadGoogle(credential, out string googleId, out string email))
+            if (!LocalSignIn.TryReadGoogleToken(credential?.IdToken, out string googleId, out string email))
                 return Fail<FirebaseUser>(AuthError.InvalidCredential, "The Google credential is not valid.");
             LocalAccount account = m_Accounts.Find(a => a.GoogleId == googleId) ?? ByEmail(email);
             if (account == null)
@@ -84,7 +84,7 @@ namespace Firebase.Auth
         internal Task<AuthResult> Link(FirebaseUser user, Credential credential)
         {
             if (!Exists(user.Account)) return Fail<AuthResult>(AuthError.UserNotFound, "The account no longer exists.");
-            if (!ReadGoogle(credential, out string googleId, out string email))
+            if (!LocalSignIn.TryReadGoogleToken(credential?.IdToken, out string googleId, out string email))
                 return Fail<AuthResult>(AuthError.InvalidCredential, "The Google credential is not valid.");
             if (m_Accounts.Exists(a => a != user.Account && a.GoogleId == googleId))
                 return Fail<AuthResult>(AuthError.CredentialAlreadyInUse, "This Google account belongs to another account.");
@@ -121,15 +121,6 @@ namespace Firebase.Auth
             if (at <= 0 || at == e.Length - 1 || e.IndexOf(' ') >= 0) return AuthError.InvalidEmail;
             if (string.IsNullOrEmpty(password)) return AuthError.MissingPassword;
             return null;
-        }
-
-        // The Google account id and email of an unexpired token from the Google sign-in stand-in.
-        static bool ReadGoogle(Credential credential, out string googleId, out string email)
-        {
-            var payload = LocalSignIn.Decode(credential?.IdToken);
-            googleId = (string)payload?["sub"];
-            email = (string)payload?["email"];
-            return payload != null && (string)payload["iss"] == "local-google" && !LocalSignIn.Expired(payload) && googleId != null;
         }
     }
 }

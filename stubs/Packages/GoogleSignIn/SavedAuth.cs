@@ -23,18 +23,20 @@ namespace Assets.SimpleSignIn.Google.Scripts
         {
             if (!File.Exists(FilePath(clientId))) return null;
             JsonNode saved = JsonNode.Parse(File.ReadAllText(FilePath(clientId)));
-            return new SavedAuth
-            {
-                m_ClientId = clientId,
-                TokenResponse = new TokenResponse
-                {
-                    IdToken = (string)saved["idToken"],
-                    RefreshToken = (string)saved["refreshToken"],
-                    ExpirationTime = DateTimeOffset.FromUnixTimeSeconds((long)saved["expires"]),
-                },
-                UserInfo = new UserInfo { email = (string)saved["email"] },
-            };
+            return Of(clientId, (string)saved["idToken"], (string)saved["refreshToken"], (long)saved["expires"], (string)saved["email"]);
         }
+
+        static SavedAuth Of(string clientId, string idToken, string refreshToken, long expires, string email) => new SavedAuth
+        {
+            m_ClientId = clientId,
+            TokenResponse = new TokenResponse
+            {
+                IdToken = idToken,
+                RefreshToken = refreshToken,
+                ExpirationTime = DateTimeOffset.FromUnixTimeSeconds(expires),
+            },
+            UserInfo = new UserInfo { email = email },
+        };
 
         public void Delete() => File.Delete(FilePath(m_ClientId));
 
@@ -48,16 +50,17 @@ namespace Assets.SimpleSignIn.Google.Scripts
             {
                 ["iss"] = "local-google", ["aud"] = clientId, ["sub"] = sub, ["email"] = email, ["iat"] = now, ["exp"] = now + 3600,
             };
+            string idToken = LocalSignIn.Encode(payload), refreshToken = Guid.NewGuid().ToString("N");
             var saved = new JsonObject
             {
-                ["idToken"] = LocalSignIn.Encode(payload),
-                ["refreshToken"] = Guid.NewGuid().ToString("N"),
+                ["idToken"] = idToken,
+                ["refreshToken"] = refreshToken,
                 ["expires"] = now + 3600,
                 ["email"] = email,
             };
             Directory.CreateDirectory(LocalSignIn.Folder);
             File.WriteAllText(FilePath(clientId), saved.ToJsonString());
-            return GetInstance(clientId);
+            return Of(clientId, idToken, refreshToken, now + 3600, email);
         }
     }
 }

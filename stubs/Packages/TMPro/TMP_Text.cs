@@ -89,7 +89,6 @@ namespace TMPro
         public TMP_TextInfo textInfo => m_TextInfo;
         public Bounds textBounds => m_TextBounds;
         public float renderedWidth => m_TextBounds.size.x;
-        public float renderedHeight => m_TextBounds.size.y;
 
         // One em in the text's local units: the font size on a canvas.
         protected virtual float unitsPerPoint => 1f;

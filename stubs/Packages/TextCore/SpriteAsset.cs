@@ -5,8 +5,6 @@ namespace UnityEngine.TextCore.Text
 {
     public class SpriteAsset : TextAsset
     {
-        readonly Dictionary<uint, SpriteCharacter> m_CharacterLookup = new Dictionary<uint, SpriteCharacter>();
-
         // The sheet and its face have no public setters.
         public FaceInfo faceInfo { get; internal set; }
         public Texture spriteSheet { get; internal set; }
@@ -14,12 +12,9 @@ namespace UnityEngine.TextCore.Text
         public List<SpriteCharacter> spriteCharacterTable { get; set; } = new List<SpriteCharacter>();
         public List<SpriteAsset> fallbackSpriteAssets { get; set; } = new List<SpriteAsset>();
 
-        // Rebuilds the lookups by character code; the first entry of a code wins.
+        // Nothing here looks a sprite up by its character code, so there is no lookup to rebuild.
         public void UpdateLookupTables()
         {
-            m_CharacterLookup.Clear();
-            foreach (var character in spriteCharacterTable)
-                if (character != null) m_CharacterLookup.TryAdd(character.unicode, character);
         }
     }
 }
