@@ -63,12 +63,10 @@ namespace StandIn
             map[source.m_Transform] = go.m_Transform;
             foreach (Component c in source.m_Components)
                 if (c is not Transform && !c.m_Destroyed) map[c] = Scripts.Attach(go, c.GetType());
-            if (source.m_Transform.m_Parent == null) go.m_ActiveSelf = false;
             foreach (Transform child in source.m_Transform.m_Children)
             {
                 GameObject cc = Build(child.m_GameObject, map);
                 cc.m_Transform.SetParent(go.m_Transform, false);
-                cc.m_Transform.CopyFrom(child);
             }
             return go;
         }

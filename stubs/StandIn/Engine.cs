@@ -1,5 +1,5 @@
 // Part of the stand-ins (not an outside API): what the start program uses to play the engine's part:
-// register scene builders, start, run frames, feed keys, choose the data and resources folders, quit.
+// register scene builders, start, run frames, feed keys, choose the data folder, quit.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -23,9 +23,6 @@ namespace StandIn
 
         /// <summary>Folder of Application.persistentDataPath (PlayerPrefs and the game's saved files).</summary>
         public static string DataFolder { get; set; }
-
-        /// <summary>Folder that Resources.Load reads; by default 005_Cyrolin's Resources folder.</summary>
-        public static string ResourcesFolder { get; set; }
 
         /// <summary>Application.version (the build's version).</summary>
         public static string Version
@@ -129,13 +126,6 @@ namespace StandIn
         /// <summary>Presses (true) or releases (false) a key; Input sees it from the next frame.</summary>
         public static void SetKey(KeyCode key, bool down) => Input.SetKey(key, down);
 
-        /// <summary>Sends OnApplicationFocus to the scripts and raises Application.focusChanged.</summary>
-        public static void SetFocus(bool focus)
-        {
-            Scripts.Broadcast("OnApplicationFocus", focus);
-            Application.RaiseFocusChanged(focus);
-        }
-
         /// <summary>Sends OnApplicationPause to the scripts.</summary>
         public static void SetPaused(bool paused) => Scripts.Broadcast("OnApplicationPause", paused);
 
@@ -154,10 +144,6 @@ namespace StandIn
 
         /// <summary>Makes an object (a prefab, a ScriptableObject...) loadable by Resources.Load at this path.</summary>
         public static void AddResource(string path, Object asset) => Resources.Add(path, asset);
-
-        /// <summary>Teaches Resources.Load to read files with this extension (".uxml") as the given type.</summary>
-        public static void RegisterAssetLoader(string extension, Type assetType, Func<string, Object> loadFile)
-            => Resources.AddLoader(extension, assetType, loadFile);
 
         static void RunInit(RuntimeInitializeLoadType when)
         {
@@ -210,7 +196,6 @@ namespace StandIn
         {
             var seen = new Dictionary<string, Assembly>();
             var todo = new Queue<Assembly>(AppDomain.CurrentDomain.GetAssemblies());
-            if (Assembly.GetEntryAssembly() is Assembly entry) todo.Enqueue(entry);
             while (todo.Count > 0)
             {
                 Assembly asm = todo.Dequeue();

@@ -23,28 +23,6 @@ namespace StandIn
 
         public override void Post(SendOrPostCallback d, object state) => m_Queue.Enqueue((d, state));
 
-        public override void Send(SendOrPostCallback d, object state)
-        {
-            if (IsCurrent)
-            {
-                d(state);
-                return;
-            }
-            using var done = new ManualResetEventSlim();
-            Post(s =>
-            {
-                try
-                {
-                    d(s);
-                }
-                finally
-                {
-                    done.Set();
-                }
-            }, state);
-            done.Wait();
-        }
-
         public override SynchronizationContext CreateCopy() => this;
 
         // Runs what was posted before this call; later posts wait for the next frame.

@@ -12,6 +12,7 @@ namespace StandIn
     internal static class Messages
     {
         static readonly Dictionary<(Type, string, Type), MethodInfo> s_Methods = new Dictionary<(Type, string, Type), MethodInfo>();
+        static readonly Dictionary<(Type, string, Type), MethodInfo> s_Found = new Dictionary<(Type, string, Type), MethodInfo>();
         static readonly Dictionary<Type, int> s_Orders = new Dictionary<Type, int>();
 
         const BindingFlags Flags = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
@@ -31,8 +32,16 @@ namespace StandIn
             return m;
         }
 
-        // A method for Invoke/SendMessage/StartCoroutine(string): no parameter, or one when a value is given.
+        // A method for Invoke/SendMessage/StartCoroutine(string): no parameter, or one when a value is given;
+        // one lookup per type, name and value type.
         internal static MethodInfo FindMethod(Type type, string name, object value)
+        {
+            var key = (type, name, value?.GetType());
+            if (!s_Found.TryGetValue(key, out MethodInfo m)) s_Found[key] = m = Search(type, name, value);
+            return m;
+        }
+
+        static MethodInfo Search(Type type, string name, object value)
         {
             for (Type t = type; !IsEngineBase(t); t = t.BaseType)
             {
@@ -57,8 +66,6 @@ namespace StandIn
             }
             return order;
         }
-
-        internal static bool Has(Object target, string name) => Get(target.GetType(), name) != null;
 
         // Calls the message if the script declares it; an exception is logged, as the engine does.
         internal static bool Call(Object target, string name)

@@ -1,4 +1,4 @@
-// Part of the stand-ins (not an outside API): reads and writes PNG files for Texture2D.LoadImage/EncodeToPNG.
+// Part of the stand-ins (not an outside API): reads PNG files for Texture2D.LoadImage.
 // Pixels are row by row from the bottom, as textures keep them.
 using System;
 using System.IO;
@@ -24,7 +24,7 @@ namespace StandIn
             int pos = 8;
             while (pos + 8 <= data.Length)
             {
-                int len = (data[pos] << 24) | (data[pos + 1] << 16) | (data[pos + 2] << 8) | data[pos + 3];
+                int len = ReadInt(data, pos);
                 string type = System.Text.Encoding.ASCII.GetString(data, pos + 4, 4);
                 int body = pos + 8;
                 if (len < 0 || body + len > data.Length) return false;
@@ -144,70 +144,6 @@ namespace StandIn
                     return new Color32(Sample(line, x * 4, bitDepth), Sample(line, x * 4 + 1, bitDepth),
                         Sample(line, x * 4 + 2, bitDepth), Sample(line, x * 4 + 3, bitDepth));
             }
-        }
-
-        internal static byte[] Encode(int width, int height, Color32[] pixels)
-        {
-            var raw = new MemoryStream();
-            using (var z = new ZLibStream(raw, CompressionLevel.Optimal, true))
-            {
-                var line = new byte[width * 4 + 1];
-                for (int y = height - 1; y >= 0; y--)
-                {
-                    for (int x = 0; x < width; x++)
-                    {
-                        Color32 c = pixels[y * width + x];
-                        line[1 + x * 4] = c.r;
-                        line[2 + x * 4] = c.g;
-                        line[3 + x * 4] = c.b;
-                        line[4 + x * 4] = c.a;
-                    }
-                    z.Write(line, 0, line.Length);
-                }
-            }
-            var png = new MemoryStream();
-            png.Write(Signature, 0, 8);
-            var ihdr = new byte[13];
-            WriteInt(ihdr, 0, width);
-            WriteInt(ihdr, 4, height);
-            ihdr[8] = 8;
-            ihdr[9] = 6;
-            Chunk(png, "IHDR", ihdr);
-            Chunk(png, "IDAT", raw.ToArray());
-            Chunk(png, "IEND", new byte[0]);
-            return png.ToArray();
-        }
-
-        static void WriteInt(byte[] d, int i, int v)
-        {
-            d[i] = (byte)(v >> 24);
-            d[i + 1] = (byte)(v >> 16);
-            d[i + 2] = (byte)(v >> 8);
-            d[i + 3] = (byte)v;
-        }
-
-        static void Chunk(Stream s, string type, byte[] body)
-        {
-            var head = new byte[8];
-            WriteInt(head, 0, body.Length);
-            System.Text.Encoding.ASCII.GetBytes(type, 0, 4, head, 4);
-            s.Write(head, 0, 8);
-            s.Write(body, 0, body.Length);
-            uint crc = Crc(head.AsSpan(4, 4), 0xFFFFFFFF);
-            crc = Crc(body, crc) ^ 0xFFFFFFFF;
-            var tail = new byte[4];
-            WriteInt(tail, 0, (int)crc);
-            s.Write(tail, 0, 4);
-        }
-
-        static uint Crc(ReadOnlySpan<byte> data, uint crc)
-        {
-            foreach (byte b in data)
-            {
-                crc ^= b;
-                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
-            }
-            return crc;
         }
     }
 }

@@ -15,6 +15,7 @@ namespace StandIn
         {
             public MonoBehaviour owner;
             public string method;
+            public MethodInfo found;
             public double at;
             public float repeat;
         }
@@ -24,9 +25,9 @@ namespace StandIn
         static readonly List<(Object obj, double at)> s_Destroys = new List<(Object, double)>();
         static readonly List<Func<bool>> s_Polls = new List<Func<bool>>();
 
-        internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine, string methodName)
+        internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine(owner, routine) { m_MethodName = methodName };
+            var co = new Coroutine(owner, routine);
             s_Coroutines.Add(co);
             Step(co);
             return co;
@@ -128,12 +129,13 @@ namespace StandIn
 
         internal static void AddInvoke(MonoBehaviour owner, string method, float time, float repeat)
         {
-            if (Messages.FindMethod(owner.GetType(), method, null) == null)
+            MethodInfo found = Messages.FindMethod(owner.GetType(), method, null);
+            if (found == null)
             {
                 Debug.LogError("Trying to Invoke method: " + owner.GetType().Name + "." + method + " couldn't be called.");
                 return;
             }
-            s_Timers.Add(new Timer { owner = owner, method = method, at = Time.timeAsDouble + time, repeat = repeat });
+            s_Timers.Add(new Timer { owner = owner, method = method, found = found, at = Time.timeAsDouble + time, repeat = repeat });
         }
 
         internal static void CancelInvoke(MonoBehaviour owner, string method) =>
@@ -154,8 +156,7 @@ namespace StandIn
                 if (Time.timeAsDouble < t.at || !t.owner.m_GameObject.activeInHierarchy) continue;
                 if (t.repeat < 0f) s_Timers.Remove(t);
                 else t.at += Math.Max(t.repeat, 0.0001f);
-                MethodInfo m = Messages.FindMethod(t.owner.GetType(), t.method, null);
-                Messages.Invoke(t.owner, m, m.GetParameters().Length == 0 ? null : new object[] { null });
+                Messages.Invoke(t.owner, t.found, t.found.GetParameters().Length == 0 ? null : new object[] { null });
             }
         }
 

@@ -14,6 +14,7 @@ namespace StandIn
         static readonly List<MonoBehaviour> s_Scripts = new List<MonoBehaviour>();
         static readonly List<Object> s_Assets = new List<Object>();
         static readonly List<MonoBehaviour> s_Deferred = new List<MonoBehaviour>();
+        static MonoBehaviour[] s_Sorted = Array.Empty<MonoBehaviour>();
         static bool s_Dirty, s_Compact;
         static long s_Seq;
         static int s_Deferring;
@@ -36,17 +37,6 @@ namespace StandIn
         {
             s_Assets.RemoveAll(a => a.m_Destroyed);
             return s_Assets.ToArray();
-        }
-
-        internal static int RootIndex(GameObject go)
-        {
-            int i = 0;
-            foreach (GameObject g in AllGameObjects())
-            {
-                if (g == go) return i;
-                if (g.m_Transform.m_Parent == null && g.m_Scene == go.m_Scene) i++;
-            }
-            return -1;
         }
 
         internal static Component AddComponent(GameObject go, Type type)
@@ -239,7 +229,7 @@ namespace StandIn
             c.OnDestroyedByEngine();
         }
 
-        // Live scripts in execution order (DefaultExecutionOrder, then creation).
+        // Live scripts in execution order (DefaultExecutionOrder, then creation); kept until scripts come or go.
         internal static MonoBehaviour[] Sorted()
         {
             if (s_Dirty)
@@ -250,9 +240,10 @@ namespace StandIn
                     int c = Messages.Order(a.GetType()).CompareTo(Messages.Order(b.GetType()));
                     return c != 0 ? c : a.m_Seq.CompareTo(b.m_Seq);
                 });
+                s_Sorted = s_Scripts.ToArray();
                 s_Dirty = false;
             }
-            return s_Scripts.ToArray();
+            return s_Sorted;
         }
 
         internal static void RunStarts()

@@ -5,8 +5,6 @@ namespace UnityEngine
     {
         public float length { get; set; }
 
-        public float frameRate { get; set; } = 60f;
-
         public bool legacy { get; set; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Animator: keeps its parameters, triggers and the state asked for (nothing animates).
+// Stand-in for UnityEngine.Animator: keeps its parameters and triggers (nothing animates).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -13,13 +13,7 @@ namespace UnityEngine
 
         public float speed { get; set; } = 1f;
 
-        public bool applyRootMotion { get; set; }
-
-        public bool keepAnimatorStateOnDisable { get; set; }
-
         public bool isInitialized => runtimeAnimatorController != null;
-
-        public int currentStateHash { get; private set; }
 
         // A stable hash of a parameter or state name (CRC-32).
         public static int StringToHash(string name)
@@ -48,17 +42,17 @@ namespace UnityEngine
         public int GetInteger(string name) => Get<int>(StringToHash(name));
         public int GetInteger(int id) => Get<int>(id);
 
-        // A trigger stays set until a transition would consume it, or until reset.
+        // A trigger stays set until a transition would consume it.
         public void SetTrigger(string name) => m_Parameters[StringToHash(name)] = true;
         public void SetTrigger(int id) => m_Parameters[id] = true;
-        public void ResetTrigger(string name) => m_Parameters.Remove(StringToHash(name));
-        public void ResetTrigger(int id) => m_Parameters.Remove(id);
 
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => currentStateHash = StringToHash(stateName);
+        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
+        {
+        }
 
-        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) => currentStateHash = stateNameHash;
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1) => Play(stateName, layer);
+        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
+        {
+        }
 
         // Advances the animation by deltaTime: nothing is animated.
         public void Update(float deltaTime)

@@ -29,10 +29,7 @@ namespace UnityEngine
         public static bool isEditor => false;
         public static bool isBatchMode => false;
         public static bool isMobilePlatform => false;
-        public static bool isFocused => true;
-        public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
-        public static string unityVersion => "6000.0.0f1";
 
         /// <summary>The build's version; the start may set it.</summary>
         public static string version { get; internal set; } = "1.0";
@@ -122,9 +119,5 @@ namespace UnityEngine
         }
 
         internal static void RaiseQuitting() => quitting?.Invoke();
-
-        internal static void RaiseFocusChanged(bool focus) => focusChanged?.Invoke(focus);
-
-        internal static void RaiseLowMemory() => lowMemory?.Invoke();
     }
 }

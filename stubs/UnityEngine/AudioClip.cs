@@ -16,12 +16,6 @@ namespace UnityEngine
 
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-
-        public bool LoadAudioData() => true;
-
-        public bool UnloadAudioData() => true;
-
         // Sample count and rate read from a WAV or Ogg file's headers; other kinds stay empty.
         internal static AudioClip FromFile(string name, byte[] data)
         {

@@ -4,7 +4,5 @@ namespace UnityEngine
     public static class AudioSettings
     {
         public static double dspTime => Time.realtimeSinceStartupAsDouble;
-
-        public static int outputSampleRate => 48000;
     }
 }

@@ -23,8 +23,6 @@ namespace UnityEngine
 
         public float spatialBlend { get; set; }
 
-        public float panStereo { get; set; }
-
         public float dopplerLevel { get; set; } = 1f;
 
         public float minDistance { get; set; } = 1f;
@@ -32,8 +30,6 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
 
         public AudioRolloffMode rolloffMode { get; set; }
-
-        public bool ignoreListenerPause { get; set; }
 
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
@@ -75,12 +71,6 @@ namespace UnityEngine
             m_Started += delay;
         }
 
-        public void PlayScheduled(double time) => Play();
-
-        public void SetScheduledStartTime(double time)
-        {
-        }
-
         public void SetScheduledEndTime(double time)
         {
         }
@@ -111,10 +101,6 @@ namespace UnityEngine
             if (!m_Paused) return;
             m_Started += Now - m_PausedAt;
             m_Paused = false;
-        }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f)
-        {
         }
     }
 }

@@ -7,8 +7,6 @@ namespace UnityEngine
 
         public float edgeRadius { get; set; }
 
-        public bool autoTiling { get; set; }
-
         internal override Bounds ShapeBounds => BoxBounds(size + new Vector2(edgeRadius, edgeRadius) * 2f);
     }
 }

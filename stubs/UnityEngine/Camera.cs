@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.Camera: a view into the world with the maths between world, viewport and
 // screen points; nothing is drawn.
 using System.Collections.Generic;
-using StandIn;
 
 namespace UnityEngine
 {
@@ -25,13 +24,8 @@ namespace UnityEngine
         {
             get
             {
-                var list = new List<Camera>();
-                foreach (GameObject go in Scripts.AllGameObjects())
-                {
-                    if (!go.activeInHierarchy) continue;
-                    foreach (Component c in go.m_Components)
-                        if (c is Camera cam && cam.enabled && !cam.m_Destroyed) list.Add(cam);
-                }
+                List<Camera> list = Object.Find(typeof(Camera), false).ConvertAll(o => (Camera)o);
+                list.RemoveAll(cam => !cam.enabled);
                 list.Sort((a, b) => a.depth.CompareTo(b.depth));
                 return list.ToArray();
             }
@@ -96,8 +90,6 @@ namespace UnityEngine
             set => m_Aspect = value;
         }
 
-        public void ResetAspect() => m_Aspect = -1f;
-
         public void ResetProjectionMatrix()
         {
         }
@@ -145,8 +137,6 @@ namespace UnityEngine
         public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreenPoint(WorldToViewportPoint(position));
 
         public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
 
         public Matrix4x4 projectionMatrix
         {

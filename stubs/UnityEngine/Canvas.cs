@@ -17,17 +17,9 @@ namespace UnityEngine
 
         public bool overrideSorting { get; set; }
 
-        public bool pixelPerfect { get; set; }
-
         public Camera worldCamera { get; set; }
 
-        public float planeDistance { get; set; } = 100f;
-
         public float scaleFactor { get; set; } = 1f;
-
-        public float referencePixelsPerUnit { get; set; } = 100f;
-
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
 
         // The topmost canvas among this one and its parents.
         public Canvas rootCanvas

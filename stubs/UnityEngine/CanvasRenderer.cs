@@ -15,8 +15,6 @@ namespace UnityEngine
 
         public void SetAlpha(float alpha) => m_Color.a = alpha;
 
-        public float GetAlpha() => m_Color.a;
-
         public void Clear()
         {
         }

@@ -7,8 +7,6 @@ namespace UnityEngine
 
         public Vector3 velocity { get; private set; }
 
-        public bool isGrounded => false;
-
         public float radius { get; set; } = 0.5f;
 
         public float height { get; set; } = 2f;

@@ -15,10 +15,6 @@ namespace UnityEngine
 
         public float density { get; set; } = 1f;
 
-        public bool usedByEffector { get; set; }
-
-        public bool usedByComposite { get; set; }
-
         public Rigidbody2D attachedRigidbody => gameObject.GetComponentInParent<Rigidbody2D>(true);
 
         // Live, enabled and in an active object.
@@ -118,15 +114,6 @@ namespace UnityEngine
                 if (tMin > tMax) return -1f;
             }
             return tMin;
-        }
-
-        public bool IsTouching(Collider2D collider) => Live && collider != null && collider.Live && Overlaps(collider);
-
-        public bool IsTouchingLayers(int layerMask = -1)
-        {
-            foreach (Collider2D c in s_All)
-                if (c != this && c.Live && (layerMask & (1 << c.gameObject.layer)) != 0 && IsTouching(c)) return true;
-            return false;
         }
     }
 }

@@ -52,8 +52,6 @@ namespace UnityEngine
 
         public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
 
-        public float maxColorComponent => Math.Max(r, Math.Max(g, b));
-
         public Color linear => new Color(ToLinear(r), ToLinear(g), ToLinear(b), a);
 
         public Color gamma => new Color(ToGamma(r), ToGamma(g), ToGamma(b), a);
@@ -92,24 +90,6 @@ namespace UnityEngine
                 c.b = Mathf.Clamp01(c.b);
             }
             return c;
-        }
-
-        public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V)
-        {
-            float max = rgbColor.maxColorComponent, min = Math.Min(rgbColor.r, Math.Min(rgbColor.g, rgbColor.b));
-            float d = max - min;
-            V = max;
-            S = max > 0f ? d / max : 0f;
-            if (d <= 0f)
-            {
-                H = 0f;
-                return;
-            }
-            if (max == rgbColor.r) H = (rgbColor.g - rgbColor.b) / d;
-            else if (max == rgbColor.g) H = 2f + (rgbColor.b - rgbColor.r) / d;
-            else H = 4f + (rgbColor.r - rgbColor.g) / d;
-            H /= 6f;
-            if (H < 0f) H += 1f;
         }
 
         public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);

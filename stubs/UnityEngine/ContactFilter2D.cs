@@ -10,22 +10,11 @@ namespace UnityEngine
         public float minDepth;
         public float maxDepth;
 
-        public ContactFilter2D NoFilter()
-        {
-            useTriggers = true;
-            useLayerMask = false;
-            useDepth = false;
-            layerMask = -1;
-            return this;
-        }
-
         public void SetLayerMask(LayerMask layerMask)
         {
             this.layerMask = layerMask;
             useLayerMask = true;
         }
-
-        public void ClearLayerMask() => useLayerMask = false;
 
         public void SetDepth(float minDepth, float maxDepth)
         {

@@ -13,7 +13,6 @@ namespace UnityEngine
             modifiers = other.modifiers;
             mousePosition = other.mousePosition;
             button = other.button;
-            clickCount = other.clickCount;
         }
 
         public static Event current { get; set; }
@@ -32,10 +31,6 @@ namespace UnityEngine
 
         public int button { get; set; }
 
-        public int clickCount { get; set; }
-
-        public string commandName { get; set; } = "";
-
         public bool shift => (modifiers & EventModifiers.Shift) != 0;
 
         public bool control => (modifiers & EventModifiers.Control) != 0;
@@ -44,17 +39,6 @@ namespace UnityEngine
 
         public bool command => (modifiers & EventModifiers.Command) != 0;
 
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
-
         public void Use() => type = EventType.Used;
-
-        public static Event KeyboardEvent(string key)
-        {
-            var e = new Event { type = EventType.KeyDown };
-            if (System.Enum.TryParse(key, true, out KeyCode k)) e.keyCode = k;
-            return e;
-        }
     }
 }

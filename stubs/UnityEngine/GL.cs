@@ -3,11 +3,7 @@ namespace UnityEngine
 {
     public static class GL
     {
-        public const int TRIANGLES = 4;
-        public const int TRIANGLE_STRIP = 5;
         public const int QUADS = 7;
-        public const int LINES = 1;
-        public const int LINE_STRIP = 2;
 
         public static void PushMatrix()
         {
@@ -22,10 +18,6 @@ namespace UnityEngine
         }
 
         public static void LoadPixelMatrix(float left, float right, float bottom, float top)
-        {
-        }
-
-        public static void LoadOrtho()
         {
         }
 

@@ -30,9 +30,5 @@ namespace UnityEngine
         public static bool Toggle(Rect position, bool value, string text) => value;
 
         public static bool Toggle(Rect position, bool value, GUIContent content) => value;
-
-        public static void DrawTexture(Rect position, Texture image)
-        {
-        }
     }
 }

@@ -4,9 +4,5 @@ namespace UnityEngine
     public static class GUIUtility
     {
         public static string systemCopyBuffer { get; set; } = "";
-
-        public static int hotControl { get; set; }
-
-        public static int keyboardControl { get; set; }
     }
 }

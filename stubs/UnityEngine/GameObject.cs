@@ -41,8 +41,6 @@ namespace UnityEngine
 
         public int layer { get; set; }
 
-        public bool isStatic { get; set; }
-
         public string tag
         {
             get => m_Tag;
@@ -246,15 +244,6 @@ namespace UnityEngine
                 Debug.LogError("SendMessage " + methodName + " has no receiver!");
         }
 
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            bool any = false;
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-                any |= Messages.Send(t.m_GameObject, methodName, value);
-            if (!any && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
         public void BroadcastMessage(string methodName) => BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver);
 
         public void BroadcastMessage(string methodName, object parameter) => BroadcastMessage(methodName, parameter, SendMessageOptions.RequireReceiver);
@@ -291,16 +280,6 @@ namespace UnityEngine
                 Transform t = go.m_Transform.Find(path.Substring(slash + 1));
                 if (t != null && t.m_GameObject.activeInHierarchy) return t.m_GameObject;
             }
-            if (!rooted && slash >= 0)
-            {
-                // A relative path may start anywhere in the tree.
-                foreach (GameObject go in Scripts.AllGameObjects())
-                {
-                    if (!go.activeInHierarchy) continue;
-                    Transform t = go.m_Transform.Find(path);
-                    if (t != null && t.m_GameObject.activeInHierarchy) return t.m_GameObject;
-                }
-            }
             return null;
         }
 
@@ -311,14 +290,6 @@ namespace UnityEngine
             foreach (GameObject go in Scripts.AllGameObjects())
                 if (go.activeInHierarchy && go.m_Tag == tag) return go;
             return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            foreach (GameObject go in Scripts.AllGameObjects())
-                if (go.activeInHierarchy && go.m_Tag == tag) list.Add(go);
-            return list.ToArray();
         }
     }
 }

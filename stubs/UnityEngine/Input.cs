@@ -7,60 +7,40 @@ namespace UnityEngine
     {
         static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> s_Down = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> s_Up = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> s_NextDown = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> s_NextUp = new HashSet<KeyCode>();
 
         public static Vector3 mousePosition { get; internal set; }
 
         public static Vector2 mouseScrollDelta { get; internal set; }
 
-        public static bool mousePresent => true;
-
-        public static bool touchSupported => false;
-
         public static int touchCount => 0;
 
         public static bool backButtonLeavesApp { get; set; }
 
-        public static bool multiTouchEnabled { get; set; }
-
-        public static string inputString { get; internal set; } = "";
-
         public static Touch GetTouch(int index) => throw new System.ArgumentException("Index out of bounds.");
 
-        // A key pressed or released between frames shows as down/up during the next frame.
+        // A key pressed between frames shows as down during the next frame.
         internal static void SetKey(KeyCode key, bool down)
         {
-            if (down)
-            {
-                if (s_Held.Add(key)) s_NextDown.Add(key);
-            }
-            else if (s_Held.Remove(key)) s_NextUp.Add(key);
+            if (!down) s_Held.Remove(key);
+            else if (s_Held.Add(key)) s_NextDown.Add(key);
         }
 
         // Called at the start of each frame by the frame loop.
         internal static void BeginFrame()
         {
             s_Down.Clear();
-            s_Up.Clear();
             s_Down.UnionWith(s_NextDown);
-            s_Up.UnionWith(s_NextUp);
             s_NextDown.Clear();
-            s_NextUp.Clear();
         }
 
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
 
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
 
-        public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
-
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
 
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         public static bool anyKey => s_Held.Count > 0;
 
@@ -78,18 +58,13 @@ namespace UnityEngine
             _ => throw new System.ArgumentException("Input Button " + buttonName + " is not setup.")
         };
 
-        public static bool GetButton(string buttonName) => System.Array.Exists(ButtonKeys(buttonName), GetKey);
-
         public static bool GetButtonDown(string buttonName) => System.Array.Exists(ButtonKeys(buttonName), GetKeyDown);
-
-        public static bool GetButtonUp(string buttonName) => System.Array.Exists(ButtonKeys(buttonName), GetKeyUp);
 
         // Everything reads as released until keys are pressed again.
         public static void ResetInputAxes()
         {
             s_Held.Clear();
             s_Down.Clear();
-            s_Up.Clear();
         }
     }
 }

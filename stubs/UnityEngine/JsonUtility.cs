@@ -166,13 +166,6 @@ namespace UnityEngine
             return obj;
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            if (string.IsNullOrWhiteSpace(json)) return;
-            Overwrite(json, ref objectToOverwrite);
-        }
-
         static void Overwrite(string json, ref object obj)
         {
             JsonDocument doc;

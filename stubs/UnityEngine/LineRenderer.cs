@@ -29,10 +29,6 @@ namespace UnityEngine
 
         public Color endColor { get; set; } = Color.white;
 
-        public int numCapVertices { get; set; }
-
-        public int numCornerVertices { get; set; }
-
         public int positionCount
         {
             get => m_Positions.Length;
@@ -40,21 +36,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-
-        public Vector3 GetPosition(int index) => m_Positions[index];
-
-        public void SetPositions(Vector3[] positions)
-        {
-            positionCount = Math.Max(positionCount, positions.Length);
-            Array.Copy(positions, m_Positions, positions.Length);
-        }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, m_Positions.Length);
-            Array.Copy(m_Positions, positions, n);
-            return n;
-        }
 
         internal override Bounds LocalBounds
         {

@@ -26,10 +26,6 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
 
-        public int renderQueue { get; set; } = -1;
-
-        public int passCount => 1;
-
         public Color color
         {
             get => GetColor(s_Color);
@@ -41,10 +37,6 @@ namespace UnityEngine
             get => GetTexture(s_MainTex);
             set => SetTexture(s_MainTex, value);
         }
-
-        public Vector2 mainTextureOffset { get; set; }
-
-        public Vector2 mainTextureScale { get; set; } = Vector2.one;
 
         public string[] shaderKeywords
         {
@@ -92,8 +84,6 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => Get<Texture>(nameID, null);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public void SetMatrix(int nameID, Matrix4x4 value) => m_Values[nameID] = value;
-        public void SetMatrix(string name, Matrix4x4 value) => SetMatrix(Shader.PropertyToID(name), value);
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);

@@ -36,7 +36,6 @@ namespace UnityEngine
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public Vector4 GetVector(int nameID) => Get<Vector4>(nameID);
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public bool HasVector(int nameID) => Has<Vector4>(nameID);
         public void SetTexture(int nameID, Texture value) => m_Values[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => Get<Texture>(nameID);

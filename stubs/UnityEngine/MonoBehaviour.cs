@@ -12,8 +12,6 @@ namespace UnityEngine
         internal long m_Seq;
         CancellationTokenSource m_DestroyCancellation;
 
-        public bool useGUILayout { get; set; } = true;
-
         public CancellationToken destroyCancellationToken
         {
             get
@@ -38,7 +36,7 @@ namespace UnityEngine
                 Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
                 return null;
             }
-            return Scheduler.StartCoroutine(this, routine, null);
+            return Scheduler.StartCoroutine(this, routine);
         }
 
         public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);

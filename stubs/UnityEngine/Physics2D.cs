@@ -10,17 +10,8 @@ namespace UnityEngine
     {
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = -1;
 
-        static readonly int[] s_CollisionMasks = InitMasks();
         static readonly HashSet<(Collider2D, Collider2D)> s_Touching = new HashSet<(Collider2D, Collider2D)>();
-
-        static int[] InitMasks()
-        {
-            var m = new int[32];
-            for (int i = 0; i < 32; i++) m[i] = -1;
-            return m;
-        }
 
         public static Vector2 gravity { get; set; } = new Vector2(0f, -9.81f);
 
@@ -30,25 +21,8 @@ namespace UnityEngine
 
         public static bool autoSyncTransforms { get; set; }
 
-        public static int GetLayerCollisionMask(int layer) => s_CollisionMasks[layer];
-
-        public static void SetLayerCollisionMask(int layer, int layerMask) => s_CollisionMasks[layer] = layerMask;
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            if (ignore)
-            {
-                s_CollisionMasks[layer1] &= ~(1 << layer2);
-                s_CollisionMasks[layer2] &= ~(1 << layer1);
-            }
-            else
-            {
-                s_CollisionMasks[layer1] |= 1 << layer2;
-                s_CollisionMasks[layer2] |= 1 << layer1;
-            }
-        }
-
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => (s_CollisionMasks[layer1] & (1 << layer2)) == 0;
+        // Every layer collides with every layer.
+        public static int GetLayerCollisionMask(int layer) => -1;
 
         // Transforms are read when asked: nothing to sync.
         public static void SyncTransforms()
@@ -58,12 +32,12 @@ namespace UnityEngine
         static ContactFilter2D MaskFilter(int layerMask) =>
             new ContactFilter2D { useTriggers = queriesHitTriggers, useLayerMask = true, layerMask = layerMask };
 
+        // Filter and hit run no script code, so s_All can't change while it is read.
         static List<Collider2D> Query(ContactFilter2D filter, Func<Collider2D, bool> hit)
         {
             var found = new List<Collider2D>();
-            foreach (Collider2D c in Collider2D.s_All.ToArray())
+            foreach (Collider2D c in Collider2D.s_All)
                 if (c.Live && filter.Accepts(c) && hit(c)) found.Add(c);
-            Collider2D.s_All.RemoveAll(c => c.m_Destroyed);
             return found;
         }
 
@@ -190,13 +164,11 @@ namespace UnityEngine
         public static int CircleCast(Vector2 origin, float radius, Vector2 direction, ContactFilter2D contactFilter, List<RaycastHit2D> results, float distance = float.PositiveInfinity)
             => Fill(Cast(origin, radius, direction, distance, contactFilter), results);
 
-        public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers)
-            => Raycast(start, end - start, (end - start).magnitude, layerMask);
-
         // One physics step, run by the frame loop after FixedUpdate.
         internal static void Step(float dt)
         {
             Rigidbody2D.s_All.RemoveAll(b => b.m_Destroyed);
+            Collider2D.s_All.RemoveAll(c => c.m_Destroyed);
             foreach (Rigidbody2D body in Rigidbody2D.s_All.ToArray()) body.Step(dt);
             UpdateTriggers();
         }
@@ -205,16 +177,17 @@ namespace UnityEngine
         static void UpdateTriggers()
         {
             var now = new HashSet<(Collider2D, Collider2D)>();
-            Collider2D[] all = Collider2D.s_All.ToArray();
-            foreach (Collider2D a in all)
+            var live = new List<(Collider2D c, Rigidbody2D body, Transform root)>();
+            foreach (Collider2D c in Collider2D.s_All)
+                if (c.Live) live.Add((c, c.attachedRigidbody, c.transform.root));
+            foreach (var (a, aBody, aRoot) in live)
             {
-                if (!a.Live || a.attachedRigidbody == null) continue;
-                foreach (Collider2D b in all)
+                if (aBody == null) continue;
+                foreach (var (b, bBody, bRoot) in live)
                 {
-                    if (b == a || !b.Live || (!a.isTrigger && !b.isTrigger)) continue;
-                    if (b.attachedRigidbody != null && b.GetInstanceID() < a.GetInstanceID()) continue;
-                    if ((s_CollisionMasks[a.gameObject.layer] & (1 << b.gameObject.layer)) == 0) continue;
-                    if (a.transform.root == b.transform.root && a.attachedRigidbody == b.attachedRigidbody) continue;
+                    if (b == a || (!a.isTrigger && !b.isTrigger)) continue;
+                    if (bBody != null && b.GetInstanceID() < a.GetInstanceID()) continue;
+                    if (aRoot == bRoot && aBody == bBody) continue;
                     if (a.Overlaps(b)) now.Add(a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a));
                 }
             }

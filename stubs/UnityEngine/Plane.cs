@@ -27,10 +27,6 @@ namespace UnityEngine
 
         public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(normal, point) + distance;
 
-        public bool GetSide(Vector3 point) => GetDistanceToPoint(point) > 0f;
-
-        public Vector3 ClosestPointOnPlane(Vector3 point) => point - normal * GetDistanceToPoint(point);
-
         public bool Raycast(Ray ray, out float enter)
         {
             float along = Vector3.Dot(ray.direction, normal);

@@ -71,11 +71,6 @@ namespace UnityEngine
             lock (s_Lock) Values.Remove(key);
         }
 
-        public static void DeleteAll()
-        {
-            lock (s_Lock) Values.Clear();
-        }
-
         public static void Save()
         {
             lock (s_Lock)

@@ -19,8 +19,6 @@ namespace UnityEngine
             set => m_Direction = value.normalized;
         }
 
-        public Vector3 GetPoint(float distance) => origin + m_Direction * distance;
-
         public override string ToString() => "Origin: " + origin + ", Dir: " + m_Direction;
     }
 }

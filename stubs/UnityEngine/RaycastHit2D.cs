@@ -10,8 +10,6 @@ namespace UnityEngine
         public float fraction { get; set; }
         public Collider2D collider { get; set; }
 
-        public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
-
         public Transform transform => collider != null ? collider.transform : null;
 
         public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;

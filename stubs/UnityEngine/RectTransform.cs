@@ -55,15 +55,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Vector2 s = sizeDelta;
-            Vector2 ps = ParentSize;
-            int i = (int)axis;
-            s[i] = size - (anchorMax[i] - anchorMin[i]) * ps[i];
-            sizeDelta = s;
-        }
-
         // Corners in world space: bottom-left, top-left, top-right, bottom-right.
         public void GetWorldCorners(Vector3[] fourCornersArray)
         {
@@ -90,12 +81,6 @@ namespace UnityEngine
                 pivot = r.pivot;
                 sizeDelta = r.sizeDelta;
             }
-        }
-
-        public enum Axis
-        {
-            Horizontal,
-            Vertical
         }
     }
 }

@@ -53,10 +53,6 @@ namespace UnityEngine
 
         public int antiAliasing { get; set; } = 1;
 
-        public bool useMipMap { get; set; }
-
-        public bool autoGenerateMips { get; set; }
-
         public RenderTextureDescriptor descriptor => new RenderTextureDescriptor(m_Width, m_Height, format, depth);
 
         internal override Color32[] Pixels
@@ -70,11 +66,7 @@ namespace UnityEngine
 
         public bool Create() => true;
 
-        public bool IsCreated() => !m_Destroyed;
-
         public void Release() => m_Pixels = null;
-
-        public void DiscardContents() => m_Pixels = null;
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0,
             RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)

@@ -33,8 +33,6 @@ namespace UnityEngine
 
         public bool receiveShadows { get; set; } = true;
 
-        public uint renderingLayerMask { get; set; } = 1;
-
         public Material sharedMaterial { get; set; }
 
         public Material[] sharedMaterials

@@ -26,7 +26,6 @@ namespace UnityEngine
         {
             get
             {
-                if (Engine.ResourcesFolder != null) return Engine.ResourcesFolder;
                 if (s_DefaultRoot != null) return s_DefaultRoot;
                 foreach (string start in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
                 for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
@@ -138,17 +137,6 @@ namespace UnityEngine
             if (type == typeof(Font)) return new Font(Path.GetFileNameWithoutExtension(path));
             Debug.LogError("The resource " + path + " could not be loaded from the resource file!");
             return null;
-        }
-
-        public static void UnloadAsset(Object assetToUnload)
-        {
-        }
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            var op = new AsyncOperation();
-            op.SetDone();
-            return op;
         }
     }
 }

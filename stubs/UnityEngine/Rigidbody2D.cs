@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         internal static readonly List<Rigidbody2D> s_All = new List<Rigidbody2D>();
         Vector2? m_MoveTo;
-        float? m_RotateTo;
 
         public Rigidbody2D() => s_All.Add(this);
 
@@ -62,14 +61,6 @@ namespace UnityEngine
         // Reaches the position at the next physics step.
         public void MovePosition(Vector2 position) => m_MoveTo = position;
 
-        public void MoveRotation(float angle) => m_RotateTo = angle;
-
-        public bool IsSleeping() => false;
-
-        public void WakeUp()
-        {
-        }
-
         public void Sleep()
         {
         }
@@ -84,10 +75,8 @@ namespace UnityEngine
             }
             if (m_MoveTo.HasValue) position = m_MoveTo.Value;
             else if (linearVelocity != Vector2.zero) position += linearVelocity * dt;
-            if (m_RotateTo.HasValue) rotation = m_RotateTo.Value;
-            else if (!freezeRotation && angularVelocity != 0f) rotation += angularVelocity * dt;
+            if (!freezeRotation && angularVelocity != 0f) rotation += angularVelocity * dt;
             m_MoveTo = null;
-            m_RotateTo = null;
         }
     }
 }

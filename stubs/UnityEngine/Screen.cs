@@ -23,10 +23,6 @@ namespace UnityEngine
 
         public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
 
-        public static Resolution[] resolutions => new[] { currentResolution };
-
-        public static int sleepTimeout { get; set; }
-
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)

@@ -12,11 +12,5 @@ namespace UnityEngine
             tex.SetPixels32(pixels);
             return tex;
         }
-
-        public static void CaptureScreenshot(string filename)
-        {
-            Texture2D tex = CaptureScreenshotAsTexture();
-            System.IO.File.WriteAllBytes(filename, tex.EncodeToPNG());
-        }
     }
 }

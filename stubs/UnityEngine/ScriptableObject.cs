@@ -27,9 +27,5 @@ namespace UnityEngine
             }
             return null;
         }
-
-        public void SetDirty()
-        {
-        }
     }
 }

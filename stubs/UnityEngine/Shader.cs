@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, int> s_Ids = new Dictionary<string, int>();
         static readonly Dictionary<string, Shader> s_Shaders = new Dictionary<string, Shader>();
-        static readonly Dictionary<int, object> s_Globals = new Dictionary<int, object>();
 
         Shader() { }
 
@@ -28,17 +27,5 @@ namespace UnityEngine
         }
 
         public bool isSupported => true;
-
-        public int renderQueue => 2000;
-
-        public static void SetGlobalFloat(string name, float value) => s_Globals[PropertyToID(name)] = value;
-        public static void SetGlobalFloat(int nameID, float value) => s_Globals[nameID] = value;
-        public static float GetGlobalFloat(string name) => s_Globals.TryGetValue(PropertyToID(name), out object v) && v is float f ? f : 0f;
-        public static void SetGlobalColor(string name, Color value) => s_Globals[PropertyToID(name)] = value;
-        public static void SetGlobalColor(int nameID, Color value) => s_Globals[nameID] = value;
-        public static void SetGlobalVector(string name, Vector4 value) => s_Globals[PropertyToID(name)] = value;
-        public static void SetGlobalVector(int nameID, Vector4 value) => s_Globals[nameID] = value;
-        public static void SetGlobalTexture(string name, Texture value) => s_Globals[PropertyToID(name)] = value;
-        public static void SetGlobalTexture(int nameID, Texture value) => s_Globals[nameID] = value;
     }
 }

@@ -22,9 +22,5 @@ namespace UnityEngine
         public static string IDToName(int id) => id >= 0 && id < s_Names.Count ? s_Names[id] : "<unknown layer>";
 
         public static bool IsValid(int id) => id >= 0 && id < s_Names.Count;
-
-        public static int GetLayerValueFromID(int id) => id;
-
-        public static int GetLayerValueFromName(string name) => NameToID(name);
     }
 }

@@ -22,8 +22,6 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
 
-        public Texture2D associatedAlphaSplitTexture => null;
-
         public Rect rect { get; private set; }
 
         public Rect textureRect => rect;
@@ -38,8 +36,6 @@ namespace UnityEngine
         public Vector4 border { get; private set; }
 
         public bool packed => false;
-
-        public SpritePackingMode packingMode => SpritePackingMode.Rectangle;
 
         public Bounds bounds
         {

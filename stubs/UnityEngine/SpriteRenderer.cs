@@ -19,10 +19,6 @@ namespace UnityEngine
 
         public SpriteSortPoint spriteSortPoint { get; set; }
 
-        public SpriteMaskInteraction maskInteraction { get; set; }
-
-        public float adaptiveModeThreshold { get; set; } = 0.5f;
-
         // In Sliced and Tiled modes the drawn size; otherwise the sprite's size.
         public Vector2 size
         {

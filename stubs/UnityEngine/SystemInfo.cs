@@ -14,13 +14,7 @@ namespace UnityEngine
 
         public static string deviceModel => RuntimeInformation.OSArchitecture + " " + RuntimeInformation.OSDescription;
 
-        public static string deviceName => Environment.MachineName;
-
-        public static DeviceType deviceType => DeviceType.Desktop;
-
         public static string operatingSystem => RuntimeInformation.OSDescription;
-
-        public static int processorCount => Environment.ProcessorCount;
 
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
 
@@ -39,10 +33,6 @@ namespace UnityEngine
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
 
         public static string graphicsDeviceName => "Null Device";
-
-        public static int graphicsMemorySize => 0;
-
-        public static int maxTextureSize => 16384;
 
         public static CopyTextureSupport copyTextureSupport => CopyTextureSupport.RTToTexture;
 

@@ -24,8 +24,6 @@ namespace UnityEngine
 
         public byte[] bytes => (byte[])m_Bytes.Clone();
 
-        public long dataSize => m_Bytes.Length;
-
         public override string ToString() => text;
     }
 }

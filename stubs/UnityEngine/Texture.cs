@@ -11,16 +11,6 @@ namespace UnityEngine
 
         public virtual TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
 
-        public int anisoLevel { get; set; } = 1;
-
-        public float mipMapBias { get; set; }
-
-        public virtual int mipmapCount => 1;
-
-        public virtual bool isReadable => true;
-
-        public Vector2 texelSize => new Vector2(width == 0 ? 0f : 1f / width, height == 0 ? 0f : 1f / height);
-
         // The pixels, row by row from the bottom; textures that hold none answer null.
         internal virtual Color32[] Pixels => null;
     }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Texture2D: an image held as pixels (row by row from the bottom); PNG in and out.
+// Stand-in for UnityEngine.Texture2D: an image held as pixels (row by row from the bottom); PNG in, JPEG out.
 using System;
 using StandIn;
 using UnityEngine.Experimental.Rendering;
@@ -38,8 +38,6 @@ namespace UnityEngine
 
         public TextureFormat format { get; private set; }
 
-        public bool alphaIsTransparency { get; set; }
-
         internal override Color32[] Pixels => m_Pixels;
 
         static Texture2D Filled(Color32 c, string name)
@@ -49,10 +47,8 @@ namespace UnityEngine
             return t;
         }
 
-        static Texture2D s_White, s_Black, s_Gray;
+        static Texture2D s_White;
         public static Texture2D whiteTexture => s_White ? s_White : s_White = Filled(new Color32(255, 255, 255, 255), "UnityWhite");
-        public static Texture2D blackTexture => s_Black ? s_Black : s_Black = Filled(new Color32(0, 0, 0, 255), "UnityBlack");
-        public static Texture2D grayTexture => s_Gray ? s_Gray : s_Gray = Filled(new Color32(128, 128, 128, 255), "UnityGrey");
 
         public bool Reinitialize(int width, int height)
         {
@@ -85,24 +81,9 @@ namespace UnityEngine
             return y * m_Width + x;
         }
 
-        public Color GetPixel(int x, int y) => m_Pixels.Length == 0 ? default : (Color)m_Pixels[Index(x, y)];
-
-        public Color GetPixelBilinear(float u, float v) => GetPixel(Mathf.FloorToInt(u * m_Width), Mathf.FloorToInt(v * m_Height));
-
         public void SetPixel(int x, int y, Color color)
         {
             if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = color;
-        }
-
-        public Color[] GetPixels() => Array.ConvertAll(m_Pixels, c => (Color)c);
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var result = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-            for (int i = 0; i < blockWidth; i++)
-                result[j * blockWidth + i] = m_Pixels[(y + j) * m_Width + x + i];
-            return result;
         }
 
         public void SetPixels(Color[] colors) => SetPixels(0, 0, m_Width, m_Height, colors);
@@ -122,25 +103,6 @@ namespace UnityEngine
         {
             for (int j = 0; j < blockHeight; j++)
                 Array.Copy(colors, j * blockWidth, m_Pixels, (y + j) * m_Width + x, blockWidth);
-        }
-
-        public byte[] GetRawTextureData()
-        {
-            var bytes = new byte[m_Pixels.Length * 4];
-            for (int i = 0; i < m_Pixels.Length; i++)
-            {
-                bytes[i * 4] = m_Pixels[i].r;
-                bytes[i * 4 + 1] = m_Pixels[i].g;
-                bytes[i * 4 + 2] = m_Pixels[i].b;
-                bytes[i * 4 + 3] = m_Pixels[i].a;
-            }
-            return bytes;
-        }
-
-        public void LoadRawTextureData(byte[] data)
-        {
-            for (int i = 0; i < m_Pixels.Length && i * 4 + 3 < data.Length; i++)
-                m_Pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
         }
 
         // Nothing to upload: the pixels are the texture.
@@ -177,8 +139,6 @@ namespace UnityEngine
             m_Pixels = pixels;
             return true;
         }
-
-        public byte[] EncodeToPNG() => Png.Encode(m_Width, m_Height, m_Pixels);
 
         public byte[] EncodeToJPG(int quality = 75) => Jpeg.Encode(m_Width, m_Height, m_Pixels, quality);
     }

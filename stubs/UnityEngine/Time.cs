@@ -3,7 +3,7 @@ namespace UnityEngine
 {
     public static class Time
     {
-        internal static double s_Time, s_UnscaledTime, s_FixedTime, s_Realtime;
+        internal static double s_Time, s_UnscaledTime, s_FixedTime;
         internal static float s_DeltaTime, s_UnscaledDeltaTime;
         internal static bool s_InFixedStep;
 
@@ -13,17 +13,12 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble => s_UnscaledTime;
         public static float deltaTime => s_InFixedStep ? fixedDeltaTime : s_DeltaTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-        public static float smoothDeltaTime => s_DeltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float fixedTime => (float)s_FixedTime;
         public static double fixedTimeAsDouble => s_FixedTime;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep => s_InFixedStep;
-        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
-        internal static double s_LevelLoadTime;
 
         public static float realtimeSinceStartup => (float)StandIn.Engine.Realtime();
         public static double realtimeSinceStartupAsDouble => StandIn.Engine.Realtime();

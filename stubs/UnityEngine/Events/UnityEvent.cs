@@ -9,8 +9,6 @@ namespace UnityEngine.Events
 
         public void RemoveListener(UnityAction call) => m_Calls -= call;
 
-        public void RemoveAllListeners() => m_Calls = null;
-
         public void Invoke() => m_Calls?.Invoke();
     }
 }

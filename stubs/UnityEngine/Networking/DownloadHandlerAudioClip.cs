@@ -15,8 +15,6 @@ namespace UnityEngine.Networking
 
         public bool streamAudio { get; set; }
 
-        public bool compressed { get; set; }
-
         public AudioClip audioClip => m_Clip ??= m_Data != null ? AudioClip.FromFile(m_Name, m_Data) : null;
 
         public static AudioClip GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerAudioClip)?.audioClip;

@@ -18,7 +18,6 @@ namespace UnityEngine.Networking
         public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
         public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbCREATE = "CREATE";
         public const string kHttpVerbDELETE = "DELETE";
 
         public enum Result
@@ -74,12 +73,6 @@ namespace UnityEngine.Networking
 
         public int timeout { get; set; }
 
-        public int redirectLimit { get; set; } = 32;
-
-        public bool useHttpContinue { get; set; } = true;
-
-        public bool chunkedTransfer { get; set; }
-
         public DownloadHandler downloadHandler { get; set; }
 
         public UploadHandler uploadHandler { get; set; }
@@ -106,10 +99,6 @@ namespace UnityEngine.Networking
 
         public ulong uploadedBytes { get; private set; }
 
-        public float downloadProgress => isDone ? 1f : m_Operation == null ? -1f : 0f;
-
-        public float uploadProgress => isDone ? 1f : m_Operation == null ? -1f : 0f;
-
         public void SetRequestHeader(string name, string value)
         {
             if (!isModifiable) throw new InvalidOperationException("UnityWebRequest has already been sent; its request headers cannot be altered");
@@ -120,8 +109,6 @@ namespace UnityEngine.Networking
 
         public string GetResponseHeader(string name) =>
             m_ResponseHeaders != null && m_ResponseHeaders.TryGetValue(name, out string v) ? v : null;
-
-        public Dictionary<string, string> GetResponseHeaders() => m_ResponseHeaders;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -273,13 +260,6 @@ namespace UnityEngine.Networking
         public static UnityWebRequest Post(string uri, string postData, string contentType) =>
             PostBytes(uri, Encoding.UTF8.GetBytes(postData ?? ""), contentType);
 
-        public static UnityWebRequest Post(string uri, WWWForm formData)
-        {
-            UnityWebRequest request = PostBytes(uri, formData.data, null);
-            foreach (var h in formData.headers) request.SetRequestHeader(h.Key, h.Value);
-            return request;
-        }
-
         public static UnityWebRequest Post(string uri, Dictionary<string, string> formFields) =>
             PostBytes(uri, SerializeSimpleForm(formFields), "application/x-www-form-urlencoded");
 
@@ -287,7 +267,5 @@ namespace UnityEngine.Networking
             Encoding.UTF8.GetBytes(string.Join("&", formFields.Select(p => EscapeURL(p.Key) + "=" + EscapeURL(p.Value ?? ""))));
 
         public static string EscapeURL(string s) => s == null ? null : Uri.EscapeDataString(s);
-
-        public static string UnEscapeURL(string s) => s == null ? null : Uri.UnescapeDataString(s.Replace('+', ' '));
     }
 }

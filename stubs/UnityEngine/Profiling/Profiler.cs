@@ -5,10 +5,6 @@ namespace UnityEngine.Profiling
     {
         public static long GetTotalReservedMemoryLong() => System.Diagnostics.Process.GetCurrentProcess().WorkingSet64;
 
-        public static long GetTotalAllocatedMemoryLong() => System.GC.GetTotalMemory(false);
-
         public static long GetMonoHeapSizeLong() => System.GC.GetGCMemoryInfo().HeapSizeBytes;
-
-        public static long GetMonoUsedSizeLong() => System.GC.GetTotalMemory(false);
     }
 }

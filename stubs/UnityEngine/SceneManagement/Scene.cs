@@ -20,8 +20,6 @@ namespace UnityEngine.SceneManagement
 
         public bool isLoaded => Record != null && Record.isLoaded;
 
-        public int rootCount => GetRootGameObjects().Length;
-
         public bool IsValid() => Record != null && Record.valid;
 
         public GameObject[] GetRootGameObjects()

@@ -21,10 +21,6 @@ namespace UnityEngine.SceneManagement
 
         public static int sceneCount => s_Loaded.Count;
 
-        public static int loadedSceneCount => s_Loaded.FindAll(r => r.isLoaded).Count;
-
-        public static int sceneCountInBuildSettings => Engine.SceneNames.Count;
-
         internal static SceneRecord Record(int handle) => s_Records.TryGetValue(handle, out SceneRecord r) ? r : null;
 
         static SceneRecord NewRecord(string name)
@@ -59,16 +55,6 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => new Scene(ActiveRecord().handle);
 
-        public static bool SetActiveScene(Scene scene)
-        {
-            SceneRecord rec = Record(scene.handle);
-            if (rec == null || !rec.isLoaded || rec == s_DontDestroy) return false;
-            SceneRecord old = ActiveRecord();
-            s_Active = rec;
-            if (old != rec) Raise(() => activeSceneChanged?.Invoke(new Scene(old.handle), scene));
-            return true;
-        }
-
         public static Scene GetSceneAt(int index) => new Scene(s_Loaded[index].handle);
 
         public static Scene GetSceneByName(string name)
@@ -83,14 +69,6 @@ namespace UnityEngine.SceneManagement
             foreach (SceneRecord r in s_Loaded)
                 if (r.buildIndex == buildIndex) return new Scene(r.handle);
             return default;
-        }
-
-        public static Scene CreateScene(string sceneName)
-        {
-            SceneRecord rec = NewRecord(sceneName);
-            rec.isLoaded = true;
-            s_Loaded.Add(rec);
-            return new Scene(rec.handle);
         }
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
@@ -210,7 +188,6 @@ namespace UnityEngine.SceneManagement
             {
                 s_Building = null;
                 rec.isLoaded = true;
-                Time.s_LevelLoadTime = Time.s_Time;
                 Scripts.EndDeferred();
             }
             if (mode == LoadSceneMode.Single && old != rec)

@@ -1,9 +1,0 @@
-// Stand-in for UnityEngine.SpritePackingMode.
-namespace UnityEngine
-{
-    public enum SpritePackingMode
-    {
-        Tight,
-        Rectangle
-    }
-}
