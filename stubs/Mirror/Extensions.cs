@@ -1,5 +1,5 @@
 // Stands in for Mirror's Extensions: the stable string hash that names remote calls and messages
-// (FNV-1a over the low byte of each character, the same on every machine and run).
+// (FNV-1a over the low byte of each character, the same on every machine and run); the weaver compiles this file too.
 namespace Mirror
 {
     public static class Extensions

@@ -43,14 +43,10 @@ namespace Mirror
 
         public virtual bool Weaved() => false;
 
-        public virtual void OnStartServer() { }
-        public virtual void OnStopServer() { }
         public virtual void OnStartClient() { }
         public virtual void OnStopClient() { }
         public virtual void OnStartLocalPlayer() { }
         public virtual void OnStopLocalPlayer() { }
-        public virtual void OnStartAuthority() { }
-        public virtual void OnStopAuthority() { }
 
         public void SetSyncVarDirtyBit(ulong dirtyBit) => syncVarDirtyBits |= dirtyBit;
 

@@ -30,10 +30,9 @@ namespace Mirror
         public static bool active => connectState == ConnectState.Connecting || connectState == ConnectState.Connected;
         public static bool isConnected => connectState == ConnectState.Connected;
 
-        public static event Action OnConnectedEvent;
         public static event Action OnDisconnectedEvent;
 
-        // The NetworkManager's own callbacks, called before the events above.
+        // The NetworkManager's own callbacks; managerDisconnected is called before OnDisconnectedEvent.
         internal static Action managerConnected, managerDisconnected;
 
         public static void Connect(string address)
@@ -65,13 +64,16 @@ namespace Mirror
 
         public static void Shutdown()
         {
-            Disconnect();
-            DestroyAllClientObjects();
+            // Disconnect cleans up after a live connection; without one it is done here.
+            if (active) Disconnect();
+            else
+            {
+                DestroyAllClientObjects();
+                ready = false;
+                connectState = ConnectState.None;
+                connection = null;
+            }
             handlers.Clear();
-            ready = false;
-            connectState = ConnectState.None;
-            connection = null;
-            localPlayer = null;
             if (transport != null)
             {
                 transport.OnClientConnected = null;
@@ -159,7 +161,6 @@ namespace Mirror
             connection.isAuthenticated = true;
             NetworkTime.ResetStatics();
             managerConnected?.Invoke();
-            OnConnectedEvent?.Invoke();
         }
 
         static void OnTransportData(ArraySegment<byte> data, int channelId)
@@ -229,7 +230,6 @@ namespace Mirror
             foreach (NetworkBehaviour behaviour in identity.NetworkBehaviours)
             {
                 Call(behaviour.OnStartClient);
-                if (identity.isOwned) Call(behaviour.OnStartAuthority);
                 if (identity.isLocalPlayer) Call(behaviour.OnStartLocalPlayer);
             }
         }
@@ -273,19 +273,8 @@ namespace Mirror
         // A state payload: the mask of the components it holds, then each one's state; the owner keeps its own client-decided state.
         static void ApplyState(NetworkIdentity identity, ArraySegment<byte> payload, bool initial)
         {
-            if (payload.Count == 0) return;
-            using (NetworkReaderPooled reader = NetworkReaderPool.Get(payload))
-            {
-                ulong mask = Compression.DecompressVarUInt(reader);
-                NetworkBehaviour[] behaviours = identity.NetworkBehaviours;
-                for (int i = 0; i < behaviours.Length && i < 64; i++)
-                {
-                    if ((mask & (1UL << i)) == 0) continue;
-                    ArraySegment<byte> state = reader.ReadArraySegmentAndSize();
-                    if (behaviours[i].ClientAuthority && identity.isOwned && !initial) continue;
-                    behaviours[i].DeserializeState(state);
-                }
-            }
+            if (payload.Count != 0)
+                NetworkServer.ReadState(identity, payload, behaviour => !(behaviour.ClientAuthority && identity.isOwned && !initial));
         }
 
         static void DestroyObject(uint netId)
@@ -300,13 +289,7 @@ namespace Mirror
 
         static void DestroyAllClientObjects()
         {
-            foreach (NetworkIdentity identity in spawned.Values.ToList())
-            {
-                if (identity == null) continue;
-                Unspawned(identity);
-                Object.Destroy(identity.gameObject);
-            }
-            spawned.Clear();
+            foreach (uint netId in spawned.Keys.ToList()) DestroyObject(netId);
             localPlayer = null;
         }
 

@@ -26,9 +26,12 @@ namespace Mirror
 
         readonly Dictionary<int, NetworkWriter> batches = new Dictionary<int, NetworkWriter>();
 
-        internal NetworkConnection(int connectionId)
+        internal readonly Transport transport;
+
+        internal NetworkConnection(int connectionId, Transport transport)
         {
             this.connectionId = connectionId;
+            this.transport = transport;
             lastMessageTime = Time.time;
         }
 
@@ -48,7 +51,7 @@ namespace Mirror
         {
             if (!batches.TryGetValue(channelId, out NetworkWriter batch))
                 batches[channelId] = batch = new NetworkWriter();
-            if (batch.Position > 0 && batch.Position + message.Count + NetworkMessages.SizePrefix > MaxBatchSize(channelId))
+            if (batch.Position > 0 && batch.Position + message.Count + NetworkMessages.SizePrefix > transport.GetMaxPacketSize(channelId))
                 FlushBatch(batch, channelId);
             Compression.CompressVarUInt(batch, (ulong)message.Count);
             batch.WriteBytes(message.Array, message.Offset, message.Count);
@@ -66,8 +69,6 @@ namespace Mirror
             SendToTransport(batch.ToArraySegment(), channelId);
             batch.Reset();
         }
-
-        internal abstract int MaxBatchSize(int channelId);
 
         protected abstract void SendToTransport(ArraySegment<byte> segment, int channelId);
 

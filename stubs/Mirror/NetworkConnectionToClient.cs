@@ -5,13 +5,9 @@ namespace Mirror
 {
     public class NetworkConnectionToClient : NetworkConnection
     {
-        internal readonly Transport transport;
-
-        internal NetworkConnectionToClient(int connectionId, Transport transport) : base(connectionId) => this.transport = transport;
+        internal NetworkConnectionToClient(int connectionId, Transport transport) : base(connectionId, transport) { }
 
         public override string address => transport.ServerGetClientAddress(connectionId);
-
-        internal override int MaxBatchSize(int channelId) => transport.GetMaxPacketSize(channelId);
 
         protected override void SendToTransport(ArraySegment<byte> segment, int channelId) =>
             transport.ServerSend(connectionId, segment, channelId);

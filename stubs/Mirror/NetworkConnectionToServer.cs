@@ -5,11 +5,7 @@ namespace Mirror
 {
     public class NetworkConnectionToServer : NetworkConnection
     {
-        internal readonly Transport transport;
-
-        internal NetworkConnectionToServer(Transport transport) : base(0) => this.transport = transport;
-
-        internal override int MaxBatchSize(int channelId) => transport.GetMaxPacketSize(channelId);
+        internal NetworkConnectionToServer(Transport transport) : base(0, transport) { }
 
         protected override void SendToTransport(ArraySegment<byte> segment, int channelId) =>
             transport.ClientSend(segment, channelId);

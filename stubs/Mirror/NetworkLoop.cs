@@ -6,7 +6,6 @@ namespace Mirror
 {
     public static class NetworkLoop
     {
-        public static Action OnEarlyUpdate;
         public static Action OnLateUpdate;
 
         static bool hooked;
@@ -23,7 +22,6 @@ namespace Mirror
         {
             NetworkServer.NetworkEarlyUpdate();
             NetworkClient.NetworkEarlyUpdate();
-            OnEarlyUpdate?.Invoke();
         }
 
         static void NetworkLateUpdate()

@@ -65,7 +65,6 @@ namespace Mirror
             if (mode == NetworkManagerMode.Offline) return;
             mode = NetworkManagerMode.Offline;
             OnStopClient();
-            NetworkClient.Disconnect();
             NetworkClient.Shutdown();
         }
 
@@ -79,16 +78,13 @@ namespace Mirror
             }
             mode = NetworkManagerMode.ServerOnly;
             NetworkServer.Listen(maxConnections, transport != null ? transport : Transport.active);
-            NetworkServer.managerConnected = OnServerConnect;
             NetworkServer.managerDisconnected = OnServerDisconnect;
             NetworkServer.ReplaceHandler<AddPlayerMessage>((conn, _) => OnServerAddPlayer(conn));
-            OnStartServer();
         }
 
         public void StopServer()
         {
             if (!NetworkServer.active) return;
-            OnStopServer();
             NetworkServer.Shutdown();
             mode = NetworkManagerMode.Offline;
         }
@@ -107,9 +103,6 @@ namespace Mirror
 
         public virtual void OnStartClient() { }
         public virtual void OnStopClient() { }
-        public virtual void OnStartServer() { }
-        public virtual void OnStopServer() { }
-        public virtual void OnServerConnect(NetworkConnectionToClient conn) { }
 
         public virtual void OnServerDisconnect(NetworkConnectionToClient conn) => NetworkServer.DestroyPlayerForConnection(conn);
 

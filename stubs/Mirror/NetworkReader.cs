@@ -15,8 +15,6 @@ namespace Mirror
 
         public NetworkReader(ArraySegment<byte> segment) => SetBuffer(segment);
 
-        public NetworkReader(byte[] bytes) => SetBuffer(new ArraySegment<byte>(bytes));
-
         public int Remaining => data.Count - Position;
 
         public int Capacity => data.Count;
@@ -41,12 +39,6 @@ namespace Mirror
         {
             Take(count);
             return new ArraySegment<byte>(data.Array, data.Offset + Position - count, count);
-        }
-
-        public byte[] ReadBytes(byte[] bytes, int count)
-        {
-            Take(count).CopyTo(bytes);
-            return bytes;
         }
 
         /// <summary>Reads any type through the reader registered in Reader&lt;T&gt;.</summary>

@@ -60,8 +60,6 @@ namespace Mirror
             return size == 0 ? default : reader.ReadBytesSegment(checked((int)(size - 1)));
         }
 
-        public static byte[] ReadBytes(this NetworkReader reader, int count) => reader.ReadBytes(new byte[count], count);
-
         public static T[] ReadArray<T>(this NetworkReader reader)
         {
             int length = reader.ReadInt();

@@ -19,8 +19,6 @@ namespace Mirror
             }
         }
 
-        public static NetworkReaderPooled Get(byte[] bytes) => Get(new ArraySegment<byte>(bytes));
-
         public static void Return(NetworkReaderPooled reader)
         {
             lock (pool) pool.Push(reader);

@@ -30,15 +30,10 @@ namespace Mirror
         public static readonly Dictionary<int, NetworkConnectionToClient> connections = new Dictionary<int, NetworkConnectionToClient>();
         public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
 
-        public static event Action<NetworkConnectionToClient> OnConnectedEvent;
-        public static event Action<NetworkConnectionToClient> OnDisconnectedEvent;
+        // The NetworkManager's own callback; without a manager a closed connection's objects are destroyed.
+        internal static Action<NetworkConnectionToClient> managerDisconnected;
 
-        // The NetworkManager's own callbacks; without a manager a closed connection's objects are destroyed.
-        internal static Action<NetworkConnectionToClient> managerConnected, managerDisconnected;
-
-        /// <summary>Starts accepting clients on the active transport.</summary>
-        public static void Listen(int maxConns) => Listen(maxConns, Transport.active);
-
+        /// <summary>Starts accepting clients on the given transport.</summary>
         internal static void Listen(int maxConns, Transport listenOn)
         {
             if (listenOn == null)
@@ -70,7 +65,7 @@ namespace Mirror
             connections.Clear();
             spawned.Clear();
             handlers.Clear();
-            managerConnected = managerDisconnected = null;
+            managerDisconnected = null;
         }
 
         public static void RegisterHandler<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
@@ -155,10 +150,7 @@ namespace Mirror
             }
             spawned[identity.netId] = identity;
             foreach (NetworkBehaviour behaviour in identity.NetworkBehaviours)
-            {
-                Call(behaviour.OnStartServer);
                 behaviour.lastState = behaviour.SerializeState();
-            }
             foreach (NetworkConnectionToClient conn in connections.Values)
                 if (conn.isReady) SendSpawn(identity, conn);
         }
@@ -184,7 +176,6 @@ namespace Mirror
             if (!spawned.Remove(identity.netId)) return;
             foreach (NetworkConnectionToClient conn in connections.Values)
                 if (conn.isReady) conn.Send(new ObjectDestroyMessage { netId = identity.netId });
-            foreach (NetworkBehaviour behaviour in identity.NetworkBehaviours) Call(behaviour.OnStopServer);
             identity.connectionToClient?.owned.Remove(identity);
             if (identity.connectionToClient?.identity == identity) identity.connectionToClient.identity = null;
             identity.isServer = false;
@@ -220,6 +211,22 @@ namespace Mirror
             for (int i = 0; i < behaviours.Length && i < 64; i++)
                 if ((mask & (1UL << i)) != 0)
                     writer.WriteBytesAndSize(states?[i] ?? behaviours[i].SerializeState());
+        }
+
+        /// <summary>Reads what WriteState wrote; each component in the mask takes its state when apply says so.</summary>
+        internal static void ReadState(NetworkIdentity identity, ArraySegment<byte> payload, Func<NetworkBehaviour, bool> apply)
+        {
+            using (NetworkReaderPooled reader = NetworkReaderPool.Get(payload))
+            {
+                ulong mask = Compression.DecompressVarUInt(reader);
+                NetworkBehaviour[] behaviours = identity.NetworkBehaviours;
+                for (int i = 0; i < behaviours.Length && i < 64; i++)
+                {
+                    if ((mask & (1UL << i)) == 0) continue;
+                    ArraySegment<byte> state = reader.ReadArraySegmentAndSize();
+                    if (apply(behaviours[i])) behaviours[i].DeserializeState(state);
+                }
+            }
         }
 
         // Sends each object's changed components to the ready clients.
@@ -266,8 +273,6 @@ namespace Mirror
             }
             NetworkConnectionToClient conn = new NetworkConnectionToClient(connectionId, transport) { isAuthenticated = true };
             connections[connectionId] = conn;
-            managerConnected?.Invoke(conn);
-            OnConnectedEvent?.Invoke(conn);
         }
 
         static void OnTransportData(int connectionId, ArraySegment<byte> data, int channelId)
@@ -301,7 +306,6 @@ namespace Mirror
             conn.isReady = false;
             if (managerDisconnected != null) managerDisconnected(conn);
             else DestroyPlayerForConnection(conn);
-            OnDisconnectedEvent?.Invoke(conn);
         }
 
         static void OnCommand(NetworkConnectionToClient conn, CommandMessage message)
@@ -347,17 +351,7 @@ namespace Mirror
                 Debug.LogWarning($"EntityStateMessage from {conn} for object without authority.");
                 return;
             }
-            using (NetworkReaderPooled reader = NetworkReaderPool.Get(message.payload))
-            {
-                ulong mask = Compression.DecompressVarUInt(reader);
-                NetworkBehaviour[] behaviours = identity.NetworkBehaviours;
-                for (int i = 0; i < behaviours.Length && i < 64; i++)
-                {
-                    if ((mask & (1UL << i)) == 0) continue;
-                    ArraySegment<byte> state = reader.ReadArraySegmentAndSize();
-                    if (behaviours[i].ClientAuthority) behaviours[i].DeserializeState(state);
-                }
-            }
+            ReadState(identity, message.payload, behaviour => behaviour.ClientAuthority);
         }
 
         static void OnPing(NetworkConnectionToClient conn, NetworkPingMessage message)
@@ -369,18 +363,6 @@ namespace Mirror
                 predictionErrorUnadjusted = error,
                 predictionErrorAdjusted = error
             }, Channels.Unreliable);
-        }
-
-        static void Call(Action callback)
-        {
-            try
-            {
-                callback();
-            }
-            catch (Exception e)
-            {
-                Debug.LogException(e);
-            }
         }
 
         internal static void NetworkEarlyUpdate()

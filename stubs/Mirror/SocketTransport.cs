@@ -110,7 +110,6 @@ namespace Mirror
 
         public override void ClientLateUpdate() => clientLink?.Flush();
 
-        public override bool ServerActive() => serverActive;
 
         public override void ServerStart()
         {

@@ -25,7 +25,6 @@ namespace Mirror
         /// <summary>Closes the client's connection; OnClientDisconnected is raised before it returns.</summary>
         public abstract void ClientDisconnect();
 
-        public abstract bool ServerActive();
         public abstract void ServerStart();
         public abstract void ServerSend(int connectionId, ArraySegment<byte> segment, int channelId = Channels.Reliable);
         public abstract void ServerDisconnect(int connectionId);

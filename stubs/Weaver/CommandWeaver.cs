@@ -6,6 +6,7 @@ using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Mono.Cecil.Rocks;
+using Mirror;
 
 sealed class CommandWeaver
 {
@@ -93,21 +94,6 @@ sealed class CommandWeaver
         return otherwise;
     }
 
-    // FNV-1a over the low byte of each character, as Mirror hashes a call's full name.
-    static int StableHash(string text)
-    {
-        unchecked
-        {
-            uint hash = 2166136261;
-            foreach (char c in text)
-            {
-                hash ^= (byte)c;
-                hash *= 16777619;
-            }
-            return (int)hash;
-        }
-    }
-
     bool Weave(TypeDefinition type, MethodDefinition method)
     {
         if (method.Parameters.Any(p => p.ParameterType.IsByReference || p.ParameterType.ContainsGenericParameter))
@@ -145,7 +131,7 @@ sealed class CommandWeaver
         }
         il.Emit(OpCodes.Ldarg_0);
         il.Emit(OpCodes.Ldstr, fullName);
-        il.Emit(OpCodes.Ldc_I4, StableHash(fullName));
+        il.Emit(OpCodes.Ldc_I4, fullName.GetStableHashCode());
         il.Emit(OpCodes.Ldloc, writer);
         il.Emit(OpCodes.Ldc_I4, channel);
         il.Emit(requiresAuthority ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0);
