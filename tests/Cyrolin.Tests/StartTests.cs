@@ -180,7 +180,7 @@ quit
     }
 
     // One run of the start on this data folder (null: a folder of its own), fed the story.
-    static string Run(string story, string data, params string[] options)
+    internal static string Run(string story, string data, params string[] options)
     {
         string folder = data ?? Directory.CreateTempSubdirectory("cyrolin-test-").FullName;
         var start = new ProcessStartInfo("dotnet")
@@ -204,9 +204,10 @@ quit
     }
 
     // What the program printed from the story line "# from" to the next comment line.
-    static string Part(string from)
+    static string Part(string from) => Part(s_Transcript.Value, from);
+
+    internal static string Part(string transcript, string from)
     {
-        string transcript = s_Transcript.Value;
         int start = transcript.IndexOf("> # " + from + "\n", StringComparison.Ordinal);
         Assert.True(start >= 0, "the story did not reach " + from);
         int end = transcript.IndexOf("> # ", start + 4, StringComparison.Ordinal);
