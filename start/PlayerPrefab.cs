@@ -28,6 +28,9 @@ public static class PlayerPrefab
         player.AddComponent<FogOfWarRevealer2D>();
         player.AddComponent<CustomJoystick.PlayerManualMov>();
         player.AddComponent<PlayerClickToMovePC>().Click_Target = Child(player, "click target");
+        // Death shows its sprite on the root and hides child 1, the hero's look; revival turns both back.
+        player.AddComponent<SpriteRenderer>();
+        GameObject look = Child(player, "look");
         player.AddComponent<PlayerTargetController>().attackArea = Child(player, "AttackArea");
 
         var general = player.AddComponent<PlayerGeneral>();
@@ -58,9 +61,9 @@ public static class PlayerPrefab
         camera.AddComponent<PlayerCam>();
         general.local_player_objects_only = new[] { camera };
 
-        animator.body_renderer = Child(player, "body").AddComponent<SpriteRenderer>();
-        animator.armar_renderer = Child(player, "weapon right").AddComponent<SpriteRenderer>();
-        animator.armal_renderer = Child(player, "weapon left").AddComponent<SpriteRenderer>();
+        animator.body_renderer = Child(look, "body").AddComponent<SpriteRenderer>();
+        animator.armar_renderer = Child(look, "weapon right").AddComponent<SpriteRenderer>();
+        animator.armal_renderer = Child(look, "weapon left").AddComponent<SpriteRenderer>();
         general.MinimapIndicator = Child(player, "minimap indicator").AddComponent<SpriteRenderer>();
         general.PartyIndicator = Child(player, "party indicator");
         general.PartyLeaderCrown = Child(general.PartyIndicator, "leader crown").AddComponent<Image>();

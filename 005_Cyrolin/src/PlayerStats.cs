@@ -42,7 +42,7 @@ public class PlayerStats : NetworkBehaviour
 
 	[SyncVar(hook = nameof(OnLevelChanged))]
 	public int PlayerLevel;
-	// A PlayerClass name; empty before a class is picked.
+	// A ClassesCatalog wire name; empty before a class is picked.
 	[SyncVar(hook = nameof(OnClassChanged))]
 	public string PlayerSelectedClass;
 	[SyncVar(hook = nameof(OnRebirthsChanged))]
@@ -53,7 +53,7 @@ public class PlayerStats : NetworkBehaviour
 	[SyncVar]
 	public int DifficultyStepVisible;
 
-	[SyncVar(hook = nameof(OnVitalsChanged))]
+	[SyncVar(hook = nameof(OnHPChanged))]
 	public float CurrentHP;
 	[SyncVar(hook = nameof(OnVitalsChanged))]
 	public float MaxHealth;
@@ -90,7 +90,7 @@ public class PlayerStats : NetworkBehaviour
 	public float CD_reduction;
 	[SyncVar]
 	public float casting_reduction;
-	[SyncVar]
+	[SyncVar(hook = nameof(OnAllowRespawnChanged))]
 	public bool allow_respawn;
 
 	[SyncVar]
@@ -104,7 +104,15 @@ public class PlayerStats : NetworkBehaviour
 	/// <summary>Set by the player's nameplate.</summary>
 	public PlayerTag Tag;
 
-	public PlayerClass PlayerSelectedClass_now => Enum.TryParse(PlayerSelectedClass, out PlayerClass playerClass) ? playerClass : PlayerClass.nothing;
+	// The wire name's place in ClassesCatalog gives the class.
+	public PlayerClass PlayerSelectedClass_now
+	{
+		get
+		{
+			int index = Array.IndexOf(ClassesCatalog.WireNames, PlayerSelectedClass);
+			return index < 0 ? PlayerClass.nothing : Enum.Parse<PlayerClass>(ClassesCatalog.Names[index]);
+		}
+	}
 
 	public float NetworkCurrentMP
 	{
@@ -169,6 +177,17 @@ public class PlayerStats : NetworkBehaviour
 	{
 		if (isLocalPlayer) PlayerStatsCache.Instance.SetVitals(CurrentHP, MaxHealth, CurrentMP, MaxMana);
 	}
+
+	// The hero dies at 0 HP and is back when HP returns.
+	void OnHPChanged(float oldHP, float newHP)
+	{
+		OnVitalsChanged(oldHP, newHP);
+		PlayerDeath death = GetComponent<PlayerDeath>();
+		if (newHP <= 0f) death.triggerPlayerDeath();
+		else if (death.isPlayerDead) death.triggerRevival();
+	}
+
+	void OnAllowRespawnChanged(bool oldValue, bool newValue) => GetComponent<PlayerDeath>().OnRespawnStateChanged(newValue);
 
 	#region Commands
 

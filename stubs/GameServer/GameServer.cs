@@ -20,15 +20,6 @@ namespace StandIn.Servers
         // The map a hero enters.
         public const string StartingMap = "39_starting_zone";
 
-        // The client's class names by the account server's wire names.
-        static readonly Dictionary<string, string> ClassNames = new Dictionary<string, string>
-        {
-            ["Warrior"] = "Warrior",
-            ["Mage"] = "Wizard",
-            ["Archer"] = "Hunter",
-            ["Support"] = "Paladin",
-        };
-
         AccountServer m_Accounts;
         GameObject m_Players;
 
@@ -100,7 +91,7 @@ namespace StandIn.Servers
 
             player.GetComponent<PlayerAccountInfo>().PlayerNickname = hero.Name;
             PlayerStats stats = player.GetComponent<PlayerStats>();
-            stats.PlayerSelectedClass = ClassNames.TryGetValue(hero.Class ?? "", out string name) ? name : hero.Class;
+            stats.PlayerSelectedClass = hero.Class;
             stats.PlayerLevel = hero.Level;
             stats.Total_rebirths = hero.Rebirths;
             stats.CurrentHP = stats.MaxHealth = 100;

@@ -70,7 +70,7 @@ public class CharacterJobTests
         world.Click("classes-review");
         world.Click("classes-pay-gold");
         Assert.Equal("Mage", world.LastCommand("CmdPlayerCurrentSelectedClass").Args[0]);
-        world.Server<PlayerStats>().PlayerSelectedClass = "Wizard";
+        world.Server<PlayerStats>().PlayerSelectedClass = "Mage";
         world.Shows("classes-current", "Wizard");
         world.Server<PlayerStats>().PlayerSelectedClass = "Warrior";
         world.Shows("classes-current", "Warrior");

@@ -148,7 +148,7 @@ public class CombatItemJobTests : IDisposable
         Assert.Equal(new object[] { "Dana", true }, world.LastCommand("CmdDuelAnswer").Args);
     }
 
-    // 63 (the revival offer; nothing in the code makes the hero die, see the report)
+    // 63 (the revival offer)
     [Fact]
     public void A_revival_offer_is_accepted_from_the_death_panel()
     {
