@@ -10,6 +10,7 @@ using kcp2k;
 using Mirror;
 using Pathfinding;
 using StandIn;
+using StandIn.Servers;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.U2D;
@@ -95,7 +96,7 @@ public static class MainScene
         foreach (FieldInfo field in typeof(list_of_resourcesDB).GetFields())
             if (field.FieldType == typeof(SpriteAtlas)) field.SetValue(helper.list_of_resourcesDB, new SpriteAtlas());
         helper.list_of_resourcesDB.ui2_atlas = Blank(HudArt.Concat(GameMenuCatalog.CategoryIcons)
-            .Concat(GameMenuCatalog.Entries.Select(entry => entry.icon)).Concat(InspectionArt));
+            .Concat(GameMenuCatalog.Entries.Select(entry => entry.icon)).Concat(InspectionArt).Concat(PodiumArt));
         helper.list_of_resourcesDB.all_atlas = Blank(HudItemArt);
         // The pet shop and pet book stop without their first tab's pet thumbnail, the HUD menu without the minions one.
         helper.list_of_resourcesDB.pet_thumbnails_atlas = Blank(new[] { "516_0", "505_0" });
@@ -114,6 +115,16 @@ public static class MainScene
         helper.IAPmanager.ShopLayout = View("ShopLayout");
         helper.IAPmanager.GemShopLayout = View("GemShopLayout");
         helper.craftingRecipesDatabase = go.AddComponent<craftingRecipesDatabase>();
+
+        // The audio catalog asset (AudioCatalog.Loaded once enabled): the music playlist and one album of songs whose
+        // audio is a blank placeholder, the theme in the game and the others to download from the content server.
+        var audio = ScriptableObject.CreateInstance<AudioCatalog>();
+        var theme = new AudioCatalog.MusicTrack { id = "cyrolin/theme", title = "Cyrolin Theme", album = "cyrolin", seconds = 60,
+            bundled = true, officialTheme = true, clip = AudioClip.Create("cyrolin/theme", 60 * 22050, 1, 22050, false),
+            maps = new[] { MusicLibrary.TitleSlot, "39_starting_zone" } };
+        audio.playlists = new[] { new AudioCatalog.MusicPlaylist { name = MusicLibrary.NormalPlaylist, tracks = new[] { theme.clip } } };
+        audio.albums = new[] { new AudioCatalog.MusicAlbum { id = "cyrolin", title = "Cyrolin" } };
+        audio.music = new[] { theme, Download("cyrolin/meadow_road", "Meadow Road"), Download("cyrolin/harbor_lights", "Harbor Lights") };
 
         var chat = new GameObject("Chat");
         chat.transform.SetParent(go.transform, false);
@@ -219,6 +230,15 @@ public static class MainScene
         Document("Tempering", panelSettings, View("TemperingPanel"), true).gameObject.AddComponent<TemperingPanelController>();
     }
 
+    // A song to download: the content server's file for it, named with its length, size and hash.
+    static AudioCatalog.MusicTrack Download(string id, string title)
+    {
+        string file = id + ".wav";
+        byte[] data = ContentServer.MusicFile(file);
+        return new AudioCatalog.MusicTrack { id = id, title = title, album = "cyrolin", file = file,
+            seconds = ContentServer.MusicSeconds[file], bytes = data.Length, sha256 = ContentServer.Sha256(data) };
+    }
+
     // The HUD's art: the UI atlas names, and the item atlas names its "item:" keys read.
     static readonly string[] HudArt =
     {
@@ -233,6 +253,8 @@ public static class MainScene
         new[] { "panel", "corner", "mannequin", "whisper", "friend", "party", "trade", "guild" }
             .Select(name => "inspection_pilot_" + name)
             .Concat(System.Enum.GetValues<PlayerStatKey>().Select(StatIconCatalog.Player).Where(icon => icon != null));
+    // The leaderboards' podium places hide without their banners.
+    static IEnumerable<string> PodiumArt => Enumerable.Range(1, 3).Select(place => "leaderboard_banner_" + place);
     static readonly string[] HudItemArt = { "2701", "2801", "7701", "aurora_orb" };
 
     // An atlas of blank sprites under the given names.

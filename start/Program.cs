@@ -3,8 +3,9 @@
 // 0_mainScene and runs the frame loop, taking one input line a frame from standard input:
 //   click NAME | type NAME TEXT | key KEY | show | wait SECONDS | quit      (end of input quits too)
 // Arguments, each optional: --data FOLDER (default: a new folder), --game-port N (default 7777 or the next free
-// one), --content-port N, --account-port N, --chat-port N (default: free ports), --version N (the build's version),
-// --client-min N (the lowest build the content server lets play), --login-closed MESSAGE (login is closed).
+// one), --content-port N, --account-port N (their http ports; the client is given their https ports, free ones),
+// --chat-port N (default: free ports), --version N (the build's version), --client-min N (the lowest build the
+// content server lets play), --login-closed MESSAGE (login is closed).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -64,7 +65,7 @@ public static class Program
         servers.Chat = ChatRelay.Start(chatPort);
         servers.Accounts = AccountServer.Start(accountPort, data);
         var world = new WorldServer("1", "Cyrolin 1", "127.0.0.1", gamePort);
-        servers.Content = ContentServer.Start(contentPort, world);
+        servers.Content = ContentServer.Start(contentPort, servers.Accounts, world);
         Console.WriteLine("[start] content " + servers.Content.Url + ", accounts " + servers.Accounts.Url
             + ", chat 127.0.0.1:" + servers.Chat.Port);
 

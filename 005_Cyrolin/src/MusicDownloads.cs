@@ -104,7 +104,8 @@ public sealed class MusicDownloads : MonoBehaviour
         catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
         {
         }
-        if (Wanted().Count > 0) ResumeWanted();
+        // The host is probed even with no album wanted, or no download could ever be offered.
+        ResumeWanted();
     }
 
     public static void ResumeWanted()

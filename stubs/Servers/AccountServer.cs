@@ -1,6 +1,6 @@
-// Stand-in for the game's account web server (the client's _endpoint_LoginServer), on 127.0.0.1. It takes the id
-// tokens of the sign-in stand-in (LocalSignIn), keeps accounts and heroes in memory and in account-server.json in
-// its folder, grants one login token an account, bound to the device it was granted to, and
+// Stand-in for the game's account web server (the client's _endpoint_LoginServer), on 127.0.0.1 over http and https.
+// It takes the id tokens of the sign-in stand-in (LocalSignIn), keeps accounts and heroes in memory and in
+// account-server.json in its folder, grants one login token an account, bound to the device it was granted to, and
 // answers as the client reads: a CSV line, a refusal starting with #Error#, JSON for the settings.
 using System;
 using System.Collections.Generic;
@@ -47,7 +47,8 @@ namespace StandIn.Servers
         }
 
         public int Port => m_Host.Port;
-        public string Url => "http://127.0.0.1:" + Port;
+        // The address the client is given: the https one.
+        public string Url => "https://127.0.0.1:" + m_Host.SecurePort;
 
         // Port 0 takes a free port.
         public static AccountServer Start(int port, string folder)
@@ -67,6 +68,12 @@ namespace StandIn.Servers
                 Account account = loginToken != null && m_Sessions.TryGetValue(loginToken, out var session) ? Find(session.uid) : null;
                 return account == null ? null : Chosen(account);
             }
+        }
+
+        // Every account's heroes, as they are now.
+        public List<Hero> Heroes()
+        {
+            lock (m_Lock) return m_Accounts.SelectMany(a => a.Heroes).ToList();
         }
 
         // Writes the accounts file; the game server may call it after changing a hero.

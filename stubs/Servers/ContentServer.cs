@@ -1,11 +1,16 @@
-// Stand-in for the game's content web server (the client's _endpoint_base), on 127.0.0.1: the login policy and
-// world list (/download.php, the XML that XmlSerializer reads as List<RemoteData>), the news feed (/news.php),
-// the chat room catalog (/download_chatChannels.xml) and the client settings file. Any other path answers 404,
-// which the client takes as a missing file (translated news, translations, menu video, music, ...).
+// Stand-in for the game's content web server (the client's _endpoint_base), on 127.0.0.1 over http and https: the
+// login policy, support page switch and world list (/download.php, the XML that XmlSerializer reads as
+// List<RemoteData>), the news feed (/news.php), the chat room catalog (/download_chatChannels.xml), the client settings
+// file, the leaderboards (/actions.php?action=leaderboards, JSON as LeaderboardCache reads it, ranked from the heroes
+// the account server keeps) and the music files (/dl/music/: blank sound, listed in music_catalog.json). Any other
+// path answers 404, which the client takes as a missing file (translated news, translations, menu video, ...).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text.Json.Nodes;
 using System.Xml.Linq;
 
 namespace StandIn.Servers
@@ -22,15 +27,44 @@ namespace StandIn.Servers
         // The news feed, dated the day the server starts.
         readonly string m_News = "Cyrolin Online News\n" + DateTime.UtcNow.ToString("yyyy-M-d") +
             "\nWelcome to Cyrolin Online. Choose a hero, pick a server and play.\n";
+
+        // The leaderboards: the number each ranks the heroes by, the other breaking ties. The account server keeps
+        // levels, not experience points, so the level stands for the experience.
+        static readonly Dictionary<string, Func<Hero, int>> Boards = new Dictionary<string, Func<Hero, int>>
+        {
+            ["Experience"] = hero => hero.Level,
+            ["Rebirths"] = hero => hero.Rebirths,
+        };
+
+        // The music files by their path under /dl/music/: blank sound of these lengths in seconds.
+        public static readonly Dictionary<string, int> MusicSeconds = new Dictionary<string, int>
+        {
+            ["cyrolin/meadow_road.wav"] = 30,
+            ["cyrolin/harbor_lights.wav"] = 45,
+        };
+        const int SampleRate = 22050;
+
+        // The client's class names (of the leaderboard rows and class pages) by the account server's wire names.
+        static readonly Dictionary<string, string> ClassNames = new Dictionary<string, string>
+        {
+            ["Warrior"] = "Warrior",
+            ["Mage"] = "Wizard",
+            ["Archer"] = "Hunter",
+            ["Support"] = "Paladin",
+        };
+
+        readonly AccountServer m_Accounts;
         HttpHost m_Host;
 
-        ContentServer(IEnumerable<WorldServer> servers)
+        ContentServer(AccountServer accounts, IEnumerable<WorldServer> servers)
         {
+            m_Accounts = accounts;
             Servers = new List<WorldServer>(servers);
         }
 
         public int Port => m_Host.Port;
-        public string Url => "http://127.0.0.1:" + Port;
+        // The address the client is given: the https one.
+        public string Url => "https://127.0.0.1:" + m_Host.SecurePort;
 
         // The game servers of the list's one world.
         public List<WorldServer> Servers { get; }
@@ -42,12 +76,40 @@ namespace StandIn.Servers
         public string ClientMin { get; set; }
 
         // Port 0 takes a free port.
-        public static ContentServer Start(int port, params WorldServer[] servers)
+        public static ContentServer Start(int port, AccountServer accounts, params WorldServer[] servers)
         {
-            var server = new ContentServer(servers);
-            server.m_Host = HttpHost.Start(port, "content server", server.Handle);
+            var server = new ContentServer(accounts, servers);
+            server.m_Host = HttpHost.Start(port, "content server", server.Handle,
+                path => path.StartsWith("/dl/music/", StringComparison.Ordinal) ? MusicFile(path.Substring("/dl/music/".Length)) : null);
             return server;
         }
+
+        // A music file: 16-bit mono WAV of silence, or null for a file it doesn't have.
+        public static byte[] MusicFile(string file)
+        {
+            if (!MusicSeconds.TryGetValue(file, out int seconds)) return null;
+            int size = seconds * SampleRate * 2;
+            var stream = new MemoryStream();
+            using (var writer = new BinaryWriter(stream))
+            {
+                writer.Write("RIFF"u8);
+                writer.Write(36 + size);
+                writer.Write("WAVEfmt "u8);
+                writer.Write(16);
+                writer.Write((short)1); // PCM
+                writer.Write((short)1); // mono
+                writer.Write(SampleRate);
+                writer.Write(SampleRate * 2);
+                writer.Write((short)2);
+                writer.Write((short)16);
+                writer.Write("data"u8);
+                writer.Write(size);
+                writer.Write(new byte[size]);
+            }
+            return stream.ToArray();
+        }
+
+        public static string Sha256(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
 
         public void Stop() => m_Host.Stop();
 
@@ -64,10 +126,47 @@ namespace StandIn.Servers
                         new XElement("loadChannels", new XElement("channel", room.Key), new XElement("channelName", room.Value))))));
                 case "/dl/client_settings/live.yaml":
                     return (200, "version: 1\n"); // every other setting keeps the client's default
+                case "/actions.php" when request.QueryString["action"] == "leaderboards":
+                    return Leaderboard(request.QueryString["by"], request.QueryString["class"]);
+                case "/dl/music/music_catalog.json":
+                    return (200, new JsonObject
+                    {
+                        ["files"] = new JsonArray(MusicSeconds.Keys.Select(file => (file, data: MusicFile(file))).Select(music =>
+                            (JsonNode)new JsonObject { ["file"] = music.file, ["bytes"] = music.data.Length, ["sha256"] = Sha256(music.data) }).ToArray()),
+                    }.ToJsonString());
                 default:
                     return (404, "Not found");
             }
         }
+
+        // The board catalog, or one board (of one class's heroes): rows by rank, the hero's class by the client's name.
+        (int, string) Leaderboard(string by, string heroClass)
+        {
+            if (by == null)
+                return (200, new JsonObject
+                {
+                    ["boards"] = new JsonArray(Boards.Keys.Select(id => (JsonNode)new JsonObject { ["id"] = id, ["name"] = id, ["listed"] = true }).ToArray()),
+                }.ToJsonString());
+            if (!Boards.TryGetValue(by, out Func<Hero, int> value)) return (404, "Not found");
+            List<Hero> heroes = m_Accounts.Heroes().Where(hero => heroClass == null || ClassName(hero.Class) == heroClass)
+                .OrderByDescending(value).ThenByDescending(hero => hero.Rebirths).ThenByDescending(hero => hero.Level)
+                .ThenBy(hero => hero.Name, StringComparer.Ordinal).ToList();
+            return (200, new JsonObject
+            {
+                ["published"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                ["not_published"] = false,
+                ["rows"] = new JsonArray(heroes.Select((hero, i) => (JsonNode)new JsonObject
+                {
+                    ["rank"] = i + 1,
+                    ["name"] = hero.Name,
+                    ["class"] = ClassName(hero.Class),
+                    ["value"] = value(hero),
+                    ["rebirth"] = hero.Rebirths,
+                }).ToArray()),
+            }.ToJsonString());
+        }
+
+        static string ClassName(string wireName) => ClassNames.TryGetValue(wireName ?? "", out string name) ? name : wireName;
 
         // Elements in RemoteData's field order; a field left out keeps its default.
         XElement RemoteData() => new XElement("RemoteData",
@@ -86,7 +185,9 @@ namespace StandIn.Servers
             ClientMin == null ? null : new XElement("client_min", ClientMin),
             new XElement("guest_play_allowed", true),
             // No server has a UDP port, so the player has no choice of TCP or UDP.
-            new XElement("connection_choice_allowed", false));
+            new XElement("connection_choice_allowed", false),
+            // Help opens the support page (on the account server).
+            new XElement("support_page_on", true));
 
         static string Xml(XElement root) => "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" + root;
     }

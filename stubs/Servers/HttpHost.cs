@@ -1,32 +1,44 @@
 // Part of the server stand-ins (not an outside API): a plain HTTP listener on 127.0.0.1 that hands each request,
-// one at a time, to its server's handler, and reads the form and JSON bodies the client sends.
+// one at a time, to its server's handler, and reads the form and JSON bodies the client sends. It answers over https
+// too, on a port of its own: each TLS connection, made with the chat relay's certificate (see RelayCertificate), is
+// passed through to the HTTP listener.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace StandIn.Servers
 {
     internal sealed class HttpHost
     {
         readonly HttpListener m_Listener = new HttpListener();
+        readonly TcpListener m_Tls = new TcpListener(IPAddress.Loopback, 0);
         readonly Func<HttpListenerRequest, string, (int status, string body)> m_Handle;
+        readonly Func<string, byte[]> m_Files;
 
-        HttpHost(int port, Func<HttpListenerRequest, string, (int, string)> handle)
+        HttpHost(int port, Func<HttpListenerRequest, string, (int, string)> handle, Func<string, byte[]> files)
         {
             Port = port;
             m_Handle = handle;
+            m_Files = files;
         }
 
         public int Port { get; }
+        public int SecurePort => ((IPEndPoint)m_Tls.LocalEndpoint).Port;
 
-        // Port 0 takes a free port.
-        public static HttpHost Start(int port, string name, Func<HttpListenerRequest, string, (int, string)> handle)
+        // Port 0 takes a free port; the https port is always a free one. Files, if given, answers a path with a file's
+        // bytes as they are (null: the handler answers).
+        public static HttpHost Start(int port, string name, Func<HttpListenerRequest, string, (int, string)> handle,
+            Func<string, byte[]> files = null)
         {
+            RelayCertificate.Get();
             if (port == 0)
             {
                 var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -34,15 +46,21 @@ namespace StandIn.Servers
                 port = ((IPEndPoint)probe.LocalEndpoint).Port;
                 probe.Stop();
             }
-            var host = new HttpHost(port, handle);
+            var host = new HttpHost(port, handle, files);
             host.m_Listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             host.m_Listener.Prefixes.Add("http://localhost:" + port + "/");
             host.m_Listener.Start();
+            host.m_Tls.Start();
             new Thread(host.Serve) { IsBackground = true, Name = name }.Start();
+            new Thread(host.ServeTls) { IsBackground = true, Name = name + " https" }.Start();
             return host;
         }
 
-        public void Stop() => m_Listener.Close();
+        public void Stop()
+        {
+            m_Listener.Close();
+            m_Tls.Stop();
+        }
 
         void Serve()
         {
@@ -62,10 +80,14 @@ namespace StandIn.Servers
                 {
                     string body;
                     using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
-                    (int status, string text) = m_Handle(context.Request, body);
-                    byte[] bytes = Encoding.UTF8.GetBytes(text ?? "");
-                    response.StatusCode = status;
-                    response.ContentType = "text/plain; charset=utf-8";
+                    byte[] bytes = m_Files?.Invoke(context.Request.Url.AbsolutePath);
+                    if (bytes == null)
+                    {
+                        (int status, string text) = m_Handle(context.Request, body);
+                        bytes = Encoding.UTF8.GetBytes(text ?? "");
+                        response.StatusCode = status;
+                        response.ContentType = "text/plain; charset=utf-8";
+                    }
                     response.ContentLength64 = bytes.Length;
                     response.OutputStream.Write(bytes, 0, bytes.Length);
                 }
@@ -77,6 +99,44 @@ namespace StandIn.Servers
                 finally
                 {
                     try { response.Close(); } catch (Exception) { }
+                }
+            }
+        }
+
+        void ServeTls()
+        {
+            while (true)
+            {
+                TcpClient client;
+                try
+                {
+                    client = m_Tls.AcceptTcpClient();
+                }
+                catch (Exception)
+                {
+                    return; // stopped
+                }
+                _ = PassThrough(client);
+            }
+        }
+
+        // One TLS connection, passed through to the HTTP listener both ways until either side closes.
+        async Task PassThrough(TcpClient client)
+        {
+            using (client)
+            using (var inner = new TcpClient())
+            {
+                try
+                {
+                    var tls = new SslStream(client.GetStream());
+                    await tls.AuthenticateAsServerAsync(RelayCertificate.Get(), false, SslProtocols.None, false);
+                    await inner.ConnectAsync(IPAddress.Loopback, Port);
+                    NetworkStream plain = inner.GetStream();
+                    await Task.WhenAny(tls.CopyToAsync(plain), plain.CopyToAsync(tls));
+                }
+                catch (Exception)
+                {
+                    // the client or the listener went away
                 }
             }
         }

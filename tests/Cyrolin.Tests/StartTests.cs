@@ -279,8 +279,8 @@ quit
     public void Forgot_password_opens_the_reset_page_and_a_username_the_returning_player_page()
     {
         string part = Part("forgot");
-        Assert.Matches(@"OpenURL: http://127\.0\.0\.1:\d+/auth/reset\.php\?lang=en\n", part);
-        Assert.Matches(@"OpenURL: http://127\.0\.0\.1:\d+/email\?lang=en\n", part);
+        Assert.Matches(@"OpenURL: https://127\.0\.0\.1:\d+/auth/reset\.php\?lang=en\n", part);
+        Assert.Matches(@"OpenURL: https://127\.0\.0\.1:\d+/email\?lang=en\n", part);
     }
 
     [Fact]
@@ -363,9 +363,11 @@ quit
     }
 
     [Fact]
-    public void Contact_support_without_a_support_route_says_help_is_unavailable()
+    public void Contact_support_opens_the_support_page()
     {
-        Assert.Contains("Label #popup-message \"Help is not available now. Try again later.\"", Part("contact support"));
+        string part = Part("contact support");
+        Assert.Matches(@"OpenURL: https://127\.0\.0\.1:\d+/support/\?lang=en&r=access\n", part);
+        Assert.Contains("Label #popup-message \"Open this page in your browser:\"", part);
     }
 
     [Fact]

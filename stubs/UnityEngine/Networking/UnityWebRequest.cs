@@ -1,7 +1,8 @@
-// Stand-in for UnityEngine.Networking.UnityWebRequest: a real HTTP request (HttpClient) whose answer is
-// seen on the frame loop: isDone, result, responseCode, headers and the download handler's data.
+// Stand-in for UnityEngine.Networking.UnityWebRequest: a real HTTP request (HttpClient), or a file:// read, whose
+// answer is seen on the frame loop: isDone, result, responseCode, headers and the download handler's data.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -142,6 +143,15 @@ namespace UnityEngine.Networking
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(abort, timeoutSource.Token);
             try
             {
+                if (url.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
+                {
+                    // A file on this machine is the body of a successful answer.
+                    byte[] file = await File.ReadAllBytesAsync(new Uri(url).LocalPath, linked.Token).ConfigureAwait(false);
+                    answer.downloaded = (ulong)file.Length;
+                    answer.result = Result.Success;
+                    downloadHandler?.Receive(file, true);
+                    return answer;
+                }
                 var message = new HttpRequestMessage(new HttpMethod(method ?? kHttpVerbGET), url);
                 byte[] body = uploadHandler?.data;
                 if (body != null)

@@ -195,6 +195,25 @@ public class StoreSettingsJobTests : IDisposable
     }
 
     [Fact]
+    public void Leaderboards_that_cannot_load_say_so_and_offer_a_retry()
+    {
+        ObjectHelper helper = ObjectHelper.Current;
+        string content = helper._endpoint_base;
+        // A port nothing listens on.
+        helper._endpoint_base = "https://127.0.0.1:" + Program.FreeTcpPort(40000);
+        try
+        {
+            world.Menu(2, "Leaderboards");
+            world.Shows("lb-empty", "Could not load standings");
+            Assert.True(WorldFixture.Can("lb-retry"), world.Shown());
+        }
+        finally
+        {
+            helper._endpoint_base = content;
+        }
+    }
+
+    [Fact]
     public void A_bug_report_is_sent_in_parts_and_shows_the_issue_number()
     {
         Settings();
