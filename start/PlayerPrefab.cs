@@ -54,8 +54,9 @@ public static class PlayerPrefab
         player.AddComponent<ArenaQueueProtocol>();
         player.AddComponent<ArenaInstanceProtocol>();
 
-        // The hero's own camera, kept only on the local player.
+        // The hero's own camera, the main camera, kept only on the local player.
         GameObject camera = Child(player, "Player camera");
+        camera.tag = "MainCamera";
         camera.AddComponent<Camera>().orthographic = true;
         camera.AddComponent<AudioListener>().enabled = false;
         camera.AddComponent<PlayerCam>();

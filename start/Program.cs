@@ -1,11 +1,15 @@
 // The start: plays the engine's part for the client. It starts the stand-in servers on 127.0.0.1, makes the
 // player prefab, puts the scenes in the build (0_mainScene with its builder; the maps load empty), loads
 // 0_mainScene and runs the frame loop, taking one input line a frame from standard input:
-//   click NAME | type NAME TEXT | key KEY | show | wait SECONDS | quit      (end of input quits too)
+//   click NAME | double NAME | hold NAME | link ID | type NAME TEXT | tap X Y | key KEY | show | wait SECONDS | quit
+// (end of input quits too). A NAME may hold spaces; "TEXT" names an element by its shown text, and "TEXT" "TEXT2"
+// the element showing TEXT2 nearest to the one showing TEXT. ID is a <link="ID"> in a shown text; X Y is a point
+// in the world.
 // Arguments, each optional: --data FOLDER (default: a new folder), --game-port N (default 7777 or the next free
 // one), --content-port N, --account-port N (their http ports; the client is given their https ports, free ones),
 // --chat-port N (default: free ports), --version N (the build's version), --client-min N (the lowest build the
-// content server lets play), --login-closed MESSAGE (login is closed).
+// content server lets play), --login-closed MESSAGE (login is closed), --features LIST (the feature flags the game
+// server turns on for the heroes, e.g. chat_translate_v1).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -22,6 +26,8 @@ using UnityEngine;
 public static class Program
 {
     const double FrameSeconds = 1.0 / 60;
+    // How long a long press holds.
+    const double HoldSeconds = 1;
 
     // The stand-in servers the start runs.
     public sealed class Servers
@@ -42,6 +48,7 @@ public static class Program
         Servers servers = Boot(data, Port(options, "chat-port", 0), Port(options, "account-port", 0),
             Port(options, "content-port", 0), Port(options, "game-port", FreeTcpPort(7777)));
         if (options.TryGetValue("client-min", out string clientMin)) servers.Content.ClientMin = clientMin;
+        if (options.TryGetValue("features", out string features)) servers.Game.Features = features;
         if (options.TryGetValue("login-closed", out string message))
         {
             servers.Content.LoginAllowed = false;
@@ -87,6 +94,7 @@ public static class Program
         var clock = Stopwatch.StartNew();
         double waitUntil = 0, quitBy = double.MaxValue;
         KeyCode? held = null;
+        bool holding = false;
         while (!Engine.QuitRequested && clock.Elapsed.TotalSeconds < quitBy)
         {
             double frameStart = clock.Elapsed.TotalSeconds;
@@ -96,23 +104,52 @@ public static class Program
                 Engine.SetKey(held.Value, false);
                 held = null;
             }
+            if (holding && frameStart >= waitUntil)
+            {
+                holding = false;
+                Report(Ui.Release());
+            }
             if (quitBy == double.MaxValue && frameStart >= waitUntil && lines.TryTake(out string line))
             {
                 if (line != null) Console.WriteLine("> " + line);
                 else line = "quit";
-                string[] words = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+                // The input's word, then the rest: an element's name may hold spaces.
+                string[] words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+                string what = words.Length == 2 ? words[1].Trim() : null;
                 string error = null;
                 switch (words.Length == 0 || words[0].StartsWith('#') ? "" : words[0])
                 {
                     case "":
                         break;
-                    case "click" when words.Length == 2:
-                        error = Ui.Click(words[1]);
+                    case "click" when what != null:
+                        error = Ui.Click(what);
                         break;
-                    case "type" when words.Length >= 2:
-                        error = Ui.Type(words[1], words.Length == 3 ? words[2] : "");
+                    case "double" when what != null:
+                        error = Ui.Click(what) ?? Ui.Click(what);
                         break;
-                    case "key" when words.Length == 2 && Enum.TryParse(words[1], true, out KeyCode key):
+                    case "hold" when what != null:
+                        // A long press: the press is let go after HoldSeconds.
+                        error = Ui.Press(what);
+                        holding = error == null;
+                        if (holding) waitUntil = frameStart + HoldSeconds;
+                        break;
+                    case "link" when what != null:
+                        error = Ui.Link(what);
+                        break;
+                    case "type" when what != null:
+                        int end = NameEnd(what);
+                        error = Ui.Type(what.Substring(0, end), what.Substring(end).TrimStart());
+                        break;
+                    case "tap" when Point(what, out Vector2 point):
+                        // The mouse goes over the point and its button is down for one frame.
+                        error = Ui.Tap(point);
+                        if (error == null)
+                        {
+                            Engine.SetKey(KeyCode.Mouse0, true);
+                            held = KeyCode.Mouse0;
+                        }
+                        break;
+                    case "key" when what != null && Enum.TryParse(what, true, out KeyCode key):
                         // A key reaches the UI and, for one frame, the keyboard state the game polls.
                         error = Ui.Key(key);
                         Engine.SetKey(key, true);
@@ -121,7 +158,7 @@ public static class Program
                     case "show":
                         Console.Write(Ui.Show());
                         break;
-                    case "wait" when words.Length == 2 && double.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds):
+                    case "wait" when double.TryParse(what, NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds):
                         waitUntil = frameStart + seconds;
                         break;
                     case "quit":
@@ -130,14 +167,37 @@ public static class Program
                         quitBy = frameStart + 10;
                         break;
                     default:
-                        error = "unknown input; use: click NAME, type NAME TEXT, key KEY, show, wait SECONDS, quit";
+                        error = "unknown input; use: click NAME, double NAME, hold NAME, link ID, type NAME TEXT, tap X Y, key KEY, show, wait SECONDS, quit";
                         break;
                 }
-                if (error != null) Console.WriteLine("[start] " + error);
+                Report(error);
             }
             double rest = FrameSeconds - (clock.Elapsed.TotalSeconds - frameStart);
             if (rest > 0) Thread.Sleep(TimeSpan.FromSeconds(rest));
         }
+    }
+
+    static void Report(string error)
+    {
+        if (error != null) Console.WriteLine("[start] " + error);
+    }
+
+    // Where the name ends in "NAME TEXT": the longest run of words that names a shown element, else the first word.
+    static int NameEnd(string rest)
+    {
+        for (int end = rest.Length; end > 0; end = rest.LastIndexOf(' ', end - 1))
+            if (Ui.Find(rest.Substring(0, end)) != null) return end;
+        int space = rest.IndexOf(' ');
+        return space < 0 ? rest.Length : space;
+    }
+
+    // "X Y": a point in the world.
+    static bool Point(string what, out Vector2 point)
+    {
+        string[] xy = what?.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        point = default;
+        if (xy?.Length != 2 || !float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out point.x)) return false;
+        return float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out point.y);
     }
 
     // Lines of standard input, read on a thread of their own; null marks the end.

@@ -23,8 +23,12 @@ namespace StandIn.Servers
         AccountServer m_Accounts;
         GameObject m_Players;
 
-        // The name TargetLoadFinish sends (the chat's server channel).
+        // The name TargetLoadFinish sends: the world's name as one chat channel, its spaces as underscores (a
+        // channel name ends at a space).
         public string ServerName { get; private set; }
+
+        // The feature flags the heroes get (PlayerGeneral.enabledFeatures), or null.
+        public string Features { get; set; }
 
         public int Port => ((TelepathyTransport)transport).port;
 
@@ -36,7 +40,7 @@ namespace StandIn.Servers
             var server = go.AddComponent<GameServer>();
             server.playerPrefab = playerPrefab;
             server.m_Accounts = accounts;
-            server.ServerName = serverName;
+            server.ServerName = serverName.Replace(' ', '_');
             server.m_Players = new GameObject("Game server players");
             server.m_Players.SetActive(false);
             DontDestroyOnLoad(server.m_Players);
@@ -97,6 +101,7 @@ namespace StandIn.Servers
             stats.CurrentHP = stats.MaxHealth = 100;
             stats.CurrentMP = stats.MaxMana = 50;
             player.GetComponent<PlayerGuild>().player_location_scene_name = StartingMap;
+            if (Features != null) player.GetComponent<PlayerGeneral>().NetworkenabledFeatures = Features;
 
             PlayerInventory inventory = player.GetComponent<PlayerInventory>();
             ServerCalls.TargetRpc(inventory, conn, "TargetSendWholeInventory", Serialize(new List<InventoryItem>()));

@@ -1,5 +1,5 @@
 // Stand-in for UI Toolkit's UnityEngine.UIElements.FocusController: the focused element of a panel; moving the
-// focus sends FocusOut, Blur, FocusIn and Focus.
+// focus sends FocusOut, Blur, FocusIn and Focus, and makes the panel the one the keyboard goes to.
 namespace UnityEngine.UIElements
 {
     public class FocusController
@@ -8,6 +8,9 @@ namespace UnityEngine.UIElements
 
         internal IPanel panel { get; }
         public Focusable focusedElement { get; private set; }
+
+        // The controller whose panel took the focus last: the keyboard's panel.
+        internal static FocusController Latest { get; private set; }
 
         // The focus controller's own handling (focus on press, Tab) skips this event.
         public void IgnoreEvent(EventBase evt)
@@ -30,6 +33,7 @@ namespace UnityEngine.UIElements
             {
                 newFocus.SendEvent(FocusInEvent.GetPooled(newFocus, old, direction, this));
                 focusedElement = newFocus;
+                Latest = this;
                 newFocus.SendEvent(FocusEvent.GetPooled(newFocus, old, direction, this));
             }
         }

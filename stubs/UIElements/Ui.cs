@@ -1,13 +1,16 @@
 // Part of the stand-ins (not an outside API): the screen, mouse and keyboard of the UI Toolkit stand-in.
-// Show() prints the visible part of every panel as indented text; Click, Type and Key deliver a click, typed
-// text or a key press the way a user would.
+// Show() prints the visible part of every panel as indented text; Click, Press/Release, Link, Type and Key deliver a
+// click, a held press, a tap on a link in a text, typed text or a key press the way a user would; Tap points the
+// mouse at a place in the world.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UIElements;
+using UnityEngine.UIElements.Experimental;
 
 namespace StandIn
 {
@@ -98,13 +101,35 @@ namespace StandIn
 
         static string Oneline(string s) => (s ?? "").Replace("\r", "").Replace("\n", "\\n");
 
-        // The shown element with that name, searching the topmost panel first; null when there is none.
+        // The shown element with that name, searching the topmost panel first; null when there is none. A name in
+        // quotes is the shown text of an element instead ("Join"); a second text in quotes picks, of the elements
+        // showing it, the one nearest to the element showing the first ("#trade" "Join": the Join beside #trade).
         public static VisualElement Find(string name)
+        {
+            Match quoted = Quoted.Match(name);
+            if (!quoted.Success) return Find(e => e.name == name);
+            var found = Find(Showing(quoted.Groups[1].Value));
+            if (found == null || !quoted.Groups[2].Success) return found;
+            Func<VisualElement, bool> near = Showing(quoted.Groups[2].Value);
+            for (var a = found.parent; a != null; a = a.parent)
+            {
+                var beside = a.Query<VisualElement>().Where(e => near(e) && ShownInTree(e)).First();
+                if (beside != null) return beside;
+            }
+            return null;
+        }
+
+        static readonly Regex Quoted = new Regex("^\"([^\"]+)\"(?:\\s+\"([^\"]+)\")?$");
+
+        static Func<VisualElement, bool> Showing(string text) =>
+            e => e is TextElement t && !string.IsNullOrEmpty(t.text) && Oneline(t.PlainText(t.text)) == text;
+
+        static VisualElement Find(Func<VisualElement, bool> match)
         {
             foreach (var panel in UIElementsRuntimeUtility.SortedPanels().Reverse())
             {
                 UIElementsRuntimeUtility.UpdatePanel(panel);
-                var found = panel.visualTree.Query<VisualElement>(name).ToList().LastOrDefault(ShownInTree);
+                var found = panel.visualTree.Query<VisualElement>().Where(match).ToList().LastOrDefault(ShownInTree);
                 if (found != null) return found;
             }
             return null;
@@ -119,13 +144,26 @@ namespace StandIn
             return true;
         }
 
-        // A left click on the named element: pointer down, up and click at its centre. A press moves the focus
-        // to the nearest focusable element. Returns an error text, or null when delivered.
-        public static string Click(string name)
+        static VisualElement s_Pressed;
+        static Vector2 s_PressedAt;
+
+        // A left click on the named element: pointer down, up and click at its centre. Returns an error text, or
+        // null when delivered.
+        public static string Click(string name) => Press(name) ?? Release();
+
+        // A left press on the named element, held until Release: pointer down at its centre. A press moves the
+        // focus to the nearest focusable element.
+        public static string Press(string name)
         {
             var e = Find(name);
             if (e == null) return "no shown element named '" + name + "'";
             if (!e.enabledInHierarchy) return "'" + name + "' is disabled";
+            Press(e);
+            return null;
+        }
+
+        static void Press(VisualElement e)
+        {
             var target = e;
             while (target.pickingMode == PickingMode.Ignore && target.parent != null) target = target.parent;
             var r = e.worldBound;
@@ -141,11 +179,45 @@ namespace StandIn
                 if (focus != null) focus.Focus();
                 else (target.focusController?.focusedElement)?.Blur();
             }
+            s_Pressed = target;
+            s_PressedAt = at;
+        }
+
+        // Lets the press go: pointer up and click on the pressed element. With a link id the release is over that
+        // <link> of the pressed text, which hears it first.
+        public static string Release(string linkId = null, string linkText = null)
+        {
+            var target = s_Pressed;
+            if (target == null) return "nothing is pressed";
+            s_Pressed = null;
             var holder = target.panel?.GetCapturingElement(PointerId.mousePointerId) ?? target;
-            holder.SendEvent(PointerUpEvent.Make(at, 0));
+            var up = PointerUpEvent.Make(s_PressedAt, 0);
+            holder.SendEvent(up);
+            if (linkId != null && target.panel != null) target.SendEvent(PointerUpLinkTagEvent.GetPooled(up, linkId, linkText));
             target.panel?.ReleasePointer(PointerId.mousePointerId);
-            if (target.panel != null) target.SendEvent(ClickEvent.Make(at, 0));
-            Settle(e);
+            if (target.panel != null) target.SendEvent(ClickEvent.Make(s_PressedAt, 0));
+            Settle(target);
+            return null;
+        }
+
+        // A tap on the <link="ID"> of a shown text (the topmost): a click on the text, released over the link.
+        public static string Link(string id)
+        {
+            var tag = new Regex("<link=\"?" + Regex.Escape(id) + "\"?>(.*?)</link>", RegexOptions.Singleline);
+            var e = (TextElement)Find(t => t is TextElement text && text.text != null && tag.IsMatch(text.text));
+            if (e == null) return "no shown link '" + id + "'";
+            Press(e);
+            return Release(id, e.PlainText(tag.Match(e.text).Groups[1].Value));
+        }
+
+        // A tap on the world at this point: the mouse goes over it as the main camera shows it, and the start
+        // presses the button.
+        public static string Tap(Vector2 world)
+        {
+            var camera = Camera.main;
+            if (camera == null) return "no camera shows the world";
+            Vector3 screen = camera.WorldToScreenPoint(world);
+            Input.mousePosition = new Vector3(screen.x, screen.y, 0f);
             return null;
         }
 
@@ -197,8 +269,8 @@ namespace StandIn
             return null;
         }
 
-        // A key press and release. It goes to the named element, else to the focused element, else to the root of
-        // the topmost panel; Enter, Escape, Tab and the arrows also send the navigation events (submit, cancel,
+        // A key press and release. It goes to the named element, else to the shown focused element (the one focused
+        // last, else the topmost), else to the root of the topmost panel; Enter, Escape, Tab and the arrows also send the navigation events (submit, cancel,
         // move), and Tab moves the focus unless a callback ignored the event.
         public static string Key(KeyCode key, string name = null, EventModifiers modifiers = EventModifiers.None)
         {
@@ -210,8 +282,8 @@ namespace StandIn
             }
             else
             {
-                target = UIElementsRuntimeUtility.SortedPanels().Reverse()
-                    .Select(p => p.focusController.focusedElement as VisualElement).FirstOrDefault(f => f != null)
+                target = UIElementsRuntimeUtility.SortedPanels().Reverse().Select(p => p.focusController).Prepend(FocusController.Latest)
+                    .Select(f => f?.focusedElement as VisualElement).FirstOrDefault(f => f?.panel != null && ShownInTree(f))
                     ?? UIElementsRuntimeUtility.SortedPanels().LastOrDefault(p => p.visualTree.hierarchy.Children().Any(Shown))?.visualTree;
                 if (target == null) return "no panel is shown";
             }

@@ -338,7 +338,7 @@ quit
     {
         string part = Part("world");
         Assert.Contains("[game server] CmdsignIn: Brenna", part);
-        Assert.Contains("TargetLoadFinish CALLED server='Cyrolin 1'", part);
+        Assert.Contains("TargetLoadFinish CALLED server='Cyrolin_1'", part);
         Assert.Contains("map loaded scene='39_starting_zone'", part);
         Assert.Contains("[game server] PlayerGeneral.CmdSceneLoad(true)", part);
         Assert.Contains("VisualElement #hud-root", part);

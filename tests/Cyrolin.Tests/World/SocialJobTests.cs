@@ -47,9 +47,10 @@ public class SocialJobTests : IDisposable
     object[] Args(string command) => world.LastCommand(command).Args;
 
     // Another player on the chat relay, in #global.
-    sealed class Chatter : IDisposable
+    internal sealed class Chatter : IDisposable
     {
         readonly TcpClient client;
+        readonly StreamReader reader;
         readonly StreamWriter writer;
 
         public Chatter(int port, string nick)
@@ -57,6 +58,7 @@ public class SocialJobTests : IDisposable
             client = new TcpClient("127.0.0.1", port);
             var tls = new SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => true);
             tls.AuthenticateAsClient("127.0.0.1");
+            reader = new StreamReader(tls);
             writer = new StreamWriter(tls) { AutoFlush = true, NewLine = "\r\n" };
             Send("NICK " + nick, "USER " + nick + " 0 * :" + nick, "JOIN #global");
         }
@@ -64,6 +66,15 @@ public class SocialJobTests : IDisposable
         public void Send(params string[] lines)
         {
             foreach (string line in lines) writer.WriteLine(line);
+        }
+
+        // Reads what the relay sends until a line holds this text; false when the connection ends first.
+        public bool Hear(string text)
+        {
+            string line;
+            while ((line = reader.ReadLine()) != null)
+                if (line.Contains(text)) return true;
+            return false;
         }
 
         public void Dispose() => client.Close();
