@@ -2,14 +2,16 @@
 // login policy, support page switch and world list (/download.php, the XML that XmlSerializer reads as
 // List<RemoteData>), the news feed (/news.php), the chat room catalog (/download_chatChannels.xml), the client settings
 // file, the leaderboards (/actions.php?action=leaderboards, JSON as LeaderboardCache reads it, ranked from the heroes
-// the account server keeps) and the music files (/dl/music/: blank sound, listed in music_catalog.json). Any other
-// path answers 404, which the client takes as a missing file (translated news, translations, menu video, ...).
+// the account server keeps), the music files (/dl/music/: blank sound, listed in music_catalog.json) and the
+// translation sheet (/dl/locals/live.csv). Any other path answers 404, which the client takes as a missing file
+// (translated news, menu video, ...).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
 
@@ -17,6 +19,15 @@ namespace StandIn.Servers
 {
     public sealed class ContentServer
     {
+        // The translation sheet's version, newer than the one the client bundles, and its rows: key, then the text in
+        // English, PortugueseBR and Spanish.
+        const string LocalizationVersion = "2";
+        static readonly string[][] SheetRows =
+        {
+            new[] { "ui.frontdoor.news", "News and updates", "Notícias e novidades", "Noticias y novedades" },
+            new[] { "generic.localization.version", LocalizationVersion, LocalizationVersion, LocalizationVersion },
+        };
+
         // Chat rooms a player may join: IRC channel (without '#') and the name shown.
         static readonly Dictionary<string, string> ChatRooms = new Dictionary<string, string>
         {
@@ -134,6 +145,9 @@ namespace StandIn.Servers
                         ["files"] = new JsonArray(MusicSeconds.Keys.Select(file => (file, data: MusicFile(file))).Select(music =>
                             (JsonNode)new JsonObject { ["file"] = music.file, ["bytes"] = music.data.Length, ["sha256"] = Sha256(music.data) }).ToArray()),
                     }.ToJsonString());
+                case "/dl/locals/live.csv":
+                    Console.WriteLine("[content server] translation sheet " + LocalizationVersion + " sent");
+                    return (200, Sheet());
                 default:
                     return (404, "Not found");
             }
@@ -182,12 +196,23 @@ namespace StandIn.Servers
                     new XElement("IP", s.Ip),
                     new XElement("port", s.Port),
                     new XElement("req_rebirth", 0)))))),
+            new XElement("localization", LocalizationVersion),
             ClientMin == null ? null : new XElement("client_min", ClientMin),
             new XElement("guest_play_allowed", true),
             // No server has a UDP port, so the player has no choice of TCP or UDP.
             new XElement("connection_choice_allowed", false),
             // Help opens the support page (on the account server).
             new XElement("support_page_on", true));
+
+        // The sheet with the stamps the client checks: the count of its rows (stamps included) and the byte count of
+        // what comes before the stamps.
+        static string Sheet()
+        {
+            string sheet = "Key,English,PortugueseBR,Spanish\n" + string.Concat(SheetRows.Select(row => string.Join(",", row) + "\n"));
+            return sheet + Stamp("rows", SheetRows.Length + 2) + Stamp("bytes", Encoding.UTF8.GetByteCount(sheet));
+        }
+
+        static string Stamp(string name, long value) => "generic.localization." + name + string.Concat(Enumerable.Repeat("," + value, 3)) + "\n";
 
         static string Xml(XElement root) => "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" + root;
     }
