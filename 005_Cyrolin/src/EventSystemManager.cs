@@ -7,6 +7,10 @@ using UnityEngine.EventSystems;
 /// </summary>
 public class EventSystemManager : MonoBehaviour
 {
+    /// <summary>
+    /// The last manager awake. It stays set once that manager is destroyed, so the windows that
+    /// close as the game quits still unregister.
+    /// </summary>
     public static EventSystemManager Instance { get; private set; }
 
     /// <summary>
@@ -23,11 +27,6 @@ public class EventSystemManager : MonoBehaviour
     private void Awake()
     {
         Instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (Instance == this) Instance = null;
     }
 
     public void RegisterUIWindow()

@@ -838,8 +838,8 @@ public class IRC_commands : MonoBehaviour
             case "/fps":
                 if (command.Length >= 2)
                 {
-                    // "On" and "Off" match case-sensitively. Any other argument is taken as a
-                    // frame cap.
+                    // "On" and "Off" match case-sensitively. A whole number is taken as a frame
+                    // cap; anything else gets the usage and leaves the cap as it was.
                     if (command[1] == "On")
                     {
                         IRC_UI.inject_error(Say("ui.chat.cmd.fps.on", "FPS counter On"));
@@ -850,10 +850,8 @@ public class IRC_commands : MonoBehaviour
                         IRC_UI.inject_error(Say("ui.chat.cmd.fps.off", "FPS counter Off"));
                         ObjectHelper.UserConfigs.SetShowFps(false);
                     }
-                    else
+                    else if (int.TryParse(command[1], out int num))
                     {
-                        int num = 30;
-                        int.TryParse(command[1], out num);
                         IRC_UI.inject_error(string.Format(Say("ui.chat.cmd.fps.capped", "FPS capped at {0}"), num));
                         // The cap is applied now and written to the PlayerPrefs key "FPS" with an
                         // immediate Save. PrefsCache is cleared after the write, so values cached
@@ -862,6 +860,10 @@ public class IRC_commands : MonoBehaviour
                         PlayerPrefs.SetInt("FPS", num);
                         PlayerPrefs.Save();
                         PrefsCache.Clear();
+                    }
+                    else
+                    {
+                        IRC_UI.inject_error(ArmoryLocalizationHelper.LocalizeWithFallback("ui.chat.fps.usage", "Use /fps On or /fps 60"));
                     }
                 }
                 else

@@ -76,11 +76,15 @@ public static class SettingsFile
         }
     }
 
-    /// <summary>True when any setting was changed on this device.</summary>
+    /// <summary>
+    /// True when any setting was changed on this device. What the game saves at its first start,
+    /// the default key bindings and the FPS counter off, is no change.
+    /// </summary>
     public static bool HasLocalChoices(UserConfigs owner)
     {
         foreach (KeyValuePair<string, string> key in Keys())
-            if (PlayerPrefs.HasKey(key.Key)) return true;
+            if (PlayerPrefs.HasKey(key.Key) && !KeyBindManager.IsSavedDefault(key.Key)
+                && (key.Key != SettingsSource.FpsPrefKey || owner.ShowFps)) return true;
         return false;
     }
 

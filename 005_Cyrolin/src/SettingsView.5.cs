@@ -62,7 +62,7 @@ public sealed partial class SettingsView : IDisposable
         // The bound text is the result of the assignment, so the caption and the tooltip always
         // match.
         localization.Bind(text, () => slider.tooltip = ArmoryLocalizationHelper.LocalizeWithFallback(key, fallback));
-        BindPercentSlider(slider, pct, percentAt, () => percentAt(currentStep()), write);
+        BindPercentSlider(slider, pct, percentAt, currentStep, step => write(percentAt(step)));
         controls.Add(slider); controls.Add(pct);
     }
     private void OpacityRow(VisualElement parent, string id, string text, Func<int> read, Action<int> write, int min)
@@ -78,7 +78,7 @@ public sealed partial class SettingsView : IDisposable
         slider.AddToClassList("settings-slider"); slider.SetValueWithoutNotify(read() / 10);
         var value = new Label(read() + "%") { name = id + "-value" };
         value.AddToClassList("settings-value"); value.AddToClassList("settings-percent-value");
-        BindNameplateSlider(slider, value, stop => stop * 10, read, write);
+        BindNameplateSlider(slider, value, stop => stop * 10, () => read() / 10, stop => write(stop * 10));
         row.Add(slider); row.Add(value);
     }
     private void NameplateSizeRow(VisualElement parent)
@@ -90,7 +90,7 @@ public sealed partial class SettingsView : IDisposable
         localization.Bind(label, () => slider.tooltip = ArmoryLocalizationHelper.LocalizeWithFallback("ui.settings.np.size", "Size"));
         var value = new Label(NameplatePrefs.Size + "%") { name = "np-size-value" };
         value.AddToClassList("settings-value"); value.AddToClassList("settings-percent-value");
-        BindNameplateSlider(slider, value, NameplatePrefs.SizeAt, () => NameplatePrefs.Size, percent => NameplatePrefs.Size = percent);
+        BindNameplateSlider(slider, value, NameplatePrefs.SizeAt, () => NameplatePrefs.SizeStep, step => NameplatePrefs.Size = NameplatePrefs.SizeAt(step));
         row.Add(slider); row.Add(value);
     }
     private void BindNameplateSlider(SliderInt slider, Label value, Func<int, int> percentAt,

@@ -247,6 +247,9 @@ public class StoreSettingsJobTests : IDisposable
         Chat("/fps 45");
         Assert.Equal(45, PlayerPrefs.GetInt("FPS"));
         Assert.Contains("FPS capped at 45", world.Shown());
+        Chat("/fps abc");
+        Assert.Equal(45, PlayerPrefs.GetInt("FPS"));
+        Assert.Equal(45, Application.targetFrameRate);
         PlayerPrefs.DeleteKey("FPS");
     }
 

@@ -1,0 +1,158 @@
+using System;
+using System.IO;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+
+// Settings across starts and devices, played in the start: a new player sets three sliders and quits with the bag
+// open; the next start on the same data folder shows the sliders as set, and so does a second device (a new data
+// folder holding only the servers' accounts) signed in to the same account, for the settings the account keeps.
+public class SettingsStartTests
+{
+    // From the start to the email sign-in page, past the terms.
+    const string EmailPage = @"wait 3
+click terms-agree
+click terms-continue
+wait 3
+click use-email
+wait 1
+";
+
+    // From the hero list into the world, keeping the screen as it is, and on to the settings window.
+    const string World = @"click character-enter
+wait 3
+click world-0
+wait 2
+click server-0
+wait 8
+click FirstSetup/Keep
+click hud-open-menu
+wait 1
+click hud-menu-category-4
+wait 1
+click hud-destination-Configurations
+wait 1
+";
+
+    const string Display = @"click tab-display
+wait 1
+show
+click tab-hud
+wait 1
+show
+";
+
+    // The stand-in's slider takes a typed step as a drag would; the release of an arrow key ends the edit.
+    const string Story = @"# front door
+" + EmailPage + @"click register
+wait 1
+type email hero@example.com
+type confirm-email hero@example.com
+type new-password secret123
+type confirm-password secret123
+click create-account
+wait 3
+click character-slot-0
+wait 1
+click create-class-0
+type create-name Brenna
+click create-confirm
+wait 3
+" + World + @"# sliders
+click tab-display
+wait 1
+type popup-backdrops 1
+key LeftArrow
+click tab-hud
+wait 1
+type hud-opacity 1
+key LeftArrow
+click tab-nameplates
+wait 1
+type np-size 1
+key LeftArrow
+wait 1
+click settings-close
+# bag
+click hud-shortcut-OpenBag
+wait 1
+# quit
+quit
+";
+
+    const string ResumeStory = @"# resume
+wait 3
+click continue-saved
+wait 4
+" + World + @"# kept
+" + Display + @"click tab-nameplates
+wait 1
+show
+# end
+quit
+";
+
+    const string DeviceStory = @"# second device
+" + EmailPage + @"type email hero@example.com
+type password secret123
+click login
+wait 3
+" + World + @"# account settings
+" + Display + @"# end
+quit
+";
+
+    static readonly Lazy<string> s_Transcript = new Lazy<string>(RunAll);
+
+    // The second device starts from the accounts the servers keep, without the first device's signed-in user. It
+    // runs alongside the next start, on a game port of its own.
+    static string RunAll()
+    {
+        string port = Program.FreeTcpPort(7950).ToString(), devicePort = Program.FreeTcpPort(7960).ToString();
+        string data = Directory.CreateTempSubdirectory("cyrolin-test-").FullName;
+        string device = Directory.CreateTempSubdirectory("cyrolin-test-").FullName;
+        try
+        {
+            string first = StartTests.Run(Story, data, "--game-port", port);
+            File.Copy(Path.Combine(data, "account-server.json"), Path.Combine(device, "account-server.json"));
+            JsonObject signIn = JsonNode.Parse(File.ReadAllText(Path.Combine(data, "signin", "accounts.json"))).AsObject();
+            signIn.Remove("current");
+            Directory.CreateDirectory(Path.Combine(device, "signin"));
+            File.WriteAllText(Path.Combine(device, "signin", "accounts.json"), signIn.ToJsonString());
+            Task<string> second = Task.Run(() => StartTests.Run(DeviceStory, device, "--game-port", devicePort));
+            return first + StartTests.Run(ResumeStory, data, "--game-port", port) + second.Result;
+        }
+        finally
+        {
+            Directory.Delete(data, true);
+            Directory.Delete(device, true);
+        }
+    }
+
+    static string Part(string from) => StartTests.Part(s_Transcript.Value, from);
+
+    [Fact]
+    public void The_opacity_and_nameplate_size_sliders_are_kept_at_the_next_start()
+    {
+        string part = Part("kept");
+        Assert.Contains("Label #popup-backdrops-value \"45%\"", part);
+        Assert.Contains("Label #hud-opacity-value \"55%\"", part);
+        Assert.Contains("Label #np-size-value \"90%\"", part);
+    }
+
+    [Fact]
+    public void A_second_device_takes_the_account_settings()
+    {
+        string part = Part("account settings");
+        Assert.Contains("Label #popup-backdrops-value \"45%\"", part);
+        Assert.Contains("Label #hud-opacity-value \"55%\"", part);
+    }
+
+    [Fact]
+    public void Quitting_with_the_bag_open_ends_cleanly()
+    {
+        Assert.Contains("bag_opened", Part("bag"));
+        string part = Part("quit");
+        Assert.Contains("[game server] PlayerGeneral.CmdLogOut()", part);
+        Assert.DoesNotContain("Exception", part);
+    }
+}
