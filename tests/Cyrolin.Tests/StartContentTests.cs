@@ -100,7 +100,8 @@ show
 quit
 ";
 
-    static readonly Lazy<string> s_Transcript = new Lazy<string>(() => StartTests.Run(Story, null));
+    static readonly Lazy<string> s_Transcript = new Lazy<string>(() =>
+        StartTests.Run(Story, null, "--game-port", Program.FreeTcpPort(8400).ToString()));
 
     static string Part(string from) => StartTests.Part(s_Transcript.Value, from);
 
