@@ -26,16 +26,16 @@ public static class MainScene
         public int ChatPort;
     }
 
-    public static void Register(Endpoints endpoints, GameObject playerPrefab)
+    public static void Register(Endpoints endpoints, GameObject playerPrefab, List<GameObject> spawnPrefabs)
     {
-        Engine.RegisterScene(Name, () => Build(endpoints, playerPrefab));
+        Engine.RegisterScene(Name, () => Build(endpoints, playerPrefab, spawnPrefabs));
         foreach (ZoneBox zone in ZoneExits.Zones) Engine.RegisterScene(zone.Scene, null);
     }
 
     // A view of Resources/Views, as a serialized VisualTreeAsset field holds it.
     public static VisualTreeAsset View(string name) => Resources.Load<VisualTreeAsset>("Views/" + name);
 
-    static void Build(Endpoints endpoints, GameObject playerPrefab)
+    static void Build(Endpoints endpoints, GameObject playerPrefab, List<GameObject> spawnPrefabs)
     {
         PanelSettings panelSettings = ScriptableObject.CreateInstance<PanelSettings>();
         panelSettings.name = "Panel settings";
@@ -70,7 +70,7 @@ public static class MainScene
         helper.Astar_object = astar;
         helper.ProceduralGridMover = gridMover;
         helper.CraftingLayout = View("CraftingLayout");
-        helper.GameReferences = ScriptableObject.CreateInstance<GameReferences>();
+        helper.GameReferences = WorldPrefabs.References;
         Engine.AddResource("GameReferences", helper.GameReferences);
         go.AddComponent<HudRuntimeController>().documentAsset = View("HudDocument");
         var popups = go.AddComponent<SharedPopupController>();
@@ -146,6 +146,7 @@ public static class MainScene
         var manager = network.AddComponent<ServerNetworkManager>();
         manager.ObjectHelper = helper;
         manager.playerPrefab = playerPrefab;
+        manager.spawnPrefabs = spawnPrefabs;
 
         var frontDoor = new GameObject("FrontDoor").AddComponent<FrontDoorController>();
         frontDoor.Owner = helper;
@@ -258,7 +259,7 @@ public static class MainScene
     static readonly string[] HudItemArt = { "2701", "2801", "7701", "aurora_orb" };
 
     // An atlas of blank sprites under the given names.
-    static SpriteAtlas Blank(IEnumerable<string> names) => new SpriteAtlas(names.Distinct().Select(name =>
+    public static SpriteAtlas Blank(IEnumerable<string> names) => new SpriteAtlas(names.Distinct().Select(name =>
     {
         Sprite sprite = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
         sprite.name = name;
@@ -288,6 +289,6 @@ public static class MainScene
     }
 
     // A private serialized field.
-    static void Set(object target, string field, object value) =>
+    public static void Set(object target, string field, object value) =>
         target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
 }

@@ -71,19 +71,27 @@ public static class Program
         // The chat relay first: it sets up the trust of its certificate before any TLS use.
         servers.Chat = ChatRelay.Start(chatPort);
         servers.Accounts = AccountServer.Start(accountPort, data);
-        var world = new WorldServer("1", "Cyrolin 1", "127.0.0.1", gamePort);
-        servers.Content = ContentServer.Start(contentPort, servers.Accounts, world);
+        // The game server's two world entries, each on a TCP port and the UDP port of the same number; the second
+        // one 1000 above the first, clear of the next runs' own.
+        int secondPort = FreeTcpPort(gamePort + 1000);
+        WorldServer[] worlds =
+        {
+            new WorldServer("1", "Cyrolin 1", "127.0.0.1", gamePort) { UdpPort = gamePort },
+            new WorldServer("2", "Cyrolin 2", "127.0.0.1", secondPort) { UdpPort = secondPort },
+        };
+        servers.Content = ContentServer.Start(contentPort, servers.Accounts, worlds);
         Console.WriteLine("[start] content " + servers.Content.Url + ", accounts " + servers.Accounts.Url
             + ", chat 127.0.0.1:" + servers.Chat.Port);
 
         GameObject playerPrefab = PlayerPrefab.Build();
-        servers.Game = GameServer.Start(gamePort, playerPrefab, servers.Accounts, world.Name);
+        List<GameObject> spawnPrefabs = WorldPrefabs.Build();
+        servers.Game = GameServer.Start(playerPrefab, spawnPrefabs, servers.Accounts, worlds);
         MainScene.Register(new MainScene.Endpoints
         {
             Content = servers.Content.Url,
             Account = servers.Accounts.Url,
             ChatPort = servers.Chat.Port,
-        }, playerPrefab);
+        }, playerPrefab, spawnPrefabs);
         Engine.Start(MainScene.Name);
         return servers;
     }
@@ -216,7 +224,7 @@ public static class Program
     static int Port(Dictionary<string, string> options, string name, int fallback) =>
         options.TryGetValue(name, out string value) ? int.Parse(value, CultureInfo.InvariantCulture) : fallback;
 
-    // The first free TCP port from this one on; the client joins ports below 31470 over TCP.
+    // The first port from this one on that is free for TCP and UDP; the client joins ports below 31470 over TCP.
     public static int FreeTcpPort(int from)
     {
         for (int port = from; ; port++)
@@ -226,6 +234,7 @@ public static class Program
                 var probe = new TcpListener(IPAddress.Loopback, port);
                 probe.Start();
                 probe.Stop();
+                new UdpClient(new IPEndPoint(IPAddress.IPv6Any, port)).Dispose();
                 return port;
             }
             catch (SocketException)

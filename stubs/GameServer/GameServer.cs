@@ -1,8 +1,10 @@
-// Stand-in for the game's server (Mirror, over TCP on 127.0.0.1): accepts the client, spawns its player object
-// from the same prefab the client spawns, answers CmdsignIn with the chosen hero's SyncVars, the inventory RPCs and
-// TargetLoadFinish, accepts CmdSceneLoad, and prints every other Command it receives with its arguments. The
-// server's player objects sit under an inactive holder: they keep state and take Commands, and run none of the
-// client's scripts.
+// Stand-in for the game's server (Mirror, over TCP and KCP on 127.0.0.1, on the ports of each of its world list
+// entries): accepts the client, spawns its player object from the same prefab the client spawns, answers CmdsignIn
+// with the chosen hero's SyncVars (with what the hero needs to move and fight, and the server's feature switches),
+// the inventory RPCs and TargetLoadFinish, spawns the world's things near the first hero, accepts CmdSceneLoad,
+// carries out a staff hero's test data (an item, gold, gems), and prints every other Command it receives with its
+// arguments. It decides no game outcome. The server's objects sit under an inactive holder: they keep state and
+// take Commands, and run none of the client's scripts.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,6 +13,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using Mirror;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 
 namespace StandIn.Servers
@@ -20,46 +23,86 @@ namespace StandIn.Servers
         // The map a hero enters.
         public const string StartingMap = "39_starting_zone";
 
+        // The features the server switches on, and its live switches (the client reads them from enabledFeatures).
+        static readonly string[] DefaultFeatures =
+        {
+            "mail_v1", "tradepost_v1", "potion_infusion_v1", "alchemy_v1", "duel_v1",
+            "chat_translate_v1", "chat_audit_v1", "smelt_v1", "cooking_v1", "cooking_meals", "cooking_treats",
+            "crafting_stations_v1", "tempering_v1", "guild_war_v1", "leagues_v1",
+        };
+        static readonly string[] Switches = { CodeSwitches.BESTIARY_FLAG, "daily_mood_vote" };
+
+        // The NPCs near the first hero, by the kind the client opens a window for (GuildMaster: its own prefab).
+        static readonly string[] NpcKinds =
+        {
+            "Weapon Shop", "Bank", "Forge", "Cooking Fire", "Loom", "Alchemy Table", "Item Upgrade", "Enchant Transfer",
+            "Tempering", "Broker", "GuildMaster",
+        };
+
         AccountServer m_Accounts;
         GameObject m_Players;
+        WorldServer[] m_Worlds;
+        Listeners m_Listeners;
+        readonly Dictionary<NetworkConnectionToClient, InWorld> m_InWorld = new Dictionary<NetworkConnectionToClient, InWorld>();
+        bool m_WorldSpawned;
+        int m_NextUniqueId = 1000;
 
-        // The name TargetLoadFinish sends: the world's name as one chat channel, its spaces as underscores (a
-        // channel name ends at a space).
-        public string ServerName { get; private set; }
+        // The name TargetLoadFinish sends to a client that joined on the first world entry's ports.
+        public string ServerName => ServerNameOf(0);
 
-        // The feature flags the heroes get (PlayerGeneral.enabledFeatures), or null.
-        public string Features { get; set; }
+        // The feature flags the heroes get (PlayerGeneral.enabledFeatures): by default the features and live switches
+        // above.
+        public string Features { get; set; } = string.Join(",", DefaultFeatures) + ",@states:" + Convert.ToBase64String(
+            System.Text.Encoding.UTF8.GetBytes(new JObject { ["switches"] = new JObject(Switches.Select(key => new JProperty(key, true))), ["features"] = new JArray() }.ToString()));
 
-        public int Port => ((TelepathyTransport)transport).port;
+        public int Port => m_Worlds[0].Port;
 
-        public static GameServer Start(int port, GameObject playerPrefab, AccountServer accounts, string serverName)
+        // A world entry's name as one chat channel, its spaces as underscores (a channel name ends at a space).
+        string ServerNameOf(int world) => m_Worlds[world].Name.Replace(' ', '_');
+
+        public static GameServer Start(GameObject playerPrefab, List<GameObject> spawnPrefabs, AccountServer accounts, params WorldServer[] worlds)
         {
             var go = new GameObject("Game server");
             DontDestroyOnLoad(go);
-            go.AddComponent<TelepathyTransport>().port = checked((ushort)port);
+            var listeners = go.AddComponent<Listeners>();
+            listeners.Use(worlds.SelectMany(world => new Transport[]
+            {
+                Listen(go.AddComponent<TelepathyTransport>(), world.Port), Listen(go.AddComponent<kcp2k.KcpTransport>(), world.UdpPort),
+            }).ToArray());
             var server = go.AddComponent<GameServer>();
+            server.transport = listeners;
+            server.m_Listeners = listeners;
+            server.m_Worlds = worlds;
             server.playerPrefab = playerPrefab;
+            server.spawnPrefabs = spawnPrefabs;
             server.m_Accounts = accounts;
-            server.ServerName = serverName.Replace(' ', '_');
             server.m_Players = new GameObject("Game server players");
             server.m_Players.SetActive(false);
             DontDestroyOnLoad(server.m_Players);
             server.StartServer();
             ServerCalls.OnCommand = server.OnCommand;
-            Console.WriteLine("[game server] " + serverName + " listening on 127.0.0.1:" + port);
+            foreach (WorldServer world in worlds)
+                Console.WriteLine("[game server] " + world.Name + " listening on 127.0.0.1:" + world.Port + " (TCP) and " + world.UdpPort + " (UDP)");
             return server;
+        }
+
+        static Transport Listen(SocketTransport transport, int port)
+        {
+            transport.port = checked((ushort)port);
+            return transport;
         }
 
         public override void OnServerAddPlayer(NetworkConnectionToClient conn)
         {
             GameObject player = Instantiate(playerPrefab, m_Players.transform);
             NetworkServer.AddPlayerForConnection(conn, player);
-            Console.WriteLine("[game server] client " + conn.connectionId + " joined: player spawned");
+            Console.WriteLine("[game server] client " + conn.connectionId + " joined over " + (m_Listeners.Index(conn.connectionId) % 2 == 0 ? "TCP" : "UDP") + ": player spawned");
         }
 
         public override void OnServerDisconnect(NetworkConnectionToClient conn)
         {
             if (conn.identity != null) Console.WriteLine("[game server] client " + conn.connectionId + " left");
+            m_InWorld.Remove(conn);
             base.OnServerDisconnect(conn);
         }
 
@@ -73,6 +116,19 @@ namespace StandIn.Servers
                     break;
                 case "CmdSceneLoad":
                     Console.WriteLine("[game server] " + call + ": the client has loaded the map");
+                    break;
+                case "CmdAddTestData" when m_InWorld.TryGetValue(conn, out InWorld hero):
+                    Console.WriteLine("[game server] " + call);
+                    TestData(behaviour.gameObject, hero, (int)args[0], (string)args[1], conn);
+                    break;
+                case "CmdBetaDebug" when ((BetaDebugRequest)args[0]).action == BetaDebugAction.AddGems && m_InWorld.TryGetValue(conn, out InWorld hero):
+                    Console.WriteLine("[game server] " + call + ": " + ((BetaDebugRequest)args[0]).value + " gems");
+                    hero.Hero.Gems += ((BetaDebugRequest)args[0]).value;
+                    ServerCalls.TargetRpc(behaviour.GetComponent<PlayerAccountInfo>(), conn, "TargetPlayerIAPcurrency", hero.Hero.Gems);
+                    break;
+                case "CmdRequestWholeInventory" when m_InWorld.TryGetValue(conn, out InWorld hero):
+                    Console.WriteLine("[game server] " + call);
+                    ServerCalls.TargetRpc(behaviour, conn, "TargetSendWholeInventory", Serialize(hero.Bag));
                     break;
                 default:
                     Console.WriteLine("[game server] " + call);
@@ -100,15 +156,89 @@ namespace StandIn.Servers
             stats.Total_rebirths = hero.Rebirths;
             stats.CurrentHP = stats.MaxHealth = 100;
             stats.CurrentMP = stats.MaxMana = 50;
+            // Reach, in world units, and how fast the hero walks and swings.
+            stats.AutoAttackRange = 1.5f;
+            stats.AutoAttackSpeed = 1f;
+            stats.SkillRange = 6f;
+            stats.PlayerEnemySelectionRange = 8f;
+            PlayerMPSync movement = player.GetComponent<PlayerMPSync>();
+            movement.PlayerSpeed = 3f;
+            movement.PlayerCanMove = true;
             player.GetComponent<PlayerGuild>().player_location_scene_name = StartingMap;
-            if (Features != null) player.GetComponent<PlayerGeneral>().NetworkenabledFeatures = Features;
+            player.GetComponent<PlayerGeneral>().NetworkenabledFeatures = Features;
+            var inWorld = new InWorld { Hero = hero };
+            m_InWorld[conn] = inWorld;
+            if (!m_WorldSpawned) SpawnWorld(player.transform.position, hero.Name);
 
             PlayerInventory inventory = player.GetComponent<PlayerInventory>();
-            ServerCalls.TargetRpc(inventory, conn, "TargetSendWholeInventory", Serialize(new List<InventoryItem>()));
+            ServerCalls.TargetRpc(inventory, conn, "TargetSendWholeInventory", Serialize(inWorld.Bag));
             ServerCalls.TargetRpc(inventory, conn, "TargetSendWholeEquipment", Serialize(new List<InventoryItem>()));
             ServerCalls.TargetRpc(inventory, conn, "TargetSendInvSize", 30, 30, 0, 0);
             ServerCalls.TargetRpc(inventory, conn, "TargetGetMaterials", Serialize(new List<material>()));
-            ServerCalls.TargetRpc(player.GetComponent<PlayerGeneral>(), conn, "TargetLoadFinish", ServerName);
+            ServerCalls.TargetRpc(player.GetComponent<PlayerGeneral>(), conn, "TargetLoadFinish", ServerNameOf(m_Listeners.Index(conn.connectionId) / 2));
+        }
+
+        // In a row above the hero, the NPCs 1.5 apart; below it, a monster, a drop for the hero, a gathering node
+        // and a fishing spot.
+        void SpawnWorld(Vector3 at, string owner)
+        {
+            m_WorldSpawned = true;
+            for (int i = 0; i < NpcKinds.Length; i++)
+                Spawn(NpcKinds[i] == "GuildMaster" ? "GuildMaster" : "NPC", at + new Vector3(1.5f * (i - NpcKinds.Length / 2), 1.5f), go =>
+                {
+                    go.GetComponent<NPCdetails>().NPC_name = NpcKinds[i];
+                    go.GetComponent<NPCdetails>().NPC_type = NpcKinds[i];
+                });
+            Spawn("Enemy", at + new Vector3(1f, -1f), go =>
+            {
+                EnemyStats enemy = go.GetComponent<EnemyStats>();
+                enemy.MobName = "Training Dummy";
+                enemy.MobID = 1;
+                enemy.Level = 1;
+                enemy.CurrentHP = enemy.MaxHP = 100;
+            });
+            Spawn("Drop", at + new Vector3(3f, -1.5f), go =>
+            {
+                var drop = go.GetComponent<droppedItemInfo>();
+                drop.itemID = 112;
+                drop.owner = owner;
+                drop.rarity = "common";
+            });
+            Spawn("GatheringNode", at + new Vector3(-3f, -1.5f), go =>
+            {
+                go.GetComponent<GatheringNode>().kindId = 1;
+                go.GetComponent<GatheringNode>().yieldsLeft = GatheringNodeKinds.ORE_YIELDS;
+            });
+            Spawn("FishingSpot", at + new Vector3(-6f, -1.5f), go =>
+            {
+                go.GetComponent<FishingSpot>().syncedPosition = go.transform.position;
+                go.GetComponent<FishingSpot>().fishCount = 50;
+            });
+        }
+
+        void Spawn(string prefab, Vector3 at, Action<GameObject> set)
+        {
+            GameObject go = Instantiate(spawnPrefabs.First(p => p.name == prefab), m_Players.transform);
+            go.transform.position = at;
+            set(go);
+            NetworkServer.Spawn(go);
+        }
+
+        // A staff hero's test data (the client sends it only for its admin team): an item by name (0) and gold (2).
+        void TestData(GameObject player, InWorld hero, int option, string data, NetworkConnectionToClient conn)
+        {
+            PlayerInventory inventory = player.GetComponent<PlayerInventory>();
+            if (option == 0 && ObjectHelper.Current.ItemDatabase.items.Find(i => string.Equals(i.name, data, StringComparison.OrdinalIgnoreCase)) is Item item)
+            {
+                var added = new InventoryItem(item.ItemID, m_NextUniqueId++, new List<int>(), 0, 100, 0, 0, 0, "");
+                hero.Bag.Add(added);
+                ServerCalls.TargetRpc(inventory, conn, "TargetAddItemToInventory", Serialize(added), hero.Bag.Count - 1);
+            }
+            else if (option == 2 && long.TryParse(data, out long gold))
+            {
+                hero.Gold += gold;
+                ServerCalls.TargetRpc(inventory, conn, "TargetSetGoldInPlayer", hero.Gold, true);
+            }
         }
 
         // Inventory lists travel as BinaryFormatter bytes, as the client reads them.

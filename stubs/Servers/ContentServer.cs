@@ -195,12 +195,13 @@ namespace StandIn.Servers
                     new XElement("population", "Ideal (0%)"),
                     new XElement("IP", s.Ip),
                     new XElement("port", s.Port),
+                    s.UdpPort == 0 ? null : new XElement("udp_port", s.UdpPort),
                     new XElement("req_rebirth", 0)))))),
             new XElement("localization", LocalizationVersion),
             ClientMin == null ? null : new XElement("client_min", ClientMin),
             new XElement("guest_play_allowed", true),
-            // No server has a UDP port, so the player has no choice of TCP or UDP.
-            new XElement("connection_choice_allowed", false),
+            // The player may choose TCP or UDP where a server has a UDP port.
+            new XElement("connection_choice_allowed", true),
             // Help opens the support page (on the account server).
             new XElement("support_page_on", true));
 

@@ -16,5 +16,7 @@ namespace StandIn.Servers
         public string Ip { get; set; }
         // TCP port; below 31470 the client joins with Telepathy, from it on with KCP.
         public int Port { get; set; }
+        // The UDP (KCP) port; 0: none.
+        public int UdpPort { get; set; }
     }
 }

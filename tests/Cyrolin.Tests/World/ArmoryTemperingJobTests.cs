@@ -125,14 +125,12 @@ public class ArmoryTemperingJobTests
         (List<InventoryItem> bag, List<material> materials) = (inventory.InventoryList, inventory.MaterialsList);
         try
         {
-            using IDisposable tempering = world.Features("tempering_v1");
-            Assert.True(world.Until(() => world.Client<PlayerGeneral>().seasonalItemTrackActive && world.Client<PlayerGeneral>().enabledFeatures == server.enabledFeatures));
+            Assert.True(world.Until(() => world.Client<PlayerGeneral>().seasonalItemTrackActive));
             world.TargetRpc<PlayerInventory>("TargetGetMaterials", Bytes(new List<material> { new material(material.material_translation.temper_essence, 2) }));
             var blade = new InventoryItem(30000, 7001, new List<int> { 1 }, 0, 100, 0, 0, 0, "");
             world.TargetRpc<PlayerInventory>("TargetSendWholeInventory", Bytes(new List<InventoryItem> { blade }));
             Assert.True(world.Until(() => inventory.InventoryList.Exists(item => item.itemUniqueID == 7001)));
-            // The game's answer to a click on the tempering NPC next to the hero.
-            TemperingPanelController.TryOpenFromTemperingNpc();
+            world.TapNpc("Tempering");
             if (world.Until(() => Can("temper-consent-ok"), 1)) world.Click("temper-consent-ok");
             world.Click("temper-cta");
             Assert.Equal(7001, world.LastCommand("CmdTemperItem").Args[0]);

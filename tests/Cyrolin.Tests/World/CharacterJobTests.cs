@@ -246,7 +246,6 @@ public class CharacterJobTests
     [Fact]
     public void The_daily_mood_is_asked_when_the_calendar_opens_and_a_vote_is_sent()
     {
-        using IDisposable mood = world.Features(Switch("daily_mood_vote"));
         world.Menu(0, "DailyRewards");
         world.LastCommand("CmdDailyMoodStatus");
         world.TargetRpc<PlayerGeneral>("TargetDailyMood", 0, 3, 0, false);

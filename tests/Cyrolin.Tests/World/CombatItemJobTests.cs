@@ -34,23 +34,23 @@ public class CombatItemJobTests : IDisposable
     public void Holding_a_move_key_walks_the_hero_and_the_server_sees_the_new_place()
     {
         var server = world.Server<PlayerMPSync>();
-        server.PlayerCanMove = false;
-        world.Frames(0.1);
-        server.PlayerCanMove = true;
-        server.PlayerSpeed = 5;
-        Assert.True(world.Until(() => world.Client<PlayerMPSync>().PlayerCanMove && world.Client<PlayerMPSync>().PlayerSpeed == 5));
         float start = server.transform.position.x;
         Hold(KeyCode.D);
         Assert.True(world.Until(() => server.transform.position.x > start + 1), "the server's hero stayed at " + start);
         Hold(KeyCode.A);
     }
 
-    // 56 (no monster can be spawned here: the attack button finds none and says so)
+    // 56, 57: the attack button targets the monster beside the hero, who attacks it.
     [Fact]
-    public void The_attack_button_with_nothing_near_says_there_is_no_target()
+    public void The_attack_button_targets_the_monster_nearby_and_the_hero_attacks_it()
     {
+        EnemyStats monster = Thing<EnemyStats>();
+        world.WalkTo(monster.transform.position + Vector3.up);
         world.Click("hud-target");
-        Assert.True(world.Until(() => world.Shown().Contains("No target nearby"), 20));
+        Assert.True(world.Until(() => Text("target-name") == "Training Dummy"), world.Shown());
+        Assert.Same(NetworkServer.spawned[monster.netId].gameObject, world.LastCommand("CmdStartAA").Args[0]);
+        world.Click("target-clear-x");
+        world.LastCommand("CmdStopAA");
     }
 
     // 56: with PvP on in hunt mode, the attack button lets the server pick among the player killers near the hero.
@@ -109,7 +109,7 @@ public class CombatItemJobTests : IDisposable
     public void A_drop_at_the_heros_feet_is_picked_up_and_lands_in_the_bag()
     {
         world.TargetRpc<PlayerInventory>("TargetSendWholeInventory", Bytes(new List<InventoryItem>()));
-        GameObject drop = Spawn(DropPrefab.Value, world.Client<PlayerGeneral>().transform.position, go =>
+        GameObject drop = Spawn(DropPrefab, world.Client<PlayerGeneral>().transform.position, go =>
         {
             var info = go.GetComponent<droppedItemInfo>();
             info.itemID = 112;
@@ -140,7 +140,6 @@ public class CombatItemJobTests : IDisposable
     [Fact]
     public void A_duel_is_asked_for_in_chat_and_an_offered_one_is_accepted_on_the_hud()
     {
-        using IDisposable duel = world.Features("duel_v1");
         world.Chat("/duel Carl");
         Assert.Equal("Carl", world.LastCommand("CmdDuelRequest").Args[0]);
         world.TargetRpc<PlayerGeneral>("TargetDuelOffer", "Dana", 0);
@@ -258,7 +257,7 @@ public class CombatItemJobTests : IDisposable
     public void An_item_is_sold_from_the_bag_opened_by_the_vendor()
     {
         world.TargetRpc<PlayerInventory>("TargetSendWholeInventory", Bytes(new List<InventoryItem> { Item(110, 5004) }));
-        Npc("Vendor");
+        Npc("Weapon Shop");
         world.Click("vendor-menu-sell");
         Act("Items/Inventory/Tile/5004", "Items/Quick/Primary");
         Assert.Equal(new object[] { 5004, "sell", -1 }, world.LastCommand("CmdInvActions").Args);
@@ -362,7 +361,7 @@ public class CombatItemJobTests : IDisposable
     public void The_vendors_stock_is_listed_and_an_item_bought()
     {
         world.TargetRpc<PlayerInventory>("TargetSetGoldInPlayer", 1000L, true);
-        GameObject npc = Npc("Vendor");
+        GameObject npc = Npc("Weapon Shop");
         world.Click("vendor-menu-buy");
         Assert.Same(npc, world.LastCommand("CmdrequestNPCVendorItems").Args[0]);
         world.TargetRpc<PlayerBuyingFromNPC>("TargetGetStoreItems", new[] { 110, 2701 });
@@ -377,7 +376,7 @@ public class CombatItemJobTests : IDisposable
     public void A_sold_item_is_bought_back_from_the_vendor()
     {
         world.TargetRpc<PlayerInventory>("TargetSetGoldInPlayer", 1000L, true);
-        Npc("Vendor");
+        Npc("Weapon Shop");
         world.Click("vendor-menu-buyback");
         world.LastCommand("CmdBuyBackItems");
         var sold = new buyBack { playerID = WorldFixture.Hero, InventoryItem = Item(112, 5100), price_sold = 3 };
@@ -433,43 +432,17 @@ public class CombatItemJobTests : IDisposable
         world.Click("hud-invite-accept-0");
     }
 
-    // An NPC of that kind stands next to the hero, who talks to it (the game's reply to a click on it).
+    // The hero taps the server's NPC of that kind, which opens its menu.
     GameObject Npc(string kind)
     {
-        GameObject npc = Spawn(NpcPrefab.Value, world.Client<PlayerGeneral>().transform.position + Vector3.up, go =>
-        {
-            go.GetComponent<NPCdetails>().NPC_name = "Mara";
-            go.GetComponent<NPCdetails>().NPC_type = kind;
-        });
-        GameObject seen = NetworkClient.spawned[npc.GetComponent<NetworkIdentity>().netId].gameObject;
-        if (kind == "Bank") ObjectHelper.Current.Inventory.OpenBankDialog(seen);
-        else ObjectHelper.Current.Inventory.OpenNPCDialog(seen);
+        GameObject npc = world.TapNpc(kind);
         Assert.True(world.Until(() => Ui.Find("vendor-menu-buy") != null), world.Shown());
         return npc;
     }
 
-    // World objects the server spawns (a drop, an NPC): the kinds the client knows, and the server's copies, which
-    // sit under an inactive holder like its players. Spawn returns the server's copy once the client has its own.
-    static readonly Lazy<GameObject> DropPrefab = new Lazy<GameObject>(() =>
-    {
-        GameObject prefab = Prefab("Drop", "droppedItem", typeof(BoxCollider2D), typeof(droppedItemInfo));
-        var drop = prefab.GetComponent<droppedItemInfo>();
-        drop.Sprite = Part(prefab, "sprite").AddComponent<SpriteRenderer>();
-        drop.Amount = Part(prefab, "amount");
-        drop.Amount.AddComponent<TMPro.TextMeshPro>();
-        return prefab;
-    });
-
-    static readonly Lazy<GameObject> NpcPrefab = new Lazy<GameObject>(() =>
-    {
-        GameObject prefab = Prefab("NPC", "Default", typeof(BoxCollider2D), typeof(Animator), typeof(NPCdetails));
-        var npc = prefab.GetComponent<NPCdetails>();
-        npc.Animator = prefab.GetComponent<Animator>();
-        npc.Sprite = Part(prefab, "sprite").AddComponent<SpriteRenderer>();
-        npc.npcname = Part(prefab, "name").AddComponent<TMPro.TextMeshPro>();
-        npc.type = Part(prefab, "role").AddComponent<TMPro.TextMeshPro>();
-        return prefab;
-    });
+    // The start's drop, the kind the client knows, spawned by the server here; its copies sit under an inactive
+    // holder like the server's players. Spawn returns the server's copy once the client has its own.
+    static GameObject DropPrefab => ObjectHelper.Current._ServerNetworkManager.spawnPrefabs.First(prefab => prefab.name == "Drop");
 
     static readonly Lazy<GameObject> Holder = new Lazy<GameObject>(() =>
     {
@@ -478,25 +451,6 @@ public class CombatItemJobTests : IDisposable
         UnityEngine.Object.DontDestroyOnLoad(holder);
         return holder;
     });
-
-    static GameObject Prefab(string name, string layer, params Type[] components)
-    {
-        var prefab = new GameObject(name);
-        prefab.SetActive(false);
-        UnityEngine.Object.DontDestroyOnLoad(prefab);
-        prefab.layer = LayerMask.NameToLayer(layer);
-        prefab.AddComponent<NetworkIdentity>();
-        foreach (Type component in components) prefab.AddComponent(component);
-        NetworkClient.RegisterPrefab(prefab);
-        return prefab;
-    }
-
-    static GameObject Part(GameObject parent, string name)
-    {
-        var part = new GameObject(name);
-        part.transform.SetParent(parent.transform, false);
-        return part;
-    }
 
     GameObject Spawn(GameObject prefab, Vector3 at, Action<GameObject> set)
     {

@@ -49,9 +49,8 @@ public class CraftQuestJobTests
     [Fact]
     public void Smelting_at_the_forge_sends_an_order_and_shows_its_result()
     {
-        using var smelting = world.Features("smelt_v1");
         Materials((Kind.t_ore, 20));
-        CraftingController.OpenStation(ObjectHelper.Current, CraftingStations.Station.Forge);
+        world.TapNpc("Forge");
         world.Click("recipe-9100");
         world.Click("craft-submit");
         world.Click("craft-confirm");
@@ -69,31 +68,30 @@ public class CraftQuestJobTests
     [Fact]
     public void Cooking_broth_at_the_fire_sends_the_ingredients_seen()
     {
-        using (world.Features("cooking_v1"))
-        {
-            world.TargetRpc<PlayerGeneral>("TargetUpdateProfessions", "{\"Skills\":[{\"Skill\":6,\"Level\":1}]}", 0, true);
-            Materials((Kind.stock_harbour_fields, 1), (Kind.slime_core, 10), (Kind.worm, 4));
-            CraftingController.OpenStation(ObjectHelper.Current, CraftingStations.Station.CookingFire);
-            world.Click("recipe-9200");
-            world.Click("craft-submit");
-            world.Click("craft-confirm");
-            // Two slime cores: the most held part, taken twice while half of it beats the next one.
-            Assert.Equal(new object[] { 9200, 1, (int)Kind.slime_core, (int)Kind.slime_core }, world.LastCommand("CmdCookStock").Args);
+        world.TargetRpc<PlayerGeneral>("TargetUpdateProfessions", "{\"Skills\":[{\"Skill\":6,\"Level\":1}]}", 0, true);
+        Materials((Kind.stock_harbour_fields, 1), (Kind.slime_core, 10), (Kind.worm, 4));
+        world.TapNpc("Cooking Fire");
+        world.Click("recipe-9200");
+        world.Click("craft-submit");
+        world.Click("craft-confirm");
+        // Two slime cores: the most held part, taken twice while half of it beats the next one.
+        Assert.Equal(new object[] { 9200, 1, (int)Kind.slime_core, (int)Kind.slime_core }, world.LastCommand("CmdCookStock").Args);
 
-            world.TargetRpc<PlayerGeneral>("TargetSendToChat_vars", "server.cooking.stock.result", new[] { "1", "0" });
-            world.TargetRpc<PlayerGeneral>("TargetCraftingComplete", true, 9200);
-            Shows("craft-status", "Broth made 1. Failed 0.");
-            world.Click("craft-close");
-            world.TargetRpc<PlayerGeneral>("TargetUpdateProfessions", "{}", 0, true);
-            Materials();
-        }
+        world.TargetRpc<PlayerGeneral>("TargetSendToChat_vars", "server.cooking.stock.result", new[] { "1", "0" });
+        world.TargetRpc<PlayerGeneral>("TargetCraftingComplete", true, 9200);
+        Shows("craft-status", "Broth made 1. Failed 0.");
+        world.Click("craft-close");
+        world.TargetRpc<PlayerGeneral>("TargetUpdateProfessions", "{}", 0, true);
+        Materials();
     }
 
     [Fact]
     public void Tapping_a_node_in_range_asks_to_gather_it()
     {
-        world.Client<PlayerGeneral>().RequestGathering(4242);
-        Assert.Equal(new object[] { 4242u }, world.LastCommand("CmdStartGathering").Args);
+        GatheringNode node = Thing<GatheringNode>();
+        world.WalkTo(node.transform.position + Vector3.right * 0.5f);
+        world.Tap(node.transform.position);
+        Assert.Equal(new object[] { node.netId }, world.LastCommand("CmdStartGathering").Args);
     }
 
     [Fact]
@@ -103,13 +101,15 @@ public class CraftQuestJobTests
         data.LuresList.Add(new IntIntPair(1, 5));
         world.TargetRpc<PlayerGeneral>("TargetUpdateFishingData", Bytes(data));
         Assert.True(world.Until(() => world.Client<PlayerGeneral>()._fishingData.GetLureCount(1) == 5));
-        ObjectHelper.Current.FishingMinigameController.ShowWithFishingSpot(77);
+        FishingSpot spot = Thing<FishingSpot>();
+        world.WalkTo(spot.transform.position + Vector3.up);
+        world.Tap(spot.transform.position);
         world.Click("cast-button");
         world.Frames(0.3);
         world.Click("state-casting");
         object[] cast = world.LastCommand("CmdStartFishing").Args;
         Assert.Equal(1, cast[0]);
-        Assert.Equal(77u, cast[2]);
+        Assert.Equal(spot.netId, cast[2]);
 
         world.TargetRpc<PlayerGeneral>("TargetFishingResult", true, 1, 0.3f, 12f, 0.8f, 10, false, false, true);
         Shows("result-fish-name", "Pondling");
@@ -337,25 +337,22 @@ public class CraftQuestJobTests
     [Fact]
     public void Bestiary_opens_from_the_menu_asks_for_the_data_and_shows_the_record()
     {
-        using (world.Features(Switch("bestiary_v1")))
+        var message = new BestiaryMessage();
+        message.Catalogue.Add(new BestiaryCatalogueEntry
         {
-            var message = new BestiaryMessage();
-            message.Catalogue.Add(new BestiaryCatalogueEntry
-            {
-                MobId = 1, Name = "Slime", Level = 1, Stats = new float[] { 1, 0, 0, 10, 0, 0, 0, 0 },
-                MapIds = new[] { "39_starting_zone" }, Drops = new[] { new BestiaryDropEntry { Material = Kind.slime_core } },
-            });
-            world.TargetRpc<PlayerGeneral>("TargetUpdateBestiaryData", BestiaryMessage.Serialize(message));
-            Assert.True(world.Until(() => world.Client<PlayerGeneral>().Bestiary.CanOpenWindow));
-            world.Menu(0, "Bestiary");
-            Assert.Empty(world.LastCommand("CmdRequestBestiaryData").Args);
-            Shows("Bestiary/Total", "0 drops found · 0 of 0 monsters complete");
+            MobId = 1, Name = "Slime", Level = 1, Stats = new float[] { 1, 0, 0, 10, 0, 0, 0, 0 },
+            MapIds = new[] { "39_starting_zone" }, Drops = new[] { new BestiaryDropEntry { Material = Kind.slime_core } },
+        });
+        world.TargetRpc<PlayerGeneral>("TargetUpdateBestiaryData", BestiaryMessage.Serialize(message));
+        Assert.True(world.Until(() => world.Client<PlayerGeneral>().Bestiary.CanOpenWindow));
+        world.Menu(0, "Bestiary");
+        Assert.Empty(world.LastCommand("CmdRequestBestiaryData").Args);
+        Shows("Bestiary/Total", "0 drops found · 0 of 0 monsters complete");
 
-            message.Counters.Rows.Add(new BestiaryMonsterRow { MobId = 1, Kills = 4, FoundMaterials = new List<int> { (int)Kind.slime_core } });
-            world.TargetRpc<PlayerGeneral>("TargetUpdateBestiaryData", BestiaryMessage.Serialize(message));
-            Shows("Bestiary/Total", "1 drops found · 1 of 1 monsters complete");
-            world.Click("Bestiary/Close");
-        }
+        message.Counters.Rows.Add(new BestiaryMonsterRow { MobId = 1, Kills = 4, FoundMaterials = new List<int> { (int)Kind.slime_core } });
+        world.TargetRpc<PlayerGeneral>("TargetUpdateBestiaryData", BestiaryMessage.Serialize(message));
+        Shows("Bestiary/Total", "1 drops found · 1 of 1 monsters complete");
+        world.Click("Bestiary/Close");
     }
 
     [Fact]

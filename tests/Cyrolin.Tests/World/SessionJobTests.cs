@@ -141,20 +141,45 @@ public class SessionJobTests
     [Fact]
     public void Changing_server_in_game_joins_the_chosen_server()
     {
-        var other = new WorldServer("2", "Cyrolin 2", "localhost", world.Servers.Game.Port);
-        world.Servers.Content.Servers.Add(other);
         try
         {
-            world.Menu(4, "AccountServer");
-            Assert.True(world.Until(() => WorldFixture.Can("server-switch-select-1")));
-            world.Click("server-switch-select-1");
-            Assert.Equal(true, world.LastCommand("CmdSceneLoad", 30).Args[0]);
-            Assert.Equal("localhost", Helper.last_open_world_server_ip);
+            SwitchServer(1);
+            Assert.Equal(world.Servers.Content.Servers[1].Port, Helper.last_open_world_server_port);
         }
         finally
         {
-            world.Servers.Content.Servers.Remove(other);
+            SwitchServer(0);
         }
+    }
+
+    // 18
+    [Fact]
+    public void Choosing_udp_in_the_settings_joins_the_next_server_over_udp()
+    {
+        try
+        {
+            world.Menu(4, "Configurations");
+            world.Click("tab-gameplay");
+            world.Click("connection-2");
+            world.Click("settings-close");
+            Assert.Contains("joined over UDP", world.Printed(() => SwitchServer(1)));
+            Assert.IsType<kcp2k.KcpTransport>(Transport.active);
+        }
+        finally
+        {
+            ClientPreferences.ConnectionPreference = ConnectionChoice.Preference.Automatic;
+            SwitchServer(0);
+        }
+    }
+
+    // The server list from the menu; the chosen entry is joined and its map loaded.
+    void SwitchServer(int entry)
+    {
+        world.ClearCommands();
+        world.Menu(4, "AccountServer");
+        Assert.True(world.Until(() => WorldFixture.Can("server-switch-select-" + entry)), world.Shown());
+        world.Click("server-switch-select-" + entry);
+        Assert.Equal(true, world.LastCommand("CmdSceneLoad", 30).Args[0]);
     }
 
     [Fact]

@@ -168,7 +168,6 @@ public class SocialJobTests : IDisposable
     [Fact]
     public void A_chat_line_is_translated_by_the_server()
     {
-        using IDisposable features = world.Features("chat_translate_v1");
         using var aldo = new Chatter(world.Servers.Chat.Port, "Aldo");
         OpenChat("global");
         IRC_UI.ChatEntry line = LineFrom(aldo, "hola amigo");
@@ -214,7 +213,6 @@ public class SocialJobTests : IDisposable
     [Fact]
     public void Own_lines_are_reported_for_audit_and_other_players_badges_are_asked_for()
     {
-        using IDisposable features = world.Features("chat_audit_v1");
         using var aldo = new Chatter(world.Servers.Chat.Port, "Aldo");
         OpenChat("global");
         world.Chat("anyone trading");
@@ -255,7 +253,6 @@ public class SocialJobTests : IDisposable
     [Fact]
     public void The_mailbox_lists_the_inbox_and_opens_a_mail()
     {
-        using IDisposable features = world.Features("mail_v1");
         world.Menu(2, "Mailbox");
         object[] inbox = Args("CmdMailInbox");
         Assert.Equal(0, inbox[1]);
@@ -290,10 +287,8 @@ public class SocialJobTests : IDisposable
     [Fact]
     public void The_trade_post_finds_a_listing_and_buys_it()
     {
-        using IDisposable features = world.Features("tradepost_v1");
         world.TargetRpc<PlayerInventory>("TargetSetGoldInPlayer", 5000L, false);
-        // The Trade Post NPC's click.
-        ObjectHelper.Current.Inventory._trigger_update_boards(true);
+        world.TapNpc("Broker");
         object[] search = Args("CmdTradeSearch");
         world.TargetRpc<PlayerGeneral>("TargetTradeRead", search[0], "search", "ok",
             "{\"page\":1,\"pages\":1,\"total\":1,\"rows\":[{\"listing_id\":77,\"item\":{\"itemID\":2701,\"uniqueItemID\":5001},\"price\":1500,\"seller_name\":\"Aldo\"}]}");
@@ -312,8 +307,7 @@ public class SocialJobTests : IDisposable
     {
         world.Server<PlayerStats>().PlayerLevel = 50;
         world.TargetRpc<PlayerInventory>("TargetSetGoldInPlayer", 100000L, false);
-        // The Guild Master NPC's click.
-        Assert.True(GuildPanelController.TryOpenCreateGuild(ObjectHelper.Current));
+        world.TapNpc("GuildMaster");
         world.Type("guild-create-tag", "WLF");
         world.Type("guild-create-name", "Wolves");
         Assert.True(world.Until(() => Ui.Find("guild-create-level-current") is Label { text: "50 / 50" }));
@@ -410,7 +404,6 @@ public class SocialJobTests : IDisposable
     [Fact]
     public void An_alliance_invitation_from_another_guild_is_accepted()
     {
-        using IDisposable features = world.Features("guild_war_v1");
         OpenGuild();
         world.ClearCommands();
         Manage("war");

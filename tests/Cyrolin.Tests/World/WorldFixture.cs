@@ -216,6 +216,42 @@ public sealed class WorldFixture : IDisposable
     static string Texts(string name) =>
         Ui.Find(name) is VisualElement e ? string.Join(" ", e.Query<TextElement>().ToList().Select(t => t.text)) : null;
 
+    // A world thing the server spawned, as the client has it: the first one with that component that matches.
+    public static T Thing<T>(Func<T, bool> match = null) where T : Component =>
+        NetworkClient.spawned.Values.Select(identity => identity.GetComponent<T>()).First(c => c != null && (match == null || match(c)));
+
+    // A tap on the world at that point, as the hero's tap handler takes it from the screen.
+    public void Tap(Vector3 at)
+    {
+        Client<PlayerClickToMovePC>().GetDestinationOnClick(Camera.main.WorldToScreenPoint(at));
+        Frames(0);
+    }
+
+    // The hero walks to that point with the move keys held toward it (the default movement).
+    public void WalkTo(Vector3 at)
+    {
+        Transform hero = Client<PlayerGeneral>().transform;
+        Assert.True(Until(() =>
+        {
+            Vector2 way = at - hero.position;
+            Engine.SetKey(KeyCode.D, way.x > 0.1f);
+            Engine.SetKey(KeyCode.A, way.x < -0.1f);
+            Engine.SetKey(KeyCode.W, way.y > 0.1f);
+            Engine.SetKey(KeyCode.S, way.y < -0.1f);
+            return Mathf.Abs(way.x) <= 0.1f && Mathf.Abs(way.y) <= 0.1f;
+        }), "the hero stopped at " + hero.position + ", not " + at);
+        Frames(0.2);
+    }
+
+    // The hero walks below the server's NPC of that kind and taps it.
+    public GameObject TapNpc(string kind)
+    {
+        NPCdetails npc = Thing<NPCdetails>(n => n.NPC_type == kind);
+        WalkTo(npc.transform.position + Vector3.down * 1.5f);
+        Tap(npc.transform.position + Vector3.up * 0.3f);
+        return NetworkServer.spawned[npc.netId].gameObject;
+    }
+
     // The server's feature flags for the hero, once the client has them; disposing puts back the flags it had.
     public IDisposable Features(string flags)
     {

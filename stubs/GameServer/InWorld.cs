@@ -1,0 +1,13 @@
+// Part of the game server stand-in (not an outside API): what the server keeps for a hero in the world: the
+// account's hero, the bag and the gold.
+using System.Collections.Generic;
+
+namespace StandIn.Servers
+{
+    public sealed class InWorld
+    {
+        public Hero Hero;
+        public readonly List<InventoryItem> Bag = new List<InventoryItem>();
+        public long Gold;
+    }
+}
