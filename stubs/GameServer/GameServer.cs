@@ -178,13 +178,13 @@ namespace StandIn.Servers
             ServerCalls.TargetRpc(player.GetComponent<PlayerGeneral>(), conn, "TargetLoadFinish", ServerNameOf(m_Listeners.Index(conn.connectionId) / 2));
         }
 
-        // In a row above the hero, the NPCs 1.5 apart; below it, a monster, a drop for the hero, a gathering node
+        // In a row 3 above the hero, the NPCs 1.5 apart; below it, a monster, a drop for the hero, a gathering node
         // and a fishing spot.
         void SpawnWorld(Vector3 at, string owner)
         {
             m_WorldSpawned = true;
             for (int i = 0; i < NpcKinds.Length; i++)
-                Spawn(NpcKinds[i] == "GuildMaster" ? "GuildMaster" : "NPC", at + new Vector3(1.5f * (i - NpcKinds.Length / 2), 1.5f), go =>
+                Spawn(NpcKinds[i] == "GuildMaster" ? "GuildMaster" : "NPC", at + new Vector3(1.5f * (i - NpcKinds.Length / 2), 3f), go =>
                 {
                     go.GetComponent<NPCdetails>().NPC_name = NpcKinds[i];
                     go.GetComponent<NPCdetails>().NPC_type = NpcKinds[i];

@@ -383,7 +383,7 @@ quit
     {
         Assert.Contains("[account server] step heroes 0\n", Part("email"));
         string part = Part("world");
-        Assert.Contains("[account server] step world 1 picked", part);
+        Assert.Contains("[account server] step world 2 picked", part);
         Assert.Contains("[account server] step connect tcp", part);
         Assert.Contains("[account server] step result in_world", part);
     }
