@@ -56,7 +56,7 @@ quit
 
     // On a game port of its own, beside the other start tests' runs.
     static readonly Lazy<string> s_Transcript = new Lazy<string>(() =>
-        StartTests.Run(Story, null, "--game-port", Program.FreeTcpPort(7950).ToString()));
+        StartTests.Run(Story, null, "--game-port", Program.FreeTcpPort(8500).ToString()));
 
     [Fact]
     public void A_staff_hero_fills_the_bag_with_test_items_gold_and_gems()
