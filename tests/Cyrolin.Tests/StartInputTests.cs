@@ -6,6 +6,9 @@ using System.Threading.Tasks;
 // The start's inputs beyond clicks, typing and keys, played as a user plays them: a tap on the world, a link in a
 // chat line, a long press and a double tap on a line, names that hold spaces or are shown texts. "Aldo" is another
 // player on the start's chat relay; once Brenna joins #global he says the lines the story acts on.
+// Aldo's TLS link runs in this process, so it waits for the World collection's fixture, whose relay certificate this
+// process must trust before its first TLS use.
+[Collection("World")]
 public class StartInputTests
 {
     const string Story = @"# enter

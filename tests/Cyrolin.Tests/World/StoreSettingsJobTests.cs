@@ -249,6 +249,8 @@ public class StoreSettingsJobTests : IDisposable
         Assert.Contains("FPS capped at 45", world.Shown());
         Chat("/fps abc");
         Assert.Equal(45, PlayerPrefs.GetInt("FPS"));
+        // The cap applies while the hero plays; an idle hero is held at the slow rate.
+        world.WalkTo(world.Client<PlayerGeneral>().transform.position + Vector3.right);
         Assert.Equal(45, Application.targetFrameRate);
         PlayerPrefs.DeleteKey("FPS");
     }
