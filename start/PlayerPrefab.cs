@@ -24,7 +24,8 @@ public static class PlayerPrefab
         // Seen from above: the body does not fall.
         player.AddComponent<Rigidbody2D>().gravityScale = 0f;
         player.AddComponent<Animator>();
-        player.AddComponent<AIPath>();
+        // A tap-to-move walk ends on its point: a station opens once the hero is within 0.08 of its post.
+        player.AddComponent<AIPath>().endReachedDistance = 0.05f;
         player.AddComponent<FogOfWarRevealer2D>();
         player.AddComponent<CustomJoystick.PlayerManualMov>();
         player.AddComponent<PlayerClickToMovePC>().Click_Target = Child(player, "click target");

@@ -39,6 +39,8 @@ namespace StandIn.Servers
             "Tempering", "Broker", "GuildMaster",
         };
 
+        const string MonsterName = "Training Dummy";
+
         AccountServer m_Accounts;
         GameObject m_Players;
         WorldServer[] m_Worlds;
@@ -165,7 +167,11 @@ namespace StandIn.Servers
             movement.PlayerSpeed = 3f;
             movement.PlayerCanMove = true;
             player.GetComponent<PlayerGuild>().player_location_scene_name = StartingMap;
-            player.GetComponent<PlayerGeneral>().NetworkenabledFeatures = Features;
+            PlayerGeneral general = player.GetComponent<PlayerGeneral>();
+            general.NetworkenabledFeatures = Features;
+            // The season whose items the tempering NPC works on.
+            general.seasonalCurrentSeason = 1;
+            general.seasonalItemTrackActive = true;
             var inWorld = new InWorld { Hero = hero };
             m_InWorld[conn] = inWorld;
             if (!m_WorldSpawned) SpawnWorld(player.transform.position, hero.Name);
@@ -175,7 +181,16 @@ namespace StandIn.Servers
             ServerCalls.TargetRpc(inventory, conn, "TargetSendWholeEquipment", Serialize(new List<InventoryItem>()));
             ServerCalls.TargetRpc(inventory, conn, "TargetSendInvSize", 30, 30, 0, 0);
             ServerCalls.TargetRpc(inventory, conn, "TargetGetMaterials", Serialize(new List<material>()));
-            ServerCalls.TargetRpc(player.GetComponent<PlayerGeneral>(), conn, "TargetLoadFinish", ServerNameOf(m_Listeners.Index(conn.connectionId) / 2));
+            // The hero's fishing record, with a few of the first lure to cast with.
+            var fishing = new FishingData();
+            fishing.LuresList.Add(new IntIntPair(1, 5));
+            ServerCalls.TargetRpc(general, conn, "TargetUpdateFishingData", Serialize(fishing));
+            // The bestiary's catalogue: the server's one kind of monster.
+            var bestiary = new BestiaryMessage();
+            bestiary.Catalogue.Add(new BestiaryCatalogueEntry { MobId = 1, Name = MonsterName, Level = 1,
+                Stats = new float[BestiaryCatalogueEntry.STAT_COUNT], MapIds = new[] { StartingMap }, Drops = new BestiaryDropEntry[0] });
+            ServerCalls.TargetRpc(general, conn, "TargetUpdateBestiaryData", BestiaryMessage.Serialize(bestiary));
+            ServerCalls.TargetRpc(general, conn, "TargetLoadFinish", ServerNameOf(m_Listeners.Index(conn.connectionId) / 2));
         }
 
         // In a row 3 above the hero, the NPCs 1.5 apart; below it, a monster, a drop for the hero, a gathering node
@@ -192,7 +207,7 @@ namespace StandIn.Servers
             Spawn("Enemy", at + new Vector3(1f, -1f), go =>
             {
                 EnemyStats enemy = go.GetComponent<EnemyStats>();
-                enemy.MobName = "Training Dummy";
+                enemy.MobName = MonsterName;
                 enemy.MobID = 1;
                 enemy.Level = 1;
                 enemy.CurrentHP = enemy.MaxHP = 100;

@@ -145,7 +145,7 @@ quit
     {
         string part = Part("walk");
         Assert.Contains("Label #minimap-coordinates \"x:0 y:0\"", part);
-        Assert.Matches("Label #minimap-coordinates \"x:2\\.[89]\\d* y:1\\.[89]\\d*\"", part);
+        Assert.Contains("Label #minimap-coordinates \"x:3 y:2\"", part);
     }
 
     [Fact]
