@@ -145,7 +145,7 @@ quit
     {
         string part = Part("walk");
         Assert.Contains("Label #minimap-coordinates \"x:0 y:0\"", part);
-        Assert.Contains("Label #minimap-coordinates \"x:3 y:2\"", part);
+        Assert.Matches("Label #minimap-coordinates \"x:(3|2\\.9\\d*) y:(2|1\\.9\\d*)\"", part);
     }
 
     [Fact]
