@@ -8,30 +8,8 @@ using System.Threading.Tasks;
 // folder holding only the servers' accounts) signed in to the same account, for the settings the account keeps.
 public class SettingsStartTests
 {
-    // From the start to the email sign-in page, past the terms.
-    const string EmailPage = @"wait 3
-click terms-agree
-click terms-continue
-wait 3
-click use-email
-wait 1
-";
-
     // From the hero list into the world, keeping the screen as it is, and on to the settings window.
-    const string World = @"click character-enter
-wait 3
-click world-0
-wait 2
-click server-0
-wait 8
-click FirstSetup/Keep
-click hud-open-menu
-wait 1
-click hud-menu-category-4
-wait 1
-click hud-destination-Configurations
-wait 1
-";
+    static readonly string World = StartTests.World + StartTests.Keep + StartTests.Menu(4, "Configurations");
 
     const string Display = @"click tab-display
 wait 1
@@ -42,22 +20,9 @@ show
 ";
 
     // The stand-in's slider takes a typed step as a drag would; the release of an arrow key ends the edit.
-    const string Story = @"# front door
-" + EmailPage + @"click register
-wait 1
-type email hero@example.com
-type confirm-email hero@example.com
-type new-password secret123
-type confirm-password secret123
-click create-account
+    static readonly string Story = @"# front door
 wait 3
-click character-slot-0
-wait 1
-click create-class-0
-type create-name Brenna
-click create-confirm
-wait 3
-" + World + @"# sliders
+" + StartTests.Terms + StartTests.Register("hero@example.com") + StartTests.Hero(0, "Brenna") + World + @"# sliders
 click tab-display
 wait 1
 type popup-backdrops 1
@@ -79,7 +44,7 @@ wait 1
 quit
 ";
 
-    const string ResumeStory = @"# resume
+    static readonly string ResumeStory = @"# resume
 wait 3
 click continue-saved
 wait 4
@@ -91,8 +56,11 @@ show
 quit
 ";
 
-    const string DeviceStory = @"# second device
-" + EmailPage + @"type email hero@example.com
+    static readonly string DeviceStory = @"# second device
+wait 3
+" + StartTests.Terms + @"click use-email
+wait 1
+type email hero@example.com
 type password secret123
 click login
 wait 3

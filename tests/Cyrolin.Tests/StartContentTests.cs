@@ -4,60 +4,16 @@ using System;
 // email account the hero Aldo (Wizard), who enters the world, reads the leaderboards and downloads music.
 public class StartContentTests
 {
-    const string Story = @"# front door
+    static readonly string Story = @"# front door
 wait 3
-click terms-agree
-click terms-continue
-wait 3
-# guest hero
-click guest-login
-wait 1
-click popup-confirm
-wait 4
-click popup-confirm
-click character-slot-0
-wait 1
-click create-class-0
-type create-name Corin
-click create-confirm
-wait 3
-click entry-logout
+" + StartTests.Terms + @"# guest hero
+" + StartTests.Guest + StartTests.Hero(0, "Corin") + @"click entry-logout
 wait 1
 click popup-secondary
 wait 2
 # email hero
-click use-email
-wait 1
-click register
-wait 1
-type email lead@example.com
-type confirm-email lead@example.com
-type new-password secret123
-type confirm-password secret123
-click create-account
-wait 3
-click popup-confirm
-click character-slot-0
-wait 1
-click create-class-1
-type create-name Aldo
-click create-confirm
-wait 3
-click character-enter
-wait 3
-click world-0
-wait 2
-click server-0
-wait 8
-click FirstSetup/Keep
-# leaderboards
-click hud-open-menu
-wait 1
-click hud-menu-category-2
-wait 1
-click hud-destination-Leaderboards
-wait 3
-show
+" + StartTests.Register("lead@example.com") + StartTests.Hero(1, "Aldo") + StartTests.World + StartTests.Keep + @"# leaderboards
+" + StartTests.Menu(2, "Leaderboards", 3) + @"show
 # experience board
 click lb-group-0
 wait 1
@@ -70,13 +26,7 @@ wait 2
 show
 click lb-close
 # music
-click hud-open-menu
-wait 1
-click hud-menu-category-4
-wait 1
-click hud-destination-Music
-wait 2
-show
+" + StartTests.Menu(4, "Music", 2) + @"show
 # download
 click Music/Download
 wait 3
@@ -85,13 +35,7 @@ wait 1
 show
 click Music/Close
 # audio tab
-click hud-open-menu
-wait 1
-click hud-menu-category-4
-wait 1
-click hud-destination-Configurations
-wait 1
-click tab-audio
+" + StartTests.Menu(4, "Configurations") + @"click tab-audio
 wait 1
 click open-music-player
 wait 1

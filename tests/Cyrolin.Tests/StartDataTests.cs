@@ -10,59 +10,27 @@ public class StartDataTests
 {
     const string UpdateStory = "# first start\nwait 4\nshow\nquit\n";
     const string UpdateAgainStory = "# second start\nwait 4\nshow\nquit\n";
-    const string LanguageStory = @"# language
+    static readonly string LanguageStory = @"# language
 wait 3
-click terms-agree
-click terms-continue
-wait 2
-click menu-language
+" + StartTests.Terms + @"click menu-language
 wait 1
 click menu-language-es
 wait 2
 quit
 ";
     const string LanguageAgainStory = "# language kept\nwait 4\nshow\nquit\n";
-    const string WorldStory = @"# enter
+    static readonly string WorldStory = @"# enter
 wait 3
-click terms-agree
-click terms-continue
-wait 2
-click guest-login
-wait 1
-click popup-confirm
-wait 4
-click popup-confirm
-wait 1
-click character-slot-0
-wait 1
-click create-class-0
-type create-name Brenna
-click create-confirm
-wait 3
-click character-enter
-wait 3
-click world-0
-wait 2
-click server-0
-wait 8
-click popup-cancel
+" + StartTests.Terms + StartTests.Guest + StartTests.Hero(0, "Brenna") + StartTests.World + @"click popup-cancel
 wait 1
 # crafting
-click hud-open-menu
-click hud-menu-category-0
-click hud-destination-Crafting
-wait 2
-click profession-General
+" + StartTests.Menu(0, "Crafting", 2) + @"click profession-General
 wait 1
 show
 click craft-close
 wait 1
 # guide
-click hud-open-menu
-click hud-menu-category-4
-click hud-destination-InfoBtn
-wait 2
-show
+" + StartTests.Menu(4, "InfoBtn", 2) + @"show
 # end
 quit
 ";

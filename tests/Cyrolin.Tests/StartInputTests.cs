@@ -11,44 +11,10 @@ using System.Threading.Tasks;
 [Collection("World")]
 public class StartInputTests
 {
-    const string Story = @"# enter
+    static readonly string Story = @"# enter
 wait 3
-click terms-agree
-click terms-continue
-wait 2
-click use-email
-wait 1
-click register
-wait 1
-type email hero@example.com
-type confirm-email hero@example.com
-type new-password secret123
-type confirm-password secret123
-click create-account
-wait 3
-click popup-confirm
-wait 1
-click character-slot-0
-wait 1
-click create-class-0
-type create-name Brenna
-click create-confirm
-wait 3
-click character-enter
-wait 3
-click world-0
-wait 2
-click server-0
-wait 8
-click FirstSetup/Keep
-wait 1
-click hud-open-menu
-wait 1
-click hud-menu-category-4
-wait 1
-click hud-destination-Configurations
-wait 1
-click movement-2
+" + StartTests.Terms + StartTests.Register("hero@example.com") + StartTests.Hero(0, "Brenna") + StartTests.World + StartTests.Keep
+        + StartTests.Menu(4, "Configurations") + @"click movement-2
 click settings-close
 wait 1
 click minimap

@@ -9,24 +9,76 @@ using System.Threading.Tasks;
 // build or has login closed.
 public class StartTests
 {
-    const string Story = @"# front door
-wait 3
-show
-click terms-agree
+    // Story pieces the start test classes share. Past the terms, once the front door shows them.
+    internal const string Terms = @"click terms-agree
 click terms-continue
 wait 3
+";
+
+    // From the sign-in page to the hero list as a guest.
+    internal const string Guest = @"click guest-login
+wait 1
+click popup-confirm
+wait 4
+click popup-confirm
+wait 1
+";
+
+    // From the sign-in page: an email account made with the password secret123, and signed in.
+    internal static string Register(string email) => $@"click use-email
+wait 1
+click register
+wait 1
+type email {email}
+type confirm-email {email}
+type new-password secret123
+type confirm-password secret123
+click create-account
+wait 3
+";
+
+    // From the hero list: a hero of the class made in the first slot.
+    internal static string Hero(int classIndex, string name) => $@"click character-slot-0
+wait 1
+click create-class-{classIndex}
+type create-name {name}
+click create-confirm
+wait 3
+";
+
+    // From the hero list into the first world's first server.
+    internal const string World = @"click character-enter
+wait 3
+click world-0
+wait 2
+click server-0
+wait 8
+";
+
+    // The first-time setup kept as it is, where it shows.
+    internal const string Keep = @"click FirstSetup/Keep
+wait 1
+";
+
+    // The HUD menu's destination in its category, given the seconds to open.
+    internal static string Menu(int category, string destination, int wait = 1) => $@"click hud-open-menu
+wait 1
+click hud-menu-category-{category}
+wait 1
+click hud-destination-{destination}
+wait {wait}
+";
+
+    static readonly string Story = @"# front door
+wait 3
 show
+" + Terms + @"show
 # ui size
 click entry-ui-size-plus
 wait 1
 show
 # guest
-click guest-login
-wait 1
-click popup-confirm
-wait 4
-click popup-confirm
-show
+" + Guest + @"show
 click entry-logout
 wait 1
 click popup-secondary
@@ -38,17 +90,7 @@ show
 click entry-logout
 wait 2
 # register
-click use-email
-wait 1
-click register
-wait 1
-type email hero@example.com
-type confirm-email hero@example.com
-type new-password secret123
-type confirm-password secret123
-click create-account
-wait 3
-# log out
+" + Register("hero@example.com") + @"# log out
 click entry-logout
 wait 2
 show
@@ -70,13 +112,7 @@ click login
 wait 3
 show
 # hero
-click character-slot-0
-wait 1
-click create-class-0
-type create-name Brenna
-click create-confirm
-wait 3
-# unlock slot
+" + Hero(0, "Brenna") + @"# unlock slot
 click character-slot-1
 wait 1
 show
@@ -101,8 +137,7 @@ type chat-message Hello from Brenna
 key Return
 wait 2
 # contact support
-click FirstSetup/Keep
-click hud-report
+" + Keep + @"click hud-report
 wait 2
 click bug-report-ask-help
 wait 1
@@ -111,13 +146,7 @@ click popup-cancel
 click bug-report-close
 wait 1
 # delete account
-click hud-open-menu
-wait 1
-click hud-menu-category-4
-wait 1
-click hud-destination-Configurations
-wait 1
-click tab-account
+" + Menu(4, "Configurations") + @"click tab-account
 wait 1
 click open-account-deletion
 wait 1

@@ -4,36 +4,9 @@ using System;
 // is on it) lets the hero ask for test data, and the game server carries it out.
 public class WorldStartTests
 {
-    const string Story = @"# front door
+    static readonly string Story = @"# front door
 wait 3
-click terms-agree
-click terms-continue
-wait 3
-click use-email
-wait 1
-click register
-wait 1
-type email staff@example.com
-type confirm-email staff@example.com
-type new-password secret123
-type confirm-password secret123
-click create-account
-wait 3
-click popup-confirm
-wait 1
-click character-slot-0
-wait 1
-click create-class-0
-type create-name Mod1
-click create-confirm
-wait 3
-click character-enter
-wait 3
-click world-0
-wait 2
-click server-0
-wait 8
-# staff items
+" + StartTests.Terms + StartTests.Register("staff@example.com") + StartTests.Hero(0, "Mod1") + StartTests.World + @"# staff items
 click hud-open-chat
 wait 1
 type chat-message /additem Training Sword
