@@ -84,7 +84,8 @@ public static class PlayerPrefab
         return player;
     }
 
-    static GameObject Child(GameObject parent, string name)
+    // A child of that name under the parent, as a prefab's part.
+    public static GameObject Child(GameObject parent, string name)
     {
         var child = new GameObject(name);
         child.transform.SetParent(parent.transform, false);

@@ -23,13 +23,13 @@ public static class WorldPrefabs
     {
         GameObject prefab = Prefab("Enemy", "Enemy", typeof(BoxCollider2D), typeof(EnemyStats), typeof(EnemyAnimator), typeof(EnemySettings));
         prefab.tag = "Enemy";
-        prefab.GetComponent<EnemyAnimator>().spriteRenderer = Part(prefab, "body").AddComponent<SpriteRenderer>();
+        prefab.GetComponent<EnemyAnimator>().spriteRenderer = PlayerPrefab.Child(prefab, "body").AddComponent<SpriteRenderer>();
         var settings = prefab.GetComponent<EnemySettings>();
         settings.GameReferences = References;
-        settings.NamePlate = Part(prefab, "name").AddComponent<TextMeshPro>();
-        GameObject bar = Part(prefab, "hp bar");
+        settings.NamePlate = PlayerPrefab.Child(prefab, "name").AddComponent<TextMeshPro>();
+        GameObject bar = PlayerPrefab.Child(prefab, "hp bar");
         bar.AddComponent<Canvas>();
-        settings.HPBar_image = Part(bar, "fill").AddComponent<Image>();
+        settings.HPBar_image = PlayerPrefab.Child(bar, "fill").AddComponent<Image>();
         settings.ToggleElementsOnHPChange = new GameObject[0];
         settings.DisableOnDeath = new GameObject[0];
         return prefab;
@@ -39,8 +39,8 @@ public static class WorldPrefabs
     {
         GameObject prefab = Prefab("Drop", "droppedItem", typeof(BoxCollider2D), typeof(droppedItemInfo));
         var drop = prefab.GetComponent<droppedItemInfo>();
-        drop.Sprite = Part(prefab, "sprite").AddComponent<SpriteRenderer>();
-        drop.Amount = Part(prefab, "amount");
+        drop.Sprite = PlayerPrefab.Child(prefab, "sprite").AddComponent<SpriteRenderer>();
+        drop.Amount = PlayerPrefab.Child(prefab, "amount");
         drop.Amount.AddComponent<TextMeshPro>();
         return prefab;
     }
@@ -51,9 +51,9 @@ public static class WorldPrefabs
         GameObject prefab = Prefab(name, "Default", typeof(BoxCollider2D), typeof(Animator), typeof(NPCdetails));
         var npc = prefab.GetComponent<NPCdetails>();
         npc.Animator = prefab.GetComponent<Animator>();
-        npc.Sprite = Part(prefab, "sprite").AddComponent<SpriteRenderer>();
-        npc.npcname = Part(prefab, "name").AddComponent<TextMeshPro>();
-        npc.type = Part(prefab, "role").AddComponent<TextMeshPro>();
+        npc.Sprite = PlayerPrefab.Child(prefab, "sprite").AddComponent<SpriteRenderer>();
+        npc.npcname = PlayerPrefab.Child(prefab, "name").AddComponent<TextMeshPro>();
+        npc.type = PlayerPrefab.Child(prefab, "role").AddComponent<TextMeshPro>();
         npc.StationAtlas = MainScene.Blank(new[] { "forge", "alchemy", "loom", "cooking" }.SelectMany(station =>
             Enumerable.Range(0, 6).SelectMany(i => new[] { "station_" + station + "_idle_" + i, "station_" + station + "_work_" + i })));
         return prefab;
@@ -62,7 +62,7 @@ public static class WorldPrefabs
     static GameObject Node()
     {
         GameObject prefab = Prefab("GatheringNode", "Default", typeof(BoxCollider2D), typeof(GatheringNode));
-        GameObject picture = Part(prefab, "picture");
+        GameObject picture = PlayerPrefab.Child(prefab, "picture");
         var visual = picture.AddComponent<GatheringNodeVisual>();
         MainScene.Set(visual, "picture", picture.AddComponent<SpriteRenderer>());
         MainScene.Set(prefab.GetComponent<GatheringNode>(), "visual", visual);
@@ -82,12 +82,5 @@ public static class WorldPrefabs
         prefab.AddComponent<NetworkIdentity>();
         foreach (System.Type component in components) prefab.AddComponent(component);
         return prefab;
-    }
-
-    static GameObject Part(GameObject parent, string name)
-    {
-        var part = new GameObject(name);
-        part.transform.SetParent(parent.transform, false);
-        return part;
     }
 }

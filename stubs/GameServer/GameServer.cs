@@ -257,7 +257,7 @@ namespace StandIn.Servers
         }
 
         // Inventory lists travel as BinaryFormatter bytes, as the client reads them.
-        static byte[] Serialize(object list)
+        public static byte[] Serialize(object list)
         {
             using var stream = new MemoryStream();
 #pragma warning disable SYSLIB0011

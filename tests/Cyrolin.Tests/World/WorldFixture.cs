@@ -286,14 +286,7 @@ public sealed class WorldFixture : IDisposable
     }
 
     // Lists and saved data travel as BinaryFormatter bytes, as the client reads them.
-    public static byte[] Bytes(object value)
-    {
-        using var stream = new MemoryStream();
-#pragma warning disable SYSLIB0011
-        new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, value);
-#pragma warning restore SYSLIB0011
-        return stream.ToArray();
-    }
+    public static byte[] Bytes(object value) => StandIn.Servers.GameServer.Serialize(value);
 
     public List<Command> CommandsNamed(string name)
     {
