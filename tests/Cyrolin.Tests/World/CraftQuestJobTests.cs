@@ -185,6 +185,7 @@ public class CraftQuestJobTests
     {
         Bag(Item(101, 702, 3), Item(101, 703));
         EnchantUpgradePanelController.Open(ObjectHelper.Current, false);
+        Shows("eu-info", "Move the enchant of the material item onto the receiving item.");
         world.Click("eu-item-702");
         world.Click("Items/Quick/Primary");
         world.Click("eu-item-703");
