@@ -8,7 +8,8 @@
 // Arguments, each optional: --data FOLDER (default: a new folder), --game-port N (default 7777 or the next free
 // one), --content-port N, --account-port N (their http ports; the client is given their https ports, free ones),
 // --chat-port N (default: free ports), --version N (the build's version), --client-min N (the lowest build the
-// content server lets play), --login-closed MESSAGE (login is closed), --features LIST (the feature flags the game
+// content server lets play), --client-recommended N (the build it asks the client to update to, which may be put
+// off), --login-closed MESSAGE (login is closed), --features LIST (the feature flags the game
 // server turns on for the heroes, e.g. chat_translate_v1).
 using System;
 using System.Collections.Concurrent;
@@ -48,6 +49,7 @@ public static class Program
         Servers servers = Boot(data, Port(options, "chat-port", 0), Port(options, "account-port", 0),
             Port(options, "content-port", 0), Port(options, "game-port", FreeTcpPort(7777)));
         if (options.TryGetValue("client-min", out string clientMin)) servers.Content.ClientMin = clientMin;
+        if (options.TryGetValue("client-recommended", out string recommended)) servers.Content.ClientRecommended = recommended;
         if (options.TryGetValue("features", out string features)) servers.Game.Features = features;
         if (options.TryGetValue("login-closed", out string message))
         {

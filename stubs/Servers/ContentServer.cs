@@ -85,6 +85,8 @@ namespace StandIn.Servers
         public string LoginMessage { get; set; }
         // The lowest client build allowed to play; null sends none.
         public string ClientMin { get; set; }
+        // The build the client is asked to update to, which it may put off; null sends none.
+        public string ClientRecommended { get; set; }
 
         // Port 0 takes a free port.
         public static ContentServer Start(int port, AccountServer accounts, params WorldServer[] servers)
@@ -199,6 +201,7 @@ namespace StandIn.Servers
                     new XElement("req_rebirth", 0)))))),
             new XElement("localization", LocalizationVersion),
             ClientMin == null ? null : new XElement("client_min", ClientMin),
+            ClientRecommended == null ? null : new XElement("client_recommended", ClientRecommended),
             new XElement("guest_play_allowed", true),
             // The player may choose TCP or UDP where a server has a UDP port.
             new XElement("connection_choice_allowed", true),

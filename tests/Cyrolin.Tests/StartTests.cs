@@ -5,8 +5,8 @@ using System.Threading.Tasks;
 
 // The start program run as a user runs it: stories of input lines on standard input. Each test checks one job
 // in what the program printed between two of the stories' comment lines. The main story runs first; a second run
-// on its data folder resumes the saved session; two more start against a content server that asks for a newer
-// build or has login closed.
+// on its data folder resumes the saved session; three more start against a content server that asks for a newer
+// build, recommends one or has login closed.
 public class StartTests
 {
     // Story pieces the start test classes share. Past the terms, once the front door shows them.
@@ -180,6 +180,17 @@ wait 1
 quit
 ";
 
+    const string LaterStory = @"# soft update
+wait 3
+show
+# later
+click update-later
+wait 1
+" + Terms + @"show
+# end
+quit
+";
+
     const string ClosedStory = @"# maintenance
 wait 3
 show
@@ -189,18 +200,22 @@ quit
 
     static readonly Lazy<string> s_Transcript = new Lazy<string>(RunAll);
 
-    // The update and maintenance runs go alongside the main story and its resume, each on a game port of its own.
+    // The update, soft update and maintenance runs go alongside the main story and its resume, each on a game port
+    // of its own.
     static string RunAll()
     {
         int updatePort = Program.FreeTcpPort(7900), closedPort = Program.FreeTcpPort(updatePort + 1);
+        int laterPort = Program.FreeTcpPort(closedPort + 1);
         Task<string> update = Task.Run(() => Run(UpdateStory, null,
             "--version", "100", "--client-min", "101", "--game-port", updatePort.ToString()));
+        Task<string> later = Task.Run(() => Run(LaterStory, null,
+            "--version", "100", "--client-recommended", "101", "--game-port", laterPort.ToString()));
         Task<string> closed = Task.Run(() => Run(ClosedStory, null,
             "--login-closed", "Server update. Back in about 10 minutes.", "--game-port", closedPort.ToString()));
         string data = Directory.CreateTempSubdirectory("cyrolin-test-").FullName;
         try
         {
-            return Run(Story, data) + Run(ResumeStory, data) + update.Result + closed.Result;
+            return Run(Story, data) + Run(ResumeStory, data) + update.Result + later.Result + closed.Result;
         }
         finally
         {
@@ -380,6 +395,15 @@ quit
         Assert.Contains("Label #update-title \"Update required\"", part);
         Assert.Contains("OpenURL: https://gamesite.example/dl/windows/", part);
         Assert.DoesNotContain("#guest-login", part);
+    }
+
+    [Fact]
+    public void A_recommended_update_can_be_put_off()
+    {
+        Assert.Contains("Button #update-later \"Later\"", Part("soft update"));
+        string part = Part("later");
+        Assert.Contains("Button #guest-login \"Play as guest\"\n", part);
+        Assert.DoesNotContain("#entry-update", part);
     }
 
     [Fact]
