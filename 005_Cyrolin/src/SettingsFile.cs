@@ -154,6 +154,8 @@ public static class SettingsFile
         PlayerPrefs.Save();
         PrefsCache.Clear();
         PlayerAnimatorC.ReloadSitWhenIdle();
+        KeyBindManager.ReloadSaved();
+        UiScale.ReloadSaved();
         if (owner != null) owner.ReloadSaved();
     }
 

@@ -3,9 +3,10 @@ using System.IO;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 
-// Settings across starts and devices, played in the start: a new player sets three sliders and quits with the bag
-// open; the next start on the same data folder shows the sliders as set, and so does a second device (a new data
-// folder holding only the servers' accounts) signed in to the same account, for the settings the account keeps.
+// Settings across starts and devices, played in the start: a new player sets three sliders, binds the bag to K and
+// quits with the bag open; the next start on the same data folder shows the sliders as set and takes back an exported
+// UI size, and a second device (a new data folder holding only the servers' accounts) signed in to the same account
+// shows the settings the account keeps and opens the bag with K.
 public class SettingsStartTests
 {
     // From the hero list into the world, keeping the screen as it is, and on to the settings window.
@@ -36,6 +37,11 @@ wait 1
 type np-size 1
 key LeftArrow
 wait 1
+click tab-keyboard
+wait 1
+click key-open_inv
+key K
+wait 1
 click settings-close
 # bag
 click hud-shortcut-OpenBag
@@ -52,6 +58,20 @@ wait 4
 " + Display + @"click tab-nameplates
 wait 1
 show
+# import
+click tab-gameplay
+wait 1
+click export-settings
+click tab-display
+wait 1
+click ui-size-plus
+click tab-gameplay
+wait 1
+click import-settings
+click popup-confirm
+click tab-display
+wait 1
+show
 # end
 quit
 ";
@@ -65,7 +85,15 @@ type password secret123
 click login
 wait 3
 " + World + @"# account settings
-" + Display + @"# end
+" + Display + @"click tab-keyboard
+wait 1
+show
+click settings-close
+wait 1
+# rebound key
+key K
+wait 1
+# end
 quit
 ";
 
@@ -113,6 +141,14 @@ quit
         string part = Part("account settings");
         Assert.Contains("Label #popup-backdrops-value \"45%\"", part);
         Assert.Contains("Label #hud-opacity-value \"55%\"", part);
+        Assert.Contains("Button #key-open_inv \"K\"", part);
+        Assert.Contains("bag_opened", Part("rebound key"));
+    }
+
+    [Fact]
+    public void An_imported_file_s_UI_size_shows_at_once()
+    {
+        Assert.Contains("Label #ui-size-value \"0.85x\"", Part("import"));
     }
 
     [Fact]
