@@ -156,6 +156,13 @@ public static class SettingsFile
         PlayerAnimatorC.ReloadSitWhenIdle();
         KeyBindManager.ReloadSaved();
         UiScale.ReloadSaved();
+        Cyrolin.UI.Hud.HudRuntimeController.ReloadSaved(owner != null ? owner.ObjectHelper : null);
+        ScreenShake.ReloadSaved();
+        WindowResolution.ReloadSaved();
+        ChatPanelController.ReloadSaved();
+        InventorySort.ReloadSaved();
+        InventoryBackpackView.ReloadSavedFilters();
+        PlayerStatsPanelController.ReloadSavedChoices();
         if (owner != null) owner.ReloadSaved();
     }
 

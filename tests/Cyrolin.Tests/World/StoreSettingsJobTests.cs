@@ -115,10 +115,14 @@ public class StoreSettingsJobTests : IDisposable
         Settings();
         world.Click("export-settings");
         world.Click("sit-when-idle");
+        world.Click("tab-display");
+        world.Click("screen-shake-0");
+        world.Click("tab-gameplay");
         Assert.True(PlayerAnimatorC.SitWhenIdle);
         world.Click("import-settings");
         world.Click("popup-confirm");
         Assert.False(PlayerAnimatorC.SitWhenIdle);
+        Assert.Equal(ScreenShakeLevel.Normal, ScreenShake.Level);
         Directory.Delete(SettingsFileDialog.Folder, true);
     }
 
