@@ -8,6 +8,7 @@ namespace UnityEngine.UIElements
     {
         readonly Action<TimerState> callback;
         long startMs, delayMs, intervalMs, lastMs = -1;
+        bool every;
         Func<bool> stopCondition;
 
         public ScheduledItem(VisualElement element, Action<TimerState> callback)
@@ -51,6 +52,7 @@ namespace UnityEngine.UIElements
         public IVisualElementScheduledItem Every(long intervalMs)
         {
             this.intervalMs = intervalMs;
+            every = true;
             return this;
         }
 
@@ -73,7 +75,7 @@ namespace UnityEngine.UIElements
             var state = new TimerState { start = lastMs >= 0 ? lastMs : startMs, now = now };
             lastMs = now;
             // Without Every, the item runs once.
-            if (intervalMs <= 0 && stopCondition == null) Pause();
+            if (!every && stopCondition == null) Pause();
             try { callback(state); }
             catch (Exception ex) { Debug.LogException(ex); }
         }
