@@ -1,10 +1,11 @@
 // Stand-in for the game's server (Mirror, over TCP and KCP on 127.0.0.1, on the ports of each of its world list
 // entries): accepts the client, spawns its player object from the same prefab the client spawns, answers CmdsignIn
 // with the chosen hero's SyncVars (with what the hero needs to move and fight, and the server's feature switches),
-// the inventory RPCs and TargetLoadFinish, spawns the world's things near the first hero, accepts CmdSceneLoad,
-// carries out a staff hero's test data (an item, gold, gems), and prints every other Command it receives with its
-// arguments. It decides no game outcome. The server's objects sit under an inactive holder: they keep state and
-// take Commands, and run none of the client's scripts.
+// the inventory RPCs, the smithing state, the shard upgrade session, the hero's professions and TargetLoadFinish,
+// spawns the world's things near the first hero, accepts CmdSceneLoad, carries out a staff hero's test data (items,
+// gold, gems, materials), and prints every other Command it receives with its arguments. It decides no game outcome.
+// The server's objects sit under an inactive holder: they keep state and take Commands, and run none of the
+// client's scripts.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -28,7 +29,7 @@ namespace StandIn.Servers
         {
             "mail_v1", "tradepost_v1", "potion_infusion_v1", "alchemy_v1", "duel_v1",
             "chat_translate_v1", "chat_audit_v1", "smelt_v1", "cooking_v1", "cooking_meals", "cooking_treats",
-            "crafting_stations_v1", "tempering_v1", "guild_war_v1", "leagues_v1",
+            "crafting_stations_v1", "tempering_v1", "guild_war_v1", "leagues_v1", "smith_kits_v1",
         };
         static readonly string[] Switches = { CodeSwitches.BESTIARY_FLAG, "daily_mood_vote" };
 
@@ -180,7 +181,12 @@ namespace StandIn.Servers
             ServerCalls.TargetRpc(inventory, conn, "TargetSendWholeInventory", Serialize(inWorld.Bag));
             ServerCalls.TargetRpc(inventory, conn, "TargetSendWholeEquipment", Serialize(new List<InventoryItem>()));
             ServerCalls.TargetRpc(inventory, conn, "TargetSendInvSize", 30, 30, 0, 0);
-            ServerCalls.TargetRpc(inventory, conn, "TargetGetMaterials", Serialize(new List<material>()));
+            ServerCalls.TargetRpc(inventory, conn, "TargetGetMaterials", Serialize(inWorld.Materials));
+            // Smithing on, at a new hero's level; the shard upgrade session, under the hero's name; and the hero's
+            // professions: every skill at its first level.
+            ServerCalls.TargetRpc(inventory, conn, "TargetSmithingState", true, 1);
+            ServerCalls.TargetRpc(inventory, conn, "TargetShardUpgradeSession", hero.Name);
+            ServerCalls.TargetRpc(general, conn, "TargetUpdateProfessions", "{}", 0, true);
             // The hero's fishing record, with a few of the first lure to cast with.
             var fishing = new FishingData();
             fishing.LuresList.Add(new IntIntPair(1, 5));
@@ -239,7 +245,9 @@ namespace StandIn.Servers
             NetworkServer.Spawn(go);
         }
 
-        // A staff hero's test data (the client sends it only for its admin team): an item by name (0) and gold (2).
+        // A staff hero's test data (the client sends it only for its admin team): an item by name (0), gold (2), N
+        // more of every material (4), and items by id (8: "ID[,ID...] MOD... [qNN] [uNN] [tNN]") with those mods (the
+        // elemental ones, 25-37, in meta_data's elemental block), quality, upgrade and temper tier on each mod.
         void TestData(GameObject player, InWorld hero, int option, string data, NetworkConnectionToClient conn)
         {
             PlayerInventory inventory = player.GetComponent<PlayerInventory>();
@@ -253,6 +261,54 @@ namespace StandIn.Servers
             {
                 hero.Gold += gold;
                 ServerCalls.TargetRpc(inventory, conn, "TargetSetGoldInPlayer", hero.Gold, true);
+            }
+            else if (option == 4 && int.TryParse(data, out int amount) && amount > 0)
+            {
+                foreach (material.material_translation kind in Enum.GetValues(typeof(material.material_translation)))
+                {
+                    if (kind == material.material_translation.empty) continue;
+                    material held = hero.Materials.Find(m => m.Material_name == kind);
+                    if (held == null) hero.Materials.Add(held = new material(kind, 0));
+                    held.Amount_held += amount;
+                }
+                ServerCalls.TargetRpc(inventory, conn, "TargetGetMaterials", Serialize(hero.Materials));
+            }
+            else if (option == 8)
+            {
+                string[] parts = data.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                var mods = new List<int>();
+                var elemental = new List<int>();
+                int quality = 0, upgrade = 0, temper = 0;
+                foreach (string part in parts.Skip(1))
+                {
+                    if (int.TryParse(part, out int mod))
+                        (mod >= ItemModDefinitions.ELEMENTAL_MOD_MIN_ID && mod <= ItemModDefinitions.ELEMENTAL_MOD_MAX_ID
+                            ? elemental : mods).Add(mod);
+                    else if (int.TryParse(part.Substring(1), out int value))
+                        switch (part[0])
+                        {
+                            case 'q': quality = value; break;
+                            case 'u': upgrade = value; break;
+                            case 't': temper = value; break;
+                        }
+                }
+                // The temper token: a tier on each regular mod's slot (0-2) and each elemental mod's (from 3).
+                var tiers = new int[SeasonalItemTokenReader.MAX_MOD_SLOTS];
+                for (int slot = 0; slot < tiers.Length; slot++)
+                    tiers[slot] = (slot < 3 ? slot < mods.Count : slot - 3 < elemental.Count) ? temper : 0;
+                string meta = JsonUtility.ToJson(new SeasonalItemToken
+                {
+                    v = SeasonalItemTokenReader.TEMPER_TOKEN_VERSION, season = player.GetComponent<PlayerGeneral>().seasonalCurrentSeason,
+                    type = SeasonalItemTokenReader.TEMPER_TYPE, tiers = tiers,
+                    elem = new ItemElementalBlock { ev = ItemElementalReader.ITEM_ELEM_VERSION, emods = elemental.ToArray() },
+                });
+                foreach (string id in parts.FirstOrDefault()?.Split(',') ?? new string[0])
+                    if (int.TryParse(id, out int itemId) && ObjectHelper.Current.ItemDatabase.FetchItemByID(itemId) != null)
+                    {
+                        var added = new InventoryItem(itemId, m_NextUniqueId++, new List<int>(mods), upgrade, 100, 0, quality, 0, meta);
+                        hero.Bag.Add(added);
+                        ServerCalls.TargetRpc(inventory, conn, "TargetAddItemToInventory", Serialize(added), hero.Bag.Count - 1);
+                    }
             }
         }
 

@@ -1,5 +1,5 @@
 // Part of the game server stand-in (not an outside API): what the server keeps for a hero in the world: the
-// account's hero, the bag and the gold.
+// account's hero, the bag, the gold and the materials.
 using System.Collections.Generic;
 
 namespace StandIn.Servers
@@ -9,5 +9,6 @@ namespace StandIn.Servers
         public Hero Hero;
         public readonly List<InventoryItem> Bag = new List<InventoryItem>();
         public long Gold;
+        public readonly List<material> Materials = new List<material>();
     }
 }

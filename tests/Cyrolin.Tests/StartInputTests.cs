@@ -14,10 +14,7 @@ public class StartInputTests
     static readonly string Story = @"# enter
 wait 3
 " + StartTests.Terms + StartTests.Register("hero@example.com") + StartTests.Hero(0, "Brenna") + StartTests.World + StartTests.Keep
-        + StartTests.Menu(4, "Configurations") + @"click movement-2
-click settings-close
-wait 1
-click minimap
+        + StartTests.TapToMove + @"click minimap
 wait 1
 # walk
 show

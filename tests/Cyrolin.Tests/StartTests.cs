@@ -69,6 +69,12 @@ click hud-destination-{destination}
 wait {wait}
 ";
 
+    // Tap to move chosen in the settings, so that a tap on the world walks the hero there.
+    internal static readonly string TapToMove = Menu(4, "Configurations") + @"click movement-2
+click settings-close
+wait 1
+";
+
     static readonly string Story = @"# front door
 wait 3
 show

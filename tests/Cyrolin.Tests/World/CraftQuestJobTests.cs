@@ -135,6 +135,8 @@ public class CraftQuestJobTests
     [Fact]
     public void Smithing_a_reroll_sends_the_action_and_shows_the_refusal()
     {
+        // With the server's kits switch off, an action works the item without a kit.
+        using var flags = world.Features("smelt_v1");
         Bag(Item(111, 704, 0, 1, 2));
         Materials((Kind.b_bar, 20));
         world.TargetRpc<PlayerInventory>("TargetSmithingState", true, 80);
