@@ -252,11 +252,7 @@ namespace StandIn.Servers
         {
             PlayerInventory inventory = player.GetComponent<PlayerInventory>();
             if (option == 0 && ObjectHelper.Current.ItemDatabase.items.Find(i => string.Equals(i.name, data, StringComparison.OrdinalIgnoreCase)) is Item item)
-            {
-                var added = new InventoryItem(item.ItemID, m_NextUniqueId++, new List<int>(), 0, 100, 0, 0, 0, "");
-                hero.Bag.Add(added);
-                ServerCalls.TargetRpc(inventory, conn, "TargetAddItemToInventory", Serialize(added), hero.Bag.Count - 1);
-            }
+                AddToBag(inventory, hero, new InventoryItem(item.ItemID, m_NextUniqueId++, new List<int>(), 0, 100, 0, 0, 0, ""), conn);
             else if (option == 2 && long.TryParse(data, out long gold))
             {
                 hero.Gold += gold;
@@ -304,12 +300,15 @@ namespace StandIn.Servers
                 });
                 foreach (string id in parts.FirstOrDefault()?.Split(',') ?? new string[0])
                     if (int.TryParse(id, out int itemId) && ObjectHelper.Current.ItemDatabase.FetchItemByID(itemId) != null)
-                    {
-                        var added = new InventoryItem(itemId, m_NextUniqueId++, new List<int>(mods), upgrade, 100, 0, quality, 0, meta);
-                        hero.Bag.Add(added);
-                        ServerCalls.TargetRpc(inventory, conn, "TargetAddItemToInventory", Serialize(added), hero.Bag.Count - 1);
-                    }
+                        AddToBag(inventory, hero, new InventoryItem(itemId, m_NextUniqueId++, new List<int>(mods), upgrade, 100, 0, quality, 0, meta), conn);
             }
+        }
+
+        // An item put in the hero's bag, in its next place.
+        static void AddToBag(PlayerInventory inventory, InWorld hero, InventoryItem item, NetworkConnectionToClient conn)
+        {
+            hero.Bag.Add(item);
+            ServerCalls.TargetRpc(inventory, conn, "TargetAddItemToInventory", Serialize(item), hero.Bag.Count - 1);
         }
 
         // Inventory lists travel as BinaryFormatter bytes, as the client reads them.

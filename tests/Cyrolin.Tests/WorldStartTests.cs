@@ -14,20 +14,7 @@ wait 3
         + StartTests.Keep + StartTests.TapToMove;
 
     static readonly string Story = Enter + @"# staff items
-click hud-open-chat
-wait 1
-type chat-message /additem Training Sword
-click chat-send
-wait 1
-type chat-message /addgold 500
-click chat-send
-wait 1
-type chat-message /addgems 50
-click chat-send
-wait 1
-click chat-close
-wait 1
-click hud-shortcut-OpenBag
+" + Chat("/additem Training Sword", "/addgold 500", "/addgems 50") + @"click hud-shortcut-OpenBag
 wait 1
 show
 click Items/Close
