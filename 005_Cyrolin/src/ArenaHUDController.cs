@@ -399,7 +399,11 @@ public class ArenaHUDController : MonoBehaviour {
 
         // Only flips the root on when it is really hidden, so a root shown by other means is never
         // hidden again by the countdown's auto-hide.
-        if (_hudRoot.resolvedStyle.display == DisplayStyle.None) {
+        var inlineDisplay = _hudRoot.style.display;
+        var currentDisplay = inlineDisplay.keyword == StyleKeyword.Undefined
+            ? inlineDisplay.value
+            : _hudRoot.resolvedStyle.display;
+        if (currentDisplay == DisplayStyle.None) {
             _hudRoot.style.display = DisplayStyle.Flex;
             _countdownTemporarilyShowingHud = true;
         }
