@@ -121,7 +121,7 @@ public class ArmoryPanelController : MonoBehaviour
         // A cooldown that outlived a hide resumes counting. An expired one clears the stale time
         // and label.
         if (IsShareCooldownActive) _shareCooldownCoroutine = StartCoroutine(ShareCooldownRoutine());
-        else { _shareCooldownExpiresAt = 0; if (_shareCooldownLabel != null) _shareCooldownLabel.text = ""; }
+        else { _shareCooldownExpiresAt = 0; if (_shareCooldownLabel != null) _shareCooldownLabel.text = ""; ApplyActionState(_spinnerHelper == null || !_spinnerHelper.IsVisible); }
     }
 
     private IEnumerator ShareCooldownRoutine()
