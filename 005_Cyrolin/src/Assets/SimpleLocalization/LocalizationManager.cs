@@ -57,10 +57,10 @@ namespace Assets.SimpleLocalization
 
         public static void AutoLanguage()
         {
-            // While Language is "English" the switch sees SystemLanguage.English, which no case
-            // handles, so nothing changes. Otherwise a Portuguese or Spanish system language picks
-            // that column, and any other leaves Language as it is.
-            switch (Language != "English" ? Application.systemLanguage : SystemLanguage.English)
+            // Once Language is not "English" the switch sees SystemLanguage.English, which no case
+            // handles, so nothing changes. While it is "English" a Portuguese or Spanish system
+            // language picks that column, and any other leaves Language as it is.
+            switch (Language == "English" ? Application.systemLanguage : SystemLanguage.English)
             {
                 case SystemLanguage.Portuguese:
                     Language = "PortugueseBR";
