@@ -193,7 +193,7 @@ public static class BugReportLog
         bool bad = type == LogType.Error || type == LogType.Assert
                    || type == LogType.Exception;
         var raw = new List<string>();
-        string prefix = utc.ToString("HH:mm:ss.fff") + "Z " +
+        string prefix = utc.ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture) + "Z " +
                         (bad ? "[ERR] " : type == LogType.Warning ? "[WRN] " : "[LOG] ");
         bool first = true;
         foreach (string line in (connection ?? condition).Split('\n'))

@@ -900,7 +900,7 @@ public class IRC_UI : MonoBehaviour
             return null;
         }
         // The time prefix uses local time.
-        return RecordChat(chatChannel, DateTime.Now.ToString("HH:mm") + " <color=#" + chatChannel.chan_color + ">" + msg + "</color>");
+        return RecordChat(chatChannel, DateTime.Now.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture) + " <color=#" + chatChannel.chan_color + ">" + msg + "</color>");
     }
     public void AddSystemNotice(string msg)
     {
@@ -916,7 +916,7 @@ public class IRC_UI : MonoBehaviour
         {
             return false;
         }
-        chatChannel.Entries.Add(new ChatEntry { Channel = chatChannel, Text = DateTime.Now.ToString("HH:mm") + " <color=#" + chatChannel.chan_color + ">" + msg + "</color>" });
+        chatChannel.Entries.Add(new ChatEntry { Channel = chatChannel, Text = DateTime.Now.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture) + " <color=#" + chatChannel.chan_color + ">" + msg + "</color>" });
         if (chatChannel.Entries.Count > max_messages_per_channel)
         {
             chatChannel.Entries.RemoveAt(0);
