@@ -382,7 +382,7 @@ public sealed partial class BugReportPanelController : MonoBehaviour
 	{
 		var settings = SettingsPanelController.Instance;
 		var gameObject = ObjectHelper.Current;
-		var menu = gameObject != null ? gameObject.GetComponentInChildren<GameMenuController>() : null;
+		var menu = gameObject != null ? gameObject.GetComponentInChildren<GameMenuController>(true) : null;
 		if (settings == null || menu == null || !menu.QuickNavigationCanUse("Configurations") || _switchingWindow || _opening || _navigationClose == null || !_navigationClose.enabledInHierarchy)
 			return;
 		// Already in settings, so quick access opens without closing anything.
@@ -395,7 +395,7 @@ public sealed partial class BugReportPanelController : MonoBehaviour
 		if (id == _navigationDestination || _switchingWindow || _opening || _navigationClose == null || !_navigationClose.enabledInHierarchy)
 			return;
 		var gameObject = ObjectHelper.Current;
-		var menu = gameObject != null ? gameObject.GetComponentInChildren<GameMenuController>() : null;
+		var menu = gameObject != null ? gameObject.GetComponentInChildren<GameMenuController>(true) : null;
 		if (menu == null || !menu.ShowsDestination(id) || !menu.QuickNavigationCanUse(id))
 			return;
 		_switchingWindow = true;
