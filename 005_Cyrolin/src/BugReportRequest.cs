@@ -41,7 +41,7 @@ public sealed class BugReportRequest
     static readonly System.Text.RegularExpressions.Regex
         Bearer = new(@"(?i)\bbearer\s+[A-Za-z0-9._~+/=-]+");
     static readonly System.Text.RegularExpressions.Regex
-        CredentialHeader = new(@"(?i)(""?\b(?:proxy-authorization|authorization|set-cookie|cookie)""?\s*[:=]\s*)(?!"")\S.*$");
+        CredentialHeader = new(@"(?i)(""?\b(?:proxy-authorization|authorization|set-cookie|cookie)""?\s*[:=]\s*)(?!""[^""]*"")\S.*$");
     static readonly System.Text.RegularExpressions.Regex
         SecretValue = new(@"(?i)(""?\b(?:access_token|token|password|passwd|pwd|session\w*|secret|api[_-]?key|authorization|set-cookie|cookie)""?\s*[:=]\s*)(""[^""]*""|[^\s,;&]+)");
     static readonly System.Text.RegularExpressions.Regex
