@@ -227,7 +227,7 @@ using UnityEngine.UI;
 
         [ClientRpc]
         public void RpcUnTargetMe(GameObject target) {
-            if (PlayerTargetController.GetCurrentTarget()) {
+            if (PlayerTargetController.AmITarget(target)) {
                 PlayerTargetController.DisableTargeting();
             }
         }

@@ -82,6 +82,22 @@ public class CombatItemJobTests : IDisposable
         }
     }
 
+    // 56: an untarget sent for another object leaves the hero's target alone.
+    [Fact]
+    public void An_untarget_for_another_object_keeps_the_heros_target()
+    {
+        EnemyStats monster = Thing<EnemyStats>();
+        world.WalkTo(monster.transform.position + Vector3.up);
+        world.Click("hud-target");
+        Assert.True(world.Until(() => Text("target-name") == "Training Dummy"), world.Shown());
+        world.ClientRpc<PlayerGeneral>("RpcUnTargetMe", world.Server<PlayerGeneral>().gameObject);
+        world.Frames(0.5);
+        Assert.Same(monster.gameObject, world.Client<PlayerTargetController>().GetCurrentTarget());
+        world.ClientRpc<PlayerGeneral>("RpcUnTargetMe", NetworkServer.spawned[monster.netId].gameObject);
+        Assert.True(world.Until(() => world.Client<PlayerTargetController>().GetCurrentTarget() == null));
+        world.LastCommand("CmdStopAA");
+    }
+
     // 58
     [Fact]
     public void A_skill_button_casts_the_equipped_skill()
