@@ -32,7 +32,7 @@ public sealed partial class HudView : IDisposable
 				// and outer are fixed per direction, so the grouping leaves only the narrowest
 				// such width.
 				var widths = horizontal
-					? input.bounds.Select(rect => left ? edge - rect.xMax : rect.xMin - edge).Append(outer).Select(value => left ? value : value - edge).Distinct().Select(width => new QuestDetailCandidate { direction = direction, width = width, edge = edge, outer = outer }).Where(candidate => candidate.width > 0f && (left ? candidate.edge - candidate.width >= candidate.outer : candidate.edge + candidate.width <= candidate.outer))
+					? input.bounds.Select(rect => left ? rect.xMax : rect.xMin).Append(outer).Select(value => left ? edge - value : value - edge).Distinct().Select(width => new QuestDetailCandidate { direction = direction, width = width, edge = edge, outer = outer }).Where(candidate => candidate.width > 0f && (left ? candidate.edge - candidate.width >= candidate.outer : candidate.edge + candidate.width <= candidate.outer))
 						.GroupBy(candidate => new { candidate.outer, candidate.edge }).Select(group => group.OrderBy(candidate => candidate.width).First()).OrderByDescending(candidate => candidate.width).ToArray()
 					: new[] { new QuestDetailCandidate { direction = direction, width = preferred, edge = edge, outer = outer } };
 				foreach (var item in widths)
