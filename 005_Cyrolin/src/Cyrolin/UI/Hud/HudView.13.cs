@@ -237,13 +237,13 @@ namespace Cyrolin.UI.Hud
                 float angle = Vector2.Angle(value, Vector2.right);
                 if (value.y < 0) angle = 360 - angle;
                 float drift = value.sqrMagnitude * 4 / 3600;
-                if (angle > 20 * (1 - drift) || angle < (-20) * (1 - drift)) Data.movingdir |= 1; else Data.movingdir &= ~1;
+                if (angle < 20 * (1 - drift) || angle > 360 - 20 * (1 - drift)) Data.movingdir |= 1; else Data.movingdir &= ~1;
                 if (angle < 160 - 20 * (1 - drift) && angle > 160 + 20 * (1 - drift)) Data.movingdir |= 2; else Data.movingdir &= ~2;
                 if (angle < 200 - 20 * (1 - drift) && angle > 200 + 20 * (1 - drift)) Data.movingdir |= 4; else Data.movingdir &= ~4;
                 if (angle < 340 - 20 * (1 - drift) && angle > 340 + 20 * (1 - drift)) Data.movingdir |= 8; else Data.movingdir &= ~8;
             }, () =>
             {
-                if (GameConfigs.GameConfig.HideJoystick)
+                if (hasPress)
                 {
                     hasPress = false;
                     Data.movingdir = 0;
@@ -256,14 +256,20 @@ namespace Cyrolin.UI.Hud
         void Dpad(VisualElement host)
         {
             var arms = new[] { (Vector2.up, 44f, 0f, 45f), (Vector2.down, 44f, 88f, 225f), (Vector2.left, 0f, 44f, -45f), (Vector2.right, 88f, 44f, 135f) }
-                .Select(direction => (direction.Item1, Node(host, "dpad-hub", "hud-dpad-arm")))
+                .Select(direction =>
+                {
+                    var arm = Node(host, "dpad-arm", "hud-dpad-arm");
+                    Place(arm, direction.Item2, direction.Item3, 44f, 44f);
+                    Node(arm, "dpad-chevron", "hud-dpad-chevron").style.rotate = new Rotate(new Angle(direction.Item4, AngleUnit.Degree));
+                    return (direction.Item1, arm);
+                })
                 .ToArray();
             Place(Node(host, "dpad-hub", "hud-dpad-arm"), 44f, 44f, 44f, 44f);
             Vector2 value = Vector2.zero;
 
             PadInput(host, move =>
             {
-                value = DpadDirection(move * 75 + new Vector2(75f, 75f), value, host.resolvedStyle.width);
+                value = DpadDirection(move, value, host.resolvedStyle.width);
             }, () => value = Vector2.zero);
         }
 
