@@ -150,6 +150,15 @@ public class StoreSettingsJobTests : IDisposable
     }
 
     [Fact]
+    public void The_menu_key_opens_and_closes_the_menu_while_a_HUD_button_has_the_focus()
+    {
+        Assert.Null(Ui.Key(KeyCode.M, "hud-open-menu"));
+        Assert.True(world.Until(() => WorldFixture.Can("hud-menu-category-0"), 2), world.Shown());
+        Assert.Null(Ui.Key(KeyCode.M, "hud-menu-category-0"));
+        Assert.True(world.Until(() => !WorldFixture.Can("hud-menu-category-0"), 2), world.Shown());
+    }
+
+    [Fact]
     public void The_HUD_size_steps_and_is_kept()
     {
         Settings("hud");

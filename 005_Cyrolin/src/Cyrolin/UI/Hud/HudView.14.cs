@@ -240,7 +240,7 @@ public sealed partial class HudView : IDisposable {
             if (e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter || e.keyCode == KeyCode.Space) { SubmitFocusedEmote(); e.StopPropagation(); e.PreventDefault(); return; }
         } else if (OpenPanel == "" && e.target is Button shortcut && shortcut.name == "hud-shortcut-Emotes" && (e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter || e.keyCode == KeyCode.Space)) { ShowPanel("emotes"); FocusEmoteTile(0); e.StopPropagation(); e.PreventDefault(); return; }
         // Keys typed into text fields are left alone, except Escape.
-        if ((e.target is TextField || e.target is TextElement && e.target != Root) && e.keyCode != KeyCode.Escape) return;
+        if ((e.target is TextField || e.target is TextElement && !(e.target is Button) && e.target != Root) && e.keyCode != KeyCode.Escape) return;
         if (e.keyCode == KeyCode.Escape) { foreach (var press in presses) press.Cancel(); ShowPanel(""); }
         if (e.keyCode == KeyCode.M && !Editing) { if (OpenPanel == "menu") ShowPanel(""); else RequestMenu(); }
     }
