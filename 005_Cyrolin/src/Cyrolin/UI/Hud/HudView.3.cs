@@ -396,7 +396,7 @@ namespace Cyrolin.UI.Hud
             handle.RegisterCallback<PointerMoveEvent>(e =>
             {
                 if (owner != e.pointerId) return;
-                editBarTop = startTop + (e.position.y - startY) / Root.scaledPixelsPerPoint; ClampEditorBar(bar); e.StopImmediatePropagation();
+                editBarTop = startTop + (e.position.y - startY); ClampEditorBar(bar); e.StopImmediatePropagation();
             }, TrickleDown.NoTrickleDown);
             handle.RegisterCallback<PointerUpEvent>(e => { if (owner == e.pointerId) { owner = -1; PointerCaptureHelper.ReleasePointer(handle, e.pointerId); NoticePlacementChanged?.Invoke(); } }, TrickleDown.NoTrickleDown);
             handle.RegisterCallback<PointerCancelEvent>(e => { if (owner == e.pointerId) { owner = -1; PointerCaptureHelper.ReleasePointer(handle, e.pointerId); } }, TrickleDown.NoTrickleDown);
