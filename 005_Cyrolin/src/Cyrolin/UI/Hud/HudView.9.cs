@@ -166,7 +166,7 @@ namespace Cyrolin.UI.Hud
             vipDirty = true; RefreshVip(status);
             // Runs every 60000 ms, one minute. Being scheduled on the panel, it runs only while
             // the panel is attached.
-            status.schedule.Execute(() => RefreshVip(status)).Every(60000);
+            status.schedule.Execute(() => { vipDirty = true; RefreshVip(status); }).Every(60000);
             Label expOverlay = Text(overlays, "", 0f, 0f, w: 0f, h: 0f, 16); expOverlay.name = "status-exp-detail"; MenuTextStyles.SetFontSize(expOverlay, 16, 16);
             expOverlay.AddToClassList("hud-popup"); expOverlay.AddToClassList("hud-status-exp-detail");
             expOverlay.style.width = StyleKeyword.Auto; expOverlay.style.minWidth = StatusWidth; expOverlay.style.minHeight = StyleKeyword.Auto;
