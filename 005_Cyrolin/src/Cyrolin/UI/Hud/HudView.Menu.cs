@@ -134,7 +134,7 @@ namespace Cyrolin.UI.Hud
                 // With needed exactly 1, this gives ceil(0.9999) + 1 = 2.
                 var lines = Mathf.CeilToInt(needed - 1e-4f) + 1;
                 label.style.fontSize = MenuTextStyles.Body * scale;
-                label.style.height = new StyleLength(width * lines);
+                label.style.height = new StyleLength(MenuTextStyles.Body * scale * lines);
             });
         }
 
