@@ -316,10 +316,10 @@ namespace Cyrolin.UI.Hud
 
         /// <summary>
         /// Modes 0 and 1 frame every element. Modes 2 and 3 frame only elements whose filter group
-        /// equals the chosen tab.
+        /// equals the chosen tab, or every element when the tab is "All".
         /// </summary>
         bool EditPickable(string id) =>
-            EditPrototype < 2 || EditFilterGroup(id) == editGroup;
+            EditPrototype < 2 || editGroup == "All" || EditFilterGroup(id) == editGroup;
 
         /// <summary>
         /// Mode 0 shows every chip and mode 2 shows only the chosen group's chips. Mode 3 shows
@@ -328,7 +328,7 @@ namespace Cyrolin.UI.Hud
         bool EditChipShown(string id)
         {
             if (EditPrototype == 0) return true;
-            if (EditPrototype == 2) return EditFilterGroup(id) == editGroup;
+            if (EditPrototype == 2) return editGroup == "All" || EditFilterGroup(id) == editGroup;
             return EditPrototype == 3 && selectionVisible && id == editSelection;
         }
 
@@ -339,7 +339,7 @@ namespace Cyrolin.UI.Hud
         bool EditDimmed(string id)
         {
             if (EditPrototype == 1) return selectionVisible && id != editSelection;
-            if (EditPrototype == 2) return EditFilterGroup(id) != editGroup;
+            if (EditPrototype == 2) return editGroup != "All" && EditFilterGroup(id) != editGroup;
             return false;
         }
 
@@ -523,7 +523,7 @@ namespace Cyrolin.UI.Hud
                         editGroup = group;
                         // Switching tabs drops the selection when it no longer exists or falls
                         // outside the new filter.
-                        if (!geometry.ContainsKey(editSelection) || EditFilterGroup(editSelection) != group)
+                        if (!geometry.ContainsKey(editSelection) || group != "All" && EditFilterGroup(editSelection) != group)
                             selectionVisible = false;
                         Render();
                     }, 16f);
