@@ -2528,6 +2528,11 @@ public class DailyLoginUIController : MonoBehaviour
                         // Main reward icon
                         if (iconContainers[i] != null && reward.itemId > 0)
                         {
+                            // A day that was VIP-only in an earlier set shows its main reward again.
+                            if (iconContainers[i].parent != null)
+                            {
+                                iconContainers[i].parent.style.display = StyleKeyword.Null;
+                            }
                             BindRewardSlot(iconContainers[i], reward.itemId,
                                 reward.itemIsMaterial, reward.itemQuantity);
                             if (itemNameLabels[i] != null)
