@@ -252,7 +252,7 @@ public sealed class EquipmentView
         slotWidth = width;
         foreach (VisualElement slot in slots.Values)
         {
-            slot.style.width = new StyleLength(width);
+            slot.style.width = width > 0 ? new StyleLength(width) : new StyleLength(StyleKeyword.Null);
             LayoutSlot(slot);
         }
     }
