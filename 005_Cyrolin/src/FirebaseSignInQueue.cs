@@ -30,6 +30,7 @@ public sealed class FirebaseSignInQueue
     /// previous is the tail of the chain; each new turn waits on it.
     /// </summary>
     private Task previous = Task.CompletedTask;
+    private readonly object previousLock = new object();
 
     // Invalidates operations that were already started.
     public void Abandon() { Interlocked.Increment(ref generation); }
@@ -69,11 +70,15 @@ public sealed class FirebaseSignInQueue
     // Runs the call once the previous turn has finished.
     public Task RunExclusive(Func<Task> call)
     {
-        var before = previous;
+        Task before;
         var finished = new TaskCompletionSource<bool>();
         // The tail waits for both the earlier chain and this turn, so a turn that timed out still
         // holds later turns behind the one it gave up on.
-        previous = Task.WhenAll(before, finished.Task);
+        lock (previousLock)
+        {
+            before = previous;
+            previous = Task.WhenAll(before, finished.Task);
+        }
         return RunInTurn(before, finished, call);
     }
 
