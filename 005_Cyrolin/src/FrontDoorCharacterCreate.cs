@@ -381,6 +381,7 @@ public sealed class FrontDoorCharacterCreate
                 if (revision == before) SessionEnded();
                 return;
             }
+            Pending = false;
             // The hero is found again by id because a login reply may have rebuilt the list. If
             // the hero is gone, nothing is entered.
             int index = heroes.FindIndex(hero => hero.Id == heroId);
