@@ -991,7 +991,11 @@ public static class GameAudio
                 choice++;
 
             if (tracks[choice] == null)
-                return; // an empty slot; the next attempt may find one
+            {
+                // An empty slot; Tick tries again on the next frame, which may find one.
+                musicStartAt = Clock();
+                return;
+            }
             lastTrack = choice;
             clip = tracks[choice];
         }
