@@ -82,8 +82,12 @@ public static class GuildArtLoader
             {
                 if (sprite != null)
                 {
-                    // Two sprites whose names match after stripping make Add throw.
-                    atlas.Add(sprite.name.Replace("(Clone)", ""), sprite);
+                    // Two sprites whose names match after stripping keep the first one found.
+                    string key = sprite.name.Replace("(Clone)", "");
+                    if (!atlas.ContainsKey(key))
+                    {
+                        atlas.Add(key, sprite);
+                    }
                 }
             }
             done(atlas);
