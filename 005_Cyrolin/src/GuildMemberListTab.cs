@@ -250,7 +250,9 @@ public class GuildMemberListTab : MonoBehaviour {
   }
 
   private void CacheElements() {
+    var previousList = _mclv;
     _mclv = QSafe<MultiColumnListView>("members-list");
+    if (_mclv != previousList) _isConfigured = false;
     _totalCountLabel = QSafe<Label>("members-total-count");
     _refreshButton = QSafe<Button>("members-refresh-btn");
     _loadingOverlay = QSafe<VisualElement>("members-loading-overlay");
@@ -306,7 +308,7 @@ public class GuildMemberListTab : MonoBehaviour {
   }
 
   private void ConfigureMCLV() {
-    // This runs once. Columns are added a single time even if `Init` is called again.
+    // This runs once per list view element. Columns are added a single time even if `Init` is called again.
     if (_mclv == null || _isConfigured) return;
 
     // A fixed row height is required by the FixedHeight virtualization set below.
