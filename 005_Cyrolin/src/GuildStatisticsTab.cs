@@ -1031,6 +1031,8 @@ public class GuildStatisticsTab : MonoBehaviour
 
     private const float STATS_CACHE_TTL_SECONDS = 30f;
     private bool _statsCacheDirty;
+    private bool _replayingOverview;
+    private readonly Queue<string> _overviewKeysInFlight = new Queue<string>();
 
     private bool TryGetCache(string key, out string json)
     {
@@ -1100,8 +1102,8 @@ public class GuildStatisticsTab : MonoBehaviour
         // The key must match the one rebuilt in ApplyOverviewJson, or a replay will never find its
         // entry. The key has the form "overview:<period int>:<currency int>".
         string overviewKey = "overview:" + (int)_period + ":" + (int)_currency;
-        // A bool concatenates as "True" or "False". Both Hide and Only map to True, so the two
-        // filter modes share one cached table.
+        // A bool concatenates as "True" or "False". Only Hide maps to True, so All and Only
+        // share one cached full table.
         string tableKey = "membertable:" + (int)_period + ":" + _hideZero;
 
         bool overviewCached = TryGetCache(overviewKey, out string cachedOverview);
@@ -1109,7 +1111,7 @@ public class GuildStatisticsTab : MonoBehaviour
 
         // Cached JSON is replayed through the same Apply methods as a live reply. That means it
         // also stores the entry again, touches the in-flight counter and calls Refresh.
-        if (overviewCached) ApplyOverviewJson(cachedOverview);
+        if (overviewCached) { _replayingOverview = true; try { ApplyOverviewJson(cachedOverview); } finally { _replayingOverview = false; } }
         if (tableCached) ApplyMemberTableJson(cachedTable);
 
         // When both halves are cached, nothing is sent. The cooldown and the in-flight counter
@@ -1138,6 +1140,7 @@ public class GuildStatisticsTab : MonoBehaviour
         {
             _inflightCmdCount++;
             _lastOverviewDispatchTime = now;
+            _overviewKeysInFlight.Enqueue(overviewKey);
             localGuild.CmdRequestGuildStatsOverview(timeframeCode, currencyCode);
         }
         if (dispatchTable)
@@ -1163,15 +1166,24 @@ public class GuildStatisticsTab : MonoBehaviour
         bool needsRefresh = false;
         try
         {
+            // A live reply takes the key recorded when its request was sent, in dispatch order. A
+            // cached replay uses the current selection.
+            string currentKey = "overview:" + (int)_period + ":" + (int)_currency;
+            string cacheKey = !_replayingOverview && _overviewKeysInFlight.Count > 0 ? _overviewKeysInFlight.Dequeue() : currentKey;
             var bundle = JsonUtility.FromJson<OverviewBundle>(jsonBundle);
             // A return inside try still runs the finally block, so a null parse result releases
             // its in-flight slot.
             if (bundle == null) { LogWarning("ApplyOverviewJson", "parse_returned_null"); return; }
 
-            // This key is rebuilt from the period and currency selected when the reply arrives,
-            // not when the request was sent.
-            string cacheKey = "overview:" + (int)_period + ":" + (int)_currency;
+            // The reply is cached under the selection it was requested for, and shown only if
+            // that selection is still current.
             StoreCache(cacheKey, jsonBundle);
+            if (cacheKey != currentKey)
+            {
+                Debug.Log($"[INFO][{gameObject.scene.name}][GuildStatisticsTab][ApplyOverviewJson] overview_for_other_selection_cached_only key={cacheKey} current={currentKey}");
+                needsRefresh = true;
+                return;
+            }
             _view.LastUpdatedUtc = DateTime.UtcNow;
 
             if (bundle.my != null) ApplyMyDto(bundle.my);
@@ -1460,10 +1472,10 @@ public class GuildStatisticsTab : MonoBehaviour
     }
 
     /// <summary>
-    /// True for both Hide and Only. It is sent with the member-table request and is part of its
+    /// True only for Hide. It is sent with the member-table request and is part of its
     /// cache key.
     /// </summary>
-    private bool _hideZero => _zeroFilter != ZeroFilter.All;
+    private bool _hideZero => _zeroFilter == ZeroFilter.Hide;
 
     public void Init(VisualElement contentRoot)
     {
@@ -2096,6 +2108,7 @@ public class GuildStatisticsTab : MonoBehaviour
         {
             Debug.LogWarning($"[WARNING][{gameObject.scene.name}][GuildStatisticsTab][SpinnerTimeout] cmd_timeout — server may have rate-limited or dropped inflight={_inflightCmdCount}");
             _inflightCmdCount = 0;
+            _overviewKeysInFlight.Clear();
             NotifyRequestStateChanged();
             SetSectionsLoading(false);
         }
