@@ -588,9 +588,17 @@ public class IRC_UI : MonoBehaviour
         RequestChannels();
     }
 
+    private void OnEnable()
+    {
+        if (send_chat_penalty_time > 0 && temp_chat_penalty == null) { temp_chat_penalty = StartCoroutine(chat_spam_penalty()); }
+    }
+
     private void OnDisable()
     {
         CleanupLifecycleState();
+        if (temp_chat_penalty != null) { StopCoroutine(temp_chat_penalty); temp_chat_penalty = null; }
+        // The recharges stop with the object, so their messages are returned at once.
+        free_chat_msg = chat_max_msg;
     }
 
     private void OnDestroy()
