@@ -574,7 +574,7 @@ public class IRC_engine : MonoBehaviour, ITickable
 #if UNITY_EDITOR
                 UnityEngine.Debug.Log("outgoing data: " + sendString);
 #endif
-                writer.WriteLine("PRIVMSG #dataChannel :" + RemoveLineEndings(sendString));
+                writer.WriteLine("PRIVMSG #" + dataChannel + " :" + RemoveLineEndings(sendString));
                 writer.Flush();
                 return true;
             }
@@ -1323,7 +1323,12 @@ public class IRC_engine : MonoBehaviour, ITickable
             if (ip == null) yield break;
 
             pendingClient = new TcpClient();
-            bool tcpConnected = tryConnecting(pendingClient, ip, timeOutMS);
+            TcpClient dialClient = pendingClient;
+            IPAddress dialAddress = ip;
+            int dialTimeout = timeOutMS;
+            Task<bool> dial = Task.Run(() => tryConnecting(dialClient, dialAddress, dialTimeout));
+            while (!dial.IsCompleted && IsConnectAttemptCurrent(connectAttemptVersion)) yield return null;
+            bool tcpConnected = dial.IsCompleted && !dial.IsFaulted && dial.Result;
             yield return null;
             if (!IsConnectAttemptCurrent(connectAttemptVersion)) yield break;
             if (!tcpConnected)

@@ -128,6 +128,14 @@ public class SocialJobTests : IDisposable
     }
 
     [Fact]
+    public void Data_for_other_game_instances_goes_to_the_data_channel()
+    {
+        IRC_engine engine = ObjectHelper.Current.IRC_engine;
+        string relayed = world.Printed(() => engine.sendDataChannel("loaded:True status:ok"), "loaded:True status:ok");
+        Assert.Contains("#" + engine.dataChannel + " <Brenna> loaded:True status:ok", relayed);
+    }
+
+    [Fact]
     public void Local_chat_is_a_command_and_comes_back_in_the_local_tab_and_the_bubble()
     {
         OpenChat("local");
