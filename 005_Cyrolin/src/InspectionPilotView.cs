@@ -140,7 +140,7 @@ public sealed class InspectionPilotView : IDisposable
             SetText(key.Item1, InspectionSnapshotAdapter.Text(
                 key.Item1 == "stats" ? "ui.inspection.player-stats" : "ui.inspection." + key.Item1, key.Item2) +
                 (key.Item1 == "main" || key.Item1 == "secondary" || key.Item1 == "supplies" ? " (3)" : ""));
-        foreach (var stat in data.stats)
+        foreach (var stat in data.stats ?? Array.Empty<InspectionPilotData.Stat>())
         {
             var row = Q("stat-" + stat.key);
             var label = row?.Q<Label>(null, "stat-label");
@@ -371,7 +371,7 @@ public sealed class InspectionPilotView : IDisposable
         var status = comparing ? data.comparisonMessage : data.statsMessage;
         message.text = status;
         message.style.display = string.IsNullOrEmpty(message.text) ? DisplayStyle.None : DisplayStyle.Flex;
-        foreach (var stat in data.stats)
+        foreach (var stat in data.stats ?? Array.Empty<InspectionPilotData.Stat>())
         {
             var value = Q(name: "stat-" + stat.key).Q<Label>(null, "stat-value");
             // A stat with no difference shows a dash while comparing.
