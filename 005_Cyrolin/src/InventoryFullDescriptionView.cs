@@ -191,8 +191,9 @@ internal static class InventoryFullDescriptionView
                 ? (StyleEnum<DisplayStyle>)DisplayStyle.None
                 : StyleKeyword.Null;
             var requirements = panel.Q("Items/Description/Section/Requirements");
-            if (material)
-                requirements.style.display = DisplayStyle.None;
+            requirements.style.display = material
+                ? (StyleEnum<DisplayStyle>)DisplayStyle.None
+                : StyleKeyword.Null;
             ApplyMaterialLimit(panel, data);
             Compare(
                 panel.Q("Items/Description/Compare"),
