@@ -1030,8 +1030,8 @@ public static class InventoryTilePresentation
         // Inspection tiles never show a padlock.
         if (!tile.ClassListContains("inspection-item-tile")
             && instance != null
-            && (padlock != null || ItemsGameData.Inventory
-                ?.locked_items_UID?.Contains(instance.itemUniqueID) == true))
+            && ItemsGameData.Inventory
+                ?.locked_items_UID?.Contains(instance.itemUniqueID) == true)
         {
             if (padlock == null)
             {
