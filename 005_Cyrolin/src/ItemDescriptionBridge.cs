@@ -126,7 +126,7 @@ public static class ItemDescriptionBridge
     // A later caller that supplied only the placement must not inherit an
     // earlier one's presentation, so the declarations are captured now.
     var src = nextSource;
-    var bounds = nextBounds;
+    var bounds = src != null ? nextBounds : null;
     var chatCtx = nextChat;
     var mounted = ItemsUiHost.Mount(PreviewRoot);
     if (root != mounted)
