@@ -137,7 +137,8 @@ public static class ItemLinkChips
             state.Chips = holder;
         }
 
-        if (!string.Equals(state.Source, source, System.StringComparison.Ordinal))
+        if (!string.Equals(state.Source, source, System.StringComparison.Ordinal)
+            && !string.Equals(state.FittedText, source, System.StringComparison.Ordinal))
         {
             state.Source = source;
             // A different line needs a new measure; an identical line keeps
