@@ -32,8 +32,11 @@ public static class ItemsUiFlags
         {
             PlayerPrefs.SetInt(InventorySizeKey, Mathf.Clamp((int)value, (int)InventorySize.Small, (int)InventorySize.Large));
             PlayerPrefs.Save();
+            SlotSizeChanged?.Invoke();
         }
     }
+
+    public static event Action SlotSizeChanged;
     public static float InventoryTileScale(bool phone)
     {
         // Each size step multiplies the scale by 1.2: Small gives 1.0, Normal 1.2 and Large 1.44.

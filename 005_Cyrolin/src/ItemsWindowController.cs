@@ -358,9 +358,10 @@ public sealed class ItemsWindowController
             sortChosen = true;
             InventorySort.ReloadSaved();
         }
-        // The two static events are dropped in CloseFully; Hide keeps them for the next show.
+        // The three static events are dropped in CloseFully; Hide keeps them for the next show.
         backpack.ViewChanged += SelectFirstForPanel;
         ItemsUiFlags.DetailedSlotsChanged += OnSlotViewChanged;
+        ItemsUiFlags.SlotSizeChanged += backpack.ApplySlotSize;
         InventorySort.Changed += OnSortChanged;
     }
 
@@ -2219,6 +2220,7 @@ public sealed class ItemsWindowController
         Inventory.ListsChanged -= MarkChangedWhileHidden;
         PlayerStatsCache.Instance.Changed -= MarkStatsChangedWhileHidden;
         ItemsUiFlags.DetailedSlotsChanged -= OnSlotViewChanged;
+        ItemsUiFlags.SlotSizeChanged -= backpack.ApplySlotSize;
         InventorySort.Changed -= OnSortChanged;
         RestoreStatsOrder();
         if (inputRegistered)
