@@ -99,7 +99,7 @@ public static class LaunchRelease
     /// <summary>
     /// Ids with no skin entry count as released.
     /// </summary>
-    public static bool IsReleasedSkin(int itemId) => SkinBookDefinitions.GetSkin(itemId) is not SkinBookData skin || skin.availability != SkinAvailability.Hidden;
+    public static bool IsReleasedSkin(int itemId) => SkinBookDefinitions.GetSkin(itemId) is not SkinBookData skin || (skin.availability != SkinAvailability.Hidden && skin.availability != SkinAvailability.Unreleased);
     public static bool IsReleasedItem(int itemId) => IsReleasedPet(itemId) && IsReleasedSkin(itemId);
     /// <summary>
     /// Staff may use unreleased items.
