@@ -198,6 +198,10 @@ public class LoginCenterGoogle : MonoBehaviour
             ObjectHelper.glog_is_user_glogged = true;
             provider.TrySetResult(true);
         }
+        else if (signIn.IsCanceled)
+        {
+            provider.TrySetCanceled();
+        }
         else
         {
             provider.TrySetException(signIn.Exception);
@@ -305,6 +309,7 @@ public class LoginCenterGoogle : MonoBehaviour
             {
                 // The task is completed from a continuation, not from a Unity coroutine.
                 if (signIn.IsCompletedSuccessfully) done.TrySetResult(true);
+                else if (signIn.IsCanceled) done.TrySetCanceled();
                 else done.TrySetException(signIn.Exception);
             });
     }
