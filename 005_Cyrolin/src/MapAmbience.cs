@@ -235,7 +235,15 @@ public static class MapAmbience
     {
         if (string.IsNullOrWhiteSpace(json))
             return new AudioCatalog.AmbienceSpot[0];
-        var file = JsonUtility.FromJson<JsonSpotFile>(json);
+        JsonSpotFile file;
+        try
+        {
+            file = JsonUtility.FromJson<JsonSpotFile>(json);
+        }
+        catch (ArgumentException)
+        {
+            return new AudioCatalog.AmbienceSpot[0];
+        }
         if (file == null || file.maps == null)
             return new AudioCatalog.AmbienceSpot[0];
 
