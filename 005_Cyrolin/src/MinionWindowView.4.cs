@@ -515,7 +515,7 @@ public sealed partial class MinionWindowView
     private void SummonTick()
     {
         // Until frames load, the tick keeps running and waits.
-        if (frames == null || sprite == null || sprite.panel == null) return;
+        if (frames == null || frameKind != frameKindShown || sprite == null || sprite.panel == null) return;
         PixelPetCatalog.Pet pet = PixelPetCatalog.Find(frameKind);
         // With no catalog entry, an enemy layout or no summon clip, the sprite is shown and idle
         // resumes immediately.
