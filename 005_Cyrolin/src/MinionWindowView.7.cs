@@ -359,7 +359,8 @@ public sealed partial class MinionWindowView {
 		var body = MinionRules.BodyOf(minion.body);
 		var lines = new List<string>();
 		lines.Add(CagedSummary(minion));
-		lines.Add(RoleName(body.Types[0]) + " + " + RoleName(body.Types[1]));
+		if (body != null)
+			lines.Add(RoleName(body.Types[0]) + " + " + RoleName(body.Types[1]));
 		// Stats 0 to 3 match the four names in StatName. Missing born or trained arrays show 0.
 		for (int stat = 0; stat < 4; stat++)
 			lines.Add(F("ui.minions.cage.stat", "{0}: {1} (born {2}, trained {3})", StatName(stat), MinionRules.DisplayStat(minion, stat, specialStats), Part(minion.born, stat), Part(minion.trained, stat)));
