@@ -230,6 +230,7 @@ public sealed class MusicPlayerWindowView : IDisposable
         var catalog = catalogSource();
         foreach (var item in Albums(catalog))
         {
+            if (item == null) continue;
             // A pack out of its season is no pack at all — not disabled, not shown.
             if (MusicLibrary.AlbumOutOfSeason(catalog, item.id)) continue;
             string id = item.id;
