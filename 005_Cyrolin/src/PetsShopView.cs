@@ -447,7 +447,7 @@ public sealed class PetsShopView : IDisposable
     public void SetAnimationTime(float seconds)
     {
         fixedTime = seconds;
-        Animate(seconds);
+        Animate(seconds >= 0 ? seconds : Time.unscaledTime);
     }
 
     public void SetReducedMotion(bool reduced)
