@@ -1731,9 +1731,9 @@ public class PlayerAnimatorC : NetworkBehaviour, ITickable
     public bool TriggerAttackPredicted(GameObject target = null)
     {
 
-        // Both the cooldown since the last start and the running swing block a new attack. At a
-        // speed of 0.8 s and a portion of 0.8, the cooldown is 0.16 s.
-        if (Time.time - lastAttackTime < AttackCooldown) return false;
+        // Both the swing plus its cooldown since the last start and the running swing block a new
+        // attack. At a speed of 0.8 s and a portion of 0.8, that is 0.64 s plus 0.16 s.
+        if (Time.time - lastAttackTime < AttackDuration + AttackCooldown) return false;
         if (is_attacking) return false;
 
         if (target != null) FaceTarget(target);
