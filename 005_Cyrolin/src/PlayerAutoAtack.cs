@@ -175,7 +175,7 @@ public class PlayerAutoAtack : NetworkBehaviour
             playerToMobDistance();
 
             // Drop the target when it is far beyond attack range.
-            if (!_dropOnLeave && enemy_distance >= PlayerStats.AutoAttackRange + 10)
+            if (_dropOnLeave && enemy_distance >= PlayerStats.AutoAttackRange + 10)
             {
                 stop_AA(true);
                 return;

@@ -53,6 +53,29 @@ public class CombatItemJobTests : IDisposable
         world.LastCommand("CmdStopAA");
     }
 
+    // 56: with "Stop when the target leaves range or sight" off, a monster far out of reach stays targeted.
+    [Fact]
+    public void With_drop_on_leave_off_the_target_stays_when_the_hero_walks_far_from_it()
+    {
+        EnemyStats monster = Thing<EnemyStats>();
+        world.WalkTo(monster.transform.position + Vector3.up);
+        TargetingSettings.DropOnLeave = false;
+        try
+        {
+            world.Click("hud-target");
+            Assert.True(world.Until(() => Text("target-name") == "Training Dummy"), world.Shown());
+            world.WalkTo(monster.transform.position + Vector3.up + Vector3.left * 13);
+            world.Frames(0.5);
+            Assert.Same(monster.gameObject, world.Client<PlayerTargetController>().GetCurrentTarget());
+            world.Click("target-clear-x");
+            world.WalkTo(monster.transform.position + Vector3.up);
+        }
+        finally
+        {
+            TargetingSettings.DropOnLeave = true;
+        }
+    }
+
     // 56: with PvP on in hunt mode, the attack button lets the server pick among the player killers near the hero.
     [Fact]
     public void The_attack_button_asks_the_server_to_pick_a_player_killer_nearby_and_targets_it()
