@@ -108,7 +108,7 @@ public class PlayerBuyingFromNPC : NetworkBehaviour
 
     void ReceiveBuyback(Stream stream, bool refresh)
     {
-        var saved = (List<buyBack>)new BinaryFormatter().Deserialize(stream);
+        var saved = (List<buyBack>)new BinaryFormatter { Binder = new GameDataBinder() }.Deserialize(stream);
         buy_back_list = new List<InventoryItem>();
         for (int i = 0; i < saved.Count; i++)
         {

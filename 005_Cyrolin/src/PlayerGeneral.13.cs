@@ -54,7 +54,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     [TargetRpc]
     public void TargetUpdateDailyLoginData(NetworkConnection target, byte[] data)
     {
-        var bf = new BinaryFormatter();
+        var bf = new BinaryFormatter { Binder = new GameDataBinder() };
         var ms = new MemoryStream(data);
         _dailyLoginData = (DailyLoginData)bf.Deserialize(ms);
         ObjectHelper.DailyLoginUI?.RefreshFromDailyLoginData();
@@ -63,7 +63,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     [TargetRpc]
     public void TargetUpdateTutorialProgress(NetworkConnection target, byte[] data)
     {
-        var bf = new BinaryFormatter();
+        var bf = new BinaryFormatter { Binder = new GameDataBinder() };
         var ms = new MemoryStream(data);
         _tutorialProgress = (TutorialProgress)bf.Deserialize(ms);
         if (_tutorialProgress.completedTutorials == null)
@@ -75,7 +75,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     [TargetRpc]
     public void TargetUpdateDungeonProgress(NetworkConnection target, byte[] data)
     {
-        var bf = new BinaryFormatter();
+        var bf = new BinaryFormatter { Binder = new GameDataBinder() };
         var ms = new MemoryStream(data);
         _dungeonProgress = (PlayerDungeonProgress)bf.Deserialize(ms);
     }
@@ -83,7 +83,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     [TargetRpc]
     public void TargetUpdatePlayerBuffData(NetworkConnection target, byte[] data)
     {
-        var bf = new BinaryFormatter();
+        var bf = new BinaryFormatter { Binder = new GameDataBinder() };
         var ms = new MemoryStream(data);
         _playerBuffData = (PlayerBuffData)bf.Deserialize(ms);
         PlayerStatsCache.Instance.NotifyScrollBuffs(_playerBuffData);
@@ -92,7 +92,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     [TargetRpc]
     public void TargetUpdateFishingData(NetworkConnection target, byte[] data)
     {
-        var bf = new BinaryFormatter();
+        var bf = new BinaryFormatter { Binder = new GameDataBinder() };
         var ms = new MemoryStream(data);
         var prev = _fishingReceived ? _fishingData : null;
         _fishingData = (FishingData)bf.Deserialize(ms);

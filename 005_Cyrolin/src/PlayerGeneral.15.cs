@@ -128,7 +128,7 @@ public void TargetSyncTitles(NetworkConnection target, Byte[] titleDataBytes)
     {
         using (MemoryStream stream = new MemoryStream(titleDataBytes))
         {
-            BinaryFormatter formatter = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter { Binder = new GameDataBinder() };
             this.titleData = formatter.Deserialize(stream) as PlayerTitleData;
 
             if (TitlesPanelController.Instance != null)
@@ -155,7 +155,7 @@ public void TargetSyncSkins(NetworkConnection target, Byte[] skinDataBytes)
     {
         using (MemoryStream stream = new MemoryStream(skinDataBytes))
         {
-            BinaryFormatter formatter = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter { Binder = new GameDataBinder() };
             this.skinBookData = formatter.Deserialize(stream) as PlayerSkinBookData;
 
             if (skinBookData != null) LaunchRelease.ApplyServerRows(skinBookData.activeLimitedTimeEntries);
@@ -183,7 +183,7 @@ public void TargetSyncLoadouts(NetworkConnection target, Byte[] data)
     {
         using (MemoryStream stream = new MemoryStream(data))
         {
-            BinaryFormatter formatter = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter { Binder = new GameDataBinder() };
             armoryData = formatter.Deserialize(stream) as ArmoryPlayerData;
             ArmoryLoadoutStatusHelper.RevalidateLoadoutStatuses(null);
             ArmoryPanelController.Instance?.OnLoadoutSyncReceived();
@@ -246,7 +246,7 @@ public void TargetSnapshotData(NetworkConnection target, Byte[] data)
     {
         using (MemoryStream stream = new MemoryStream(data))
         {
-            BinaryFormatter formatter = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter { Binder = new GameDataBinder() };
             ArmorySnapshotData snapshot = formatter.Deserialize(stream) as ArmorySnapshotData;
             if (BuildViewerController.Instance != null)
             {
@@ -434,7 +434,7 @@ protected void TargetPartyPickupAnnounce(NetworkConnection target, string picker
         {
             using (MemoryStream stream = new MemoryStream(data))
             {
-                BinaryFormatter formatter = new BinaryFormatter();
+                BinaryFormatter formatter = new BinaryFormatter { Binder = new GameDataBinder() };
                 ArmorySnapshotData snapshot = formatter.Deserialize(stream) as ArmorySnapshotData;
                 if (snapshot == null || snapshot.items == null || snapshot.items.Count == 0)
                 {

@@ -50,7 +50,7 @@ public partial class PlayerGeneral : NetworkBehaviour
         out BinaryFormatter binFormatter)
     {
         mStream = new MemoryStream();
-        binFormatter = new BinaryFormatter();
+        binFormatter = new BinaryFormatter { Binder = new GameDataBinder() };
         mStream.Write(ownedTitles, 0, ownedTitles.Length);
         mStream.Position = 0;
     }

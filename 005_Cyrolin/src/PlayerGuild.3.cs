@@ -537,7 +537,7 @@ public partial class PlayerGuild : NetworkBehaviour
     List<GuildMembersInfo> deserializeList(byte[] list)
     {
         MemoryStream memStream = new MemoryStream();
-        BinaryFormatter binForm = new BinaryFormatter();
+        BinaryFormatter binForm = new BinaryFormatter { Binder = new GameDataBinder() };
         memStream.Write(list, 0, list.Length);
         memStream.Position = 0;
         List<GuildMembersInfo> members =

@@ -210,7 +210,7 @@ public partial class PlayerInventory : NetworkBehaviour
     {
         using (MemoryStream stream = new MemoryStream(items))
         {
-            Inventory.PetBookList = new BinaryFormatter().Deserialize(stream) as List<InventoryItem>;
+            Inventory.PetBookList = new BinaryFormatter { Binder = new GameDataBinder() }.Deserialize(stream) as List<InventoryItem>;
         }
     }
 
@@ -237,7 +237,7 @@ public partial class PlayerInventory : NetworkBehaviour
     void TargetSendWholeInventory(NetworkConnection target, byte[] invReceived)
     {
         MemoryStream memStream = new MemoryStream();
-        BinaryFormatter binForm = new BinaryFormatter();
+        BinaryFormatter binForm = new BinaryFormatter { Binder = new GameDataBinder() };
         memStream.Write(invReceived, 0, invReceived.Length);
 
         memStream.Position = 0;
@@ -254,7 +254,7 @@ public partial class PlayerInventory : NetworkBehaviour
     void TargetSendWholeEquipment(NetworkConnection target, byte[] equipReceived)
     {
         MemoryStream memStream = new MemoryStream();
-        BinaryFormatter binForm = new BinaryFormatter();
+        BinaryFormatter binForm = new BinaryFormatter { Binder = new GameDataBinder() };
         memStream.Write(equipReceived, 0, equipReceived.Length);
 
         memStream.Position = 0;
@@ -384,7 +384,7 @@ public partial class PlayerInventory : NetworkBehaviour
         else //If we are on UI, no need to double update as we already did before (as this is a function play/Monolyth trigger)
         {
             MemoryStream memStream = new MemoryStream();
-            BinaryFormatter binForm = new BinaryFormatter();
+            BinaryFormatter binForm = new BinaryFormatter { Binder = new GameDataBinder() };
             memStream.Write(bankList, 0, bankList.Length);
 
             memStream.Position = 0;

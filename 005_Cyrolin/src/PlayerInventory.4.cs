@@ -89,7 +89,7 @@ public partial class PlayerInventory : NetworkBehaviour
     static void RearmReceivedItem(byte[] item, out MemoryStream mStream, out BinaryFormatter binFormatter)
     {
         mStream = new MemoryStream();
-        binFormatter = new BinaryFormatter();
+        binFormatter = new BinaryFormatter { Binder = new GameDataBinder() };
         mStream.Write(item, 0, item.Length);
         mStream.Position = 0;
     }

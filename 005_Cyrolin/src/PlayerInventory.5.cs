@@ -90,7 +90,7 @@ public partial class PlayerInventory : NetworkBehaviour
     {
         using (MemoryStream memStream = new MemoryStream(bankList))
         {
-            this.Inventory.BankList = new BinaryFormatter().Deserialize(memStream) as List<InventoryItem>;
+            this.Inventory.BankList = new BinaryFormatter { Binder = new GameDataBinder() }.Deserialize(memStream) as List<InventoryItem>;
         }
 
         ArmoryPanelController.RevalidateLoadoutStatuses(true);
@@ -178,7 +178,7 @@ public partial class PlayerInventory : NetworkBehaviour
     private List<BoardItem> deserializeList(byte[] list)
     {
         MemoryStream memStream = new MemoryStream();
-        BinaryFormatter binForm = new BinaryFormatter();
+        BinaryFormatter binForm = new BinaryFormatter { Binder = new GameDataBinder() };
         memStream.Write(list, 0, list.Length);
         memStream.Position = 0;
         return binForm.Deserialize(memStream) as List<BoardItem>;
