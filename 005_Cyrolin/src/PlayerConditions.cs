@@ -36,7 +36,7 @@ public partial class PlayerConditions : NetworkBehaviour, ITickable
     {
         // Bumping the version invalidates the cached line even while no label exists yet.
         _statusVersion++;
-        if (_statusLabel == null) return;
+        if (_statusLabel == null && _ownerPersonal == null && _effectEnds.Count == 0) return;
         // Reuses the SyncVar hook path with the current text so the label is rebuilt for the new
         // language.
         OnStatusTextChanged(statusText, statusText);
@@ -45,8 +45,8 @@ public partial class PlayerConditions : NetworkBehaviour, ITickable
     void OnStatusTextChanged(string previous, string current)
     {
         _statusVersion++;
-        // Empty text never creates a label; once created, the label is kept and only hidden.
-        if (_statusLabel == null && string.IsNullOrEmpty(current)) return;
+        // Empty shown text never creates a label; once created, the label is kept and only hidden.
+        if (_statusLabel == null && string.IsNullOrEmpty(ShownStatusText())) return;
         if (_statusLabel == null)
         {
             // Created on demand so the prefab stays untouched; sits above the body.
