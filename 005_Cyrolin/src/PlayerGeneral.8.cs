@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Pathfinding;
 using Mirror;
@@ -62,6 +63,19 @@ public partial class PlayerGeneral : NetworkBehaviour
         binFormatter = new BinaryFormatter();
         mStream.Write(party, 0, party.Length);
         mStream.Position = 0;
+    }
+
+    private sealed class PartyRosterBinder : SerializationBinder
+    {
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            Type type = Type.GetType($"{typeName}, {assemblyName}");
+            if (type != null && (type == typeof(List<PartyClient>) || type == typeof(PartyClient) ||
+                                 type == typeof(PartyClient[]) || type.IsPrimitive || type.IsEnum ||
+                                 type == typeof(string)))
+                return type;
+            throw new SerializationException($"Type not allowed in party roster: {typeName}");
+        }
     }
     #endregion
 
@@ -485,6 +499,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     void ApplyPartyRoster(byte[] payload)
     {
         RearmPartyReceived(payload, out MemoryStream mStream, out BinaryFormatter binFormatter);
+        binFormatter.Binder = new PartyRosterBinder();
         List<PartyClient> previousRoster = PartyList;
         using (mStream)
         {
