@@ -353,6 +353,11 @@ public partial class PlayerGeneral : NetworkBehaviour
     [TargetRpc]
     private void TargetSendToChat(NetworkConnection target, string msg)
     {
+        ShowServerNotice(msg);
+    }
+
+    private void ShowServerNotice(string msg)
+    {
         ChatNoticeReceived?.Invoke(msg);
         if (msg == "server.party.left" || msg == "server.party.youkicked") partyExitHasLine = true;
         if (msg == "server.sub.nosub") return;

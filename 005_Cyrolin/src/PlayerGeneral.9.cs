@@ -630,7 +630,7 @@ public partial class PlayerGeneral : NetworkBehaviour
             }
 
             list_of_found_pets[pet_id] = "1";
-            for (int i = 0; i < list_of_found_pets.Count; i++)
+            for (int i = 0; i < list_of_found_pets.Count && 4 + i + 1 < pet_data.Length; i++)
             {
                 pet_data[4 + i + 1] = int.Parse(list_of_found_pets[i]);
             }
@@ -1259,7 +1259,9 @@ public partial class PlayerGeneral : NetworkBehaviour
     [ClientRpc(includeOwner = false, channel = Channels.Unreliable)]
     void Rpc_skill_projectile(GameObject target, GameObject projectile, int ani_id)
     {
-        Rpc_projectile_animation(target, projectile, ani_id, 0);
+        GameObject Projectile = Projectiles.Spawn(Projectiles.PoolKind.Projectile,
+            target.transform.position, target.transform.eulerAngles);
+        CombatFeedback.ApplyProjectile(Projectile, projectile, ani_id, Projectiles.TargetCenterOrigin(target));
     }
 
     [ClientRpc(includeOwner = false, channel = Channels.Unreliable)]
@@ -1341,7 +1343,7 @@ public partial class PlayerGeneral : NetworkBehaviour
         }
         if (!state.success)
         {
-            TargetSendToChat(target, state.message);
+            ShowChatLine(state.message);
             return;
         }
         if (state.kind == BetaDebugKind.Inspect && _beta_debug_window != null)
@@ -1365,7 +1367,7 @@ public partial class PlayerGeneral : NetworkBehaviour
         if (privateMarksDelta != 0) OnPrivateMarksVisualDelta(privateMarksDelta);
         if (conversationId != null && conversationId.Length == 0)
         {
-            TargetSendToChat(target, message);
+            ShowChatLine(message);
             return;
         }
         if (OpenReportMessageRow != null)
@@ -1380,7 +1382,7 @@ public partial class PlayerGeneral : NetworkBehaviour
             OpenReportImageCount = null;
         }
         SoundManager.PlaySound(SoundManager.Sound.Confirm);
-        TargetSendToChat(target, message);
+        ShowChatLine(message);
     }
 
     [TargetRpc]
@@ -1436,7 +1438,7 @@ public partial class PlayerGeneral : NetworkBehaviour
                 mail_ui_.todo_view.anchorMin = new Vector2(0f, mail_ui_.compose_open ? 0.126f : 0.063f);
             return;
         }
-        TargetSendToChat(target, MailService.MailReply(body, timestamp));
+        ShowChatLine(MailService.MailReply(body, timestamp));
     }
 
     [TargetRpc]
@@ -1773,6 +1775,11 @@ public partial class PlayerGeneral : NetworkBehaviour
     [TargetRpc]
     void TargetSendToChat(NetworkConnection target, string value)
     {
+        ShowChatLine(value);
+    }
+
+    void ShowChatLine(string value)
+    {
         if (!LiveChatFilter.AllowClientMessage(value))
             return;
         _console_server_chat_response = value;
@@ -1847,7 +1854,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     [TargetRpc]
     void TargetShareBuildResult(NetworkConnection target, string message)
     {
-        TargetSendToChat(target, message);
+        ShowChatLine(message);
     }
 
     [TargetRpc]
@@ -1910,7 +1917,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     [TargetRpc]
     void TargetItemLinkName(NetworkConnection target, string link, int canonical_level, int effective_level, int prefix_kind, int paragon_level)
     {
-        TargetSendToChat(target, ItemLinkService.DisplayNameFromReference(link, canonical_level, effective_level,
+        ShowChatLine(ItemLinkService.DisplayNameFromReference(link, canonical_level, effective_level,
             prefix_kind, paragon_level, "", "server metadata"));
     }
 
@@ -1930,7 +1937,7 @@ public partial class PlayerGeneral : NetworkBehaviour
                 op_marks, mirror_marks, frozen_priority, eternal_bonus, paragon_attribute,
                 paragon_unlocked, soul_priority);
         }
-        TargetSendToChat(target, ItemLinkService.DisplayNameFromReference(
+        ShowChatLine(ItemLinkService.DisplayNameFromReference(
             link, 0, 0, 0, 0, "", "", op_marks, mirror_marks, frozen_priority,
             eternal_bonus, paragon_attribute, paragon_unlocked, soul_priority));
     }
@@ -1947,15 +1954,13 @@ public partial class PlayerGeneral : NetworkBehaviour
         if (result.Equals("1"))
         {
             Debug.Log("Loadout missing");
-            TargetSendToChat(target,
-                "[color=red][placeholder=" + LiveMessageService.Text("server.loadout.missing", "empty slot") + "][/color]");
+            ShowChatLine("[color=red][placeholder=" + LiveMessageService.Text("server.loadout.missing", "empty slot") + "][/color]");
             return;
         }
         string[] equipped = LiveMessageService.DelimitedSessionValues(result, 19);
         if (equipped == null || !ProfileDataCodec.SessionStatString(equipped[2]))
         {
-            TargetSendToChat(target,
-                "[color=red][placeholder=" + LiveMessageService.Text("server.loadout.session_expired", "session_expired") + "][/color]");
+            ShowChatLine("[color=red][placeholder=" + LiveMessageService.Text("server.loadout.session_expired", "session_expired") + "][/color]");
             return;
         }
         IntegerValueParser integers = new IntegerValueParser(result);
@@ -2007,9 +2012,9 @@ public partial class PlayerGeneral : NetworkBehaviour
             paragon_level = integers.next_of(19),
             attribute = integers.next_of(19)
         };
-        TargetSendToChat(target, ProfileDataCodec.LoadoutNames()[slot] +
+        ShowChatLine(ProfileDataCodec.LoadoutNames()[slot] +
             " Loadout Successfully Equipped, Unequipping current equipment in 3s.");
-        TargetSyncLoadouts(target, LoadoutManager.Instance.LocalData());
+        LoadoutManager.Instance.SyncFromServer(ProfileDataCodec.Decode9(LoadoutManager.Instance.LocalData()));
         StartCoroutine(Force_Unequips(this));
     }
 
@@ -2042,7 +2047,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     [TargetRpc]
     void TargetBouncePartyInvite(NetworkConnection target, string leader, int max_count)
     {
-        TargetSendToChat(target, "[placeholder=" + LiveMessageService.Text("server.party.title_just_you", leader + " party full " + max_count) + "]");
+        ShowChatLine("[placeholder=" + LiveMessageService.Text("server.party.title_just_you", leader + " party full " + max_count) + "]");
     }
 
     [TargetRpc]
@@ -2077,7 +2082,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     {
         if (maps_data.GetActiveMapName().Equals(previous_area))
         {
-            TargetSendToChat(target, message);
+            ShowChatLine(message);
         }
         else if (dying == null)
         {

@@ -191,7 +191,7 @@ using UnityEngine.UI;
     [TargetRpc]
     void TargetServerInfo(NetworkConnection target, string content)
     {
-        TargetSendToChat(target, content);
+        ShowServerNotice(content);
     }
 
         [TargetRpc]
