@@ -219,7 +219,14 @@ public partial class PlayerGeneral : NetworkBehaviour
         {
             // Resources may still finish loading after a client already cleared its visuals.
             if (list_of_resourcesDB.instance != null)
+            {
+                // A changed element clears the hidden sprites so the next draw loads the new one.
+                if (_bossVisualElement != BossJewelElement)
+                    for (int i = 0; i < 2; i++)
+                        if (_bossJewelSprites[i] != null)
+                            _bossJewelSprites[i].sprite = null;
                 _bossVisualElement = BossJewelElement;
+            }
             return;
         }
         // A dead player, or one whose stats are not yet assigned, shows no orbs.
