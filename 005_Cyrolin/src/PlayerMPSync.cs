@@ -234,14 +234,18 @@ public class PlayerMPSync : NetworkBehaviour
         // Give it up to 3 seconds to detect the scene change before declaring failure.
         if (IsSameSceneTeleport(old_scene))
         {
-            float usedVisibilityTime = Time.unscaledTime - teleportLoadingBlockShownAtUnscaledTime;
-            float remainingVisibilityTime = MIN_SAME_SCENE_TELEPORT_LOADING_SECONDS - usedVisibilityTime;
-            if (remainingVisibilityTime > 0f)
-                yield return new WaitForSecondsRealtime(remainingVisibilityTime);
+            // The scene name is checked every frame while the block stays up, since it can update
+            // a few frames after arrival.
+            while (Time.unscaledTime - teleportLoadingBlockShownAtUnscaledTime < MIN_SAME_SCENE_TELEPORT_LOADING_SECONDS &&
+                   IsSameSceneTeleport(old_scene))
+                yield return null;
 
-            PlayerGeneral.ObjectHelper.FinishTeleportLoading();
-            teleportLoadingBlockShownAtUnscaledTime = -1f;
-            yield break;
+            if (IsSameSceneTeleport(old_scene))
+            {
+                PlayerGeneral.ObjectHelper.FinishTeleportLoading();
+                teleportLoadingBlockShownAtUnscaledTime = -1f;
+                yield break;
+            }
         }
 
         float sceneCheckTimeout = Time.time + 3f;
