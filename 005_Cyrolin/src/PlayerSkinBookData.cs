@@ -94,6 +94,8 @@ public class PlayerSkinBookData
             equippedBodySkinId = 0;
         if (equippedWeaponSkinId == skinId)
             equippedWeaponSkinId = 0;
+        if (portal_skin_id == skinId)
+            portal_skin_id = 0;
     }
 
     /// <summary>
