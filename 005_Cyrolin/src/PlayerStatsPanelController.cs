@@ -2919,7 +2919,9 @@ public sealed class PlayerStatsPanelController : MonoBehaviour
         // The spend model is reset before the presets are applied on top of it.
         ResetPointsSpendModel();
         HideModals();
+        if (_cache != cache) { UnsubscribeCacheEvents(); }
         _cache = cache;
+        SubscribeCacheEvents();
         // A nonzero SheetMainDamage is read as the sheet having arrived.
         _sheetEverArrived = cache != null && cache.SheetMainDamage != 0;
         HideLoadingSpinner();
@@ -3112,6 +3114,7 @@ public sealed class PlayerStatsPanelController : MonoBehaviour
         // Only a new session rebuilds every tab on reopen.
         var openNewSession = !_hasBeenShown || _changedWhileHidden || _cache != cache;
         _shown = true;
+        if (_cache != cache) { UnsubscribeCacheEvents(); }
         _cache = cache;
         // The display name comes from the local player's account component when both exist.
         if (NetworkClient.localPlayer != null)
