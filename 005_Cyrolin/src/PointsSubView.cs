@@ -405,7 +405,7 @@ public sealed class PointsSubView
         // Step refreshes.
         _cards[stat].Minus.AddManipulator(new LLHoldRepeat(() => { _selectedStat = capturedStat; Step(-1); }));
         _cards[stat].Plus.AddManipulator(new LLHoldRepeat(() => { _selectedStat = capturedStat; Step(+1); }));
-        nameButton.clicked += () => SelectStat(capturedStat);
+        if (nameButton != null) nameButton.clicked += () => SelectStat(capturedStat);
     }
 
     private void SetPool(Pool pool)
