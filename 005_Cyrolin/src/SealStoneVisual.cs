@@ -51,6 +51,8 @@ public sealed class SealStoneVisual : MonoBehaviour
     {
         // Removal also shatters the stone; the broken flag keeps this to one stop.
         Break();
+        if (animator != null && animator.spriteRenderer != null)
+            animator.spriteRenderer.enabled = true;
     }
 
     void Break()
