@@ -674,7 +674,7 @@ internal static class SettingsCopy
                 // then fails, so each caption may appear only once. Dictionary lookup is ordinal
                 // and case-sensitive, like the switch. A caption found in neither place is
                 // returned unchanged and untranslated.
-                return CombatKeys.TryGetValue(caption, out key)
+                return caption != null && CombatKeys.TryGetValue(caption, out key)
                     ? ArmoryLocalizationHelper.LocalizeWithFallback(key, caption)
                     : caption;
         }
