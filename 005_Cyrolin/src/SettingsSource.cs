@@ -254,7 +254,7 @@ public sealed class SettingsSource
     /// player exists.</summary>
     public bool CanChange(string id) =>
         id is not ("range" or "hide" or "base" or "snap")
-        || Owner.ObjectHelper.LocalPlayerObject != null;
+        || (Owner.ObjectHelper != null && Owner.ObjectHelper.LocalPlayerObject != null);
 
     /// <summary>Flips a toggle row when it can change.</summary>
     public void Toggle(string id)
