@@ -44,9 +44,9 @@ public sealed class SkillModifierDefinition
     /// <summary>Hard reuse of the existing AOE cap; Chain narrows it to 3.</summary>
     public int TargetCap(PlayerStats.PlayerClass playerClass)
     {
-        // Chain always returns 3, even where the class cap is lower. Every other modifier uses the
+        // Chain returns 3, or the class cap where that is lower. Every other modifier uses the
         // class's cap.
-        return Id == SkillModifierId.Chain ? CHAIN_TARGETS : SkillBuildCatalog.MaxTargets(playerClass);
+        return Id == SkillModifierId.Chain ? Math.Min(CHAIN_TARGETS, SkillBuildCatalog.MaxTargets(playerClass)) : SkillBuildCatalog.MaxTargets(playerClass);
     }
 
     internal SkillModifierDefinition(SkillModifierId id, int unlockLevel,
