@@ -18,6 +18,8 @@ public static class SmallDialogStyle
         public float Authored;
         public bool Captured;
         public bool Modified;
+        public StyleLength OriginalInline;
+        public float AppliedValue;
     }
 
     sealed class ButtonAxisRecord
@@ -99,9 +101,10 @@ public static class SmallDialogStyle
         {
             if (TextRecords.TryGetValue(element, out var text))
             {
-                // Only sizes this class set are reset. The Null keyword lets the stylesheet value
-                // apply again.
-                if (text.Modified) element.style.fontSize = StyleKeyword.Null;
+                // Only sizes this class set and nothing changed since are put back to the inline
+                // value held before, which may be the Null keyword for the stylesheet value.
+                if (text.Modified && MatchesApplied(element.style.fontSize, text.AppliedValue))
+                    element.style.fontSize = text.OriginalInline;
                 TextRecords.Remove(element);
             }
             if (element is Button button &&
@@ -178,8 +181,11 @@ public static class SmallDialogStyle
             bool appliedValue = element.style.fontSize.keyword == StyleKeyword.Undefined &&
                 Mathf.Abs(element.style.fontSize.value.value - floor) <= Epsilon;
             if (appliedValue) continue;
+            if (!record.Modified || !MatchesApplied(element.style.fontSize, record.AppliedValue))
+                record.OriginalInline = element.style.fontSize;
             element.style.fontSize = floor;
             record.Modified = true;
+            record.AppliedValue = floor;
         }
         foreach (var button in root.Query<Button>().ToList())
         {
