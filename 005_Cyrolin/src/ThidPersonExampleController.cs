@@ -33,9 +33,10 @@ public class ThidPersonExampleController : MonoBehaviour
             // Turn the input into a flat direction seen from the camera and face it
             movement = _mainCameraTransform.TransformDirection(input);
             movement.y = 0f;
-            // After normalizing, the move is one unit per second at any stick deflection.
+            // After normalizing, the move is MovementSpeed units per second at any stick deflection.
             movement.Normalize();
             _transform.forward = movement;
+            movement *= MovementSpeed;
         }
 
         // Gravity is added as a fixed velocity each frame and does not build up over time.
