@@ -122,8 +122,10 @@ public class TickManager : MonoBehaviour
                 tickable.OnTick(deltaTime);
             }
         }
-        // Every entry present when the pass began has been checked against the queue, so the queue
-        // can be emptied.
+        // Entries queued during the pass, including ones already visited, are dropped here before
+        // the queue is emptied.
+        tickables.RemoveAll(t => tickablesToRemove.Contains(t));
+        tickableSet.ExceptWith(tickablesToRemove);
         tickablesToRemove.Clear();
 
         // Update slow tickables at slower interval
@@ -161,6 +163,7 @@ public class TickManager : MonoBehaviour
             }
             // Slow removals are only applied and cleared on frames when the slow pass runs, so an
             // unregistered slow tickable stays queued until then.
+            slowTickables.RemoveAll(t => slowTickablesToRemove.Contains(t));
             slowTickablesToRemove.Clear();
         }
 
@@ -197,6 +200,7 @@ public class TickManager : MonoBehaviour
                 fixedTickable.OnFixedTick(deltaTime);
             }
         }
+        fixedTickables.RemoveAll(t => fixedTickablesToRemove.Contains(t));
         fixedTickablesToRemove.Clear();
 
         activeFixedTickables = fixedTickables.Count;
@@ -230,6 +234,8 @@ public class TickManager : MonoBehaviour
                 lateTickable.OnLateTick(deltaTime);
             }
         }
+        lateTickables.RemoveAll(t => lateTickablesToRemove.Contains(t));
+        lateTickableSet.ExceptWith(lateTickablesToRemove);
         lateTickablesToRemove.Clear();
 
         activeLateTickables = lateTickables.Count;
@@ -251,6 +257,8 @@ public class TickManager : MonoBehaviour
     // Public API methods
     public void RegisterTickable(ITickable tickable)
     {
+        // Registering again cancels a removal still queued, so a tickable switched off and on in one frame keeps ticking.
+        tickablesToRemove.Remove(tickable);
         // HashSet.Add returns false for a duplicate, so each tickable enters the list at most
         // once.
         if (tickable != null && tickableSet.Add(tickable))
@@ -271,6 +279,7 @@ public class TickManager : MonoBehaviour
 
     public void RegisterFixedTickable(IFixedTickable fixedTickable)
     {
+        fixedTickablesToRemove.Remove(fixedTickable);
         // No membership set here, so the duplicate check is a linear scan.
         if (fixedTickable != null && !fixedTickables.Contains(fixedTickable))
         {
@@ -288,6 +297,7 @@ public class TickManager : MonoBehaviour
 
     public void RegisterLateTickable(ILateTickable lateTickable)
     {
+        lateTickablesToRemove.Remove(lateTickable);
         if (lateTickable != null && lateTickableSet.Add(lateTickable))
         {
             lateTickables.Add(lateTickable);
@@ -304,6 +314,7 @@ public class TickManager : MonoBehaviour
 
     public void RegisterSlowTickable(ISlowTickable slowTickable)
     {
+        slowTickablesToRemove.Remove(slowTickable);
         if (slowTickable != null && !slowTickables.Contains(slowTickable))
         {
             slowTickables.Add(slowTickable);
