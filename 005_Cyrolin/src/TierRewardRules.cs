@@ -233,7 +233,7 @@ public sealed class TierQualityState
     /// previews the top quality; otherwise it shows the minimum.
     /// </summary>
     public int Preview(int rewardTier, int roll) =>
-        tier == rewardTier && floors >= 2 || roll != 0 ? TierRewardRules.QualityMax(rewardTier) : TierRewardRules.QualityMin(rewardTier);
+        tier == rewardTier && floors >= 2 || roll != 0 ? TierRewardRules.QualityDropMax(rewardTier) : TierRewardRules.QualityMin(rewardTier);
 
     public void Commit(int rewardTier, int quality)
     {
@@ -245,6 +245,6 @@ public sealed class TierQualityState
         }
 
         // Hitting the top quality clears the count.
-        floors = quality == TierRewardRules.QualityMax(rewardTier) ? 0 : Math.Min(2, floors + 1);
+        floors = quality == TierRewardRules.QualityDropMax(rewardTier) ? 0 : Math.Min(2, floors + 1);
     }
 }

@@ -110,6 +110,20 @@ public class TierRewardRulesTests
         });
     }
 
+    [Fact]
+    public void With_quality_ranges_only_the_drop_top_clears_the_floor_count()
+    {
+        DifficultySwitchesCollection.With(false, true, () =>
+        {
+            var state = new TierQualityState();
+            state.Commit(50, 88);
+            state.Commit(50, 90);
+            Assert.Equal(97, state.Preview(50, 0));
+            state.Commit(50, 97);
+            Assert.Equal(88, state.Preview(50, 0));
+        });
+    }
+
     [Theory]
     [InlineData(60, 100, 30)]
     [InlineData(60, -5, 26)]
