@@ -28,6 +28,7 @@ public sealed class TradePostOfflineService : ITradePostService
     public readonly int Season;
     readonly ObjectHelper helper;
     int uidSeq = 90000;
+    int mailSeq = 100;
     readonly Dictionary<int, Mock> mocks = new Dictionary<int, Mock>();
     readonly Dictionary<int, Shown> shown = new Dictionary<int, Shown>();
     public int PremiumMoved;
@@ -686,7 +687,7 @@ public sealed class TradePostOfflineService : ITradePostService
     void Send(Func<string> title, Func<string> text, List<InventoryItem> items, int gold)
     {
         // New mail goes to the front, so the newest is listed first.
-        mail.Insert(0, new TradeMail { Id = 100 + mail.Count + results.Count,
+        mail.Insert(0, new TradeMail { Id = ++mailSeq,
             ResolveFrom = () => TradePostText.Get("ui.tradepost.text.trade.post", "Trade Post"),
             ResolveTitle = title, ResolveText = text,
             Items = items ?? new List<InventoryItem>(), Gold = gold, Unread = true });
