@@ -254,8 +254,8 @@ public sealed partial class TradePostView
 
     static void Caret(TextField f, int cursor, int select)
     {
-        int c = 0, s = 0;
         f.SelectRange(cursor, select);
+        int c = f.cursorIndex, s = f.selectIndex;
         string text = f.value;
         f.schedule.Execute(() =>
         {
