@@ -3344,7 +3344,7 @@ public class TutorialPopupController : MonoBehaviour
         }
         if (closeButton != null)
         {
-            closeButton.style.display = isRequireButtonClick || hideCloseButton ? DisplayStyle.Flex : DisplayStyle.None;
+            closeButton.style.display = isRequireButtonClick || !hideCloseButton ? DisplayStyle.Flex : DisplayStyle.None;
         }
 
         // A running countdown is restarted, never stacked.

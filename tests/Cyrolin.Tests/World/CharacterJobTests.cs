@@ -158,6 +158,17 @@ public class CharacterJobTests
         world.Click("skills-close");
     }
 
+    [Fact]
+    public void A_windows_help_topic_is_closed_with_its_close_button()
+    {
+        world.Menu(1, "Skills");
+        world.Click(PanelWindowSizing.HELP_BUTTON);
+        Assert.True(world.Until(() => ObjectHelper.Current.tutorialPopup.IsVisible(), 2));
+        world.Click("close-button");
+        Assert.False(ObjectHelper.Current.tutorialPopup.IsVisible());
+        world.Click("skills-close");
+    }
+
     // The build state the server sends a level 1 warrior: that revision, the first slot holding that skill.
     static string SkillBuild(int revision, int firstSkill) =>
         "{\"revision\":" + revision + ",\"playerClass\":4,\"level\":1,\"rebirth\":0,\"available\":true,\"build\":{\"SkillIds\":[" +
