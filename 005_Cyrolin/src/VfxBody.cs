@@ -163,7 +163,7 @@ public sealed class VfxCombat : ILateTickable
     private static VfxCombat instance;
     private int recentNext;
     private readonly Recent[] recent = new Recent[DEDUPE_SLOTS];
-    private UnityEngine.Transform camouflaged;
+    private readonly System.Collections.Generic.List<UnityEngine.Transform> camouflagedBodies = new System.Collections.Generic.List<UnityEngine.Transform>();
     private float nextCamouflagePoll;
     private const int CAMOUFLAGE_BUFF = 14;
     private const int CAMOUFLAGE_SKILL = 63013;
@@ -314,20 +314,25 @@ public sealed class VfxCombat : ILateTickable
     void HoldCamouflage(VfxHandle handle, UnityEngine.Transform body)
     {
         VfxPlayer.Instance.KeepBodyAlpha(handle);
-        // Only one camouflaged body is tracked, and a later cast replaces it.
-        camouflaged = body;
+        // Every camouflaged body is tracked until its own buff ends.
+        if (!camouflagedBodies.Contains(body)) camouflagedBodies.Add(body);
         nextCamouflagePoll = UnityEngine.Time.time + CAMOUFLAGE_START_SECONDS;
     }
 
     void PollCamouflage(float now)
     {
-        if (camouflaged == null || now < nextCamouflagePoll) return;
+        if (camouflagedBodies.Count == 0 || now < nextCamouflagePoll) return;
         nextCamouflagePoll = now + CAMOUFLAGE_POLL_SECONDS;
-        PlayerConditions conditions = camouflaged.GetComponent<PlayerConditions>();
-        // While the buff lasts, the fade stays and polling continues every 0.25 s.
-        if (conditions != null && conditions.buffs.Contains(CAMOUFLAGE_BUFF)) return;
-        // Once the buff is gone, the body returns to full alpha and tracking stops.
-        VfxBody.SetAlpha(VfxTarget.Get(camouflaged), 1f);
-        camouflaged = null;
+        for (int i = camouflagedBodies.Count - 1; i >= 0; i--)
+        {
+            UnityEngine.Transform body = camouflagedBodies[i];
+            if (body == null) { camouflagedBodies.RemoveAt(i); continue; }
+            PlayerConditions conditions = body.GetComponent<PlayerConditions>();
+            // While the buff lasts, the fade stays and polling continues every 0.25 s.
+            if (conditions != null && conditions.buffs.Contains(CAMOUFLAGE_BUFF)) continue;
+            // Once the buff is gone, the body returns to full alpha and tracking stops.
+            VfxBody.SetAlpha(VfxTarget.Get(body), 1f);
+            camouflagedBodies.RemoveAt(i);
+        }
     }
 }
