@@ -147,6 +147,8 @@ public sealed class VfxInstance
         {
             segmentMask = mask;
             RendererCount = CountRenderers();
+            // Resetting lastFrame forces the next Tick to redraw with the new segments.
+            lastFrame = -1;
         }
 
         public void Stop(float now, bool immediate)
