@@ -383,7 +383,7 @@ public sealed partial class ChatPanelController : MonoBehaviour
 
     // When the keyboard stays visible with the text bar hidden but its area
     // reads 0 for over a second, the text bar comes back and the input is
-    // refocused with the same draft (#11868).
+    // refocused with the same draft.
     private void CheckKeyboardArea(float now, float cover)
     {
         keyboardAreaZeroSince = KeyboardAreaZeroSince(keyboardAreaZeroSince,

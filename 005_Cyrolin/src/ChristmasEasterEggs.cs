@@ -11,7 +11,7 @@ public static class ChristmasEasterEggs
     public static bool AllowedMap(string scene)
     {
         if (scene == null) return false;
-        if (scene == GRIMHOLD_SCENE) return true; // the abyss sits in Grimhold (#201)
+        if (scene == GRIMHOLD_SCENE) return true; // the abyss sits in Grimhold
         // Only MapSnow entries of "open air" or "lava" count; any other value, or a scene missing
         // from MapSnow, is refused.
         return TownSnow.MapSnow.TryGetValue(scene, out string e)
@@ -40,7 +40,7 @@ public static class ChristmasEasterEggs
         // the mark and waits only RETRY_SECONDS instead.
         if (fire != Surprise.None && !Play(fire, map, hero.position))
         {
-            // A surprise that fails to start is retried, not settled (#201).
+            // A surprise that fails to start is retried, not settled.
             usedThisVisit &= ~(1 << (int)fire);
             playLeft = RETRY_SECONDS;
         }
@@ -55,15 +55,15 @@ public static class ChristmasEasterEggs
         {
             visitMap = map;
             usedThisVisit = 0;
-            Clear(); // a map change hides a surprise (#201)
+            Clear(); // a map change hides a surprise
         }
         if (!eventOn || !AllowedMap(map))
         {
-            Clear(); // an event ended or an instance opened hides it (#201)
+            Clear(); // an event ended or an instance opened hides it
             return Surprise.None;
         }
         // The gap timer below still counts down while unsafe; only the pick waits for safety.
-        if (!safe) Clear(); // danger hides a surprise at once (#201)
+        if (!safe) Clear(); // danger hides a surprise at once
         if (playLeft > 0f)
         {
             playLeft = Mathf.Max(0f, playLeft - dt);
@@ -79,7 +79,7 @@ public static class ChristmasEasterEggs
         return kind;
     }
 
-    /// <summary>Starts the surprise near a viewport edge (#201).</summary>
+    /// <summary>Starts the surprise near a viewport edge.</summary>
     public static bool Play(Surprise kind, string map, Vector3 center)
     {
         Clear();
@@ -115,7 +115,7 @@ public static class ChristmasEasterEggs
         }
         if (!LoadFrames(kind))
         {
-            return false; // no atlas picture, nothing shows (#201)
+            return false; // no atlas picture, nothing shows
         }
         active = new GameObject("ChristmasEasterEgg");
         active.transform.position = from;
@@ -195,7 +195,7 @@ public static class ChristmasEasterEggs
     }
 
 
-    /// <summary>Picture for a figure at a map: null = not that dress (#201).</summary>
+    /// <summary>Picture for a figure at a map: null = not that dress.</summary>
     private static string FigureArt(string map, string propName)
     {
         // _a and _b props share a figure. A figure wakes only on maps where its dress belongs;
@@ -283,7 +283,7 @@ public static class ChristmasEasterEggs
         }
         if (chosen == null || !LoadFrames(Surprise.Santa))
         {
-            return false; // no pine, or no Santa art: nothing shows (#201)
+            return false; // no pine, or no Santa art: nothing shows
         }
         active = new GameObject("ChristmasEasterEgg");
         // Parented to the pine's prop so it shares its sorting group; one order below the pine's
@@ -401,7 +401,7 @@ public static class ChristmasEasterEggs
         activeKind = Surprise.None;
     }
 
-    // --- settings: docs, issue 201 ---
+    // --- settings ---
     public const float MIN_GAP_SECONDS = 900f;
     public const float MAX_GAP_SECONDS = 1500f;
     public const float LOW_HP_PERCENT = 40f;

@@ -156,7 +156,7 @@ public static class ChristmasProps
         // The answer comes from TownSnow.ChristmasMode; start and end only set how soon to look
         // again.
         eventOn = TownSnow.ChristmasMode;
-        float wait = CLOCK_EVERY; // re-checked far sooner near the window edge (#201)
+        float wait = CLOCK_EVERY; // re-checked far sooner near the window edge
         if (eventOn && start > 0 && end > ticks)
             wait = Mathf.Max(0f, Mathf.Min(CLOCK_EVERY, end - ticks - 1));
         nextClock = now + wait;

@@ -40,8 +40,8 @@ public class droppedItemInfo : NetworkBehaviour
 
     public bool PetPickupRefused { get; set; }
 
-    // The hero walked this far out of a drop's range after being turned away
-    // (#1039): forget the pets' refusal so anyone nearby can claim it again.
+    // The hero walked this far out of a drop's range after being turned away:
+    // forget the pets' refusal so anyone nearby can claim it again.
     public const float SELF_DROP_LEAVE_UNITS = 3f;
     private bool _leaveWatchRunning;
 
@@ -148,7 +148,7 @@ public class droppedItemInfo : NetworkBehaviour
             Sprite sprite = ObjectHelper.list_of_resourcesDB.getItemIcon(item);
             // The sprite tells you what it is: a skill drop carries the class's
             // skill over a spell book, which says Magic or Commando at a glance
-            // (#693 feedback) — falling back to the plain item icon for anything
+            // — falling back to the plain item icon for anything
             // without a class-colored icon (fruit, cards, materials).
             bool isSkill = (item.useAs == Item.UseAs.SkillMain || item.useAs == Item.UseAs.SkillSecondary)
                            && item.requiredClass != null && item.requiredClass.Length > 0;
@@ -164,7 +164,7 @@ public class droppedItemInfo : NetworkBehaviour
             _amountTextComponent = Amount.GetComponent<TextMeshPro>();
             _rarityTag = BagRarityTag(rarity, itemID);
             // 7700 = crafting gold: its drop line reads as the material amount itself
-            // (13×) in gold rather than a rarity-colored item name (#852).
+            // (13×) in gold rather than a rarity-colored item name.
             _isGold = itemID == 7700;
             if (_isGold)
             {
@@ -179,18 +179,18 @@ public class droppedItemInfo : NetworkBehaviour
             }
             Sprite.sprite = ObjectHelper.list_of_resourcesDB.getItemIcon((material.material_translation)materialID);
             // a plain "3 Wood" next to other players's material piles was
-            // ambiguous (#696) – the amount text wears a material colour.
+            // ambiguous – the amount text wears a material colour.
             _amountTextComponent = Amount.GetComponent<TextMeshPro>();
             _amountTextComponent.color = UnityEngine.Color.cyan;
             // Picking up changes max_material_storage, so the
-            // "N (full)" marker has to follow it live (#1079).
+            // "N (full)" marker has to follow it live.
             Inventory.ListsChanged += RefreshDropText;
         }
 
         RefreshDropText();
         StackLabelAboveOlderDrops();
         // The text embeds the localized name, so a language switch must re-run
-        // it like the skill drops do (#692). Locally re-bound, no network call.
+        // it like the skill drops do. Locally re-bound, no network call.
         LocalizationManager.LocalizationChanged -= RefreshDropTextForLanguage;
         LocalizationManager.LocalizationChanged += RefreshDropTextForLanguage;
 
@@ -256,7 +256,7 @@ public class droppedItemInfo : NetworkBehaviour
         }
         else if (materialID != -1)
         {
-            // "N (full)" once topped up (#1079) — the same marker the
+            // "N (full)" once topped up — the same marker the
             // hunt resource label wears.
             var mat = (material.material_translation)materialID;
             bool full = MaterialLimitNotice.IsFull(ObjectHelper, mat);
@@ -304,7 +304,7 @@ public class droppedItemInfo : NetworkBehaviour
             if (other != null && other != this && other.netId < netId) olderDrops++;
         }
         Array.Clear(LabelStackHits, 0, count);   // don't keep the last drop alive past OnDestroy
-        // Grown from Amount's own scale, so the stack is the same size on a wood drop as a boss one (#1910).
+        // Grown from Amount's own scale, so the stack is the same size on a wood drop as a boss one.
         Amount.transform.localPosition += Vector3.up * (LabelStackOffset(olderDrops, _amountTextComponent.GetPreferredValues("Ag").y * Amount.transform.localScale.y));
     }
 
@@ -332,7 +332,7 @@ public class droppedItemInfo : NetworkBehaviour
 
     // Drops ship no server tag for common gear: the backpack paints missing
     // common weapons, armour and jewellery white, so the ground label gets the
-    // same white from the item data too instead of none at all (#1567, #1598).
+    // same white from the item data too instead of none at all.
     public static string BagRarityTag(string serverTag, int id)
     {
         if (RarityRow(serverTag) > 0) return serverTag;
@@ -382,7 +382,7 @@ public class droppedItemInfo : NetworkBehaviour
         StartCoroutine(RarityLoopNearHeroRoutine());
 
         // Only a freshly fallen drop gets the drop burst, so anyone joining late
-        // does not see it over loot they were not there to watch fall (#1287).
+        // does not see it over loot they were not there to watch fall.
         var fresh = new VfxSpot
         {
             Position = new Vector2(pos.x, pos.y),
@@ -396,7 +396,7 @@ public class droppedItemInfo : NetworkBehaviour
     }
 
     // The rarity cue rides ordinary item drops near the hero only: crafting
-    // gold, materials, the world's own loot and far drops never shout (#2231).
+    // gold, materials, the world's own loot and far drops never shout.
     public static string RaritySoundId(bool isItem, bool fresh, float heroDistanceSquared, int row)
     {
         // Near means a squared distance of 64 or less. With no local player the distance is
@@ -444,7 +444,7 @@ public class droppedItemInfo : NetworkBehaviour
     }
 
     // The loop plays only within GLOW_NEAR_UNITS of the hero and stops
-    // when he wanders off (#1287).
+    // when he wanders off.
     void UpdateRarityLoop()
     {
         var cosmetics = VfxPlayer.Instance;
