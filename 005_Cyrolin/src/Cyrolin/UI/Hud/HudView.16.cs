@@ -8,11 +8,11 @@ namespace Cyrolin.UI.Hud
 {
     public sealed partial class HudView : IDisposable
     {
-        private sealed partial class cgr
+        private sealed partial class DropdownMenuStyler
         {
             public DropdownField field;
 
-            public HudView ruf;
+            public HudView view;
 
             /// <summary>
             /// Styles the open dropdown popup found anywhere in the panel's visual tree, not under
@@ -45,10 +45,10 @@ namespace Cyrolin.UI.Hud
                 VisualElement outer;
                 VisualElement content;
                 float itemHeight;
-                // Stylesheets named "_components" on the chain from ruf.Root upward are copied
+                // Stylesheets named "_components" on the chain from view.Root upward are copied
                 // onto the menu so their rules apply to it. The Contains check keeps repeated
                 // passes from adding a sheet twice.
-                for (VisualElement ancestor = ruf.Root; (object)ancestor != null; ancestor = ancestor.parent)
+                for (VisualElement ancestor = view.Root; (object)ancestor != null; ancestor = ancestor.parent)
                 {
                     int index = 0;
                     StyleSheet sheet;
