@@ -21,21 +21,20 @@ namespace Cyrolin.UI.Hud
             /// </summary>
             internal void StyleMenu()
             {
-                IPanel panel = ((VisualElement)@field).panel;
-                VisualElement found;
+                IPanel panel = field.panel;
+                VisualElement menu;
                 // A detached element has no panel, so there is no popup to style.
-                if ((object)panel == null)
+                if (panel == null)
                 {
-                    found = null;
+                    menu = null;
                 }
                 else
                 {
-                    found = UQueryExtensions.Q(panel.visualTree, (string)null, "unity-base-dropdown");
+                    menu = UQueryExtensions.Q(panel.visualTree, null, "unity-base-dropdown");
                 }
 
-                VisualElement menu = found;
                 // No open dropdown yet: nothing to do. The second scheduled pass may find it.
-                if ((object)menu == null)
+                if (menu == null)
                 {
                     return;
                 }
@@ -48,14 +47,14 @@ namespace Cyrolin.UI.Hud
                 // Stylesheets named "_components" on the chain from view.Root upward are copied
                 // onto the menu so their rules apply to it. The Contains check keeps repeated
                 // passes from adding a sheet twice.
-                for (VisualElement ancestor = view.Root; (object)ancestor != null; ancestor = ancestor.parent)
+                for (VisualElement ancestor = view.Root; ancestor != null; ancestor = ancestor.parent)
                 {
                     int index = 0;
                     StyleSheet sheet;
                     while (index < ancestor.styleSheets.count)
                     {
                         sheet = ancestor.styleSheets[index];
-                        if ((UnityEngine.Object)sheet != (UnityEngine.Object)null && ((UnityEngine.Object)sheet).name == "_components")
+                        if (sheet != null && sheet.name == "_components")
                         {
                             if (!menu.styleSheets.Contains(sheet))
                             {
@@ -66,9 +65,9 @@ namespace Cyrolin.UI.Hud
                         index++;
                     }
                 }
-                outer = UQueryExtensions.Q(menu, (string)null, "unity-base-dropdown__container-outer");
-                content = UQueryExtensions.Q(menu, (string)null, "unity-scroll-view__content-container");
-                if ((object)outer != null && (object)content != null)
+                outer = UQueryExtensions.Q(menu, null, "unity-base-dropdown__container-outer");
+                content = UQueryExtensions.Q(menu, null, "unity-scroll-view__content-container");
+                if (outer != null && content != null)
                 {
                     // Content width is NaN before the first layout, so min width is only set once
                     // it has been measured.
@@ -77,17 +76,17 @@ namespace Cyrolin.UI.Hud
                         // Menu is at least as wide as the field and wide enough for the content
                         // plus the outer side borders. Example: field 200, content 230, borders 2
                         // and 2 gives 234.
-                        outer.style.minWidth = (StyleLength)Mathf.Max(((VisualElement)@field).worldBound.width, content.layout.width + outer.resolvedStyle.borderLeftWidth + outer.resolvedStyle.borderRightWidth);
+                        outer.style.minWidth = Mathf.Max(field.worldBound.width, content.layout.width + outer.resolvedStyle.borderLeftWidth + outer.resolvedStyle.borderRightWidth);
                     }
                 }
                 // Item height is at least 48 points, or 49 pixels converted to points when that is
                 // larger. Example: scale 0.5 gives 98; scale 2 gives 24.5, so 48. The 0.01 floor
                 // avoids dividing by zero.
                 itemHeight = Mathf.Max(48f, 49f / Mathf.Max(0.01f, menu.scaledPixelsPerPoint));
-                foreach (VisualElement item in UQueryExtensions.Query<VisualElement>(menu, (string)null, "unity-base-dropdown__item").ToList())
+                foreach (VisualElement item in UQueryExtensions.Query<VisualElement>(menu, null, "unity-base-dropdown__item").ToList())
                 {
                     // Height and minHeight get the same value so items cannot shrink below it.
-                    item.style.height = item.style.minHeight = (StyleLength)itemHeight;
+                    item.style.height = item.style.minHeight = itemHeight;
                 }
             }
 
@@ -97,10 +96,10 @@ namespace Cyrolin.UI.Hud
             /// </summary>
             internal void ScheduleStyle()
             {
-                ((VisualElement)@field).schedule.Execute(new Action(() =>
+                field.schedule.Execute(new Action(() =>
                 {
                     StyleMenu();
-                    ((VisualElement)@field).schedule.Execute(new Action(StyleMenu));
+                    field.schedule.Execute(new Action(StyleMenu));
                     return;
                 }));
             }
@@ -666,7 +665,7 @@ namespace Cyrolin.UI.Hud
                 // 31 is half the 62 knob, so the knob is centered on center + offset.
                 HudView.Place(knob, center.x - 31f + offset.x, center.y - 31f + offset.y, 62f, 62f);
                 Action<Vector2> handler = view.MovementChanged;
-                if (!object.ReferenceEquals((object)handler, null))
+                if (!object.ReferenceEquals(handler, null))
                 {
                     // Y is negated because UI y grows downward. Dividing by range keeps the
                     // magnitude at most 1.
@@ -727,7 +726,7 @@ namespace Cyrolin.UI.Hud
                 value = HudView.DpadDirection(new Vector2(local.x - 66f, 66f - local.y), value, 132f);
                 UpdateArms();
                 Action<Vector2> handler = view.MovementChanged;
-                if (!object.ReferenceEquals((object)handler, null))
+                if (!object.ReferenceEquals(handler, null))
                 {
                     handler(value);
                 }
@@ -763,7 +762,7 @@ namespace Cyrolin.UI.Hud
             {
                 clear.Invoke();
                 Action<Vector2> handler = view.MovementChanged;
-                if (!object.ReferenceEquals((object)handler, null))
+                if (!object.ReferenceEquals(handler, null))
                 {
                     handler(Vector2.zero);
                 }
