@@ -173,13 +173,13 @@ public static class ItemUpgradeScore
             return string.Empty;
         var parts = new List<string>();
         if (!classOk)
-            parts.Add(jrf("ui.item.class", "Class") + ": " + string.Join("/", item.requiredClass.Select(c => jrf("class." + c.ToString().ToLowerInvariant(), c.ToString()))));
+            parts.Add(L("ui.item.class", "Class") + ": " + string.Join("/", item.requiredClass.Select(c => L("class." + c.ToString().ToLowerInvariant(), c.ToString()))));
         if (stats.PlayerLevel < item.ItemLevel)
-            parts.Add(jrf("ui.item.level.required", "Required level") + ": " + item.ItemLevel);
+            parts.Add(L("ui.item.level.required", "Required level") + ": " + item.ItemLevel);
         if (stats.Total_rebirths < rebirthRequired)
-            parts.Add(string.Format(jrf("ui.item.rebirth.required", "Rebirth {0} required"), rebirthRequired));
+            parts.Add(string.Format(L("ui.item.rebirth.required", "Rebirth {0} required"), rebirthRequired));
         return string.Join(" · ", parts);
     }
 
-    internal static string jrf(string key, string fallback) => ArmoryLocalizationHelper.LocalizeWithFallback(key, fallback);
+    internal static string L(string key, string fallback) => ArmoryLocalizationHelper.LocalizeWithFallback(key, fallback);
 }
