@@ -77,7 +77,7 @@ public class Inventory : MonoBehaviour {
         ListsChanged?.Invoke();
     }
 
-    internal static string drc(string key, string fallback) {
+    internal static string L(string key, string fallback) {
         return ArmoryLocalizationHelper.LocalizeWithFallback(key, fallback);
     }
 
@@ -1109,17 +1109,17 @@ public class Inventory : MonoBehaviour {
             // ExpansionSlots returns 0 or less once recipe.Item5 is reached.
             int slots = craftingRecipesDatabase.ExpansionSlots(recipe.Item2 ? this.PlayerInventory.goldInvSize : this.PlayerInventory.goldBankSize, recipe.Item5);
             if (slots <= 0) {
-                this.ObjectHelper.NotificationHandler.UpdateLocalizedWarnings(() => string.Format(drc("server.expansion.limit", "Expansions end at {0} slots."), recipe.Item5));
+                this.ObjectHelper.NotificationHandler.UpdateLocalizedWarnings(() => string.Format(L("server.expansion.limit", "Expansions end at {0} slots."), recipe.Item5));
                 return;
             }
-            message = string.Format(drc("ui.tailoring.expansion.confirm", "Add {0} slots for {1:N0} gold?"), slots, slots * recipe.Item4);
+            message = string.Format(L("ui.tailoring.expansion.confirm", "Add {0} slots for {1:N0} gold?"), slots, slots * recipe.Item4);
         }
         SharedPopupController.Show(this.ObjectHelper, () => new SharedPopupController.Content {
-            Title = drc("ui.confirm", "Confirm"),
-            Subject = drc("item.name." + item.itemID.ToString(), ""),
+            Title = L("ui.confirm", "Confirm"),
+            Subject = L("item.name." + item.itemID.ToString(), ""),
             Message = message,
-            Confirm = drc("ui.use", "Use"),
-            Cancel = drc("ui.autogen.Cancel", "Cancel"),
+            Confirm = L("ui.use", "Use"),
+            Cancel = L("ui.autogen.Cancel", "Cancel"),
         }, () => {
             // Conditions are checked again on confirm, because the item may be locked or a feature
             // switched off while the popup is open.
