@@ -58,13 +58,12 @@ namespace VfxCore
         {
             alpha = 1f;
             float frameMs = def.Ms;
-            int cp = def.HoldFrom;
             // For example, with 10 frames, HoldFrom 3 and HoldTo 5, cells 0-2 enter, cells 3-5
             // loop (hold 3), and cells 6-9 exit (rest 4).
             int hold = def.HoldTo - def.HoldFrom + 1;
             int rest = def.Frames - def.HoldTo - 1;
 
-            float entryMs = cp * frameMs;
+            float entryMs = def.HoldFrom * frameMs;
             // a stop that lands inside the entry is applied after it.
             float covered = stopMs >= 0f ? Math.Max(stopMs, entryMs) : float.PositiveInfinity;
 
