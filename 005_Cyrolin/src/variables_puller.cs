@@ -129,13 +129,13 @@ public class variables_puller : MonoBehaviour
         string url = ObjectHelper._endpoint_ClientSettings + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
         string downloaded = null;
-        using (UnityWebRequest lwr = UnityWebRequest.Get(url))
+        using (UnityWebRequest request = UnityWebRequest.Get(url))
         {
-            lwr.timeout = TimeoutSeconds;
-            yield return lwr.SendCapturedWebRequest("no");
-            if (lwr.result == UnityWebRequest.Result.Success)
+            request.timeout = TimeoutSeconds;
+            yield return request.SendCapturedWebRequest("no");
+            if (request.result == UnityWebRequest.Result.Success)
             {
-                downloaded = lwr.downloadHandler.text;
+                downloaded = request.downloadHandler.text;
             }
         }
 
