@@ -67,12 +67,12 @@ public sealed partial class ChatPanelController : MonoBehaviour
         internal void Unwatch()
         {
             CancelRecovery();
-            @field.UnregisterCallback(focus); @field.UnregisterCallback(blur);
+            field.UnregisterCallback(focus); field.UnregisterCallback(blur);
             // The key and pointer handlers were registered in the trickle-down phase. They must be
             // removed with the same phase or they stay registered.
-            @field.UnregisterCallback(key, TrickleDown.TrickleDown);
-            @field.UnregisterCallback(pointer, TrickleDown.TrickleDown);
-            @field.UnregisterCallback(edit); @field.UnregisterCallback(detach);
+            field.UnregisterCallback(key, TrickleDown.TrickleDown);
+            field.UnregisterCallback(pointer, TrickleDown.TrickleDown);
+            field.UnregisterCallback(edit); field.UnregisterCallback(detach);
         }
     }
 

@@ -243,7 +243,7 @@ public sealed partial class TradePostView {
         var sales = model.SalesOf(chosen);
         var q = model.QuoteFor(chosen);
         var fee = model.ListFee;
-        var warn = chosen != null ? TradePostRules.WarnDirection(sales, model.Price) : (string)null;
+        var warn = chosen != null ? TradePostRules.WarnDirection(sales, model.Price) : null;
         var block = model.ListBlock();
 
         var f1 = El(form, "tp-field");
