@@ -192,7 +192,7 @@ public static class ArmoryStatHelper
         // The divisor is always 12, whatever the number of items counted, so empty or non-gear
         // slots lower the score. RoundToInt rounds halves to even, so 30 / 12 = 2.5 gives 2, and
         // six items scoring 100 give 50.
-        return Mathf.RoundToInt((float)totalQuality / 12f);
+        return Mathf.RoundToInt((float)totalQuality / TOTAL_QUALITY_PARTS);
     }
 
     /// <summary>
@@ -236,7 +236,7 @@ public static class ArmoryStatHelper
             totalQuality += QualityVariables.GetBoundedQualityScore(inventoryItem.quality);
         }
 
-        return Mathf.RoundToInt((float)totalQuality / 12f);
+        return Mathf.RoundToInt((float)totalQuality / TOTAL_QUALITY_PARTS);
     }
 
     private static bool IsQualityScoreGearUseAs(Item.UseAs useAs)
