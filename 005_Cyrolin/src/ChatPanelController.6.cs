@@ -342,7 +342,7 @@ public sealed partial class ChatPanelController : MonoBehaviour
     {
         // Each hit restarts a 5-second window on unscaled time, so pausing or slow motion does not
         // stretch it.
-        dangerUntil = now + 5f;
+        dangerUntil = now + DangerSeconds;
         headerDangerText.text = dangerText.text = string.Format(
             L("ui.chat.danger", "Under attack! HP {0}%"), DangerHpPercent(hp, maxHp));
         SetDanger(true);
