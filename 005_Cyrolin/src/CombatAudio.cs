@@ -60,7 +60,7 @@ public static class CombatAudio
         if (!InHearRange(position)) return;
         // Attacks always make a sound, using the generic hit when the mob has none. Other monster
         // events stay silent instead.
-        GameAudio.PlayMonster(MonsterSound(mobId, Attack) ?? Fallback, position, isTarget ? 1f : Gain(-6f));
+        GameAudio.PlayMonster(MonsterSound(mobId, Attack) ?? Fallback, position, isTarget ? 1f : Gain(OtherMonsterDb));
     }
 
     // Hurt sounds are collected and played once per flush; a targeted mob's sound takes precedence.
@@ -89,14 +89,14 @@ public static class CombatAudio
         pendingHurts = 0;
         if (sound == null) return;
         // For example, three hits on non-targets give 0.50 × 1.41 ≈ 0.71.
-        float gain = (pendingTarget ? 1f : Gain(-6f)) * (count > 1 ? Gain(3f) : 1f);
+        float gain = (pendingTarget ? 1f : Gain(OtherMonsterDb)) * (count > 1 ? Gain(AreaHurtDb) : 1f);
         GameAudio.PlayMonster(sound, pendingAt, gain);
     }
 
     public static void MonsterDeath(int mobId, Vector2 position, bool isTarget)
     {
         string sound = MonsterSound(mobId, Death);
-        if (sound != null && InHearRange(position)) GameAudio.PlayMonster(sound, position, isTarget ? 1f : Gain(-6f));
+        if (sound != null && InHearRange(position)) GameAudio.PlayMonster(sound, position, isTarget ? 1f : Gain(OtherMonsterDb));
     }
 
     public static void BossEnraged(int mobId, Vector2 position)
@@ -139,7 +139,7 @@ public static class CombatAudio
             pickSound = sound;
             pickDistance = distance;
         }
-        if (pick != null) GameAudio.PlayMonster(pickSound, pick.transform.position, Gain(-6f));
+        if (pick != null) GameAudio.PlayMonster(pickSound, pick.transform.position, Gain(OtherMonsterDb));
     }
 
     static bool InHearRange(Vector2 position)
@@ -154,7 +154,7 @@ public static class CombatAudio
     {
         // Short-circuits so only blocks play. Returns whether the parry actually played.
         return VfxHitOutcomeCodec.Kind(outcome) == VfxHitOutcome.Block
-            && GameAudio.Play(Parry, position, local, local ? 1f : Gain(-8f), 0f);
+            && GameAudio.Play(Parry, position, local, local ? 1f : Gain(OtherPlayerDb), 0f);
     }
 
     public static void ResetState()
