@@ -16,7 +16,7 @@ public static class FootstepAudio
     public static bool IsFootContactFrame(int walkFrame) { return walkFrame == 0 || walkFrame == 2; }
 
     // Footsteps sit 12 dB under the world effects volume.
-    public static readonly float UnderEffectsGain = Mathf.Pow(10f, -12f / 20f);
+    public static readonly float UnderEffectsGain = Mathf.Pow(10f, UnderEffectsDb / 20f);
 
 
     public static bool TryPlayLocalStep(
@@ -46,7 +46,7 @@ public static class FootstepAudio
         // For example, a world effects volume of 0.8 gives 0.8 × 0.251 ≈ 0.20.
         float gain = GameAudio.GetBusVolume(AudioBus.SfxWorld) * UnderEffectsGain;
         // Pitch falls between 0.94 and 1.06.
-        float pitch = 1f + Random.Range(-0.06f, 0.06f);
+        float pitch = 1f + Random.Range(-PitchJitter, PitchJitter);
         return GameAudio.Play(sound, worldPosition, true, gain, pitch);
     }
 }
