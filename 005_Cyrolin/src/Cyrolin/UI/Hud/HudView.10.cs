@@ -118,7 +118,7 @@ namespace Cyrolin.UI.Hud
             // Forced because the cached inputs may match while the hidden label's text is stale.
             RefreshExpNumbers(status, true);
             if (timed)
-                expHide = detail.schedule.Execute(() => detail.style.display = DisplayStyle.None).StartingIn(5000);
+                expHide = detail.schedule.Execute(() => detail.style.display = DisplayStyle.None).StartingIn(ExpDetailMs);
         }
 
         void HideExpDetail(VisualElement status)
