@@ -439,11 +439,11 @@ public static class MinionRules
         return colour > 0 && colour < SheetCount(body) ? body + colour * SECOND_SHEET_OFFSET : body;
     }
     /// <summary>
-    /// The literal 100000 must stay equal to SECOND_SHEET_OFFSET. A sheet of exactly 100000 is read
+    /// A sheet of exactly 100000 is read
     /// as a body id.
     /// </summary>
-    public static int BodyOfSheet(int sheet) { return sheet > 100000 ? sheet % 100000 : sheet; }
-    public static int ColourOfSheet(int sheet) { return sheet > 100000 ? sheet / 100000 : 0; }
+    public static int BodyOfSheet(int sheet) { return sheet > SECOND_SHEET_OFFSET ? sheet % SECOND_SHEET_OFFSET : sheet; }
+    public static int ColourOfSheet(int sheet) { return sheet > SECOND_SHEET_OFFSET ? sheet / SECOND_SHEET_OFFSET : 0; }
     public static string ColourKey(int body, int colour) {
         Body entry = BodyOf(body);
         if (entry == null)
