@@ -197,10 +197,10 @@ public static class ArmoryModTextHelper
             case 13:
                 description = LocalizationManager.Localize("items.mods.hpregen");
                 return true;
-            case 14:
+            case HpOnKillMod:
                 description = LocalizationManager.Localize("items.mods.hponkill");
                 return true;
-            case 15:
+            case MpOnKillMod:
                 description = LocalizationManager.Localize("items.mods.mponkill");
                 return true;
             case 16:
