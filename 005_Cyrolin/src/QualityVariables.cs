@@ -167,7 +167,7 @@ public class QualityVariables
 		if (quality > QUALITY_TABLE_MAX)
 		{
 			// Above 80 the per-point scale stays at 200 / 80 = 2.5.
-			return GetStatMultiplierForQuality(80) / 80f;
+			return GetStatMultiplierForQuality(QUALITY_TABLE_MAX) / QUALITY_TABLE_MAX;
 		}
 
 		// Per-point multiplier: 10 -> 9 / 10 = 0.9.
