@@ -27,7 +27,7 @@ public sealed partial class CraftingData
     /// keeps its own ID.
     /// </summary>
     internal static readonly (int, bool, int, int, int, IReadOnlyDictionary<material.material_translation, int>) LegacyMinionBankRecipe =
-        craftingRecipesDatabase.Expansions[craftingRecipesDatabase.ExpansionIndex(29811)];
+        craftingRecipesDatabase.Expansions[craftingRecipesDatabase.ExpansionIndex(craftingRecipesDatabase.BANK_EXPANSION_ITEM)];
     /// <summary>
     /// Satchels get consecutive IDs from 29830. Bundles carry no fixed costs because BundleCosts
     /// chooses the cloth from current stock.
@@ -37,7 +37,7 @@ public sealed partial class CraftingData
         .Concat(MaterialBoxes.Bundles.Select(m => LoomRow(MaterialBoxes.BundleItemId(m), MaterialBoxes.PackLevel(MaterialCaps.Group(m)), null)))
         .Concat(craftingRecipesDatabase.Expansions.Select(r => LoomRow(r.Item1, r.Item3, r.Item6)))
         .Concat(craftingRecipesDatabase.MinionExpansions.Select(r => LoomRow(r.Item1, r.Item3, r.Item5)))
-        .Append(LoomRow(29813, LegacyMinionBankRecipe.Item3, LegacyMinionBankRecipe.Item6)).ToArray();
+        .Append(LoomRow(craftingRecipesDatabase.MINION_BANK_EXPANSION_ITEM, LegacyMinionBankRecipe.Item3, LegacyMinionBankRecipe.Item6)).ToArray();
     public int Level;
     public int FreeSlots;
     public bool InfusionsEnabled;
@@ -90,7 +90,7 @@ public sealed partial class CraftingData
         if (MaterialBoxes.TryGetBundle(id, out _)) return BundlesStep;
         return craftingRecipesDatabase.ExpansionIndex(id) >= 0
             || craftingRecipesDatabase.MinionExpansionIndex(id) >= 0
-            || id == 29813 ? RoomStep : -1;
+            || id == craftingRecipesDatabase.MINION_BANK_EXPANSION_ITEM ? RoomStep : -1;
     }
     /// <summary>
     /// Cloth rows are weaving, not loom orders, so only later steps count. A result of -1 also
@@ -114,7 +114,7 @@ public sealed partial class CraftingData
         {
             SatchelsStep => LoomSatchels,
             BundlesStep => LoomBundles,
-            RoomStep when id == 29813 => LoomMinionRoom && !MinionBankExpansionRetired,
+            RoomStep when id == craftingRecipesDatabase.MINION_BANK_EXPANSION_ITEM => LoomMinionRoom && !MinionBankExpansionRetired,
             RoomStep => craftingRecipesDatabase.MinionExpansionIndex(id) >= 0 ? LoomMinionRoom : LoomRoom,
             _ => false
         });
@@ -198,7 +198,7 @@ public sealed partial class CraftingData
         var minion = craftingRecipesDatabase.MinionExpansionIndex(r.ID);
         // Rows that are neither satchels nor bundles must be room rows here, since the last branch
         // indexes MinionExpansions directly.
-        var fee = r.ID == 29813 ? LegacyMinionBankRecipe.Item4
+        var fee = r.ID == craftingRecipesDatabase.MINION_BANK_EXPANSION_ITEM ? LegacyMinionBankRecipe.Item4
             : expansion >= 0 ? craftingRecipesDatabase.Expansions[expansion].Item4 : craftingRecipesDatabase.MinionExpansions[minion].Item4;
         return string.Format(Text("loom.room.fee.slot", "Costs gold when you use it: {0:N0} per slot"), fee);
     }
@@ -206,7 +206,7 @@ public sealed partial class CraftingData
         => craftingRecipesDatabase.SatchelIndex(r.ID) >= 0 ? Text("loom.material.room", "Per material")
         : MaterialBoxes.TryGetBundle(r.ID, out _) ? Text("loom.caption.bundle", "In the Bundle")
         : craftingRecipesDatabase.ExpansionIndex(r.ID) >= 0 ? craftingRecipesDatabase.Expansions[craftingRecipesDatabase.ExpansionIndex(r.ID)].Item2 ? Text("loom.caption.bag", "Bag slots") : Text("loom.caption.bank", "Bank slots")
-        : r.ID == 29813 ? Text("loom.caption.minion.bank", "Minions") : Text("loom.caption.awakening", "Awakening slots");
+        : r.ID == craftingRecipesDatabase.MINION_BANK_EXPANSION_ITEM ? Text("loom.caption.minion.bank", "Minions") : Text("loom.caption.awakening", "Awakening slots");
     public string LoomEffect(craftingRecipe r)
         => craftingRecipesDatabase.SatchelIndex(r.ID) >= 0 ? "+" + 20
         : MaterialBoxes.TryGetBundle(r.ID, out _) ? "×" + 10

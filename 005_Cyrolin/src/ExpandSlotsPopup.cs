@@ -88,7 +88,7 @@ public sealed class ExpandSlotsPopup
             GemsBuyName, GemsReasonName, out gemsReason, out gemsBalance,
             () => Buy(false, buyGems));
         gemsBuy.AddToClassList("ll-btn-main");
-        block = new SlotExpansionBlock(BlockName, "menu_v3_openbag", 200, 29810,
+        block = new SlotExpansionBlock(BlockName, "menu_v3_openbag", 200, craftingRecipesDatabase.BAG_EXPANSION_ITEM,
             () => Buy(false, buyGems));
         block.Root.style.justifyContent = Justify.Center;
         card.Add(block.Root);
@@ -158,7 +158,7 @@ public sealed class ExpandSlotsPopup
         // The block follows the gem rule, with the same 300 cap and reason, but shows its reason
         // only in tailoring mode.
         block.Update(values.capacity, 300,
-            SlotExpansionBlock.Owned(29810));
+            SlotExpansionBlock.Owned(craftingRecipesDatabase.BAG_EXPANSION_ITEM));
         string blockText = GemsReason(values.gems, values.capacity);
         block.Buy.SetEnabled(blockText == null);
         blockReason.text = blockText ?? string.Empty;

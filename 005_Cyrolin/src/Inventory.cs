@@ -673,7 +673,7 @@ public class Inventory : MonoBehaviour {
         int expansion = craftingRecipesDatabase.ExpansionIndex(Item_object.ItemID);
         int satchel = craftingRecipesDatabase.SatchelIndex(Item_object.ItemID);
         int minionExpansion = craftingRecipesDatabase.MinionExpansionIndex(Item_object.ItemID);
-        bool minionBank = Item_object.ItemID == 29813;
+        bool minionBank = Item_object.ItemID == craftingRecipesDatabase.MINION_BANK_EXPANSION_ITEM;
         bool isTailoringItem = expansion >= 0 || satchel >= 0 || minionExpansion >= 0 || minionBank;
         bool isBundle = MaterialBoxes.TryGetBundle(Item_object.ItemID, out _);
         bool isSmithKit = SmithingRules.IsKit(Item_object.ItemID) && this.PlayerInventory?.SmithKitsServerOn == true;

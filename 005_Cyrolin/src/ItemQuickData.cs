@@ -284,7 +284,7 @@ public sealed class ItemQuickData
                 : L("ui.item.skin.retired.kept", "Old skin. It cannot be worn.");
         int itemId = item.ItemID;
         // While the flag is on, this item shows the retired text instead of its description.
-        if (itemId == 29813 &&
+        if (itemId == craftingRecipesDatabase.MINION_BANK_EXPANSION_ITEM &&
             player?.FeatureOn("minion_bank_expansion_retired_v1") == true)
             return L("item.desc.minion_bank_expansion.retired", "This expansion can no longer be used.");
         // The key doubles as the fallback, so callers can detect a missing text by comparing

@@ -24,7 +24,7 @@ public sealed class NpcVendorView : IDisposable
     private bool bankAscending, bankGridShown, bankSizeQueued;
     private int bankCapacityValue;
     public const int BankGoldPrice = 7500, BankGemPrice = 100, BankMaxSize = 300;
-    private const int BankGoldItemId = 7700, BankGemItemId = 7701, BankExpansionItemId = 29811;
+    private const int BankGoldItemId = 7700, BankGemItemId = 7701, BankExpansionItemId = craftingRecipesDatabase.BANK_EXPANSION_ITEM;
     public static bool BankShown { get; private set; }
     private bool bankSearchFocused;
     private const int BankBagTabBag = 0, BankBagTabWorn = 1;

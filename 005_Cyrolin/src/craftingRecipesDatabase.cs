@@ -229,7 +229,7 @@ public class craftingRecipesDatabase : MonoBehaviour
                                           IReadOnlyDictionary<material.material_translation, int> Materials)> MinionExpansions =
         System.Array.AsReadOnly(new[]
         {
-            (29812, false, 30, 155000, Expansions[ExpansionIndex(29810)].Materials),
+            (29812, false, 30, 155000, Expansions[ExpansionIndex(BAG_EXPANSION_ITEM)].Materials),
         });
 
     public static readonly IReadOnlyDictionary<material.material_translation, int> MINION_CAGE_COST =

@@ -351,7 +351,7 @@ public class list_of_resourcesDB : MonoBehaviour
         ItemID = IconItemId(PvpEquipment.SourceItemId(ItemID));
         if (PixelPetCatalog.Find(ItemID) != null)
             return get_pet_ui_sprites("ui_pet_" + ItemID)?[0];
-        if (craftingRecipesDatabase.MinionExpansionIndex(ItemID) >= 0 || ItemID == 29813)
+        if (craftingRecipesDatabase.MinionExpansionIndex(ItemID) >= 0 || ItemID == craftingRecipesDatabase.MINION_BANK_EXPANSION_ITEM)
             return getCachedSpriteFromUi2Atlas("menu_v3_openbag");
         if (craftingRecipesDatabase.SatchelIndex(ItemID) >= 0)
             return GetCachedSprite(29810.ToString());
