@@ -20,7 +20,7 @@ namespace UnityEngine
 
         internal static void AddLoader(string extension, Type type, Func<string, Object> load) => s_Loaders.Add((extension, type, load));
 
-        // 005_Cyrolin's Resources folder (or a Resources folder), looked for from the program's folder
+        // Cyrolin's Resources folder (or a Resources folder), looked for from the program's folder
         // and the working folder upwards.
         static string Root
         {
@@ -30,7 +30,7 @@ namespace UnityEngine
                 foreach (string start in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
                 for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
                 {
-                    foreach (string candidate in new[] { Path.Combine(dir.FullName, "005_Cyrolin", "Resources"), Path.Combine(dir.FullName, "Resources") })
+                    foreach (string candidate in new[] { Path.Combine(dir.FullName, "Cyrolin", "Resources"), Path.Combine(dir.FullName, "Resources") })
                         if (Directory.Exists(candidate)) return s_DefaultRoot = candidate;
                 }
                 return s_DefaultRoot = Path.Combine(AppContext.BaseDirectory, "Resources");
