@@ -377,9 +377,9 @@ public partial class ObjectHelper : MonoBehaviour {
         new XmlSerializer(list.GetType()).Serialize(writer, list);
         writer.Flush();
    }
-   public List<RemoteData> LoadDataFromXML(string FileName) {
-        using StringReader writer = new(FileName);
-        using XmlReader xmlReader = XmlReader.Create(writer, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null });
+   public List<RemoteData> LoadDataFromXML(string xml) {
+        using StringReader reader = new(xml);
+        using XmlReader xmlReader = XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null });
         return new XmlSerializer(typeof(List<RemoteData>)).Deserialize(xmlReader) as List<RemoteData>;
    }
     #endregion
