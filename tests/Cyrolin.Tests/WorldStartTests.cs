@@ -55,9 +55,9 @@ click temper-close-btn
 wait 5
 # extract
 tap 0 3
-wait 3
+wait 5
 click craft-submit
-wait 1
+wait 3
 # end
 quit
 ";
