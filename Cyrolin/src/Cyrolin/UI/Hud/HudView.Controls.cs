@@ -256,13 +256,7 @@ namespace Cyrolin.UI.Hud
         void Dpad(VisualElement host)
         {
             var arms = new[] { (Vector2.up, 44f, 0f, 45f), (Vector2.down, 44f, 88f, 225f), (Vector2.left, 0f, 44f, -45f), (Vector2.right, 88f, 44f, 135f) }
-                .Select(direction =>
-                {
-                    var arm = Node(host, "dpad-arm", "hud-dpad-arm");
-                    Place(arm, direction.Item2, direction.Item3, 44f, 44f);
-                    Node(arm, "dpad-chevron", "hud-dpad-chevron").style.rotate = new Rotate(new Angle(direction.Item4, AngleUnit.Degree));
-                    return (direction.Item1, arm);
-                })
+                .Select(new DpadState { host = host }.CreateArm)
                 .ToArray();
             Place(Node(host, "dpad-hub", "hud-dpad-arm"), 44f, 44f, 44f, 44f);
             Vector2 value = Vector2.zero;
