@@ -319,7 +319,10 @@ namespace Cyrolin.UI.Hud
         /// equals the chosen tab, or every element when the tab is "All".
         /// </summary>
         bool EditPickable(string id) =>
-            EditPrototype < 2 || editGroup == "All" || EditFilterGroup(id) == editGroup;
+            EditPrototype < 2 || InEditGroup(id);
+
+        /// <summary>Whether an element falls in the chosen tab: every element does under "All".</summary>
+        bool InEditGroup(string id) => editGroup == "All" || EditFilterGroup(id) == editGroup;
 
         /// <summary>
         /// Mode 0 shows every chip and mode 2 shows only the chosen group's chips. Mode 3 shows
@@ -328,7 +331,7 @@ namespace Cyrolin.UI.Hud
         bool EditChipShown(string id)
         {
             if (EditPrototype == 0) return true;
-            if (EditPrototype == 2) return editGroup == "All" || EditFilterGroup(id) == editGroup;
+            if (EditPrototype == 2) return InEditGroup(id);
             return EditPrototype == 3 && selectionVisible && id == editSelection;
         }
 
@@ -339,7 +342,7 @@ namespace Cyrolin.UI.Hud
         bool EditDimmed(string id)
         {
             if (EditPrototype == 1) return selectionVisible && id != editSelection;
-            if (EditPrototype == 2) return editGroup != "All" && EditFilterGroup(id) != editGroup;
+            if (EditPrototype == 2) return !InEditGroup(id);
             return false;
         }
 
@@ -523,7 +526,7 @@ namespace Cyrolin.UI.Hud
                         editGroup = group;
                         // Switching tabs drops the selection when it no longer exists or falls
                         // outside the new filter.
-                        if (!geometry.ContainsKey(editSelection) || group != "All" && EditFilterGroup(editSelection) != group)
+                        if (!geometry.ContainsKey(editSelection) || !InEditGroup(editSelection))
                             selectionVisible = false;
                         Render();
                     }, 16f);
