@@ -124,7 +124,7 @@ public class TickManager : MonoBehaviour
         }
         // Entries queued during the pass, including ones already visited, are dropped here before
         // the queue is emptied.
-        tickables.RemoveAll(t => tickablesToRemove.Contains(t));
+        if (tickablesToRemove.Count != 0) tickables.RemoveAll(t => tickablesToRemove.Contains(t));
         tickableSet.ExceptWith(tickablesToRemove);
         tickablesToRemove.Clear();
 
@@ -163,7 +163,7 @@ public class TickManager : MonoBehaviour
             }
             // Slow removals are only applied and cleared on frames when the slow pass runs, so an
             // unregistered slow tickable stays queued until then.
-            slowTickables.RemoveAll(t => slowTickablesToRemove.Contains(t));
+            if (slowTickablesToRemove.Count != 0) slowTickables.RemoveAll(t => slowTickablesToRemove.Contains(t));
             slowTickablesToRemove.Clear();
         }
 
@@ -200,7 +200,7 @@ public class TickManager : MonoBehaviour
                 fixedTickable.OnFixedTick(deltaTime);
             }
         }
-        fixedTickables.RemoveAll(t => fixedTickablesToRemove.Contains(t));
+        if (fixedTickablesToRemove.Count != 0) fixedTickables.RemoveAll(t => fixedTickablesToRemove.Contains(t));
         fixedTickablesToRemove.Clear();
 
         activeFixedTickables = fixedTickables.Count;
@@ -234,7 +234,7 @@ public class TickManager : MonoBehaviour
                 lateTickable.OnLateTick(deltaTime);
             }
         }
-        lateTickables.RemoveAll(t => lateTickablesToRemove.Contains(t));
+        if (lateTickablesToRemove.Count != 0) lateTickables.RemoveAll(t => lateTickablesToRemove.Contains(t));
         lateTickableSet.ExceptWith(lateTickablesToRemove);
         lateTickablesToRemove.Clear();
 
