@@ -15,7 +15,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     /// </summary>
     [Command]
     public void CmdDebugSimulateNextDayLogin(int vipTierOverride) {
-        if (!GameManager._instance.isServer)
+        if (!GameManager._instance.isServer || !DebugCommandAllowed())
             return;
 
         Assets.HeavyDataStructures.MMO.GameClient gameClient = null;
@@ -110,7 +110,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     /// </summary>
     [Command]
     public void CmdDebugSimulateStreakLoss(int vipTierOverride) {
-        if (!GameManager._instance.isServer)
+        if (!GameManager._instance.isServer || !DebugCommandAllowed())
             return;
 
         Assets.HeavyDataStructures.MMO.GameClient gameClient = null;
@@ -207,7 +207,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     /// </summary>
     [Command]
     public void CmdDebugDailySetStreak(int targetStreak) {
-        if (!GameManager._instance.isServer)
+        if (!GameManager._instance.isServer || !DebugCommandAllowed())
             return;
 
         Assets.HeavyDataStructures.MMO.GameClient gameClient = null;
@@ -256,7 +256,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     /// </summary>
     [Command]
     public void CmdDebugDailyResetMilestones() {
-        if (!GameManager._instance.isServer)
+        if (!GameManager._instance.isServer || !DebugCommandAllowed())
             return;
 
         Assets.HeavyDataStructures.MMO.GameClient gameClient = null;
@@ -349,7 +349,7 @@ public partial class PlayerGeneral : NetworkBehaviour
     /// </summary>
     [Command]
     public void CmdDebugAddRandomPersistentBuff() {
-        if (!GameManager._instance.isServer)
+        if (!GameManager._instance.isServer || !DebugCommandAllowed())
             return;
 
         Assets.HeavyDataStructures.MMO.GameClient gameClient = null;
@@ -402,5 +402,15 @@ public partial class PlayerGeneral : NetworkBehaviour
         string msg = $"[{base.GetComponent<CharacterGlobalKeys>()._character.character_name}] [DailyAddRandPersistentBuff] Added persistent buff: {itemName} (ID: {randomId})";
         Debug.Log(msg);
         ObjectHelper.IRC_engine.injectChat_text(msg, "System", "system");
+    }
+
+    /// <summary>
+    /// The server repeats the chat's gate for the debug commands that change saved data: the admin
+    /// team, or anyone on a beta build.
+    /// </summary>
+    bool DebugCommandAllowed() {
+        return ObjectHelper.variables_puller.RemoteVars.admin_team.members.Contains(
+                GetComponent<PlayerAccountInfo>().PlayerNickname.ToLower()) ||
+            ObjectHelper.ServerManager.client_for_game_version.Contains("beta");
     }
 }
