@@ -80,7 +80,8 @@ public partial class PlayerGeneral : NetworkBehaviour
 	public void CmdDeclineRequest(string fromPlayer) {
 		GameObject requestingPlayer = ObjectHelper.GetPlayerByName(fromPlayer);
 		PlayerGeneral requestingpg = requestingPlayer != null ? requestingPlayer.GetComponent<PlayerGeneral>() : null;
-		if (requestingPlayer != null) requestingpg._partyID = string.Empty;
+		// Only a player whose request names this one is taken out of the pending party.
+		if (requestingPlayer != null && requestingpg._partyID == name) requestingpg._partyID = string.Empty;
 		_partyID = string.Empty;
 		NetworkisPartyLeader = false;
 		// start new party
