@@ -36,7 +36,7 @@ public static class LevelHundredSetNumbers
           D("DEF",50f,"MDEF",50f,"REFLECT",5f) },
         { D("MAIN",25f), D("MAIN",25f), D("MAIN",50f) },
         { D("CRIT_CHANCE",2f,"CRIT_DMG",10f), D("CRIT_CHANCE",2f,"CRIT_DMG",10f),
-          D("CRIT_CHANCE",1f,"CRIT_DMG",5f) },
+          D("CRIT_CHANCE",4f,"CRIT_DMG",20f) },
         { D("CDR",4f,"CAST_SPD",4f), D("CDR",4f,"CAST_SPD",4f),
           D("CDR",7f,"CAST_SPD",7f) },
         { D("STA",40f,"HP_REGEN",1f,"HP_ON_KILL",0.12f), D("STA",40f,"HP_REGEN",1f,"HP_ON_KILL",0.12f),
