@@ -22,9 +22,9 @@ public sealed partial class EnchantUpgradePanelController : MonoBehaviour
         root.Query<Label>(null, "eu-smith-readable").ForEach(label =>
         {
             // The first matching class wins; labels with none of these classes get 18.
-            float size = label.ClassListContains("eu-smith-outcome") ? DonorDeleteWait
+            float size = label.ClassListContains("eu-smith-outcome") ? 32
                 : label.ClassListContains("eu-smith-title") ? 28
-                : label.ClassListContains("eu-kit-big") ? SmithReplyWait
+                : label.ClassListContains("eu-kit-big") ? 30
                 : label.ClassListContains("eu-smith-body") ? 20 : 18;
             MenuTextStyles.SetFontSize(label, size, minimum);
         });
