@@ -40,6 +40,30 @@ public class CombatItemJobTests : IDisposable
         Hold(KeyCode.A);
     }
 
+    // 55: on a phone, a drag up and to the left on the stick sets its bit for that direction.
+    [Fact]
+    public void Dragging_the_phone_joystick_up_left_sets_its_direction_bit()
+    {
+        Cyrolin.UI.Hud.HudView view = ObjectHelper.Current.GetComponent<Cyrolin.UI.Hud.HudRuntimeController>().View;
+        bool was = UiScale.SimulatePhone;
+        UiScale.SimulatePhone = true;
+        try
+        {
+            view.Bind(view.Data);
+            var stick = Ui.Find("joystick");
+            Vector2 at = stick.worldBound.center;
+            stick.SendEvent(UnityEngine.UIElements.PointerDownEvent.Make(at, 0));
+            stick.SendEvent(UnityEngine.UIElements.PointerMoveEvent.Make(at + new Vector2(-30, -11), 0));
+            Assert.Equal(2, view.Data.movingdir);
+            stick.SendEvent(UnityEngine.UIElements.PointerUpEvent.Make(at, 0));
+        }
+        finally
+        {
+            UiScale.SimulatePhone = was;
+            view.Bind(view.Data);
+        }
+    }
+
     // 56, 57: the attack button targets the monster beside the hero, who attacks it.
     [Fact]
     public void The_attack_button_targets_the_monster_nearby_and_the_hero_attacks_it()

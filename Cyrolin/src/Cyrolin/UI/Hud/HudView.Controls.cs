@@ -238,9 +238,9 @@ namespace Cyrolin.UI.Hud
                 if (value.y < 0) angle = 360 - angle;
                 float drift = value.sqrMagnitude * 4 / 3600;
                 if (angle < 20 * (1 - drift) || angle > 360 - 20 * (1 - drift)) Data.movingdir |= 1; else Data.movingdir &= ~1;
-                if (angle < 160 - 20 * (1 - drift) && angle > 160 + 20 * (1 - drift)) Data.movingdir |= 2; else Data.movingdir &= ~2;
-                if (angle < 200 - 20 * (1 - drift) && angle > 200 + 20 * (1 - drift)) Data.movingdir |= 4; else Data.movingdir &= ~4;
-                if (angle < 340 - 20 * (1 - drift) && angle > 340 + 20 * (1 - drift)) Data.movingdir |= 8; else Data.movingdir &= ~8;
+                if (angle > 160 - 20 * (1 - drift) && angle < 160 + 20 * (1 - drift)) Data.movingdir |= 2; else Data.movingdir &= ~2;
+                if (angle > 200 - 20 * (1 - drift) && angle < 200 + 20 * (1 - drift)) Data.movingdir |= 4; else Data.movingdir &= ~4;
+                if (angle > 340 - 20 * (1 - drift) && angle < 340 + 20 * (1 - drift)) Data.movingdir |= 8; else Data.movingdir &= ~8;
             }, () =>
             {
                 if (hasPress)
