@@ -14,7 +14,7 @@ public class StoreSettingsJobTests : IDisposable
     static readonly string[] Closers =
     {
         "popup-cancel", "bug-report-success-close", "bug-report-close", "strikes-close", "settings-close", "shop-close",
-        "guide-close", "lb-close", "beta-close", "hud-menu-close", "chat-close",
+        "guide-close", "lb-close", "beta-close", "hud-menu-close", "hud-edit-close", "hud-edit-discard-confirm", "chat-close",
     };
 
     readonly WorldFixture world;
@@ -167,6 +167,18 @@ public class StoreSettingsJobTests : IDisposable
         Assert.Equal(size + 0.05f, PlayerPrefs.GetFloat(UiScale.HudPrefKey), 3);
         world.Click("hud-size-minus");
         Assert.Equal(size, UiScale.HudFactor, 3);
+    }
+
+    [Fact]
+    public void The_Hide_switch_in_the_HUD_editor_hides_and_shows_a_shortcut()
+    {
+        Settings("hud");
+        world.Click("edit-layout");
+        world.Click("shortcut-OpenBag");
+        world.Click("hud-edit-hide");
+        Assert.True(world.Until(() => Ui.Find("hud-shortcut-OpenBag") == null, 2), world.Shown());
+        world.Click("hud-edit-hide");
+        Assert.True(world.Until(() => Ui.Find("hud-shortcut-OpenBag") != null, 2), world.Shown());
     }
 
     [Fact]

@@ -338,7 +338,7 @@ namespace Cyrolin.UI.Hud
             strip.Add(percent);
             EditorButton(strip, "hud-edit-bigger", "+", () => Resize(0.1f), 16f);
             EditorButton(strip, "hud-edit-reset", "Reset item", ResetSelected, 16f);
-            string shortcut = ShortcutIds.FirstOrDefault(id => id == editSelection);
+            string shortcut = ShortcutIds.FirstOrDefault(id => ShortcutElement(id) == editSelection);
             if (shortcut != null)
             {
                 // The toggle is on when the shortcut is absent from the shown set.
@@ -351,7 +351,7 @@ namespace Cyrolin.UI.Hud
                 localization.Bind(hide.labelElement, () => HudCopy.Text("Hide"));
                 hide.RegisterValueChangedCallback(change =>
                 {
-                    if (EditPrototype != 0 && !disposed && Editing && change.target == hide && overlays.Contains(hide) && EqualityComparer<bool>.Default.Equals(change.newValue, hide.value)) RenderEditorStrip();
+                    if (!disposed && Editing && change.target == hide && overlays.Contains(hide) && EqualityComparer<bool>.Default.Equals(change.newValue, hide.value)) SelectShortcut(shortcut, !change.newValue);
                 });
             }
             else Node(strip, "hud-edit-future-control", "hud-edit-future-control");
