@@ -182,6 +182,16 @@ public class StoreSettingsJobTests : IDisposable
     }
 
     [Fact]
+    public void A_layout_chosen_in_the_HUD_editor_is_applied_and_can_be_undone()
+    {
+        Settings("hud");
+        world.Click("edit-layout");
+        world.Click("hud-edit-layouts");
+        world.Click("Thumb");
+        Assert.True(world.Until(() => Ui.Find("hud-edit-undo") is { enabledSelf: true }, 2), world.Shown());
+    }
+
+    [Fact]
     public void The_camera_zoom_sets_the_camera_and_is_kept()
     {
         Settings("display");

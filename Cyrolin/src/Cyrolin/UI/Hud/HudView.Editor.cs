@@ -463,7 +463,7 @@ namespace Cyrolin.UI.Hud
             layoutDropdown.RegisterValueChangedCallback(change =>
             {
                 // Reselecting the current layout does nothing, so it adds no extra undo entry.
-                if (EditPrototype >= 2 && !disposed && Editing && change.target == layoutDropdown && overlays.Contains(layoutDropdown) && layoutDropdown.value.Length > 0 && editLayoutChoice != layoutDropdown.value) ApplyPreset(layoutDropdown.value);
+                if (!disposed && Editing && change.target == layoutDropdown && overlays.Contains(layoutDropdown) && layoutDropdown.value.Length > 0 && editLayoutChoice != layoutDropdown.value) ApplyPreset(layoutDropdown.value);
             });
             // Saving runs before leaving the editor.
             Button save = EditorButton(bar, "hud-edit-save", "Save", () => { SaveSettingsLayout(); Exit(); }, 20f); save.AddToClassList("hud-edit-done");
