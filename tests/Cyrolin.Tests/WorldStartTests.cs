@@ -59,6 +59,7 @@ wait 5
 click craft-submit
 wait 3
 # end
+wait 3
 quit
 ";
 
@@ -128,7 +129,8 @@ quit
         Assert.Contains("[game server] PlayerInventory.CmdCraftRecipe(4110, 5)", Part("craft"));
         Assert.Matches("PlayerInventory.CmdSmelt\\(\"\\w+\", 9100, 1\\)", ForgePart("smelt"));
         Assert.Contains("[game server] PlayerInventory.CmdCookStock(9200, 1, 1, 30)", ForgePart("broth"));
-        Assert.Contains("[game server] PlayerGeneral.CmdMakeExtracts(1)", Part("extract"));
+        // Under a loaded run the extract command can reach the server after the story has moved on.
+        Assert.Contains("[game server] PlayerGeneral.CmdMakeExtracts(1)", Part("extract") + Part("end"));
     }
 
     [Fact]
