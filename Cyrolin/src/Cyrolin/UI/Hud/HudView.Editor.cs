@@ -351,7 +351,7 @@ namespace Cyrolin.UI.Hud
                 localization.Bind(hide.labelElement, () => HudCopy.Text("Hide"));
                 hide.RegisterValueChangedCallback(change =>
                 {
-                    if (!disposed && Editing && change.target == hide && overlays.Contains(hide) && EqualityComparer<bool>.Default.Equals(change.newValue, hide.value)) SelectShortcut(shortcut, !change.newValue);
+                    if (CurrentEditField(change, hide)) SelectShortcut(shortcut, !change.newValue);
                 });
             }
             else Node(strip, "hud-edit-future-control", "hud-edit-future-control");
